@@ -1,0 +1,10 @@
+namespace FilmQaWinCtrl
+  {
+  public interface IDosePlanFloatReaderFile
+    {
+    /// <summary>
+    /// File-name form of IDosePlanFloatReader.
+    /// </summary>
+    DosePlanFloat[] Read(string FileName);
+    }
+  }
