@@ -1,15 +1,13 @@
 using Basics;
-using BasicsResources;
+using Resources;
 using BasicsWinCtrl;
-using CsnNumerics;
-using CsnNumericsWinCtrl;
+using Numerics;
 using System;
 using System.ComponentModel;
 using System.Diagnostics.CodeAnalysis;
 using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.Windows.Forms;
-using WinCtrlResources;
 
 namespace FilmQaWinCtrl
 {

@@ -5,7 +5,7 @@ using System.Linq;
 using System.Windows.Forms;
 using Basics;
 using BasicsWinCtrl;
-using CSharpNumerics.Statistics.Filters;
+using Numerics;
 
 namespace FilmQaWinCtrl
 {

@@ -4,9 +4,7 @@ using Windows = System.Windows;
 using Forms = System.Windows.Forms;
 using Basics;
 using BasicsWinCtrl;
-using CsNumerics;
-using CsnWinCtrl;
-using AssemblyResources;
+using Numerics;
 
 namespace FilmQaWinCtrl
    {
@@ -302,7 +300,7 @@ namespace FilmQaWinCtrl
          tsmi_Options.DropDownItems.RemoveAt(idx1);
          // The orientation entry is removed and only added back, at the same position, when the
          // source mode is not a single 0 degree scan.
-         if (SourceMode != FlatnessSymmetryData.SourceModes.SingleScan0Deg) { AddMenuItem_Orientation(tsmi_Options.DropDownItems, idx1); }
+         if (SourceMode != FlatnessSymmetryData.SourceModes.SingleScan) { AddMenuItem_Orientation(tsmi_Options.DropDownItems, idx1); }
          //
          Windows.Forms.ToolStripMenuItem tsmi_OptionsTools = new Windows.Forms.ToolStripMenuItem();
          // The options are built into a scratch item so their submenu entries can be moved into

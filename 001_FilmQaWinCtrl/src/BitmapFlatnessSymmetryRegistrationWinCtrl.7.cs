@@ -8,8 +8,7 @@ using System.Text;
 using System.Windows.Forms;
 using Basics;
 using BasicsWinCtrl;
-using NumericsSpecial;
-using NumericsWinForms;
+using Numerics;
 
 using DrawingFormsExtensions=BasicsWinCtrl.DrawingFormsExtensions;
 
@@ -197,7 +196,7 @@ namespace FilmQaWinCtrl
 			items.SeparatorAdd();
 
 			// Options
-			AddMenuItem_Options(items);
+			AddMenuItem_Options(items, items.Count);
 			// The external handler runs after the built-in items are added, so subscribers can
 			// append items to the menu or cancel it.
 			ButtonAnalysisPath_ContextMenuStrip_Opening?.Invoke(sender, e);
@@ -209,10 +208,10 @@ namespace FilmQaWinCtrl
 			var items = strip.Items;
 			items.Clear();
 
-			AddMenuItem_BitmapManagedDoubleScan_RotateFlipType(items);
+			AddMenuItem_BitmapManagedDoubleScan_RotateFlipType(items, items.Count);
 			items.SeparatorAdd();
 
-			AddMenuItem_Orientation(items);
+			AddMenuItem_Orientation(items, items.Count);
 
 			// This raises the analysis-path opening event, not a separate synchronise event, so
 			// subscribers receive it for both menus.
@@ -265,7 +264,7 @@ namespace FilmQaWinCtrl
 			var strip = sender as ContextMenuStrip;
 			var items = strip.Items;
 			items.SeparatorAdd();
-			AddMenuItem_Orientation(items);
+			AddMenuItem_Orientation(items, items.Count);
 
 			// SeparatorAdd is called before this check, so the list is not empty at this point if
 			// that call added a separator.
@@ -382,9 +381,9 @@ namespace FilmQaWinCtrl
 		void bmrc_Registrant_90deg_BitmapManagedReferenceSelectionFrameChanged(object sender, EventArgs e)
 		{
 			bmrc_Registrant_90deg_BitmapManagedReferenceSelectionFrame = bmrc_Registrant_90deg.BitmapManagedReferenceSelectionFrame;
-			// The frame from the 90° registrant is synchronised with Flip90 set, so its
-			// orientation is rotated relative to the main registrant.
-			SynchronizeBitmapManagedReferenceSelectionFrame(Flip90 : true);
+			// The frame from the 90° registrant is synchronised with ReverseFrom_Registrant_90deg
+			// set, so its orientation is rotated relative to the main registrant.
+			SynchronizeBitmapManagedReferenceSelectionFrame(ReverseFrom_Registrant_90deg: true);
 		}
 
 

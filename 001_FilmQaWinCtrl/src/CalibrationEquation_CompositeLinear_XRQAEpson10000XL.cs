@@ -39,7 +39,7 @@ namespace FilmQaWinCtrl
         {
             get
             {
-                return FilmQaWinCtrl.Resources.Icons.PreDef.
+                return Resources.Icons.PreDef.
                     CalibrationEquationXRQA;
             }
         }

@@ -5,10 +5,8 @@ using System.ComponentModel;
 using System.Text;
 
 using Basics;
-using CSharpNumerics.Numeric.Interpolation;
-using CSharpNumerics;
 using Numerics;
-using TorteRenWinCtrl;
+using BasicsWinCtrl;
 
 #endregion
 
@@ -36,7 +34,7 @@ namespace FilmQaWinCtrl
         {
             get
             {
-                return FilmQaWinCtrl.Resources.Icons.PreDef.
+                return Resources.Icons.PreDef.
                     CalibrationEquationScaledCompositeInnerOffset;
             }
         }

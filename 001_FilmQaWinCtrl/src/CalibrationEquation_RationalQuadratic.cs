@@ -13,7 +13,7 @@ namespace FilmQaWinCtrl
     [DisplayName("Color rational (quadratic) vs dose - X( D ) = P2( D ) / (D + E)")]
     [Description("Color channel value X is a rational (quadratic) function of absorbed dose D" + "\n" +
     "X( D ) = (A + B D + C D^2) / (D + E)" + "\n" + "X = red, green, blue, 0 ≤ X ≤ 1" + "\n" + "D in Gy.")]
-    [RaldeLiaUtilities.CalibrationEquationWeightSupported]
+    [CalibrationEquationWeightSupported]
     public class CalibrationEquation_RationalQuadratic : CalibrationEquation
     {
         #region Properties
@@ -129,7 +129,7 @@ namespace FilmQaWinCtrl
     [DisplayName("Color reciprocal linear vs dose - X( D ) = A + B / (D - C)")]
     [Description("Reciprocal linear relation between color channel value X and absorbed dose D" + "\n" +
     "X( D ) = A + B / (D - C)" + "\n" + "X = red, green, blue, 0 ≤ X ≤ 1" + "\n" + "D in Gy.")]
-    [RaldeLiaUtilities.CalibrationEquationWeightSupported]
+    [CalibrationEquationWeightSupported]
     public class CalibrationEquation_ReciprocalLinear : CalibrationEquationWeightedBitmap
     {
         const double RangeWiden = 0.05;

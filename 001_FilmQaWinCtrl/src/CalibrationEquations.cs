@@ -133,7 +133,87 @@ namespace FilmQaWinCtrl
         }
       }
 
+    /// <summary>
+    /// Fits (A + B D)^C per channel by least squares, starting from A = 0, B = 1, C = 1; the
+    /// inverse D = (X^(1/C) - A) / B fills the colour-to-dose slots. As in the exponential
+    /// equation, each channel has its own try.
+    /// </summary>
+    public override void Correlate( ArrayOfAnyType<CalibrationPointIndices, double[]> CalibrationPoints )
+      {
+      CalibrationFunction Function = new CalibrationFunction();
+      IDifferentiableScalarFunction f1 = null;
+      IDifferentiableScalarFunction f2 = null;
+      IDifferentiableScalarFunction f3 = null;
+      IDifferentiableScalarFunction f4 = null;
+      IDifferentiableScalarFunction f5 = null;
+      IDifferentiableScalarFunction f6 = null;
 
+      CalibrationPoints = CalibrationPoints ?? new ArrayOfAnyType<CalibrationPointIndices, double[]>();
+      if( CalibrationPoints[CalibrationPointIndices.Target].LengthSafe() >= CalibrationMinNumOfPoints )
+        {
+        ArrayOfAnyType<CalibrationPointIndices, ArrayStatistics> Stats = CalibrationPoints.Statistics();
+        // The power stage acts directly on the dose: an empty composite is the identity x(D) = D.
+        IInvertibleScalarFunction Identity = new DifferentiableScalarFunction_Composite( null, null );
+
+        try
+          {
+          f2 = new DifferentiableScalarFunction_CompositePowerOuter( Identity, 0, 1, 1 );
+          ( f2 as DifferentiableScalarFunction_CompositePowerOuter ).AssignLeastSquareCoeff( CalibrationPoints[CalibrationPointIndices.Target], CalibrationPoints[CalibrationPointIndices.Red] );
+          f1 = ( f2 as IInvertibleScalarFunction ).Inverse;
+          }
+        catch( Exception e )
+          {
+          ExceptionRequest( "CalibrationEquation_PowerOuter.Correlate: Exception correlating Red calibration points.", e );
+          }
+
+        try
+          {
+          f4 = new DifferentiableScalarFunction_CompositePowerOuter( Identity, 0, 1, 1 );
+          ( f4 as DifferentiableScalarFunction_CompositePowerOuter ).AssignLeastSquareCoeff( CalibrationPoints[CalibrationPointIndices.Target], CalibrationPoints[CalibrationPointIndices.Green] );
+          f3 = ( f4 as IInvertibleScalarFunction ).Inverse;
+          }
+        catch( Exception e )
+          {
+          ExceptionRequest( "CalibrationEquation_PowerOuter.Correlate: Exception correlating Green calibration points.", e );
+          }
+
+        try
+          {
+          f6 = new DifferentiableScalarFunction_CompositePowerOuter( Identity, 0, 1, 1 );
+          ( f6 as DifferentiableScalarFunction_CompositePowerOuter ).AssignLeastSquareCoeff( CalibrationPoints[CalibrationPointIndices.Target], CalibrationPoints[CalibrationPointIndices.Blue] );
+          f5 = ( f6 as IInvertibleScalarFunction ).Inverse;
+          }
+        catch( Exception e )
+          {
+          ExceptionRequest( "CalibrationEquation_PowerOuter.Correlate: Exception correlating Blue calibration points.", e );
+          }
+
+        if( f1 != null )
+          ( f1 as DifferentiableScalarFunction_Composite ).Range = Stats[CalibrationPointIndices.Red].Range.WidenRelative( 0.05 ).Restrict( RangeScalar.Zero2One );
+
+        if( f3 != null )
+          ( f3 as DifferentiableScalarFunction_Composite ).Range = Stats[CalibrationPointIndices.Green].Range.WidenRelative( 0.05 ).Restrict( RangeScalar.Zero2One );
+
+        if( f5 != null )
+          ( f5 as DifferentiableScalarFunction_Composite ).Range = Stats[CalibrationPointIndices.Blue].Range.WidenRelative( 0.05 ).Restrict( RangeScalar.Zero2One );
+
+        RangeScalar DoseRange = Stats[CalibrationPointIndices.Target].Range.WidenRelative( 0.05 ).Restrict( RangeScalar.Zero2PosInf );
+        if( f2 != null )
+          ( f2 as DifferentiableScalarFunction_Composite ).Range = DoseRange;
+
+        if( f4 != null )
+          ( f4 as DifferentiableScalarFunction_Composite ).Range = DoseRange;
+
+        if( f6 != null )
+          ( f6 as DifferentiableScalarFunction_Composite ).Range = DoseRange;
+
+        Function.Assign( f1, f2, f3, f4, f5, f6 );
+        }
+      else if( CalibrationPoints[CalibrationPointIndices.Target].LengthSafe() > 0 )
+        ExceptionRequest( "Insufficient number of calibration points, number of points = " + ( CalibrationPoints[CalibrationPointIndices.Target].LengthSafe() ).ToString() + ", minimum number = " + CalibrationMinNumOfPoints.ToString() + "." );
+
+      CalibrationFunction = Function;
+      }
     }
 
   /// <summary>

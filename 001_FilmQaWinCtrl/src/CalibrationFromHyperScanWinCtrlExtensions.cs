@@ -58,17 +58,17 @@ namespace FilmQaWinCtrl
             switch ( Mode )
             {
                 case CalibrationFromHyperScanWinCtrl.CalibrationDisplayModes.CalibrationFromHyperScanAndSingleChannel:
-                    return global::FilmQaWinCtrl.Resources.Icons.PreDef.CalibrationHyperScanAndSingleChannel.ToBitmap( Size );
+                    return global::Resources.Icons.PreDef.CalibrationHyperScanAndSingleChannel.ToBitmap( Size );
                 case CalibrationFromHyperScanWinCtrl.CalibrationDisplayModes.CalibrationFromSingleChannel:
-                    return global::FilmQaWinCtrl.Resources.Icons.PreDef.CalibrationSingleChannel.ToBitmap( Size );
+                    return global::Resources.Icons.PreDef.CalibrationSingleChannel.ToBitmap( Size );
                 case CalibrationFromHyperScanWinCtrl.CalibrationDisplayModes.CalibrationFromHyperScanAveragedCalibrationPatches:
-                    return global::FilmQaWinCtrl.Resources.Icons.PreDef.CalibrationHyperScanAveragedCalibrationPatches.ToBitmap( Size );
+                    return global::Resources.Icons.PreDef.CalibrationHyperScanAveragedCalibrationPatches.ToBitmap( Size );
                 case CalibrationFromHyperScanWinCtrl.CalibrationDisplayModes.CalibrationFromHyperScanCorrectedCalibrationPatches:
-                    return global::FilmQaWinCtrl.Resources.Icons.PreDef.CalibrationHyperScanCorrectedCalibrationPatches.ToBitmap( Size );
+                    return global::Resources.Icons.PreDef.CalibrationHyperScanCorrectedCalibrationPatches.ToBitmap( Size );
                 default:
                      // Unlisted modes get the empty icon at the requested size rather than null,
                      // so callers can always assign the result to a control image.
-                     return global::FilmQaWinCtrl.Resources.Icons.PreDef.Empty.ToBitmap( Size );
+                     return global::Resources.Icons.PreDef.Empty.ToBitmap( Size );
             }
         }
 

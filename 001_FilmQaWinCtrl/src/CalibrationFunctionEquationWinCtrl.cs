@@ -5,12 +5,10 @@ using System.Drawing;
 using System.Windows.Forms;
 using BasicsWinCtrl;
 using Basics;
-using CSharpNumerics.Numerics.Objects;
 using System.Linq;
 using System.Collections.Generic;
 using System.Data;
 using Numerics;
-using CSharpNumerics.Numerics.Objects.Algebraic;
 using Resources;
 using NamedType = BasicsWinCtrl.TypeLoaderWinCtrl.NamedType;
 

@@ -7,7 +7,7 @@ using System.ComponentModel;
 using Basics;
 using BasicsWinCtrl;
 using Resources;
-using Resources.Icons;
+using static Resources.Icons;
 using Numerics;
 
 namespace FilmQaWinCtrl {

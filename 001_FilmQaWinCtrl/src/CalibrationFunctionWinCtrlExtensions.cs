@@ -1,5 +1,5 @@
 using System.Drawing;
-using Resources.Icons;
+using static Resources.Icons;
 
 namespace FilmQaWinCtrl {
 	/// <summary>

@@ -6,14 +6,10 @@ using System.Drawing;
 using System.Linq;
 using System.Runtime.InteropServices;
 using System.Windows.Forms;
-using MivaNo.Basics;
-using MivaNo.BasicsWinCtrl;
-using MivaNo.Numerics;
-using CSharpNumerics.Numerics;
+using Basics;
+using BasicsWinCtrl;
+using Numerics;
 using FilmQaWinCtrl;
-using FilmQaWinCtrl.FileDialogs;
-using FilmQaWinCtrl.Testing;
-using MivaNo.BasicsWinCtrl.FileDialogs;
 
 namespace FilmQaWinCtrl
 {
@@ -123,7 +119,7 @@ namespace FilmQaWinCtrl
                 case CalibrationPointIndices.Red:
                 case CalibrationPointIndices.Green:
                 case CalibrationPointIndices.Blue:
-                    return MivaNo.Basics.UnitId.ColorChannel;
+                    return Basics.UnitId.ColorChannel;
 
                 // Indices other than the three channels and Target have no unit and yield null.
                 default:

@@ -1,5 +1,4 @@
 using Basics;
-using CSharpNumerics;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;

@@ -1,6 +1,5 @@
 using Basics;
 using BasicsWinCtrl;
-using CSharpNumerics;
 
 using System;
 

@@ -1,9 +1,6 @@
 using Basics;
 using BasicsWinCtrl;
-using Device;
-using Disposables;
 using FilmQaWinCtrl;
-using Optimization;
 using Resources;
 using System;
 using System.Collections.Generic;

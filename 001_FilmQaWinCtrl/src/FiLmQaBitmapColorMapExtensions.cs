@@ -93,7 +93,7 @@ namespace FilmQaWinCtrl
             }
 
 
-            Icon = FilmQaWinCtrl.Resources.Icons.PreDef.DoseMapFromRGB;
+            Icon = Resources.Icons.PreDef.DoseMapFromRGB;
         }
 
        
@@ -323,7 +323,7 @@ namespace FilmQaWinCtrl
         {
             Initialize();
 
-            Icon = FilmQaWinCtrl.Resources.Icons.PreDef.FilmConsistency;
+            Icon = Resources.Icons.PreDef.FilmConsistency;
 
             RangeRelative = new ArrayOfAnyType<ColorChannel, Basics.IRangeScalar>();
             RangeRelative[ColorChannel.Red] = Range_ConsistencyRelative_Default;
@@ -424,7 +424,7 @@ namespace FilmQaWinCtrl
         
         public BitmapColorMapFromDoseMapToConsistencySingleChannel()
         {
-            Icon = FilmQaWinCtrl.Resources.Icons.PreDef.FilmConsistencySingleChannel;
+            Icon = Resources.Icons.PreDef.FilmConsistencySingleChannel;
 
             NameColorChannel[ColorChannel.Red] = NameColorChannel_Prefix + " R - G";
             NameColorChannel[ColorChannel.Green] = NameColorChannel_Prefix + " G - B";
@@ -506,7 +506,7 @@ namespace FilmQaWinCtrl
         {
             Initialize();
 
-            Icon = FilmQaWinCtrl.Resources.Icons.PreDef.FilmRelThicknessVariable;
+            Icon = Resources.Icons.PreDef.FilmRelThicknessVariable;
 
             NameColorChannel[ColorChannel.Red] = NameColorChannel_Prefix + " " + BasicsWinCtrl.ClassExtensions.DisplayName(ColorChannel.Red);
             NameColorChannel[ColorChannel.Green] = NameColorChannel_Prefix + " " + BasicsWinCtrl.ClassExtensions.DisplayName(ColorChannel.Green);

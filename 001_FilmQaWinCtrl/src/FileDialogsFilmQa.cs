@@ -10,7 +10,6 @@ using System.Windows.Forms;
 
 using Basics;
 using BasicsWinCtrl;
-using BasicsWinCtrl.TypeLoaderWinCtrl;
 
 #endregion
 

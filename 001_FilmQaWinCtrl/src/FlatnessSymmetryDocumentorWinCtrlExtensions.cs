@@ -4,10 +4,9 @@ using System.Drawing;
 using System.Windows.Forms;
 using System.IO;
 using Basics;
-using LibraryBasicsWinCtrl;
+using BasicsWinCtrl;
 using Resources;
 using static Basics.FileAccess;
-using static LibraryBasicsWinCtrl.WinSystem;
 
 namespace FilmQaWinCtrl
 {

@@ -1,7 +1,5 @@
 using Basics;
 using BasicsWinCtrl;
-using CSharpNumerics.Numerics.Objects;
-using CSharpNumerics.Numerics;
 namespace FilmQaWinCtrl
   {
   /// <summary>

@@ -15,7 +15,7 @@ namespace FilmQaWinCtrl
 {
 [DisplayIcon("MLC")]
 [DisplayName("MLC template")]
-public class MlcData : UserInterfaceItem, IUserInterfaceItemParameterized
+public class MlcData : UserInterfaceItem, IUserInterfaceItemParameterized, IExceptionRequester
 {
   const int ClassVersion = 0;
 

@@ -9,7 +9,6 @@ using System.Threading;
 using System.Windows.Forms;
 using Basics;
 using BasicsWinCtrl;
-using CSharpNumerics;
 using Numerics;
 using Steema.TeeChart;
 using Steema.TeeChart.Drawing;

@@ -8,8 +8,6 @@ using System.IO;
 using Basics;
 using Numerics;
 using BasicsWinCtrl;
-using BasicsWinCtrl.Effects;
-using Chart2D;
 using Resources;
 
 using ToolStripMenuItemSelector = BasicsWinCtrl.ToolStripMenuItemSelector;

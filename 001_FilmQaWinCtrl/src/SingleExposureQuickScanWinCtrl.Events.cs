@@ -7,7 +7,6 @@ using System.Windows.Forms ;
 using System.ComponentModel ;
 using Basics ;
 using BasicsWinCtrl ;
-using CSharpNumerics ;
 
 namespace FilmQaWinCtrl
 {

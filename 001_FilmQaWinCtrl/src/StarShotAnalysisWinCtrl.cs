@@ -2195,6 +2195,31 @@ namespace FilmQaWinCtrl
 			}
 		}
 
+		public static Bitmap ToIconBitmap(this StarShotAnalysisWinCtrl.BeamZeroAngleOrientations Orientation, IconSize Size)
+		{
+			// Both overlays are scaled to 0.4 of the icon size.
+			float fAngle = 0.4f;
+			float fIsocenter = 0.4f;
+			ContentAlignment corner;
+			switch (Orientation)
+			{
+				case StarShotAnalysisWinCtrl.BeamZeroAngleOrientations.At_03:
+					// The direction arrow is the base image, the angle symbol goes on its bottom
+					// right and a zero digit on its bottom left, forming a "zero angle this way"
+					// icon.
+					return DrawingFormsExtensions.Overlay(DrawingFormsExtensions.Overlay(Resources.Icons.PreDef.MoveRight.ToBitmap(Size), Resources.Icons.PreDef.AngleSymbol.ToBitmap(Size), fIsocenter, corner = ContentAlignment.BottomRight), Resources.Icons.PreDef.Num0.ToBitmap(Size), fAngle, corner = ContentAlignment.BottomLeft) as Bitmap;
+				case StarShotAnalysisWinCtrl.BeamZeroAngleOrientations.At_06:
+					return DrawingFormsExtensions.Overlay(DrawingFormsExtensions.Overlay(Resources.Icons.PreDef.MoveDown.ToBitmap(Size), Resources.Icons.PreDef.AngleSymbol.ToBitmap(Size), fIsocenter, corner = ContentAlignment.BottomRight), Resources.Icons.PreDef.Num0.ToBitmap(Size), fAngle, corner = ContentAlignment.BottomLeft) as Bitmap;
+				case StarShotAnalysisWinCtrl.BeamZeroAngleOrientations.At_09:
+					return DrawingFormsExtensions.Overlay(DrawingFormsExtensions.Overlay(Resources.Icons.PreDef.MoveLeft.ToBitmap(Size), Resources.Icons.PreDef.AngleSymbol.ToBitmap(Size), fIsocenter, corner = ContentAlignment.BottomRight), Resources.Icons.PreDef.Num0.ToBitmap(Size), fAngle, corner = ContentAlignment.BottomLeft) as Bitmap;
+				case StarShotAnalysisWinCtrl.BeamZeroAngleOrientations.At_12:
+					return DrawingFormsExtensions.Overlay(DrawingFormsExtensions.Overlay(Resources.Icons.PreDef.MoveUp.ToBitmap(Size), Resources.Icons.PreDef.AngleSymbol.ToBitmap(Size), fIsocenter, corner = ContentAlignment.BottomRight), Resources.Icons.PreDef.Num0.ToBitmap(Size), fAngle, corner = ContentAlignment.BottomLeft) as Bitmap;
+			};
+			// Unknown orientations get the empty icon at the requested size, so callers always
+			// receive a bitmap.
+			return Resources.Icons.PreDef.Empty.ToBitmap(Size);
+		}
+
 		public static string DisplayName(this StarShotAnalysisWinCtrl.BeamZeroAngleOrientations ZeroAngleOrientation)
 		{
 			switch (ZeroAngleOrientation)

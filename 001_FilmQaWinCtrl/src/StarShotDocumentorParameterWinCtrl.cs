@@ -1,9 +1,7 @@
 namespace FilmQaWinCtrl {
 
-  using TorteRen.Drawing;
   using Basics;
   using BasicsWinCtrl;
-  using CSharpNumerics.Engines;
   using System;
   using System.ComponentModel;
   using System.Drawing;

@@ -5,8 +5,6 @@ using Basics;
 using BasicsWinCtrl;
 using Numerics;
 using Resources;
-using Resources.Icons;
-using Res = Resources.ResourcesMain;
 
 namespace FilmQaWinCtrl
   {

@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using Basics;
 using Numerics;
-using Res = Resources.ResourcesMain;
 
 namespace FilmQaWinCtrl
   {

@@ -8,7 +8,6 @@ using System.Windows.Forms;
 
 using Basics;
 using BasicsWinCtrl;
-using QaPlainTreatment;
 
 using Button = System.Windows.Forms.Button;			// Overrides definition in System.Data.Linq.Mapping
 using CheckBox = System.Windows.Forms.CheckBox;		// Overrides definition in System.Data.Linq.Mapping

@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Windows.Forms;
 using Basics;
 
-using AuxillaryExtensions;
 using BasicsWinCtrl;
 
 namespace FilmQaWinCtrl
@@ -12,32 +11,8 @@ namespace FilmQaWinCtrl
     /// <summary>
     /// Implements the treatment case file explorer tree view (TreeView) with basic functionality.
     /// </summary>
-    [LicenseProvider(typeof(BaseLicenseProvider))]
-    [ConfigurationBaseControl(title: "case data", keyName: "inicas", tabIndex: 16)]
     public partial class TreatmentCaseTreeViewWinCtrl: BaseControlTreatmentCaseRef
     {
-        #region Types and constants
-
-        private const string TitleHyphen = " - ";
-        private const string FilmCalibrationNodeText = "Film calibration (ordinary)";
-        #endregion
-
-        #region Properties
-        /// <summary>
-        /// Text for the dialog: Base text together with the case directory and file name:
-        /// </summary>
-        public override string Text
-        {
-            get { return base.Text; }
-            set { base.Text = (string.IsNullOrEmpty(value) ? string.Empty.ToString() : value) + TitleHyphen + CaseTreeView.CaseDirectory; }
-        }
-        #endregion
-
-        #region Private data
-        Dictionary<string, TreeNode[]> _internalNodeDictionary;
-        CancelEventArgsWithObject<BitmapManaged> _treatmentObjectBitmapManagedEventArgs;
-        #endregion
-
         #region Methods
         /// <summary>
         /// Rebuilds the menu on every opening, so the items always match the node under the mouse;

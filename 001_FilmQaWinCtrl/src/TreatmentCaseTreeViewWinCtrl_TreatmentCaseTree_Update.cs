@@ -6,7 +6,7 @@ using System.Windows.Forms;
 
 using Basics;
 using BasicsWinCtrl;
-using Resources = Resources.Icons.PreDef;
+using IconsPreDef = Resources.Icons.PreDef;
 
 namespace FilmQaWinCtrl;
 
@@ -217,7 +217,7 @@ partial class TreatmentCaseTreeViewWinCtrl
     // Tool - 
     var tt = (node as TreeNodeWithObject<TreatmentObjectToolTypes.NamedTypeWithControlObj>).Object;
     var tmp = "Tool - "; if (ShowTitleNodeTool) { tmp = string.Empty; }
-    var bmp = (ShowToolTypeSpecificIcon ? tt.Icon : Resources.PanelTool).ToBitmap(IconSizeImageListCaseTree);
+    var bmp = (ShowToolTypeSpecificIcon ? tt.Icon : IconsPreDef.PanelTool).ToBitmap(IconSizeImageListCaseTree);
     if (node.ImageIndex >= 0) { imageList.Images[node.ImageIndex] = bmp; }
     else
     { var k = imageList.Images.Count; imageList.Images.Add(bmp); node.ImageIndex = k; node.SelectedImageIndex = node.ImageIndex; }

@@ -4,8 +4,6 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.Windows.Forms;
 using System.IO;
-using CSharpNumerics;
-using AdMatNumerics;
 using Basics;
 using BasicsWinCtrl;
 using Resources;

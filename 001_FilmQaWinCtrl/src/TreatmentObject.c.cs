@@ -178,6 +178,25 @@ namespace FilmQaWinCtrl
 			// setter.
 			Dependence = new ArrayReadOnlyScalar<TreatmentDependence>((~From.Dependence).CloneArray());
 		}
+		/// <summary>
+		/// Raised after Name was set to another value.
+		/// </summary>
+		public event EventHandler NameChange;
+		public override string Name
+		{
+			get { return base.Name; }
+			set
+			{
+				if (base.Name == value) return;
+				base.Name = value;
+				NameChange?.Invoke(this, EventArgs.Empty);
+			}
+		}
+        /// <summary>
+        /// Names of the serialized fields, appended to the prefix; renaming a value breaks reading
+        /// of data already saved.
+        /// </summary>
+        protected enum Serialisation { Component, Data, Dependence, DependenceReadOnly }
         /// <summary>
         /// Serializes the content of a ISerializationInfo object by adding values to it.
         /// </summary>

@@ -1,8 +1,5 @@
 using Basics;
 using BasicsWinCtrl;
-using BasicsWinCtrl.Serialization;
-using BitmapDisplay;
-using CSharpNumerics.Engines.Fitting.Strategies.PolynomialStrategy;
 
 using Numerics;
 
@@ -347,7 +344,7 @@ namespace FilmQaWinCtrl
         {
             try
             {
-                var calibrationDependence = Dependence_Find(typeof(ITreatmentObject_FilmCalibration)).Convert(tdx => tdx.Obj as ITreatmentObject_FilmCalibration);
+                var calibrationDependence = Dependence_Find(typeof(ITreatmentObject_FilmCalibration), false).Convert(tdx => tdx.Obj as ITreatmentObject_FilmCalibration);
                 IUnitId unitId = calibrationDependence.LengthSafe() > 0 && calibrationDependence[0]?.CalibrationFunction is not null ? calibrationDependence[0].CalibrationFunction.UnitId : null;
                 Film_.FramesUnitIdDefault[BitmapRegionSelector.RegionTypes.RectangleCalibration] = unitId;
                 Film_.FramesUnitIdDefault[BitmapRegionSelector.RegionTypes.RectangleDoseMetric] = unitId;
@@ -443,7 +440,7 @@ namespace FilmQaWinCtrl
                     // Calibration regions belong to the previous film and are cleared.
                     Film_Frames_CalibrationRegion_Clear();
                     UpdateFilmFramesRegionTypesAvailable();                    
-                    var calibrationDependence = Dependence_Find(typeof(ITreatmentObject_FilmCalibration)).Convert(tdx => tdx.Obj as ITreatmentObject_FilmCalibration);
+                    var calibrationDependence = Dependence_Find(typeof(ITreatmentObject_FilmCalibration), false).Convert(tdx => tdx.Obj as ITreatmentObject_FilmCalibration);
                     Film_.FramesUnitIdDefault[BitmapRegionSelector.RegionTypes.RectangleCalibration]
                         = calibrationDependence.LengthSafe() > 0 && calibrationDependence[0] is not null && calibrationDependence[0].CalibrationFunction is not null
                         ?  calibrationDependence[0].CalibrationFunction.UnitId

@@ -143,7 +143,7 @@ namespace FilmQaWinCtrl
 
                 var miAutoRangeFrame = BasicsWinCtrl.BaseControl.ToolStripMenuItemNew(BasicsWinCtrl.DrawingFormsExtensions.Overlay(
                     BasicsWinCtrl.DrawingFormsExtensions.ToBitmap(((SelectedFrame != null) ? SelectedFrame.Shape : BasicsWinCtrl.BitmapRegionSelector.Shapes.Rectangle).ToIcon(), TreatmentObject.ToolStripMenuItemIconSize),
-                    BasicsWinCtrl.DrawingFormsExtensions.ToBitmap(BasicsWinCtrl.Properties.Resources.Icons.PreDef.OverlayRadiation, TreatmentObject.ToolStripMenuItemIconSize)),
+                    BasicsWinCtrl.DrawingFormsExtensions.ToBitmap(Resources.Icons.PreDef.OverlayRadiation, TreatmentObject.ToolStripMenuItemIconSize)),
                     "Scale dose using range of selected frame");
 
                 miAutoRangeFrame.Enabled = (SelectedFrame != null);
@@ -176,7 +176,7 @@ namespace FilmQaWinCtrl
                         catch (System.Exception ec) { ExceptionRequest("Exception calculating color range.", ec); }
                     });
 
-                    miAutoRangeFrame.DropDownItems.Add(BasicsWinCtrl.BaseControl.ToolStripMenuItemNew(BasicsWinCtrl.DrawingFormsExtensions.ToBitmap(BasicsWinCtrl.Properties.Resources.Icons.PreDef.RangeMaxOnlyRight, TreatmentObject.ToolStripMenuItemIconSize), "Dose maximum only",
+                    miAutoRangeFrame.DropDownItems.Add(BasicsWinCtrl.BaseControl.ToolStripMenuItemNew(BasicsWinCtrl.DrawingFormsExtensions.ToBitmap(Resources.Icons.PreDef.RangeMaxOnlyRight, TreatmentObject.ToolStripMenuItemIconSize), "Dose maximum only",
                         (ss, ee) =>
                         {
                             asg();
@@ -189,7 +189,7 @@ namespace FilmQaWinCtrl
                                 RangeDose_UserDef = RangeDose_UserDef_.CloneSmart();
                             };
                         }, false, SelectedFrame != null));
-                    miAutoRangeFrame.DropDownItems.Add(BasicsWinCtrl.BaseControl.ToolStripMenuItemNew(BasicsWinCtrl.DrawingFormsExtensions.ToBitmap(BasicsWinCtrl.Properties.Resources.Icons.PreDef.RangeMaximize, TreatmentObject.ToolStripMenuItemIconSize), "Entire dose range",
+                    miAutoRangeFrame.DropDownItems.Add(BasicsWinCtrl.BaseControl.ToolStripMenuItemNew(BasicsWinCtrl.DrawingFormsExtensions.ToBitmap(Resources.Icons.PreDef.RangeMaximize, TreatmentObject.ToolStripMenuItemIconSize), "Entire dose range",
                         (ss, ee) =>
                         {
                             asg();
@@ -199,7 +199,7 @@ namespace FilmQaWinCtrl
                                 RangeDose_UserDef = RangeDose_UserDef_.CloneSmart();
                             };
                         }, false, SelectedFrame != null));
-                    miAutoRangeFrame.DropDownItems.Add(BasicsWinCtrl.BaseControl.ToolStripMenuItemNew(BasicsWinCtrl.DrawingFormsExtensions.ToBitmap(BasicsWinCtrl.Properties.Resources.Icons.PreDef.RangeMinOnlyLeft, TreatmentObject.ToolStripMenuItemIconSize), "Dose minimum only",
+                    miAutoRangeFrame.DropDownItems.Add(BasicsWinCtrl.BaseControl.ToolStripMenuItemNew(BasicsWinCtrl.DrawingFormsExtensions.ToBitmap(Resources.Icons.PreDef.RangeMinOnlyLeft, TreatmentObject.ToolStripMenuItemIconSize), "Dose minimum only",
                         (ss, ee) =>
                         {
                             asg();
@@ -214,7 +214,7 @@ namespace FilmQaWinCtrl
                         }, false, SelectedFrame != null));
                     BasicsWinCtrl.DrawingFormsExtensions.SeparatorAdd(miAutoRangeFrame.DropDownItems);
                     var miAdd = BasicsWinCtrl.BaseControl.ToolStripMenuItemNew(
-                        BasicsWinCtrl.DrawingFormsExtensions.TransformSaturation(BasicsWinCtrl.DrawingFormsExtensions.ToBitmap(BasicsWinCtrl.Properties.Resources.Icons.PreDef.RangeInner, TreatmentObject.ToolStripMenuItemIconSize),
+                        BasicsWinCtrl.DrawingFormsExtensions.TransformSaturation(BasicsWinCtrl.DrawingFormsExtensions.ToBitmap(Resources.Icons.PreDef.RangeInner, TreatmentObject.ToolStripMenuItemIconSize),
                         (float)((RangeDose_ScalFromFrameExtensionRelative > 0) ? 1 : 0)),
                         "Dose range extension (" + RangeDose_ScalFromFrameExtensionRelative.ToString("0 %") + ")");
                     miAdd.ToolTipText = "Calculated dose range across frame is widened by the selected relative amount.";
@@ -231,7 +231,7 @@ namespace FilmQaWinCtrl
                 L.Add(miDoseCalculationMode);
 
                 // mi uniformity map
-                var mi_RelThickness = BasicsWinCtrl.BaseControl.ToolStripMenuItemNew(BasicsWinCtrl.DrawingFormsExtensions.ToBitmap((AssignRelThicknessBitmap) ? BasicsWinCtrl.Properties.Resources.Icons.PreDef.FilmRelThicknessVariable : BasicsWinCtrl.Properties.Resources.Icons.PreDef.FilmRelThicknessConst, TreatmentObject.ToolStripMenuItemIconSize), "Uniformity map");
+                var mi_RelThickness = BasicsWinCtrl.BaseControl.ToolStripMenuItemNew(BasicsWinCtrl.DrawingFormsExtensions.ToBitmap((AssignRelThicknessBitmap) ? Resources.Icons.PreDef.FilmRelThicknessVariable : Resources.Icons.PreDef.FilmRelThicknessConst, TreatmentObject.ToolStripMenuItemIconSize), "Uniformity map");
                 mi_RelThickness.DropDownItems.Add(BasicsWinCtrl.BaseControl.ToolStripMenuItemNew("Calculate uniformity map (relative thickness)", (ss, ee) => AssignRelThicknessBitmap = !AssignRelThicknessBitmap, AssignRelThicknessBitmap));
                 BasicsWinCtrl.DrawingFormsExtensions.SeparatorAdd(mi_RelThickness.DropDownItems);
                 mi_RelThickness.DropDownItems.Add(BasicsWinCtrl.BaseControl.ToolStripMenuItemNew("Auto scale relative thickness range", (ss, ee) => AutoRangeRelThickness = true, AutoRangeRelThickness));
@@ -245,7 +245,7 @@ namespace FilmQaWinCtrl
 
                 // mi consistency map
                 var mi_ConsistencyMap = BasicsWinCtrl.BaseControl.ToolStripMenuItemNew(BasicsWinCtrl.DrawingFormsExtensions.ToBitmap((AssignConsistencyBitmap && (BitmapColorMapType_Consistency != null)) ?
-                    (BitmapColorMapType_Consistency.New() as BasicsWinCtrl.BitmapColorMap).Icon : BasicsWinCtrl.Properties.Resources.Icons.PreDef.Empty, TreatmentObject.ToolStripMenuItemIconSize), "Consistency map");
+                    (BitmapColorMapType_Consistency.New() as BasicsWinCtrl.BitmapColorMap).Icon : Resources.Icons.PreDef.Empty, TreatmentObject.ToolStripMenuItemIconSize), "Consistency map");
                 mi_ConsistencyMap.DropDownItems.Add(BasicsWinCtrl.BaseControl.ToolStripMenuItemNew("None", (ss, ee) => AssignConsistencyBitmap = false, !AssignConsistencyBitmap));
                 BitmapColorMapTypes_Consistency.Convert<System.Type, ToolStripMenuItem>(bcmtx => BasicsWinCtrl.BaseControl.ToolStripMenuItemNew(BasicsWinCtrl.DrawingFormsExtensions.ToBitmap((bcmtx.New() as BasicsWinCtrl.BitmapColorMap).Icon, TreatmentObject.ToolStripMenuItemIconSize), bcmtx.DisplayName(), (ss, ee) =>
                 {
@@ -273,7 +273,7 @@ namespace FilmQaWinCtrl
                 L.Add(mi_ConsistencyMap);
 
                 // mi noise and filter
-                var IconRGBYW = BasicsWinCtrl.DrawingFormsExtensions.TransformSaturation(BasicsWinCtrl.DrawingFormsExtensions.ToBitmap(BasicsWinCtrl.Properties.Resources.Icons.PreDef.ColorBlocksRGBYW, TreatmentObject.ToolStripMenuItemIconSize), 0);
+                var IconRGBYW = BasicsWinCtrl.DrawingFormsExtensions.TransformSaturation(BasicsWinCtrl.DrawingFormsExtensions.ToBitmap(Resources.Icons.PreDef.ColorBlocksRGBYW, TreatmentObject.ToolStripMenuItemIconSize), 0);
 
                 var FiltersAvailable = BitmapConvolutionsAvailable();
                 BasicsWinCtrl.IBitmapFConvolution bit0 = BitmapFConvolutionPreMap;
@@ -297,35 +297,35 @@ namespace FilmQaWinCtrl
                     case 1:
                         if (bit0 != null)
                             FilterIconComposite = BasicsWinCtrl.DrawingFormsExtensions.Overlay(bit0.Icon.ToBitmap(TreatmentObject.ToolStripMenuItemIconSize),
-                                                                                                BasicsWinCtrl.DrawingFormsExtensions.ToBitmap(BasicsWinCtrl.Properties.Resources.Icons.PreDef.OverlayArrowPrior, TreatmentObject.ToolStripMenuItemIconSize));
+                                                                                                BasicsWinCtrl.DrawingFormsExtensions.ToBitmap(Resources.Icons.PreDef.OverlayArrowPrior, TreatmentObject.ToolStripMenuItemIconSize));
                         else if (BitmapFConvolutionRelThickness != null)
                             FilterIconComposite = BasicsWinCtrl.DrawingFormsExtensions.Overlay(BitmapFConvolutionRelThickness.Icon.ToBitmap(TreatmentObject.ToolStripMenuItemIconSize),
-                                                                                                BasicsWinCtrl.DrawingFormsExtensions.ToBitmap(BasicsWinCtrl.Properties.Resources.Icons.PreDef.OverlayArrowMiddleBlue, TreatmentObject.ToolStripMenuItemIconSize));
+                                                                                                BasicsWinCtrl.DrawingFormsExtensions.ToBitmap(Resources.Icons.PreDef.OverlayArrowMiddleBlue, TreatmentObject.ToolStripMenuItemIconSize));
                         else if (BitmapFConvolutionPostMap != null)
                             FilterIconComposite = BasicsWinCtrl.DrawingFormsExtensions.Overlay(BitmapFConvolutionPostMap.Icon.ToBitmap(TreatmentObject.ToolStripMenuItemIconSize),
-                                                                                                BasicsWinCtrl.DrawingFormsExtensions.ToBitmap(BasicsWinCtrl.Properties.Resources.Icons.PreDef.OverlayArrowAfter, TreatmentObject.ToolStripMenuItemIconSize));
+                                                                                                BasicsWinCtrl.DrawingFormsExtensions.ToBitmap(Resources.Icons.PreDef.OverlayArrowAfter, TreatmentObject.ToolStripMenuItemIconSize));
                         break;
                     default:
 
-                        FilterIconComposite = BasicsWinCtrl.DrawingFormsExtensions.TransformSaturation(BasicsWinCtrl.DrawingFormsExtensions.ToBitmap(BasicsWinCtrl.Properties.Resources.Icons.PreDef.ColorBlocksRGBYW, TreatmentObject.ToolStripMenuItemIconSize), 0.5f);
+                        FilterIconComposite = BasicsWinCtrl.DrawingFormsExtensions.TransformSaturation(BasicsWinCtrl.DrawingFormsExtensions.ToBitmap(Resources.Icons.PreDef.ColorBlocksRGBYW, TreatmentObject.ToolStripMenuItemIconSize), 0.5f);
                         if (BitmapFConvolutionPostMap != null)
-                            FilterIconComposite = BasicsWinCtrl.DrawingFormsExtensions.Overlay(FilterIconComposite, BasicsWinCtrl.DrawingFormsExtensions.ToBitmap(BasicsWinCtrl.Properties.Resources.Icons.PreDef.OverlayArrowAfter, TreatmentObject.ToolStripMenuItemIconSize));
+                            FilterIconComposite = BasicsWinCtrl.DrawingFormsExtensions.Overlay(FilterIconComposite, BasicsWinCtrl.DrawingFormsExtensions.ToBitmap(Resources.Icons.PreDef.OverlayArrowAfter, TreatmentObject.ToolStripMenuItemIconSize));
                         if (BitmapFConvolutionRelThickness != null)
-                            FilterIconComposite = BasicsWinCtrl.DrawingFormsExtensions.Overlay(FilterIconComposite, BasicsWinCtrl.DrawingFormsExtensions.ToBitmap(BasicsWinCtrl.Properties.Resources.Icons.PreDef.OverlayArrowMiddleBlue, TreatmentObject.ToolStripMenuItemIconSize));
+                            FilterIconComposite = BasicsWinCtrl.DrawingFormsExtensions.Overlay(FilterIconComposite, BasicsWinCtrl.DrawingFormsExtensions.ToBitmap(Resources.Icons.PreDef.OverlayArrowMiddleBlue, TreatmentObject.ToolStripMenuItemIconSize));
                         if (bit0 != null)
-                            FilterIconComposite = BasicsWinCtrl.DrawingFormsExtensions.Overlay(FilterIconComposite, BasicsWinCtrl.DrawingFormsExtensions.ToBitmap(BasicsWinCtrl.Properties.Resources.Icons.PreDef.OverlayArrowPrior, TreatmentObject.ToolStripMenuItemIconSize));
+                            FilterIconComposite = BasicsWinCtrl.DrawingFormsExtensions.Overlay(FilterIconComposite, BasicsWinCtrl.DrawingFormsExtensions.ToBitmap(Resources.Icons.PreDef.OverlayArrowPrior, TreatmentObject.ToolStripMenuItemIconSize));
                         break;
                 }
                 var mi_Filtering = BasicsWinCtrl.BaseControl.ToolStripMenuItemNew(FilterIconComposite, "Filtering");
 
                 // pre map
-                var FilterIconPreMap = (BitmapFConvolutionPreMapSameAsCalibration == true) ? BasicsWinCtrl.DrawingFormsExtensions.ToBitmap(BasicsWinCtrl.Properties.Resources.Icons.PreDef.CalibrationEquationWithPoints, TreatmentObject.ToolStripMenuItemIconSize) :
+                var FilterIconPreMap = (BitmapFConvolutionPreMapSameAsCalibration == true) ? BasicsWinCtrl.DrawingFormsExtensions.ToBitmap(Resources.Icons.PreDef.CalibrationEquationWithPoints, TreatmentObject.ToolStripMenuItemIconSize) :
                     ((BitmapFConvolutionPreMap != null) ? BasicsWinCtrl.DrawingFormsExtensions.ToBitmap(BitmapFConvolutionPreMap.Icon, TreatmentObject.ToolStripMenuItemIconSize) : IconRGBYW);
                 var mi_PreFiltering = BasicsWinCtrl.BaseControl.ToolStripMenuItemNew(FilterIconPreMap, "Scanned image");
                 // None is checked only when there is no own pre-map filter and the calibration
                 // filter is not followed.
                 mi_PreFiltering.DropDownItems.Add(BasicsWinCtrl.BaseControl.ToolStripMenuItemNew(IconRGBYW, "None", (ss, ee) => { BitmapFConvolutionPreMap = null; BitmapFConvolutionPreMapSameAsCalibration = false; }, (BitmapFConvolutionPreMap == null) && (BitmapFConvolutionPreMapSameAsCalibration == false)));
-                mi_PreFiltering.DropDownItems.Add(BasicsWinCtrl.BaseControl.ToolStripMenuItemNew(BasicsWinCtrl.DrawingFormsExtensions.ToBitmap(BasicsWinCtrl.Properties.Resources.Icons.PreDef.CalibrationEquationWithPoints, TreatmentObject.ToolStripMenuItemIconSize),
+                mi_PreFiltering.DropDownItems.Add(BasicsWinCtrl.BaseControl.ToolStripMenuItemNew(BasicsWinCtrl.DrawingFormsExtensions.ToBitmap(Resources.Icons.PreDef.CalibrationEquationWithPoints, TreatmentObject.ToolStripMenuItemIconSize),
                                     "Use calibration filter", (ss, ee) => BitmapFConvolutionPreMapSameAsCalibration = !BitmapFConvolutionPreMapSameAsCalibration, BitmapFConvolutionPreMapSameAsCalibration));
                 BasicsWinCtrl.DrawingFormsExtensions.SeparatorAdd(mi_PreFiltering.DropDownItems);
                 FiltersAvailable.Convert<BasicsWinCtrl.IBitmapFConvolution, ToolStripMenuItem>(bcx => BasicsWinCtrl.BaseControl.ToolStripMenuItemNew(BasicsWinCtrl.DrawingFormsExtensions.ToBitmap(bcx.Icon, TreatmentObject.ToolStripMenuItemIconSize), bcx.Name,
@@ -373,8 +373,8 @@ namespace FilmQaWinCtrl
                 if (System.Windows.Forms.Control.ModifierKeys == System.Windows.Forms.Keys.Control)
                 {
                     // mi noise and filter
-                    var IconBitmapNoNoise = BasicsWinCtrl.DrawingFormsExtensions.Overlay(BasicsWinCtrl.DrawingFormsExtensions.TransformSaturation(BasicsWinCtrl.DrawingFormsExtensions.ToBitmap(BasicsWinCtrl.Properties.Resources.Icons.PreDef.Noise2, TreatmentObject.ToolStripMenuItemIconSize), 0),
-                    BasicsWinCtrl.DrawingFormsExtensions.ToBitmap(BasicsWinCtrl.Properties.Resources.Icons.PreDef.No, TreatmentObject.ToolStripMenuItemIconSize), 0.5f, System.Drawing.ContentAlignment.BottomLeft);
+                    var IconBitmapNoNoise = BasicsWinCtrl.DrawingFormsExtensions.Overlay(BasicsWinCtrl.DrawingFormsExtensions.TransformSaturation(BasicsWinCtrl.DrawingFormsExtensions.ToBitmap(Resources.Icons.PreDef.Noise2, TreatmentObject.ToolStripMenuItemIconSize), 0),
+                    BasicsWinCtrl.DrawingFormsExtensions.ToBitmap(Resources.Icons.PreDef.No, TreatmentObject.ToolStripMenuItemIconSize), 0.5f, System.Drawing.ContentAlignment.BottomLeft);
                     var mi_Noise = BasicsWinCtrl.BaseControl.ToolStripMenuItemNew((BitmapNoisePreMap != null) ? BasicsWinCtrl.DrawingFormsExtensions.ToBitmap(BitmapNoisePreMap.Icon, TreatmentObject.ToolStripMenuItemIconSize) : IconBitmapNoNoise, "Noise");
                     mi_Noise.DropDownItems.Add(BasicsWinCtrl.BaseControl.ToolStripMenuItemNew(IconBitmapNoNoise, "None", (ss, ee) => BitmapNoisePreMap = null, BitmapNoisePreMap == null));
                     BasicsWinCtrl.DrawingFormsExtensions.SeparatorAdd(mi_Noise.DropDownItems);
@@ -386,12 +386,12 @@ namespace FilmQaWinCtrl
 
                 // mi point detection
                 var mi_PointDetection = BasicsWinCtrl.BaseControl.ToolStripMenuItemNew(BasicsWinCtrl.DrawingFormsExtensions.Overlay(
-                    BasicsWinCtrl.DrawingFormsExtensions.ToBitmap(BasicsWinCtrl.Properties.Resources.Icons.PreDef.RegistrationTemplate, TreatmentObject.ToolStripMenuItemIconSize),
-                    BasicsWinCtrl.DrawingFormsExtensions.ToBitmap(BasicsWinCtrl.Properties.Resources.Icons.PreDef.New1Blue, TreatmentObject.ToolStripMenuItemIconSize), 0.5f, System.Drawing.ContentAlignment.BottomLeft), "Fiducial detection");
+                    BasicsWinCtrl.DrawingFormsExtensions.ToBitmap(Resources.Icons.PreDef.RegistrationTemplate, TreatmentObject.ToolStripMenuItemIconSize),
+                    BasicsWinCtrl.DrawingFormsExtensions.ToBitmap(Resources.Icons.PreDef.New1Blue, TreatmentObject.ToolStripMenuItemIconSize), 0.5f, System.Drawing.ContentAlignment.BottomLeft), "Fiducial detection");
                 L.Add(mi_PointDetection);
                 mi_PointDetection.DropDownItems.Add(BasicsWinCtrl.BaseControl.ToolStripMenuItemNew(BasicsWinCtrl.DrawingFormsExtensions.Overlay(
-                     BasicsWinCtrl.DrawingFormsExtensions.ToBitmap(BasicsWinCtrl.Properties.Resources.Icons.PreDef.RegistrationTemplate, TreatmentObject.ToolStripMenuItemIconSize),
-                     BasicsWinCtrl.DrawingFormsExtensions.ToBitmap(BasicsWinCtrl.Properties.Resources.Icons.PreDef.New1Blue, TreatmentObject.ToolStripMenuItemIconSize), 0.5f, System.Drawing.ContentAlignment.BottomLeft), "Detect fiducials" + ((BitmapRegistrationTemplate != null) ? " at '" + BitmapRegistrationTemplate.RegionTemplateBitmapType.DisplayName() + "' now" : ""),
+                     BasicsWinCtrl.DrawingFormsExtensions.ToBitmap(Resources.Icons.PreDef.RegistrationTemplate, TreatmentObject.ToolStripMenuItemIconSize),
+                     BasicsWinCtrl.DrawingFormsExtensions.ToBitmap(Resources.Icons.PreDef.New1Blue, TreatmentObject.ToolStripMenuItemIconSize), 0.5f, System.Drawing.ContentAlignment.BottomLeft), "Detect fiducials" + ((BitmapRegistrationTemplate != null) ? " at '" + BitmapRegistrationTemplate.RegionTemplateBitmapType.DisplayName() + "' now" : ""),
                      (ss, ee) =>
                      {
                          // Without a template of its own, the default template for the content
@@ -425,7 +425,7 @@ namespace FilmQaWinCtrl
                 }
 
                 BasicsWinCtrl.DrawingFormsExtensions.SeparatorAdd(mi_PointDetection.DropDownItems);
-                mi_PointDetection.DropDownItems.Add(BasicsWinCtrl.BaseControl.ToolStripMenuItemNew(BasicsWinCtrl.DrawingFormsExtensions.ToBitmap(BasicsWinCtrl.Properties.Resources.Icons.PreDef.DeleteRed, TreatmentObject.ToolStripMenuItemIconSize), "Delete fiducials in all images",
+                mi_PointDetection.DropDownItems.Add(BasicsWinCtrl.BaseControl.ToolStripMenuItemNew(BasicsWinCtrl.DrawingFormsExtensions.ToBitmap(Resources.Icons.PreDef.DeleteRed, TreatmentObject.ToolStripMenuItemIconSize), "Delete fiducials in all images",
                      (ss, ee) => DeleteFiducials(true), false, true, "Deletes all fiducials in all imnages - film, dose, uniformity and consistency map."));
                 // Removes the separators left without purpose when the known-template block was
                 // skipped.

@@ -128,7 +128,7 @@ namespace FilmQaWinCtrl
 
 					if (Dependence_AllValid)
 					{
-						TreatmentDependence[] dep_fc = Dependence_Find(typeof(ITreatmentObject_FilmCalibration));
+						TreatmentDependence[] dep_fc = Dependence_Find(typeof(ITreatmentObject_FilmCalibration), false);
 
 						if (dep_fc.Length == 1 && dep_fc[0].Obj != null)
 						{
@@ -202,10 +202,8 @@ namespace FilmQaWinCtrl
 										dose.Frames = (~Dose_.Frames).CloneArray().Filter(brsx => brsx != null && doseRectangleF.Contains(brsx.Frame));
 									}
 								}
-								BitmapManaged relThickness = null;
-								BitmapManaged consistency = null;
 
-								Film_RangeColor _Film_RangeColor = Film_.RangeColor;
+								ArrayOfAnyType<ColorChannel, IRangeScalar> _Film_RangeColor = Film_.RangeColor;
 								var BitmapColorMapType_Consistency_g = BitmapColorMapType_Consistency;
 								var BitmapColorMapType_RelativeThickness_g = BitmapColorMapType_RelativeThickness;
 								var RangeRelThickness_UserDef_g = RangeRelThickness_UserDef;
@@ -221,14 +219,9 @@ namespace FilmQaWinCtrl
 
 						        // Only one worker runs at a time: CancelWorker above stops the
 						        // previous one, and this id is what a later call cancels.
-						        WorkerId = TreatmentObject.BitmapManagedCommandInvoker.Assign
-									(new BitmapManagedCommandWorker
-								 	 	(
-								 	 		dose, filmName, ((ITreatmentObject_FilmCalibration)(dep_fc[0].Obj)).CalibrationFunction, bitmapColorMap, filmFramesCalibrationRegion, relThickness, consistency, assignConsistencyBitmap, assignRelThicknessBitmap,
-								 	 		_Film_RangeColor, BitmapColorMapType_Consistency_g, BitmapColorMapType_RelativeThickness_g, RangeRelThickness_UserDef_g, BitmapNoisePreMap, BitmapFConvolutionPreMap,
-								 	 		(bm, completed, progressPercent, progressMessage) => SetData(bm, completed, progressPercent, progressMessage, dose)
-										)
-									);
+						        WorkerId = TreatmentObject.BitmapManagedCommandInvoker.Assign(args => UpdateData_Worker(args, calibrationFunction, filmFramesCalibrationRegion, bitmapColorMap,
+									_Film_RangeColor, RangeRelThickness_UserDef_g, assignConsistencyBitmap, BitmapColorMapType_Consistency_g, assignRelThicknessBitmap, BitmapColorMapType_RelativeThickness_g,
+									filmName, BitmapFConvolutionPreMap, BitmapNoisePreMap, dose, background));
 							}
 							else
 							{	

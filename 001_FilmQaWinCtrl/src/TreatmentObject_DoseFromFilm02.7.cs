@@ -4,9 +4,7 @@ using System.Drawing;
 using System.Linq;
 
 using Basics;
-using Basics.DicomHelper;
 using Numerics;
-using Numerics.DicomHelper;
 using BasicsWinCtrl;
 
 namespace FilmQaWinCtrl
@@ -50,7 +48,7 @@ namespace FilmQaWinCtrl
 						// length with NaN, so a region missing a statistic yields a NaN point
 						// instead of a shorter array.
 						var calibrationPointSetCsv = new ArrayOfAnyType<CalibrationPointIndices, double[]>(new[] { CalibrationPointIndices.Target, CalibrationPointIndices.Red, CalibrationPointIndices.Green, CalibrationPointIndices.Blue },
-							new[] { filmFramesCalibrationRegion_Values, filmFramesCalibrationRegion_Statistics.Convert(cax => cax[ColorChannel.Color].Ave), filmFramesCalibrationRegion_Statistics.Convert(cax => cax[ColorChannel.Green].Ave), filmFramesCalibrationRegion_Statistics.Convert(cax => cax[ColorChannel.Red].Ave) }.ToEquiLength(double.NaN));
+							new[] { filmFramesCalibrationRegion_Values, filmFramesCalibrationRegion_Statistics.Convert(cax => cax[ColorChannel.Red].Ave), filmFramesCalibrationRegion_Statistics.Convert(cax => cax[ColorChannel.Green].Ave), filmFramesCalibrationRegion_Statistics.Convert(cax => cax[ColorChannel.Blue].Ave) }.ToEquiLength(double.NaN));
 						calibrationEquation.Correlate(calibrationPointSetCsv);
 						// From here on the recalibrated function replaces the one passed in, so
 						// the dose map, consistency and relative-thickness maps all use it.

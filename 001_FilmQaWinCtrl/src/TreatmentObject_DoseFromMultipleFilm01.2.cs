@@ -6,7 +6,6 @@ using System.Xml.Serialization;
 using System.Windows.Forms;
 using System.Drawing;
 using System.Reflection;
-using CSharpNumerics.Statistics;
 using Basics;
 using BasicsWinCtrl;
 using Numerics;

@@ -7,9 +7,7 @@ using System.Linq;
 using System.Windows.Forms;
 using Basics;
 using BasicsWinCtrl;
-using Drawing;
 using Numerics;
-using Resources.Properties;
 
 namespace FilmQaWinCtrl
 {
@@ -34,7 +32,7 @@ namespace FilmQaWinCtrl
 				// Exactly one calibration dependence is required. With none, or with more than
 				// one, cf stays null and the dose unit falls back to absorbed dose, so the
 				// handlers below that need cf must check for null first.
-				TreatmentDependence[] td_Calibration = Dependence_Find(typeof(ITreatmentObject_FilmCalibration), requireExactType: true);
+				TreatmentDependence[] td_Calibration = Dependence_Find(typeof(ITreatmentObject_FilmCalibration), true);
 				// The calibration function is cloned, so the handlers captured below keep this
 				// snapshot even if the calibration object changes after the menu was built.
 				CalibrationFunction cf	=	td_Calibration.Length != 1 ? null :
@@ -353,7 +351,7 @@ namespace FilmQaWinCtrl
 
 							// Widening happens only for a positive relative setting; for example
 							// 10% on a 0 to 2 range widens it by 10% of its width.
-							if (this.RangeDose_ScalFromFrameExtensionRelative > 0)
+							if (RangeDose_ScalFromFrameExtensionRelative > 0)
 							{
 								DoseRange = DoseRange.WidenRelative(RangeDose_ScalFromFrameExtensionRelative);
 							}
@@ -410,15 +408,15 @@ namespace FilmQaWinCtrl
 					tsmi_ScaleRangeSeelected.DropDownItems.SeparatorAdd();
 					// Saturation 0 greys the icon when no widening is set.
 					ToolStripMenuItem tsmi_FrameRangeExtensionRelative = BaseControl.ToolStripMenuItemNew(
-							Resources.Icons.PreDef.RangeInner.ToBitmap(ToolStripMenuItemIconSize).TransformSaturation(this.RangeDose_ScalFromFrameExtensionRelative > 0 ? 1f : 0f),
-							"Dose range extension (" + this.RangeDose_ScalFromFrameExtensionRelative.ToString("0 %") + ")");
+							Resources.Icons.PreDef.RangeInner.ToBitmap(ToolStripMenuItemIconSize).TransformSaturation(RangeDose_ScalFromFrameExtensionRelative > 0 ? 1f : 0f),
+							"Dose range extension (" + RangeDose_ScalFromFrameExtensionRelative.ToString("0 %") + ")");
 						tsmi_FrameRangeExtensionRelative.ToolTipText = "Calculated dose range across frame is widened by the selected relative amount.";
 						tsmi_ScaleRangeSeelected.DropDownItems.Add(tsmi_FrameRangeExtensionRelative);
 					this.RangeDose_ScalFromFrameExtensionRelative_PreDef.
 						Convert(dx => BaseControl.ToolStripMenuItemNew(
 							dx.ToString("0 %"), 
-							(ss, ee) => this.RangeDose_ScalFromFrameExtensionRelative = dx,
-							isChecked: this.RangeDose_ScalFromFrameExtensionRelative == dx)).AddTo(tsmi_FrameRangeExtensionRelative);
+							(ss, ee) => RangeDose_ScalFromFrameExtensionRelative = dx,
+							isChecked: RangeDose_ScalFromFrameExtensionRelative == dx)).AddTo(tsmi_FrameRangeExtensionRelative);
 				}
 				#endregion
 
@@ -697,26 +695,26 @@ namespace FilmQaWinCtrl
 					ToolStripMenuItem tsmi_No_DoseMin =
 						BaseControl.ToolStripMenuItemNew(
 						BitmapRegionSelector.RegionTypes.NoEntry.ToIconBitmap(ToolStripMenuItemIconSize),
-						"Default dose value (" + Unit.UnitStringFromSI(this.ValueDoseOutOfRegion, unit_Dose) + ")",
+						"Default dose value (" + Unit.UnitStringFromSI(ValueDoseOutOfRegion, unit_Dose) + ")",
 						(ss, ee) =>
 						{
 							if (cf != null)
 							{
-								InputDialog id = this.ValueDoseOutOfRegionInputDialog(RangeDose_UserDef[cf.UnitId.Name], cf.UnitId);
+								InputDialog id = ValueDoseOutOfRegionInputDialog(RangeDose_UserDef[cf.UnitId.Name], cf.UnitId);
 								id.Text = BitmapRegionSelector.RegionTypes.NoEntry.DisplayName().CapitalizeFirst() + " default value";
-								((id.ClientControl as InputWinCtrl).ClientControl as UnitNumberWinCtrl).Value = this.ValueDoseOutOfRegion;
+								((id.ClientControl as InputWinCtrl).ClientControl as UnitNumberWinCtrl).Value = ValueDoseOutOfRegion;
 								if (id.ShowDialog() == DialogResult.OK)
 								{
 									// Data is rebuilt only when the value really changed;
 									// otherwise only a status message is sent.
-									if (this.ValueDoseOutOfRegion != ((id.ClientControl as InputWinCtrl).ClientControl as UnitNumberWinCtrl).Value)
+									if (ValueDoseOutOfRegion != ((id.ClientControl as InputWinCtrl).ClientControl as UnitNumberWinCtrl).Value)
 									{
-										this.ValueDoseOutOfRegion = ((id.ClientControl as InputWinCtrl).ClientControl as UnitNumberWinCtrl).Value;
-										ProgressStatusRequest("Default dose value = " + Unit.UnitStringFromSI(this.ValueDoseOutOfRegion, unit_Dose) + " assigned.");
+										ValueDoseOutOfRegion = ((id.ClientControl as InputWinCtrl).ClientControl as UnitNumberWinCtrl).Value;
+										ProgressStatusRequest("Default dose value = " + Unit.UnitStringFromSI(ValueDoseOutOfRegion, unit_Dose) + " assigned.");
 										this.UpdateData();
 									}
 									else
-										ProgressStatusRequest("Default dose value = " + Unit.UnitStringFromSI(this.ValueDoseOutOfRegion, unit_Dose) + " unchanged.");
+										ProgressStatusRequest("Default dose value = " + Unit.UnitStringFromSI(ValueDoseOutOfRegion, unit_Dose) + " unchanged.");
 								}
 							}
 							else

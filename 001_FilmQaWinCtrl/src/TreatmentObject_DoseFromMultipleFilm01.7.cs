@@ -329,7 +329,7 @@ namespace FilmQaWinCtrl
                 {
                     // Cloned after dose mapping, so consistency is computed from dose values, not
                     // scan values.
-                    Consistency = Dose.CloneArray();
+                    BitmapManaged[] Consistency = Dose.CloneArray();
                     for (int iFilm = 0; iFilm < Film_.Length; iFilm++)
                     {
                         // The unit is set on all three channels so that the consistency map
@@ -370,7 +370,7 @@ namespace FilmQaWinCtrl
                 {
                     // Cloned from the dose maps after consistency mapping, but before the
                     // postfilter.
-                    RelThickness = Dose.CloneArray();
+                    BitmapManaged[] RelThickness = Dose.CloneArray();
                     for (int iFilm = 0; iFilm < Dose.Length; iFilm++)
                     {
                         RelThickness[iFilm].Name = txt_RelThickness_Name + " (" + BitmapColorMap[iFilm].Name + ")";
@@ -446,7 +446,7 @@ namespace FilmQaWinCtrl
                 BitmapPointSelector[][] fiducials = Film_.Convert(bmx => bmx.Frames != null ? bmx.Frames.Convert(brs => brs as BitmapPointSelector).Filter(bps => bps != null) : new BitmapPointSelector[] { });
                 // Point selectors from the film frames become fiducials; films without frames give
                 // an empty array.
-                this.AssignFiducials(fiducials);
+                this.AssignFiducials(fiducials, BitmapTypes.Film);
 
                 //Post made data change
                 this.DataChanged = true;

@@ -20,7 +20,7 @@ namespace FilmQaWinCtrl
     {
         public static new Icon Icon
         {
-            get { return Resources.Resources.Icons.PreDef.DocFilmLocked; }
+            get { return Resources.Icons.PreDef.DocFilmLocked; }
         }
 
         object DataLock = new object();

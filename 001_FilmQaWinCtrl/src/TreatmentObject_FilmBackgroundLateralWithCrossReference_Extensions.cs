@@ -39,11 +39,11 @@ namespace FilmQaWinCtrl
         {
             switch (mode)
             {
-                case TreatmentObject_FilmBackgroundLateralWithCrossReference.FrameSizingModes.Manual: return Resources.Resources.Icons.PreDef.FrameSizeModesManual;
-                case TreatmentObject_FilmBackgroundLateralWithCrossReference.FrameSizingModes.MinimumSize: return Resources.Resources.Icons.PreDef.FrameSizeModesMinimum;
-                case TreatmentObject_FilmBackgroundLateralWithCrossReference.FrameSizingModes.AverageSize: return Resources.Resources.Icons.PreDef.FrameSizeModesAverage;
+                case TreatmentObject_FilmBackgroundLateralWithCrossReference.FrameSizingModes.Manual: return Resources.Icons.PreDef.FrameSizeModesManual;
+                case TreatmentObject_FilmBackgroundLateralWithCrossReference.FrameSizingModes.MinimumSize: return Resources.Icons.PreDef.FrameSizeModesMinimum;
+                case TreatmentObject_FilmBackgroundLateralWithCrossReference.FrameSizingModes.AverageSize: return Resources.Icons.PreDef.FrameSizeModesAverage;
                 // Unlisted modes get the empty icon, so callers always receive an icon object.
-                default: return Resources.Resources.Icons.PreDef.Empty;
+                default: return Resources.Icons.PreDef.Empty;
             }
         }
 
@@ -65,11 +65,11 @@ namespace FilmQaWinCtrl
         {
             switch (link)
             {
-                case TreatmentObject_FilmBackgroundLateralWithCrossReference.FrameEdgeLinks.TopLeft: return Resources.Resources.Icons.PreDef.FrameEdgeLinkTopLeft;
-                case TreatmentObject_FilmBackgroundLateralWithCrossReference.FrameEdgeLinks.TopRight: return Resources.Resources.Icons.PreDef.FrameEdgeLinkTopRight;
+                case TreatmentObject_FilmBackgroundLateralWithCrossReference.FrameEdgeLinks.TopLeft: return Resources.Icons.PreDef.FrameEdgeLinkTopLeft;
+                case TreatmentObject_FilmBackgroundLateralWithCrossReference.FrameEdgeLinks.TopRight: return Resources.Icons.PreDef.FrameEdgeLinkTopRight;
             }
 
-            return Resources.Resources.Icons.PreDef.Empty;
+            return Resources.Icons.PreDef.Empty;
         }
 
         public static string DisplayName(this TreatmentObject_FilmBackgroundLateralWithCrossReference.FrameSortingModes mode)
@@ -89,10 +89,10 @@ namespace FilmQaWinCtrl
         {
             switch (mode)
             {
-                case TreatmentObject_FilmBackgroundLateralWithCrossReference.FrameSortingModes.None: return Resources.Resources.Icons.PreDef.FrameSortingNone;
-                case TreatmentObject_FilmBackgroundLateralWithCrossReference.FrameSortingModes.PerLateralBitmap: return Resources.Resources.Icons.PreDef.FrameSortingPerBitmap;
-                case TreatmentObject_FilmBackgroundLateralWithCrossReference.FrameSortingModes.AllLateralBitmaps: return Resources.Resources.Icons.PreDef.FrameSortingAll;
-                default: return Resources.Resources.Icons.PreDef.Empty;
+                case TreatmentObject_FilmBackgroundLateralWithCrossReference.FrameSortingModes.None: return Resources.Icons.PreDef.FrameSortingNone;
+                case TreatmentObject_FilmBackgroundLateralWithCrossReference.FrameSortingModes.PerLateralBitmap: return Resources.Icons.PreDef.FrameSortingPerBitmap;
+                case TreatmentObject_FilmBackgroundLateralWithCrossReference.FrameSortingModes.AllLateralBitmaps: return Resources.Icons.PreDef.FrameSortingAll;
+                default: return Resources.Icons.PreDef.Empty;
             }
         }
 
@@ -127,12 +127,12 @@ namespace FilmQaWinCtrl
         {
             switch (mode)
             {
-                case TreatmentObject_FilmBackgroundLateralWithCrossReference.ReferenceConversionModes.FullFrame: return Resources.Resources.Icons.PreDef.ReferenceConversionModeFullFrame;
-                case TreatmentObject_FilmBackgroundLateralWithCrossReference.ReferenceConversionModes.IntertsectionFrameReferenceRegion: return Resources.Resources.Icons.PreDef.ReferenceConversionModeIntertsectionFrameReferenceRegion;
+                case TreatmentObject_FilmBackgroundLateralWithCrossReference.ReferenceConversionModes.FullFrame: return Resources.Icons.PreDef.ReferenceConversionModeFullFrame;
+                case TreatmentObject_FilmBackgroundLateralWithCrossReference.ReferenceConversionModes.IntertsectionFrameReferenceRegion: return Resources.Icons.PreDef.ReferenceConversionModeIntertsectionFrameReferenceRegion;
             }
 
             // Modes without an explicit icon share the empty icon.
-            return Resources.Resources.Icons.PreDef.Empty;
+            return Resources.Icons.PreDef.Empty;
         }
     }
 }

@@ -42,7 +42,7 @@ namespace FilmQaWinCtrl
 		private BitmapManaged FilmCorr_;
 		private static TreatmentObject_FilmBackgroundBlank BackgroundBlank_;
 		private static TreatmentObject_FilmBackgroundBlank BackgroundBlank => BackgroundBlank_ ?? (BackgroundBlank_ = new TreatmentObject_FilmBackgroundBlank());
-		public new static System.Drawing.Icon Icon => Basics.Resources.Icons.PreDef.FilmCalibration;
+		public new static System.Drawing.Icon Icon => Resources.Icons.PreDef.FilmCalibration;
 
 		public readonly bool UseBackgroundNone = false;
 
@@ -432,7 +432,7 @@ namespace FilmQaWinCtrl
 			ArrayList items = new ArrayList();
 
 			// 1. Open Image file/s or File/s History
-			items.Add(BaseControl.ToolStripMenuItemNew(global::Basics.Resources.Icons.PreDef.FolderOpenFilm.ToBitmap(TreatmentObject.ToolStripMenuItemIconSize), "Open multiple images from files", (ss, ee) =>
+			items.Add(BaseControl.ToolStripMenuItemNew(global::Resources.Icons.PreDef.FolderOpenFilm.ToBitmap(TreatmentObject.ToolStripMenuItemIconSize), "Open multiple images from files", (ss, ee) =>
 			{
 				ProgressStatusRequest("Open image file dialog started.");
 				OpenFileDialog BitmapFileSelectionDialog = BasicsWinCtrl.FileDialogs.BitmapFileSelectionDialog;
@@ -446,7 +446,7 @@ namespace FilmQaWinCtrl
 			}));
 			if (TreatmentCaseTreeViewWinCtrl.BitmapFileGroupHistory.Length > 0)
 			{
-				ToolStripMenuItem tsmiHistoryFileGroup = BaseControl.ToolStripMenuItemNew(global::Basics.Resources.Icons.PreDef.DocFilm.ToBitmap(FormFromControl.ToolStripMenuItemIconSize), "Recent image file goups");
+				ToolStripMenuItem tsmiHistoryFileGroup = BaseControl.ToolStripMenuItemNew(global::Resources.Icons.PreDef.DocFilm.ToBitmap(FormFromControl.ToolStripMenuItemIconSize), "Recent image file goups");
 				ToolStripItemCollection dditems = tsmiHistoryFileGroup.DropDownItems;
 				var tsmiHistoryFileGroupEntries_AddRange = TreatmentCaseTreeViewWinCtrl.BitmapFileGroupHistory.ToArray().Convert(fnex =>
 				{
@@ -463,7 +463,7 @@ namespace FilmQaWinCtrl
 			BitmapManaged[] FilmWithFrame = this.Film_.Filter(bmx => bmx.Frames != null && bmx.Frames.Length > 0);
 			if (FilmWithFrame.Length > 0)
 			{
-                items.Add(BaseControl.ToolStripMenuItemNew_NameSelector(global::Basics.Resources.Icons.PreDef.FrameShapeRectangle.ToBitmap(TreatmentObject.ToolStripMenuItemIconSize).Overlay(global::Basics.Resources.Icons.PreDef.OverlayDocDouble.ToBitmap(TreatmentObject.ToolStripMenuItemIconSize)), "Duplicate first or selected frame from", FilmWithFrame.Convert(bmx => bmx.Name), string.Empty, (ss, ee) =>
+                items.Add(BaseControl.ToolStripMenuItemNew_NameSelector(global::Resources.Icons.PreDef.FrameShapeRectangle.ToBitmap(TreatmentObject.ToolStripMenuItemIconSize).Overlay(global::Resources.Icons.PreDef.OverlayDocDouble.ToBitmap(TreatmentObject.ToolStripMenuItemIconSize)), "Duplicate first or selected frame from", FilmWithFrame.Convert(bmx => bmx.Name), string.Empty, (ss, ee) =>
 				{
 					string BitmapManagedName = (ss as ToolStripItem).Text;
 					BitmapManaged tmp = FilmWithFrame.First(bmx => bmx.Name == BitmapManagedName);
@@ -511,7 +511,7 @@ namespace FilmQaWinCtrl
 
 			// 5. Clear (remove images)
 			items.Add(new ToolStripSeparator());
-			items.Add(BaseControl.ToolStripMenuItemNew(Basics.Resources.Icons.PreDef.New1.ToBitmap(TreatmentObject.ToolStripMenuItemIconSize), "Reset (remove images)", (ss, ee) =>
+			items.Add(BaseControl.ToolStripMenuItemNew(Resources.Icons.PreDef.New1.ToBitmap(TreatmentObject.ToolStripMenuItemIconSize), "Reset (remove images)", (ss, ee) =>
 			{
 				if (MessageBox.Show("Reset calibration, remove " + Film_.CountNoneEmptyBitmaps().ToLongString() + " non-empty image" + "s".If(Film_.CountNoneEmptyBitmaps() > 1) + " from memory", "Reset calibration", MessageBoxButtons.OKCancel) == DialogResult.OK)
 				{

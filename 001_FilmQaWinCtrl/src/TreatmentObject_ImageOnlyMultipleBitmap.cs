@@ -9,7 +9,6 @@ namespace FilmQaWinCtrl
     using Basics;
 
     using BasicsWinCtrl;
-    using BasicsWinCtrl.TypeLoaderWinCtrl;
 
     using ClassExtensions = BasicsWinCtrl.ClassExtensions;
     using Resources;

@@ -18,8 +18,6 @@ namespace FilmQaWinCtrl
     using System.IO;
     using System.Linq;
     using System.Windows.Forms;
-    using CSharpNumerics.Engines.Fitting.Univariate;
-    using CSharpNumerics.Numerics.Enums;
     using FilmQaWinCtrl;
     using Basics;
     using BasicsWinCtrl;

@@ -7,11 +7,8 @@ using System.Windows.Forms;
 using BasicsWinCtrl;
 
 using Basics;
-using CSharpNumerics.Numerics;
-using TorteRenWinCtrl;
 
 using static System.Math;
-using static CSharpNumerics.Numerics.Constants;
 using static Basics.Constants;
 
 namespace FilmQaWinCtrl

@@ -5,14 +5,12 @@ using System.Windows.Forms;
 
 using Basics;
 using BasicsWinCtrl;
-using TorteRenWinCtrl;
 
 using static System.Math;
 
 
 using static Basics.Constants;
 
-using static FilmQaWinCtrl.WindowsFormsExtensions;
 
 namespace FilmQaWinCtrl
 {

@@ -34,7 +34,7 @@ namespace FilmQaWinCtrl
   public class TreatmentToolWinCtrl_ImageEditor : BaseControlTreatmentObjectContainerClient
   {
     public static Icon Icon 
-    { get { return FilmQaWinCtrl.Resources.Icons.PreDef.PanelViewer; } }
+    { get { return Resources.Icons.PreDef.PanelViewer; } }
 
     private BitmapManagedEditorWinCtrl bme_Editor;
 

@@ -149,7 +149,7 @@ namespace FilmQaWinCtrl
     {
       if (bt_AssignResultImage != null)
       {
-        Bitmap img = FilmQaWinCtrl.Resources.Icons.PreDef.DocDoubleNewBlue.ToBitmap(ComboBoxItemIconSize);
+        Bitmap img = Resources.Icons.PreDef.DocDoubleNewBlue.ToBitmap(ComboBoxItemIconSize);
 
         // The images are assigned on the UI thread; the unsaturated image shows when unpressed and
         // a 0.7 saturated copy when pressed.

@@ -1,0 +1,8 @@
+using System;
+
+namespace BasicsWinCtrl
+{
+  public class BitmapManagedArrayControlWinCtrl : BaseControl
+  {
+  }
+}

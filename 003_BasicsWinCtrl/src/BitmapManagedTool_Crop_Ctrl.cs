@@ -1,0 +1,8 @@
+using System;
+
+namespace BasicsWinCtrl
+{
+  public class BitmapManagedTool_Crop_Ctrl : BaseControl
+  {
+  }
+}

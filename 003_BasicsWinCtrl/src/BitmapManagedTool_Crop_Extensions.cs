@@ -1,0 +1,8 @@
+using System;
+
+namespace BasicsWinCtrl
+{
+  public static class BitmapManagedTool_Crop_Extensions
+  {
+  }
+}

@@ -1,0 +1,4 @@
+namespace BasicsWinCtrl
+{
+    public delegate void ColorEventHandler(object sender, ColorEventArgs e);
+}

@@ -1,0 +1,4 @@
+namespace BasicsWinCtrl
+{
+    public delegate void ProgressEventHandler(object sender, ProgressEventArgs e);
+}

@@ -1,0 +1,4 @@
+namespace Basics {
+
+    public delegate void EventHandlerWithIndex(object sender, EventArgsWithIndex args);
+}

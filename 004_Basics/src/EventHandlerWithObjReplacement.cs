@@ -1,0 +1,4 @@
+namespace Basics {
+
+    public delegate void EventHandlerWithObjReplacement<T>(object sender, EventArgsWithObjReplacement<T> args);
+}

@@ -1,0 +1,79 @@
+namespace Basics {
+    using System;
+
+    /// <summary>
+    /// A closed range [Min, Max] of values of a numeric type (int, float, double).
+    /// </summary>
+    public class RangeScalar<T> : IRangeScalar, IRecurSerializable, ICloneable where T : struct, IComparable, IConvertible {
+
+        private T Min_;
+        private T Max_;
+
+        protected RangeScalar() {
+        }
+
+        public RangeScalar(T Min, T Max) {
+            Min_ = Min;
+            Max_ = Max;
+        }
+
+        public T Min {
+            get { return Min_; }
+        }
+
+        public T Max {
+            get { return Max_; }
+        }
+
+        private static double ToDouble(T Value) {
+            return Value.ToDouble(System.Globalization.CultureInfo.InvariantCulture);
+        }
+
+        double IRangeScalar.Min {
+            get { return ToDouble(Min_); }
+        }
+
+        double IRangeScalar.Max {
+            get { return ToDouble(Max_); }
+        }
+
+        public double Width {
+            get { return ToDouble(Max_) - ToDouble(Min_); }
+        }
+
+        public double Center {
+            get { return 0.5 * (ToDouble(Min_) + ToDouble(Max_)); }
+        }
+
+        /// <summary>
+        /// True if <paramref name="Value"/> lies within [Min, Max], ends included.
+        /// </summary>
+        public bool Contains(T Value) {
+            return Min_.CompareTo(Value) <= 0 && Max_.CompareTo(Value) >= 0;
+        }
+
+        public virtual object Clone() {
+            return new RangeScalar<T>(Min_, Max_);
+        }
+
+        public override string ToString() {
+            return "[" + Min_.ToString() + ", " + Max_.ToString() + "]";
+        }
+
+        #region IRecurSerializable Members
+
+        public virtual void GetObjectData(string prefix, ISerializationInfo info, IStreamingContext context) {
+            prefix += "_";
+            info.AddValue(prefix + "0", Min_);
+            info.AddValue(prefix + "1", Max_);
+        }
+
+        public virtual void SetObjectData(string prefix, ISerializationInfo info, IStreamingContext context) {
+            prefix += "_";
+            Min_ = (T)info.GetValue(prefix + "0", typeof(T));
+            Max_ = (T)info.GetValue(prefix + "1", typeof(T));
+        }
+
+        #endregion
+    }
+}

@@ -1,0 +1,93 @@
+using System;
+using Basics;
+
+namespace Numerics
+{
+    /// <summary>
+    /// Rational function with linear numerator and denominator, f(x) = (A + B x) / (x + C). Its
+    /// inverse is of the same kind, so the function maps one-to-one between x and y.
+    /// </summary>
+    public class DifferentiableScalarFunction_RationalLinear : DifferentiableScalarFunction, IInvertibleScalarFunction
+    {
+        public double A { get; set; }
+        public double B { get; set; }
+        public double C { get; set; }
+
+        public DifferentiableScalarFunction_RationalLinear() { }
+
+        /// <summary>
+        /// Weighted least squares fit to the points (x[i], y[i]): minimises sum w[i] (y[i] - f(x[i]))^2.
+        /// The start values come from the linear form y x = A + B x - C y.
+        /// </summary>
+        /// <param name="w">Weights, one per point; null for equal weights.</param>
+        public DifferentiableScalarFunction_RationalLinear(double[] w, double[] x, double[] y)
+        {
+            Fit(w, x, y);
+        }
+
+        /// <summary>Fit as above, where point i has the samples X[i], each paired with y[i]; the weight of a point is shared by its samples.</summary>
+        public DifferentiableScalarFunction_RationalLinear(double[] w, double[][] X, double[] y)
+        {
+            double[] xe, ye, we;
+            LeastSquares.Expand(w, X, y, out xe, out ye, out we);
+            Fit(we, xe, ye);
+        }
+
+        public DifferentiableScalarFunction_RationalLinear(DifferentiableScalarFunction_RationalLinear From) : base(From)
+        {
+            A = From.A; B = From.B; C = From.C;
+        }
+
+        private void Fit(double[] w, double[] x, double[] y)
+        {
+            LeastSquares.CheckData(x, y, w, 3);
+            double[,] M = new double[x.Length, 3];
+            double[] b = new double[x.Length];
+            for (int i = 0; i < x.Length; i++) { M[i, 0] = 1; M[i, 1] = x[i]; M[i, 2] = -y[i]; b[i] = y[i] * x[i]; }
+            double[] p = LeastSquares.Solve(M, b, w);
+            p = LeastSquares.LevenbergMarquardt((pp, xx) => (pp[0] + pp[1] * xx) / (xx + pp[2]), x, y, w, p);
+            A = p[0]; B = p[1]; C = p[2];
+        }
+
+        public override void GetObjectData(string prefix, ISerializationInfo info, IStreamingContext context)
+        {
+            prefix = prefix + "_";
+            base.GetObjectData(prefix + 0.ToString(), info, context);
+            info.AddValue(prefix + 1.ToString(), A);
+            info.AddValue(prefix + 2.ToString(), B);
+            info.AddValue(prefix + 3.ToString(), C);
+        }
+
+        public override void SetObjectData(string prefix, ISerializationInfo info, IStreamingContext context)
+        {
+            prefix = prefix + "_";
+            base.SetObjectData(prefix + 0.ToString(), info, context);
+            A = info.GetDouble(prefix + 1.ToString());
+            B = info.GetDouble(prefix + 2.ToString());
+            C = info.GetDouble(prefix + 3.ToString());
+        }
+
+        public override double Fct(double x) { return (A + B * x) / (x + C); }
+
+        public override double[] Fcts(double x, int jMax)
+        {
+            // f = B + (A - B C) / (x + C), so f^(j) = (A - B C) (-1)^j j! / (x + C)^(j + 1) for j >= 1.
+            double[] f = NewFcts(jMax);
+            if (jMax < 0) return f;
+            f[0] = Fct(x);
+            double u = 1.0 / (x + C), d = (A - B * C) * u;
+            for (int j = 1; j <= jMax; j++) { d *= -j * u; f[j] = d; }
+            return f;
+        }
+
+        public override int NumDiffMax { get { return int.MaxValue; } }
+
+        /// <summary>The inverse x = (A - C y) / (y - B), again of the form (A' + B' y) / (y + C'), valid on the image of this range.</summary>
+        public IDifferentiableScalarFunction Inverse
+        {
+            get { return WithRange(new DifferentiableScalarFunction_RationalLinear() { A = A, B = -C, C = -B }, Fct); }
+        }
+
+        public override object Clone() { return new DifferentiableScalarFunction_RationalLinear(this); }
+    }
+}

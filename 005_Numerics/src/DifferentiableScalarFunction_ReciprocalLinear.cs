@@ -1,0 +1,94 @@
+using System;
+using Basics;
+
+namespace Numerics
+{
+    /// <summary>
+    /// Reciprocal linear function f(x) = A + B / (x - C). Its inverse x = C + B / (y - A) is of
+    /// the same kind.
+    /// </summary>
+    public class DifferentiableScalarFunction_ReciprocalLinear : DifferentiableScalarFunction, IInvertibleScalarFunction
+    {
+        public double A { get; set; }
+        public double B { get; set; }
+        public double C { get; set; }
+
+        public DifferentiableScalarFunction_ReciprocalLinear() { }
+
+        /// <summary>
+        /// Weighted least squares fit to the points (x[i], y[i]): minimises sum w[i] (y[i] - f(x[i]))^2.
+        /// The start values come from the linear form x y = A x + C y + (B - A C).
+        /// </summary>
+        /// <param name="w">Weights, one per point; null for equal weights.</param>
+        public DifferentiableScalarFunction_ReciprocalLinear(double[] w, double[] x, double[] y)
+        {
+            Fit(w, x, y);
+        }
+
+        /// <summary>Fit as above, where point i has the samples X[i], each paired with y[i]; the weight of a point is shared by its samples.</summary>
+        public DifferentiableScalarFunction_ReciprocalLinear(double[] w, double[][] X, double[] y)
+        {
+            double[] xe, ye, we;
+            LeastSquares.Expand(w, X, y, out xe, out ye, out we);
+            Fit(we, xe, ye);
+        }
+
+        public DifferentiableScalarFunction_ReciprocalLinear(DifferentiableScalarFunction_ReciprocalLinear From) : base(From)
+        {
+            A = From.A; B = From.B; C = From.C;
+        }
+
+        private void Fit(double[] w, double[] x, double[] y)
+        {
+            LeastSquares.CheckData(x, y, w, 3);
+            double[,] M = new double[x.Length, 3];
+            double[] b = new double[x.Length];
+            for (int i = 0; i < x.Length; i++) { M[i, 0] = x[i]; M[i, 1] = y[i]; M[i, 2] = 1; b[i] = x[i] * y[i]; }
+            double[] q = LeastSquares.Solve(M, b, w);
+            double[] p = new double[] { q[0], q[2] + q[0] * q[1], q[1] };
+            p = LeastSquares.LevenbergMarquardt((pp, xx) => pp[0] + pp[1] / (xx - pp[2]), x, y, w, p);
+            A = p[0]; B = p[1]; C = p[2];
+        }
+
+        public override void GetObjectData(string prefix, ISerializationInfo info, IStreamingContext context)
+        {
+            prefix = prefix + "_";
+            base.GetObjectData(prefix + 0.ToString(), info, context);
+            info.AddValue(prefix + 1.ToString(), A);
+            info.AddValue(prefix + 2.ToString(), B);
+            info.AddValue(prefix + 3.ToString(), C);
+        }
+
+        public override void SetObjectData(string prefix, ISerializationInfo info, IStreamingContext context)
+        {
+            prefix = prefix + "_";
+            base.SetObjectData(prefix + 0.ToString(), info, context);
+            A = info.GetDouble(prefix + 1.ToString());
+            B = info.GetDouble(prefix + 2.ToString());
+            C = info.GetDouble(prefix + 3.ToString());
+        }
+
+        public override double Fct(double x) { return A + B / (x - C); }
+
+        public override double[] Fcts(double x, int jMax)
+        {
+            // f^(j) = B (-1)^j j! / (x - C)^(j + 1) for j >= 1.
+            double[] f = NewFcts(jMax);
+            if (jMax < 0) return f;
+            f[0] = Fct(x);
+            double u = 1.0 / (x - C), d = B * u;
+            for (int j = 1; j <= jMax; j++) { d *= -j * u; f[j] = d; }
+            return f;
+        }
+
+        public override int NumDiffMax { get { return int.MaxValue; } }
+
+        /// <summary>The inverse x = C + B / (y - A), valid on the image of this range.</summary>
+        public IDifferentiableScalarFunction Inverse
+        {
+            get { return WithRange(new DifferentiableScalarFunction_ReciprocalLinear() { A = C, B = B, C = A }, Fct); }
+        }
+
+        public override object Clone() { return new DifferentiableScalarFunction_ReciprocalLinear(this); }
+    }
+}
