@@ -134,7 +134,7 @@ namespace FilmQaWinCtrl
 				catch ( Exception e )
 				{	// Report exception to user and allow operation to continue
 					// This may lead to incomplete calibration functions.
-					ExceptionRequest ( nameof(CalibrationEquation_CompositePowerInner) + ".Correlate: Exception correlating Red calibration points." , e );
+					ExceptionRequest ( nameof(CalibrationEquation_CompositePowerOuter) + ".Correlate: Exception correlating Red calibration points." , e );
 				}
 				// Assemble correlation function for negative log of green film transmittance versus absorbed dose
 				try
@@ -147,7 +147,7 @@ namespace FilmQaWinCtrl
 				catch ( Exception e )
 				{	// Report exception to user and allow operation to continue
 					// This may lead to incomplete calibration functions.
-					ExceptionRequest ( nameof(CalibrationEquation_CompositePowerInner) + ".Correlate: Exception correlating Green calibration points." , e );
+					ExceptionRequest ( nameof(CalibrationEquation_CompositePowerOuter) + ".Correlate: Exception correlating Green calibration points." , e );
 				}
 				// Assemble correlation function for negative log of blue film transmittance versus absorbed dose
 				try
@@ -160,7 +160,7 @@ namespace FilmQaWinCtrl
 				catch ( Exception e )
 				{	// Report exception to user and allow operation to continue
 					// This may lead to incomplete calibration functions.
-					ExceptionRequest ( nameof(CalibrationEquation_CompositePowerInner) + ".Correlate: Exception correlating Blue calibration points." , e );
+					ExceptionRequest ( nameof(CalibrationEquation_CompositePowerOuter) + ".Correlate: Exception correlating Blue calibration points." , e );
 				}
 				// Establish definition ranges for calibration functions 
 				if ( FromRed   is not null ) (FromRed   as DifferentiableScalarFunction_Composite).Range = statistics[CalibrationPointIndices.Red  ].Range.WidenRelative(0.25).Restrict(RangeScalar.Zero2One).Envelope(CalibrationFunction_Inner.FromRed  .Range);

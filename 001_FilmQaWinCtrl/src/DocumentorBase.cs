@@ -247,12 +247,13 @@ namespace FilmQaWinCtrl
         /// block (or created with its defaults), sized so that its content has the requested size,
         /// given its data, updated at once and drawn into a new bitmap.
         /// </summary>
-        protected static Bitmap DrawControl<T>(byte[] Mem, Size ContentSize, Action<T> AssignData) where T : Control, IGraphicsContentControl, IGraphicsContent, new()
+        protected static Bitmap DrawControl<T>(byte[] Mem, Size ContentSize, Action<T> AssignData) where T : Control, IGraphicsContentControl, new()
         {
             T Control = (Mem != null ? RecurSerializable.DeserializeFromMem(Mem) as T : null) ?? new T();
             try
             {
-                Control.Size = Control.SizeFromContentSize(ContentSize);
+                IGraphicsContent GraphicsContent = Control as IGraphicsContent;
+                Control.Size = GraphicsContent != null ? GraphicsContent.SizeFromContentSize(ContentSize) : ContentSize;
                 AssignData(Control);
                 Bitmap Bitmap = new Bitmap(ContentSize.Width, ContentSize.Height, PixelFormat.Format24bppRgb);
                 using (Graphics g = Graphics.FromImage(Bitmap)) g.Clear(Color.White);
@@ -265,19 +266,10 @@ namespace FilmQaWinCtrl
             }
         }
 
-        /// <summary>Draws a table handed out by a control.</summary>
-        protected static string[][] TableFromControl<T>(byte[] Mem, Action<T> AssignData) where T : Control, ITableContent, new()
+        /// <summary>An image of the report: its caption and the method drawing it at a given size.</summary>
+        protected static (string Caption, Func<Size, Bitmap> Draw) DocumentImage(string Caption, Func<Size, Bitmap> Draw)
         {
-            T Control = (Mem != null ? RecurSerializable.DeserializeFromMem(Mem) as T : null) ?? new T();
-            try
-            {
-                AssignData(Control);
-                return Control.TableContent;
-            }
-            finally
-            {
-                Control.Dispose();
-            }
+            return (Caption, Draw);
         }
 
         #endregion memory blocks

@@ -19,7 +19,7 @@ namespace FilmQaWinCtrl
     {
         public MlcData_VarianMillenium52() : base()
         {
-            Assign(leaves: 26, leaf_width_m: 0.01);
+            Assign(NumberOfLeafPairs: 26, LeafWidth_m: 0.01);
         }
     }
 
@@ -31,7 +31,7 @@ namespace FilmQaWinCtrl
     {
         public MlcData_VarianMillenium80() : base()
         {
-            Assign(leaves: 40, leaf_width_m: 0.01);
+            Assign(NumberOfLeafPairs: 40, LeafWidth_m: 0.01);
         }
     }
 

@@ -156,15 +156,15 @@ namespace FilmQaWinCtrl
 
     #region Frame and source info
     /// <summary>
-    /// True when the scanner is named and its scan frame has a size.
+    /// True when the product is named and its scan frame has a size, as for the image source
+    /// info.
     /// </summary>
     [Browsable(false)]
     public bool IsValid
     {
       get
       {
-        return !Manufacturer_.IsNullOrTrimmedEmpty() && !ProductName_.IsNullOrTrimmedEmpty()
-          && FrameWidth_ > 0 && FrameHeight_ > 0;
+        return !ProductName_.IsNullOrTrimmedEmpty() && FrameWidth_ > 0 && FrameHeight_ > 0;
       }
     }
 

@@ -6,10 +6,21 @@ using BasicsWinCtrl;
 namespace FilmQaWinCtrl
 {
   /// <summary>
-  /// Conversion of an image's source info to the scanner data of this library.
+  /// Validity of scanner data and conversion of an image's source info to the scanner data of
+  /// this library.
   /// </summary>
   public static class ScannerHeaderExtensions
   {
+    public static bool IsNotNullAndValid(this ScannerHeader ScannerHeader)
+    {
+      return ScannerHeader != null && ScannerHeader.IsValid;
+    }
+
+    public static bool IsNullOrNotValid(this ScannerHeader ScannerHeader)
+    {
+      return !ScannerHeader.IsNotNullAndValid();
+    }
+
     /// <summary>
     /// The scanner data held by the source info; null for null.
     /// </summary>

@@ -65,7 +65,7 @@ namespace FilmQaWinCtrl
       Load += UpdateControl;
       SizeChanged += UpdateControl;
       pg_ScannerHeader.PropertyObjAssign(typeof(ScannerHeader), new ScannerHeader());
-      pag_ScannerHeaderColl.PropertyObjArrayAssign(typeof(ScannerHeader), ScannerHeaderColl.ScannerHeaderAvailable.ToArray());
+      pag_ScannerHeaderColl.PropertyObjArrayAssign(typeof(ScannerHeader), ~ScannerHeaderColl.ScannerHeaderAvailable);
       ScannerHeaderColl_DataChangedChanged(this, EventArgs.Empty);
     }
 
@@ -129,7 +129,7 @@ namespace FilmQaWinCtrl
         ScannerHeader sh = ScannerHeader;
         if (sh == null || !sh.IsValid)
         {
-          ExceptionRequest("Data not added, scanner data need manufacturer, product and frame size.");
+          ExceptionRequest("Data not added, scanner data need a product name and a frame size.");
           return;
         }
         ScannerHeaderColl.Add(sh.Clone() as ScannerHeader);

@@ -7,6 +7,7 @@ using System.Linq;
 
 using Basics;
 using BasicsWinCtrl;
+using Numerics;
 
 namespace FilmQaWinCtrl
 {
@@ -156,7 +157,7 @@ namespace FilmQaWinCtrl
                         break;
 
                     case StarShotDocumentImages.ProfileAnalysisPath:
-                        Images.Add(("Profile along the analysis path", sx => DrawControl<StarShotProfileWinCtrl>(StarShotProfileWinCtrlMem_, sx, cx =>
+                        Images.Add(DocumentImage("Profile along the analysis path", sx => DrawControl<StarShotProfileWinCtrl>(StarShotProfileWinCtrlMem_, sx, cx =>
                         {
                             cx.StarShotData = StarShotData;
                             cx.UpdateDataNow();
@@ -164,7 +165,7 @@ namespace FilmQaWinCtrl
                         break;
 
                     case StarShotDocumentImages.IsocenterDrawing:
-                        Images.Add(("Isocenter and beam intersections", sx => DrawControl<StarShotAnalysisWinCtrl>(StarShotAnalysisWinCtrlMem_, sx, cx =>
+                        Images.Add(DocumentImage("Isocenter and beam intersections", sx => DrawControl<StarShotAnalysisWinCtrl>(StarShotAnalysisWinCtrlMem_, sx, cx =>
                         {
                             cx.BitmapManaged = BitmapManaged;
                             cx.StarShotData = StarShotData;
@@ -173,11 +174,10 @@ namespace FilmQaWinCtrl
                         break;
 
                     case StarShotDocumentImages.StarShotImage:
-                        Images.Add(("Star shot image", sx => DrawControl<BitmapStarShotRegistrationWinCtrl>(BitmapStarShotRegistrationWinCtrlMem_, sx, cx =>
+                        Images.Add(DocumentImage("Star shot image", sx => DrawControl<BitmapStarShotRegistrationWinCtrl>(BitmapStarShotRegistrationWinCtrlMem_, sx, cx =>
                         {
-                            cx.BitmapManaged = BitmapManaged;
+                            cx.BitmapManagedStarShot = BitmapManaged;
                             cx.StarShotData = StarShotData;
-                            cx.UpdateDataNow();
                         })));
                         break;
                 }

@@ -98,7 +98,7 @@ namespace FilmQaWinCtrl
 					ToolStripMenuItem			miRecoverRemovedObject		= ToolStripMenuItemNew(
 						Resources.Icons.PreDef.Undo.ToBitmap(FormFromControl.ToolStripMenuItemIconSize), "Recover removed object");
 
-					object[]					caption						= objHist.ToStringWithObject(new ToStringConverter<ITreatmentObject>(this.ToStringConverter_ITreatmentObject));
+					object[]					caption						= objHist.ToStringWithObject(new ToStringConverter<ITreatmentObject>(ToStringConverter_ITreatmentObject));
 					ToolStripMenuItemsFromObjects(caption, null,
 						(ss, ee) =>
 						{

@@ -104,7 +104,7 @@ namespace FilmQaWinCtrl
             tctv_TreatmentCase.TreeView.BorderStyle = BorderStyle.Fixed3D;
             bc_Panel = new BaseControl();
             dorbeliaLogo = new PictureBox();
-            dorbeliaLogo.Image = Resources.pngImages.PreDef.minetraLogo;
+            dorbeliaLogo.Image = Resources.pngImages.PreDef.dorbeliaLogo;
             dorbeliaLogo.Width = logoW;
             dorbeliaLogo.Height = logoH;
             dorbeliaLogo.SizeMode = PictureBoxSizeMode.Zoom;
@@ -275,7 +275,7 @@ namespace FilmQaWinCtrl
                             }
                         }
                     }
-                    catch (Exception ex) { ExceptionRequest($"TreatmentCaseContainerWinCtrl.SetObjectData: Exception loading treatment case from '{caseFileName}'.", ex); }
+                    catch (Exception ex) { ExceptionRequest($"TreatmentObjectContainerWinCtrl.SetObjectData: Exception loading treatment case from '{caseFileName}'.", ex); }
                 }
                 // Key 40 (active panel type) is consumed but not applied. The tool panel follows
                 // from the case selection instead.

@@ -536,6 +536,18 @@ namespace FilmQaWinCtrl
         {
             Film_Frames_CalibrationRegion = new BitmapRegionSelector[0];
         }
+        /// <summary>
+        /// Region types the film offers: dose, consistency, content, mask and lateral reference
+        /// frames, and the calibration reference frames only while a recalibration mode is set.
+        /// </summary>
+        private void UpdateFilmFramesRegionTypesAvailable()
+        {
+            if (Film_ is null) return;
+            var regionTypes = new List<BitmapRegionSelector.RegionTypes> { BitmapRegionSelector.RegionTypes.RectangleDoseMetric, BitmapRegionSelector.RegionTypes.RectangleDoseMetricConsistency,
+                BitmapRegionSelector.RegionTypes.ContentRegion, BitmapRegionSelector.RegionTypes.MaskIn, BitmapRegionSelector.RegionTypes.LateralReference };
+            if (CalibrationEquationScaledCompositeMode != CalibrationEquationScaledCompositeModes.None) regionTypes.Add(BitmapRegionSelector.RegionTypes.RectangleCalibration);
+            Film_.FramesRegionTypesAvailable = regionTypes.ToArray();
+        }
         #endregion
         /// <summary>
         /// Returns one statistics entry per frame in the same order, or null when the bitmap is

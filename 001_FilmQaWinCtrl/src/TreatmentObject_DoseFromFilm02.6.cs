@@ -162,7 +162,7 @@ namespace FilmQaWinCtrl
 									Dose_BitmapOffset = background.BitmapRegionCompensatable.Normalize().TopLeft();
 								}
 
-								BitmapRegionSelector[] filmFramesCalibrationRegion = Film_.Frames.Filter(brsx => brsx.RegionType==BitmapRegionSelector.RegionTypes.CalibrationRefPatch && brsx.Enabled).CloneArray();
+								BitmapRegionSelector[] filmFramesCalibrationRegion = Film_.Frames.Filter(brsx => brsx.RegionType==BitmapRegionSelector.RegionTypes.RectangleCalibration && brsx.Enabled).CloneArray();
 								
 								if (CalibrationEquationScaledCompositeMode != CalibrationEquationScaledCompositeModes.None && filmFramesCalibrationRegion.Length > 0)
 								{

@@ -9,9 +9,6 @@ using BasicsWinCtrl;
 
 namespace FilmQaWinCtrl
 {
-	[LicenseProvider(typeof(BaseLicenseProvider))]
-	[DisplayName("Dose map (single scan)")]
-	[Description("Dose map derived from exposed film using calibration.")]
 	public partial class TreatmentObject_DoseFromFilm02 : TreatmentObject, ITreatmentObject_DoseDistribution, ITypeConversion<TreatmentObject_DoseFromFilm>, ITypeConversion<TreatmentObject_DoseFromFilm01>
 	{
 		private void UpdateData_Worker(BitmapManagedCommandArgs commandArgs, CalibrationFunction cf, BitmapRegionSelector[] filmFramesCalibrationRegion, BitmapColorMapFromCalibrationFunction bitmapColorMap,

@@ -491,6 +491,18 @@ namespace FilmQaWinCtrl
       Film_Frames_CalibrationRegion = new BitmapRegionSelector[] { };
     }
 
+    /// <summary>
+    /// Region types the film offers: consistency frames, and the dose calibration frames only
+    /// while a recalibration mode is set.
+    /// </summary>
+    private void UpdateFilmFramesRegionTypesAvailable()
+    {
+      if (Film_ == null) return;
+      Film_.FramesRegionTypesAvailable = CalibrationEquationScaledCompositeMode != CalibrationEquationScaledCompositeModes.None
+        ? new BitmapRegionSelector.RegionTypes[] { BitmapRegionSelector.RegionTypes.Consistency, BitmapRegionSelector.RegionTypes.Dose_Calibration }
+        : new BitmapRegionSelector.RegionTypes[] { BitmapRegionSelector.RegionTypes.Consistency };
+    }
+
     Basics.ArrayOfAnyType<ColorChannel, ArrayStatistics>[] Bitmap64_StatisticsFrame(IBitmap64 Bitmap64, BitmapRegionSelector[] Frames)
     {
       try

@@ -287,7 +287,7 @@ namespace FilmQaWinCtrl
 						{
 							// User ranges are keyed by the calibration unit name, so each dose
 							// unit keeps its own range.
-							InputDialog id = this.RangeInputDialog(this.RangeDose_UserDef[cf.UnitId.Name], cf.UnitId);
+							InputDialog id = RangeInputDialog(this.RangeDose_UserDef[cf.UnitId.Name], cf.UnitId);
 							if (id.ShowDialog() == DialogResult.OK)
 							{
 								this.RangeDose_UserDef_[cf.UnitId.Name] =
@@ -412,7 +412,7 @@ namespace FilmQaWinCtrl
 							"Dose range extension (" + RangeDose_ScalFromFrameExtensionRelative.ToString("0 %") + ")");
 						tsmi_FrameRangeExtensionRelative.ToolTipText = "Calculated dose range across frame is widened by the selected relative amount.";
 						tsmi_ScaleRangeSeelected.DropDownItems.Add(tsmi_FrameRangeExtensionRelative);
-					this.RangeDose_ScalFromFrameExtensionRelative_PreDef.
+					RangeDose_ScalFromFrameExtensionRelative_PreDef.
 						Convert(dx => BaseControl.ToolStripMenuItemNew(
 							dx.ToString("0 %"), 
 							(ss, ee) => RangeDose_ScalFromFrameExtensionRelative = dx,
@@ -459,7 +459,7 @@ namespace FilmQaWinCtrl
 						"User defined relative thickness range ",
 						new EventHandler((ss, ee) =>
 						{
-							InputDialog id = this.RangeInputDialog(this.RangeRelThickness_UserDef, UnitId.RelativeLength);
+							InputDialog id = RangeInputDialog(this.RangeRelThickness_UserDef, UnitId.RelativeLength);
 							if (id.ShowDialog() == DialogResult.OK)
 								this.RangeRelThickness_UserDef =
 								(
@@ -515,7 +515,7 @@ namespace FilmQaWinCtrl
 							// The relative and absolute consistency ranges are stored apart; the
 							// unit and the target property follow the relative flag. The absolute
 							// case reads cf, which is why the item is disabled when cf is null.
-							InputDialog id = this.RangeInputDialog(this.RangeConsistency_UserDef, BitmapColorMapFromDoseMapToConsistencyNorm.RelativeConsistency ? UnitId.RelativeError : cf.UnitId);
+							InputDialog id = RangeInputDialog(this.RangeConsistency_UserDef, BitmapColorMapFromDoseMapToConsistencyNorm.RelativeConsistency ? UnitId.RelativeError : cf.UnitId);
 							if (id.ShowDialog() == DialogResult.OK)
 								if (BitmapColorMapFromDoseMapToConsistencyNorm.RelativeConsistency)
 									this.RangeConsistencyRelative_UserDef =
@@ -679,7 +679,7 @@ namespace FilmQaWinCtrl
 					Resources.Icons.PreDef.DeleteRed.ToBitmap(
 					ToolStripMenuItemIconSize),
 					"Delete fiducials in all images",
-					(ss, ee) => DeleteFiducials(deleteOf: true, imageType: null),
+					(ss, ee) => DeleteFiducials(true, null),
 					enabled: false,
 					visible: true,
 					toolTipText: "Deletes all fiducials in all imnages - film, dose, uniformity and consistency map."));
@@ -749,10 +749,10 @@ namespace FilmQaWinCtrl
 					{
 						// Numbering starts at 1 for each array; the film, dose, consistency and
 						// thickness images share indices, so matching images get the same number.
-						Film_.Iterate((bmx, ix) => bmx.Name = this.txt_Film_Name + " #" + (ix + 1));
-						Dose_.Iterate((bmx, ix) => bmx.Name = this.txt_Dose_Name + " #" + (ix + 1));
-						Consistency_.Iterate((bmx, ix) => bmx.Name = this.txt_Consistency_Name + " #" + (ix + 1));
-						RelThickness_.Iterate((bmx, ix) => bmx.Name = this.txt_RelThickness_Name + " #" + (ix + 1));
+						Film_.Iterate((bmx, ix) => bmx.Name = txt_Film_Name + " #" + (ix + 1));
+						Dose_.Iterate((bmx, ix) => bmx.Name = txt_Dose_Name + " #" + (ix + 1));
+						Consistency_.Iterate((bmx, ix) => bmx.Name = txt_Consistency_Name + " #" + (ix + 1));
+						RelThickness_.Iterate((bmx, ix) => bmx.Name = txt_RelThickness_Name + " #" + (ix + 1));
 						UpdateBitmapManagedArray();
 					},
 					enabled: Film_.Length > 1));

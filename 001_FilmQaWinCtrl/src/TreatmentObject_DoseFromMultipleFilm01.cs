@@ -592,6 +592,18 @@ namespace FilmQaWinCtrl
     {
       Film_.Iterate(UpdateFrameRegionTypesAvailable);
     }
+    /// <summary>
+    /// Region types a film offers: dose, consistency, analysis and dose reference frames, and the
+    /// calibration frames only while a recalibration mode is set.
+    /// </summary>
+    private void UpdateFrameRegionTypesAvailable(BitmapManaged bmx)
+    {
+      if (bmx == null) return;
+      var regionTypes = new List<BitmapRegionSelector.RegionTypes> { BitmapRegionSelector.RegionTypes.DoseRegion, BitmapRegionSelector.RegionTypes.ConsistencyRegion,
+        BitmapRegionSelector.RegionTypes.Analysis, BitmapRegionSelector.RegionTypes.DoseReferenceCalibration };
+      if (CalibrationEquationScaledCompositeMode != CalibrationEquationScaledCompositeModes.None) regionTypes.Add(BitmapRegionSelector.RegionTypes.CalibrationRegion);
+      bmx.FramesRegionTypesAvailable = regionTypes.ToArray();
+    }
     #endregion Bitmap update
 
     #region Film frames handling

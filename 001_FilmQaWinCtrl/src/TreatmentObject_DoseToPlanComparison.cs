@@ -527,6 +527,23 @@ namespace FilmQaWinCtrl
             return AddMenuItem_OpenPlan(tsic, -1);
         }
 
+        /// <summary>
+        /// Appends, after a separator if tsic holds items already, one item per dose map rotation,
+        /// a separator and one item per flip; each changes one of the two through
+        /// DoseMapRotateFlipAssign and keeps the other. Returns the number of items added.
+        /// </summary>
+        public int AddMenuItem_RotationFlip(ToolStripItemCollection tsic)
+        {
+            int tsic_Count_Start = tsic.Count;
+            tsic.SeparatorAddIfNonEmpty();
+            (Enum.GetValues(typeof(RotateType)) as RotateType[]).Iterate(rtx => tsic.Add(BaseControl.ToolStripMenuItemNew("Rotate " + (int)rtx + "°",
+                (ss, ee) => DoseMapRotateFlipAssign(rtx, DoseMapFlip), DoseMapRotate == rtx)));
+            tsic.SeparatorAdd();
+            (Enum.GetValues(typeof(FlipType)) as FlipType[]).Iterate(ftx => tsic.Add(BaseControl.ToolStripMenuItemNew(ftx == FlipType.None ? "No flip" : "Flip " + ftx.ToString().ToLower(),
+                (ss, ee) => DoseMapRotateFlipAssign(DoseMapRotate, ftx), DoseMapFlip == ftx)));
+            return tsic.Count - tsic_Count_Start;
+        }
+
         public int AddMenuItem_OpenPlan(ToolStripItemCollection tsic, int pos)
         {
             int tsic_Count_Start = tsic.Count;

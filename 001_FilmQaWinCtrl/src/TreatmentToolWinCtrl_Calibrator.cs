@@ -193,6 +193,12 @@ namespace FilmQaWinCtrl
     }
 
     private bool UpdateDataActive = false;
+    private BitmapManaged BitmapFramesWatched = null;
+    /// <summary>
+    /// The points were changed here, so the next fit becomes the object's function; a calibration
+    /// that is only shown keeps its function.
+    /// </summary>
+    private bool FunctionWriteBackPending = false;
 
     /// <summary>
     /// Shows the selected calibration. Points taken from the scan's regions that differ from the
@@ -215,6 +221,13 @@ namespace FilmQaWinCtrl
           return;
         }
         BitmapManaged bitmap = CalibrationBitmap;
+        // Regions drawn on the scan change the points, so the scan's frames are watched.
+        if (BitmapFramesWatched != bitmap)
+        {
+          if (BitmapFramesWatched != null) BitmapFramesWatched.FramesChanged -= TreatmentObjectSelected_Changed;
+          BitmapFramesWatched = bitmap;
+          if (BitmapFramesWatched != null) BitmapFramesWatched.FramesChanged += TreatmentObjectSelected_Changed;
+        }
         BitmapRegionSelector[] frames = CalibrationFrames(bitmap);
         if (bitmap != null && !obj.ReadOnly)
         {
@@ -226,6 +239,7 @@ namespace FilmQaWinCtrl
             int count = points[CalibrationPointIndices.Target].Length;
             if (enable == null || enable.Length != count) enable = new bool[count].Assign(ix => true);
             obj.CalibrationPointsAssign(points, enable);
+            FunctionWriteBackPending = true;
           }
         }
         ct_Table.ReadOnly = obj.ReadOnly;
@@ -241,7 +255,8 @@ namespace FilmQaWinCtrl
         }
         cfe_Equation.BitmapManaged = bitmap;
         cfe_Equation.CalibrationPointsAssign(obj.CalibrationPoints, obj.CalibrationPointEnable, bitmap, frames);
-        CalibrationFunctionWriteBack();
+        if (FunctionWriteBackPending || !obj.CalibrationFunction.IsNotNullAndValid()) CalibrationFunctionWriteBack();
+        FunctionWriteBackPending = false;
         cf_Chart.Assign(obj.CalibrationFunction, obj.CalibrationPoints);
         if (bitmap != null && obj.CalibrationFunction.IsNotNullAndValid())
           cqt_Quality.AssignData(bitmap, frames, obj.CalibrationPoints[CalibrationPointIndices.Target], obj.CalibrationFunction);
@@ -301,6 +316,7 @@ namespace FilmQaWinCtrl
       BitmapRegionSelector[] frames = CalibrationFrames(CalibrationBitmap);
       double[] target = points[CalibrationPointIndices.Target] ?? new double[0];
       for (int i = 0; i < frames.Length && i < target.Length; i++) frames[i].UnitValue = target[i];
+      FunctionWriteBackPending = true;
       TreatmentObjectSelected.CalibrationPointsAssign(points, ct_Table.CalibrationPointEnable);
     }
 

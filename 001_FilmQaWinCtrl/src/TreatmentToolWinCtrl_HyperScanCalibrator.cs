@@ -323,7 +323,7 @@ namespace FilmQaWinCtrl
           {
             // An invalid or null calibration clears the object's function, its points and any
             // stored hyper-scan calibration, so no stale calibration stays on it.
-            TreatmentObjectSelected.CalibrationFunction.Assign(); // clear
+            TreatmentObjectSelected.CalibrationFunction.Assign(null, null, null, null, null, null); // clear
             TreatmentObjectSelected.CalibrationPoints.Clear();
             if (TreatmentObjectSelected is ITreatmentObject_FilmCalibrationHyperScan) (TreatmentObjectSelected as ITreatmentObject_FilmCalibrationHyperScan).CalibrationFromHyperScan = null;
           }

@@ -1,8 +1,5 @@
-using System;
-
 namespace BasicsWinCtrl
 {
-  public enum BitmapColorTripleSourceMode
-  {
-  }
+  /// <summary>Whether a map works on each colour channel apart (TripleChannel) or on one value for all (Single).</summary>
+  public enum BitmapColorTripleSourceMode { Single = 0, TripleChannel = 1 }
 }

@@ -14,6 +14,8 @@ namespace BasicsWinCtrl
 
     public Size   Size       { get; protected set; }
     public PointF Resolution { get; set; }
+    [NonSerialized] private object Tag_;
+    public object Tag { get { return Tag_; } set { Tag_ = value; } }
 
     public BitmapFloatARGB(Size Size, PointF Resolution)
     {

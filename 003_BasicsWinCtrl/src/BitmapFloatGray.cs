@@ -14,6 +14,8 @@ namespace BasicsWinCtrl
 
     public Size   Size       { get; private set; }
     public PointF Resolution { get; set; }
+    [NonSerialized] private object Tag_;
+    public object Tag { get { return Tag_; } set { Tag_ = value; } }
 
     public BitmapFloatGray(Size Size, PointF Resolution)
     {

@@ -8,7 +8,7 @@ namespace BasicsWinCtrl
   /// </summary>
   public static class ColorChannelExtensions
   {
-    public static string DisplayName(this ColorChannel ColorChannel)
+    public static string DisplayNameOf(ColorChannel ColorChannel)
     {
       switch (ColorChannel)
       {

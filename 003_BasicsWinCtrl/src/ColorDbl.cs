@@ -35,6 +35,10 @@ namespace BasicsWinCtrl
       return FromArgb(f(A), f(R), f(G), f(B));
     }
 
+    /// <summary>Truncate clips the channels to [0,1].</summary>
+    public static ColorDbl FromArgb(double A, double R, double G, double B, bool Truncate)
+    { return FromArgb(A, R, G, B, Truncate, false); }
+
     public static ColorDbl FromColorF(ColorF C)
     { return FromArgb(C.A, C.R, C.G, C.B); }
 

@@ -16,6 +16,14 @@ namespace BasicsWinCtrl
     public static ColorF FromArgb(float A, float R, float G, float B)
     { return new ColorF { A = A, R = R, G = G, B = B }; }
 
+    /// <summary>Truncate clips the channels to [0,1].</summary>
+    public static ColorF FromArgb(float A, float R, float G, float B, bool Truncate)
+    {
+      if (!Truncate) return FromArgb(A, R, G, B);
+      Func<float, float> T = v => float.IsNaN(v) ? v : Math.Max(0f, Math.Min(1f, v));
+      return FromArgb(T(A), T(R), T(G), T(B));
+    }
+
     public static ColorF FromArgb(float R, float G, float B)
     { return FromArgb(1f, R, G, B); }
 

@@ -50,8 +50,8 @@ namespace BasicsWinCtrl
         case ColorsRGB.Rgb24Gray:      return "Gray (24 bit RGB)";
         case ColorsRGB.RedGreenBlue:   return "All channels";
       }
-      return string.Join(" and ", Array.ConvertAll(ColorsRGB.ToColorChannels(), ccx => ccx.DisplayName().ToLower()))
-                   .Substring(0, 1).ToUpper() + string.Join(" and ", Array.ConvertAll(ColorsRGB.ToColorChannels(), ccx => ccx.DisplayName().ToLower())).Substring(1);
+      string s = string.Join(" and ", Array.ConvertAll(ColorsRGB.ToColorChannels(), ccx => ColorChannelExtensions.DisplayNameOf(ccx).ToLower()));
+      return s.Length > 0 ? char.ToUpper(s[0]) + s.Substring(1) : s;
     }
 
     public static string DisplayShortName(this ColorsRGB ColorsRGB)
@@ -63,7 +63,7 @@ namespace BasicsWinCtrl
         case ColorsRGB.BlueMinusRed:   return "B-R";
         case ColorsRGB.None:           return "-";
       }
-      return string.Concat(Array.ConvertAll(ColorsRGB.ToColorChannels(), ccx => ccx.DisplayName().Substring(0, 1)));
+      return string.Concat(Array.ConvertAll(ColorsRGB.ToColorChannels(), ccx => ColorChannelExtensions.DisplayNameOf(ccx).Substring(0, 1)));
     }
 
     /// <summary>The display colours of the set's channels.</summary>
@@ -94,7 +94,7 @@ namespace BasicsWinCtrl
     /// Stripes (or dots) in the channel colours; Inverted draws them on black.
     /// </summary>
     public static Bitmap ToBitmap(this ColorsRGB ColorsRGB, IconSize IconSize, bool Dots, bool Inverted)
-    { return ColorsRGB.ToBitmap(Resources.Icons.PreDef.All.ToBitmap(IconSize).Width, Dots, Inverted); }
+    { return ColorsRGB.ToBitmap((int)IconSize, Dots, Inverted); }
 
     private static Bitmap ToBitmap(this ColorsRGB ColorsRGB, int Size, bool Dots, bool Inverted)
     {

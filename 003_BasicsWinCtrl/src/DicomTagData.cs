@@ -1,10 +1,11 @@
 namespace BasicsWinCtrl
 {
     /// <summary>
-    /// A DICOM tag with the value read from a stream. Data holds the typed value (string, decimal
-    /// for DS, int for IS, DateTime for DA, the number for binary VRs; object[] when the element holds
-    /// several values; byte[], ushort[], float[] or double[] for OB, OW, OF and OD). strData holds
-    /// the value as text (values separated by '\'; empty for OB, OW, OF, OD and UN).
+    /// A DICOM tag with the value read from a stream. Data holds the typed value (string, a person
+    /// name in reading order, decimal for DS, int for IS, DateTime for DA, the number for binary
+    /// VRs; object[] when the element holds several values; byte[], ushort[], float[] or double[]
+    /// for OB, OW, OF and OD). strData holds the value as it stands in the stream as text (values
+    /// separated by '\'; empty for OB, OW, OF, OD and UN).
     /// </summary>
     public class DicomTagData : DicomTagDefinition
     {

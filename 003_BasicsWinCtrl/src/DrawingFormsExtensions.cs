@@ -294,6 +294,19 @@ namespace BasicsWinCtrl
         public static Size Stretch(this Size Size, float Factor) => new Size((int)Math.Round(Size.Width * Factor), (int)Math.Round(Size.Height * Factor));
         public static SizeF Stretch(this SizeF Size, float Factor) => new SizeF(Size.Width * Factor, Size.Height * Factor);
         public static Rectangle ToRectangle(this Size Size) => new Rectangle(Point.Empty, Size);
+        /// <summary>
+        /// Both dimensions made non-negative.
+        /// </summary>
+        public static Size Abs(this Size Size) => new Size(Math.Abs(Size.Width), Math.Abs(Size.Height));
+        public static int Area(this Size Size) => Size.Width * Size.Height;
+        /// <summary>
+        /// A rectangle of the size whose point named by Alignment lies at Point.
+        /// </summary>
+        public static Rectangle ToRectangle(this Point Point, Size Size, ContentAlignment Alignment)
+        {
+            Rectangle r = new Rectangle(Point, Size).Align(Size.Empty, Alignment);
+            return new Rectangle(2 * Point.X - r.X, 2 * Point.Y - r.Y, Size.Width, Size.Height);
+        }
 
         public static Point TopLeft(this Rectangle r) => new Point(r.Left, r.Top);
         public static Point TopCenter(this Rectangle r) => new Point(r.Left + r.Width / 2, r.Top);
@@ -325,6 +338,329 @@ namespace BasicsWinCtrl
         }
         #endregion Geometry
 
+
+        #region Bitmap helpers
+        /// <summary>
+        /// The resolution (dots per inch) of each axis.
+        /// </summary>
+        public static PointF Resolution(this Image Image) => new PointF(Image.HorizontalResolution, Image.VerticalResolution);
+        /// <summary>
+        /// A copy of the image scaled to the size.
+        /// </summary>
+        public static Bitmap ToBitmap(this Image Image, Size Size)
+        {
+            if (Image == null) return null;
+            Bitmap bmp = new Bitmap(Math.Max(1, Size.Width), Math.Max(1, Size.Height), PixelFormat.Format32bppArgb);
+            using (Graphics gr = Graphics.FromImage(bmp))
+            {
+                gr.InterpolationMode = InterpolationMode.HighQualityBicubic;
+                gr.DrawImage(Image, new Rectangle(Point.Empty, bmp.Size));
+            }
+            return bmp;
+        }
+        public static Bitmap ToBitmap(this Image Image, IconSize IconSize) => Image.ToBitmap(IconSize.ToSize());
+        public static Bitmap TransformToGray(this Image Image) => Image.TransformSaturation(0);
+        /// <summary>
+        /// Pixels of the hue of From take the colour To, with their brightness relative to From
+        /// kept.
+        /// </summary>
+        public static Bitmap TransformColor(this Image Image, Color From, Color To)
+        {
+            if (Image == null) return null;
+            Bitmap bmp = new Bitmap(Image);
+            float hFrom = From.GetHue(), bFrom = Math.Max(1e-3f, From.GetBrightness());
+            for (int y = 0; y < bmp.Height; y++)
+                for (int x = 0; x < bmp.Width; x++)
+                {
+                    Color c = bmp.GetPixel(x, y);
+                    if (c.A == 0 || c.GetSaturation() < 0.2f) continue;
+                    float dh = Math.Abs(c.GetHue() - hFrom);
+                    if (Math.Min(dh, 360 - dh) > 30) continue;
+                    float f = c.GetBrightness() / bFrom;
+                    bmp.SetPixel(x, y, Color.FromArgb(c.A, Math.Min(255, (int)(To.R * f)), Math.Min(255, (int)(To.G * f)), Math.Min(255, (int)(To.B * f))));
+                }
+            return bmp;
+        }
+        public static ImageList Clone(this ImageList ImageList)
+        {
+            ImageList il = new ImageList() { ImageSize = ImageList.ImageSize, ColorDepth = ImageList.ColorDepth };
+            foreach (Image ix in ImageList.Images) il.Images.Add((Image)ix.Clone());
+            return il;
+        }
+        #endregion Bitmap helpers
+
+        #region Colors
+        /// <summary>
+        /// The colours with Color first (an equal colour further back removed), at most
+        /// LengthMax of them.
+        /// </summary>
+        public static Color[] Add(this Color[] Colors, Color Color, int LengthMax)
+        {
+            return new[] { Color }.Concat((Colors ?? new Color[0]).Where(cx => cx.ToArgb() != Color.ToArgb())).Take(Math.Max(1, LengthMax)).ToArray();
+        }
+        #endregion Colors
+
+        #region Controls and trees
+        /// <summary>
+        /// Calls Action for the control and its children (all descendants when Recursive) that
+        /// are T.
+        /// </summary>
+        public static void ControlsIterate<T>(this Control Control, bool Recursive, Action<T> Action) where T : class
+        {
+            if (Control == null) return;
+            if (Control is T t) Action(t);
+            foreach (Control c in Control.Controls)
+            {
+                if (Recursive) c.ControlsIterate(true, Action);
+                else if (c is T tc) Action(tc);
+            }
+        }
+        /// <summary>
+        /// The nearest parent (up to MaxDepth levels) that is T, or null.
+        /// </summary>
+        public static T FindParentOfType<T>(this Control Control, int MaxDepth = int.MaxValue) where T : class
+        {
+            Control p = Control?.Parent;
+            for (int i = 0; p != null && i < MaxDepth; i++, p = p.Parent)
+                if (p is T t) return t;
+            return null;
+        }
+        /// <summary>
+        /// Widens the drop down list so that every entry shows in full.
+        /// </summary>
+        public static void DropDownWidthSetAllVisible(this ComboBox ComboBox)
+        {
+            int w = ComboBox.Width;
+            foreach (object ox in ComboBox.Items) w = Math.Max(w, TextRenderer.MeasureText(ox?.ToString() ?? string.Empty, ComboBox.Font).Width + SystemInformation.VerticalScrollBarWidth);
+            ComboBox.DropDownWidth = w;
+        }
+        public static ToolStripItem[] ToArray(this ToolStripItemCollection Items) => Items.Cast<ToolStripItem>().ToArray();
+        public static TreeNode[] ToNodeArray(this TreeNodeCollection Nodes) => Nodes.Cast<TreeNode>().ToArray();
+        /// <summary>
+        /// The top level node the node belongs to.
+        /// </summary>
+        public static TreeNode ParentRoot(this TreeNode Node)
+        {
+            while (Node?.Parent != null) Node = Node.Parent;
+            return Node;
+        }
+        /// <summary>
+        /// Calls Action for the nodes down to Depth levels below them (0: the nodes only) while
+        /// it returns true.
+        /// </summary>
+        public static bool IterateNodes(this TreeNodeCollection Nodes, int Depth, Func<TreeNode, bool> Action)
+        {
+            foreach (TreeNode tn in Nodes.ToNodeArray())
+            {
+                if (!Action(tn)) return false;
+                if (Depth > 0 && !tn.Nodes.IterateNodes(Depth - 1, Action)) return false;
+            }
+            return true;
+        }
+        /// <summary>
+        /// The first node (down to Depth levels) that Match accepts, or null.
+        /// </summary>
+        public static TreeNode FindNode(this TreeNodeCollection Nodes, int Depth, Func<TreeNode, bool> Match)
+        {
+            TreeNode found = null;
+            Nodes.IterateNodes(Depth, tn => { if (Match(tn)) { found = tn; return false; } return true; });
+            return found;
+        }
+        public static bool GetDataAvailable(this IDataObject DataObject, string Format) => DataObject != null && DataObject.GetDataPresent(Format);
+        #endregion Controls and trees
+
+        #region Vector geometry
+        public static PointF Add(this PointF a, PointF b) => new PointF(a.X + b.X, a.Y + b.Y);
+        public static PointF Add(this PointF a, Size b) => new PointF(a.X + b.Width, a.Y + b.Height);
+        public static PointF Add(this PointF a, float X, float Y) => new PointF(a.X + X, a.Y + Y);
+        public static PointF Add(this Point a, float X, float Y) => new PointF(a.X + X, a.Y + Y);
+        public static PointF Subtract(this PointF a, PointF b) => new PointF(a.X - b.X, a.Y - b.Y);
+        public static PointF Multiply(this PointF a, float f) => new PointF(a.X * f, a.Y * f);
+        public static PointF Multiply(this PointF a, double f) => new PointF((float)(a.X * f), (float)(a.Y * f));
+        /// <summary>
+        /// Component-wise product.
+        /// </summary>
+        public static PointF Multiply(this PointF a, PointF b) => new PointF(a.X * b.X, a.Y * b.Y);
+        public static double[] Multiply(this double[] a, float f) => a?.Select(dx => dx * f).ToArray();
+        public static PointF Divide(this PointF a, float f) => new PointF(a.X / f, a.Y / f);
+        /// <summary>
+        /// Component-wise quotient.
+        /// </summary>
+        public static PointF Divide(this PointF a, PointF b) => new PointF(a.X / b.X, a.Y / b.Y);
+        public static PointF Abs(this PointF a) => new PointF(Math.Abs(a.X), Math.Abs(a.Y));
+        public static PointF Negative(this PointF a) => new PointF(-a.X, -a.Y);
+        public static PointF Min(this PointF a, PointF b) => new PointF(Math.Min(a.X, b.X), Math.Min(a.Y, b.Y));
+        public static PointF Max(this PointF a, PointF b) => new PointF(Math.Max(a.X, b.X), Math.Max(a.Y, b.Y));
+        public static PointF Clone(this PointF a) => a;
+        public static PointF[] ClonePoints(this PointF[] a) => (PointF[])a?.Clone();
+        /// <summary>
+        /// Euclidean length of the vector.
+        /// </summary>
+        public static float NormSqr(this PointF a) => (float)Math.Sqrt((double)a.X * a.X + (double)a.Y * a.Y);
+        /// <summary>
+        /// Euclidean distance of the points.
+        /// </summary>
+        public static float NormSqr(this PointF a, PointF b) => a.Subtract(b).NormSqr();
+        public static float NormMax(this PointF a) => Math.Max(Math.Abs(a.X), Math.Abs(a.Y));
+        /// <summary>
+        /// The vector scaled to the Euclidean length; the null vector stays null.
+        /// </summary>
+        public static PointF NormSqrTo(this PointF a, float Length)
+        {
+            float n = a.NormSqr();
+            return n == 0 ? PointF.Empty : a.Multiply(Length / n);
+        }
+        public static PointF NormSqrTo(this Size a, float Length) => new PointF(a.Width, a.Height).NormSqrTo(Length);
+        /// <summary>
+        /// The point Fraction of the way from a to b.
+        /// </summary>
+        public static PointF Combine(this PointF a, PointF b, float Fraction) => new PointF(a.X + (b.X - a.X) * Fraction, a.Y + (b.Y - a.Y) * Fraction);
+        /// <summary>
+        /// (a - Offset) stretched component-wise by Stretch.
+        /// </summary>
+        public static PointF Map(this PointF a, PointF Offset, PointF Stretch) => a.Subtract(Offset).Multiply(Stretch);
+        /// <summary>
+        /// Inverse of Map.
+        /// </summary>
+        public static PointF MapInv(this PointF a, PointF Offset, PointF Stretch) => a.Divide(Stretch).Add(Offset);
+        public static RectangleF Map(this RectangleF r, PointF Offset, PointF Stretch) => RectangleF.FromLTRB(r.Left, r.Top, r.Right, r.Bottom).MapCorners(p => p.Map(Offset, Stretch));
+        public static RectangleF Map(this Rectangle r, PointF Offset, PointF Stretch) => ((RectangleF)r).Map(Offset, Stretch);
+        private static RectangleF MapCorners(this RectangleF r, Func<PointF, PointF> f)
+        {
+            PointF p1 = f(new PointF(r.Left, r.Top)), p2 = f(new PointF(r.Right, r.Bottom));
+            return RectangleF.FromLTRB(Math.Min(p1.X, p2.X), Math.Min(p1.Y, p2.Y), Math.Max(p1.X, p2.X), Math.Max(p1.Y, p2.Y));
+        }
+        public static bool IsRegular(this PointF a) => !float.IsNaN(a.X) && !float.IsNaN(a.Y) && !float.IsInfinity(a.X) && !float.IsInfinity(a.Y);
+        public static bool IsRegularAndPositive(this PointF a) => a.IsRegular() && a.X > 0 && a.Y > 0;
+        public static bool IsRegularAndNonEmpty(this PointF a) => a.IsRegular() && !a.IsEmpty;
+        public static bool IsRegular(this RectangleF r) => new PointF(r.X, r.Y).IsRegular() && new PointF(r.Width, r.Height).IsRegular();
+        public static Point ToPoint(this PointF a) => new Point((int)Math.Round(a.X), (int)Math.Round(a.Y));
+        public static PointF ToPointF(this Point a) => new PointF(a.X, a.Y);
+        public static PointF ToPointF(this SizeF a) => new PointF(a.Width, a.Height);
+        public static Size ToSize(this PointF a) => new Size((int)Math.Round(a.X), (int)Math.Round(a.Y));
+        /// <summary>
+        /// The point as tab separated text, with the unit cast's values where given.
+        /// </summary>
+        public static string ToCSV(this PointF a) => a.X.ToString(System.Globalization.CultureInfo.InvariantCulture) + "\t" + a.Y.ToString(System.Globalization.CultureInfo.InvariantCulture);
+        public static string ToCSV(this PointF a, Basics.IUnitCast UnitCast) => UnitCast == null ? a.ToCSV() : UnitCast.FromSI(a.X).ToString(UnitCast.Format) + "\t" + UnitCast.FromSI(a.Y).ToString(UnitCast.Format) + "\t" + UnitCast.ShortName;
+        /// <summary>
+        /// "[x, y]" in the cast with its unit.
+        /// </summary>
+        public static string ToStringConverter_Point(this PointF a, Basics.IUnitCast UnitCast) => "[" + UnitCast.FromSI(a.X).ToString(UnitCast.Format) + ", " + UnitCast.FromSI(a.Y).ToString(UnitCast.Format) + "] " + UnitCast.ShortName;
+        #endregion Vector geometry
+
+        #region Lengths from resolution
+        private const double MetrePerInch = 0.0254;
+        /// <summary>
+        /// Pixels to metres at the resolution (dots per inch) of each axis.
+        /// </summary>
+        public static PointF ToLength(this PointF a, PointF ResolutionDpi) => new PointF((float)(a.X * MetrePerInch / ResolutionDpi.X), (float)(a.Y * MetrePerInch / ResolutionDpi.Y));
+        public static PointF ToLength(this Point a, PointF ResolutionDpi) => ((PointF)a).ToLength(ResolutionDpi);
+        public static SizeF ToLength(this Size a, PointF ResolutionDpi) => new SizeF((float)(a.Width * MetrePerInch / ResolutionDpi.X), (float)(a.Height * MetrePerInch / ResolutionDpi.Y));
+        public static RectangleF ToLength(this RectangleF r, PointF ResolutionDpi) => new RectangleF(new PointF(r.X, r.Y).ToLength(ResolutionDpi), new SizeF(new PointF(r.Width, r.Height).ToLength(ResolutionDpi).ToSizeF()));
+        /// <summary>
+        /// The absolute size in metres.
+        /// </summary>
+        public static SizeF ToSizeAbs(this Size a, PointF ResolutionDpi) => a.Abs().ToLength(ResolutionDpi);
+        /// <summary>
+        /// Metres to pixels at the resolution of each axis.
+        /// </summary>
+        public static PointF ToPixelFromLength(this PointF a, PointF ResolutionDpi) => new PointF((float)(a.X * ResolutionDpi.X / MetrePerInch), (float)(a.Y * ResolutionDpi.Y / MetrePerInch));
+        public static SizeF ToPixelFromLength(this SizeF a, PointF ResolutionDpi) => new SizeF((float)(a.Width * ResolutionDpi.X / MetrePerInch), (float)(a.Height * ResolutionDpi.Y / MetrePerInch));
+        public static RectangleF ToPixelFromLength(this RectangleF r, PointF ResolutionDpi) => new RectangleF(new PointF(r.X, r.Y).ToPixelFromLength(ResolutionDpi), new SizeF(r.Width, r.Height).ToPixelFromLength(ResolutionDpi));
+        /// <summary>
+        /// A point in the axis unit mode back to pixels, each coordinate relative to the
+        /// envelope's extent on its axis.
+        /// </summary>
+        public static PointF ToPixelFromAxisUnit(this PointF a, AxisUnitModes AxisUnitMode, PointF ResolutionDpi, Rectangle Envelope)
+        {
+            return new PointF(
+                (float)AxisUnitMode.FromAxisUnitValue(a.X, ResolutionDpi.X, new Basics.RangeScalar(Envelope.Left, Envelope.Right)),
+                (float)AxisUnitMode.FromAxisUnitValue(a.Y, ResolutionDpi.Y, new Basics.RangeScalar(Envelope.Top, Envelope.Bottom)));
+        }
+        #endregion Lengths from resolution
+
+        #region Sizes
+        public static SizeF ToSizeF(this Size a) => new SizeF(a.Width, a.Height);
+        public static SizeF ToSizeF(this PointF a) => new SizeF(a.X, a.Y);
+        public static Size ToSize(this SizeF a) => new Size((int)Math.Round(a.Width), (int)Math.Round(a.Height));
+        public static Size Max(this Size a, Size b) => new Size(Math.Max(a.Width, b.Width), Math.Max(a.Height, b.Height));
+        public static Size Min(this Size a, Size b) => new Size(Math.Min(a.Width, b.Width), Math.Min(a.Height, b.Height));
+        public static SizeF Max(this SizeF a, SizeF b) => new SizeF(Math.Max(a.Width, b.Width), Math.Max(a.Height, b.Height));
+        public static SizeF Min(this SizeF a, SizeF b) => new SizeF(Math.Min(a.Width, b.Width), Math.Min(a.Height, b.Height));
+        public static SizeF Abs(this SizeF a) => new SizeF(Math.Abs(a.Width), Math.Abs(a.Height));
+        public static SizeF Inflate(this SizeF a, float Width, float Height) => new SizeF(a.Width + Width, a.Height + Height);
+        public static Size Flip(this Size a) => new Size(a.Height, a.Width);
+        public static Size Clone(this Size a) => a;
+        public static int DimMax(this Size a) => Math.Max(a.Width, a.Height);
+        public static int DimMin(this Size a) => Math.Min(a.Width, a.Height);
+        public static float DimMin(this SizeF a) => Math.Min(a.Width, a.Height);
+        /// <summary>
+        /// Width divided by height.
+        /// </summary>
+        public static float AspectRatio(this Size a) => a.Height == 0 ? float.NaN : (float)a.Width / a.Height;
+        #endregion Sizes
+
+        #region Rectangles
+        public static RectangleF ToRectangleF(this Rectangle r) => r;
+        public static Rectangle ToRectangle(this RectangleF r) => Rectangle.Round(r);
+        public static Rectangle ToRectangle(this Rectangle r) => r;
+        public static Rectangle ToRectangle(this Point Point, Size Size) => new Rectangle(Point, Size);
+        public static RectangleF ToRectangle(this Point Point, SizeF Size) => new RectangleF(Point, Size);
+        public static RectangleF ToRectangle(this PointF Point, SizeF Size) => new RectangleF(Point, Size);
+        public static RectangleF ToRectangle(this PointF Point, Size Size) => new RectangleF(Point, Size);
+        /// <summary>
+        /// A rectangle of the size whose point named by Alignment lies at Point.
+        /// </summary>
+        public static RectangleF ToRectangle(this PointF Point, SizeF Size, ContentAlignment Alignment)
+        {
+            float fx = Alignment == ContentAlignment.TopCenter || Alignment == ContentAlignment.MiddleCenter || Alignment == ContentAlignment.BottomCenter ? 0.5f : Alignment == ContentAlignment.TopRight || Alignment == ContentAlignment.MiddleRight || Alignment == ContentAlignment.BottomRight ? 1f : 0f;
+            float fy = Alignment == ContentAlignment.MiddleLeft || Alignment == ContentAlignment.MiddleCenter || Alignment == ContentAlignment.MiddleRight ? 0.5f : Alignment == ContentAlignment.BottomLeft || Alignment == ContentAlignment.BottomCenter || Alignment == ContentAlignment.BottomRight ? 1f : 0f;
+            return new RectangleF(Point.X - fx * Size.Width, Point.Y - fy * Size.Height, Size.Width, Size.Height);
+        }
+        /// <summary>
+        /// The rectangle with non-negative width and height.
+        /// </summary>
+        public static Rectangle Normalize(this Rectangle r) => Rectangle.FromLTRB(Math.Min(r.Left, r.Right), Math.Min(r.Top, r.Bottom), Math.Max(r.Left, r.Right), Math.Max(r.Top, r.Bottom));
+        public static RectangleF Normalize(this RectangleF r) => RectangleF.FromLTRB(Math.Min(r.Left, r.Right), Math.Min(r.Top, r.Bottom), Math.Max(r.Left, r.Right), Math.Max(r.Top, r.Bottom));
+        /// <summary>
+        /// The rectangle made smaller by Width on every side.
+        /// </summary>
+        public static Rectangle Shrink(this Rectangle r, int Width) => Rectangle.Inflate(r, -Width, -Width);
+        public static Rectangle Deflate(this Rectangle r, int Width) => r.Shrink(Width);
+        public static Rectangle Deflate(this Rectangle r, int Left, int Top, int Right, int Bottom) => Rectangle.FromLTRB(r.Left + Left, r.Top + Top, r.Right - Right, r.Bottom - Bottom);
+        public static RectangleF Grow(this RectangleF r, float Width, float Height) => RectangleF.Inflate(r, Width, Height);
+        public static RectangleF Grow(this RectangleF r, float Left, float Top, float Right, float Bottom) => RectangleF.FromLTRB(r.Left - Left, r.Top - Top, r.Right + Right, r.Bottom + Bottom);
+        /// <summary>
+        /// The part of the rectangle inside Bounds.
+        /// </summary>
+        public static Rectangle Restrict(this Rectangle r, Rectangle Bounds) => Rectangle.Intersect(r, Bounds);
+        public static RectangleF Restrict(this RectangleF r, RectangleF Bounds) => RectangleF.Intersect(r, Bounds);
+        public static Rectangle Shift(this Rectangle r, Point Offset) => new Rectangle(r.X + Offset.X, r.Y + Offset.Y, r.Width, r.Height);
+        public static bool IsFullyEmpty(this Rectangle r) => r.Width == 0 || r.Height == 0;
+        public static bool ContainsX(this Rectangle r, int X) => X >= r.Left && X < r.Right;
+        public static float Area(this RectangleF r) => r.Width * r.Height;
+        public static PointF Center(this RectangleF r) => new PointF(r.X + r.Width / 2, r.Y + r.Height / 2);
+        public static Basics.IRangeScalar RangeX(this RectangleF r) => new Basics.RangeScalar(r.Left, r.Right);
+        public static Basics.IRangeScalar RangeY(this RectangleF r) => new Basics.RangeScalar(r.Top, r.Bottom);
+        public static PointF TopLeft(this RectangleF r) => new PointF(r.Left, r.Top);
+        public static PointF TopCenter(this RectangleF r) => new PointF(r.Left + r.Width / 2, r.Top);
+        public static PointF TopRight(this RectangleF r) => new PointF(r.Right, r.Top);
+        public static PointF MiddleLeft(this RectangleF r) => new PointF(r.Left, r.Top + r.Height / 2);
+        public static PointF MiddleCenter(this RectangleF r) => r.Center();
+        public static PointF MiddleRight(this RectangleF r) => new PointF(r.Right, r.Top + r.Height / 2);
+        public static PointF BottomLeft(this RectangleF r) => new PointF(r.Left, r.Bottom);
+        public static PointF BottomCenter(this RectangleF r) => new PointF(r.Left + r.Width / 2, r.Bottom);
+        public static PointF BottomRight(this RectangleF r) => new PointF(r.Right, r.Bottom);
+        /// <summary>
+        /// The rectangle of pixel indices covered (inclusive right and bottom edge) as an
+        /// ordinary rectangle, and back.
+        /// </summary>
+        public static Rectangle ToIndexRectangle(this Rectangle r) => new Rectangle(r.X, r.Y, Math.Max(0, r.Width - 1), Math.Max(0, r.Height - 1));
+        public static Rectangle FromIndexRectangle(this Rectangle r) => new Rectangle(r.X, r.Y, r.Width + 1, r.Height + 1);
+        #endregion Rectangles
+
+
         #region Graphics
         /// <summary>
         /// The largest width and the largest height of the texts.
@@ -340,7 +676,47 @@ namespace BasicsWinCtrl
             }
             return max;
         }
+        public static void DrawLine(this Graphics Graphics, Pen Pen, Numerics.LineF Line) => Graphics.DrawLine(Pen, Line.p1, Line.p2);
         #endregion Graphics
+
+        #region Forms
+        /// <summary>
+        /// The form takes font and colours of the control (and the icon of a form).
+        /// </summary>
+        public static void CopyFrom(this Form Form, Control Control)
+        {
+            if (Control == null) return;
+            Form.Font = Control.Font;
+            Form.BackColor = Control.BackColor;
+            Form.ForeColor = Control.ForeColor;
+            if (Control is Form f && f.Icon != null) Form.Icon = f.Icon;
+        }
+        /// <summary>
+        /// Shows the form centred over the other form, or on the screen without one.
+        /// </summary>
+        public static void CenterToForm(this Form Form, Form Other)
+        {
+            if (Other == null) { Form.StartPosition = FormStartPosition.CenterScreen; return; }
+            Form.StartPosition = FormStartPosition.Manual;
+            Form.Location = Other.Bounds.Align(Form.Size, ContentAlignment.MiddleCenter).Location;
+        }
+        /// <summary>
+        /// Shows the form centred over the control.
+        /// </summary>
+        public static void CenterToControl(this Form Form, Control Control)
+        {
+            if (Control == null) { Form.StartPosition = FormStartPosition.CenterScreen; return; }
+            Form.StartPosition = FormStartPosition.Manual;
+            Form.Location = Control.RectangleToScreen(Control.ClientRectangle).Align(Form.Size, ContentAlignment.MiddleCenter).Location;
+        }
+        #endregion Forms
+
+        #region Bitmaps
+        /// <summary>
+        /// Statistics of the bitmaps per colour channel.
+        /// </summary>
+        public static Basics.ArrayOfAnyType<ColorChannel, Numerics.ArrayStatistics> ToStatistics(this IBitmapDbl[] Bitmaps) => BitmapExtensions.StatisticsOf(Bitmaps);
+        #endregion Bitmaps
 
         #region Tool strip items
         /// <summary>

@@ -1,8 +1,27 @@
 using System;
+using System.Windows.Forms;
+
+using Basics;
 
 namespace BasicsWinCtrl
 {
-  public interface IBitmapComparerMapping
+  /// <summary>
+  /// Compares two images of the same size pixel by pixel (e.g. a dose map with the planned dose)
+  /// and gives the comparison map.
+  /// </summary>
+  public interface IBitmapComparerMapping : IExceptionRequester, ICloneable
   {
+    string DisplayName { get; }
+    /// <summary>The control that edits the mapping's parameters.</summary>
+    Control ParameterPanel { get; }
+    bool SameAs(IBitmapComparerMapping Other);
+
+    /// <summary>
+    /// The comparison of Registrant with Reference (pixel values scaled to their quantities by the
+    /// channel ranges), inside the region's frame if given; null if cancelled.
+    /// </summary>
+    BitmapComparerData Map(IBitmapF Reference, ArrayOfAnyType<ColorChannel, IRangeScalar> RangeReference,
+                           IBitmapF Registrant, ArrayOfAnyType<ColorChannel, IRangeScalar> RangeRegistrant,
+                           BitmapRegionSelector Region, Func<bool> CancelledTest);
   }
 }

@@ -13,6 +13,8 @@ namespace BasicsWinCtrl
     Size   Size       { get; }
     PointF Resolution { get; set; }
     ColorF this[int x, int y] { get; set; }
+    /// <summary>Data attached to the image by its user.</summary>
+    object Tag { get; set; }
 
     /// <summary>The part of the image inside the rectangle, as an image of the same type.</summary>
     IBitmapF Crop(Rectangle Rectangle);

@@ -1,8 +1,8 @@
-using System;
-
 namespace BasicsWinCtrl
 {
+  /// <summary>Holder of a filter, e.g. the filter a film calibration was made with.</summary>
   public interface IBitmapFConvolutionRef
   {
+    IBitmapFConvolution BitmapFConvolution { get; }
   }
 }

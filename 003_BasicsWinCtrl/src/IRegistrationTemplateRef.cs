@@ -1,8 +1,8 @@
-using System;
-
 namespace BasicsWinCtrl
 {
+  /// <summary>Holder of a registration template.</summary>
   public interface IRegistrationTemplateRef
   {
+    RegistrationTemplate RegistrationTemplate { get; set; }
   }
 }

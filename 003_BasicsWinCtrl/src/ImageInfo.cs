@@ -30,7 +30,7 @@ namespace BasicsWinCtrl
     /// <summary>Colour channel image: channels named by colour, range [0,1], unit colour channel.</summary>
     public ImageInfo()
     {
-      Name   = new ArrayOfAnyType<ColorChannel, string>(Channels, Array.ConvertAll(Channels, ccx => ccx.DisplayName()));
+      Name   = new ArrayOfAnyType<ColorChannel, string>(Channels, Array.ConvertAll(Channels, ccx => ColorChannelExtensions.DisplayNameOf(ccx)));
       Range  = new ArrayOfAnyType<ColorChannel, IRangeScalar>(Channels, Array.ConvertAll(Channels, ccx => (IRangeScalar)RangeScalar.Zero2One));
       UnitId = new ArrayOfAnyType<ColorChannel, IUnitId>(Channels, Array.ConvertAll(Channels, ccx => (IUnitId)Basics.UnitId.ColorChannel));
     }

@@ -1,8 +1,5 @@
-using System;
-
 namespace BasicsWinCtrl
 {
-  public enum RotateType
-  {
-  }
+  /// <summary>Clockwise rotation of an image.</summary>
+  public enum RotateType { None = 0, Rotate90 = 90, Rotate180 = 180, Rotate270 = 270 }
 }

@@ -1,16 +1,18 @@
 namespace Basics {
     using System;
+    using System.Collections;
     using System.Collections.Generic;
 
     /// <summary>
     /// An ordered array of objects of type <typeparamref name="V"/>, each reached through its index of
     /// type <typeparamref name="K"/> (for example one range per color channel). Each index appears once;
-    /// setting the object of an index that is not yet present appends it.
+    /// setting the object of an index that is not present appends it, and reading an index that is
+    /// not present gives <see cref="Null"/>.
     /// </summary>
-    public class ArrayOfAnyType<K, V> : IRecurSerializable, ICloneable {
+    public class ArrayOfAnyType<K, V> : IEnumerable<KeyValuePair<K, V>>, IRecurSerializable, ICloneable, IDisposable {
 
-        private List<K> Index_ = new List<K>();
-        private List<V> Objects_ = new List<V>();
+        private readonly List<K> Index_ = new List<K>();
+        private readonly List<V> Objects_ = new List<V>();
 
         public ArrayOfAnyType() {
         }
@@ -20,6 +22,42 @@ namespace Basics {
         /// </summary>
         public ArrayOfAnyType(K[] Index, V[] Objects) {
             Assign(Index, Objects);
+        }
+
+        /// <summary>
+        /// Gives every index the same object.
+        /// </summary>
+        public ArrayOfAnyType(K[] Index, V Obj) {
+            if (Index != null)
+                for (int i = 0; i < Index.Length; i++)
+                    this[Index[i]] = Obj;
+        }
+
+        /// <summary>
+        /// Takes alternating indices and objects: index, object, index, object, ...
+        /// </summary>
+        public ArrayOfAnyType(params object[] IndexObjectPairs) {
+            if (IndexObjectPairs == null)
+                return;
+            if (IndexObjectPairs.Length % 2 != 0)
+                throw new ArgumentException("ArrayOfAnyType: Index and object arguments must come in pairs, " + IndexObjectPairs.Length + " arguments given.");
+            for (int i = 0; i < IndexObjectPairs.Length; i += 2)
+                this[(K)IndexObjectPairs[i]] = (V)IndexObjectPairs[i + 1];
+        }
+
+        /// <summary>
+        /// Gets or sets the object given for indices that are not present; default(V) until set.
+        /// </summary>
+        public V Null { get; set; }
+
+        /// <summary>
+        /// Gets or sets whether the content is fixed; changing a fixed array throws.
+        /// </summary>
+        public bool ReadOnly { get; set; }
+
+        private void CheckWritable() {
+            if (ReadOnly)
+                throw new InvalidOperationException("ArrayOfAnyType: The array is read only.");
         }
 
         /// <summary>
@@ -33,10 +71,25 @@ namespace Basics {
                 Objects = new V[0];
             if (Index.Length != Objects.Length)
                 throw new ArgumentException("ArrayOfAnyType.Assign: Array size mismatch, index length = " + Index.Length + ", objects length = " + Objects.Length + ".");
-            Index_.Clear();
-            Objects_.Clear();
+            Clear();
             for (int i = 0; i < Index.Length; i++)
                 this[Index[i]] = Objects[i];
+        }
+
+        /// <summary>
+        /// Replaces the content by that of <paramref name="From"/> (the objects are shared); null empties it.
+        /// </summary>
+        public void Assign(ArrayOfAnyType<K, V> From) {
+            if (From == null)
+                Clear();
+            else
+                Assign(From.ToIndexArray(), From.ToObjectArray());
+        }
+
+        public void Clear() {
+            CheckWritable();
+            Index_.Clear();
+            Objects_.Clear();
         }
 
         /// <summary>
@@ -46,27 +99,21 @@ namespace Basics {
             get { return Index_.Count; }
         }
 
-        /// <summary>
-        /// Gets the position of <paramref name="Index"/>, or -1.
-        /// </summary>
-        public int IndexOf(K Index) {
-            return Index_.IndexOf(Index);
-        }
-
         public bool Contains(K Index) {
             return Index_.IndexOf(Index) >= 0;
         }
 
         /// <summary>
-        /// Gets the object of an index (the default value if the index is not present) or sets it,
+        /// Gets the object of an index (<see cref="Null"/> if the index is not present) or sets it,
         /// appending the index if it is not present.
         /// </summary>
         public V this[K Index] {
             get {
                 int i = Index_.IndexOf(Index);
-                return i < 0 ? default(V) : Objects_[i];
+                return i < 0 ? Null : Objects_[i];
             }
             set {
+                CheckWritable();
                 int i = Index_.IndexOf(Index);
                 if (i < 0) {
                     Index_.Add(Index);
@@ -74,6 +121,27 @@ namespace Basics {
                 } else
                     Objects_[i] = value;
             }
+        }
+
+        /// <summary>
+        /// Gets the object of an index, as the indexer does.
+        /// </summary>
+        public V GetFor(K Index) {
+            return this[Index];
+        }
+
+        /// <summary>
+        /// Sets the object of an index, as the indexer does.
+        /// </summary>
+        public void SetFor(K Index, V Obj) {
+            this[Index] = Obj;
+        }
+
+        /// <summary>
+        /// Takes over the indices and objects of <paramref name="From"/> (see <see cref="Assign(ArrayOfAnyType{K, V})"/>).
+        /// </summary>
+        public void CopyFrom(ArrayOfAnyType<K, V> From) {
+            Assign(From);
         }
 
         public K[] ToIndexArray() {
@@ -88,7 +156,28 @@ namespace Basics {
         /// A copy holding the same indices and objects (the objects themselves are not copied).
         /// </summary>
         public virtual object Clone() {
-            return new ArrayOfAnyType<K, V>(ToIndexArray(), ToObjectArray());
+            ArrayOfAnyType<K, V> a = new ArrayOfAnyType<K, V>(ToIndexArray(), ToObjectArray());
+            a.Null = Null;
+            return a;
+        }
+
+        /// <summary>
+        /// Disposes the objects that are disposable and empties the array.
+        /// </summary>
+        public void Dispose() {
+            foreach (V v in Objects_)
+                if (v is IDisposable)
+                    (v as IDisposable).Dispose();
+            Clear();
+        }
+
+        public IEnumerator<KeyValuePair<K, V>> GetEnumerator() {
+            for (int i = 0; i < Index_.Count; i++)
+                yield return new KeyValuePair<K, V>(Index_[i], Objects_[i]);
+        }
+
+        IEnumerator IEnumerable.GetEnumerator() {
+            return GetEnumerator();
         }
 
         #region IRecurSerializable Members
@@ -97,11 +186,14 @@ namespace Basics {
             prefix += "_";
             info.AddValue(prefix + "0", ToIndexArray());
             info.AddValue(prefix + "1", ToObjectArray());
+            info.AddValue(prefix + "2", Null);
         }
 
         public virtual void SetObjectData(string prefix, ISerializationInfo info, IStreamingContext context) {
             prefix += "_";
             Assign(info.GetValue(prefix + "0", typeof(K[])) as K[], info.GetValue(prefix + "1", typeof(V[])) as V[]);
+            object n = info.GetValue(prefix + "2", typeof(V));
+            Null = n is V ? (V)n : default(V);
         }
 
         #endregion

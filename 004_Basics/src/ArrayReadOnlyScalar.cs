@@ -4,10 +4,15 @@ namespace Basics {
     using System.Collections.Generic;
 
     /// <summary>
-    /// A read-only view of an array: its elements can be read but not replaced. The array is copied
-    /// on construction, and <c>~</c> hands out a new copy, which can be changed and converted back.
+    /// A read-only view of an array: its elements can be read but not replaced. It converts from
+    /// and to an array by copying, and <c>~</c> also hands out a copy, which can be changed and
+    /// converted back.
     /// </summary>
-    public class ArrayReadOnlyScalar<T> : IEnumerable<T> {
+    /// <remarks>
+    /// The serialization stores it as its array and hands it back as an array or as a read-only
+    /// array, whichever the reader asks for.
+    /// </remarks>
+    public class ArrayReadOnlyScalar<T> : IReadOnlyList<T> {
 
         private readonly T[] Array_;
 
@@ -23,6 +28,10 @@ namespace Basics {
             get { return Array_.Length; }
         }
 
+        int IReadOnlyCollection<T>.Count {
+            get { return Array_.Length; }
+        }
+
         /// <summary>
         /// Gets a copy of the elements as an array.
         /// </summary>
@@ -30,8 +39,12 @@ namespace Basics {
             return a == null ? null : a.Array_.Clone() as T[];
         }
 
-        public static explicit operator ArrayReadOnlyScalar<T>(T[] Array) {
+        public static implicit operator ArrayReadOnlyScalar<T>(T[] Array) {
             return Array == null ? null : new ArrayReadOnlyScalar<T>(Array);
+        }
+
+        public static implicit operator T[](ArrayReadOnlyScalar<T> a) {
+            return ~a;
         }
 
         public IEnumerator<T> GetEnumerator() {
@@ -41,5 +54,6 @@ namespace Basics {
         IEnumerator IEnumerable.GetEnumerator() {
             return Array_.GetEnumerator();
         }
+
     }
 }

@@ -13,10 +13,55 @@ namespace Basics {
         public EnumSet() {
         }
 
-        public EnumSet(IEnumerable<T> Items) {
+        public EnumSet(params T[] Items) {
+            AddRange(Items);
+        }
+
+        /// <summary>
+        /// Adds the values that are not in the set yet.
+        /// </summary>
+        public void AddRange(IEnumerable<T> Items) {
             if (Items != null)
                 foreach (T t in Items)
                     Add(t);
+        }
+
+        public void AddRange(params T[] Items) {
+            AddRange((IEnumerable<T>)Items);
+        }
+
+        /// <summary>
+        /// Replaces the content by <paramref name="Items"/>; null empties the set.
+        /// </summary>
+        public void Assign(IEnumerable<T> Items) {
+            Items_.Clear();
+            AddRange(Items);
+        }
+
+        /// <summary>
+        /// True if every one of <paramref name="Items"/> is in the set.
+        /// </summary>
+        public bool ContainsAll(params T[] Items) {
+            if (Items != null)
+                foreach (T t in Items)
+                    if (!Contains(t))
+                        return false;
+            return true;
+        }
+
+        /// <summary>
+        /// Removes each of <paramref name="Items"/> that is in the set and adds each that is not;
+        /// without arguments, all values of the enumeration are inverted.
+        /// </summary>
+        public void Invert(params T[] Items) {
+            if (Items == null || Items.Length == 0)
+                Items = (T[])Enum.GetValues(typeof(T));
+            foreach (T t in Items) {
+                if (Contains(t))
+                    Remove(t);
+                else
+                    Add(t);
+            }
         }
 
         /// <summary>
@@ -35,16 +80,12 @@ namespace Basics {
             return Items_.Contains(Item);
         }
 
-        public int Length {
-            get { return Items_.Count; }
-        }
-
         public T[] ToArray() {
             return Items_.ToArray();
         }
 
         public EnumSet<T> Clone() {
-            return new EnumSet<T>(Items_);
+            return new EnumSet<T>(Items_.ToArray());
         }
 
         object ICloneable.Clone() {

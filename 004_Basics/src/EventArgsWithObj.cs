@@ -6,13 +6,10 @@ namespace Basics {
     /// </summary>
     public class EventArgsWithObj<T> : EventArgs {
 
-        public EventArgsWithObj() {
-        }
-
         public EventArgsWithObj(T Obj) {
-            this.Obj = Obj;
+            Data = Obj;
         }
 
-        public T Obj { get; set; }
+        public T Data { get; set; }
     }
 }

@@ -5,10 +5,16 @@ namespace Basics {
     /// </summary>
     public enum EventDoubleSynchronizerValidationModes {
         /// <summary>No timed validation.</summary>
-        Permanent,
+        Manual = 0,
         /// <summary>Validation once the invalidations have come to rest.</summary>
-        Idle,
+        Automatic = 1,
         /// <summary>Validation at rest, but at the latest a fixed time after the first invalidation.</summary>
-        Integrator,
+        AutomaticSmooth = 2,
+        /// <summary>Same as <see cref="Manual"/>.</summary>
+        Permanent = Manual,
+        /// <summary>Same as <see cref="Automatic"/>.</summary>
+        Idle = Automatic,
+        /// <summary>Same as <see cref="AutomaticSmooth"/>.</summary>
+        Integrator = AutomaticSmooth,
     }
 }

@@ -53,10 +53,6 @@ namespace Basics {
             }
         }
 
-        public T this[int Index] {
-            get { return Objects_[Index]; }
-        }
-
         private int IndexOf(T Obj) {
             for (int i = 0; i < Objects_.Count; i++)
                 if (IsSameObject(Objects_[i], Obj))

@@ -1,9 +1,11 @@
 namespace Basics {
+    using System;
 
     /// <summary>
-    /// A closed range of real values [Min, Max].
+    /// A closed range of real values [Min, Max]. The operations on ranges (containment, widening,
+    /// union, restriction, mapping, ...) are extension methods in <see cref="ClassExtensions"/>.
     /// </summary>
-    public interface IRangeScalar {
+    public interface IRangeScalar : ICloneable {
 
         double Min { get; }
 
@@ -13,10 +15,5 @@ namespace Basics {
         /// Gets Max - Min.
         /// </summary>
         double Width { get; }
-
-        /// <summary>
-        /// Gets the middle of the range, (Min + Max) / 2.
-        /// </summary>
-        double Center { get; }
     }
 }

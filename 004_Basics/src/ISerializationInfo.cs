@@ -19,6 +19,12 @@ namespace Basics {
         /// </summary>
         object GetValue(string name, Type type);
 
+        /// <summary>
+        /// Gets the value stored under <paramref name="name"/> as a <typeparamref name="T"/>; the
+        /// default of T if nothing or a value of another type is stored there.
+        /// </summary>
+        T GetValue<T>(string name);
+
         // The typed getters throw a SerializationException when nothing is stored under the name.
         bool GetBoolean(string name);
         int GetInt32(string name);

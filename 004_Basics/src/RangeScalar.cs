@@ -7,9 +7,16 @@ namespace Basics {
     public class RangeScalar : RangeScalar<double> {
 
         /// <summary>
-        /// The range of no value: both ends NaN.
+        /// No range (null), for parameters that take an optional range.
         /// </summary>
         public static RangeScalar Null {
+            get { return null; }
+        }
+
+        /// <summary>
+        /// The range of no values: both ends NaN.
+        /// </summary>
+        public static RangeScalar NullValues {
             get { return new RangeScalar(double.NaN, double.NaN); }
         }
 
@@ -46,6 +53,18 @@ namespace Basics {
 
         public override object Clone() {
             return new RangeScalar(Min, Max);
+        }
+
+        /// <summary>
+        /// "min - max" in <paramref name="UnitCast"/>, each value in the cast's format and followed
+        /// by its short name, for example "0.0 - 2.5 Gy"; "N/A" for no range.
+        /// </summary>
+        public static string ToStringConverter(IRangeScalar Range, IUnitCast UnitCast) {
+            if (Range == null)
+                return "N/A";
+            if (UnitCast == null)
+                return Range.Min.ToString("G4") + " - " + Range.Max.ToString("G4");
+            return UnitCast.FromSI(Range.Min).ToString(UnitCast.Format) + " - " + UnitCast.FromSI(Range.Max).ToString(UnitCast.Format) + " " + UnitCast.ShortName;
         }
     }
 }

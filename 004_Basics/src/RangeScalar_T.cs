@@ -41,15 +41,18 @@ namespace Basics {
             get { return ToDouble(Max_) - ToDouble(Min_); }
         }
 
-        public double Center {
-            get { return 0.5 * (ToDouble(Min_) + ToDouble(Max_)); }
+        /// <summary>
+        /// True if Min equals Max.
+        /// </summary>
+        public bool IsSinglePoint {
+            get { return Min_.CompareTo(Max_) == 0; }
         }
 
         /// <summary>
-        /// True if <paramref name="Value"/> lies within [Min, Max], ends included.
+        /// Gets the same range as a double range.
         /// </summary>
-        public bool Contains(T Value) {
-            return Min_.CompareTo(Value) <= 0 && Max_.CompareTo(Value) >= 0;
+        public RangeScalar ToRangeScalar() {
+            return new RangeScalar(ToDouble(Min_), ToDouble(Max_));
         }
 
         public virtual object Clone() {

@@ -44,11 +44,36 @@ namespace Basics {
 
         private Dictionary<string, object> Values_ = new Dictionary<string, object>();
 
+        /// <summary>
+        /// The name under which each object was written, so an object written again is stored as a
+        /// reference to the first place.
+        /// </summary>
+        private readonly Dictionary<object, string> Written_ = new Dictionary<object, string>(new ReferenceComparer());
+
+        /// <summary>
+        /// The objects read back so far, by name, so every reference to one place gives one instance.
+        /// </summary>
+        private readonly Dictionary<string, object> Restored_ = new Dictionary<string, object>();
+
+        private sealed class ReferenceComparer : IEqualityComparer<object> {
+            bool IEqualityComparer<object>.Equals(object x, object y) {
+                return ReferenceEquals(x, y);
+            }
+            int IEqualityComparer<object>.GetHashCode(object obj) {
+                return System.Runtime.CompilerServices.RuntimeHelpers.GetHashCode(obj);
+            }
+        }
+
         #region marks
 
         [Serializable]
         private sealed class ObjectMark {
             public string TypeName;
+        }
+
+        [Serializable]
+        private sealed class ReferenceMark {
+            public string Name;
         }
 
         [Serializable]
@@ -197,6 +222,11 @@ namespace Basics {
             return Restore(name, v, type);
         }
 
+        public T GetValue<T>(string name) {
+            object v = GetValue(name, typeof(T));
+            return v is T ? (T)v : default(T);
+        }
+
         public bool GetBoolean(string name) {
             return (bool)GetRequired(name, typeof(bool));
         }
@@ -256,7 +286,24 @@ namespace Basics {
             Type t = value.GetType();
             if (value is Type)
                 return new RecurType(value as Type);
+            if (t.IsGenericType && t.GetGenericTypeDefinition() == typeof(ArrayReadOnlyScalar<>)) {
+                // A read-only array is stored as its array.
+                List<object> l = new List<object>();
+                foreach (object o in (value as System.Collections.IEnumerable))
+                    l.Add(o);
+                Array a = Array.CreateInstance(t.GetGenericArguments()[0], l.Count);
+                for (int i = 0; i < l.Count; i++)
+                    a.SetValue(l[i], i);
+                return Store(name, a);
+            }
             if (value is IRecurSerializable) {
+                string first;
+                if (Written_.TryGetValue(value, out first)) {
+                    ReferenceMark rm = new ReferenceMark();
+                    rm.Name = first;
+                    return rm;
+                }
+                Written_[value] = name;
                 ObjectMark om = new ObjectMark();
                 om.TypeName = t.AssemblyQualifiedName;
                 (value as IRecurSerializable).GetObjectData(name + Separator, this, this);
@@ -281,6 +328,8 @@ namespace Basics {
         private object Restore(string name, object v, Type type) {
             if (v is ObjectMark)
                 return ConvertTo(RestoreObject(name, (v as ObjectMark).TypeName), type);
+            if (v is ReferenceMark)
+                return GetValue((v as ReferenceMark).Name, type);
             if (v is ArrayMark) {
                 ArrayMark am = v as ArrayMark;
                 Type tElem = ResolveType(am.ElementTypeName);
@@ -294,7 +343,7 @@ namespace Basics {
                     if (e == null || tElem.IsInstanceOfType(e))
                         a.SetValue(e, i);
                 }
-                return a;
+                return ConvertTo(a, type);
             }
             if (v is RecurType)
                 return ConvertTo((v as RecurType).Type, type);
@@ -307,6 +356,9 @@ namespace Basics {
         /// converts from it, read directly as the successor otherwise.
         /// </summary>
         private object RestoreObject(string name, string TypeName) {
+            object done;
+            if (Restored_.TryGetValue(name, out done))
+                return done;
             string prefix = name + Separator;
             Type tWritten = ResolveTypeAsWritten(TypeName);
             string tnNew = Converted(TypeName);
@@ -315,9 +367,11 @@ namespace Basics {
                 Type tConversion = tWritten == null ? null : typeof(ITypeConversion<>).MakeGenericType(tWritten);
                 if (tConversion != null && tConversion.IsAssignableFrom(tNew)) {
                     object oldObj = RecurType.Instantiate(tWritten);
+                    Restored_[name] = oldObj;
                     (oldObj as IRecurSerializable).SetObjectData(prefix, this, this);
                     object newObj = RecurType.Instantiate(tNew);
                     tConversion.GetMethod("CopyFrom").Invoke(newObj, new object[] { oldObj });
+                    Restored_[name] = newObj;
                     return newObj;
                 }
                 tWritten = tNew;
@@ -328,6 +382,7 @@ namespace Basics {
             IRecurSerializable rs = obj as IRecurSerializable;
             if (rs == null)
                 throw new SerializationException("RecurSerializable_BinaryFormatter.GetValue: Type '" + tWritten.FullName + "' of '" + name + "' is not IRecurSerializable.");
+            Restored_[name] = obj;
             rs.SetObjectData(prefix, this, this);
             return obj;
         }
@@ -349,6 +404,16 @@ namespace Basics {
                 }
                 if ((tu.IsPrimitive || tu == typeof(string) || tu == typeof(decimal)) && (v is IConvertible))
                     return System.Convert.ChangeType(v, tu, CultureInfo.InvariantCulture);
+                if (tu.IsGenericType && tu.GetGenericTypeDefinition() == typeof(ArrayReadOnlyScalar<>) && (v is Array)) {
+                    object a = ConvertTo(v, tu.GetGenericArguments()[0].MakeArrayType());
+                    return a is Array ? Activator.CreateInstance(tu, new object[] { a }) : v;
+                }
+                if (tu.IsArray && !(v is Array) && (v is System.Collections.IEnumerable) && !(v is string)) {
+                    List<object> l = new List<object>();
+                    foreach (object o in (v as System.Collections.IEnumerable))
+                        l.Add(o);
+                    return ConvertTo(l.ToArray(), tu);
+                }
                 if (tu.IsArray && (v is Array) && (v as Array).Rank == 1) {
                     Array va = v as Array;
                     Type te = tu.GetElementType();

@@ -147,6 +147,19 @@ namespace Basics
 			}
 
 		/// <summary>
+		/// An SI value keeps its number within its quantity, so a value of <paramref name="Unit"/>
+		/// is returned as it is when <paramref name="UnitId"/> names the same quantity; a value of
+		/// another quantity (or of no unit) cannot be converted and gives NaN.
+		/// </summary>
+		public static	double				ChangeUnitTo(double Value, IUnit Unit, IUnitId UnitId)
+			{
+			if (Unit == null || UnitId == null || !Unit.Id.SameAs(UnitId))
+				return double.NaN;
+
+			return Value;
+			}
+
+		/// <summary>
 		/// Parsing is tried in two steps. First, a bare number with no unit text is taken to be in
 		/// the unit's Standard cast. Then the casts are tried in their stored order, and the first
 		/// cast whose short name ends the string and leaves a parsable number wins. Cast order

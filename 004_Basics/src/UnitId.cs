@@ -80,6 +80,12 @@ namespace Basics {
         public static readonly UnitId RadiationAbsorbedDose = new UnitId("RadiationAbsorbedDose", "Gray", "Gy");
         public static readonly UnitId RadiationDoseEquivalent = new UnitId("RadiationDoseEquivalent", "Sievert", "Sv");
         public static readonly UnitId RadiationExposure = new UnitId("RadiationExposure", "Röntgen", "R");
+        /// <summary>
+        /// Same quantity as <see cref="RadiationAbsorbedDose"/>.
+        /// </summary>
+        public static readonly UnitId AbsorbedDose = RadiationAbsorbedDose;
+        public static readonly UnitId RelContrastError = new UnitId("RelContrastError", "relative contrast error", "");
+        public static readonly UnitId RelOpticalDensityError = new UnitId("RelOpticalDensityError", "relative optical density error", "");
 
         public static readonly UnitId MolarConcentration = new UnitId("MolarConcentration", "mol fraction", "");
         public static readonly UnitId MassConcentration = new UnitId("MassConcentration", "mass fraction", "");

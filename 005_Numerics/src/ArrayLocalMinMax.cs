@@ -187,8 +187,9 @@ namespace Numerics
         }
 
         /// <summary>
-        /// Extremum position and value from a least squares parabola through the window around i;
-        /// the sample itself when the parabola has no vertex of the right kind inside the window.
+        /// Extremum position from the vertex of a least squares parabola through the window around
+        /// i, and the profile value there; the sample itself when the parabola has no vertex of the
+        /// right kind inside the window.
         /// </summary>
         private MinMaxData Refine(int i, int s)
         {
@@ -215,7 +216,12 @@ namespace Numerics
                         if (xv >= px.Min() && xv <= px.Max())
                         {
                             xr = xi + xv;
-                            yr = c[0] + c[1] * xv + c[2] * xv * xv;
+                            // The value is the profile's own, interpolated linearly at the new position:
+                            // over a wide window the parabola's vertex misses the depth of a narrow dip.
+                            int k = xv >= 0 ? 1 : -1;
+                            int j = IndexAt(i, k);
+                            double dk = j < 0 ? 0 : PositionAt(i, k) - xi;
+                            if (j >= 0 && dk != 0 && !double.IsNaN(y[j])) yr = y[i] + (y[j] - y[i]) * xv / dk;
                         }
                     }
                 }

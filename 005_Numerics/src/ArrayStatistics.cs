@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using Basics;
 
 namespace Numerics
@@ -68,6 +69,28 @@ namespace Numerics
                 foreach (double v in values) ss += (v - Ave) * (v - Ave);
                 StdDev = Math.Sqrt(ss / (n - 1));
             }
+        }
+
+        /// <summary>
+        /// Pooled statistics of several sets of values, as if all values formed one set. The
+        /// spread combines the spread within each set and that of the set means around the pooled
+        /// mean.
+        /// </summary>
+        internal static ArrayStatistics Pool(ArrayStatistics[] Parts)
+        {
+            var result = new ArrayStatistics();
+            var parts = (Parts ?? new ArrayStatistics[0]).Where(px => px != null && px.Length > 0).ToArray();
+            int n = parts.Sum(px => px.Length);
+            if (n == 0) return result;
+            result.Length = n;
+            result.Sum = parts.Sum(px => px.Ave * px.Length);
+            result.Ave = result.Sum / n;
+            result.AbsAve = parts.Sum(px => px.AbsAve * px.Length) / n;
+            result.Min = parts.Min(px => px.Min);
+            result.Max = parts.Max(px => px.Max);
+            double ss = parts.Sum(px => (px.Length - 1) * px.StdDev * px.StdDev + px.Length * (px.Ave - result.Ave) * (px.Ave - result.Ave));
+            result.StdDev = n > 1 ? Math.Sqrt(ss / (n - 1)) : 0;
+            return result;
         }
 
         public ArrayStatistics(ArrayStatistics From)

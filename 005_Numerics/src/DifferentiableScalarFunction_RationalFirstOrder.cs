@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using Basics;
 
 namespace Numerics
@@ -25,35 +26,91 @@ namespace Numerics
 
         /// <summary>
         /// Weighted least squares fit of a numerator of the given order to the points (x[i], y[i]):
-        /// minimises sum w[i] (y[i] - f(x[i]))^2. The start values come from the linear form
-        /// y x = P(x) - C y; at least order + 2 points are needed.
+        /// minimises sum w[i] (y[i] - f(x[i]))^2; at least order + 2 points are needed.
         /// </summary>
         /// <param name="w">Weights, one per point; null for equal weights.</param>
         public DifferentiableScalarFunction_RationalFirstOrder(double[] w, double[] x, double[] y, int Order)
         {
-            if (Order < 0) throw new ArgumentException(GetType().Name + ": Order must not be negative, order = " + Order + ".");
+            double[] q = Fit(w, x, y, Order);
+            double[] coeff = new double[Order + 1];
+            Array.Copy(q, coeff, Order + 1);
+            P_Coeff_ = coeff;
+            C = q[Order + 1];
+        }
+
+        /// <summary>
+        /// Parameters P_Coeff[0..Order] and C of the weighted least squares fit. Levenberg-Marquardt
+        /// starts from the linear form y x = P(x) - C y, and from the best C found by a search in which
+        /// the numerator follows from a linear fit, with the pole -C left or right of all x; the
+        /// lowest sum of squares wins.
+        /// </summary>
+        internal static double[] Fit(double[] w, double[] x, double[] y, int Order)
+        {
+            if (Order < 0) throw new ArgumentException("DifferentiableScalarFunction_RationalFirstOrder: Order must not be negative, order = " + Order + ".");
             LeastSquares.CheckData(x, y, w, Order + 2);
             int n = Order + 1;
-            double[,] M = new double[x.Length, n + 1];
-            double[] b = new double[x.Length];
-            for (int i = 0; i < x.Length; i++)
-            {
-                double p = 1;
-                for (int k = 0; k < n; k++) { M[i, k] = p; p *= x[i]; }
-                M[i, n] = -y[i];
-                b[i] = y[i] * x[i];
-            }
-            double[] q = LeastSquares.Solve(M, b, w);
-            q = LeastSquares.LevenbergMarquardt((pp, xx) =>
+            Func<double[], double, double> model = (pp, xx) =>
             {
                 double s = 0;
                 for (int k = n - 1; k >= 0; k--) s = s * xx + pp[k];
                 return s / (xx + pp[n]);
-            }, x, y, w, q);
-            double[] coeff = new double[n];
-            Array.Copy(q, coeff, n);
-            P_Coeff_ = coeff;
-            C = q[n];
+            };
+            var starts = new System.Collections.Generic.List<double[]>();
+            try
+            {
+                double[,] M = new double[x.Length, n + 1];
+                double[] b = new double[x.Length];
+                for (int i = 0; i < x.Length; i++)
+                {
+                    double p = 1;
+                    for (int k = 0; k < n; k++) { M[i, k] = p; p *= x[i]; }
+                    M[i, n] = -y[i];
+                    b[i] = y[i] * x[i];
+                }
+                starts.Add(LeastSquares.Solve(M, b, w));
+            }
+            catch (ArithmeticException) { }
+            // For a fixed C the numerator is a linear fit with the columns x^k / (x + C).
+            Func<double, double[]> numerator = (c) =>
+            {
+                double[,] M = new double[x.Length, n];
+                for (int i = 0; i < x.Length; i++)
+                {
+                    double p = 1 / (x[i] + c);
+                    for (int k = 0; k < n; k++) { M[i, k] = p; p *= x[i]; }
+                }
+                double[] pc = LeastSquares.Solve(M, y, w), result = new double[n + 1];
+                Array.Copy(pc, result, n);
+                result[n] = c;
+                return result;
+            };
+            Func<double, double> S = (c) =>
+            {
+                try { double[] pc = numerator(c); return LeastSquares.SumOfSquares(xx => model(pc, xx), x, y, w); }
+                catch (ArithmeticException) { return double.NaN; }
+            };
+            double xmin = x.Min(), xmax = x.Max(), span = Math.Max(xmax - xmin, 1e-12);
+            foreach (int side in new[] { 1, -1 })
+            {
+                // Pole -C left of all x (C > -xmin) or right of all x (C < -xmax).
+                double[] nodes = LeastSquares.LogNodes(1e-3 * span, 1e3 * span, 60, 1).Select(t => side > 0 ? -xmin + t : -xmax - t).OrderBy(t => t).ToArray();
+                try { starts.Add(numerator(LeastSquares.Minimize1D(S, nodes))); }
+                catch (ArithmeticException) { }
+            }
+            double[] best = null;
+            double bestS = double.PositiveInfinity;
+            foreach (double[] start in starts)
+            {
+                try
+                {
+                    double[] p = LeastSquares.LevenbergMarquardt(model, x, y, w, start);
+                    double sp = LeastSquares.SumOfSquares(xx => model(p, xx), x, y, w);
+                    if (sp < bestS) { bestS = sp; best = p; }
+                }
+                catch (ArithmeticException) { }
+            }
+            if (best == null) throw new ArithmeticException("DifferentiableScalarFunction_RationalFirstOrder: No fit to the points.");
+            return best;
         }
 
         public DifferentiableScalarFunction_RationalFirstOrder(DifferentiableScalarFunction_RationalFirstOrder From) : base(From)

@@ -17,7 +17,6 @@ namespace Numerics
 
         /// <summary>
         /// Weighted least squares fit to the points (x[i], y[i]): minimises sum w[i] (y[i] - f(x[i]))^2.
-        /// The start values come from the linear form y x = A + B x - C y.
         /// </summary>
         /// <param name="w">Weights, one per point; null for equal weights.</param>
         public DifferentiableScalarFunction_RationalLinear(double[] w, double[] x, double[] y)
@@ -38,14 +37,10 @@ namespace Numerics
             A = From.A; B = From.B; C = From.C;
         }
 
+        /// <summary>Least squares fit as for a rational function P(x) / (x + C) with linear numerator.</summary>
         private void Fit(double[] w, double[] x, double[] y)
         {
-            LeastSquares.CheckData(x, y, w, 3);
-            double[,] M = new double[x.Length, 3];
-            double[] b = new double[x.Length];
-            for (int i = 0; i < x.Length; i++) { M[i, 0] = 1; M[i, 1] = x[i]; M[i, 2] = -y[i]; b[i] = y[i] * x[i]; }
-            double[] p = LeastSquares.Solve(M, b, w);
-            p = LeastSquares.LevenbergMarquardt((pp, xx) => (pp[0] + pp[1] * xx) / (xx + pp[2]), x, y, w, p);
+            double[] p = DifferentiableScalarFunction_RationalFirstOrder.Fit(w, x, y, 1);
             A = p[0]; B = p[1]; C = p[2];
         }
 

@@ -17,7 +17,6 @@ namespace Numerics
 
         /// <summary>
         /// Weighted least squares fit to the points (x[i], y[i]): minimises sum w[i] (y[i] - f(x[i]))^2.
-        /// The start values come from the linear form x y = A x + C y + (B - A C).
         /// </summary>
         /// <param name="w">Weights, one per point; null for equal weights.</param>
         public DifferentiableScalarFunction_ReciprocalLinear(double[] w, double[] x, double[] y)
@@ -38,16 +37,14 @@ namespace Numerics
             A = From.A; B = From.B; C = From.C;
         }
 
+        /// <summary>
+        /// A + B / (x - C) equals (B - A C + A x) / (x - C), a rational function with linear
+        /// numerator; its least squares fit gives the three parameters.
+        /// </summary>
         private void Fit(double[] w, double[] x, double[] y)
         {
-            LeastSquares.CheckData(x, y, w, 3);
-            double[,] M = new double[x.Length, 3];
-            double[] b = new double[x.Length];
-            for (int i = 0; i < x.Length; i++) { M[i, 0] = x[i]; M[i, 1] = y[i]; M[i, 2] = 1; b[i] = x[i] * y[i]; }
-            double[] q = LeastSquares.Solve(M, b, w);
-            double[] p = new double[] { q[0], q[2] + q[0] * q[1], q[1] };
-            p = LeastSquares.LevenbergMarquardt((pp, xx) => pp[0] + pp[1] / (xx - pp[2]), x, y, w, p);
-            A = p[0]; B = p[1]; C = p[2];
+            double[] p = DifferentiableScalarFunction_RationalFirstOrder.Fit(w, x, y, 1);
+            C = -p[2]; A = p[1]; B = p[0] + A * C;
         }
 
         public override void GetObjectData(string prefix, ISerializationInfo info, IStreamingContext context)

@@ -182,12 +182,12 @@ namespace Numerics
             return result;
         }
 
-        /// <summary>The segment with both points scaled by Factor about the origin.</summary>
-        public LineF Multiply(float Factor)
+        /// <summary>The segment with x scaled by Factor.X and y by Factor.Y about the origin, for example to display pixels.</summary>
+        public LineF Multiply(PointF Factor)
         {
             LineF result = this;
-            result.p1 = new PointF(p1.X * Factor, p1.Y * Factor);
-            result.p2 = new PointF(p2.X * Factor, p2.Y * Factor);
+            result.p1 = new PointF(p1.X * Factor.X, p1.Y * Factor.Y);
+            result.p2 = new PointF(p2.X * Factor.X, p2.Y * Factor.Y);
             return result;
         }
 
@@ -208,6 +208,35 @@ namespace Numerics
             result.p1 = new PointF((float)(p1.X + t1 * (p2.X - p1.X)), (float)(p1.Y + t1 * (p2.Y - p1.Y)));
             result.p2 = new PointF((float)(p1.X + t2 * (p2.X - p1.X)), (float)(p1.Y + t2 * (p2.Y - p1.Y)));
             return result;
+        }
+
+        /// <summary>
+        /// The part of the line inside the rectangle, in the direction p1 to p2; the segment itself
+        /// when the line misses the rectangle.
+        /// </summary>
+        public LineF LineAcross(RectangleF Rectangle)
+        {
+            double dx = p2.X - p1.X, dy = p2.Y - p1.Y;
+            double tMin = double.NegativeInfinity, tMax = double.PositiveInfinity;
+            // Clipping of p1 + t (p2 - p1) against the two pairs of rectangle sides.
+            if (!Clip(p1.X, dx, Rectangle.Left, Rectangle.Right, ref tMin, ref tMax) ||
+                !Clip(p1.Y, dy, Rectangle.Top, Rectangle.Bottom, ref tMin, ref tMax) ||
+                double.IsInfinity(tMin) || double.IsInfinity(tMax))
+                return this;
+            LineF result = this;
+            result.p1 = new PointF((float)(p1.X + tMin * dx), (float)(p1.Y + tMin * dy));
+            result.p2 = new PointF((float)(p1.X + tMax * dx), (float)(p1.Y + tMax * dy));
+            return result;
+        }
+
+        /// <summary>Narrows [tMin, tMax] to the parameters where p + t d lies between Low and High; false if none.</summary>
+        private static bool Clip(double p, double d, double Low, double High, ref double tMin, ref double tMax)
+        {
+            if (d == 0) return p >= Low && p <= High;
+            double t1 = (Low - p) / d, t2 = (High - p) / d;
+            tMin = Math.Max(tMin, Math.Min(t1, t2));
+            tMax = Math.Min(tMax, Math.Max(t1, t2));
+            return tMin <= tMax;
         }
 
         /// <summary>Points along the segment from p1 to p2, one unit apart (one pixel in image coordinates), both ends included.</summary>

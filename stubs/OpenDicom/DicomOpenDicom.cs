@@ -213,8 +213,8 @@ namespace BasicsWinCtrl
         }
 
         /// <summary>
-        /// One value of a string VR: DS as decimal (double past its range), IS as int, DA as date;
-        /// a value that does not parse (e.g. empty) stays text.
+        /// One value of a string VR: DS as decimal (double past its range), IS as int, DA as date, PN
+        /// as the name in reading order; a value that does not parse (e.g. empty) stays text.
         /// </summary>
         private static object StringValue(string Vr, string Text)
         {
@@ -230,6 +230,10 @@ namespace BasicsWinCtrl
                     int i;
                     if (int.TryParse(Text, NumberStyles.Integer, CultureInfo.InvariantCulture, out i)) return i;
                     return Text;
+                case "PN":
+                    // Family^Given^Middle^Prefix^Suffix, shown as "Prefix Given Middle Family Suffix".
+                    string[] c = Text.Split('^').Concat(Enumerable.Repeat(string.Empty, 5)).Take(5).Select(cx => cx.Trim()).ToArray();
+                    return string.Join(" ", new[] { c[3], c[1], c[2], c[0], c[4] }.Where(cx => cx.Length > 0));
                 case "DA":
                     DateTime t;
                     if (DateTime.TryParseExact(Text, new[] { "yyyyMMdd", "yyyy.MM.dd" }, CultureInfo.InvariantCulture, DateTimeStyles.None, out t)) return t;

@@ -50,6 +50,10 @@ namespace TwainStandIn
         #endregion Properties
 
         #region Constructors
+        public TwainScannerFromFile()
+        {
+        }
+
         /// <param name="Owner">The control that scans; it owns the device's dialogs.</param>
         public TwainScannerFromFile(Control Owner)
         {
@@ -98,7 +102,7 @@ namespace TwainStandIn
                     return;
                 }
 
-                BitmapManaged Scan = new BitmapManaged();
+                BitmapManaged Scan = BitmapManaged.New();
                 Scan.BitmapFromFile(SourceOpen);
                 Scan.Name = Path.GetFileNameWithoutExtension(SourceOpen);
                 Scan.Uri = new Uri(SourceOpen);

@@ -1,8 +1,0 @@
-using System;
-
-namespace BasicsWinCtrl
-{
-  public class BitmapManagedTool_Crop_Ctrl : BaseControl
-  {
-  }
-}

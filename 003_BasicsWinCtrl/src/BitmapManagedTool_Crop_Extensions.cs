@@ -1,8 +1,0 @@
-using System;
-
-namespace BasicsWinCtrl
-{
-  public static class BitmapManagedTool_Crop_Extensions
-  {
-  }
-}

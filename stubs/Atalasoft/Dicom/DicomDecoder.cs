@@ -1,0 +1,49 @@
+// Stand-in for Atalasoft.Imaging.Codec.Dicom.DicomDecoder (Atalasoft DotImage): reads the pixel data
+// of uncompressed DICOM images (grey, 8 or 16 bit; RGB 8 bit) with the pixel spacing as resolution.
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+
+namespace Atalasoft.Imaging.Codec.Dicom
+{
+  public class DicomDecoder : ImageDecoder
+  {
+    public override bool IsValidFormat(byte[] Data) { return DicomParser.IsDicom(Data); }
+
+    public override AtalaImage Read(byte[] Data)
+    {
+      Dictionary<uint, byte[]> E = DicomParser.Parse(Data);
+      if (E.ContainsKey(0xFFFFFFFF)) throw new ImageLoadException("DICOM transfer syntax '" + DicomParser.Text(E, 0xFFFF, 0xFFFF) + "' is not supported.");
+      byte[] P;
+      if (!E.TryGetValue(DicomParser.Tag(0x7FE0, 0x0010), out P) || P == null) throw new ImageLoadException("DICOM file holds no pixel data.");
+      int rows = DicomParser.UShort(E, 0x0028, 0x0010, 0), cols = DicomParser.UShort(E, 0x0028, 0x0011, 0);
+      int bits = DicomParser.UShort(E, 0x0028, 0x0100, 16), spp = DicomParser.UShort(E, 0x0028, 0x0002, 1), signed = DicomParser.UShort(E, 0x0028, 0x0103, 0);
+      if (rows == 0 || cols == 0) throw new ImageLoadException("DICOM image has no size.");
+      AtalaImage I;
+      if (spp == 3)
+      {
+        I = new AtalaImage(cols, rows, PixelFormat.Pixel24bppBgr);
+        for (int i = 0; i < rows * cols && 3 * i + 2 < P.Length; i++) { I.Data[3 * i] = P[3 * i + 2]; I.Data[3 * i + 1] = P[3 * i + 1]; I.Data[3 * i + 2] = P[3 * i]; }
+      }
+      else if (bits == 8)
+      {
+        I = new AtalaImage(cols, rows, PixelFormat.Pixel8bppGrayscale);
+        for (int i = 0; i < rows * cols && i < P.Length; i++) I.Data[i] = P[i];
+      }
+      else
+      {
+        I = new AtalaImage(cols, rows, PixelFormat.Pixel16bppGrayscale);
+        for (int i = 0; i < rows * cols && 2 * i + 1 < P.Length; i++)
+        {
+          int v = BitConverter.ToUInt16(P, 2 * i);
+          I.Data[i] = (ushort)(signed == 1 ? (short)v + 32768 : v);
+        }
+      }
+      string sp = DicomParser.Text(E, 0x0028, 0x0030);
+      double mm;
+      if (sp != null && double.TryParse(sp.Split('\\')[0], NumberStyles.Float, CultureInfo.InvariantCulture, out mm) && mm > 0)
+        I.Resolution = new Dpi(25.4 / mm, 25.4 / mm, ResolutionUnit.DotsPerInch);
+      return I;
+    }
+  }
+}
