@@ -38,7 +38,7 @@ namespace FilmQaWinCtrl
         {
             get { return Icons.PreDef.CalibrationFromHyperScan; }
         }
-        public static IUnitId UnitIdTarget = UnitId.RadiationAbsorbedDose;
+        public static IUnitId UnitIdTarget = Basics.UnitId.RadiationAbsorbedDose;
         #endregion
         #region static bitmapping
         /// <summary>

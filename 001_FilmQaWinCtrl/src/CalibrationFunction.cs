@@ -43,7 +43,7 @@ namespace FilmQaWinCtrl
         /// new instance is never named the same as one loaded from file.
         /// </summary>
         public static string     NameDefaultDefault    { get { return "Calibration " + DateTime.Now.ToString("yyyy-MM-dd HH:mm"); } }
-        public static IUnitId UnitIdDefault = UnitId.RadiationAbsorbedDose;
+        public static IUnitId UnitIdDefault = Basics.UnitId.RadiationAbsorbedDose;
 
 
         #endregion

@@ -819,9 +819,9 @@ namespace FilmQaWinCtrl
           {
           switch (FctType)
             {
-            case FunctionTypes.dF: UnitColor = Unit.FractionUnit(UnitColor, UnitDose); break;
-            case FunctionTypes.d2F: UnitColor = Unit.FractionUnit(UnitColor, Unit.UnitSquare(UnitDose)); break;
-            case FunctionTypes.d3F: UnitColor = Unit.FractionUnit(UnitColor, Unit.UnitCubic(UnitDose)); break;
+            case FunctionTypes.dF: UnitColor = Unit.FractionUnit(UnitColor, UnitDose, OnlyStandardRelatedUnits: true, IgnoreSetoff: true); break;
+            case FunctionTypes.d2F: UnitColor = Unit.FractionUnit(UnitColor, Unit.UnitSquare(UnitDose, IgnoreSetoff: true), OnlyStandardRelatedUnits: true, IgnoreSetoff: true); break;
+            case FunctionTypes.d3F: UnitColor = Unit.FractionUnit(UnitColor, Unit.UnitCubic(UnitDose, IgnoreSetoff: true), OnlyStandardRelatedUnits: true, IgnoreSetoff: true); break;
             }
           unc_Chart.DataSource_Label(ChartTitle, UnitDose, UnitColor, ChartDoseName, ChartColorChanelName, ChartDoseShortName, ChartColorChanelShortName);
           }
@@ -829,9 +829,9 @@ namespace FilmQaWinCtrl
           {
           switch (FctType)
             {
-            case FunctionTypes.dF: UnitDose = Unit.FractionUnit(UnitDose, UnitColor); break;
-            case FunctionTypes.d2F: UnitDose = Unit.FractionUnit(UnitDose, Unit.UnitSquare(UnitColor)); break;
-            case FunctionTypes.d3F: UnitDose = Unit.FractionUnit(UnitDose, Unit.UnitCubic(UnitColor)); break;
+            case FunctionTypes.dF: UnitDose = Unit.FractionUnit(UnitDose, UnitColor, OnlyStandardRelatedUnits: true, IgnoreSetoff: true); break;
+            case FunctionTypes.d2F: UnitDose = Unit.FractionUnit(UnitDose, Unit.UnitSquare(UnitColor, IgnoreSetoff: true), OnlyStandardRelatedUnits: true, IgnoreSetoff: true); break;
+            case FunctionTypes.d3F: UnitDose = Unit.FractionUnit(UnitDose, Unit.UnitCubic(UnitColor, IgnoreSetoff: true), OnlyStandardRelatedUnits: true, IgnoreSetoff: true); break;
             }
           unc_Chart.DataSource_Label(ChartTitle, UnitColor, UnitDose, ChartColorChanelName, ChartDoseName, ChartColorChanelShortName, ChartDoseShortName);
           }

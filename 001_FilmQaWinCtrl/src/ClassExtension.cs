@@ -505,7 +505,7 @@ namespace FilmQaWinCtrl
                 // bitmap date is used, and MinValue marks a null object or one with no bitmaps.
                 if (TObj is IOrigin)
                 {
-                    Origin Origin = (TObj as IOrigin).Origin;
+                    string Origin = (TObj as IOrigin).Origin;
                     return ObjectBase.Origin_DateTime(Origin);
 
                 }

@@ -323,6 +323,8 @@ namespace FilmQaWinCtrl
                     g.InterpolationMode = InterpolationMode.HighQualityBicubic;
                     int HeaderBottom = DrawHeader(g, Area, Title, HeaderLines, FontTitle, FontText);
                     Content = Rectangle.FromLTRB(Area.Left, HeaderBottom + Gap, Area.Right, Area.Bottom - FooterHeight - Gap);
+                    // Nothing of the content reaches into the footer, not even a shrunk single page.
+                    g.SetClip(Content);
                     y = Content.Top;
                 };
 

@@ -6,9 +6,7 @@ using System.Windows.Forms;
 
 using Basics;
 using BasicsWinCtrl;
-using SizeD = Basics.SizeD;
 using BitmapManaged = BasicsWinCtrl.BitmapManaged;
-using BitmapManagedSaveFrameXAxisLink = BasicsWinCtrl.BitmapManagedSaveFrameXAxisLink;
 using ImageInfo = BasicsWinCtrl.ImageInfo;
 using ImageContext = BasicsWinCtrl.ImageContext;
 using SourceInfo = BasicsWinCtrl.SourceInfo;
@@ -17,7 +15,6 @@ using Bitmap48bppRGB = BasicsWinCtrl.Bitmap48bppRGB;
 using BitmapPointSelector = BasicsWinCtrl.BitmapPointSelector;
 using BitmapPointSelectorExtensions = BasicsWinCtrl.BitmapPointSelectorExtensions;
 using ColorChannel = BasicsWinCtrl.ColorChannel;
-using ColorChannelColors = BasicsWinCtrl.ColorChannelColors;
 using Color64 = BasicsWinCtrl.Color64;
 using DrawingFormsExtensions = BasicsWinCtrl.DrawingFormsExtensions;
 using ClassExtensions = BasicsWinCtrl.ClassExtensions;

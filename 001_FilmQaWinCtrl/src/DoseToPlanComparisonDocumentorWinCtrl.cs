@@ -1,3 +1,6 @@
+using Basics;
+using BasicsWinCtrl;
+
 namespace FilmQaWinCtrl {
 	[System.ComponentModel.LicenseProvider(typeof(Basics.BaseLicenseProvider))]
 	public class DoseToPlanComparisonDocumentorWinCtrl : BasicsWinCtrl.BaseControl, Basics.IRecurSerializable, BasicsWinCtrl.IPausable, BasicsWinCtrl.IBitmapManagedRegistrationWinCtrlObjects, ITreatmentObjectContainerClientWinCtrl, ITreatmentCaseRef {

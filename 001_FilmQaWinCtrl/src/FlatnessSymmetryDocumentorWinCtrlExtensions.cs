@@ -6,7 +6,6 @@ using System.IO;
 using Basics;
 using BasicsWinCtrl;
 using Resources;
-using static Basics.FileAccess;
 
 namespace FilmQaWinCtrl
 {

@@ -3,7 +3,6 @@ using System.Drawing;
 using Basics;
 using BasicsWinCtrl;
 using Numerics;
-using static Basics.EventMessageHandler;
 
 namespace FilmQaWinCtrl {
     /// <summary>

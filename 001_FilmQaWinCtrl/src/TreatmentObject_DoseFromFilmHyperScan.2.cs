@@ -30,7 +30,7 @@ namespace FilmQaWinCtrl
         var mi_Recalibration = BaseControl.ToolStripMenuItemNew(CalibrationEquationScaledCompositeMode.ToIcon().ToBitmap(ToolStripMenuItemIconSize), "Recalibration using reference regions");
         mi_Recalibration.Enabled = !WorkerLicense.Valid<CalibrationEquation_LicenseBlock>();
         if (mi_Recalibration.Enabled)
-          (Enum.GetValues(typeof(CalibrationEquationScaledCompositeModes)) as CalibrationEquationScaledCompositeModes[]).Convert(CalibrationEquationScaledCompositeMode_Item).AddTo(mi_Recalibration);
+          (Enum.GetValues(typeof(CalibrationEquationScaledCompositeModes)) as CalibrationEquationScaledCompositeModes[]).Convert(cmx => CalibrationEquationScaledCompositeMode_Item(cmx)).AddTo(mi_Recalibration);
         mi_Dose.DropDownItems.Add(mi_Recalibration);
         mi_Dose.DropDownItems.SeparatorAdd();
         mi_Dose.DropDownItems.Add(BaseControl.ToolStripMenuItemNew("Auto scale dose range", AutoRangeDose_Click, AutoRangeDose));
@@ -48,7 +48,7 @@ namespace FilmQaWinCtrl
         // Consistency map
         var mi_Consistency = BaseControl.ToolStripMenuItemNew("Consistency map");
         mi_Consistency.DropDownItems.Add(BaseControl.ToolStripMenuItemNew("None", BitmapConsistency_Click, !AssignConsistencyBitmap));
-        BitmapColorMapTypes_Consistency.Convert(BitmapConsistencyType_Item).AddTo(mi_Consistency);
+        BitmapColorMapTypes_Consistency.Convert(bcmtx => BitmapConsistencyType_Item(bcmtx)).AddTo(mi_Consistency);
         mi_Consistency.DropDownItems.SeparatorAdd();
         mi_Consistency.DropDownItems.Add(BaseControl.ToolStripMenuItemNew("Auto scale consistency range", BitmapConsistency_AutoRange_Click, AutoRangeConsistency));
         L.Add(mi_Consistency);
@@ -58,17 +58,17 @@ namespace FilmQaWinCtrl
         var mi_Pre = BaseControl.ToolStripMenuItemNew("Scanned image");
         mi_Pre.DropDownItems.Add(BaseControl.ToolStripMenuItemNew("None", BitmapFilter_Pre_None_Click, BitmapFilterPreMap == null));
         mi_Pre.DropDownItems.SeparatorAdd();
-        (~BitmapManagedTool_BitmapFilter.BitmapFilters).Convert(BitmapFilter_Pre_Item).AddTo(mi_Pre);
+        (~BitmapManagedTool_BitmapFilter.BitmapFilters).Convert(bfx => BitmapFilter_Pre_Item(bfx)).AddTo(mi_Pre);
         mi_Filtering.DropDownItems.Add(mi_Pre);
         var mi_RelThicknessFilter = BaseControl.ToolStripMenuItemNew("Uniformity map");
         mi_RelThicknessFilter.DropDownItems.Add(BaseControl.ToolStripMenuItemNew("None", BitmapFilter_RelThickness_None_Click, BitmapFilterRelThickness == null));
         mi_RelThicknessFilter.DropDownItems.SeparatorAdd();
-        (~BitmapManagedTool_BitmapFilter.BitmapFilters).Convert(BitmapFilter_RelThickness_Item).AddTo(mi_RelThicknessFilter);
+        (~BitmapManagedTool_BitmapFilter.BitmapFilters).Convert(bfx => BitmapFilter_RelThickness_Item(bfx)).AddTo(mi_RelThicknessFilter);
         mi_Filtering.DropDownItems.Add(mi_RelThicknessFilter);
         var mi_Post = BaseControl.ToolStripMenuItemNew("Dose map");
         mi_Post.DropDownItems.Add(BaseControl.ToolStripMenuItemNew("None", BitmapFilter_Post_None_Click, BitmapFilterPostMap == null));
         mi_Post.DropDownItems.SeparatorAdd();
-        (~BitmapManagedTool_BitmapFilter.BitmapFilters).Convert(BitmapFilter_Post_Item).AddTo(mi_Post);
+        (~BitmapManagedTool_BitmapFilter.BitmapFilters).Convert(bfx => BitmapFilter_Post_Item(bfx)).AddTo(mi_Post);
         mi_Filtering.DropDownItems.Add(mi_Post);
         mi_Filtering.DropDownItems.SeparatorAdd();
         mi_Filtering.DropDownItems.Add(BaseControl.ToolStripMenuItemNew("No filtering", BitmapFilter_None_Click));
@@ -79,7 +79,7 @@ namespace FilmQaWinCtrl
         mi_Fiducials.DropDownItems.Add(BaseControl.ToolStripMenuItemNew("Detect fiducials now", DetectFiducialsNow_Click));
         mi_Fiducials.DropDownItems.Add(BaseControl.ToolStripMenuItemNew("Detect fiducials automatically", DetectFiducials_Click, AutoDetectFiducials));
         mi_Fiducials.DropDownItems.SeparatorAdd();
-        BitmapTypeValues.Convert(DetectFiducials_BitmapType_Item).AddTo(mi_Fiducials);
+        BitmapTypeValues.Convert(btx => DetectFiducials_BitmapType_Item(btx)).AddTo(mi_Fiducials);
         mi_Fiducials.DropDownItems.SeparatorAdd();
         mi_Fiducials.DropDownItems.Add(BaseControl.ToolStripMenuItemNew("Apply registration template of the collection",
           BitmapTypeValues.Convert(btx => (ToolStripItem)BaseControl.ToolStripMenuItemNew(btx.DisplayName().CapitalizeFirst(), (ss, ee) => ApplyRegistrationTemplate(btx)))));

@@ -9,7 +9,6 @@ using System.Security.Permissions;
 using Basics;
 using BasicsWinCtrl;
 using Numerics;
-using DoubleF = Basics.DoubleF;
 using FilmQaWinCtrl;
 
 using T = FilmQaWinCtrl.TreatmentObject_DoseFromMultipleFilm01;

@@ -103,7 +103,7 @@ namespace FilmQaWinCtrl
                             var sarrs = new ArrayStatistics[] { frameStatisticsDos[i].GetFor(ColorChannel.Red), frameStatisticsDos[i].GetFor(ColorChannel.Green), frameStatisticsDos[i].GetFor(ColorChannel.Blue) };
                             // Scan values are stored per channel in R, G, B order, each as a
                             // single mean over the calibration region statistics.
-                            cequ.Dose = sarrs.Convert(sarr => new double[] { sarr.Mean });
+                            cequ.Dose = sarrs.Convert(sarr => new double[] { sarr.Ave });
                         });
                         // Replaces the calibration functions used by every later step: color maps,
                         // consistency units and relative thickness maps.

@@ -216,7 +216,7 @@ namespace FilmQaWinCtrl
             // empty, b, empty] becomes [a, b, empty], so old length 4 becomes new length 3.
             Film = Film.Filter( bmx => bmx.IsNotNullOrEmpty() ).Append( bm );
             var new_Length = Film.Length;
-            ( (ObjectBaseExceptionRequesterProgressReporter)this ).ProgressStatusRequest( $"Image array adjusted to have empty image at the end, new length = { new_Length }, old length = { old_Length }." );
+            ProgressStatusRequest( $"Image array adjusted to have empty image at the end, new length = { new_Length }, old length = { old_Length }." );
           }, false, true,
             "Realigns all images and assures an empty image at the end."
           ) );

@@ -9,7 +9,6 @@ using BasicsWinCtrl;
 using static System.Math;
 
 
-using static Basics.Constants;
 
 
 namespace FilmQaWinCtrl

@@ -1,8 +1,71 @@
 using System;
+using System.Drawing;
+using System.Windows.Forms;
+
+using Basics;
 
 namespace BasicsWinCtrl
 {
-  public class BitmapManagedTool_BitmapRegionSelector : BaseControl
+  /// <summary>
+  /// Editor tool that draws regions (frames) on the image by dragging, of the chosen region type,
+  /// each made from that type's template (its shape and unit); right click removes the region under
+  /// the mouse.
+  /// </summary>
+  public class BitmapManagedTool_BitmapRegionSelector : BitmapManagedToolBase
   {
+    private readonly ComboBox Types = new ComboBox { Dock = DockStyle.Top, DropDownStyle = ComboBoxStyle.DropDownList };
+    private readonly System.Collections.Generic.Dictionary<BitmapRegionSelector.RegionTypes, BitmapRegionSelector> Templates = new System.Collections.Generic.Dictionary<BitmapRegionSelector.RegionTypes, BitmapRegionSelector>();
+
+    public BitmapManagedTool_BitmapRegionSelector()
+    {
+      Controls.Add(Types);
+      FramesRegionTypesAvailable = new ArrayReadOnlyScalar<BitmapRegionSelector.RegionTypes>((BitmapRegionSelector.RegionTypes[])Enum.GetValues(typeof(BitmapRegionSelector.RegionTypes)));
+    }
+
+    /// <summary>The template new regions of the type are made from.</summary>
+    public BitmapRegionSelector FrameTemplate(BitmapRegionSelector.RegionTypes RegionType)
+    {
+      BitmapRegionSelector T;
+      if (!Templates.TryGetValue(RegionType, out T)) Templates[RegionType] = T = new BitmapRegionSelector { RegionType = RegionType };
+      return T;
+    }
+
+    private ArrayReadOnlyScalar<BitmapRegionSelector.RegionTypes> FramesRegionTypesAvailable_;
+    public ArrayReadOnlyScalar<BitmapRegionSelector.RegionTypes> FramesRegionTypesAvailable
+    {
+      get { return FramesRegionTypesAvailable_; }
+      set
+      {
+        FramesRegionTypesAvailable_ = value;
+        Types.Items.Clear();
+        foreach (BitmapRegionSelector.RegionTypes t in ~value) if (t != BitmapRegionSelector.RegionTypes.None) Types.Items.Add(t);
+        if (Types.Items.Count > 0) Types.SelectedIndex = 0;
+      }
+    }
+
+    /// <summary>The region types existing regions may be changed to.</summary>
+    public ArrayReadOnlyScalar<BitmapRegionSelector.RegionTypes> FramesRegionTypesEnableChangeable { get; set; }
+
+    public override bool ImageDrag(PointF From, PointF To)
+    {
+      if (BitmapManaged == null || Types.SelectedItem == null) return false;
+      RectangleF R = RectangleF.FromLTRB(Math.Min(From.X, To.X), Math.Min(From.Y, To.Y), Math.Max(From.X, To.X), Math.Max(From.Y, To.Y));
+      if (R.Width < BitmapRegionSelector.FrameSizeMinDefault.Width || R.Height < BitmapRegionSelector.FrameSizeMinDefault.Height) return false;
+      BitmapRegionSelector N = new BitmapRegionSelector(FrameTemplate((BitmapRegionSelector.RegionTypes)Types.SelectedItem)) { Frame = R, FrameId = Guid.NewGuid() };
+      BitmapManaged.Frames = new ArrayReadOnlyScalar<BitmapRegionSelector>((~BitmapManaged.Frames).Append(new[] { N }));
+      return true;
+    }
+
+    public override bool ImageClick(PointF ImagePoint, MouseButtons Button)
+    {
+      if (BitmapManaged == null || Button != MouseButtons.Right) return false;
+      BitmapRegionSelector[] F = ~BitmapManaged.Frames;
+      int i = Array.FindLastIndex(F, f => f != null && f.InSelector(ImagePoint));
+      if (i < 0) return false;
+      BitmapManaged.Frames = new ArrayReadOnlyScalar<BitmapRegionSelector>(Array.FindAll(F, f => f != F[i]));
+      return true;
+    }
+
+    protected override void UpdateData() { }
   }
 }

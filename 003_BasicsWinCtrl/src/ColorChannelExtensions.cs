@@ -50,6 +50,15 @@ namespace BasicsWinCtrl
       }
     }
 
+    /// <summary>The set of the plain channels R, G and B among the channels.</summary>
+    public static ColorsRGB ToColorsRGB(this ColorChannel[] ColorChannels)
+    {
+      ColorsRGB C = ColorsRGB.None;
+      foreach (ColorChannel ccx in ColorChannels ?? new ColorChannel[0])
+        if (ccx.IsRGB()) C |= ccx.ToColorsRGB();
+      return C;
+    }
+
     /// <summary>The channel value of a colour with channels scaled to [0,1].</summary>
     public static Func<ColorF, double> ToColorFFilter(this ColorChannel ColorChannel)
     {

@@ -174,7 +174,8 @@ namespace BasicsWinCtrl
         #region Constructor
         public TypeLoaderWinCtrl()
         {
-            lv_Types = new ListView() { View = View.Details, FullRowSelect = true, HideSelection = false, MultiSelect = true, SmallImageList = new ImageList() { ColorDepth = ColorDepth.Depth32Bit, ImageSize = ComboBoxItemIconSize.ToSize() }, ShowItemToolTips = true };
+            il_Types = new ImageList() { ColorDepth = ColorDepth.Depth32Bit, ImageSize = ComboBoxItemIconSize.ToSize() };
+            lv_Types = new ListView() { View = View.Details, FullRowSelect = true, HideSelection = false, MultiSelect = true, SmallImageList = il_Types, ShowItemToolTips = true };
             lv_Types.Columns.Add("Name", 200);
             lv_Types.Columns.Add("Type", 300);
             lv_Types.SelectedIndexChanged += (s, e) => UpdateEnable();
@@ -192,13 +193,14 @@ namespace BasicsWinCtrl
             bcl_Types = new BaseControlLabelled(lv_Types, ca_Buttons) { Text = "Types", Dock = DockStyle.Fill };
             Controls.Add(bcl_Types);
             Size = new Size(520, 320);
-            Disposed += (s, e) => lv_Types.SmallImageList.Dispose();
+            Disposed += (s, e) => il_Types.Dispose();
             UpdateEnable();
         }
         #endregion Constructor
 
         #region Controls
         private readonly ListView lv_Types;
+        private readonly ImageList il_Types;
         private readonly ButtonWinCtrl bt_Add, bt_Remove, bt_Reset, bt_Open, bt_Save;
         private readonly ControlArrayWinCtrl ca_Buttons;
         private readonly BaseControlLabelled bcl_Types;
@@ -207,11 +209,11 @@ namespace BasicsWinCtrl
         {
             lv_Types.BeginUpdate();
             lv_Types.Items.Clear();
-            lv_Types.SmallImageList.Images.Clear();
+            il_Types.Images.Clear();
             foreach (NamedType ntx in Types_)
             {
-                lv_Types.SmallImageList.Images.Add(ntx.Type.DisplayIcon(IconDefault).ToBitmap(ComboBoxItemIconSize));
-                ListViewItem lvi = new ListViewItem(new[] { ntx.DisplayName, ntx.Type?.FullName ?? string.Empty }, lv_Types.SmallImageList.Images.Count - 1) { ToolTipText = ntx.Description, Tag = ntx };
+                il_Types.Images.Add(ntx.Type.DisplayIcon(IconDefault).ToBitmap(ComboBoxItemIconSize));
+                ListViewItem lvi = new ListViewItem(new[] { ntx.DisplayName, ntx.Type?.FullName ?? string.Empty }, il_Types.Images.Count - 1) { ToolTipText = ntx.Description, Tag = ntx };
                 lv_Types.Items.Add(lvi);
             }
             lv_Types.EndUpdate();

@@ -18,8 +18,6 @@ namespace Steema.TeeChart.Styles
         public List<double> XValues { get; } = new List<double>();
         public List<double> YValues { get; } = new List<double>();
 
-        public Line() { }
-
         public Line(string Title)
         {
             this.Title = Title;
@@ -31,18 +29,6 @@ namespace Steema.TeeChart.Styles
         {
             XValues.Add(X);
             YValues.Add(Y);
-        }
-
-        public void Add(double[] X, double[] Y)
-        {
-            for (int i = 0; i < X.Length && i < Y.Length; i++)
-                Add(X[i], Y[i]);
-        }
-
-        public void Clear()
-        {
-            XValues.Clear();
-            YValues.Clear();
         }
     }
 }

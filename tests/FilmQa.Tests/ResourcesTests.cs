@@ -53,8 +53,33 @@ namespace FilmQa.Tests
             }
         }
 
+        // The general DICOM reader turns the frames into slices of a 3D cube placed by the grid
+        // frame offsets and the image orientation; the first slice carries the cube, through which
+        // the plan opening interpolates a plane.
+        [Fact]
+        public void DicomReaderBuildsCubeFromGridFrameOffsets()
+        {
+            BitmapManaged[] Slices;
+            using (var Stream = new MemoryStream(RtDose(true, 16, true)))
+                Slices = new DosePlanReaderDicom().Read(Stream);
+
+            Assert.Equal(Frames, Slices.Length);
+            var Cube = Slices[0].Tags[typeof(DicomPlane3DSelectorWinCtrl.DicomBitmapManagedCube3D).Name] as DicomPlane3DSelectorWinCtrl.DicomBitmapManagedCube3D;
+            Assert.NotNull(Cube);
+            Assert.Equal(new[] { 0.0, 0.003 }, Cube.BitmapCube3D_Z_m.Select(zx => Math.Round(zx, 6)));
+            Assert.Equal(0.0, Cube.BasisX.X, 6);
+            Assert.Equal(1.0, Cube.BasisX.Y, 6);
+            Assert.Equal(1.0, Cube.BasisY.X, 6);
+            // Dose in SI (Gy), to the 16 bit steps of the slice image.
+            double Step = Raw(1, 1, 2) * Scaling / 65535;
+            for (int f = 0; f < Frames; f++)
+                for (int y = 0; y < Rows; y++)
+                    for (int x = 0; x < Columns; x++)
+                        Assert.InRange(Cube.BitmapFArray[f][x, y].R, Raw(f, y, x) * Scaling - Step, Raw(f, y, x) * Scaling + Step);
+        }
+
         #region DICOM writer
-        private static byte[] RtDose(bool ExplicitVR, int Bits)
+        private static byte[] RtDose(bool ExplicitVR, int Bits, bool Geometry = false)
         {
             var Pixels = new List<byte>();
             for (int f = 0; f < Frames; f++)
@@ -67,6 +92,11 @@ namespace FilmQa.Tests
 
             var Data = new MemoryStream();
             Element(Data, ExplicitVR, 0x0010, 0x0010, "PN", Text("Phantom^Test"));
+            if (Geometry)
+            {
+                Element(Data, ExplicitVR, 0x0020, 0x0032, "DS", Text("-2\\-1.25\\10"));
+                Element(Data, ExplicitVR, 0x0020, 0x0037, "DS", Text("0\\1\\0\\1\\0\\0"));
+            }
             Element(Data, ExplicitVR, 0x0028, 0x0002, "US", BitConverter.GetBytes((ushort)1));
             Element(Data, ExplicitVR, 0x0028, 0x0008, "IS", Text(Frames.ToString()));
             Element(Data, ExplicitVR, 0x0028, 0x0010, "US", BitConverter.GetBytes((ushort)Rows));
@@ -76,6 +106,8 @@ namespace FilmQa.Tests
             Element(Data, ExplicitVR, 0x0028, 0x0101, "US", BitConverter.GetBytes((ushort)Bits));
             Element(Data, ExplicitVR, 0x0028, 0x0102, "US", BitConverter.GetBytes((ushort)(Bits - 1)));
             Element(Data, ExplicitVR, 0x3004, 0x0002, "CS", Text("GY"));
+            if (Geometry)
+                Element(Data, ExplicitVR, 0x3004, 0x000C, "DS", Text("0\\3"));
             Element(Data, ExplicitVR, 0x3004, 0x000E, "DS", Text("0.001"));
             Element(Data, ExplicitVR, 0x7FE0, 0x0010, "OW", Pixels.ToArray());
 

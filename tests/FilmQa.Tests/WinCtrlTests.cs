@@ -57,7 +57,8 @@ namespace FilmQa.Tests
             {
                 var file = form.MainMenuStrip.Items[BaseControl.ToolStripItemIdxFromText("File", form.MainMenuStrip.Items)] as ToolStripMenuItem;
                 file.DropDownOpening += (s, e) => file.DropDownItems.Insert(0, BaseControl.ToolStripMenuItemNew("Load case"));
-                MethodInfo opening = typeof(ToolStripDropDownItem).GetMethod("OnDropDownOpening", BindingFlags.Instance | BindingFlags.NonPublic);
+                // ShowDropDown raises DropDownOpening through OnDropDownShow.
+                MethodInfo opening = file.GetType().GetMethod("OnDropDownShow", BindingFlags.Instance | BindingFlags.NonPublic);
                 opening.Invoke(file, new object[] { EventArgs.Empty });
                 int count = file.DropDownItems.Count;
                 opening.Invoke(file, new object[] { EventArgs.Empty });

@@ -1,8 +1,0 @@
-using System;
-
-namespace BasicsWinCtrl
-{
-  public class BitmapDisplay : BaseControl
-  {
-  }
-}
