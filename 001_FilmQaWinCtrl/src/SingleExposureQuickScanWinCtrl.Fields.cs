@@ -58,7 +58,7 @@ namespace FilmQaWinCtrl
 
 		private BitmapManaged BitmapManaged_ = null;
 		private BitmapManaged BitmapManagedDose_ = null;
-		private Bitmap64 Bitmap64 = null;
+		private IBitmap64 Bitmap64 = null;
 		private PointF BitmapManaged_Resolution_dpi = PointF.Empty;
 		private ScannerHeader BitmapManaged_ScannerHeader = null;
 		private BitmapRegionSelector BitmapRegionSelector_ = null;
@@ -404,6 +404,9 @@ namespace FilmQaWinCtrl
 			ExceptionInvoker_Add(cf_CalibrationChart);
 			ProgressReporter_Add(iwa_Image);
 			ProgressReporter_Add(bms_ImageHistory);
+			ProgressReporter_Add(hg_Histogram);
+			ProgressReporter_Add(bc2d_Contour);
+			ProgressReporter_Add(bim_IsoMap);
 			ProgressReporter_Add(ct_CalibrationTable);
 			ProgressReporter_Add(cf_CalibrationChart);
 

@@ -162,6 +162,66 @@ namespace BasicsWinCtrl
             int i = Ref.BitmapManagedSelectedIndex;
             return a != null && i >= 0 && i < a.Length ? a[i] : null;
         }
+
+        /// <summary>
+        /// The display colour of a colour channel (black for channels without a single colour).
+        /// </summary>
+        public static Color ToColor(this ColorChannel ColorChannel)
+        {
+            switch (ColorChannel)
+            {
+                case ColorChannel.R: case ColorChannel.InR: return Color.Red;
+                case ColorChannel.G: case ColorChannel.InG: return Color.Green;
+                case ColorChannel.B: case ColorChannel.InB: return Color.Blue;
+                case ColorChannel.A: return Color.Gray;
+                case ColorChannel.CalculationMethodA: return Color.Olive;
+                default: return Color.Black;
+            }
+        }
+
+        /// <summary>
+        /// Icon of the colour ratio taken relative to the channel (the empty icon for none).
+        /// </summary>
+        public static Icon ToIconColorRatio(this ColorChannel ColorChannel)
+        {
+            if (ColorChannel == ColorChannel.none) return Resources.Icons.PreDef.Empty;
+            return Resources.Icons.Get("ColorRatio" + ColorChannel.ToString());
+        }
+
+        /// <summary>
+        /// Statistics of one channel's values in [0,1] of the pixels inside Frame.
+        /// </summary>
+        public static Numerics.ArrayStatistics Statistics(IBitmap64 Bitmap64, ColorChannel ColorChannel, Rectangle Frame)
+        {
+            if (Bitmap64 == null) throw new ArgumentNullException(nameof(Bitmap64));
+            return Bitmap64.Statistics(ColorChannel.ToColor64Filter(), Frame);
+        }
+
+        /// <summary>
+        /// True for null or an image without pixels (static form, see BitmapManagedExtensions).
+        /// </summary>
+        public static bool IsNullOrEmpty(BitmapManaged BitmapManaged) => BitmapManagedExtensions.IsNullOrEmpty(BitmapManaged);
         #endregion Bitmaps
+
+        #region Types
+        /// <summary>
+        /// Text of a property value as the property grids show it (see Basics.ClassExtensions.FormatterToString).
+        /// </summary>
+        public static string FormatterToString(Type PropertyType, string PropertyName, object Value) => Basics.ClassExtensions.FormatterToString(PropertyType, PropertyName, Value);
+
+        /// <summary>
+        /// The Description attribute of a type, or the empty string.
+        /// </summary>
+        public static string Description(Type Type) => Description(Type, string.Empty);
+
+        /// <summary>
+        /// The Description attribute of a type, or Default where it has none (or an empty one).
+        /// </summary>
+        public static string Description(Type Type, string Default)
+        {
+            string d = Type == null ? null : Basics.ClassExtensions.Description(Type);
+            return string.IsNullOrEmpty(d) ? Default : d;
+        }
+        #endregion Types
     }
 }

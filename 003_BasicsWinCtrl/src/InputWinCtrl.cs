@@ -89,6 +89,7 @@ namespace BasicsWinCtrl
         public bool ButtonOK_Enabled { get => bt_OK.Enabled; set => bt_OK.Enabled = value; }
         public bool ButtonOK_Visisble { get => bt_OK.Visible; set => bt_OK.Visible = value; }
         public bool ButtonCancel_Visisble { get => bt_Cancel.Visible; set => bt_Cancel.Visible = value; }
+        public bool ButtonApply_Enabled { get => bt_Apply.Enabled; set => bt_Apply.Enabled = value; }
         public bool ButtonApply_Visisble { get => bt_Apply.Visible; set => bt_Apply.Visible = value; }
         public bool ButtonReset_Visisble { get => bt_Reset.Visible; set => bt_Reset.Visible = value; }
 
