@@ -34,6 +34,15 @@ namespace BasicsWinCtrl
         /// </summary>
         public static Size ContextMenuStripOffset { get; set; } = new Size(-8, -8);
 
+        /// <summary>
+        /// Folder of the program's executable.
+        /// </summary>
+        public static string ApplicationDirectory => Path.GetDirectoryName(Application.ExecutablePath) ?? AppDomain.CurrentDomain.BaseDirectory;
+        /// <summary>
+        /// The form of the application that has the focus, or null.
+        /// </summary>
+        public static Form ActiveForm => Form.ActiveForm;
+
         public const string ToolStripMenuItemText_Options = "Options";
         public static Icon ToolStripMenuItemText_Options_Icon => Resources.Icons.PreDef.Settings1;
         public static Icon ToolStripMenuItemText_Copy_Icon => Resources.Icons.PreDef.DocDouble;
@@ -86,7 +95,27 @@ namespace BasicsWinCtrl
         }
         #endregion Constructor
 
+        #region Events
+        /// <summary>
+        /// Releases the window handle (public, so owners can make a control recreate it).
+        /// </summary>
+        public new void DestroyHandle() => base.DestroyHandle();
+        /// <summary>
+        /// Raises the event (if anyone listens) with this control as sender and empty arguments.
+        /// </summary>
+        protected void OnEvent(EventHandler Handler) => Handler?.Invoke(this, EventArgs.Empty);
+        protected void OnEvent<T>(EventHandler<T> Handler, T Args) where T : EventArgs => Handler?.Invoke(this, Args);
+        #endregion Events
+
         #region Layout
+        /// <summary>
+        /// Paints through a buffer (public, so owners can switch it on for child controls).
+        /// </summary>
+        public new bool DoubleBuffered
+        {
+            get => base.DoubleBuffered;
+            set => base.DoubleBuffered = value;
+        }
         private bool Loaded_ = false;
         /// <summary>
         /// True once the Load event has been raised.

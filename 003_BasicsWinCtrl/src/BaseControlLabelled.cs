@@ -120,6 +120,7 @@ namespace BasicsWinCtrl
         /// <summary>
         /// Height the label needs for the text (at least one line).
         /// </summary>
+        public int LabelHeight() => LabelHeight(Label_.Text);
         public int LabelHeight(string Text)
         {
             if (string.IsNullOrEmpty(Text)) return 0;

@@ -102,6 +102,18 @@ namespace BasicsWinCtrl
       return new ArrayStatistics(Values.ToArray());
     }
 
+    public ArrayOfAnyType<ColorChannel, ArrayStatistics> Statistics(BitmapColorMap Map, Rectangle Frame)
+    {
+      ColorChannel[] Channels = { ColorChannel.R, ColorChannel.G, ColorChannel.B };
+      List<double>[] Values = { new List<double>(), new List<double>(), new List<double>() };
+      foreach (Point p in Positions(Frame, null))
+      {
+        ColorF c = Map.Color64Map(this[p.X, p.Y]);
+        Values[0].Add(c.R); Values[1].Add(c.G); Values[2].Add(c.B);
+      }
+      return new ArrayOfAnyType<ColorChannel, ArrayStatistics>(Channels, Array.ConvertAll(Values, vx => new ArrayStatistics(vx.ToArray())));
+    }
+
     public virtual object Clone()
     { return new Bitmap64(this); }
   }

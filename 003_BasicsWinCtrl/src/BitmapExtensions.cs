@@ -74,6 +74,16 @@ namespace BasicsWinCtrl
       return new ArrayStatistics(V.ToArray());
     }
 
+    /// <summary>Statistics of all values of the image.</summary>
+    public static ArrayStatistics ToStatistics(this IBitmapDblGray Bitmap)
+    { return new[] { Bitmap }.ToStatistics(); }
+
+    public static bool IsNotNullOrEmpty(this IBitmapF Bitmap)
+    { return Bitmap != null && Bitmap.Size.Width > 0 && Bitmap.Size.Height > 0; }
+
+    public static bool IsNullOrEmpty(this IBitmapF Bitmap)
+    { return !Bitmap.IsNotNullOrEmpty(); }
+
     #endregion
 
 
@@ -116,6 +126,50 @@ namespace BasicsWinCtrl
     }
 
     #endregion
+
+
+    /// <summary>
+    /// Fills the image with a table of colour blocks, Columns per row, each block framed by a one
+    /// pixel line of the frame colour; the block size is the image size over the rows and columns.
+    /// </summary>
+    public static void AssignTable(this IBitmapF Bitmap, ColorF FrameColor, int Columns, ColorF[] Colors)
+    {
+      Columns = Math.Max(1, Columns);
+      int Rows = Math.Max(1, (Colors.Length + Columns - 1) / Columns);
+      int bw = Bitmap.Size.Width / Columns, bh = Bitmap.Size.Height / Rows;
+      for (int y = 0; y < Bitmap.Size.Height; y++)
+        for (int x = 0; x < Bitmap.Size.Width; x++)
+        {
+          int c = bw > 0 ? x / bw : 0, r = bh > 0 ? y / bh : 0, i = r * Columns + c;
+          bool frame = bw <= 0 || bh <= 0 || x % bw == 0 || y % bh == 0 || x % bw == bw - 1 || y % bh == bh - 1;
+          Bitmap[x, y] = frame || c >= Columns || i >= Colors.Length ? FrameColor : Colors[i];
+        }
+    }
+
+    /// <summary>Copies the source rectangle of an image to the offset in this image (clipped to it).</summary>
+    public static void CopyFromBitmap(this IBitmap64 Target, IBitmap64 Source, Point Offset, Rectangle SourceRectangle)
+    {
+      Rectangle S = Rectangle.Intersect(SourceRectangle, new Rectangle(Point.Empty, Source.Size));
+      for (int y = 0; y < S.Height; y++)
+        for (int x = 0; x < S.Width; x++)
+        {
+          int tx = Offset.X + x, ty = Offset.Y + y;
+          if (tx >= 0 && ty >= 0 && tx < Target.Size.Width && ty < Target.Size.Height) Target[tx, ty] = Source[S.Left + x, S.Top + y];
+        }
+    }
+
+    /// <summary>Copies the source rectangle of an 8 bit bitmap (each value v as 257·v) to the offset in this image.</summary>
+    public static void CopyFromBitmap(this IBitmap64 Target, Bitmap Source, Point Offset, Rectangle SourceRectangle)
+    {
+      Rectangle S = Rectangle.Intersect(SourceRectangle, new Rectangle(Point.Empty, Source.Size));
+      for (int y = 0; y < S.Height; y++)
+        for (int x = 0; x < S.Width; x++)
+        {
+          int tx = Offset.X + x, ty = Offset.Y + y;
+          if (tx >= 0 && ty >= 0 && tx < Target.Size.Width && ty < Target.Size.Height) Target[tx, ty] = Color64.FromColor(Source.GetPixel(S.Left + x, S.Top + y));
+        }
+    }
+
 
 
     #region Geometry

@@ -612,6 +612,10 @@ namespace BasicsWinCtrl
     public int Width => Size.Width;
     public int Height => Size.Height;
     public Rectangle Rectangle => new Rectangle(Point.Empty, Size);
+    public RectangleF RectangleF => new RectangleF(PointF.Empty, Size);
+
+    /// <summary>Identifies this instance (copies get their own).</summary>
+    public Guid InstanceId { get; } = Guid.NewGuid();
     /// <summary>The image's frame in pixels: the image info's frame, or else the whole image.</summary>
     public Rectangle Frame => ImageContext_ != null && ImageContext_.ImageInfo != null && !ImageContext_.ImageInfo.Frame.Size.IsEmpty ? ImageContext_.ImageInfo.Frame : Rectangle;
 
@@ -772,6 +776,10 @@ namespace BasicsWinCtrl
       C.Fiducials = new ArrayReadOnlyScalar<BitmapPointSelector>(Array.FindAll(Array.ConvertAll(~Fiducials_, bpsx => new BitmapPointSelector(bpsx) { Point = new PointF(bpsx.Point.X - R.Left, bpsx.Point.Y - R.Top) }), bpsx => RC.Contains(bpsx.Point)));
       return C;
     }
+
+    /// <summary>The part of the image inside the rectangle (as Crop).</summary>
+    public BitmapManaged BitmapManagedGet(Rectangle Rectangle)
+    { return Crop(Rectangle); }
 
     /// <summary>The part of the image inside the region's frame.</summary>
     public BitmapManaged Crop(BitmapRegionSelector Region)

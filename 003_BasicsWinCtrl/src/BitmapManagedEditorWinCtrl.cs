@@ -166,6 +166,46 @@ namespace BasicsWinCtrl
 
     #endregion
 
+    /// <summary>
+    /// Editor tool that keeps the image's earlier versions (pixels and image context, up to
+    /// LengthMax) as they change, and restores a chosen one.
+    /// </summary>
+    public class ImageTool_ConfigurationHistory : BitmapManagedToolBase
+    {
+      public int LengthMax { get; set; } = 10;
+      private readonly List<KeyValuePair<string, BitmapManaged>> History = new List<KeyValuePair<string, BitmapManaged>>();
+      private readonly ListBox List = new ListBox { Dock = DockStyle.Fill };
+      private BitmapManaged Current;
+      private bool Restoring;
+
+      public ImageTool_ConfigurationHistory()
+      {
+        Button Restore = new Button { Text = "Restore selected version", Dock = DockStyle.Bottom };
+        Restore.Click += (s, e) =>
+        {
+          int i = List.SelectedIndex;
+          if (i < 0 || i >= History.Count || BitmapManaged == null) return;
+          Restoring = true;
+          try { BitmapManaged.CopyFrom(History[i].Value.Bitmap64, (ImageContext)History[i].Value.ImageContext.Clone()); }
+          finally { Restoring = false; }
+        };
+        Controls.Add(List);
+        Controls.Add(Restore);
+      }
+
+      protected override void UpdateData()
+      {
+        if (!ReferenceEquals(Current, BitmapManaged)) { History.Clear(); Current = BitmapManaged; }
+        if (!Restoring && BitmapManaged.IsNotNullOrEmpty())
+        {
+          History.Insert(0, new KeyValuePair<string, BitmapManaged>(DateTime.Now.ToString("HH:mm:ss") + " " + BitmapManaged.Name, new BitmapManaged(BitmapManaged)));
+          if (History.Count > LengthMax) History.RemoveAt(History.Count - 1);
+        }
+        List.Items.Clear();
+        foreach (var h in History) List.Items.Add(h.Key);
+      }
+    }
+
     /// <summary>"min - max" of a range in the unit, as the editor shows ranges.</summary>
     public static string ToStringConverter_Range(IRangeScalar Range, IUnitCast UnitCast)
     { return BitmapManaged.ToStringConverter_Range(Range, UnitCast); }

@@ -14,6 +14,10 @@ namespace BasicsWinCtrl
     public static bool IsNotNullOrEmpty(this BitmapManaged BitmapManaged)
     { return !BitmapManaged.IsNullOrEmpty(); }
 
+    /// <summary>True if there are images and none is null or empty.</summary>
+    public static bool AreNoneNullAndNoneEmpty(this BitmapManaged[] Bitmaps)
+    { return Bitmaps != null && Bitmaps.Length > 0 && Array.TrueForAll(Bitmaps, bmx => bmx.IsNotNullOrEmpty()); }
+
     /// <summary>Number of null or empty images.</summary>
     public static int CountEmptyBitmaps(this BitmapManaged[] Bitmaps)
     { return Bitmaps == null ? 0 : Array.FindAll(Bitmaps, bmx => bmx.IsNullOrEmpty()).Length; }

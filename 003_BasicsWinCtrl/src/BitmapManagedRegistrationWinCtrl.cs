@@ -25,6 +25,7 @@ namespace BasicsWinCtrl
     public ImageRegistrationWinCtrl ImageRegistrationWinCtrl { get; } = new ImageRegistrationWinCtrl { Dock = DockStyle.Fill };
     public ImageAreaWithAxisWinCtrl ImageAreaWithAxisWinCtrl_Registrant => ImageRegistrationWinCtrl.ImageAreaWithAxisWinCtrl_Registrant;
     public ImageAreaWithAxisWinCtrl ImageAreaWithAxisWinCtrl_Reference { get; } = new ImageAreaWithAxisWinCtrl { Dock = DockStyle.Fill };
+    public BaseControlLabelled BaseControlLabelled_Registrant => ImageRegistrationWinCtrl.BaseControlLabelled_Registrant;
 
     public BitmapManagedRegistrationWinCtrl()
     {

@@ -1,4 +1,5 @@
 using System;
+using System.ComponentModel;
 using System.Drawing;
 using System.Windows.Forms;
 
@@ -30,14 +31,54 @@ namespace BasicsWinCtrl
         int ix = i;
         PictureBox P = new PictureBox { Size = ThumbnailSize, SizeMode = PictureBoxSizeMode.Zoom, Image = A[i].IsNotNullOrEmpty() ? A[i].BitmapUserSize(ThumbnailSize) : null, BorderStyle = BorderStyle.FixedSingle };
         P.Click += (s, e) => BitmapManagedSelectedIndex = ix;
+        P.ContextMenuStrip = ContextMenuStripNew((s, e) => ContextMenuStrip_Image_Opening?.Invoke(s, e));
+        if (P.Image != null && ColorChannels_ != ColorsRGB.RGB) P.Image = Channels(P.Image, ColorChannels_);
         ToolTip_Set(P, A[i] != null ? A[i].Name : "empty");
         Panel.Controls.Add(P);
       }
       UpdateSelection();
     }
 
+    private ColorsRGB ColorChannels_ = ColorsRGB.RGB;
+    /// <summary>The colour channels the thumbnails show.</summary>
+    public ColorsRGB ColorChannels
+    {
+      get { return ColorChannels_; }
+      set { ColorChannels_ = value; UpdateThumbnails(); }
+    }
+
+    public event CancelEventHandler ContextMenuStrip_Image_Opening;
+
+    /// <summary>Index of the image whose thumbnail opened the context menu (the menu or the thumbnail as sender), -1 if none.</summary>
+    public int ContextMenuStrip_SenderToIndex(object Sender)
+    {
+      Control C = Sender is ContextMenuStrip ? ((ContextMenuStrip)Sender).SourceControl : Sender as Control;
+      return C == null ? -1 : Panel.Controls.IndexOf(C);
+    }
+
+    /// <summary>Shows the selected image's name and size as tool tip of the control.</summary>
+    public void UpdateBitmapManagedSelectedToolTip()
+    {
+      BitmapManaged B = BitmapManagedSelected;
+      ToolTip_Caption = B == null ? "No image selected" : B.Name + (B.IsEmpty ? " (empty)" : " (" + B.Size.Width + " x " + B.Size.Height + ")");
+    }
+
     private readonly ToolTip Tip = new ToolTip();
     private void ToolTip_Set(Control C, string Text) { Tip.SetToolTip(C, Text); }
+
+    private static Image Channels(Image I, ColorsRGB C)
+    {
+      Bitmap B = new Bitmap(I.Width, I.Height);
+      using (Graphics G = Graphics.FromImage(B))
+      using (System.Drawing.Imaging.ImageAttributes A = new System.Drawing.Imaging.ImageAttributes())
+      {
+        A.SetColorMatrix(new System.Drawing.Imaging.ColorMatrix(new[] {
+          new float[] { C.Contains(ColorChannel.R) ? 1 : 0, 0, 0, 0, 0 }, new float[] { 0, C.Contains(ColorChannel.G) ? 1 : 0, 0, 0, 0 },
+          new float[] { 0, 0, C.Contains(ColorChannel.B) ? 1 : 0, 0, 0 }, new float[] { 0, 0, 0, 1, 0 }, new float[] { 0, 0, 0, 0, 1 } }));
+        G.DrawImage(I, new Rectangle(0, 0, I.Width, I.Height), 0, 0, I.Width, I.Height, GraphicsUnit.Pixel, A);
+      }
+      return B;
+    }
 
     private void UpdateSelection()
     {

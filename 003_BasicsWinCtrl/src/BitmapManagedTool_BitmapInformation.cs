@@ -8,15 +8,29 @@ namespace BasicsWinCtrl
   {
     private readonly TextBox Text_ = new TextBox { Dock = DockStyle.Fill, Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Vertical };
 
+    private readonly Button Edit_ = new Button { Text = "Edit image information", Dock = DockStyle.Bottom, Visible = false };
+
+    private bool BitmapManagedImageInfoEditable_;
+    /// <summary>Whether the user may edit the image information (shows the edit button; off by default).</summary>
+    public bool BitmapManagedImageInfoEditable
+    {
+      get { return BitmapManagedImageInfoEditable_; }
+      set { BitmapManagedImageInfoEditable_ = value; Edit_.Visible = value; }
+    }
+
+    /// <summary>The units offered for the channels when editing; null offers the dialog's default list.</summary>
+    public Basics.IUnitId[] BitmapManagedImageInfoUnitIdAvailable { get; set; }
+
     public BitmapManagedTool_BitmapInformation()
     {
       Controls.Add(Text_);
-      Button Edit = new Button { Text = "Edit image information", Dock = DockStyle.Bottom };
+      Button Edit = Edit_;
       Edit.Click += (s, e) =>
       {
-        if (BitmapManaged == null) return;
+        if (BitmapManaged == null || !BitmapManagedImageInfoEditable) return;
         using (BasicsWinCtrl.ImageInfoDialog D = ImageInfoDialog())
         {
+          if (BitmapManagedImageInfoUnitIdAvailable != null) D.ImageInfoWinCtrl.UnitIdAvailable = BitmapManagedImageInfoUnitIdAvailable;
           D.ImageInfo = (ImageInfo)BitmapManaged.ImageContext.ImageInfo.Clone();
           if (D.ShowDialog(this) == DialogResult.OK)
           {

@@ -58,10 +58,19 @@ namespace BasicsWinCtrl
 
     public override bool ImageClick(PointF ImagePoint, MouseButtons Button)
     {
-      if (BitmapManaged == null || Button != MouseButtons.Right) return false;
+      if (BitmapManaged == null) return false;
       BitmapRegionSelector[] F = ~BitmapManaged.Frames;
+      if (F == null) return false;
       int i = Array.FindLastIndex(F, f => f != null && f.InSelector(ImagePoint));
       if (i < 0) return false;
+      if (Button == MouseButtons.Left)
+      {
+        // left click selects the frame under the point (only one frame is selected)
+        for (int k = 0; k < F.Length; k++) if (F[k] != null) F[k].Selected = k == i;
+        BitmapManaged.Frames = new ArrayReadOnlyScalar<BitmapRegionSelector>(F);
+        return true;
+      }
+      if (Button != MouseButtons.Right) return false;
       BitmapManaged.Frames = new ArrayReadOnlyScalar<BitmapRegionSelector>(Array.FindAll(F, f => f != F[i]));
       return true;
     }

@@ -24,6 +24,10 @@ namespace BasicsWinCtrl
     public static BitmapPointSelector[] Filter(this ArrayReadOnlyScalar<BitmapPointSelector> Points, BitmapPointSelector.PointTypes Mask)
     { return Points == null ? null : Array.FindAll(~Points, bpsx => bpsx != null && (bpsx.PointType & Mask) != 0); }
 
+    /// <summary>The points whose type is one of the types.</summary>
+    public static BitmapPointSelector[] Filter(this BitmapPointSelector[] Points, System.Collections.Generic.ICollection<BitmapPointSelector.PointTypes> Types)
+    { return Points == null ? null : Array.FindAll(Points, bpsx => bpsx != null && Types.Contains(bpsx.PointType)); }
+
     public static BitmapPointSelector[] Filter(this BitmapPointSelector[] Points, BitmapPointSelector.PointTypes Mask)
     { return Points == null ? null : Array.FindAll(Points, bpsx => bpsx != null && (bpsx.PointType & Mask) != 0); }
   }

@@ -13,7 +13,7 @@ namespace BasicsWinCtrl
   /// attributes.
   /// </summary>
   [Serializable]
-  public class BitmapRegionSelector : IRecurSerializable, ICloneable
+  public class BitmapRegionSelector : ObjectBaseExceptionRequester, IRecurSerializable, ICloneable
   {
     /// <summary>Purpose of a region.</summary>
     public enum RegionTypes
@@ -40,7 +40,10 @@ namespace BasicsWinCtrl
     public double      UnitValue  { get; set; } = double.NaN;
     public IUnitId     UnitId     { get; set; }
     public bool        Enabled    { get; set; } = true;
-    public bool        IsSelected { get; set; }
+    /// <summary>Whether the user has selected this region (drawn highlighted).</summary>
+    public bool        Selected { get; set; }
+    /// <summary>Whether the region is selected (callers use the method form).</summary>
+    public bool        IsSelected() => Selected;
     public Color       FrameColor { get; set; } = Color.Yellow;
     public Guid        FrameId    { get; set; } = Guid.NewGuid();
     /// <summary>Display scale of the image the region is drawn on (display pixels per image pixel).</summary>
@@ -51,11 +54,24 @@ namespace BasicsWinCtrl
 
     public BitmapRegionSelector() { }
 
-    public BitmapRegionSelector(BitmapRegionSelector From)
+    public BitmapRegionSelector(RegionTypes RegionType) { this.RegionType = RegionType; }
+
+    /// <summary>The control the region is shown on.</summary>
+    [NonSerialized] private Control ClientControl_;
+    public Control ClientControl { get { return ClientControl_; } set { ClientControl_ = value; } }
+
+    /// <summary>The transform from image pixels into the displayed coordinates; null if they are the same.</summary>
+    public CoordinateSystemF CoordinateTransition { get; set; }
+
+    /// <summary>Whether the mouse cursor changes only inside the frame.</summary>
+    public bool CursorControlInFrameOnly { get; set; } = true;
+
+    public BitmapRegionSelector(BitmapRegionSelector From) : base(From)
     {
       Frame_ = From.Frame_; Shape_ = From.Shape_; RegionType = From.RegionType; Name = From.Name; Text = From.Text;
-      UnitValue = From.UnitValue; UnitId = From.UnitId; Enabled = From.Enabled; IsSelected = From.IsSelected;
+      UnitValue = From.UnitValue; UnitId = From.UnitId; Enabled = From.Enabled; Selected = From.Selected;
       FrameColor = From.FrameColor; FrameId = From.FrameId; StretchFactor = From.StretchFactor; FrameDraggingAllowed = From.FrameDraggingAllowed;
+      CoordinateTransition = From.CoordinateTransition; CursorControlInFrameOnly = From.CursorControlInFrameOnly;
     }
 
     public RectangleF Frame
@@ -123,7 +139,7 @@ namespace BasicsWinCtrl
     public void Draw(Graphics Graphics)
     {
       RectangleF R = Normalized(FrameClientControl);
-      using (Pen P = new Pen(IsSelected ? Color.Red : FrameColor, IsSelected ? 2f : 1f) { DashStyle = Enabled ? DashStyle.Solid : DashStyle.Dot })
+      using (Pen P = new Pen(Selected ? Color.Red : FrameColor, Selected ? 2f : 1f) { DashStyle = Enabled ? DashStyle.Solid : DashStyle.Dot })
       {
         switch (Shape_)
         {
@@ -164,6 +180,7 @@ namespace BasicsWinCtrl
       info.AddValue(prefix + "8", Enabled);
       info.AddValue(prefix + "9", FrameColor.ToArgb());
       info.AddValue(prefix + "10", FrameId.ToString());
+      info.AddValue(prefix + "11", Selected);
     }
 
     public void SetObjectData(string prefix, ISerializationInfo info, IStreamingContext context)
@@ -180,6 +197,7 @@ namespace BasicsWinCtrl
       Enabled = info.GetBoolean(prefix + "8");
       FrameColor = Color.FromArgb(info.GetInt32(prefix + "9"));
       FrameId = new Guid(info.GetString(prefix + "10"));
+      Selected = info.GetValue<bool>(prefix + "11");   // false when written before the field existed
     }
 
     public virtual object Clone()

@@ -11,6 +11,10 @@ namespace BasicsWinCtrl
     public static bool IsSquare(this BitmapRegionSelector.Shapes Shape)
     { return Shape == BitmapRegionSelector.Shapes.Square || Shape == BitmapRegionSelector.Shapes.Circle; }
 
+    /// <summary>The regions without those of the type.</summary>
+    public static BitmapRegionSelector[] Filter(this BitmapRegionSelector[] Frames, BitmapRegionSelector.RegionTypes Excluded)
+    { return Frames == null ? null : System.Array.FindAll(Frames, f => f != null && f.RegionType != Excluded); }
+
     public static bool IsNullOrEmpty(this BitmapRegionSelector Selector)
     { return Selector == null || Selector.IsEmpty; }
 
@@ -23,6 +27,10 @@ namespace BasicsWinCtrl
 
     public static Icon ToIcon(this BitmapRegionSelector.RegionTypes RegionType)
     { return Resources.Icons.Get("Region" + RegionType.ToString()); }
+
+    /// <summary>Icon of a frame shape (resource "FrameShape" + shape name, e.g. FrameShapeRectangle).</summary>
+    public static Icon ToIcon(this BitmapRegionSelector.Shapes Shape)
+    { return Resources.Icons.Get("FrameShape" + Shape.ToString()); }
 
     public static Bitmap ToIconBitmap(this BitmapRegionSelector.RegionTypes RegionType, IconSize IconSize)
     { return RegionType.ToIcon().ToBitmap(IconSize); }

@@ -15,13 +15,13 @@ namespace BasicsWinCtrl
         /// <summary>
         /// Metres per pixel at the resolution (dots per inch).
         /// </summary>
-        private static double MetrePerPixel(float ResolutionDpi) => 0.0254 / ResolutionDpi;
+        private static double MetrePerPixel(double ResolutionDpi) => 0.0254 / ResolutionDpi;
 
         /// <summary>
         /// A pixel coordinate in the mode: Pixel keeps it, Length gives metres, Position gives
         /// metres from the centre of the reference range (pixels; without one like Length).
         /// </summary>
-        public static double ToAxisUnitValue(this AxisUnitModes AxisUnitMode, double Value_pix, float ResolutionDpi, IRangeScalar ReferenceRange)
+        public static double ToAxisUnitValue(this AxisUnitModes AxisUnitMode, double Value_pix, double ResolutionDpi, IRangeScalar ReferenceRange)
         {
             switch (Normalize(AxisUnitMode))
             {
@@ -33,7 +33,7 @@ namespace BasicsWinCtrl
         /// <summary>
         /// The pixel coordinate of a value in the mode (inverse of ToAxisUnitValue).
         /// </summary>
-        public static double FromAxisUnitValue(this AxisUnitModes AxisUnitMode, double Value, float ResolutionDpi, IRangeScalar ReferenceRange)
+        public static double FromAxisUnitValue(this AxisUnitModes AxisUnitMode, double Value, double ResolutionDpi, IRangeScalar ReferenceRange)
         {
             switch (Normalize(AxisUnitMode))
             {
@@ -42,12 +42,12 @@ namespace BasicsWinCtrl
                 default: return Value;
             }
         }
-        public static IRangeScalar ToAxisUnitValue(this AxisUnitModes AxisUnitMode, IRangeScalar Range_pix, float ResolutionDpi, IRangeScalar ReferenceRange)
+        public static IRangeScalar ToAxisUnitValue(this AxisUnitModes AxisUnitMode, IRangeScalar Range_pix, double ResolutionDpi, IRangeScalar ReferenceRange)
         {
             if (Range_pix == null) return null;
             return new RangeScalar(AxisUnitMode.ToAxisUnitValue(Range_pix.Min, ResolutionDpi, ReferenceRange), AxisUnitMode.ToAxisUnitValue(Range_pix.Max, ResolutionDpi, ReferenceRange));
         }
-        public static IRangeScalar FromAxisUnitValue(this AxisUnitModes AxisUnitMode, IRangeScalar Range, float ResolutionDpi, IRangeScalar ReferenceRange)
+        public static IRangeScalar FromAxisUnitValue(this AxisUnitModes AxisUnitMode, IRangeScalar Range, double ResolutionDpi, IRangeScalar ReferenceRange)
         {
             if (Range == null) return null;
             return new RangeScalar(AxisUnitMode.FromAxisUnitValue(Range.Min, ResolutionDpi, ReferenceRange), AxisUnitMode.FromAxisUnitValue(Range.Max, ResolutionDpi, ReferenceRange));
@@ -55,7 +55,7 @@ namespace BasicsWinCtrl
         /// <summary>
         /// An area in square pixels in the mode: Pixel keeps it, the others give square metres.
         /// </summary>
-        public static double ToAreaAxisUnitValue(this AxisUnitModes AxisUnitMode, double Area_pix2, float ResolutionDpi, IRangeScalar ReferenceRange)
+        public static double ToAreaAxisUnitValue(this AxisUnitModes AxisUnitMode, double Area_pix2, double ResolutionDpi, IRangeScalar ReferenceRange)
         {
             if (Normalize(AxisUnitMode) == AxisUnitModes.Pixel) return Area_pix2;
             double m = MetrePerPixel(ResolutionDpi);
@@ -202,6 +202,17 @@ namespace BasicsWinCtrl
         /// </summary>
         public static bool IsNullOrEmpty(BitmapManaged BitmapManaged) => BitmapManagedExtensions.IsNullOrEmpty(BitmapManaged);
         #endregion Bitmaps
+
+        #region Controls
+        /// <summary>
+        /// The index extent of a matrix: width = GetLength(0), height = GetLength(1).
+        /// </summary>
+        public static Size IndexSize<T>(this T[,] Array) => Array == null ? Size.Empty : new Size(Array.GetLength(0), Array.GetLength(1));
+        /// <summary>
+        /// The control's bounds in its parent's coordinates.
+        /// </summary>
+        public static Rectangle Rectangle(this System.Windows.Forms.Control Control) => Control == null ? System.Drawing.Rectangle.Empty : Control.Bounds;
+        #endregion Controls
 
         #region Types
         /// <summary>

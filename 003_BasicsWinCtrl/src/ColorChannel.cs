@@ -27,6 +27,6 @@ namespace BasicsWinCtrl
     Red = R, Green = G, Blue = B, Alpha = A,
     red = R, green = G, blue = B,
     ColorChannel_R = R, ColorChannel_G = G, ColorChannel_B = B,
-    Color = B,
+    Color = B, Overall = B,
   }
 }

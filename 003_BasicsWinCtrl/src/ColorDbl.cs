@@ -39,6 +39,9 @@ namespace BasicsWinCtrl
     public static ColorDbl FromArgb(double A, double R, double G, double B, bool Truncate)
     { return FromArgb(A, R, G, B, Truncate, false); }
 
+    /// <summary>Mean of R, G and B.</summary>
+    public double GetAverage() { return (R + G + B) / 3; }
+
     public static ColorDbl FromColorF(ColorF C)
     { return FromArgb(C.A, C.R, C.G, C.B); }
 

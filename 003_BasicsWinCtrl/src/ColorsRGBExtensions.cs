@@ -35,6 +35,10 @@ namespace BasicsWinCtrl
       return L.ToArray();
     }
 
+    /// <summary>The set with the channel's colour added.</summary>
+    public static ColorsRGB Add(this ColorsRGB ColorsRGB, ColorChannel ColorChannel)
+    { return ColorChannel.IsRGB() ? ColorsRGB | ColorChannel.ToColorsRGB() : ColorsRGB; }
+
     public static int NumberOfColorChannels(this ColorsRGB ColorsRGB)
     { return ColorsRGB.ToColorChannels().Length; }
 

@@ -52,6 +52,10 @@ namespace BasicsWinCtrl
             if (Index < 0 || Index >= Items.Count) return null;
             return Items[Index] is ComboBoxImageItem cbii ? cbii.Tag : Items[Index];
         }
+        /// <summary>
+        /// The object of the entry at Index as a T, or default(T) (null) when it is none.
+        /// </summary>
+        public T Items_Tag<T>(int Index) => Items_Tag(Index) is T t ? t : default(T);
 
         /// <summary>
         /// Widens the drop down list so that every entry shows in full.

@@ -282,6 +282,15 @@ namespace BasicsWinCtrl
             DisplayIconAttribute dia = Type.GetCustomAttributes(typeof(DisplayIconAttribute), Inherit).FirstOrDefault() as DisplayIconAttribute;
             return dia != null ? dia.Icon : IconDefault;
         }
+        /// <summary>
+        /// Icon of a quantity: the resource "Unit" + the unit id's name (e.g. UnitLength), the empty
+        /// icon for null.
+        /// </summary>
+        public static Icon DisplayIcon(this Basics.IUnitId UnitId)
+        {
+            if (UnitId == null) return Resources.Icons.PreDef.Empty;
+            return Resources.Icons.Get("Unit" + UnitId.Name);
+        }
         #endregion Display icon
 
         #region Geometry
@@ -768,9 +777,14 @@ namespace BasicsWinCtrl
             if (NewItems == null) return;
             foreach (ToolStripItem ix in NewItems) Items.Insert(Index++, ix);
         }
-        public static void RemoveAll(this ToolStripItemCollection Items)
+        /// <summary>
+        /// Removes all items and returns them in their order (so they can be added elsewhere).
+        /// </summary>
+        public static ToolStripItem[] RemoveAll(this ToolStripItemCollection Items)
         {
+            ToolStripItem[] removed = Items.Cast<ToolStripItem>().ToArray();
             Items.Clear();
+            return removed;
         }
         public static void AddTo(this IEnumerable<ToolStripItem> Items, ToolStripMenuItem Parent)
         {
@@ -790,5 +804,224 @@ namespace BasicsWinCtrl
             while (Items.Count > Index + 1) parent.DropDownItems.Add(Items[Index + 1]);
         }
         #endregion Tool strip items
+
+        #region More geometry
+        public static RectangleF ToRectangleF(this SizeF Size) => new RectangleF(PointF.Empty, Size);
+        public static RectangleF ToRectangleF(this Size Size) => new RectangleF(PointF.Empty, Size);
+        public static PointF ToPointF(this PointF Point) => Point;
+        /// <summary>
+        /// True if both coordinates are (nearly) zero.
+        /// </summary>
+        public static bool IsNearEmpty(this PointF Point, float Tolerance = 1e-6f) => Math.Abs(Point.X) <= Tolerance && Math.Abs(Point.Y) <= Tolerance;
+        public static float DimMin(this PointF Point) => Math.Min(Point.X, Point.Y);
+        public static float DimMax(this PointF Point) => Math.Max(Point.X, Point.Y);
+        public static float DimMax(this SizeF Size) => Math.Max(Size.Width, Size.Height);
+        /// <summary>
+        /// Each dimension at least Min.
+        /// </summary>
+        public static SizeF Max(this SizeF Size, float Min) => new SizeF(Math.Max(Size.Width, Min), Math.Max(Size.Height, Min));
+        public static SizeF Min(this SizeF Size, float Max) => new SizeF(Math.Min(Size.Width, Max), Math.Min(Size.Height, Max));
+        public static SizeF ToLength(this SizeF Size, PointF ResolutionDpi) => new SizeF((float)(Size.Width * MetrePerInch / ResolutionDpi.X), (float)(Size.Height * MetrePerInch / ResolutionDpi.Y));
+        /// <summary>
+        /// The square that encloses the size (edge = the larger dimension).
+        /// </summary>
+        public static Size ToSquareEnclosed(this Size Size) { int d = Math.Max(Size.Width, Size.Height); return new Size(d, d); }
+        public static SizeF ToSquareEnclosed(this SizeF Size) { float d = Math.Max(Size.Width, Size.Height); return new SizeF(d, d); }
+        /// <summary>
+        /// The size made smaller by Width on each side (2 * Width in each dimension).
+        /// </summary>
+        public static Size Deflate(this Size Size, int Width) => new Size(Size.Width - 2 * Width, Size.Height - 2 * Width);
+        public static RectangleF Shrink(this RectangleF r, float Width) => RectangleF.Inflate(r, -Width, -Width);
+        /// <summary>
+        /// Grows the rectangle about its centre by the fractions of its width and height (-0.2
+        /// keeps the central 80 %).
+        /// </summary>
+        public static RectangleF GrowRelative(this RectangleF r, float FactorX, float FactorY) => RectangleF.Inflate(r, 0.5f * FactorX * r.Width, 0.5f * FactorY * r.Height);
+        /// <summary>
+        /// Shrinks the rectangle about its centre by the fractions of its width and height (0.3
+        /// keeps the central 70 %).
+        /// </summary>
+        public static RectangleF ShrinkRelative(this RectangleF r, float FactorX, float FactorY) => r.GrowRelative(-FactorX, -FactorY);
+        /// <summary>
+        /// Moves the rectangle into Bounds (and shrinks it to them where it is larger).
+        /// </summary>
+        public static RectangleF RestrictLocation(this RectangleF r, RectangleF Bounds)
+        {
+            float w = Math.Min(r.Width, Bounds.Width), h = Math.Min(r.Height, Bounds.Height);
+            float x = Math.Max(Bounds.Left, Math.Min(r.Left, Bounds.Right - w));
+            float y = Math.Max(Bounds.Top, Math.Min(r.Top, Bounds.Bottom - h));
+            return new RectangleF(x, y, w, h);
+        }
+        public static RectangleF RestrictLocation(this RectangleF r, Rectangle Bounds) => r.RestrictLocation((RectangleF)Bounds);
+        public static RectangleF RestrictLocation(this RectangleF r, Size Bounds) => r.RestrictLocation(new RectangleF(PointF.Empty, Bounds));
+        /// <summary>
+        /// The smallest rectangle holding both (an empty one adds nothing).
+        /// </summary>
+        public static RectangleF ToEnvelope(this RectangleF a, RectangleF b)
+        {
+            if (a.Width <= 0 && a.Height <= 0) return b;
+            if (b.Width <= 0 && b.Height <= 0) return a;
+            return RectangleF.Union(a, b);
+        }
+        public static Rectangle ToEnvelope(this Rectangle a, Rectangle b)
+        {
+            if (a.Width <= 0 && a.Height <= 0) return b;
+            if (b.Width <= 0 && b.Height <= 0) return a;
+            return System.Drawing.Rectangle.Union(a, b);
+        }
+        /// <summary>
+        /// "x, y, width x height".
+        /// </summary>
+        public static string ToStringValue(this Rectangle r) => r.X + ", " + r.Y + ", " + r.Width + " x " + r.Height;
+        public static string ToStringValue(this RectangleF r) => r.X.ToString("G5") + ", " + r.Y.ToString("G5") + ", " + r.Width.ToString("G5") + " x " + r.Height.ToString("G5");
+        /// <summary>
+        /// Both coordinates converted from SI to the cast.
+        /// </summary>
+        public static PointF FromSI(this PointF Point, Basics.IUnitCast UnitCast) => new PointF((float)UnitCast.FromSI(Point.X), (float)UnitCast.FromSI(Point.Y));
+        public static PointF ToSI(this PointF Point, Basics.IUnitCast UnitCast) => new PointF((float)UnitCast.ToSI(Point.X), (float)UnitCast.ToSI(Point.Y));
+        /// <summary>
+        /// The vector in polar coordinates.
+        /// </summary>
+        public static PointPolarF ToPointPolarF(this PointF Point) => new PointPolarF(Point);
+        /// <summary>
+        /// The stretch factor as the image tools show it (e.g. "200 %").
+        /// </summary>
+        public static string ToStringConverter_StretchFactor(this PointF StretchFactor) => ImageToolBase.ToStringConverter_StretchFactor(StretchFactor);
+        /// <summary>
+        /// The envelope of the rectangle's corners taken from image coordinates into the
+        /// coordinate system (CoordinateSystemF.FromOrg); the rectangle itself without a system.
+        /// </summary>
+        public static RectangleF FromRectangleImage(this RectangleF r, CoordinateSystemF CoordinateSystem)
+        {
+            if (CoordinateSystem == null) return r;
+            PointF[] p = CoordinateSystem.FromOrg(new[] { r.TopLeft(), r.TopRight(), r.BottomLeft(), r.BottomRight() });
+            float l = p.Min(px => px.X), t = p.Min(px => px.Y), rr = p.Max(px => px.X), b = p.Max(px => px.Y);
+            return RectangleF.FromLTRB(l, t, rr, b);
+        }
+        /// <summary>
+        /// The envelope of the rectangle's corners taken from the coordinate system into image
+        /// coordinates (CoordinateSystemF.ToOrg).
+        /// </summary>
+        public static RectangleF ToRectangleImage(this RectangleF r, CoordinateSystemF CoordinateSystem)
+        {
+            if (CoordinateSystem == null) return r;
+            PointF[] p = CoordinateSystem.ToOrg(new[] { r.TopLeft(), r.TopRight(), r.BottomLeft(), r.BottomRight() });
+            float l = p.Min(px => px.X), t = p.Min(px => px.Y), rr = p.Max(px => px.X), b = p.Max(px => px.Y);
+            return RectangleF.FromLTRB(l, t, rr, b);
+        }
+        /// <summary>
+        /// Draws the text rotated by AngleDeg (clockwise) about Point, placed so that Point is
+        /// the text's Alignment point; returns the size of the (unrotated) text.
+        /// </summary>
+        public static SizeF DrawString(this Graphics Graphics, string Text, Font Font, Brush Brush, PointF Point, float AngleDeg, ContentAlignment Alignment)
+        {
+            Text = Text ?? string.Empty;
+            SizeF size = Graphics.MeasureString(Text, Font);
+            float dx, dy;
+            switch (Alignment)
+            {
+                case ContentAlignment.TopLeft: dx = 0; dy = 0; break;
+                case ContentAlignment.TopCenter: dx = -size.Width / 2; dy = 0; break;
+                case ContentAlignment.TopRight: dx = -size.Width; dy = 0; break;
+                case ContentAlignment.MiddleLeft: dx = 0; dy = -size.Height / 2; break;
+                case ContentAlignment.MiddleCenter: dx = -size.Width / 2; dy = -size.Height / 2; break;
+                case ContentAlignment.MiddleRight: dx = -size.Width; dy = -size.Height / 2; break;
+                case ContentAlignment.BottomLeft: dx = 0; dy = -size.Height; break;
+                case ContentAlignment.BottomCenter: dx = -size.Width / 2; dy = -size.Height; break;
+                default: dx = -size.Width; dy = -size.Height; break;
+            }
+            GraphicsState state = Graphics.Save();
+            try
+            {
+                Graphics.TranslateTransform(Point.X, Point.Y);
+                if (AngleDeg != 0) Graphics.RotateTransform(AngleDeg);
+                Graphics.DrawString(Text, Font, Brush, dx, dy);
+            }
+            finally { Graphics.Restore(state); }
+            return size;
+        }
+        /// <summary>
+        /// The corners: top left, top right, bottom right, bottom left.
+        /// </summary>
+        public static PointF[] Points(this RectangleF r) => new[] { new PointF(r.Left, r.Top), new PointF(r.Right, r.Top), new PointF(r.Right, r.Bottom), new PointF(r.Left, r.Bottom) };
+        public static Point[] Points(this Rectangle r) => new[] { new Point(r.Left, r.Top), new Point(r.Right, r.Top), new Point(r.Right, r.Bottom), new Point(r.Left, r.Bottom) };
+        public static string ToStringConverter_StretchFactor(this float StretchFactor) => ImageToolBase.ToStringConverter_StretchFactor(StretchFactor);
+        /// <summary>
+        /// The control's client area in screen coordinates.
+        /// </summary>
+        public static Rectangle RectangleScreen(this Control Control) => Control == null ? System.Drawing.Rectangle.Empty : Control.RectangleToScreen(Control.ClientRectangle);
+        /// <summary>
+        /// Raises the event: each handler whose target is a control with a window handle on
+        /// another thread is called through that control's Invoke, the others directly.
+        /// </summary>
+        public static void InvokeSmart(this EventHandler Handler, object Sender, EventArgs Args)
+        {
+            if (Handler == null) return;
+            foreach (EventHandler hx in Handler.GetInvocationList())
+            {
+                if (hx.Target is Control c && c.IsHandleCreated && !c.IsDisposed && c.InvokeRequired) c.Invoke(hx, Sender, Args);
+                else hx(Sender, Args);
+            }
+        }
+        /// <summary>
+        /// The smallest rectangle holding the points (empty for none).
+        /// </summary>
+        public static RectangleF ToRectangleEnvelope(this PointF[] Points)
+        {
+            if (Points == null || Points.Length == 0) return RectangleF.Empty;
+            float l = Points.Min(px => px.X), t = Points.Min(px => px.Y), r = Points.Max(px => px.X), b = Points.Max(px => px.Y);
+            return RectangleF.FromLTRB(l, t, r, b);
+        }
+        #endregion More geometry
+
+        #region Pixel formats
+        public static int BitsPerPixel(this PixelFormat PixelFormat) => Image.GetPixelFormatSize(PixelFormat);
+        /// <summary>
+        /// Bits of one colour channel of a pixel (16 for 48 bpp RGB, 8 for 24 bpp RGB).
+        /// </summary>
+        public static int BitsPerColor(this PixelFormat PixelFormat)
+        {
+            switch (PixelFormat)
+            {
+                case PixelFormat.Format16bppGrayScale: return 16;
+                case PixelFormat.Format48bppRgb: case PixelFormat.Format64bppArgb: case PixelFormat.Format64bppPArgb: return 16;
+                case PixelFormat.Format16bppRgb555: return 5;
+                case PixelFormat.Format16bppRgb565: return 5;
+                case PixelFormat.Format1bppIndexed: return 1;
+                case PixelFormat.Format4bppIndexed: return 4;
+                default: return Math.Min(8, Image.GetPixelFormatSize(PixelFormat));
+            }
+        }
+        #endregion Pixel formats
+
+        #region Controls and nodes
+        /// <summary>
+        /// The first control below Control (depth first, Control itself excluded) that is a T.
+        /// </summary>
+        public static T FindChildOfType<T>(this Control Control) where T : class
+        {
+            if (Control == null) return null;
+            foreach (Control cx in Control.Controls)
+            {
+                if (cx is T t) return t;
+                T r = cx.FindChildOfType<T>();
+                if (r != null) return r;
+            }
+            return null;
+        }
+        /// <summary>
+        /// The nearest node that is a T, starting with the node itself and going up to the root.
+        /// </summary>
+        public static T ParentRoot<T>(this TreeNode Node) where T : TreeNode
+        {
+            for (TreeNode n = Node; n != null; n = n.Parent)
+                if (n is T t) return t;
+            return null;
+        }
+        /// <summary>
+        /// Adds the items to the collection.
+        /// </summary>
+        public static void AddTo(this ToolStripItemCollection Collection, IEnumerable<ToolStripItem> Items) => Items.AddTo(Collection);
+        #endregion Controls and nodes
     }
 }

@@ -29,5 +29,7 @@ namespace BasicsWinCtrl
     /// <summary>Statistics of the mapped values of the frame's pixels.</summary>
     ArrayStatistics Statistics(Func<Color64, double> Map, Rectangle Frame);
     ArrayStatistics Statistics(Func<Color64, double> Map, Rectangle Frame, Func<int, int, bool> Indicator);
+    /// <summary>Statistics per colour channel of the frame's pixels mapped by the colour map.</summary>
+    ArrayOfAnyType<ColorChannel, ArrayStatistics> Statistics(BitmapColorMap Map, Rectangle Frame);
   }
 }

@@ -66,6 +66,18 @@ namespace BasicsWinCtrl
     }
     public event EventHandler ColorMatrixBaseChanged;
 
+    private ColorsRGB ChannelsShown_ = ColorsRGB.RGB;
+    /// <summary>The colour channels shown; the others are black (Gray shows their mean as grey).</summary>
+    public ColorsRGB ChannelsShown
+    {
+      get { return ChannelsShown_; }
+      set { ChannelsShown_ = value; RenderCache = null; OverlayCache = null; Invalidate(); }
+    }
+
+    private bool Gray_, Invert_;
+    public bool Gray { get { return Gray_; } set { Gray_ = value; RenderCache = null; OverlayCache = null; Invalidate(); } }
+    public bool Invert { get { return Invert_; } set { Invert_ = value; RenderCache = null; OverlayCache = null; Invalidate(); } }
+
     public InterpolationMode InterpolationMode { get; set; } = InterpolationMode.NearestNeighbor;
 
     private Bitmap RenderCache, OverlayCache;
@@ -88,6 +100,16 @@ namespace BasicsWinCtrl
         {
           W(0, BasicsRange.Of(ColorRange_.RangeR)); W(1, BasicsRange.Of(ColorRange_.RangeG)); W(2, BasicsRange.Of(ColorRange_.RangeB));
         }
+        // channels shown: the others dropped, or all replaced by the mean of those shown (Gray)
+        float[] keep = { ChannelsShown_.Contains(ColorChannel.R) ? 1 : 0, ChannelsShown_.Contains(ColorChannel.G) ? 1 : 0, ChannelsShown_.Contains(ColorChannel.B) ? 1 : 0 };
+        float n = Math.Max(1, keep[0] + keep[1] + keep[2]);
+        float[][] C = new float[5][];
+        for (int i = 0; i < 5; i++) C[i] = (float[])E[i].Clone();
+        for (int i = 0; i < 5; i++)
+          for (int c = 0; c < 3; c++)
+            E[i][c] = Gray_ ? (C[i][0] * keep[0] + C[i][1] * keep[1] + C[i][2] * keep[2]) / n : C[i][c] * keep[c];
+        if (Invert_)
+          for (int c = 0; c < 3; c++) { for (int i = 0; i < 4; i++) E[i][c] = -E[i][c]; E[4][c] = 1 - E[4][c]; }
         E[3][3] *= Opacity;
         A.SetColorMatrix(new ColorMatrix(E));
         G.DrawImage(I, new Rectangle(0, 0, I.Width, I.Height), 0, 0, I.Width, I.Height, GraphicsUnit.Pixel, A);

@@ -14,6 +14,7 @@ namespace BasicsWinCtrl
     public ImageWithAxisWinCtrl()
     {
       Padding = new Padding(AxisMargin, 0, 0, AxisMargin);
+      ButtonGrid.Click += (s, e) => UseImageCoordinates = !UseImageCoordinates;
     }
 
     private AxisUnitModes AxisUnitMode_ = AxisUnitModes.Pixel;
@@ -27,6 +28,66 @@ namespace BasicsWinCtrl
     /// <summary>Axis origin in image pixels.</summary>
     public PointF AxisOffset { get; set; }
     public PointF ResolutionDpi { get; set; } = BitmapManaged.ResolutionDpiDefault;
+
+    /// <summary>The colour channels shown.</summary>
+    public ColorsRGB ColorChannels
+    {
+      get { return Area.ChannelsShown; }
+      set { if (Area.ChannelsShown == value) return; Area.ChannelsShown = value; ColorChannelsChanged?.Invoke(this, EventArgs.Empty); }
+    }
+    public event EventHandler ColorChannelsChanged;
+    public bool Gray { get { return Area.Gray; } set { Area.Gray = value; } }
+    public bool Invert { get { return Area.Invert; } set { Area.Invert = value; } }
+
+    public ColorRange ColorRange { get { return Area.ColorRange; } set { Area.ColorRange = value; ColorRangeChanged?.Invoke(this, EventArgs.Empty); } }
+    public event EventHandler ColorRangeChanged;
+
+    /// <summary>The image area (client coordinates of the shown image).</summary>
+    public ImageAreaControl ClientControl => Area;
+    public Control ImageWinCtrl => Area;
+
+    private bool UseImageCoordinates_ = true;
+    /// <summary>Axes in the image's own coordinates, or (false) in those of its source's full frame.</summary>
+    public bool UseImageCoordinates
+    {
+      get { return UseImageCoordinates_; }
+      set { if (UseImageCoordinates_ == value) return; UseImageCoordinates_ = value; UpdateAxisOffset(); UseImageCoordinatesChanged?.Invoke(this, EventArgs.Empty); }
+    }
+    public event EventHandler UseImageCoordinatesChanged;
+
+    /// <summary>True while the axes are in source coordinates (a source frame is known and chosen).</summary>
+    public bool CoordinateRegionUsed => !UseImageCoordinates_ && SourceFullFrame.Width > 0;
+
+    private Rectangle SourceFullFrame;
+    private Func<Point, Point> PointToSource;
+
+    /// <summary>Shows the image with its place in its source's full frame (converting image points to source points and back).</summary>
+    public void ImageWithCoordinates(Bitmap Bitmap, Rectangle SourceFullFrame, Func<Point, Point> PointToSource, Func<Point, Point> PointToImage)
+    {
+      this.SourceFullFrame = SourceFullFrame;
+      this.PointToSource = PointToSource;
+      Image = Bitmap;
+      UpdateAxisOffset();
+    }
+
+    private void UpdateAxisOffset()
+    {
+      Point o = !UseImageCoordinates_ && PointToSource != null ? PointToSource(Point.Empty) : Point.Empty;
+      AxisOffset = new PointF(-o.X, -o.Y);
+      Invalidate();
+    }
+
+    /// <summary>The button that switches between image and source coordinates.</summary>
+    public ButtonWinCtrl ButtonGrid { get; } = new ButtonWinCtrl(Resources.Icons.PreDef.CoordinateFilm) { PushButtonMode = false, Size = new Size(22, 22) };
+
+    /// <summary>Adds the display options (coordinates, grey, inverted) to a menu; returns the number of items added.</summary>
+    public int AddMenuItem_OptionsChart(ToolStripItemCollection Items)
+    {
+      Items.Add(ToolStripMenuItemNew("Image coordinates", (EventHandler)((s, e) => UseImageCoordinates = !UseImageCoordinates), UseImageCoordinates));
+      Items.Add(ToolStripMenuItemNew("Gray", (EventHandler)((s, e) => Gray = !Gray), Gray));
+      Items.Add(ToolStripMenuItemNew("Inverted", (EventHandler)((s, e) => Invert = !Invert), Invert));
+      return 3;
+    }
 
     protected override void OnPaint(PaintEventArgs e)
     {

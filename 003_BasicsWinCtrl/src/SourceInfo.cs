@@ -28,6 +28,10 @@ namespace BasicsWinCtrl
       FullFrameWidth = From.FullFrameWidth; FullFrameHeight = From.FullFrameHeight;
     }
 
+    /// <summary>The source's identification: maker and product.</summary>
+    public string ProductId()
+    { return (Manufacturer + " " + ProductName).Trim(); }
+
     /// <summary>The scanned frame, (0, 0, FrameWidth, FrameHeight), in metres.</summary>
     public RectangleF FrameRectangle()
     { return new RectangleF(0, 0, FrameWidth, FrameHeight); }

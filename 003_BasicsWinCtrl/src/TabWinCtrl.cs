@@ -3,6 +3,8 @@ using System.Drawing;
 using System.Linq;
 using System.Windows.Forms;
 
+using Basics;
+
 namespace BasicsWinCtrl
 {
     /// <summary>
@@ -20,14 +22,17 @@ namespace BasicsWinCtrl
 
         private readonly TabControl tc_Tabs;
 
-        public TabPageWinCtrl[] Tabs
+        /// <summary>
+        /// The tab pages in order; assigning (an array) replaces them.
+        /// </summary>
+        public ArrayReadOnlyScalar<TabPageWinCtrl> Tabs
         {
             get => tc_Tabs.TabPages.Cast<TabPageWinCtrl>().ToArray();
             set
             {
                 tc_Tabs.SuspendLayout();
                 tc_Tabs.TabPages.Clear();
-                if (value != null) tc_Tabs.TabPages.AddRange(value.Where(tx => tx != null).ToArray());
+                if (value != null) tc_Tabs.TabPages.AddRange((~value).Where(tx => tx != null).ToArray());
                 UpdateImages();
                 tc_Tabs.ResumeLayout(true);
             }

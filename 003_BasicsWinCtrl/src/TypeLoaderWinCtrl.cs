@@ -164,7 +164,19 @@ namespace BasicsWinCtrl
             }
 
             private object Object_;
-            public object Object => Object_ ?? (Object_ = New());
+            /// <summary>
+            /// The object of the type, created on first use; assigning replaces it (an object of
+            /// another type is refused).
+            /// </summary>
+            public object Object
+            {
+                get => Object_ ?? (Object_ = New());
+                set
+                {
+                    if (value != null && Type != null && !Type.IsInstanceOfType(value)) throw new ArgumentException("Object of type '" + value.GetType().Name + "' is not a '" + Type.Name + "'.");
+                    Object_ = value;
+                }
+            }
             public bool ObjectCreated => Object_ != null;
 
             public override object Clone() => new NamedTypeWithObj(this);

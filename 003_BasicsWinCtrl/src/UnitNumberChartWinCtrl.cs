@@ -210,7 +210,10 @@ namespace BasicsWinCtrl
             Series_.Add(new Series() { Name = Name, X = X ?? new double[0], Y = Y ?? new double[0], PointsOnly = PointsOnly, LineWidth = LineWidth, DashStyle = DashStyle });
         }
         public void DataSource_ValueClear() => Series_.Clear();
-        public void DataSource_ValueClear(string Name) => Series_.RemoveAll(sx => sx.Name == Name);
+        /// <summary>
+        /// Removes the series of that name; true if there was one.
+        /// </summary>
+        public bool DataSource_ValueClear(string Name) => Series_.RemoveAll(sx => sx.Name == Name) > 0;
         /// <summary>
         /// Removes the series and the labels.
         /// </summary>

@@ -75,6 +75,10 @@ namespace BasicsWinCtrl
 
         public DataGridView DataGridView => dgv;
         public Label Label => bcl_Grid.Label;
+        /// <summary>
+        /// The labelled frame around the grid (label row with the button bar).
+        /// </summary>
+        public BaseControlLabelled BaseControlLabelled => bcl_Grid;
         public ControlArrayWinCtrl ButtonBarWinCtrl => ButtonBarWinCtrl_;
 
         /// <summary>
@@ -208,6 +212,26 @@ namespace BasicsWinCtrl
             if (Row < 0 || Row >= Flags_.Length) return;
             Flags_[Row] = Flag;
             UpdateGrid();
+        }
+        private string[] RowHeaders_ = new string[0];
+        /// <summary>
+        /// Text of a row's header cell; the row headers are shown once any row has one.
+        /// </summary>
+        public void RowHeader_set(int Row, string Text)
+        {
+            if (Row < 0) return;
+            if (Row >= RowHeaders_.Length) RowHeaders_ = RowHeaders_.Concat(Enumerable.Repeat(string.Empty, Row + 1 - RowHeaders_.Length)).ToArray();
+            RowHeaders_[Row] = Text ?? string.Empty;
+            UpdateRowHeaders();
+        }
+        public string RowHeader_get(int Row) => Row >= 0 && Row < RowHeaders_.Length ? RowHeaders_[Row] : string.Empty;
+        private void UpdateRowHeaders()
+        {
+            bool any = RowHeaders_.Any(hx => !string.IsNullOrEmpty(hx));
+            dgv.RowHeadersVisible = any;
+            if (any) dgv.RowHeadersWidthSizeMode = DataGridViewRowHeadersWidthSizeMode.AutoSizeToAllHeaders;
+            for (int r = 0; r < dgv.Rows.Count; r++)
+                if (!dgv.Rows[r].IsNewRow) dgv.Rows[r].HeaderCell.Value = r < RowHeaders_.Length ? RowHeaders_[r] : string.Empty;
         }
         public void ColumnWithText_set(int Row, string Text)
         {
@@ -343,6 +367,7 @@ namespace BasicsWinCtrl
                     dgv.Rows.Add(cells);
                 }
                 UpdateColumnsReadOnly();
+                UpdateRowHeaders();
                 dgv.ResumeLayout();
             }
             finally { UpdateActive = false; }

@@ -173,8 +173,9 @@ namespace Atalasoft.Imaging.Codec.Tiff
           T.WriteDirectory();
         }
       }
-      M.Position = 0;
-      M.CopyTo(Stream);
+      // LibTiff closes its stream; the written bytes stay readable through ToArray
+      byte[] Written = M.ToArray();
+      Stream.Write(Written, 0, Written.Length);
     }
   }
 }
