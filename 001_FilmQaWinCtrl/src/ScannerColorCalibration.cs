@@ -32,7 +32,7 @@ namespace FilmQaWinCtrl
             Minimum,
             /// <summary>The averaging region moved into the region, keeping its size where it fits.</summary>
             Maximum,
-            /// <summary>The averaging region as it is, or none when it does not lie inside the region.</summary>
+            /// <summary>The averaging region moved into the region with its size unchanged, or none when it is larger.</summary>
             Fixed_locked
         }
 
@@ -85,12 +85,12 @@ namespace FilmQaWinCtrl
             switch (Mode)
             {
                 case AverageRegionModes.Maximum:
+                case AverageRegionModes.Fixed_locked:
+                    if (Mode == AverageRegionModes.Fixed_locked && (Region.Width > Bounds.Width || Region.Height > Bounds.Height)) return Rectangle.Empty;
                     Size size = new Size(Math.Min(Region.Width, Bounds.Width), Math.Min(Region.Height, Bounds.Height));
                     int x = Math.Min(Math.Max(Region.X, Bounds.Left), Bounds.Right - size.Width);
                     int y = Math.Min(Math.Max(Region.Y, Bounds.Top), Bounds.Bottom - size.Height);
                     return (size.Width > 0 && size.Height > 0) ? new Rectangle(new Point(x, y), size) : Rectangle.Empty;
-                case AverageRegionModes.Fixed_locked:
-                    return Bounds.Contains(Region) ? Region : Rectangle.Empty;
                 case AverageRegionModes.Minimum:
                 default:
                     return Rectangle.Intersect(Region, Bounds);

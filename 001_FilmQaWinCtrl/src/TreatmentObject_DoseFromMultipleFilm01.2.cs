@@ -317,7 +317,7 @@ namespace FilmQaWinCtrl
 
         private void BitmapManagedOpenImageGroup(string[] FileNames)
         {
-            BitmapManaged[] BitmapManagedNew = BitmapManaged.BitmapManagedOpenImageGroup(FileNames, this, (IExceptionRequester)null);
+            BitmapManaged[] BitmapManagedNew = BitmapManaged.BitmapManagedOpenImageGroup(FileNames, this, null);
             if (BitmapManagedNew.LengthSafe() > 0) AddBitmapManagedArray(BitmapManagedNew);
         }
 

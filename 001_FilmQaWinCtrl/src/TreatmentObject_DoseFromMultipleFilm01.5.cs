@@ -80,7 +80,7 @@ namespace FilmQaWinCtrl {
                                     if (CalibrationEquationScaledCompositeMode != CalibrationEquationScaledCompositeModes.None && Film_Frames_CalibrationRegion[i].Length > 0) {
                                         // Finds a calibration reference patch whose unit differs
                                         // from the calibration function's unit.
-                                        int iCalib = Film_Frames_CalibrationRegion[i].IndexOfFirst((brs) => brs.FrameId == FilmFrameIdCalibrationRegion && brs.UnitId != cf[i].UnitId);
+                                        int iCalib = Film_Frames_CalibrationRegion[i].IndexOfFirst((brs) => brs.RegionType == BitmapRegionSelector.RegionTypes.CalibrationRegion && brs.UnitId != cf[i].UnitId);
                                         if (iCalib >= 0) {
                                             // Any one mismatch stops the whole update before the
                                             // worker is assigned, so no map is rebuilt.
@@ -90,236 +90,14 @@ namespace FilmQaWinCtrl {
                                     }
                                 }
                                 // Everything set - start the worker to fill Dose and maybe the other arrays
-                                bool AssignConsistencyBitmap_l = AssignConsistencyBitmap, AssignRelThicknessBitmap_l = AssignRelThicknessBitmap;
                                 // One colour-map instance per film. The cast yields null if
                                 // BitmapColorMapType does not create a
                                 // BitmapColorMapFromCalibrationFunction.
                                 var bcmp = new BitmapColorMapFromCalibrationFunction[Film_.Length].Assign((ix) => (BitmapColorMapType.New()) as BitmapColorMapFromCalibrationFunction);
-                                // Builds each film's maps in turn. Every Dose_ entry is made
-                                // writable for the build and read-only again afterwards.
-                                var Dose = Film_.Convert((bmx, ix) => {
-                                    // Dose map area (color map)
-                                    BitmapManaged dose = Dose_[ix];
-                                    if (dose != null) {
-                                        // Dose bitmaps are read-only outside this update and must
-                                        // be unlocked before they are assigned.
-                                        dose.ReadOnly = false;
-                                    }
-                                    try {
-                                        //
-                                        // Register the bitmap
-                                        //
-                                        BitmapManaged bmReg = null;
-                                        BitmapManaged BitmapChannelQuality = null;
-                                        // -1 means no template applies to this film, so the
-                                        // unregistered film is converted below.
-                                        int iRegTemplate = (BitmapRegistrationTemplate != null) ?  Film_[ix].RegistrationTemplateIndexFromBitmapRegistrationTemplate(BitmapRegistrationTemplate, ProgressStatusRequest) : -1;
-                                        if (iRegTemplate >= 0) bmReg = Film_[ix].FrameRegionRegisteredCompensatedAtCenter(BitmapRegistrationTemplate.Templates, BitmapRegistrationTemplate.ColorCompensation, null, null, out Point PointAtCenter_Shift, null);
-                                        //
-                                        // Calibrated color map
-                                        //
-                                        if (bmReg !=null)  using (bmReg) { 
-                                            var ct18 = bmx.RangeColor;
-                                            dose.Assigned = bcmp[ix].FilmCalibrationSetFunction(bmReg, cf[ix].RgbToConceptFromColor(m: ct18.Min?.RgbToConceptRouting, D: ct18.Dif?.RgbToConceptRouting), out BitmapChannelQuality);
-                                        } else {
-                                            dose.Assigned = bcmp[ix].FilmCalibrationSetFunction(Film_[ix], cf[ix].RgbToConceptFromColor(), out BitmapChannelQuality);
-                                        }
-                                        dose.BitmapResolution = Film_[ix].BitmapResolution;
-                                        // If the calibration defines a "Noise" unit, a dose map
-                                        // whose range has significant width and lies entirely
-                                        // inside the noise range is cleared as empty.
-                                        if (cf[ix].RgbToConceptFromColor().UnitOperations.FirstOrDefault((uo) => "Noise".Equals(uo.UnitId.Name)) is RgbToConceptUnitRelation ri) {
-                                            double min = ri.UnitId.Min, max = ri.UnitId.Max;
-                                            if (dose.Pixel.Range.Dif >= Arithmetics.SignificanceLevel && dose.Pixel.Range.Min >= min && dose.Pixel.Range.Max <= max) {
-                                                dose.Clear();
-                                            }
-                                        }
-                                        //
-                                        // Relative thickness map area (color map or full range grayscale):
-                                        //
-                                        if (AssignRelThicknessBitmap_l) {
-                                            // Unlocked for writing. Unlike the dose map, it is not
-                                            // locked again in the finally block below.
-                                            BitmapManaged nv = RelThickness_[ix];
-                                            if (nv != null) {
-                                                nv.ReadOnly = false;
-                                            }
-                                            //
-                                            // Calibrated color map
-                                            //
-                                            if (BitmapRegistrationTemplate != null)  using (BitmapManaged bmRegRel = Film_[ix].FrameRegionRegisteredCompensatedAtCenter(BitmapRegistrationTemplate.Templates, BitmapRegistrationTemplate.ColorCompensation, null, null, out _, null)) {
-                                                var ct18 = bmx.RangeColor;
-                                                nv.Assigned = bcmp[ix].FilmCalibrationSetFunction(bmRegRel, cf[ix].RgbToConceptFromColor(m: ct18.Min?.RgbToConceptRouting, D: ct18.Dif?.RgbToConceptRouting), out _);
-                                            } else {
-                                                nv.Assigned = bcmp[ix].FilmCalibrationSetFunction(Film_[ix], cf[ix].RgbToConceptFromColor(), out _);
-                                            }
-                                            // Any colour map is removed from the
-                                            // relative-thickness result.
-                                            if (nv.Assigned && nv.IsColorMap) {
-                                                nv.BitmapColorMap = null;
-                                            }
-                                            //
-                                            // Check if empty
-                                            //
-                                            if (cf[ix].RgbToConceptFromColor().UnitOperations.FirstOrDefault((uo) => "Noise".Equals(uo.UnitId.Name)) is RgbToConceptUnitRelation nri) {
-                                                double min = nri.UnitId.Min, max = nri.UnitId.Max;
-                                                ArrayOfAnyType<ColorChannel, IRangeScalar> rc = BitmapColorMapType_RelativeThickness.New<BitmapColorMap>().ColorMapRange;
-                                                if (rc == null || !rc.IsEmptyScalar() && (nv.Pixel.Range.Dif < Arithmetics.SignificanceLevel || nv.Pixel.Range.Min < min || nv.Pixel.Range.Max > max) && rc.CompareNotEqual(RangeRelThickness_UserDef) && rc.MaximumSetDestination()[ColorChannel.Empty].Lt(Arithmetics.SignificanceLevel)) {
-                                                    nv.Clear();
-                                                }
-                                            }
-                                        }
-                                        //
-                                        // Consistency map area (full range grayscale or color encoded):
-                                        //
-                                        if (AssignConsistencyBitmap_l) {
-                                            BitmapManaged nv = Consistency_[ix];
-                                            if (nv != null) {
-                                                nv.ReadOnly = false;
-                                            }
-                                            //
-                                            // Generate Difference quality assurance map (color map or full range grayscale):
-                                            //
-                                            if (BitmapRegistrationTemplate != null)  using (BitmapManaged bmRemRoi = Film_[ix].FrameRegionRegisteredCompensatedAtCenter(BitmapRegistrationTemplate.Templates, BitmapRegistrationTemplate.ColorCompensation, null, null, out _, null)) {
-                                                // The consistency map is derived from the
-                                                // exposed-film difference quality. The film is
-                                                // registered first when a template is set.
-                                                nv.Assigned = cf[ix].ExposedFilmDifferenceQualityRegister(bmRemRoi, bmx.RangeColor, Invoker, out _, out BitmapManaged BitmapQA, out _, out _);
-                                            } else {
-                                                nv.Assigned = cf[ix].ExposedFilmDifferenceQualityRegister(null, bmx.RangeColor, Invoker, out _, out BitmapManaged BitmapQA, out _, out _);
-                                            }
-                                            if (nv.Assigned && nv.IsColorMap) {
-                                                nv.BitmapColorMap = null;
-                                            }
-                                            //
-                                            // Check if empty
-                                            //
-                                            if (cf[ix].RgbToConceptFromColor().UnitOperations.FirstOrDefault((uo) => "Noise".Equals(uo.UnitId.Name)) is RgbToConceptUnitRelation nri) {
-                                                double min = nri.UnitId.Min, max = nri.UnitId.Max;
-                                                ArrayOfAnyType<ColorChannel, IRangeScalar> rc = BitmapColorMapType_Consistency.New<BitmapColorMap>().ColorMapRange;
-                                                // The same empty test as for relative thickness,
-                                                // except that the colour-map range is compared with
-                                                // the bitmap's own pixel range.
-                                                if (rc == null || !rc.IsEmptyScalar() && (nv.Pixel.Range.Dif < Arithmetics.SignificanceLevel || nv.Pixel.Range.Min < min || nv.Pixel.Range.Max > max) && rc.CompareNotEqual(nv.Pixel.Range) && rc.MaximumSetDestination()[ColorChannel.Empty].Lt(Arithmetics.SignificanceLevel)) {
-                                                    nv.Clear();
-                                                }
-                                            }
-                                        }
-                                        // The channel-quality bitmap from the dose conversion is
-                                        // not used further and is released here.
-                                        BitmapChannelQuality?.Dispose();
-                                    } catch (Exception ex) {
-                                        // A failure on one film is reported and the loop goes on
-                                        // with the next film.
-                                        ExceptionRequest(GetType().Name + ".UpdateData:" + " Exception auto completing dose arrays.", ex);
-                                    } finally {
-                                        // The dose bitmap is locked again even after an exception.
-                                        // An exception here could be raised if Dose_[ix] is null.
-                                        dose.ReadOnly = true;
-                                    }
-                                    return dose;
-                                });
-                                // Values the job needs are copied into locals now, while the
-                                // current settings are still in place.
-                                ArrayOfAnyType<ColorChannel, IRangeScalar>[] Film_RangeColor = Film_.Convert((bmx) => bmx.RangeColor);
-                                var RangeRelThickness_UserDef_l = RangeRelThickness_UserDef;
-                                var BitmapColorMapType_RelativeThickness_l = BitmapColorMapType_RelativeThickness;
-                                var BitmapColorMapType_Consistency_l = BitmapColorMapType_Consistency;
-                                // The delegate assigned here is the background job. Its argument
-                                // must be the read-only publish wrapper around this object type.
-                                // Any other argument is reported and the job returns.
-                                WorkerId = TreatmentObject.BitmapManagedCommandInvoker.Assign((l_TObj, ProgressArg) => {
-                                    TreatmentObject_DoseFromMultipleFilm01 TObj;
-                                    BasicsWinCtrl.ProgressEventArgs e;
-                                    if (l_TObj is ProcessManagedWaitPublish.OfInputReadOnlyOuputNone rth && rth.Obj is TreatmentObject_DoseFromMultipleFilm01 aqw) {
-                                        TObj = aqw;
-                                        e = rth.Progress;
-                                        // The caller's progress object is swapped in while the job
-                                        // runs and restored in the finally block.
-                                        if (ProgressArg != null) rth.Progress = ProgressArg;
-                                    } else { ExceptionRequest(GetType().Name + ".UpdateData: 'BatchInvoker.Assign'" + " argument mismatch, expected " + typeof(ProcessManagedWaitPublish.OfInputReadOnlyOuputNone).Name + "<" + typeof(TreatmentObject_DoseFromMultipleFilm01).Name + ">."); return; }
-                                    try {
-                                        ProgressStatusRequest(TObj.Name + ".UpdateData: (background thread)");
-                                        if (TObj is IHelpObject HObj) {
-                                            bool HObj_InterfaceMode_Bitmaps_l = HObj.InterfaceMode_Bitmaps;
-                                            bool HObj_InterfaceMode_Appearance_l = HObj.InterfaceMode_Appearance;
-                                            // Bitmap and appearance interface modes are turned off
-                                            // while the maps change and restored afterwards, even
-                                            // if a step throws.
-                                            HObj.InterfaceMode_Bitmaps = HObj.InterfaceMode_Appearance = false;
-                                            try {
-                                            try {
-                                                HObj.ComputationMethods_Clear();
-                                                AssignDoseColorMap(Dose_);
-                                                // Checksums are assigned to the derived maps first.
-                                                // The film checksums are set in the finally block so
-                                                // they are always refreshed.
-                                                TreatmentObject_DoseFromMultipleFilm01.BitmapManaged_ChecksumsAssign(Dose_, true);
-                                                TreatmentObject_DoseFromMultipleFilm01.BitmapManaged_ChecksumsAssign(RelThickness_, true);
-                                                TreatmentObject_DoseFromMultipleFilm01.BitmapManaged_ChecksumsAssign(Consistency_, true);
-                                            } finally {
-                                                TreatmentObject_DoseFromMultipleFilm01.BitmapManaged_ChecksumsAssign(Film_);
-                                                ProgressStatusRequest(TObj.Name + ".UpdateData: Generation of " + Dose_.Where((b) => b != null && b.Assigned).Count().ToString() + "/" + Dose_.Length.ToString() + " dose bitmaps completed");
-                                                ProgressStatusRequest(TObj.Name + ".UpdateData: Generation of " + RelThickness_.Where((b) => b != null && b.Assigned).Count().ToString() + "/" + RelThickness_.Length.ToString() + " relative thickness bitmaps completed");
-                                                ProgressStatusRequest(TObj.Name + ".UpdateData: Generation of " + Consistency_.Where((b) => b != null && b.Assigned).Count().ToString() + "/" + Consistency_.Length.ToString() + " consistency quality bitmaps completed");
-                                                HObj.AlgorithmVersion = AlgorithmVersion;
-                                                HObj.ObjectStatus = base.Status;
-                                                try {
-                                                    HObj.DataAuxiliary =
-                                                        (
-                                                            (RangeRelThickness_UserDef_l == null || RangeRelThickness_UserDef_l.IsEmptyScalarOrZeroWidth()) ? 
-                                                            (null) : 
-                                                            (new BitmapColorMapTreatmentObjectState() { BitmapColorMap = BitmapColorMapTreatmentObjectState.BitmapColorMapTypeIx(RangeRelThickness_UserDef_l?.GetType()??BitmapColorMapType) - 1, Min = RangeRelThickness_UserDef_l.Min, Max = RangeRelThickness_UserDef_l.Max })
-                                                        ).CloneObject<IWriteableToString>();
-                                                } catch (Exception) {
-                                                    TObj.ExceptionRequest(TObj.GetType().Name + ".UpdateData: Failed assigning 'HObj.DataAuxiliary' as current color map state.");
-                                                }
-                                                // Cleared before saving, so a completed job is no
-                                                // longer treated as cancellable.
-                                                WorkerId = Guid.Empty;
-                                                HObj.DataValid = TObj.Status >= ConceptValueState.Irrelevant;
-                                                if (HObj.Status == ConceptValueState.Valid) {
-                                                    bool bLocked = UpdateLockSetOrDelegateForwardDone;
-                                                    if (bLocked) ProgressStatusRequest(TObj.Name + ".UpdateData: Locked--skipping Checksum-save");
-                                                    else BackupSave(ProgressStatusRequestSilentOk); // IMPORTANT: Do NOT use ProgressStatusReport dueo to possible dead lock with modal forms!
-                                                    ProgressStatusRequest(TObj.Name + ".UpdateData: " + (bLocked ? "Computation completed but result not saved.": "Computation completed."));
-                                                } else {
-                                                    ProgressStatusRequest(TObj.Name + ".UpdateData: No result generated, object state is '" + HObj.Status + "'.");
-                                                }
-                                                HObj.LinkableMaterialIds = Writeable.MaterialIdWaterOnly;
-                                                // The published view is refreshed only when the
-                                                // invoker is a bitmap publisher.
-                                                if ((object)((TreatmentObject)TObj).Invoker is PublisherBitmapManaged pbm) TO_ViewPublisher_BitmapManaged_Invoke(pbm);
-                                                if (TObj.DataChanged == false) HObj.MigrationStepsFinalize();
-                                                HObj.IconQuerySubstitute = null;
-                                            }
-                                            } finally {
-                                                HObj.InterfaceMode_Bitmaps = HObj_InterfaceMode_Bitmaps_l;
-                                                HObj.InterfaceMode_Appearance = HObj_InterfaceMode_Appearance_l;
-                                            }
-                                            return;
-                                        }
-                                        // Reached only when the object does not implement
-                                        // IHelpObject, because that branch returns earlier.
-                                        ExceptionRequest(GetType().Name + ".UpdateData: 'BatchInvoker.Assign'" + " HelpObject interface required.");
-                                    } catch (Exception ex) {
-                                        ExceptionRequest(GetType().Name + ".UpdateData: 'BatchInvoker.Assign'" + " Exception", ex);
-                                    } finally {
-                                        ProgressStatusRequest(TObj.Name + ".UpdateData: (return to parent thread)");
-                                        rth.Progress = e;
-                                    }
-                                });
-                                // All dose bitmaps share one colour map, built from the first
-                                // non-null bitmap's range, so colours match across films.
-                                void AssignDoseColorMap(BitmapManaged[] dose) {
-                                    BitmapColorMap bcm = null;
-                                    foreach (var dose_element in dose) {
-                                        if (dose_element != null) {
-                                            if (bcm == null) bcm = BitmapColorMap.ColorMapSet(dose_element.ColorMapRange, false);
-                                            dose_element.BitmapColorMap = bcm;
-                                        }
-                                    }
-                                }
+                                // The worker maps copies of the scans, so the films shown are never
+                                // changed; each copy keeps the name of the dose map it replaces.
+                                var Dose = Film_.Convert((bmx, ix) => { var dose = bmx.CloneSmart(); dose.Name = Dose_[ix].Name; dose.Uri = null; return dose; });
+                                WorkerId = TreatmentObject.BitmapManagedCommandInvoker.Assign(args => UpdateData(args, cf, Film_Frames_CalibrationRegion, bcmp, Dose, Background));
                             } else {
                                 ExceptionRequest(GetType().Name + ".UpdateData: Calibration has more than one background dependence assigned.");
                             }
@@ -377,7 +155,7 @@ namespace FilmQaWinCtrl {
                     DateTime dtStart = DateTime.Now;
                     RegistrationDetectionSet[] rds = null, rdsOut = new RegistrationDetectionSet[bm.Length];
                     for (int i = 0; i < bm.Length; i++) {
-                        rds = BitmapRegistrationTemplate.Detect(bm[i].Bitmap64);
+                        rds = BitmapRegistrationTemplate.Detect(bm[i].Bitmap64, null);
                         // The best set is chosen per image. rds holds only the last image's cases,
                         // so the case count reported below refers to that image.
                         rdsOut[i] = (BitmapRegistrationTemplate.DetectionSetBest(rds));

@@ -19,18 +19,17 @@ namespace FilmQaWinCtrl
         /// For <see cref="BasicsWinCtrl.BitmapManagedCommand"/>: Updated <see cref="BasicsWinCtrl.BitmapManagedCommandInvoker"/>.
         /// </summary>
         /// <param name="args"></param>
-        protected override void UpdateData(BitmapManagedCommandArgs args)
+        private void UpdateData(BitmapManagedCommandArgs args, CalibrationFunction[] cf, BitmapRegionSelector[][] Film_Frames_CalibrationRegion, BitmapColorMapFromCalibrationFunction[] BitmapColorMap, BitmapManaged[] Dose, ITreatmentObject_FilmBackground Background)
         {
             // Runs as the bitmap command worker; every exit path, including early returns and
             // exceptions, reaches the finally block that clears WorkerId.
             try
             {
                 //Recalibration to composite of PDD and profile
-                if (CalibrationEquationScaledCompositeMode != CalibrationEquationScaledCompositeModes.None && Film_Frames_CalibrationRegion.Length > 0)
+                if (CalibrationEquationScaledCompositeMode != CalibrationEquationScaledCompositeModes.None && Film_Frames_CalibrationRegion.IndexOfFirst(brs => brs.Length > 0) >= 0)
                 {
-                    // One target value per calibration region of each film, taken from the first
-                    // significant entry of that region.
-                    double[][] frameTargetValues = Film_Frames_CalibrationRegion.Convert(brs => brs.Convert(brsx => brsx.SignificantArray[0].TargetValue));
+                    // One target value per calibration region of each film.
+                    double[][] frameTargetValues = Film_Frames_CalibrationRegion.Convert(brs => brs.Convert(brsx => brsx.UnitValue));
                     for (int i = 0; i < frameTargetValues.Length; i++)
                     {
                         //Frame index with non-positive target value
@@ -48,16 +47,16 @@ namespace FilmQaWinCtrl
 
                     //Establish calibration equation
                     Type calibrationEquationScaledCompositeType = CalibrationEquationScaledCompositeMode.ToCalibrationEquationType();
-                    // One equation instance per film, created from the type that the composite
-                    // mode maps to.
+                    // One equation instance per film with calibration regions, created from the type
+                    // that the composite mode maps to around that film's calibration function.
                     CalibrationEquation[] cequDos = null;
                     // A mode without an equation type stops the whole update, not just the
                     // recalibration.
                     if (calibrationEquationScaledCompositeType != null)
                     {
-                        // The "as" cast yields null for a type that is not a CalibrationEquation;
-                        // nothing here checks each element for that.
-                        cequDos = new CalibrationEquation[Film_.Length].Assign(i => Activator.CreateInstance(calibrationEquationScaledCompositeType) as CalibrationEquation);
+                        // A film without calibration regions gets no equation and keeps its
+                        // calibration function.
+                        cequDos = new CalibrationEquation[Film_.Length].Assign(i => Film_Frames_CalibrationRegion[i].Length > 0 ? calibrationEquationScaledCompositeType.New(cf[i]) as CalibrationEquation : null);
                     }
                     else
                     {
@@ -70,44 +69,24 @@ namespace FilmQaWinCtrl
                     // array, so the else branch acts as a guard.
                     if (cequDos.IsNotNullOrEmpty())
                     {
-                        //Calculate means
-                        ArrayOfAnyType<ColorChannel, ArrayStatistics>[] frameStatisticsDos = Film_.Convert((bmx, ix) => Bitmap64_StatisticsFrame(bmx.Bitmap64, Film_Frames_CalibrationRegion[ix]));
-
-                        //Indices of reference measurement
-                        var calibPoints = new ArrayOfAnyType<CalibrationPointIndices, double[]>[Film_.Length].Assign(i => new ArrayOfAnyType<CalibrationPointIndices, double[]>());
+                        //Calculate means: one statistics entry per calibration region of each film
+                        ArrayOfAnyType<ColorChannel, ArrayStatistics>[][] frameStatisticsDos = Film_.Convert((bmx, ix) => Bitmap64_StatisticsFrame(bmx.Bitmap64, Film_Frames_CalibrationRegion[ix]));
 
                         //Calibration equation: Reference values and statistics
                         cequDos.Iterate((cequ, i) =>
                         {
+                            if (cequ == null) return;
+
                             //Set unit
-                            cequ.UnitId = Film_Frames_CalibrationRegion[i][0].SignificantArray[0].UnitId;
+                            cequ.UnitIdTarget = Film_Frames_CalibrationRegion[i][0].UnitId;
 
-                            //Move reference pixel at the beginning
-                            double[] dos = new double[] { Film_Frames_CalibrationRegion[i].Length == 1 ? Film_Frames_CalibrationRegion[i][0].SignificantArray[0].TargetValue : double.NaN };
-                            // Holds exactly one value. It is the region target when the film has a
-                            // single calibration region, otherwise NaN, so a film with several
-                            // regions gets no usable reference.
-                            cequ.FrameTargetValues = dos;
-
-                            //Reference values
-                            calibPoints[i].SetFor(CalibrationPointIndices.Reference, new double[cequ.FrameTargetValues.Length]);
-                            // Copies the reference values into the calibration point table, one
-                            // for one with FrameTargetValues.
-                            int j = 0;
-                            for (; j < cequ.FrameTargetValues.Length; j++)
-                            {
-                                calibPoints[i].GetFor(CalibrationPointIndices.Reference)[j] = cequ.FrameTargetValues[j];
-                            }
-
-                            //Scan values: R = 0, G = 1, B = 2
-                            var sarrs = new ArrayStatistics[] { frameStatisticsDos[i].GetFor(ColorChannel.Red), frameStatisticsDos[i].GetFor(ColorChannel.Green), frameStatisticsDos[i].GetFor(ColorChannel.Blue) };
-                            // Scan values are stored per channel in R, G, B order, each as a
-                            // single mean over the calibration region statistics.
-                            cequ.Dose = sarrs.Convert(sarr => new double[] { sarr.Ave });
+                            //Reference values and scan values (mean of each region): R, G, B
+                            cequ.Correlate(new ArrayOfAnyType<CalibrationPointIndices, double[]>(new[] { CalibrationPointIndices.Target, CalibrationPointIndices.Red, CalibrationPointIndices.Green, CalibrationPointIndices.Blue },
+                                new[] { frameTargetValues[i], frameStatisticsDos[i].Convert(sarr => sarr[ColorChannel.Red].Ave), frameStatisticsDos[i].Convert(sarr => sarr[ColorChannel.Green].Ave), frameStatisticsDos[i].Convert(sarr => sarr[ColorChannel.Blue].Ave) }));
                         });
                         // Replaces the calibration functions used by every later step: color maps,
                         // consistency units and relative thickness maps.
-                        cf = cequDos.Convert(cequ => cequ.ToCalibrationFunction());
+                        cf = cequDos.Convert((cequ, i) => cequ == null ? cf[i] : cequ.CalibrationFunction);
 
                         //Update parameter text
                         CalibrationEquationScaledCompositeModeParameterText =
@@ -143,8 +122,8 @@ namespace FilmQaWinCtrl
                     }
                     else
                     {
-                        // The same user range object is assigned to each channel.
-                        new ColorChannel[] { ColorChannel.Red, ColorChannel.Green, ColorChannel.Blue }.Iterate(ccx => BitmapColorMap[iFilm].Range[ccx] = RangeDose_UserDef[ccx]);
+                        // Each channel takes the user range stored under the name of its unit.
+                        new ColorChannel[] { ColorChannel.Red, ColorChannel.Green, ColorChannel.Blue }.Iterate(ccx => BitmapColorMap[iFilm].Range[ccx] = RangeDose_UserDef[BitmapColorMap[iFilm].UnitId[ccx].Name]);
                     }
                     // Merges the three channel ranges into one enclosing range, so R, G and B
                     // share a scale. Example: R [0,2], G [0.5,3], B [1,2.5] give [0,3] for all
@@ -235,7 +214,7 @@ namespace FilmQaWinCtrl
 
                 // The count appears only for more than one map; the optional parts list the
                 // reference channel and any pre- or postfilter.
-                this.ProgressStatusRequest("Generating " + (Dose.Length > 1 ? Dose.Length.ToLongString() : string.Empty) + "dose map" + (Dose.Length > 1 ? "s" : string.Empty) + " '" + Name + "' using '" + BitmapColorMap.GetType().DisplayName() + "'" + (BitmapColorMap[0] is IBitmapColorDoseMapExtension ? " (reference '" + ColorChannel_CalibrationReference.DisplayName() + "') " : string.Empty) + (BitmapFilterPreMap != null ? ", prefilter = '" + BitmapFilterPreMap.Name + "'" : string.Empty) + (BitmapFilterPostMap != null ? ", postfilter = '" + BitmapFilterPostMap.Name + "'" : string.Empty) + ", object '" + Name + "'.");
+                this.ProgressStatusRequest("Generating " + (Dose.Length > 1 ? Dose.Length.ToLongString() : string.Empty) + "dose map" + (Dose.Length > 1 ? "s" : string.Empty) + " '" + Name + "' using '" + BitmapColorMap[0].GetType().DisplayName() + "'" + (BitmapColorMap[0] is IBitmapColorDoseMapExtension ? " (reference '" + ColorChannel_CalibrationReference.DisplayName() + "') " : string.Empty) + (BitmapFilterPreMap != null ? ", prefilter = '" + BitmapFilterPreMap.Name + "'" : string.Empty) + (BitmapFilterPostMap != null ? ", postfilter = '" + BitmapFilterPostMap.Name + "'" : string.Empty) + ", object '" + Name + "'.");
 
                 // Checked between steps and passed into Map calls. When cancelling, it restores
                 // the displayed images from Dose for valid indices, reports it and returns true so
@@ -305,7 +284,7 @@ namespace FilmQaWinCtrl
                         BitmapColorMap[ix].Range[ColorChannel.Blue].ScaleTo01Truncated(TreatmentObject_DoseFromMultipleFilm01.ValueDoseOutOfRegion).ToFloat()));
 
                 //Dose maps: BitmapColorMapFromCalibrationTo64
-                Dose.Iterate(Dosex => { if (Dosex.IsNotNullOrEmpty()) CorrectColor(Dosex); });
+                Dose.Iterate(Dosex => { if (Dosex.IsNotNullOrEmpty()) Dosex.ExcludeValues(); });
                 bool errorDose = false;
                 for (int iFilm = 0; iFilm < Film_.Length; iFilm++)
                 {
@@ -443,8 +422,8 @@ namespace FilmQaWinCtrl
                 this.ProgressStatusRequest(this.Name.CapitalizeFirst() + ": " + Dose.Length.ToLongString().CapitalizeFirst() + " dose map" + (Dose.Length > 1 ? "s" : string.Empty) + " finished.");
 
                 //Assign backup regions
-                BitmapPointSelector[][] fiducials = Film_.Convert(bmx => bmx.Frames != null ? bmx.Frames.Convert(brs => brs as BitmapPointSelector).Filter(bps => bps != null) : new BitmapPointSelector[] { });
-                // Point selectors from the film frames become fiducials; films without frames give
+                BitmapPointSelector[][] fiducials = Film_.Convert(bmx => bmx.Fiducials != null ? bmx.Fiducials.Convert(brs => brs as BitmapPointSelector).Filter(bps => bps != null) : new BitmapPointSelector[] { });
+                // The film fiducials are carried over to all maps; films without fiducials give
                 // an empty array.
                 this.AssignFiducials(fiducials, BitmapTypes.Film);
 

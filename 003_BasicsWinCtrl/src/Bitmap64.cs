@@ -45,6 +45,12 @@ namespace BasicsWinCtrl
       set { if (!Alpha) value.A = Color64.ColorChannelMax; Pixels[y * Size.Width + x] = value; }
     }
 
+    public Color64 this[Point Position]
+    {
+      get { return this[Position.X, Position.Y]; }
+      set { this[Position.X, Position.Y] = value; }
+    }
+
     public bool IsPositionInside(Point Position)
     { return Position.X >= 0 && Position.Y >= 0 && Position.X < Size.Width && Position.Y < Size.Height; }
 

@@ -9,19 +9,16 @@ namespace BasicsWinCtrl
   /// Maps the colours of an image pixel by pixel to other quantities (dose, consistency, ...):
   /// ColorFMap gives per channel the quantity scaled to [0,1] by the channel's Range; Map writes
   /// the mapped image with the channels' names, ranges and units into the image info.
+  /// A map is a UserInterfaceItem: its Name, ToolTipText and Icon are the user's handles to it
+  /// (the name defaults to the class's DisplayName, the icon to the colour-map icon).
   /// </summary>
   [Serializable]
-  public abstract class BitmapColorMap : ObjectBaseChangeableModifiableExceptionRequester, IRecurSerializable, ICloneable, IDisposable, IComparable
+  public abstract class BitmapColorMap : UserInterfaceItem, IRecurSerializable, ICloneable, IDisposable, IComparable
   {
     protected static readonly ColorChannel[] ChannelsRGB = { ColorChannel.R, ColorChannel.G, ColorChannel.B };
 
-    public string Name { get; set; }
-    [NonSerialized] private Icon Icon_;
-    public Icon Icon
-    {
-      get { return Icon_ ?? (Icon_ = Resources.Icons.PreDef.ColorMapCalibration); }
-      set { Icon_ = value; }
-    }
+    /// <summary>The name a new map gets: the DisplayName of its class.</summary>
+    public override string NameDefault => DisplayNameOf(GetType());
 
     public ArrayOfAnyType<ColorChannel, string> NameColorChannel { get; set; }
     public ArrayOfAnyType<ColorChannel, IRangeScalar> Range { get; set; }
@@ -37,7 +34,8 @@ namespace BasicsWinCtrl
 
     protected BitmapColorMap()
     {
-      Name = DisplayNameOf(GetType());
+      Icon = Resources.Icons.PreDef.ColorMapCalibration;
+      DataChanged = false;   // the defaults are no change
       NameColorChannel = new ArrayOfAnyType<ColorChannel, string>(ChannelsRGB, Array.ConvertAll(ChannelsRGB, ccx => ColorChannelExtensions.DisplayNameOf(ccx)));
       Range = new ArrayOfAnyType<ColorChannel, IRangeScalar>(ChannelsRGB, Array.ConvertAll(ChannelsRGB, ccx => (IRangeScalar)RangeScalar.Zero2One));
       UnitId_ = new ArrayOfAnyType<ColorChannel, IUnitId>(ChannelsRGB, Array.ConvertAll(ChannelsRGB, ccx => (IUnitId)Basics.UnitId.ColorChannel));
@@ -52,11 +50,17 @@ namespace BasicsWinCtrl
       return A.Length > 0 ? ((System.ComponentModel.DisplayNameAttribute)A[0]).DisplayName : T.Name;
     }
 
+    /// <summary>Takes name, tool tip, icon, channel names, ranges and units of From.</summary>
+    public override void CopyFrom(UserInterfaceItem From)
+    {
+      BitmapColorMap M = From as BitmapColorMap;
+      if (M != null) CopyFrom(M); else base.CopyFrom(From);
+    }
+
     public void CopyFrom(BitmapColorMap From)
     {
       if (From == null) return;
-      Name = From.Name;
-      Icon_ = From.Icon_;
+      base.CopyFrom(From);
       NameColorChannel = new ArrayOfAnyType<ColorChannel, string>(From.NameColorChannel.ToIndexArray(), From.NameColorChannel.ToObjectArray());
       Range = new ArrayOfAnyType<ColorChannel, IRangeScalar>(From.Range.ToIndexArray(), From.Range.ToObjectArray());
       ArrayOfAnyType<ColorChannel, IUnitId> U = From.UnitId_;
@@ -67,6 +71,15 @@ namespace BasicsWinCtrl
     public void RangeSet(IRangeScalar Range)
     {
       foreach (ColorChannel ccx in this.Range.ToIndexArray()) this.Range[ccx] = Range;
+      DataChanged = true;
+    }
+
+    /// <summary>Sets the unit of every channel (e.g. the dose unit of the calibration the map uses).</summary>
+    public void UnitIdSet(IUnitId UnitId)
+    {
+      ArrayOfAnyType<ColorChannel, IUnitId> U = this.UnitId;
+      foreach (ColorChannel ccx in U.ToIndexArray()) U[ccx] = UnitId;
+      this.UnitId = U;
       DataChanged = true;
     }
 
@@ -202,8 +215,9 @@ namespace BasicsWinCtrl
 
     #region Serialization
 
-    public virtual void GetObjectData(string prefix, ISerializationInfo info, IStreamingContext context)
+    public override void GetObjectData(string prefix, ISerializationInfo info, IStreamingContext context)
     {
+      base.GetObjectData(prefix, info, context);   // name, tool tip, icon (keys prefix + "_UII...")
       prefix += "_";
       info.AddValue(prefix + "0", 0);
       info.AddValue(prefix + "1", Name);
@@ -212,8 +226,9 @@ namespace BasicsWinCtrl
       info.AddValue(prefix + "4", Array.ConvertAll(ChannelsRGB, ccx => UnitId_[ccx]));
     }
 
-    public virtual void SetObjectData(string prefix, ISerializationInfo info, IStreamingContext context)
+    public override void SetObjectData(string prefix, ISerializationInfo info, IStreamingContext context)
     {
+      base.SetObjectData(prefix, info, context);
       prefix += "_";
       Name = info.GetString(prefix + "1");
       NameColorChannel = new ArrayOfAnyType<ColorChannel, string>(ChannelsRGB, (string[])info.GetValue(prefix + "2", typeof(string[])));
@@ -223,7 +238,7 @@ namespace BasicsWinCtrl
 
     #endregion
 
-    public abstract object Clone();
+    public abstract override object Clone();
 
     /// <summary>Maps compare by type, name and ranges.</summary>
     public int CompareTo(object obj)
@@ -248,6 +263,6 @@ namespace BasicsWinCtrl
     public virtual void Dispose() { }
 
     public override string ToString()
-    { return Name; }
+    { return Name ?? string.Empty; }
   }
 }

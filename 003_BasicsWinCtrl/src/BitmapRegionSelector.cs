@@ -112,6 +112,8 @@ namespace BasicsWinCtrl
       }
     }
 
+    /// <summary>Whether the pixel position (X, Y) lies in the region (form for Func&lt;float, float, bool&gt; indicators).</summary>
+    public bool InSelector(float X, float Y) { return InSelector(new PointF(X, Y)); }
     public bool InSelector(float X, float Y, RectangleF Frame) { return InSelector(new PointF(X, Y), Frame); }
     public bool InSelector(int X, int Y, RectangleF Frame)     { return InSelector(new PointF(X, Y), Frame); }
 

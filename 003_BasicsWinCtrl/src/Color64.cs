@@ -55,6 +55,10 @@ namespace BasicsWinCtrl
     public Color64 Scale(double FactorR, double FactorG, double FactorB)
     { return new Color64 { A = A, R = Clip(R * FactorR), G = Clip(G * FactorG), B = Clip(B * FactorB) }; }
 
+    /// <summary>The colour with R, G and B multiplied by Factor, clipped to the channel range (alpha kept).</summary>
+    public Color64 Scale(double Factor)
+    { return Scale(Factor, Factor, Factor); }
+
     /// <summary>The 32 bit colour of the upper 8 bits of each channel.</summary>
     public Color ToColor()
     { return Color.FromArgb(A >> 8, R >> 8, G >> 8, B >> 8); }

@@ -81,11 +81,11 @@ namespace BasicsWinCtrl
         /// <summary>
         /// A copy of the image with Over drawn scaled to Scale of the image's size at Alignment.
         /// </summary>
-        public static Bitmap Overlay(this Image Image, Image Over, float Scale, ContentAlignment Alignment = ContentAlignment.MiddleCenter)
+        public static Bitmap Overlay(this Image Image, Image Over, float Scale, ContentAlignment wpfContentAlignment_ = ContentAlignment.MiddleCenter)
         {
             if (Image == null) return null;
             Size sz = new Size((int)Math.Round(Image.Width * Scale), (int)Math.Round(Image.Height * Scale));
-            return Image.Overlay(Over, sz, Alignment);
+            return Image.Overlay(Over, sz, wpfContentAlignment_);
         }
         /// <summary>
         /// A copy of the image with Over drawn at the given size at Alignment.
@@ -843,14 +843,14 @@ namespace BasicsWinCtrl
         /// </summary>
         public static RectangleF ShrinkRelative(this RectangleF r, float FactorX, float FactorY) => r.GrowRelative(-FactorX, -FactorY);
         /// <summary>
-        /// Moves the rectangle into Bounds (and shrinks it to them where it is larger).
+        /// Moves the rectangle (not resized) into Bounds; one larger than Bounds is put at their
+        /// left or top edge.
         /// </summary>
         public static RectangleF RestrictLocation(this RectangleF r, RectangleF Bounds)
         {
-            float w = Math.Min(r.Width, Bounds.Width), h = Math.Min(r.Height, Bounds.Height);
-            float x = Math.Max(Bounds.Left, Math.Min(r.Left, Bounds.Right - w));
-            float y = Math.Max(Bounds.Top, Math.Min(r.Top, Bounds.Bottom - h));
-            return new RectangleF(x, y, w, h);
+            float x = Math.Max(Bounds.Left, Math.Min(r.Left, Bounds.Right - r.Width));
+            float y = Math.Max(Bounds.Top, Math.Min(r.Top, Bounds.Bottom - r.Height));
+            return new RectangleF(x, y, r.Width, r.Height);
         }
         public static RectangleF RestrictLocation(this RectangleF r, Rectangle Bounds) => r.RestrictLocation((RectangleF)Bounds);
         public static RectangleF RestrictLocation(this RectangleF r, Size Bounds) => r.RestrictLocation(new RectangleF(PointF.Empty, Bounds));

@@ -15,6 +15,8 @@ namespace BasicsWinCtrl
     /// <summary>8 for ARGB with alpha, 6 for RGB.</summary>
     int    BytesPerPixel { get; }
     Color64 this[int x, int y] { get; set; }
+    /// <summary>The pixel at Position (X column, Y row).</summary>
+    Color64 this[Point Position] { get; set; }
 
     bool IsPositionInside(Point Position);
     bool IsPositionInside(PointF Position);

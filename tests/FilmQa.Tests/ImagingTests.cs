@@ -71,6 +71,13 @@ namespace FilmQa.Tests
             c.Bitmap64[2, 2] = Color64.FromArgb(60000, 60000, 60000);
             BitmapManagedTool_BitmapFilter.Filter(c, new BitmapFConvolution_Median(BitmapFConvolution_Median.MedianModes.MedianPixel3));
             Assert.Equal(2000, c.Bitmap64[2, 2].B);
+
+            // the in-place filter of a 64 bit bitmap (used by the dose maps) gives the same mean
+            var d = Image(5, 5, 0).Bitmap64;
+            d[new Point(2, 2)] = Color64.FromArgb(9000, 9000, 9000);
+            BitmapFiltering.Filter(d, BitmapFilter.Mean(3));
+            Assert.Equal(1000, d[3, 3].R);
+            Assert.Equal(0, d[4, 4].R);
         }
 
         [Fact]
@@ -99,6 +106,14 @@ namespace FilmQa.Tests
             Assert.Equal(0, c.Bitmap64[0, 0].R);
             Assert.Equal(65535, c.Bitmap64[0, 0].B);
             Assert.Equal(65535, c.Bitmap64[1, 0].R);
+
+            // a map keeps its name, ranges and units through serialization
+            map.Name = "Half scale";
+            map.UnitIdSet(UnitId.ColorChannel);
+            var back = (BitmapColorMap)RecurSerializable.DeserializeFromMem(RecurSerializable.SerializeToMem(map));
+            Assert.Equal("Half scale", back.Name);
+            Assert.Equal(0.5, back.Range[ColorChannel.G].Max, 6);
+            Assert.Equal(0, back.CompareTo(map));
         }
 
         // TIFF and the other formats of the imaging SDK are read through BitmapManagedAtala,

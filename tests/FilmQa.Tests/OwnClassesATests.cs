@@ -108,6 +108,75 @@ namespace FilmQa.Tests
             Assert.Single(TreatmentObjectTypes.Types, ntx => ntx.Type == typeof(TreatmentObject_DoseFromFilm02));
         }
 
+        // An image of the given size and resolution whose red channel runs across the columns as
+        // Red(x); green and blue are 0.4.
+        static BitmapManaged Scan(int Width, int Height, PointF Dpi, SourceInfo Source, Func<int, double> Red)
+        {
+            var bm = new BitmapManaged(new Size(Width, Height), Dpi) { Name = "Scan" };
+            IBitmap64 b = bm.Bitmap64;
+            for (int y = 0; y < Height; y++)
+                for (int x = 0; x < Width; x++)
+                    b[x, y] = Color64.FromArgb(Color64.Clip(Red(x) * Color64.ColorChannelMax), Color64.Clip(0.4 * Color64.ColorChannelMax), Color64.Clip(0.4 * Color64.ColorChannelMax));
+            bm.Bitmap64 = b;
+            bm.ImageContext.SourceInfo = Source;
+            return bm;
+        }
+
+        // Lateral correction (T1/T4): a coefficient file as the case tree writes it maps every
+        // column with the offset and slope interpolated between the strips.
+        [Fact]
+        public void LateralCorrectionFileIsAppliedAcrossTheColumns()
+        {
+            Directory.CreateDirectory(LateralCorrectionToolForm.pathName);
+            string name = "owna-" + Guid.NewGuid().ToString("N");
+            string file = Path.Combine(LateralCorrectionToolForm.pathName, name + ".txt");
+            // strips at columns 0 and 100 of a 100 dpi scan; red: 1000 + 1·v on the left, 0 + 2·v on the right
+            File.WriteAllText(file, "[Info]\t100\t101\t100\r\n"
+                + "[Anchor]\t0\r\n[R]\t1000\t1\r\n[G]\t0\t1\r\n[B]\t0\t1\r\n"
+                + "[Anchor]\t100\r\n[R]\t0\t2\r\n[G]\t0\t1\r\n[B]\t0\t1\r\n");
+            try
+            {
+                // the film is scanned at 50 dpi, so its column 25 lies at column 50 of the strips
+                BitmapManaged film = Scan(60, 2, new PointF(50, 50), null, x => 10000.0 / Color64.ColorChannelMax);
+                BitmapManaged corrected = LateralCorrectionToolForm.correctImageWithLateralCorretionFactor(film, name);
+                IBitmap64 b = corrected.Bitmap64;
+                Assert.Equal(11000, b[0, 1].R);
+                Assert.Equal(15500, b[25, 1].R);
+                Assert.Equal(20000, b[55, 1].R);
+                Assert.Equal(film.Bitmap64[25, 1].G, b[25, 1].G);
+                // the original image stays as it is
+                Assert.Equal(10000, film.Bitmap64[25, 1].R);
+            }
+            finally { File.Delete(file); }
+        }
+
+        // Background compensation by scanner linearization (P3): a film the scanner reads darker
+        // towards the borders is calibrated against the middle of the scanner, and the calibration
+        // then evens out a scan of the same scanner.
+        [Fact]
+        public void LateralBackgroundCalibrationEvensOutTheScanner()
+        {
+            // a 4 in x 4 in scanner frame at 25 dpi gives 100 x 100 pixels
+            PointF dpi = new PointF(25, 25);
+            var source = new SourceInfo { Manufacturer = "Test", ProductName = "Flatbed", FrameWidth = 0.1016f, FrameHeight = 0.1016f, FullFrameWidth = 0.1016f, FullFrameHeight = 0.1016f };
+            Func<int, double> red = x => 0.5 * (1 - 0.2 * Math.Abs(x - 50) / 50.0);
+            BitmapManaged scan = Scan(100, 100, dpi, source, red);
+            scan.Frames = new ArrayReadOnlyScalar<BitmapRegionSelector>(new[] { new BitmapRegionSelector { Frame = new RectangleF(0, 0, 100, 100) } });
+            var background = new TreatmentObject_FilmBackgroundLateralCorrection();
+            // the scan is loaded into the object's scan slot, as the case tree does
+            background.FilmScan[0].AssignFrom(scan);
+            background.CalibrationCreate();
+            Assert.True(background.ScannerCalibration.IsInitialized);
+            Assert.True(background.ScannerCalibration.GridDataPointCount > 0);
+            Assert.True(background.ApplicableToSource(source));
+
+            BitmapManaged film = Scan(100, 100, dpi, source, red);
+            background.CorrectBackground(film);
+            IBitmap64 b = film.Bitmap64;
+            foreach (int x in new[] { 3, 20, 50, 80, 96 })
+                Assert.InRange(b[x, 50].R / (double)Color64.ColorChannelMax, 0.49, 0.51);
+        }
+
         // Scanner data (C8): the scanner list keeps one entry per scanner, finds a scanner by the
         // size of a full scan and survives saving and loading.
         [Fact]

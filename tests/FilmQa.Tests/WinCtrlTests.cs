@@ -191,5 +191,68 @@ namespace FilmQa.Tests
             Assert.Equal(10.0.ToString("G"), un.TextBox.Text);
         }
         #endregion UnitNumberWinCtrl
+
+        #region Property grids
+        public class Scanner
+        {
+            [System.ComponentModel.DisplayName("Product name")]
+            public string ProductName { get; set; } = "S1";
+            public int FrameWidth { get; set; } = 100;
+            public string Serial => "X" + FrameWidth;
+            [System.ComponentModel.Browsable(false)]
+            public int Hidden { get; set; }
+        }
+
+        // The editors of the scanner and case data show one row a property (display names,
+        // no Browsable(false) ones), write an edited text into the object and refuse text the
+        // property's type cannot take.
+        [Fact]
+        public void PropertyGridShowsPropertiesAndWritesEditsIntoTheObject()
+        {
+            var pg = new PropertyGridWinCtrl(new ControlArrayWinCtrl(Orientation.Horizontal));
+            var s = new Scanner();
+            pg.PropertyObjAssign(typeof(Scanner), s);
+            Assert.Equal(new[] { "ProductName", "FrameWidth", "Serial" }, pg.PropertyNames);
+            Assert.Equal(new[] { false, false, true }, pg.PropertyReadOnly);
+            DataGridView dgv = pg.DataGridView;
+            Assert.Equal("Product name", dgv.Rows[0].Cells[pg.PropertyNameColumnIndex].Value);
+            Assert.Equal("100", dgv.Rows[1].Cells[pg.PropertyValueColumnIndex].Value);
+
+            int changed = 0;
+            pg.PropertyValueChanged += (o, e) => changed++;
+            dgv.Rows[pg.PropertyRowIndex("FrameWidth")].Cells[pg.PropertyValueColumnIndex].Value = "250";
+            Assert.Equal(250, s.FrameWidth);
+            Assert.Equal(1, changed);
+
+            Exception refused = null;
+            pg.ExceptionOccurred += (o, ex) => refused = ex;
+            dgv.Rows[pg.PropertyRowIndex("FrameWidth")].Cells[pg.PropertyValueColumnIndex].Value = "wide";
+            Assert.Equal(250, s.FrameWidth);
+            Assert.NotNull(refused);
+            Assert.Equal("250", dgv.Rows[1].Cells[pg.PropertyValueColumnIndex].Value);
+        }
+
+        // The list editors show one row an object, columns found by display name, and hand out the
+        // selected rows' objects as an array of the element type.
+        [Fact]
+        public void PropertyArrayGridListsObjectsAndReturnsTheSelectedOnesTyped()
+        {
+            var pag = new PropertyArrayGridWinCtrl(null);
+            var a = new[] { new Scanner() { ProductName = "A" }, new Scanner() { ProductName = "B" }, new Scanner() { ProductName = "C" } };
+            pag.PropertyObjArrayAssign(typeof(Scanner), a);
+            DataGridView dgv = pag.DataGridView;
+            Assert.Equal(3, dgv.Rows.Count);
+            Assert.Equal("B", dgv.Rows[1].Cells["Product name"].Value);
+            Assert.Equal("1", dgv.Rows[0].Cells[pag.CounterColumnIndex].Value);
+            dgv.Rows[2].Cells[1].Selected = true;
+            dgv.Rows[0].Cells[1].Selected = true;
+            Scanner[] selected = pag.PropertyObjRowSelected as Scanner[];
+            Assert.NotNull(selected);
+            Assert.Equal(new[] { "A", "C" }, selected.Select(sx => sx.ProductName));
+
+            pag.PropertyObjArray = (Basics.ArrayReadOnlyScalar<Scanner>)new[] { a[1] };
+            Assert.Equal(1, dgv.Rows.Count);
+        }
+        #endregion Property grids
     }
 }
