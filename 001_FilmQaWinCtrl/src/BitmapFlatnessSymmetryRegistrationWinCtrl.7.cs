@@ -32,7 +32,7 @@ namespace FilmQaWinCtrl
 
 
 				ToolStripMenuItemNew(
-					image: ColorChannel.ToIcon().ToBitmap(ToolStripMenuItemIconSize),
+					icon: ColorChannel.ToIcon().ToBitmap(ToolStripMenuItemIconSize),
 					text: "Analysis color channel");
 
 			itemColorChannel.ToolTipText = "Color used to analyse image data.\n\nSelected: " + ColorChannel.DisplayName()
@@ -41,10 +41,10 @@ namespace FilmQaWinCtrl
 
 			ColorChannelsPreDef.Convert( ccx =>
 				   ToolStripMenuItemNew(
-					image: ccx.ToIcon().ToBitmap(ToolStripMenuItemIconSize),
+					icon: ccx.ToIcon().ToBitmap(ToolStripMenuItemIconSize),
 					text: ccx.DisplayName().CapitalizeFirst(),
-					click: (ss, ee) => ColorChannel = ccx,
-					check: ColorChannel == ccx)
+					onClick: (ss, ee) => ColorChannel = ccx,
+					isChecked: ColorChannel == ccx)
 					)
 				.AddTo(itemColorChannel);
 
@@ -52,24 +52,24 @@ namespace FilmQaWinCtrl
 			var itemUseDarkColor =
 
 				ToolStripMenuItemNew(
-					image: Resources.Icons.PreDef.FlatnessSymmetry.ToBitmap(ToolStripBarIconSize, (UseDarkColor ? RotateFlipType.RotateNoneFlipY : RotateFlipType.RotateNoneFlipNone)).Overlay(
+					icon: Resources.Icons.PreDef.FlatnessSymmetry.ToBitmap(ToolStripBarIconSize, (UseDarkColor ? RotateFlipType.RotateNoneFlipY : RotateFlipType.RotateNoneFlipNone)).Overlay(
 										(UseDarkColorAutodetect ? Resources.Icons.PreDef.New1 : Resources.Icons.PreDef.Empty).ToBitmap(ToolStripBarIconSize), 0.5f, ContentAlignment.BottomLeft),
 					text: "Dose exposures are " + (UseDarkColor ? "darker" : "brighter") + " than background");
 			items.Add(itemUseDarkColor);
 
 			itemUseDarkColor.DropDownItems.Add(
 				ToolStripMenuItemNew(
-					image: Resources.Icons.PreDef.FlatnessSymmetry.ToBitmap(ToolStripBarIconSize, (UseDarkColor ? RotateFlipType.RotateNoneFlipY : RotateFlipType.RotateNoneFlipNone)),
+					icon: Resources.Icons.PreDef.FlatnessSymmetry.ToBitmap(ToolStripBarIconSize, (UseDarkColor ? RotateFlipType.RotateNoneFlipY : RotateFlipType.RotateNoneFlipNone)),
 					text: "Dose exposures are " + (UseDarkColor ? "darker" : "brighter") + " than background",
-					click: (ss, ee) => { UseDarkColorAutodetect = false; UseDarkColor = !UseDarkColor; }
+					onClick: (ss, ee) => { UseDarkColorAutodetect = false; UseDarkColor = !UseDarkColor; }
 					)
 				);
 
 			itemUseDarkColor.DropDownItems.Add(
 				ToolStripMenuItemNew(
 					text: "Auto detect whether dose exposures are darker or brighter than background",
-					click: (ss, ee) => UseDarkColorAutodetect = !UseDarkColorAutodetect,
-					check: UseDarkColorAutodetect)
+					onClick: (ss, ee) => UseDarkColorAutodetect = !UseDarkColorAutodetect,
+					isChecked: UseDarkColorAutodetect)
 				);
 
 
@@ -90,10 +90,10 @@ namespace FilmQaWinCtrl
 			itemAnalysisPath.Enabled = !(SourceMode == FlatnessSymmetryData.SourceModes.DoubleScan90Deg);
 			itemAnalysisPath.DropDownItems.Add(
 				ToolStripMenuItemNew(
-					image: FlatnessSymmetryAnalysisPathTypes.MiddleLeft2MiddleRight.ToImage(ToolStripBarIconSize)
+					icon: FlatnessSymmetryAnalysisPathTypes.MiddleLeft2MiddleRight.ToImage(ToolStripBarIconSize)
 							.Overlay(FlatnessSymmetryAnalysisPathTypes.TopCenter2BottomCenter.ToImage(ToolStripBarIconSize)),
 					text: "Center cross",
-					click: (ss, ee) =>
+					onClick: (ss, ee) =>
 					{
 						// Clicking "Center cross" when both lines are already selected removes
 						// both; if only one or neither is selected, both are added. The item is
@@ -103,16 +103,16 @@ namespace FilmQaWinCtrl
 						else
 							AnalysisPathTypeArray_Add(FlatnessSymmetryAnalysisPathTypes.MiddleLeft2MiddleRight, FlatnessSymmetryAnalysisPathTypes.TopCenter2BottomCenter);
 					},
-					check: AnalysisPathTypeArray_.ContainsAll(FlatnessSymmetryAnalysisPathTypes.MiddleLeft2MiddleRight, FlatnessSymmetryAnalysisPathTypes.TopCenter2BottomCenter)
+					isChecked: AnalysisPathTypeArray_.ContainsAll(FlatnessSymmetryAnalysisPathTypes.MiddleLeft2MiddleRight, FlatnessSymmetryAnalysisPathTypes.TopCenter2BottomCenter)
 				)
 			);
 
 			itemAnalysisPath.DropDownItems.Add(
 				ToolStripMenuItemNew(
-					image: FlatnessSymmetryAnalysisPathTypes.TopLeft2BottomRight.ToImage(ToolStripBarIconSize)
+					icon: FlatnessSymmetryAnalysisPathTypes.TopLeft2BottomRight.ToImage(ToolStripBarIconSize)
 							.Overlay(FlatnessSymmetryAnalysisPathTypes.TopRight2BottomLeft.ToImage(ToolStripBarIconSize)),
 					text: "Diagonals",
-					click: (ss, ee) =>
+					onClick: (ss, ee) =>
 					{
 						// Works like "Center cross", but for the two diagonals: inverting removes
 						// both only when both are selected, and otherwise both are added.
@@ -121,21 +121,21 @@ namespace FilmQaWinCtrl
 						else
 							AnalysisPathTypeArray_Add(FlatnessSymmetryAnalysisPathTypes.TopLeft2BottomRight, FlatnessSymmetryAnalysisPathTypes.TopRight2BottomLeft);
 					},
-					check: AnalysisPathTypeArray_.ContainsAll(FlatnessSymmetryAnalysisPathTypes.TopLeft2BottomRight, FlatnessSymmetryAnalysisPathTypes.TopRight2BottomLeft)
+					isChecked: AnalysisPathTypeArray_.ContainsAll(FlatnessSymmetryAnalysisPathTypes.TopLeft2BottomRight, FlatnessSymmetryAnalysisPathTypes.TopRight2BottomLeft)
 				)
 			);
 			itemAnalysisPath.DropDownItems.Add(
 				ToolStripMenuItemNew(
 					text: "Invert",
-					click: (ss, ee) => AnalysisPathTypeArray_Invert(FlatnessSymmetryAnalysisPathTypesAll)
+					onClick: (ss, ee) => AnalysisPathTypeArray_Invert(FlatnessSymmetryAnalysisPathTypesAll)
 				)
 				);
 
 			itemAnalysisPath.DropDownItems.Add(
 					ToolStripMenuItemNew(
-						image: Resources.Icons.PreDef.All.ToBitmap(ToolStripBarIconSize),
+						icon: Resources.Icons.PreDef.All.ToBitmap(ToolStripBarIconSize),
 						text: "All",
-						click: (ss, ee) =>
+						onClick: (ss, ee) =>
 						{
 							// "All" is a two-state toggle. It clears every path type only when all
 							// of them are selected, and fills in any missing ones otherwise. It
@@ -145,17 +145,17 @@ namespace FilmQaWinCtrl
 							else
 								AnalysisPathTypeArray_Add(FlatnessSymmetryAnalysisPathTypesAll);
 						},
-						check: AnalysisPathTypeArray_.ContainsAll(FlatnessSymmetryAnalysisPathTypesAll)
+						isChecked: AnalysisPathTypeArray_.ContainsAll(FlatnessSymmetryAnalysisPathTypesAll)
 					));
 
 			itemAnalysisPath.DropDownItems.SeparatorAdd();
 
 			((FlatnessSymmetryAnalysisPathTypes[])System.Enum.GetValues(typeof(FlatnessSymmetryAnalysisPathTypes))).Convert(aptx =>
 				ToolStripMenuItemNew(
-					image: aptx.ToImage(ToolStripBarIconSize),
+					icon: aptx.ToImage(ToolStripBarIconSize),
 					text: aptx.DisplayName().CapitalizeFirst(),
-					click: (ss, ee) => AnalysisPathTypeArray_Invert(aptx),
-					check: AnalysisPathTypeArray_.Contains(aptx))
+					onClick: (ss, ee) => AnalysisPathTypeArray_Invert(aptx),
+					isChecked: AnalysisPathTypeArray_.Contains(aptx))
 					)
 				.AddTo(itemAnalysisPath.DropDownItems);
 
@@ -169,13 +169,13 @@ namespace FilmQaWinCtrl
 			PathRangeWidthPreDef = PathRangeWidthPreDef.Filter(fx => fx <= PathRangeWidthMax);
 			items.Add(
 				ToolStripMenuItemNew(
-					image: Resources.Icons.PreDef.PathRangeWidth.ToBitmap(ToolStripBarIconSize),
+					icon: Resources.Icons.PreDef.PathRangeWidth.ToBitmap(ToolStripBarIconSize),
 					text: "Analysis path width",
 					items: PathRangeWidthPreDef.Convert(
 						fx => ToolStripMenuItemNew(
 							text: fx.ToString(),
-							click: (ss, ee) => PathRangeWidth = fx,
-							check: PathRangeWidth == fx
+							onClick: (ss, ee) => PathRangeWidth = fx,
+							isChecked: PathRangeWidth == fx
 							)
 					)
 				)
@@ -187,10 +187,10 @@ namespace FilmQaWinCtrl
 			if (ShowMoveButtons)
 				items.Add(
 					ToolStripMenuItemNew(
-						image: (bmrc_Registrant.ImageAreaWithAxisWinCtrl_Registrant.CoordinateSystemToolDecelerate ? Resources.Icons.PreDef.MoveSlow : Resources.Icons.PreDef.MoveFast).ToBitmap(ToolStripMenuItemIconSize),
+						icon: (bmrc_Registrant.ImageAreaWithAxisWinCtrl_Registrant.CoordinateSystemToolDecelerate ? Resources.Icons.PreDef.MoveSlow : Resources.Icons.PreDef.MoveFast).ToBitmap(ToolStripMenuItemIconSize),
 						text: "Decelerate image movement",
-						click: (ss, ee) => bmrc_Registrant.ImageAreaWithAxisWinCtrl_Registrant.CoordinateSystemToolDecelerate = !bmrc_Registrant.ImageAreaWithAxisWinCtrl_Registrant.CoordinateSystemToolDecelerate,
-						check: bmrc_Registrant.ImageAreaWithAxisWinCtrl_Registrant.CoordinateSystemToolDecelerate
+						onClick: (ss, ee) => bmrc_Registrant.ImageAreaWithAxisWinCtrl_Registrant.CoordinateSystemToolDecelerate = !bmrc_Registrant.ImageAreaWithAxisWinCtrl_Registrant.CoordinateSystemToolDecelerate,
+						isChecked: bmrc_Registrant.ImageAreaWithAxisWinCtrl_Registrant.CoordinateSystemToolDecelerate
 					)
 				);
 			items.SeparatorAdd();
@@ -232,9 +232,9 @@ namespace FilmQaWinCtrl
 				// array. If the two differ, the index refers to the data's ordering.
 				FlatnessSymmetryData.AnalysisPathTypeArray.Convert( (aptx,ix) =>
 				ToolStripMenuItemNew(
-							image: aptx.ToImage(ToolStripMenuItemIconSize),
+							icon: aptx.ToImage(ToolStripMenuItemIconSize),
 							text: "Optimize " + aptx.DisplayName(),
-							click: (ss, ee) => OptimizeSymmetry(ix)
+							onClick: (ss, ee) => OptimizeSymmetry(ix)
 						)
 				).AddTo(items);
 			}
@@ -243,13 +243,13 @@ namespace FilmQaWinCtrl
 			
 			items.Add(
 				ToolStripMenuItemNew(
-					image: Resources.Icons.PreDef.Iteration.ToBitmap(ToolStripMenuItemIconSize),
+					icon: Resources.Icons.PreDef.Iteration.ToBitmap(ToolStripMenuItemIconSize),
 					text: "Maximum number of optimization steps (" + OptimizeSymmetryIterationMax.ToString() + ")",
 					items: OptimizeSymmetryIterationPreDef.Convert(
 						ix => ToolStripMenuItemNew(
 							 text: ix.ToString(),
-							 click: (ss, ee) => OptimizeSymmetryIterationMax = ix,
-							 check: OptimizeSymmetryIterationMax == ix
+							 onClick: (ss, ee) => OptimizeSymmetryIterationMax = ix,
+							 isChecked: OptimizeSymmetryIterationMax == ix
 							)
 						) ) );
 			

@@ -62,8 +62,8 @@ namespace FilmQaWinCtrl
         /// same values.
         /// </summary>
         private static ColorChannel[] ColorChannelsPreDef = new ColorChannel[] {
-            new ColorChannel("R", 20, 0.0f, Color.Transparent, Color.Red), //define red color channel
-            new ColorChannel("R", 20, 0.0f, Color.Transparent, Color.Red) }; ///< color channels to represent bitmap data, first for un-normalized profiles and second for normalized ones
+            ColorChannel.R, //define red color channel
+            ColorChannel.R }; ///< color channels to represent bitmap data, first for un-normalized profiles and second for normalized ones
 
         /// <summary>
         /// Colors are handed out per item by index, so with six entries a seventh item needs

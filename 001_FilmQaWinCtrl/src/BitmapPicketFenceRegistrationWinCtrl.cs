@@ -110,6 +110,7 @@ namespace FilmQaWinCtrl
 		private static ColorChannel[] ColorChannelsPreDef = new ColorChannel[]{ColorChannel.I, ColorChannel.R, ColorChannel.G, ColorChannel.InR, ColorChannel.InG, ColorChannel.InI, ColorChannel.InB};
 		private float MarkerWidth = MarkerWidthDefault;
 		private ArrayLocalMinMax.ConsolidationModes ConsolidationMode_ = ArrayLocalMinMax.ConsolidationModes.CutoffOnly;
+		private static ArrayLocalMinMax.ConsolidationModes[] ConsolidationModePreDef = (ArrayLocalMinMax.ConsolidationModes[])Enum.GetValues(typeof(ArrayLocalMinMax.ConsolidationModes));
 		private static readonly IRangeScalar RegressionPointsRelativeRange = new RangeScalar(0.001,0.1);
 		private static double[] RegressionPointsRelativePreDef = new[] {0.003, 0.005, 0.007, 0.010, 0.015, 0.020, 0.030, 0.040, 0.050, 0.07, 0.1};
 		private double MinMaxCutoffRelative_ = 0.20;

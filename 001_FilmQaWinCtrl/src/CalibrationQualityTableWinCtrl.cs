@@ -708,7 +708,7 @@ namespace FilmQaWinCtrl
 
                             ColorF color = ColorToDoseMap.Color64Map(color64);
 
-                            var
+                            double
                                 ColorToDoseMapRMin = ColorToDoseMap.Range[ColorChannel.R].Min,
                                 ColorToDoseMapRWidth = ColorToDoseMap.Range[ColorChannel.R].Width,
                                 ColorToDoseMapGMin = ColorToDoseMap.Range[ColorChannel.G].Min,

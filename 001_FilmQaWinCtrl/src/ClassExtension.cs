@@ -34,11 +34,11 @@ namespace FilmQaWinCtrl
             // Unlisted modes fall back to the raw y values.
             switch (ProfileNormalizationMode)
             {
-                case ProfileNormalizationModes.Truncated:
+                case ProfileNormalizationModes.NormalizeGlobal:
                     return ArrayLocalMinMax.y_truncated;
-                case ProfileNormalizationModes.Equalized:
+                case ProfileNormalizationModes.Equalize:
                     return ArrayLocalMinMax.y_equalized;
-                case ProfileNormalizationModes.Normalized:
+                case ProfileNormalizationModes.NormalizeByLeaf:
                     return ArrayLocalMinMax.y_normalized;
                 default:
                     return ArrayLocalMinMax.y;

@@ -19,7 +19,7 @@ namespace FilmQaWinCtrl
 	/// </summary>
 	[DisplayName("Pinnacle (ascii)")]
 	[FileExtension("txt")]
-	[DisplayIcon("PhillipsPinnacleAscii")]
+	[BasicsWinCtrl.DisplayIcon("PhillipsPinnacleAscii")]
 	public class DosePlanReaderPinnacleAscii : ObjectBaseExceptionRequester, IDosePlanFloatReader
 	{
 		private const char Hyphen = ',';

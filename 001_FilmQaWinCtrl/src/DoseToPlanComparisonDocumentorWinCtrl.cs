@@ -869,10 +869,10 @@ namespace FilmQaWinCtrl {
 					}
 				}
 			}, false, DoseToPlanComparisonDocumentor != null ) );
-			tsic.Add( BasicsWinCtrl.BaseControl.ToolStripMenuItemNew( Resources.Icons.PreDef.Undo.ToBitmap( ToolStripMenuItemIconSize ), "Load default document template", ( ss, ee ) => DoseToPlanComparisonDocumentorAutoLoad( true ), Enabled: true,  ToolTip_Caption: "Loads default report settings from\n'" + FileNameAutoLoad + "'\n(if file exists)." ) );
+			tsic.Add( BasicsWinCtrl.BaseControl.ToolStripMenuItemNew( Resources.Icons.PreDef.Undo.ToBitmap( ToolStripMenuItemIconSize ), "Load default document template", ( ss, ee ) => DoseToPlanComparisonDocumentorAutoLoad( true ), enabled: true,  toolTipText: "Loads default report settings from\n'" + FileNameAutoLoad + "'\n(if file exists)." ) );
 			tsic.Add( BasicsWinCtrl.BaseControl.ToolStripMenuItemNew( "Save current settings as default parameters", ( ss, ee ) => { Basics.RecurSerializable.SerializeToFile( FileNameAutoLoad, DoseToPlanComparisonDocumentor ); ProgressStatusRequest( "Document template '" + DoseToPlanComparisonDocumentor.GetType().DisplayName() + "' written to '" + FileNameAutoLoad + "' (default template)." ); }, false, DoseToPlanComparisonDocumentor != null, "Saves current parameters as default report settings to\n'" + FileNameAutoLoad + "'." ) );
 			tsic.SeparatorAdd();
-			tsic.Add( BasicsWinCtrl.BaseControl.ToolStripMenuItemNew( ( ShowParameter ? Resources.Icons.PreDef.PanelAlignmentDirectionBottom : Resources.Icons.PreDef.PanelBlank ).ToBitmap( ToolStripMenuItemIconSize ), "Show report parameters", ( ss, ee ) => ShowParameter = !ShowParameter, Enabled: ( DoseToPlanComparisonDocumentor != null ) ) );
+			tsic.Add( BasicsWinCtrl.BaseControl.ToolStripMenuItemNew( ( ShowParameter ? Resources.Icons.PreDef.PanelAlignmentDirectionBottom : Resources.Icons.PreDef.PanelBlank ).ToBitmap( ToolStripMenuItemIconSize ), "Show report parameters", ( ss, ee ) => ShowParameter = !ShowParameter, enabled: ( DoseToPlanComparisonDocumentor != null ) ) );
 			// One submenu entry per PageViewModes value, with the current mode checked.
 			tsic.Add( BasicsWinCtrl.BaseControl.ToolStripMenuItemNew( PageViewMode.ToIcon().ToBitmap( BasicsWinCtrl.BaseControl.ToolStripMenuItemIconSize ), "Number of viewed pages (" + PageViewMode.DisplayName().ToLower() + ")", ( System.Enum.GetValues( typeof( PageViewModes ) ) as PageViewModes[] ).Convert( pvmx => BasicsWinCtrl.BaseControl.ToolStripMenuItemNew( pvmx.ToIcon().ToBitmap( BasicsWinCtrl.BaseControl.ToolStripMenuItemIconSize ), pvmx.DisplayName(), ( ss, ee ) => PageViewMode = pvmx, PageViewMode == pvmx ) ) ) );
 			tsic.SeparatorAdd();
@@ -938,12 +938,12 @@ namespace FilmQaWinCtrl {
 			// page was hit (-1), and the shown number is 1-based.
 			var ImageIndex = ia_ImageBar.HitTestImageIndex( ia_ImageBar.PointToClient( System.Windows.Forms.Control.MousePosition ) );
 			// ImageBar
-			menuItems.Insert( pos++, BasicsWinCtrl.BaseControl.ToolStripMenuItemNew( Resources.Icons.PreDef.DocDouble.ToBitmap( ToolStripBarIconSize ), "Copy report page" + ( ImageIndex >= 0 ? " " + ( ImageIndex + 1 ).ToString() : string.Empty ), ( ss, ee ) => System.Windows.Forms.Clipboard.SetImage( ia_ImageBar.BitmapArray[ ImageIndex ] ), Enabled: ( ImageIndex >= 0 ) ) );
+			menuItems.Insert( pos++, BasicsWinCtrl.BaseControl.ToolStripMenuItemNew( Resources.Icons.PreDef.DocDouble.ToBitmap( ToolStripBarIconSize ), "Copy report page" + ( ImageIndex >= 0 ? " " + ( ImageIndex + 1 ).ToString() : string.Empty ), ( ss, ee ) => System.Windows.Forms.Clipboard.SetImage( ia_ImageBar.BitmapArray[ ImageIndex ] ), enabled: ( ImageIndex >= 0 ) ) );
 			menuItems.Insert( pos++, BasicsWinCtrl.BaseControl.ToolStripMenuItemNew( Resources.Icons.PreDef.DiskSave.ToBitmap( ToolStripBarIconSize ), "Save page" + ( ImageIndex >= 0 ? " " + ( ImageIndex + 1 ).ToString() : string.Empty ) + " to file", ( ss, ee ) => {
 				var saveFileDialog = BasicsWinCtrl.FileDialogs.BitmapFileSaveDialog;
 				if ( saveFileDialog.ShowDialog() == System.Windows.Forms.DialogResult.OK )
 					ia_ImageBar.BitmapArray[ ImageIndex ].Save( saveFileDialog.FileName );
-			}, Enabled: ( ImageIndex >= 0 ) ) );
+			}, enabled: ( ImageIndex >= 0 ) ) );
 			menuItems.SeparatorAdd( pos++ );
 			if ( ContextMenuStrip_Image_Opening != null ) ContextMenuStrip_Image_Opening( sender, e );
 		}

@@ -727,8 +727,8 @@ namespace FilmQaWinCtrl {
 							FlatnessSymmetryDocumentor = dss;
 							ProgressStatusRequest("Document template '" + dss.GetType().DisplayName() + "' loaded from '" + ofd.FileName + "'.");
 						}
-					} catch (Exception ee) {
-						ExceptionRequest("Exception writting document template '" + FlatnessSymmetryDocumentor.GetType().DisplayName() + "' to '" + ofd.FileName + "'.", ee);
+					} catch (Exception ex) {
+						ExceptionRequest("Exception writting document template '" + FlatnessSymmetryDocumentor.GetType().DisplayName() + "' to '" + ofd.FileName + "'.", ex);
 					}
 				}
 			}));
@@ -738,8 +738,8 @@ namespace FilmQaWinCtrl {
 					try {
 						RecurSerializable.SerializeToFile(sfd.FileName, FlatnessSymmetryDocumentor);
 						ProgressStatusRequest("Document template '" + FlatnessSymmetryDocumentor.GetType().DisplayName() + "' written to '" + sfd.FileName + "'.");
-					} catch (Exception ee) {
-						ExceptionRequest("Exception writting document template '" + FlatnessSymmetryDocumentor.GetType().DisplayName() + "' to '" + sfd.FileName + "'.", ee);
+					} catch (Exception ex) {
+						ExceptionRequest("Exception writting document template '" + FlatnessSymmetryDocumentor.GetType().DisplayName() + "' to '" + sfd.FileName + "'.", ex);
 					}
 				}
 			},false,FlatnessSymmetryDocumentor!=null));

@@ -98,8 +98,8 @@ public class MlcData : UserInterfaceItem, IUserInterfaceItemParameterized, IExce
       gr.DrawLine(PenEdge, XR, ClientRectangle.Top, XR, ClientRectangle.Bottom);
     }//	if (ClientRectangle.Width > DrawLeafCenterLineAreaWidth && PenEdge != null)
     if (DrawLeafCenterLineAreaWidth > 0 && PenCenter != null) {
-      float XL = ClientRectangle.Center() - 0.5f * DrawLeafCenterLineAreaWidth;
-      float XR = ClientRectangle.Center() + 0.5f * DrawLeafCenterLineAreaWidth;
+      float XL = ClientRectangle.Center().X - 0.5f * DrawLeafCenterLineAreaWidth;
+      float XR = ClientRectangle.Center().X + 0.5f * DrawLeafCenterLineAreaWidth;
 
       // Centre lines start at the middle of leaf 0; each step moves half of this leaf plus half of
       // the next.

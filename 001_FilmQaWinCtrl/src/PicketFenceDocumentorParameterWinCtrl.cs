@@ -507,8 +507,8 @@ namespace FilmQaWinCtrl
 
       tsic.Add(BaseControl.ToolStripMenuItemNew(
           icon : DocumentImageOriginFactorIcon(Parameter.DocumentImageOriginFactor).ToBitmap(BaseControl.ToolStripMenuItemIconSize),
-          caption : $"Oversize factor image origination ({Parameter.DocumentImageOriginFactor:0 %})",
-          subitems : this.MenuItems_ImageOrigination));
+          text : $"Oversize factor image origination ({Parameter.DocumentImageOriginFactor:0 %})",
+          items : this.MenuItems_ImageOrigination));
       return tsic.Count - Count;
     } // public int AddMenuItem_ImageOrigination(ToolStripItemCollection tsic, int pos)
 
@@ -521,8 +521,8 @@ namespace FilmQaWinCtrl
       // Force single page
       tsic.Add(BaseControl.ToolStripMenuItemNew(
           icon : (Parameter.PageForceSingle ? Resources.Icons.PreDef.DocTriple : Resources.Icons.PreDef.DocNew).ToBitmap(BaseControl.ToolStripMenuItemIconSize),
-          caption : Parameter.PageForceSingle ? "Allow any page size" : "Force single page",
-          handler : (ss, ee) => PageForceSingle = !PageForceSingle));
+          text : Parameter.PageForceSingle ? "Allow any page size" : "Force single page",
+          onClick : (ss, ee) => PageForceSingle = !PageForceSingle));
       tsic.SeparatorAdd();
 
       // Offers a matrix picker limited to the per-row and per-column maxima, starting at the

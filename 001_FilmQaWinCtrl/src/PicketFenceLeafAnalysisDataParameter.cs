@@ -17,7 +17,7 @@ namespace FilmQaWinCtrl {
     int[] LeafIndex_ = new int[0];
     float LeafWidthThreshold_ = 0.5f;
     int LengthAveragingLeafProfilesToOpening_ = 1;
-    ProfileNormalizationModes ProfileNormalizationMode_ = ProfileNormalizationModes.og0_1;
+    ProfileNormalizationModes ProfileNormalizationMode_ = ProfileNormalizationModes.NormalizeGlobal;
 
     public PicketFenceLeafAnalysisDataParameter() { }
     /// <summary>
@@ -58,7 +58,7 @@ namespace FilmQaWinCtrl {
         LeafIndex = info.GetValue(prefix + 12.ToString(), typeof(int[])) as int[];
         LeafWidthThreshold = info.GetSingle(prefix + 13.ToString());
         LengthAveragingLeafProfilesToOpening = info.GetInt32(prefix + 14.ToString());
-        // Undefined stored integers fall back to og0_1 in the setter.
+        // Undefined stored integers fall back to NormalizeGlobal in the setter.
         ProfileNormalizationMode = (ProfileNormalizationModes)info.GetInt32(prefix + 15.ToString());
       }
     }
@@ -105,9 +105,9 @@ namespace FilmQaWinCtrl {
     public ProfileNormalizationModes ProfileNormalizationMode {
       get { return ProfileNormalizationMode_; }
       set {
-        // Out-of-range enum values, for example from a cast integer, are reset to og0_1 rather
+        // Out-of-range enum values, for example from a cast integer, are reset to NormalizeGlobal rather
         // than rejected.
-        if(!Enum.IsDefined(typeof(ProfileNormalizationModes), value)) value = ProfileNormalizationModes.og0_1;
+        if(!Enum.IsDefined(typeof(ProfileNormalizationModes), value)) value = ProfileNormalizationModes.NormalizeGlobal;
         if(ProfileNormalizationMode_ == value) return;
         ProfileNormalizationMode_ = value; DataChanged = true;
       }

@@ -736,7 +736,7 @@ namespace FilmQaWinCtrl
                     isChecked: OffsetRange_pix.SameAs(new RangeScalar(
                         -AxisUnitMode.FromAxisUnitValue(AxisUnit.ToSI(dx), ResolutionDpi, RangeX),
                          AxisUnitMode.FromAxisUnitValue(AxisUnit.ToSI(dx), ResolutionDpi, RangeX))),
-                    ownerDraw: true,
+                    enabled: true,
                     toolTipText: ("[ " + (-dx).ToString() + " , " + dx.ToString() + " ] " + AxisUnit.ShortName).TrimEnd()
                         + "\n\nRange used to display opening of the leafs,\ni.e. size of the MLC area around beam center shown in the alaysis chart."
                     ))
@@ -1066,7 +1066,7 @@ namespace FilmQaWinCtrl
                 text: "Reset colors",
                 onClick: new EventHandler((ss, ee) => ColorResetToDefault()),
                 isChecked: false,
-                ownerDraw: true,
+                enabled: true,
                 toolTipText: "Resets all colors to its default values."
                 ));
 
@@ -1158,7 +1158,7 @@ namespace FilmQaWinCtrl
             tsic.Insert(pos++, ToolStripMenuItemNew(
                text: "Copy table",
                onClick: new EventHandler((ss, ee) => Clipboard.SetText(pflad.LeafOpeningRangeToCsv(AxisUnitMode,UnitSystem, HyphenCSV))),
-               isEnabled: pflad != null
+               enabled: pflad != null
                ));
             return tsic.Count - cnt;
         }

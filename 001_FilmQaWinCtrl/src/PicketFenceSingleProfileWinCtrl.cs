@@ -240,7 +240,7 @@ namespace FilmQaWinCtrl
 
     #region ProfileNormalizationMode
 
-    private ProfileNormalizationModes ProfileNormalizationMode_ = ProfileNormalizationModes.To01;
+    private ProfileNormalizationModes ProfileNormalizationMode_ = ProfileNormalizationModes.NormalizeByLeaf;
     public ProfileNormalizationModes ProfileNormalizationMode
     {
       get
@@ -252,7 +252,7 @@ namespace FilmQaWinCtrl
         // An undefined enum value (for example from a stored int) falls back to None rather than
         // being kept.
         if (!System.Enum.IsDefined(typeof(ProfileNormalizationModes), value))
-          value = ProfileNormalizationModes.None;
+          value = ProfileNormalizationModes.Raw;
         if (ProfileNormalizationMode_ == value)
           return;
 
@@ -381,7 +381,7 @@ namespace FilmQaWinCtrl
           "\n" + "'" + p.BitmapManagedName + "'" :
           " " + "single image"),
         UnitSystem[AxisUnitMode.ToUnitId()],
-        (ProfileNormalizationMode != ProfileNormalizationModes.None) ?
+        (ProfileNormalizationMode != ProfileNormalizationModes.Raw) ?
           UnitSystem[UnitId.Reduced] :
           UnitSystem[UnitId.ColorChannel],
         "horizontal position",
@@ -429,12 +429,12 @@ namespace FilmQaWinCtrl
               y = p.Profiles[profileindex].MinData.Convert(mmdx => mmdx.y);
               switch (ProfileNormalizationMode)
               {
-                case ProfileNormalizationModes.To01:
+                case ProfileNormalizationModes.NormalizeByLeaf:
                   // Extremum y values are scaled with the range of the whole profile, so they land
                   // on the normalized curve.
                   y = p.Profiles[profileindex].y.ToRange().ScaleTo01(y.CloneSmart());
                   break;
-                case ProfileNormalizationModes.ToLocal01:
+                case ProfileNormalizationModes.Equalize:
                   // With local normalization every minimum sits at 0 by definition, and every
                   // maximum at 1.
                   y = y.Assign(ix => 0);
@@ -459,10 +459,10 @@ namespace FilmQaWinCtrl
               y = p.Profiles[profileindex].MaxData.Convert(mmdx => mmdx.y);
               switch (ProfileNormalizationMode)
               {
-                case ProfileNormalizationModes.To01:
+                case ProfileNormalizationModes.NormalizeByLeaf:
                   y = p.Profiles[profileindex].y.ToRange().ScaleTo01(y.CloneSmart());
                   break;
-                case ProfileNormalizationModes.ToLocal01:
+                case ProfileNormalizationModes.Equalize:
                   y = y.Assign(ix => 1);
                   break;
               }
@@ -615,17 +615,17 @@ namespace FilmQaWinCtrl
 
     private void bt_ProfileNormalizationMode_Click(object sender, System.EventArgs e)
     {
-      // Click cycles None -> To01 -> ToLocal01 -> None.
+      // Click cycles Raw -> NormalizeByLeaf -> Equalize -> Raw.
       switch (ProfileNormalizationMode)
       {
-        case ProfileNormalizationModes.None:
-          ProfileNormalizationMode = ProfileNormalizationModes.To01;
+        case ProfileNormalizationModes.Raw:
+          ProfileNormalizationMode = ProfileNormalizationModes.NormalizeByLeaf;
           break;
-        case ProfileNormalizationModes.To01:
-          ProfileNormalizationMode = ProfileNormalizationModes.ToLocal01;
+        case ProfileNormalizationModes.NormalizeByLeaf:
+          ProfileNormalizationMode = ProfileNormalizationModes.Equalize;
           break;
         default:
-          ProfileNormalizationMode = ProfileNormalizationModes.None;
+          ProfileNormalizationMode = ProfileNormalizationModes.Raw;
           break;
       }
     }

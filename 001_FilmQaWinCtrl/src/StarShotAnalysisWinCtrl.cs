@@ -1420,7 +1420,7 @@ namespace FilmQaWinCtrl
 							this.DrawingCenterMode = dcmx;
 							this.ProgressStatusRequest("Drawing center changed to '" + dcmx.DisplayName() + "'.");
 						}
-						, checked_: this.DrawingCenterMode == dcmx, enabled: true, ToolTipText: dcmx.Description())
+						, isChecked: this.DrawingCenterMode == dcmx, enabled: true, toolTipText: dcmx.Description())
 					);
 				tsic.Insert(pos++, ToolStripMenuItemNew(Bitmap, Caption, Items));
 			}
@@ -1457,8 +1457,8 @@ namespace FilmQaWinCtrl
 						{
 							this.LineIntersectionMinAngleDeg = fx;
 						}
-						, checked_: this.LineIntersectionMinAngleDeg == fx, enabled: true,
-						ToolTipText: "All beam line intersection of line combination where the intersection angle is below " +
+						, isChecked: this.LineIntersectionMinAngleDeg == fx, enabled: true,
+						toolTipText: "All beam line intersection of line combination where the intersection angle is below " +
 						Unit.UnitStringFromSI(fx, uc_Angle) + " are ignored for the anlyis")
 						);
 				tsic.Insert(pos++, ToolStripMenuItemNew(Bitmap, Caption, Items));
@@ -1468,8 +1468,8 @@ namespace FilmQaWinCtrl
 			{
 				var Caption = "Allways shows data including all beam intersections";
 				var Item = ToolStripMenuItemNew(Caption, (ss, ee) => this.ShowAllAngleData = !this.ShowAllAngleData,
-					checked_: this.ShowAllAngleData, enabled: true, 
-					ToolTipText: "Flag indicating whether star shot analysis data are shown" + 
+					isChecked: this.ShowAllAngleData, enabled: true, 
+					toolTipText: "Flag indicating whether star shot analysis data are shown" + 
                     "\n" + "that include all intersections points of the beam lines.");
 				tsic.Insert(pos++, Item);
 			}
@@ -1486,7 +1486,7 @@ namespace FilmQaWinCtrl
                         {
                             this.BeamZeroAngleOrientation = aox;
                         }
-                        , checked_: this.BeamZeroAngleOrientation == aox, enabled: true, ToolTipText: aox.Description())
+                        , isChecked: this.BeamZeroAngleOrientation == aox, enabled: true, toolTipText: aox.Description())
                         );
                 tsic.Insert(pos++, ToolStripMenuItemNew(Bitmap, Caption, Items));
             }

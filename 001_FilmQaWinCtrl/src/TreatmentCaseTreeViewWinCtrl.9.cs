@@ -450,7 +450,7 @@ namespace FilmQaWinCtrl
 																	(a, b) =>
 																		{
 																		for (int i = 0; i < ix; i++)
-																			_ = _treatmentCase.TObjAdd(nt.Type);
+																			_treatmentCase.TObjAdd(nt.Type);
 																		UpdateCaseTree(false);
 																		ProgressStatusRequest(
 																			 ix.ToLongString().CapitalizeFirst() + " '" + nt.DisplayName + "' object" + ix.IsPlural("s") + " added.");

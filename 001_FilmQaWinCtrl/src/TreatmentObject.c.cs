@@ -135,8 +135,8 @@ namespace FilmQaWinCtrl
 							BitmapManagedCommandInvoker_.Cancel(GuidCurrent);
 							if (ActiveForm is FormFromControl) (ActiveForm as FormFromControl).StatusLabel_Text = "Cancelling task '" + GuidCurrent.ToString() + "'.";
 						},
-						Checked: false,
-						Enabled: GuidCurrent != Guid.Empty
+						isChecked: false,
+						enabled: GuidCurrent != Guid.Empty
 					));
 				// The cancel-all entry appears only when more than one task is counted. With a
 				// single task, the entry above covers it.
@@ -150,8 +150,8 @@ namespace FilmQaWinCtrl
 							BitmapManagedCommandInvoker_.CancelAll();
 							if (ActiveForm is FormFromControl) (ActiveForm as FormFromControl).StatusLabel_Text = "Cancelling " + NumOfTasks.ToLongString() + " tasks.";
 						},
-						Checked: false,
-						Enabled: NumOfTasks > 1
+						isChecked: false,
+						enabled: NumOfTasks > 1
 					));
 				}
 			});

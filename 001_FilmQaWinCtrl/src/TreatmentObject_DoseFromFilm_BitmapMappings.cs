@@ -124,7 +124,7 @@ namespace FilmQaWinCtrl
 			else
 			{
 				// Without a calibration, every channel stays a plain 0..1 colour value.
-				UnitId[ColorChannel.ColorChannel_R]	= UnitId[ColorChannel.ColorChannel_G] = UnitId[ColorChannel.ColorChannel_B] = UnitId.ColorChannel;
+				UnitId[ColorChannel.ColorChannel_R]	= UnitId[ColorChannel.ColorChannel_G] = UnitId[ColorChannel.ColorChannel_B] = Basics.UnitId.ColorChannel;
 				Range[ColorChannel.ColorChannel_R] = Range[ColorChannel.ColorChannel_G] = Range[ColorChannel.ColorChannel_B] = RangeScalar.Zero2One;
 
 				ColorChannel_Ref0 = float.NaN;
@@ -133,7 +133,7 @@ namespace FilmQaWinCtrl
 			// This is written after the per-channel block so that the reference channel's name,
 			// unit and range replace the dose entries set there.
 			NameColorChannel[ColorChannel_CalibrationReference] = "Relative film thickness " + ColorChannel_CalibrationReference.DisplayName();
-			UnitId[ColorChannel_CalibrationReference]		= UnitId.Reduced;
+			UnitId[ColorChannel_CalibrationReference]		= Basics.UnitId.Reduced;
 			Range[ColorChannel_CalibrationReference] = BitmapColorMapFromCalibrationFunction.Range_RelativeThickness;
 
 		}
@@ -278,14 +278,14 @@ namespace FilmQaWinCtrl
 			}
 			else
 			{
-				UnitId[ColorChannel.ColorChannel_R] = UnitId[ColorChannel.ColorChannel_G] = UnitId[ColorChannel.ColorChannel_B] = UnitId.ColorChannel;
+				UnitId[ColorChannel.ColorChannel_R] = UnitId[ColorChannel.ColorChannel_G] = UnitId[ColorChannel.ColorChannel_B] = Basics.UnitId.ColorChannel;
 				Range[ColorChannel.ColorChannel_R] = Range[ColorChannel.ColorChannel_G] = Range[ColorChannel.ColorChannel_B] = RangeScalar.Zero2One;
 			}
 
 			// This runs after the dose entries so that the reference channel's name, unit and
 			// range replace them.
 			NameColorChannel[ColorChannel_CalibrationReference] = "Relative film thickness " + ColorChannel_CalibrationReference.DisplayName();
-			UnitId[ColorChannel_CalibrationReference] = UnitId.Reduced;
+			UnitId[ColorChannel_CalibrationReference] = Basics.UnitId.Reduced;
 			Range[ColorChannel_CalibrationReference] = BitmapColorMapFromCalibrationFunction.Range_RelativeThickness;
 			Icon = Resources.Icons.PreDef.DoseMapFromRxB;
 		}
@@ -441,7 +441,7 @@ namespace FilmQaWinCtrl
 			}
 			else
 			{
-				UnitId[ColorChannel.ColorChannel_R] = UnitId[ColorChannel.ColorChannel_G] = UnitId[ColorChannel.ColorChannel_B] = UnitId.ColorChannel;
+				UnitId[ColorChannel.ColorChannel_R] = UnitId[ColorChannel.ColorChannel_G] = UnitId[ColorChannel.ColorChannel_B] = Basics.UnitId.ColorChannel;
 				Range[ColorChannel.ColorChannel_R] = Range[ColorChannel.ColorChannel_G] = Range[ColorChannel.ColorChannel_B] = RangeScalar.Zero2One;
 			}
 

@@ -198,7 +198,7 @@ namespace FilmQaWinCtrl
             // The command is labeled "Built" while the corrected film is empty and "Rebuilt"
             // otherwise. It is enabled only when the film is non-empty and all dependences are
             // valid.
-            mic.Add(BaseControl.ToolStripMenuItemNew(icon: IconRebuilt.ToBitmap(size: TreatmentObject.ToolStripMenuItemIconSize), text: (FilmCorr_.IsEmpty ? "Built" : "Rebuilt") + " '" + txt_FilmCorr_Name + "'", action: (object ss, EventArgs ee) => { CompleteData(); }, enabled: Film.IsNotNullOrEmpty() && Dependence_AllValid));
+            mic.Add(BaseControl.ToolStripMenuItemNew(icon: IconRebuilt.ToBitmap(size: TreatmentObject.ToolStripMenuItemIconSize), text: (FilmCorr_.IsEmpty ? "Built" : "Rebuilt") + " '" + txt_FilmCorr_Name + "'", onClick: (object ss, EventArgs ee) => { CompleteData(); }, enabled: Film.IsNotNullOrEmpty() && Dependence_AllValid));
             mic.Add(new ToolStripSeparator());
             var tsmi = BaseControl.ToolStripMenuItemNew(icon: ManagedResources.Icons.PreDef.DocExport.ToBitmap(size: TreatmentObject.ToolStripMenuItemIconSize), text: "Export"); mic.Add(tsmi);
             tsmi.DropDownItems.AddRange(ToolStripMenuItem_SaveFixedCalibration());

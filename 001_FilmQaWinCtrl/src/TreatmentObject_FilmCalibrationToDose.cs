@@ -538,9 +538,9 @@ namespace FilmQaWinCtrl
               // maximum scaled by the red calibration maximum. For example, a default maximum of 2
               // and a red range maximum of 5 give 0..10.
               if (!AutoRangeConsistency && RangeConsistency_UserDef != null)
-                ToColorChannels(ColorsRGB.All).Iterate(ccx => BitmapColorMap_ToConsistency.Range[ccx] = RangeConsistency_UserDef);
+                ColorsRGB.All.ToColorChannels().Iterate(ccx => BitmapColorMap_ToConsistency.Range[ccx] = RangeConsistency_UserDef);
               else
-                ToColorChannels(ColorsRGB.All).Iterate(ccx => BitmapColorMap_ToConsistency.Range[ccx] =
+                ColorsRGB.All.ToColorChannels().Iterate(ccx => BitmapColorMap_ToConsistency.Range[ccx] =
                   new RangeScalar(
                                 0,
                                 // Max mit Calibrierfunktion vergleichen, um gleichen Bereich wie im ObjectVIewer beim Maximalkanal zu bekommen.
@@ -559,7 +559,7 @@ namespace FilmQaWinCtrl
               if (!AutoRangeRelThickness)
               {
                 // With auto range on, the uniformity map keeps its own default range.
-                ToColorChannels(ColorsRGB.All).Iterate(ccx => { if (RangeRelThickness_UserDef != null) BitmapColorMap_ToRelativeThickness.Range[ccx] = RangeRelThickness_UserDef; });
+                ColorsRGB.All.ToColorChannels().Iterate(ccx => { if (RangeRelThickness_UserDef != null) BitmapColorMap_ToRelativeThickness.Range[ccx] = RangeRelThickness_UserDef; });
               }
               //
               #endregion Uniformty map {result destination map}

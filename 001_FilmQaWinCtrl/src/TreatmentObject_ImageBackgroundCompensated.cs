@@ -132,7 +132,7 @@ namespace FilmQaWinCtrl {
 
         public ToolStripItem[] ContextMenuStripItems(ToolStripItem sender) {
             return new ToolStripItem[] {
-                ToolStripMenuItemNew(IconRebuilt.ToBitmap(ComboBoxItemIconSize), "Built '" + txt_FilmCorr_Name + "'",
+                BaseControl.ToolStripMenuItemNew(IconRebuilt.ToBitmap(BaseControl.ComboBoxItemIconSize), "Built '" + txt_FilmCorr_Name + "'",
                         (ss, ee) => {
                             // Clearing is required, otherwise FilmScanToFilmCorr sees a non-empty
                             // corrected image and does nothing.
@@ -182,7 +182,6 @@ namespace FilmQaWinCtrl {
 
                         // invoker to react to the WorkerCommand on the queue till the end when the call does not return
                         WorkerId = BitmapManagedCommandInvoker.Assign(
-                                new IBitmap64[] { },            
                                 (BitmapManagedCommandArgs args)=> {
                                         Background.CorrectBackground(FilmCorr);
                                         // Cleared before assigning the result so a change event

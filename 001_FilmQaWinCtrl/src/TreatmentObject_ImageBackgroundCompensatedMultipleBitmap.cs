@@ -132,7 +132,7 @@ namespace FilmQaWinCtrl {
         public ToolStripItem[] ContextMenuStripItems(ToolStripItem sender) {
             var Res = new List<ToolStripItem>();
 
-            Res.Add(ToolStripMenuItemNew(Resources.Icons.PreDef.FolderOpenFilm.ToBitmap(ToolStripMenuItemIconSize), "Open multiple images from files", (ss, ee) => {
+            Res.Add(BaseControl.ToolStripMenuItemNew(Resources.Icons.PreDef.FolderOpenFilm.ToBitmap(ToolStripMenuItemIconSize), "Open multiple images from files", (ss, ee) => {
                     ProgressStatusRequest("Open image file dialog started.");
                     var FileDialog = FileDialogs.BitmapFileSelectionDialog;
                     FileDialog.Multiselect = true;
@@ -143,10 +143,10 @@ namespace FilmQaWinCtrl {
                     }}));
 
             if(TreatmentCaseTreeViewWinCtrl.BitmapFileGroupHistory.Length > 0) {
-                var ToolStripMenuItem = ToolStripMenuItemNew(Resources.Icons.PreDef.DocFilm.ToBitmap(FormFromControl.ToolStripMenuItemIconSize), "Recent image file goups");
+                var ToolStripMenuItem = BaseControl.ToolStripMenuItemNew(Resources.Icons.PreDef.DocFilm.ToBitmap(FormFromControl.ToolStripMenuItemIconSize), "Recent image file goups");
                 var DropDownItems = ToolStripMenuItem.DropDownItems;
                 ToolStripItem[] ToolStripItems = TreatmentCaseTreeViewWinCtrl.BitmapFileGroupHistory.ToArray().Convert(fnex=> {
-                    var MenuItem = ToolStripMenuItemNew(((UserInterfaceItem)fnex).Icon.ToBitmap(FormFromControl.ToolStripMenuItemIconSize), ((UserInterfaceItem)fnex).Name, 
+                    var MenuItem = BaseControl.ToolStripMenuItemNew(((UserInterfaceItem)fnex).Icon.ToBitmap(FormFromControl.ToolStripMenuItemIconSize), ((UserInterfaceItem)fnex).Name, 
                                     (ss, ee)=>BitmapManagedOpenImageGroup(TreatmentCaseTreeViewWinCtrl.BitmapFileGroupHistory[(ss as ToolStripMenuItem).Text].FileNames)
                               );
                     MenuItem.ToolTipText = ((UserInterfaceItem)fnex).ToolTipText;
@@ -158,12 +158,12 @@ namespace FilmQaWinCtrl {
 
             Res.Add(new ToolStripSeparator());
 
-            Res.Add(ToolStripMenuItemNew(IconRebuilt.ToBitmap(ComboBoxItemIconSize), "Built '" + txt_FilmCorr_Name + "' (" + FilmScan_.Count(bmx=>bmx.IsNotNullOrEmpty()).ToString() + ")",
+            Res.Add(BaseControl.ToolStripMenuItemNew(IconRebuilt.ToBitmap(BaseControl.ComboBoxItemIconSize), "Built '" + txt_FilmCorr_Name + "' (" + FilmScan_.Count(bmx=>bmx.IsNotNullOrEmpty()).ToString() + ")",
                     (ss, ee) => FilmScanToFilmCorr(), false, Dependence_AllValid && FilmScan_.Count(bmx=>bmx.IsNotNullOrEmpty()) > 0));
 
             Res.Add(new ToolStripSeparator());
 
-            Res.Add(ToolStripMenuItemNew(Resources.Icons.PreDef.DeleteRed.ToBitmap(ToolStripMenuItemIconSize), "Reset (remove images)",
+            Res.Add(BaseControl.ToolStripMenuItemNew(Resources.Icons.PreDef.DeleteRed.ToBitmap(ToolStripMenuItemIconSize), "Reset (remove images)",
                         (ss,ee) => {
                             // Enabled only with more than one scan; resetting leaves a single
                             // empty scan via the null path of FilmScan.

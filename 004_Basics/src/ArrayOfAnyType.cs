@@ -153,6 +153,21 @@ namespace Basics {
         }
 
         /// <summary>
+        /// Gets the objects of those of <paramref name="Index"/> that are present, in the order of
+        /// <paramref name="Index"/>.
+        /// </summary>
+        public V[] ToObjectArray(K[] Index) {
+            List<V> r = new List<V>();
+            if (Index != null)
+                foreach (K k in Index) {
+                    int i = Index_.IndexOf(k);
+                    if (i >= 0)
+                        r.Add(Objects_[i]);
+                }
+            return r.ToArray();
+        }
+
+        /// <summary>
         /// A copy holding the same indices and objects (the objects themselves are not copied).
         /// </summary>
         public virtual object Clone() {

@@ -39,6 +39,10 @@ namespace Basics {
             return a != null && Index >= 0 && Index < a.Count;
         }
 
+        public static bool IndexNotValid<T>(this IReadOnlyList<T> a, int Index) {
+            return !a.IndexValid(Index);
+        }
+
         /// <summary>
         /// Gets the element at <paramref name="Index"/>, or the default for a null array or an
         /// invalid index.
@@ -64,6 +68,17 @@ namespace Basics {
         public static int IndexOfFirst<T>(this IReadOnlyList<T> a, Func<T, bool> Match) {
             if (a != null)
                 for (int i = 0; i < a.Count; i++)
+                    if (Match(a[i]))
+                        return i;
+            return -1;
+        }
+
+        /// <summary>
+        /// Gets the index of the first element at or after <paramref name="Start"/> that matches, or -1.
+        /// </summary>
+        public static int IndexOfFirst<T>(this IReadOnlyList<T> a, int Start, Func<T, bool> Match) {
+            if (a != null)
+                for (int i = Math.Max(0, Start); i < a.Count; i++)
                     if (Match(a[i]))
                         return i;
             return -1;
@@ -122,6 +137,17 @@ namespace Basics {
         }
 
         /// <summary>
+        /// Gets the largest integer value of <paramref name="Value"/> over the elements (a count or a
+        /// size, for example); 0 for an empty array.
+        /// </summary>
+        public static int MaximumValue<T>(this IReadOnlyList<T> a, Func<T, int> Value) {
+            int m = 0;
+            for (int i = 0; i < a.LengthSafe(); i++)
+                m = i == 0 ? Value(a[i]) : Math.Max(m, Value(a[i]));
+            return m;
+        }
+
+        /// <summary>
         /// Gets the first element, or the default for a null or empty array.
         /// </summary>
         public static T First<T>(this IReadOnlyList<T> a) {
@@ -134,6 +160,20 @@ namespace Basics {
         public static T First<T>(this IReadOnlyList<T> a, Func<T, bool> Match) {
             int i = a.IndexOfFirst(Match);
             return i < 0 ? default(T) : a[i];
+        }
+
+        /// <summary>
+        /// Gets the element that <paramref name="Compare"/> sorts first (the earliest of equal ones),
+        /// or the default for a null or empty array.
+        /// </summary>
+        public static T First<T>(this IReadOnlyList<T> a, Comparison<T> Compare) {
+            if (a.LengthSafe() == 0)
+                return default(T);
+            T r = a[0];
+            for (int i = 1; i < a.Count; i++)
+                if (Compare(a[i], r) < 0)
+                    r = a[i];
+            return r;
         }
 
         /// <summary>
@@ -273,6 +313,19 @@ namespace Basics {
         }
 
         /// <summary>
+        /// Combines the elements from first to last: f(f(a0, a1), a2) ...; the default for a null or
+        /// empty array, the element itself for one element.
+        /// </summary>
+        public static T Accumulate<T>(this IReadOnlyList<T> a, Func<T, T, T> f) {
+            if (a.LengthSafe() == 0)
+                return default(T);
+            T r = a[0];
+            for (int i = 1; i < a.Count; i++)
+                r = f(r, a[i]);
+            return r;
+        }
+
+        /// <summary>
         /// Gets the elements in reverse order.
         /// </summary>
         public static T[] Reverse<T>(this IReadOnlyList<T> a) {
@@ -373,6 +426,24 @@ namespace Basics {
         }
 
         /// <summary>
+        /// Splits the array into consecutive pieces of <paramref name="PartLength"/> elements, at
+        /// most <paramref name="NumberOfParts"/> of them (a negative number: as many as the array
+        /// fills). A shorter last piece is kept unless <paramref name="DropIncomplete"/> is set.
+        /// </summary>
+        public static T[][] Split<T>(this IReadOnlyList<T> a, int NumberOfParts, int PartLength, bool DropIncomplete = false) {
+            if (PartLength <= 0)
+                throw new ArgumentOutOfRangeException("PartLength", "Split: The part length must be positive, " + PartLength + " given.");
+            int n = a.LengthSafe();
+            int parts = DropIncomplete ? n / PartLength : (n + PartLength - 1) / PartLength;
+            if (NumberOfParts >= 0)
+                parts = Math.Min(parts, NumberOfParts);
+            T[][] r = new T[parts][];
+            for (int i = 0; i < parts; i++)
+                r[i] = a.Section(i * PartLength, PartLength);
+            return r;
+        }
+
+        /// <summary>
         /// Gets a new array of the elements followed by <paramref name="Items"/>.
         /// </summary>
         public static T[] Append<T>(this IReadOnlyList<T> a, params T[] Items) {
@@ -393,6 +464,14 @@ namespace Basics {
                 l.AddRange(a);
             l.InsertRange(Math.Max(0, Math.Min(Index, l.Count)), Items ?? new T[0]);
             return l.ToArray();
+        }
+
+        /// <summary>
+        /// Gets a new array with <paramref name="Items"/> inserted at <paramref name="Index"/>, as
+        /// <see cref="Insert"/> does.
+        /// </summary>
+        public static T[] InsertRange<T>(this IReadOnlyList<T> a, int Index, params T[] Items) {
+            return a.Insert(Index, Items);
         }
 
         /// <summary>
@@ -433,6 +512,34 @@ namespace Basics {
         }
 
         /// <summary>
+        /// Gets a copy without the elements that match.
+        /// </summary>
+        public static T[] Remove<T>(this IReadOnlyList<T> a, Func<T, bool> Match) {
+            if (a == null)
+                return null;
+            return a.Filter(x => !Match(x));
+        }
+
+        /// <summary>
+        /// Gets a copy without the element at <paramref name="Index"/>.
+        /// </summary>
+        public static T[] RemoveAt<T>(this IReadOnlyList<T> a, int Index) {
+            if (a.IndexNotValid(Index))
+                throw new ArgumentOutOfRangeException("Index", "RemoveAt: Index " + Index + " is outside the array of length " + a.LengthSafe() + ".");
+            return a.Section(0, Index).Append(a.Section(Index + 1));
+        }
+
+        /// <summary>
+        /// Gets a copy without the leading elements equal to <paramref name="Value"/>.
+        /// </summary>
+        public static T[] TrimStart<T>(this IReadOnlyList<T> a, T Value) {
+            int i = 0;
+            while (i < a.LengthSafe() && EqualityComparer<T>.Default.Equals(a[i], Value))
+                i++;
+            return a.Section(i);
+        }
+
+        /// <summary>
         /// Gets a copy without the trailing elements equal to <paramref name="Value"/>.
         /// </summary>
         public static T[] TrimEnd<T>(this IReadOnlyList<T> a, T Value) {
@@ -460,6 +567,75 @@ namespace Basics {
         /// </summary>
         public static T[] SortFromIndex<T>(this IReadOnlyList<T> a, int[] Index) {
             return a.Filter(Index);
+        }
+
+        /// <summary>
+        /// The reverse of <see cref="SortFromIndex"/>: puts element i at position Index[i], so that
+        /// sorted values go back to the positions of the elements they were sorted from.
+        /// </summary>
+        public static T[] SortFromIndexRevers<T>(this IReadOnlyList<T> a, int[] Index) {
+            if (a.LengthSafe() != Index.LengthSafe())
+                throw new ArgumentException("SortFromIndexRevers: Array size mismatch, array length = " + a.LengthSafe() + ", index length = " + Index.LengthSafe() + ".");
+            T[] r = new T[a.LengthSafe()];
+            for (int i = 0; i < r.Length; i++)
+                r[Index[i]] = a[i];
+            return r;
+        }
+
+        /// <summary>
+        /// Gets a copy sorted by <paramref name="Compare"/>; equal elements keep their order.
+        /// </summary>
+        public static T[] Sort<T>(this IReadOnlyList<T> a, Comparison<T> Compare) {
+            if (a == null)
+                return null;
+            T[] r = a.ToArray();
+            SortStable(r, r.Length, Compare);
+            return r;
+        }
+
+        /// <summary>
+        /// Gets a copy sorted by <paramref name="Compare"/>, in the reverse order if <paramref name="Reverse"/> is set.
+        /// </summary>
+        public static T[] Sort<T>(this IReadOnlyList<T> a, Comparison<T> Compare, bool Reverse) {
+            return a.Sort(Reverse ? (x, y) => Compare(y, x) : Compare);
+        }
+
+        /// <summary>
+        /// Sorts the first <paramref name="Length"/> elements in place; equal elements keep their
+        /// order. The comparison need not be a strict order: the sort always ends.
+        /// </summary>
+        public static void Sort<T>(this T[] a, int Length, Comparison<T> Compare) {
+            if (a != null)
+                SortStable(a, Math.Min(Length, a.Length), Compare);
+        }
+
+        /// <summary>
+        /// Sorts the numbers in place, ascending or, with <paramref name="Descending"/>, descending.
+        /// </summary>
+        public static void Sort(this double[] a, bool Descending) {
+            if (a != null)
+                SortStable(a, a.Length, Descending ? (Comparison<double>)((x, y) => y.CompareTo(x)) : (x, y) => x.CompareTo(y));
+        }
+
+        /// <summary>
+        /// Merge sort of a[0 .. Length - 1]: stable, and it needs nothing of the comparison beyond
+        /// its sign, so an inconsistent comparison gives some order instead of an exception.
+        /// </summary>
+        private static void SortStable<T>(T[] a, int Length, Comparison<T> Compare) {
+            T[] b = new T[Length];
+            for (int width = 1; width < Length; width *= 2) {
+                for (int lo = 0; lo < Length; lo += 2 * width) {
+                    int mid = Math.Min(lo + width, Length), hi = Math.Min(lo + 2 * width, Length);
+                    int i = lo, j = mid, k = lo;
+                    while (i < mid && j < hi)
+                        b[k++] = Compare(a[j], a[i]) < 0 ? a[j++] : a[i++];
+                    while (i < mid)
+                        b[k++] = a[i++];
+                    while (j < hi)
+                        b[k++] = a[j++];
+                }
+                Array.Copy(b, a, Length);
+            }
         }
 
         /// <summary>
@@ -600,6 +776,16 @@ namespace Basics {
         }
 
         /// <summary>
+        /// Gets the number of elements of all inner arrays together.
+        /// </summary>
+        public static int LengthTotal<T>(this IReadOnlyList<T[]> a) {
+            int n = 0;
+            for (int i = 0; i < a.LengthSafe(); i++)
+                n += a[i].LengthSafe();
+            return n;
+        }
+
+        /// <summary>
         /// Pads every inner array with <paramref name="Fill"/> to the length of the longest.
         /// </summary>
         public static T[][] ToEquiLength<T>(this IReadOnlyList<T[]> a, T Fill) {
@@ -637,6 +823,20 @@ namespace Basics {
             for (int i = 0; i < a.LengthSafe(); i++)
                 m = Math.Min(m, a[i]);
             return m;
+        }
+
+        /// <summary>
+        /// Gets the largest element, NaN for an empty array.
+        /// </summary>
+        public static float Max(this IReadOnlyList<float> a) {
+            return a.LengthSafe() == 0 ? float.NaN : a[0].Max(a);
+        }
+
+        /// <summary>
+        /// Gets the smallest element, NaN for an empty array.
+        /// </summary>
+        public static float Min(this IReadOnlyList<float> a) {
+            return a.LengthSafe() == 0 ? float.NaN : a[0].Min(a);
         }
 
         /// <summary>
@@ -737,6 +937,31 @@ namespace Basics {
             return Math.Max(a, b);
         }
 
+        /// <summary>
+        /// Gets the largest of <paramref name="a"/> and <paramref name="b"/>.
+        /// </summary>
+        public static int Max(this int a, params int[] b) {
+            for (int i = 0; i < b.LengthSafe(); i++)
+                a = Math.Max(a, b[i]);
+            return a;
+        }
+
+        /// <summary>
+        /// Gets the smallest of <paramref name="a"/> and <paramref name="b"/>.
+        /// </summary>
+        public static int Min(this int a, params int[] b) {
+            for (int i = 0; i < b.LengthSafe(); i++)
+                a = Math.Min(a, b[i]);
+            return a;
+        }
+
+        /// <summary>
+        /// Gets the largest of <paramref name="a"/> and <paramref name="b"/>.
+        /// </summary>
+        public static float Max(this float a, params float[] b) {
+            return a.Max((IReadOnlyList<float>)b);
+        }
+
         public static bool IsZero(this int a) {
             return a == 0;
         }
@@ -783,6 +1008,10 @@ namespace Basics {
             for (int i = 0; i < b.LengthSafe(); i++)
                 a = Math.Max(a, b[i]);
             return a;
+        }
+
+        public static bool IsNaN(this float a) {
+            return float.IsNaN(a);
         }
 
         public static bool IsFinite(this double a) {
@@ -840,6 +1069,10 @@ namespace Basics {
 
         #region strings
 
+        public static bool IsNullOrEmpty(this string s) {
+            return string.IsNullOrEmpty(s);
+        }
+
         /// <summary>
         /// True for null, empty and blank strings.
         /// </summary>
@@ -852,6 +1085,10 @@ namespace Basics {
         /// </summary>
         public static int CompareToSafe(this string s, string Other) {
             return string.Compare(s, Other, StringComparison.CurrentCulture);
+        }
+
+        public static bool IsNotNull<T>(this T Obj) where T : class {
+            return Obj != null;
         }
 
         /// <summary>
@@ -1069,6 +1306,14 @@ namespace Basics {
             return da == null ? string.Empty : da.Description;
         }
 
+        /// <summary>
+        /// Gets the Description attribute of a type, or <paramref name="Default"/> for a type without one.
+        /// </summary>
+        public static string Description(this Type Type, string Default) {
+            DescriptionAttribute da = Type == null ? null : Attribute.GetCustomAttribute(Type, typeof(DescriptionAttribute), true) as DescriptionAttribute;
+            return da == null ? Default : da.Description;
+        }
+
         private static PropertyInfo Property(Type Type, string PropertyName) {
             PropertyInfo pi = Type.GetProperty(PropertyName, BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public);
             if (pi == null)
@@ -1082,6 +1327,14 @@ namespace Basics {
         public static string GetPropertyDisplayName(this Type Type, string PropertyName) {
             DisplayNameAttribute dna = Attribute.GetCustomAttribute(Property(Type, PropertyName), typeof(DisplayNameAttribute), true) as DisplayNameAttribute;
             return dna == null ? PropertyName : dna.DisplayName;
+        }
+
+        /// <summary>
+        /// Gets the Description attribute of a property, or the empty string.
+        /// </summary>
+        public static string GetPropertyDescription(this Type Type, string PropertyName) {
+            DescriptionAttribute da = Attribute.GetCustomAttribute(Property(Type, PropertyName), typeof(DescriptionAttribute), true) as DescriptionAttribute;
+            return da == null ? string.Empty : da.Description;
         }
 
         /// <summary>
@@ -1178,6 +1431,15 @@ namespace Basics {
             if (r == null || Other == null)
                 return r == null && Other == null;
             return r.Min.Equals(Other.Min) && r.Max.Equals(Other.Max);
+        }
+
+        /// <summary>
+        /// True if both ranges are null or their ends differ by at most <paramref name="Tolerance"/>.
+        /// </summary>
+        public static bool SameAs(this IRangeScalar r, IRangeScalar Other, double Tolerance) {
+            if (r == null || Other == null)
+                return r == null && Other == null;
+            return Math.Abs(r.Min - Other.Min) <= Tolerance && Math.Abs(r.Max - Other.Max) <= Tolerance;
         }
 
         /// <summary>
@@ -1367,6 +1629,13 @@ namespace Basics {
         }
 
         /// <summary>
+        /// Writes the range in <paramref name="UnitCast"/>, as <see cref="RangeScalar.ToStringConverter"/> does.
+        /// </summary>
+        public static string ToString(this IRangeScalar r, IUnitCast UnitCast) {
+            return RangeScalar.ToStringConverter(r, UnitCast);
+        }
+
+        /// <summary>
         /// Gets the number of integers in the range, ends included.
         /// </summary>
         public static int Length(this RangeScalar<int> r) {
@@ -1423,6 +1692,18 @@ namespace Basics {
         /// </summary>
         public static void CopyFrom(this IRecurSerializable To, IRecurSerializable From) {
             RecurSerializable.Copy(From, To);
+        }
+
+        /// <summary>
+        /// Gets an independent copy of the object: a new instance of its type that reads back what
+        /// the object writes; null for null.
+        /// </summary>
+        public static IRecurSerializable Clone(this IRecurSerializable Obj) {
+            if (Obj == null)
+                return null;
+            IRecurSerializable r = (IRecurSerializable)RecurType.Instantiate(Obj.GetType());
+            RecurSerializable.Copy(Obj, r);
+            return r;
         }
 
         /// <summary>

@@ -4,7 +4,7 @@ namespace Basics {
     /// <summary>
     /// A closed range [Min, Max] of values of a numeric type (int, float, double).
     /// </summary>
-    public class RangeScalar<T> : IRangeScalar, IRecurSerializable, ICloneable where T : struct, IComparable, IConvertible {
+    public class RangeScalar<T> : IRangeScalar, IRecurSerializable, ICloneable, IComparable where T : struct, IComparable, IConvertible {
 
         private T Min_;
         private T Max_;
@@ -57,6 +57,20 @@ namespace Basics {
 
         public virtual object Clone() {
             return new RangeScalar<T>(Min_, Max_);
+        }
+
+        /// <summary>
+        /// Orders ranges by their lower end, then by their upper end; null sorts first.
+        /// </summary>
+        public int CompareTo(object Obj) {
+            if (Obj == null)
+                return 1;
+            IRangeScalar r = Obj as IRangeScalar;
+            if (r == null)
+                throw new ArgumentException("RangeScalar.CompareTo: " + Obj.GetType().Name + " is not a range.");
+            IRangeScalar t = this;
+            int c = t.Min.CompareTo(r.Min);
+            return c != 0 ? c : t.Max.CompareTo(r.Max);
         }
 
         public override string ToString() {

@@ -36,6 +36,14 @@ namespace Basics {
             : this(Id, Name, ShortName, Multiplier, 0.0, Reference) {
         }
 
+        /// <summary>
+        /// A copy of <paramref name="From"/>, format included, whose format can be set on its own.
+        /// </summary>
+        public UnitLinearCast(IUnitLinearCast From)
+            : this(From.Id, From.Name, From.ShortName, From.Multiplier, From.Setoff) {
+            Format = From.Format;
+        }
+
         public double Multiplier {
             get { return Multiplier_; }
         }

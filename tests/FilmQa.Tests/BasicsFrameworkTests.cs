@@ -271,6 +271,73 @@ namespace FilmQa.Tests
             Assert.True(WorkerLicense.Valid<UnlicensedBlock>());
         }
 
+        // The calibration targets follow a colour channel (SingleExposureQuickScanWinCtrl): NaN targets
+        // are dropped, the rest sorted and spread back in the order of the channel's readings.
+        [Fact]
+        public void TargetsAreSpreadBackInTheOrderOfTheReadings()
+        {
+            double[] readings = { 30, 10, 20 }, targets = { 2, 1, 3 };
+            int[] order = readings.SortIndex(readings.Length, (x, y) => x.CompareTo(y));
+            Assert.Equal(new[] { 3.0, 1.0, 2.0 }, targets.Remove(double.IsNaN).Sort((x, y) => x.CompareTo(y), false).SortFromIndexRevers(order));
+            // reverse proportional: the highest target goes to the lowest reading
+            Assert.Equal(new[] { 1.0, 3.0, 2.0 }, targets.Sort((x, y) => x.CompareTo(y), true).SortFromIndexRevers(order));
+            Assert.Equal(new[] { 2.0, 1.0, 3.0 }, targets);
+            // fewer targets than readings cannot be spread back: refused, and the caller keeps the targets
+            Assert.Throws<ArgumentException>(() => new[] { 2, double.NaN, 3 }.Remove(double.IsNaN).SortFromIndexRevers(order));
+        }
+
+        // Treatment objects are put in dependency order by an in-place sort whose comparison need not
+        // be an order (ClassExtension.Sort); lists and menus sort copies.
+        [Fact]
+        public void SortsAreStableAndEndOnInconsistentComparisons()
+        {
+            var items = new[] { "b1", "a1", "b2", "a2", "c1" };
+            Assert.Equal(new[] { "a1", "a2", "b1", "b2", "c1" }, items.Sort((x, y) => x[0].CompareTo(y[0])));
+            items.Sort(3, (x, y) => x[0].CompareTo(y[0]));
+            Assert.Equal(new[] { "a1", "b1", "b2", "a2", "c1" }, items);
+
+            var d = new[] { 1.0, 3.0, 2.0 };
+            d.Sort(true);
+            Assert.Equal(new[] { 3.0, 2.0, 1.0 }, d);
+
+            // rock-paper-scissors has no order; the sort still ends and keeps every element
+            var cyclic = new int[30];
+            for (int i = 0; i < cyclic.Length; i++) cyclic[i] = (i * 7) % 3;
+            cyclic.Sort(cyclic.Length, (x, y) => x == y ? 0 : (x + 1) % 3 == y ? -1 : 1);
+            Assert.Equal(10, cyclic.Count(x => x == 0));
+            Assert.Equal(10, cyclic.Count(x => x == 2));
+
+            // ranges (offset widths in the picket fence menu) sort by their lower, then upper end
+            IRangeScalar[] widths = { new RangeScalar(0, 3), new RangeScalar(0, 1), new RangeScalar(-1, 5) };
+            Assert.Equal(new[] { 5.0, 1.0, 3.0 }, widths.Sort((x, y) => ((IComparable)x).CompareTo(y)).Convert(r => r.Max));
+        }
+
+        // Star shot and picket fence results store their lines as one list of points and read them
+        // back two at a time.
+        [Fact]
+        public void PointListsSplitBackIntoPairs()
+        {
+            var p = new[] { 1, 2, 3, 4, 5 };
+            Assert.Equal(new[] { new[] { 1, 2 }, new[] { 3, 4 } }, p.Split(-1, 2, true));
+            Assert.Equal(new[] { new[] { 1, 2 }, new[] { 3, 4 }, new[] { 5 } }, p.Split(-1, 2));
+            Assert.Single(p.Split(1, 2));
+        }
+
+        // A calibration equation is edited on a clone (CalibrationFunctionEquationWinCtrl): the clone
+        // shares nothing with the original.
+        [Fact]
+        public void RecurSerializableCloneSharesNothing()
+        {
+            var n = new Node { Name = "root", Child = new Node { Name = "child" }, Table = new[] { new[] { 1.0, 2.0 } } };
+            var c = ((IRecurSerializable)n).Clone() as Node;
+            Assert.NotSame(n, c);
+            Assert.Equal("child", c.Child.Name);
+            c.Child.Name = "changed";
+            c.Table[0][0] = 9;
+            Assert.Equal("child", n.Child.Name);
+            Assert.Equal(1.0, n.Table[0][0]);
+        }
+
         [System.ComponentModel.LicenseProvider(typeof(BaseLicenseProvider))]
         public class LicensedBlock { }
 
