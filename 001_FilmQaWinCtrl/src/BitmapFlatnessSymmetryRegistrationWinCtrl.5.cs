@@ -309,6 +309,26 @@ namespace FilmQaWinCtrl
             ).Ave;
 
 
+          // Offset of a path point from the centre sample in path coordinates (x along the path,
+          // y across it); NormSign gives its length with the sign of the along-path part.
+          PointF DirectionalDistance(PointF pt, PointF ptCenter, PointF NormalDir)
+            {
+            var d = new PointF(NormalDir.Y, -NormalDir.X).NormSqrTo(1.0f);
+            var v = pt.Subtract(ptCenter);
+            return new PointF(v.X * d.X + v.Y * d.Y, v.Y * d.X - v.X * d.Y);
+            }
+          double NormSign(PointF v) => Math.Sign(v.X) * Math.Sqrt(v.X * v.X + v.Y * v.Y);
+
+          // Sample averaged across the path width, as the picket fence profiles are read.
+          double ReadBitmap64Value(PointF pt)
+            {
+            Point pt_bmp64 = cs.FromOrg(pt).ToPoint();
+            return Bitmap64_Rectangle.Contains(pt_bmp64) ? new BitmapLineStatistics(Bitmap64, pt_bmp64, pt_bmp64_NormalDir, false, new[] { BitmapColorTranslation }).ColorStatistics.ToObjectArray()[0].Ave : double.NaN;
+            }
+
+          // No-op: FlatnessSymmetryProfile normalizes the samples against the CAX value itself.
+          double ValueCorrected(double Value, double CAX_Value, double X) => Value;
+
           var RangeX_Pixel = PathPointsPixel.Convert((p, j) => NormSign(DirectionalDistance(p, cs.FromOrg(c_bmp64), pt_bmp64_NormalDir))).ToArray();
 
           var RangeX_SI = PathPointsPixel.Convert((p, j) => ValueCorrected(ReadBitmap64Value(p), CAX_Value_SI, RangeX_Pixel[j])).ToArray();

@@ -101,7 +101,7 @@ namespace FilmQaWinCtrl
             add { ung_Table.ReadOnlyChanged += value; }
             remove { ung_Table.ReadOnlyChanged -= value; }
         }
-        public virtual void CalibrationPointsAssign(ArrayOfAnyType<CalibrationPointIndices, double[]> calibrationPoints, bool[] calibrationPointEnable)
+        public virtual void CalibrationPointsAssign(ArrayOfAnyType<CalibrationPointIndices, double[]> calibrationPoints, bool[] calibrationPointEnable = null)
         {
             CalibrationPoints = calibrationPoints;
             CalibrationPointEnable = calibrationPointEnable;

@@ -45,6 +45,9 @@ namespace FilmQaWinCtrl
             }
         }
 
+        /// <summary>The profile values of the mode.</summary>
+        public static double[] Y(this ProfileNormalizationModes ProfileNormalizationMode, ArrayLocalMinMax ArrayLocalMinMax) => ArrayLocalMinMax.y_NormalizationMode(ProfileNormalizationMode);
+
         #endregion
 
         #region CalibrationFunction

@@ -118,7 +118,7 @@ namespace FilmQaWinCtrl {
             }
             // Caps the mode's page count at the document's page count, so All with a 3-page
             // document yields 3, and Pg4 with 2 pages yields 2.
-            return ClassExtensions.Min(num, NumberOfDocumentPages);
+            return Basics.ClassExtensions.Min(num, NumberOfDocumentPages);
         }
     }
 }

@@ -1,5 +1,3 @@
-using Numerics;
-
 namespace FilmQaWinCtrl
 {
   public static class ProfileNormalizationModesExtensions
@@ -29,14 +27,6 @@ namespace FilmQaWinCtrl
         case ProfileNormalizationModes.NormalizeGlobal: return "norm";
         default: return Mode.ToString();
       }
-    }
-
-    /// <summary>
-    /// The profile values of the mode.
-    /// </summary>
-    public static double[] Y(this ProfileNormalizationModes Mode, ArrayLocalMinMax Profile)
-    {
-      return Profile.y_NormalizationMode(Mode);
     }
   }
 }
