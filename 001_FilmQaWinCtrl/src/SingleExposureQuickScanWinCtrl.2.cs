@@ -514,7 +514,7 @@ namespace FilmQaWinCtrl
                                                     (LockColorChannel ? "\nColor channel '" + Calibration_ColorChannel_.DisplayName() + "' locked" : "\nClick to select color channel.") + "\n\n" +
                                                       "Selected channel: " + Calibration_ColorChannel_.DisplayName();
 
-            System.Drawing.Image icontype = CalibrationEquation.IconFromType(CalibrationEquationType);
+            System.Drawing.Icon icontype = CalibrationEquation.IconFromType(CalibrationEquationType);
             bt_CalibrationEquationType.Images[false] = icon = icontype.ToBitmap(ComboBoxIconSize);
             bt_CalibrationEquationType.Images[true] = icon.TransformSaturation(0.7f);
             bt_CalibrationEquationType.Invalidate();

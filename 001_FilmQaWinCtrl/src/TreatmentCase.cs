@@ -314,9 +314,9 @@ namespace FilmQaWinCtrl
         }
 
         /// <summary>
-        /// Keys are prefix + "_0" .. "_4" and "_7"; object i is stored under "_5_i", and the indices
-        /// of its dependences' objects in the case (-1 for none or for an object outside the case)
-        /// under "_6_i". Numbers must stay matched with SetObjectData.
+        /// Keys are prefix + "_0" .. "_4" and "_7"; object i is stored under "_5_i". A dependence
+        /// on another object of the case is written as a reference to that object, so it reads back
+        /// as the same instance. Numbers must stay matched with SetObjectData.
         /// </summary>
         public virtual void GetObjectData(string prefix, ISerializationInfo info, IStreamingContext context)
         {
@@ -330,17 +330,13 @@ namespace FilmQaWinCtrl
             info.AddValue(prefix + 3, ExecutingAssemblyVersionOldestUsed);
             info.AddValue(prefix + 4, TObj_.Length);
             for (int i = 0; i < TObj_.Length; i++)
-            {
                 info.AddValue(prefix + 5 + "_" + i, TObj_[i]);
-                info.AddValue(prefix + 6 + "_" + i, (~TObj_[i].Dependence).Select(tdx => Array.IndexOf(TObj_, tdx.Obj)).ToArray());
-            }
             info.AddValue(prefix + 7, SelectedIndex_);
         }
 
         /// <summary>
-        /// Reads what GetObjectData wrote. The dependences are pointed at the objects read for this
-        /// case. With SetObjectData_AllowPartialTObj, reading stops at the first object that cannot
-        /// be read; dependences on objects after it are cleared.
+        /// Reads what GetObjectData wrote. With SetObjectData_AllowPartialTObj, reading stops at the
+        /// first object that cannot be read.
         /// </summary>
         public virtual void SetObjectData(string prefix, ISerializationInfo info, IStreamingContext context)
         {
@@ -351,33 +347,19 @@ namespace FilmQaWinCtrl
             ExecutingAssemblyVersionOldestUsed = info.GetString(prefix + 3);
             int count = info.GetInt32(prefix + 4);
             List<ITreatmentObject> tobj = new List<ITreatmentObject>(count);
-            List<int[]> dependenceIndex = new List<int[]>(count);
             for (int i = 0; i < count; i++)
             {
                 try
                 {
                     ITreatmentObject tox = info.GetValue(prefix + 5 + "_" + i, typeof(ITreatmentObject)) as ITreatmentObject;
-                    int[] idx = info.GetValue(prefix + 6 + "_" + i, typeof(int[])) as int[];
                     if (tox == null) throw new Exception("TreatmentCase.SetObjectData: Treatment object " + (i + 1) + " of " + count + " could not be read.");
                     tobj.Add(tox);
-                    dependenceIndex.Add(idx ?? new int[0]);
                 }
                 catch
                 {
                     // The objects read so far make the case; the user asked for this by the switch.
                     if (SetObjectData_AllowPartialTObj) break;
                     throw;
-                }
-            }
-            for (int i = 0; i < tobj.Count; i++)
-            {
-                TreatmentDependence[] dependence = ~tobj[i].Dependence;
-                for (int j = 0; j < dependence.Length && j < dependenceIndex[i].Length; j++)
-                {
-                    int k = dependenceIndex[i][j];
-                    if (k < 0) continue; // unassigned, or an object outside the case
-                    ITreatmentObject target = (k < tobj.Count) ? tobj[k] : null;
-                    if (dependence[j].Obj != target) dependence[j].Obj = target;
                 }
             }
             TObj = new ArrayReadOnlyScalar<ITreatmentObject>(tobj.ToArray());

@@ -26,10 +26,9 @@ namespace FilmQaWinCtrl {
         }
         /// <summary>
         /// Rebuilds the dose, relative-thickness and consistency maps for every film from the
-        /// current calibration and optional background. Only the checks and the per-film maps run
-        /// on the calling thread; colour maps, checksums, status and saving run later in the worker
-        /// job assigned to WorkerId. Any job already queued is cancelled first, so only one job is
-        /// ever pending per object.
+        /// current calibration and optional background. Only the checks run on the calling thread;
+        /// the maps are built later by the worker job assigned to WorkerId. Any job already queued
+        /// is cancelled first, so only one job is ever pending per object.
         /// </summary>
         private void UpdateData() {
             // Returns early while object data is being set or the constructor is running. Each of

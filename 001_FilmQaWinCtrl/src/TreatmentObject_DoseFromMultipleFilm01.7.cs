@@ -274,14 +274,14 @@ namespace FilmQaWinCtrl
                     }
                 }
 
-                //Result background color
+                //Result background color (an automatic range, still null here, keeps the value)
                 ColorF[] resultBackgroundF = new ColorF[Film_.Length].Assign(ix => ColorF.FromArgb(
                         // Red
-                        BitmapColorMap[ix].Range[ColorChannel.Red].ScaleTo01Truncated(TreatmentObject_DoseFromMultipleFilm01.ValueDoseOutOfRegion).ToFloat(),
+                        (BitmapColorMap[ix].Range[ColorChannel.Red]?.ScaleTo01Truncated(TreatmentObject_DoseFromMultipleFilm01.ValueDoseOutOfRegion) ?? TreatmentObject_DoseFromMultipleFilm01.ValueDoseOutOfRegion).ToFloat(),
                         // Green
-                        BitmapColorMap[ix].Range[ColorChannel.Green].ScaleTo01Truncated(TreatmentObject_DoseFromMultipleFilm01.ValueDoseOutOfRegion).ToFloat(),
+                        (BitmapColorMap[ix].Range[ColorChannel.Green]?.ScaleTo01Truncated(TreatmentObject_DoseFromMultipleFilm01.ValueDoseOutOfRegion) ?? TreatmentObject_DoseFromMultipleFilm01.ValueDoseOutOfRegion).ToFloat(),
                         // Blue
-                        BitmapColorMap[ix].Range[ColorChannel.Blue].ScaleTo01Truncated(TreatmentObject_DoseFromMultipleFilm01.ValueDoseOutOfRegion).ToFloat()));
+                        (BitmapColorMap[ix].Range[ColorChannel.Blue]?.ScaleTo01Truncated(TreatmentObject_DoseFromMultipleFilm01.ValueDoseOutOfRegion) ?? TreatmentObject_DoseFromMultipleFilm01.ValueDoseOutOfRegion).ToFloat()));
 
                 //Dose maps: BitmapColorMapFromCalibrationTo64
                 Dose.Iterate(Dosex => { if (Dosex.IsNotNullOrEmpty()) Dosex.ExcludeValues(); });

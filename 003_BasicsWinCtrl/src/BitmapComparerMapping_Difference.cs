@@ -16,7 +16,7 @@ namespace BasicsWinCtrl
     public bool Absolute { get; set; }
 
     [NonSerialized] private BitmapComparerParameterAbsoluteWinCtrl ParameterPanel_;
-    public Control ParameterPanel
+    public BaseControl ParameterPanel
     {
       get
       {

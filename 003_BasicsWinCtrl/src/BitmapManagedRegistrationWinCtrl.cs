@@ -61,8 +61,9 @@ namespace BasicsWinCtrl
       if (Reference.IsNotNullOrEmpty())
       {
         ImageAreaWithAxisWinCtrl_Reference.ResolutionDpi = ImageAreaWithAxisWinCtrl_Registrant.ResolutionDpi = Reference.Resolution;
-        ImageAreaWithAxisWinCtrl_Reference.ClientControl.Frames = ImageAreaWithAxisWinCtrl_Registrant.ClientControl.Frames
-          = ShowBitmapManagedReferenceFrame ? new[] { BitmapManagedReferenceSelectionFrame } : new BitmapRegionSelector[0];
+        // a reference without a frame yet gets the default one
+        if (BitmapManagedReferenceSelectionFrame == null || BitmapManagedReferenceSelectionFrame.IsEmpty) RequestFrameDefault();
+        ShowReferenceFrame();
       }
       if (Reference.IsNotNullOrEmpty() && Registrant.IsNotNullOrEmpty())
         ImageRegistrationWinCtrl.CoordinateSystemRegistration = CoordinateSystemFromBitmap(Reference, Registrant);
@@ -203,10 +204,17 @@ namespace BasicsWinCtrl
         if (BitmapManagedReferenceSelectionFrame_ != null) BitmapManagedReferenceSelectionFrame_.FrameChanged -= Frame_FrameChanged;
         BitmapManagedReferenceSelectionFrame_ = value;
         if (BitmapManagedReferenceSelectionFrame_ != null) BitmapManagedReferenceSelectionFrame_.FrameChanged += Frame_FrameChanged;
+        if (BitmapManagedReference.IsNotNullOrEmpty()) ShowReferenceFrame();
         BitmapManagedReferenceSelectionFrameChanged?.Invoke(this, EventArgs.Empty);
       }
     }
     public event EventHandler BitmapManagedReferenceSelectionFrameChanged;
+
+    private void ShowReferenceFrame()
+    {
+      ImageAreaWithAxisWinCtrl_Reference.ClientControl.Frames = ImageAreaWithAxisWinCtrl_Registrant.ClientControl.Frames
+        = ShowBitmapManagedReferenceFrame && BitmapManagedReferenceSelectionFrame_ != null ? new[] { BitmapManagedReferenceSelectionFrame_ } : new BitmapRegionSelector[0];
+    }
 
     private void Frame_FrameChanged(object sender, EventArgs e)
     {
@@ -217,11 +225,27 @@ namespace BasicsWinCtrl
 
     public RectangleF BitmapManagedReferenceSelectionFrameFrame => BitmapManagedReferenceSelectionFrame_ != null ? BitmapManagedReferenceSelectionFrame_.Frame : RectangleF.Empty;
     public event EventHandler BitmapManagedReferenceSelectionFrameFrameChanged;
-    /// <summary>Raised when the user asks for the default frame (its owner assigns it).</summary>
-    public event EventHandler FrameDefaultRequested;
+    /// <summary>
+    /// Raised with a new default frame before it becomes the reference frame; the owner may
+    /// change it (e.g. its shape) or replace args.Data.
+    /// </summary>
+    public event EventHandler<EventArgsWithObj<BitmapRegionSelector>> FrameDefaultRequested;
 
-    /// <summary>Asks the owner to assign the default frame.</summary>
-    public void RequestFrameDefault() { FrameDefaultRequested?.Invoke(this, EventArgs.Empty); }
+    /// <summary>
+    /// Makes the reference frame the default one: a frame centred on the reference with half its
+    /// width and height, as the FrameDefaultRequested handlers leave it.
+    /// </summary>
+    public void RequestFrameDefault()
+    {
+      Size S = BitmapManagedReference.IsNotNullOrEmpty() ? BitmapManagedReference.Size : Size.Empty;
+      EventArgsWithObj<BitmapRegionSelector> args = new EventArgsWithObj<BitmapRegionSelector>(new BitmapRegionSelector
+      {
+        RegionType = BitmapRegionSelector.RegionTypes.Frame,
+        Frame = new RectangleF(S.Width / 4f, S.Height / 4f, S.Width / 2f, S.Height / 2f)
+      });
+      FrameDefaultRequested?.Invoke(this, args);
+      BitmapManagedReferenceSelectionFrame = args.Data;
+    }
 
     #endregion
 

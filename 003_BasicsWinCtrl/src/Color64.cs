@@ -59,6 +59,13 @@ namespace BasicsWinCtrl
     public Color64 Scale(double Factor)
     { return Scale(Factor, Factor, Factor); }
 
+    /// <summary>The values of the plain channels of the set (ColorsRGBExtensions.ToColorChannels), in that order.</summary>
+    public ushort[] ToArray(ColorsRGB Colors)
+    {
+      Color64 c = this;
+      return Array.ConvertAll(Colors.ToColorChannels(), ccx => c[ccx]);
+    }
+
     /// <summary>The 32 bit colour of the upper 8 bits of each channel.</summary>
     public Color ToColor()
     { return Color.FromArgb(A >> 8, R >> 8, G >> 8, B >> 8); }

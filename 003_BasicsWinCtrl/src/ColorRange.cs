@@ -11,5 +11,15 @@ namespace BasicsWinCtrl
 
     public IRangeScalar this[ColorChannel ColorChannel]
       => ColorChannel == ColorChannel.R ? RangeR : ColorChannel == ColorChannel.G ? RangeG : ColorChannel == ColorChannel.B ? RangeB : null;
+
+    /// <summary>
+    /// The ranges of the plain channels of ColorChannels in the unit system's standard cast of
+    /// colour channel values, e.g. "R 10.0 - 80.0 %, G 12.0 - 75.0 %".
+    /// </summary>
+    public string ToString(IUnitSystem UnitSystem, ColorsRGB ColorChannels)
+    {
+      IUnitCast Cast = UnitSystem != null && UnitSystem[UnitId.ColorChannel] != null ? UnitSystem[UnitId.ColorChannel].Standard : null;
+      return string.Join(", ", System.Array.ConvertAll(ColorChannels.ToColorChannels(), ccx => ccx + " " + RangeScalar.ToStringConverter(this[ccx], Cast)));
+    }
   }
 }

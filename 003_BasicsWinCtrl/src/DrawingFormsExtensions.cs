@@ -475,6 +475,15 @@ namespace BasicsWinCtrl
             Nodes.IterateNodes(Depth, tn => { if (Match(tn)) { found = tn; return false; } return true; });
             return found;
         }
+        /// <summary>
+        /// The nodes (down to Depth levels below them, as IterateNodes) that Match accepts, in tree order.
+        /// </summary>
+        public static TreeNode[] Filter(this TreeNodeCollection Nodes, int Depth, Func<TreeNode, bool> Match)
+        {
+            List<TreeNode> found = new List<TreeNode>();
+            Nodes.IterateNodes(Depth, tn => { if (Match(tn)) found.Add(tn); return true; });
+            return found.ToArray();
+        }
         public static bool GetDataAvailable(this IDataObject DataObject, string Format) => DataObject != null && DataObject.GetDataPresent(Format);
         #endregion Controls and trees
 
@@ -538,6 +547,15 @@ namespace BasicsWinCtrl
         {
             PointF p1 = f(new PointF(r.Left, r.Top)), p2 = f(new PointF(r.Right, r.Bottom));
             return RectangleF.FromLTRB(Math.Min(p1.X, p2.X), Math.Min(p1.Y, p2.Y), Math.Max(p1.X, p2.X), Math.Max(p1.Y, p2.Y));
+        }
+        /// <summary>
+        /// True if both coordinates differ by at most Tolerance; a negative Tolerance is a relative
+        /// one of 10^Tolerance (e.g. -3: 0.1 per cent of the larger magnitude).
+        /// </summary>
+        public static bool SameAs(this PointF a, PointF b, float Tolerance)
+        {
+            Func<float, float, bool> same = (u, v) => Math.Abs(u - v) <= (Tolerance >= 0 ? Tolerance : Math.Pow(10, Tolerance) * Math.Max(Math.Abs(u), Math.Abs(v)));
+            return same(a.X, b.X) && same(a.Y, b.Y);
         }
         public static bool IsRegular(this PointF a) => !float.IsNaN(a.X) && !float.IsNaN(a.Y) && !float.IsInfinity(a.X) && !float.IsInfinity(a.Y);
         public static bool IsRegularAndPositive(this PointF a) => a.IsRegular() && a.X > 0 && a.Y > 0;
@@ -646,6 +664,7 @@ namespace BasicsWinCtrl
         public static Rectangle Restrict(this Rectangle r, Rectangle Bounds) => Rectangle.Intersect(r, Bounds);
         public static RectangleF Restrict(this RectangleF r, RectangleF Bounds) => RectangleF.Intersect(r, Bounds);
         public static Rectangle Shift(this Rectangle r, Point Offset) => new Rectangle(r.X + Offset.X, r.Y + Offset.Y, r.Width, r.Height);
+        public static Rectangle Shift(this Rectangle r, int X, int Y) => new Rectangle(r.X + X, r.Y + Y, r.Width, r.Height);
         public static bool IsFullyEmpty(this Rectangle r) => r.Width == 0 || r.Height == 0;
         public static bool ContainsX(this Rectangle r, int X) => X >= r.Left && X < r.Right;
         public static float Area(this RectangleF r) => r.Width * r.Height;

@@ -1,5 +1,4 @@
 using System;
-using System.Windows.Forms;
 
 using Basics;
 
@@ -13,7 +12,7 @@ namespace BasicsWinCtrl
   {
     string DisplayName { get; }
     /// <summary>The control that edits the mapping's parameters.</summary>
-    Control ParameterPanel { get; }
+    BaseControl ParameterPanel { get; }
     bool SameAs(IBitmapComparerMapping Other);
 
     /// <summary>

@@ -1268,6 +1268,25 @@ namespace Basics {
         }
 
         /// <summary>
+        /// Makes an instance through the constructor with the parameter types <paramref name="ArgumentTypes"/>;
+        /// a missing constructor or its exception is reported to <paramref name="ExceptionRequester"/> and
+        /// gives null.
+        /// </summary>
+        public static object New(this Type Type, Type[] ArgumentTypes, object[] Arguments, IExceptionRequester ExceptionRequester) {
+            try {
+                ConstructorInfo ci = Type.GetConstructor(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, ArgumentTypes, null);
+                if (ci == null) {
+                    ExceptionRequester?.ExceptionRequest("New: '" + Type.Name + "' has no constructor (" + string.Join(", ", Array.ConvertAll(ArgumentTypes, (t) => t.Name)) + ").");
+                    return null;
+                }
+                return ci.Invoke(Arguments);
+            } catch (Exception ex) {
+                ExceptionRequester?.ExceptionRequest("New: '" + Type.Name + "' could not be made.", ex is TargetInvocationException && ex.InnerException != null ? ex.InnerException : ex);
+                return null;
+            }
+        }
+
+        /// <summary>
         /// Gets the name of a type for the user: its DisplayName attribute, for an interface its
         /// DisplayNameInterface attribute, and its name otherwise.
         /// </summary>

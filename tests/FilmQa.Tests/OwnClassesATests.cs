@@ -66,6 +66,35 @@ namespace FilmQa.Tests
             finally { File.Delete(file); }
         }
 
+        // "Try to read partial treatment cases" (C1): a case whose second object cannot be read is
+        // refused, or, with the switch on, read up to that object.
+        [Fact]
+        public void DamagedObjectFailsTheCaseUnlessPartialReadingIsOn()
+        {
+            var tc = new TreatmentCase();
+            for (int i = 0; i < 3; i++) tc.TObjAdd(new TreatmentObject_FilmBackgroundBlank());
+            string file = TempFile(".Case");
+            try
+            {
+                RecurSerializable.SerializeFlatToFile(file, (prefix, info, context) =>
+                {
+                    tc.GetObjectData(prefix, info, context);
+                    info.AddValue(prefix + "_5_1", "damaged");
+                });
+                TreatmentCase.SetObjectData_AllowPartialTObj = false;
+                Assert.ThrowsAny<Exception>(() => new TreatmentCase(file));
+                TreatmentCase.SetObjectData_AllowPartialTObj = true;
+                var partial = new TreatmentCase(file);
+                Assert.Equal(1, partial.TObj.Length);
+                Assert.Equal(tc.TObj[0].Name, partial.TObj[0].Name);
+            }
+            finally
+            {
+                TreatmentCase.SetObjectData_AllowPartialTObj = false;
+                File.Delete(file);
+            }
+        }
+
         // A new object whose dependence is not met by the case gets an object of the default
         // type, placed before it; removing an object clears the links to it.
         [Fact]
@@ -92,20 +121,18 @@ namespace FilmQa.Tests
             Assert.Equal(2, tc.TObj.Length);
         }
 
-        // A type list saved under the retired DoseFromFilm01 is read back as DoseFromFilm02.
+        // Saved data naming the retired DoseFromFilm or DoseFromFilm01 read back as DoseFromFilm02,
+        // here a case template (O1) saved by an older program.
         [Fact]
-        public void RetiredTreatmentObjectTypeIsReadAsDoseFromFilm02()
+        public void RetiredTreatmentObjectTypesAreReadAsDoseFromFilm02()
         {
+            // the program registers the conversion as soon as it uses the object types
             Assert.NotEmpty(TreatmentObjectTypes.Types);
-            byte[] data = RecurSerializable.SerializeFlatToMem((prefix, info, context) =>
-            {
-                prefix += "_";
-                info.AddValue(prefix + 1, new TypeLoaderWinCtrl.NamedType[] { new TypeLoaderWinCtrl.NamedType(typeof(TreatmentObject_DoseFromFilm01)) });
-                info.AddValue(prefix + 2, true);
-            });
-            RecurSerializable.DeserializeFlatFromMem(data, TreatmentObjectTypes.SetObjectData);
-            Assert.DoesNotContain(TreatmentObjectTypes.Types, ntx => ntx.Type == typeof(TreatmentObject_DoseFromFilm01));
-            Assert.Single(TreatmentObjectTypes.Types, ntx => ntx.Type == typeof(TreatmentObject_DoseFromFilm02));
+            var old = new TreatmentCaseTemplate("Old plan check", typeof(TreatmentObject_DoseFromFilm), typeof(TreatmentObject_DoseFromFilm01), typeof(TreatmentObject_DoseToPlanComparison));
+            var read = RecurSerializable.DeserializeFromMem(RecurSerializable.SerializeToMem(old)) as TreatmentCaseTemplate;
+            Assert.Equal("Old plan check", read.Name);
+            Assert.Equal(new[] { typeof(TreatmentObject_DoseFromFilm02), typeof(TreatmentObject_DoseFromFilm02), typeof(TreatmentObject_DoseToPlanComparison) }.OrderBy(tx => tx.FullName),
+                (~read.TreatmentObjectTypes).OrderBy(tx => tx.FullName));
         }
 
         // An image of the given size and resolution whose red channel runs across the columns as
@@ -175,6 +202,44 @@ namespace FilmQa.Tests
             IBitmap64 b = film.Bitmap64;
             foreach (int x in new[] { 3, 20, 50, 80, 96 })
                 Assert.InRange(b[x, 50].R / (double)Color64.ColorChannelMax, 0.49, 0.51);
+        }
+
+        // Hyper scan calibration (O2): patches of known dose on one film give the reciprocal linear
+        // calibration; the film has the same thickness everywhere, so no pixel needs scaling.
+        [Fact]
+        public void HyperScanCalibrationFitsThePatchDoses()
+        {
+            // X(D) = 0.2 + 0.5 / (D + 1) in every channel
+            double[] dose = { 0, 1, 2, 4, 8 };
+            Func<double, double> x = d => 0.2 + 0.5 / (d + 1);
+            var film = new BitmapManaged(new Size(10 * dose.Length, 10), new PointF(72, 72));
+            IBitmap64 b = film.Bitmap64;
+            for (int k = 0; k < dose.Length; k++)
+                for (int py = 0; py < 10; py++)
+                    for (int px = 10 * k; px < 10 * k + 10; px++)
+                    {
+                        int v = Color64.Clip(x(dose[k]) * Color64.ColorChannelMax);
+                        b[px, py] = Color64.FromArgb(v, v, v);
+                    }
+            film.Bitmap64 = b;
+            film.Frames = new ArrayReadOnlyScalar<BitmapRegionSelector>(dose.Select((dx, k) => new BitmapRegionSelector
+            {
+                Frame = new RectangleF(10 * k + 2, 2, 6, 6),
+                RegionType = BitmapRegionSelector.RegionTypes.VolumeOfInterest,
+                UnitValue = dx,
+                UnitId = UnitId.RadiationAbsorbedDose,
+            }).ToArray());
+
+            var cal = new CalibrationFromHyperScan_ReciprocalLinear();
+            cal.Assign(film);
+            Assert.True(cal.Correlate());
+            Assert.True(cal.IsValid);
+            foreach (double dx in new[] { 1.0, 4.0 })
+            {
+                Assert.InRange(cal.CalibrationFunction.FromRed.Fct(x(dx)), 0.97 * dx, 1.03 * dx);
+                Assert.InRange(cal.CalibrationFunction.FromBlue.Fct(x(dx)), 0.97 * dx, 1.03 * dx);
+            }
+            Assert.All(cal.BitmapCalibration_Δd, bmx => Assert.InRange(bmx[3, 3], 0.99, 1.01));
         }
 
         // Scanner data (C8): the scanner list keeps one entry per scanner, finds a scanner by the
