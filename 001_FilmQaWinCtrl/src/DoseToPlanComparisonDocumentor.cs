@@ -428,9 +428,9 @@ namespace FilmQaWinCtrl
                 Lines.Add("Site: " + Header.Site + "    Physicist: " + Header.Physicist + "    Physician: " + Header.Physician);
                 if (!string.IsNullOrEmpty(Header.Facility)) Lines.Add("Facility: " + Header.Facility);
             }
-            if (Plan_ != null) Lines.Add("Plan: " + Plan_.Name);
-            if (DoseMapRegistered_ != null) Lines.Add("Dose map: " + DoseMapRegistered_.Name);
-            if (Mapping != null) Lines.Add("Comparison: " + Mapping.GetType().DisplayName());
+            if (Plan_ != null && !string.IsNullOrEmpty(Plan_.Name)) Lines.Add("Plan: " + Plan_.Name);
+            if (DoseMapRegistered_ != null && !string.IsNullOrEmpty(DoseMapRegistered_.Name)) Lines.Add("Dose map: " + DoseMapRegistered_.Name);
+            if (Mapping != null) Lines.Add("Comparison: " + Mapping.DisplayName);
             return Lines.ToArray();
         }
 

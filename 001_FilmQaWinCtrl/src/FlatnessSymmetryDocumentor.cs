@@ -194,7 +194,7 @@ namespace FilmQaWinCtrl
                 }
             }
 
-            string[] HeaderLines = BitmapManaged != null ? new string[] { "Image: " + BitmapManaged.Name } : new string[0];
+            string[] HeaderLines = BitmapManaged != null && !string.IsNullOrEmpty(BitmapManaged.Name) ? new string[] { "Image: " + BitmapManaged.Name } : new string[0];
             CreatePages(DocumentWriter, txt_Title, HeaderLines, Tables, Images);
         }
 

@@ -158,12 +158,23 @@ namespace FilmQaWinCtrl
             Func<int, BitmapManaged> BitmapAt = ix => ix < BitmapManaged.Length ? BitmapManaged[ix] : PicketFenceData[ix].BitmapManaged;
             Func<int, string> ImageName = ix => "image " + (ix + 1).ToString() + " '" + PicketFenceData[ix].BitmapManagedName + "'";
 
-            // The leaf analysis is made once per image and shared by both leaf tables.
+            // The leaf analysis is made once per image and shared by both leaf tables; when it
+            // fails, the tables carry its message instead of stopping the report.
             var LeafAnalysis = new Dictionary<int, PicketFenceLeafAnalysisData>();
+            var LeafAnalysisError = new Dictionary<int, string>();
             Func<int, PicketFenceLeafAnalysisData> LeafAnalysisAt = ix =>
             {
-                if (!LeafAnalysis.ContainsKey(ix)) LeafAnalysis[ix] = LeafAnalysisData(BitmapAt(ix), PicketFenceData[ix]);
+                if (!LeafAnalysis.ContainsKey(ix))
+                {
+                    try { LeafAnalysis[ix] = LeafAnalysisData(BitmapAt(ix), PicketFenceData[ix]); }
+                    catch (Exception ex) { LeafAnalysis[ix] = null; LeafAnalysisError[ix] = (ex.InnerException ?? ex).Message; }
+                }
                 return LeafAnalysis[ix];
+            };
+            Func<string, int, bool, (string Caption, string[][] Rows)> LeafTable = (Caption, ix, PerLeaf) =>
+            {
+                string[][] Rows = OpeningTable(LeafAnalysisAt(ix), PicketFenceData[ix], PerLeaf);
+                return (LeafAnalysisError.ContainsKey(ix) ? Caption + " - leaf analysis not available: " + LeafAnalysisError[ix] : Caption, Rows);
             };
 
             var Tables = new List<(string Caption, string[][] Rows)>();
@@ -179,12 +190,12 @@ namespace FilmQaWinCtrl
 
                     case PicketFenceDocumentImages.OpeningRangeTablePerLeaf:
                         foreach (int ix in Indices)
-                            Tables.Add(("Leaf openings per leaf, " + ImageName(ix), OpeningTable(LeafAnalysisAt(ix), PicketFenceData[ix], true)));
+                            Tables.Add(LeafTable("Leaf openings per leaf, " + ImageName(ix), ix, true));
                         break;
 
                     case PicketFenceDocumentImages.OpeningRangeTablePerBeam:
                         foreach (int ix in Indices)
-                            Tables.Add(("Leaf openings per beam, " + ImageName(ix), OpeningTable(LeafAnalysisAt(ix), PicketFenceData[ix], false)));
+                            Tables.Add(LeafTable("Leaf openings per beam, " + ImageName(ix), ix, false));
                         break;
 
                     case PicketFenceDocumentImages.LeafAnalysisImage:

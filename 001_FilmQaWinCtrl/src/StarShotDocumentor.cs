@@ -183,7 +183,7 @@ namespace FilmQaWinCtrl
                 }
             }
 
-            string[] HeaderLines = BitmapManaged != null ? new string[] { "Image: " + BitmapManaged.Name } : new string[0];
+            string[] HeaderLines = BitmapManaged != null && !string.IsNullOrEmpty(BitmapManaged.Name) ? new string[] { "Image: " + BitmapManaged.Name } : new string[0];
             CreatePages(DocumentWriter, txt_Title, HeaderLines, Tables, Images);
         }
 
@@ -246,7 +246,8 @@ namespace FilmQaWinCtrl
             var Angles = Lines.Select((lx, ix) =>
             {
                 double Angle = Math.Atan2(-(lx.p2.Y - lx.p1.Y), lx.p2.X - lx.p1.X) * 180 / Math.PI;
-                Angle = ((Angle % 180) + 180) % 180;
+                // Rounded before the wrap, so a direction just below 180° is shown as 0.0.
+                Angle = ((Math.Round(Angle, 1) % 180) + 180) % 180;
                 return new { Index = ix, Angle, lx.Enable };
             }).OrderBy(ax => ax.Angle);
             foreach (var ax in Angles)

@@ -32,9 +32,10 @@ namespace FilmQa.Tests
             finally { BaseControl.StartupMode = ModeBefore; }
         }
 
-        // The quick-scan control builds its calibration table and chart, which validate their
-        // licences, and its dose fields use Basics.Unit: without a licence its construction ends
-        // in the refusal too. QuickScan is no startup mode, so the mode stays as it was.
+        // The quick-scan control builds its image, image stack, dose fields and charts, then its
+        // calibration table, whose constructor validates its licence: without a licence the
+        // quick-scan start ends in that refusal too. QuickScan is no startup mode, so the mode
+        // stays as it was.
         [Fact]
         public void QuickScanStartWithoutLicenceEndsInTheRefusal()
         {
