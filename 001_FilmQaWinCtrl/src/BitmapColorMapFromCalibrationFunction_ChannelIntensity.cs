@@ -7,112 +7,39 @@ namespace FilmQaWinCtrl
 {
     /// <summary>
     /// Triple channel dose map: a common factor teta scales the intensity X of all three channels (scanner light), chosen so that the three channel doses agree best.
+    /// Channel names, units, ranges and validity are those of the density map it derives from.
     /// </summary>
     [System.ComponentModel.DisplayName("Dose map using triple channel intensity optimization")]
     [DisplayIconAttribute("DoseMapFromRGB")]
-    public class BitmapColorMapFromCalibrationFunction_ChannelIntensity : BitmapColorMapFromCalibrationFunction
+    public class BitmapColorMapFromCalibrationFunction_ChannelIntensity : BitmapColorMapFromCalibrationFunction_TripleChannelDensity
     {
         const double teta_Min = 0.2;
         const double teta_Max = 5.0;
-        public static string NameColorChannel_Prefix = "Dose map";
-
-        System.Func<double, int, double[]> FromR = null;
-        System.Func<double, int, double[]> FromG = null;
-        System.Func<double, int, double[]> FromB = null;
 
         NewtonScalar ns_Solver = new NewtonScalar();
 
-        public BitmapColorMapFromCalibrationFunction_ChannelIntensity() { Initialize(); UpdateData(); }
+        public BitmapColorMapFromCalibrationFunction_ChannelIntensity() { }
 
-        public BitmapColorMapFromCalibrationFunction_ChannelIntensity(BitmapColorMapFromCalibrationFunction_ChannelIntensity From) : base(From) { Initialize(); }
+        public BitmapColorMapFromCalibrationFunction_ChannelIntensity(BitmapColorMapFromCalibrationFunction_ChannelIntensity From) : base(From) { }
 
         /// <summary>
-        /// The handler runs once straight away and again on every calibration change, so FromR,
-        /// FromG and FromB always belong to the current calibration.
+        /// The channel value X0 that teta keeps fixed: 0 scales the intensity X itself.
         /// </summary>
-        void Initialize()
-        {
-            EventHandler calibrationFunctionChangedHandler = delegate(object sender, EventArgs args)
-            {
-                CalibrationFunction calFct = CalibrationFunction;
-
-                if (calFct.IsNotNullAndValid())
-                {
-                    FromR = calFct.FromRed.Fcts;
-                    FromG = calFct.FromGreen.Fcts;
-                    FromB = calFct.FromBlue.Fcts;
-                }
-                else
-                {
-                    FromR = null;
-                    FromG = null;
-                    FromB = null;
-                }
-
-                UpdateData();
-            };
-
-            CalibrationFunctionChanged += calibrationFunctionChangedHandler;
-
-            calibrationFunctionChangedHandler(this, EventArgs.Empty);
-        }
-
-        void UpdateData()
-        {
-            CalibrationFunction calFct = CalibrationFunction;
-
-            NameColorChannel[ColorChannel.Red] = NameColorChannel_Prefix + " " + BasicsWinCtrl.ClassExtensions.DisplayName(ColorChannel.Red);
-            NameColorChannel[ColorChannel.Green] = NameColorChannel_Prefix + " " + BasicsWinCtrl.ClassExtensions.DisplayName(ColorChannel.Green);
-            NameColorChannel[ColorChannel.Blue] = NameColorChannel_Prefix + " " + BasicsWinCtrl.ClassExtensions.DisplayName(ColorChannel.Blue);
-
-            // With a valid calibration the channels carry dose units and the dose ranges, without
-            // one plain colour-channel units over 0..1.
-            if (calFct.IsNotNullAndValid())
-            {
-                UnitId[ColorChannel.Red] = calFct.UnitId;
-                UnitId[ColorChannel.Green] = calFct.UnitId;
-                UnitId[ColorChannel.Blue] = calFct.UnitId;
-
-                Range[ColorChannel.Red] = calFct.ToRed.Range;
-                Range[ColorChannel.Green] = calFct.ToGreen.Range;
-                Range[ColorChannel.Blue] = calFct.ToBlue.Range;
-            }
-            else
-            {
-                UnitId[ColorChannel.Red] = Basics.UnitId.ColorChannel;
-                UnitId[ColorChannel.Green] = Basics.UnitId.ColorChannel;
-                UnitId[ColorChannel.Blue] = Basics.UnitId.ColorChannel;
-
-                Range[ColorChannel.Red] = RangeScalar.Zero2One;
-                Range[ColorChannel.Green] = RangeScalar.Zero2One;
-                Range[ColorChannel.Blue] = RangeScalar.Zero2One;
-            }
-
-            Icon = Resources.Icons.PreDef.DoseMapFromRGB;
-        }
-
-        public override bool IsValid()
-        {
-            return FromR != null && FromG != null && FromB != null;
-        }
+        protected virtual double X0 => 0;
 
         /// <summary>
-        /// The channel intensity X is taken to scale with one factor teta in all three channels. The channel value then is X(teta) = X0 + teta s with
-        /// X0 = 0 and s = X[c]. The common teta is the one at which the three channel doses
+        /// The channel value is taken to move with one factor teta in all three channels: X(teta) = X0 + teta s with
+        /// s = X[c] − X0. The common teta is the one at which the three channel doses
         /// D(teta) = From(X(teta)) agree best, a stationary point of S = ½·Σ(Di − Dj)² over the pairs
         /// R-G, G-B and B-R; the channels returned are the doses at that teta, each scaled to 0..1
         /// by its channel range.
         /// </summary>
         public override ColorF ColorFMap(ColorF colF)
         {
-            double[] X = { colF.R, colF.G, colF.B };
-            System.Func<double, int, double[]>[] From = { FromR, FromG, FromB };
-            double[] X0 = new double[3], s = new double[3];
-            for (int c = 0; c < 3; c++)
-            {
-                X0[c] = 0;
-                s[c] = X[c];
-            }
+            CalibrationFunction calFct = CalibrationFunction;
+            Func<double, int, double[]>[] From = { calFct.FromRed.Fcts, calFct.FromGreen.Fcts, calFct.FromBlue.Fcts };
+            double X0 = this.X0;
+            double[] s = { colF.R - X0, colF.G - X0, colF.B - X0 };
 
             double teta = 1;
             try
@@ -125,7 +52,7 @@ namespace FilmQaWinCtrl
                     double[] D = new double[3], D1 = new double[3];
                     for (int c = 0; c < 3; c++)
                     {
-                        double[] Dc = From[c](X0[c] + tx * s[c], 1);
+                        double[] Dc = From[c](X0 + tx * s[c], 1);
                         D[c] = Dc[0];
                         D1[c] = Dc[1] * s[c];
                     }
@@ -138,7 +65,7 @@ namespace FilmQaWinCtrl
                     double[] D = new double[3], D1 = new double[3], D2 = new double[3];
                     for (int c = 0; c < 3; c++)
                     {
-                        double[] Dc = From[c](X0[c] + tx * s[c], 2);
+                        double[] Dc = From[c](X0 + tx * s[c], 2);
                         D[c] = Dc[0];
                         D1[c] = Dc[1] * s[c];
                         D2[c] = Dc[2] * s[c] * s[c];
@@ -160,9 +87,9 @@ namespace FilmQaWinCtrl
             }
 
             return ColorF.FromArgb(colF.A,
-                                   (float)Range[ColorChannel.Red].ScaleTo01(FromR(X0[0] + teta * s[0], 0)[0]),
-                                   (float)Range[ColorChannel.Green].ScaleTo01(FromG(X0[1] + teta * s[1], 0)[0]),
-                                   (float)Range[ColorChannel.Blue].ScaleTo01(FromB(X0[2] + teta * s[2], 0)[0]),
+                                   (float)Range[ColorChannel.Red].ScaleTo01(From[0](X0 + teta * s[0], 0)[0]),
+                                   (float)Range[ColorChannel.Green].ScaleTo01(From[1](X0 + teta * s[1], 0)[0]),
+                                   (float)Range[ColorChannel.Blue].ScaleTo01(From[2](X0 + teta * s[2], 0)[0]),
                                    true
                                    );
         }

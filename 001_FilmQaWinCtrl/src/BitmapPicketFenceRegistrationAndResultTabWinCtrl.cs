@@ -173,11 +173,6 @@ namespace FilmQaWinCtrl {
 						}
 				}
 
-				public event EventHandler PauseChanged {
-						add { eds_UpdateTabData.EnabledChanged += value; }
-						remove { eds_UpdateTabData.EnabledChanged -= value; }
-				}
-
 				/// <summary>
 				/// Analysis data of the picket fence image in the registrar.
 				/// </summary>

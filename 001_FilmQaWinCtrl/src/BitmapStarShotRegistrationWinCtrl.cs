@@ -205,17 +205,6 @@ namespace FilmQaWinCtrl
 				bmrc_Registrant.Pause = value;
 			}
 		}
-		public event EventHandler PauseChanged
-		{
-			add
-			{
-				bmrc_Registrant.PauseChanged += value;
-			}
-			remove
-			{
-				bmrc_Registrant.PauseChanged -= value;
-			}
-		}
 		
 		#endregion
 

@@ -39,8 +39,6 @@ namespace FilmQaWinCtrl
         /// <summary>Number of points of the last fit; 0 means the identity is used.</summary>
         public int NumOfPoints { get; private set; }
 
-        public bool IsValid => NumOfPoints > 0;
-
         /// <summary>Coefficients a, b, c of the channel (0 red, 1 green, 2 blue).</summary>
         public double[] this[int Channel] => (double[])Coefficients_[Channel].Clone();
 

@@ -94,9 +94,6 @@ namespace FilmQaWinCtrl
         /// <summary>Outer function, applied to the result of <see cref="FctInner"/>.</summary>
         public IDifferentiableScalarFunction FctOuter { get { return FctOuter_; } }
 
-        /// <summary>True when this object is the inverse of the composite of its parts.</summary>
-        public bool IsInverse { get { return IsInverse_; } }
-
         /// <summary>
         /// Allowed range of each coefficient of a parameterized composite, used to bound its least
         /// square fit; null or a missing entry leaves that coefficient unbounded.

@@ -274,6 +274,50 @@ namespace FilmQaWinCtrl
 
         #endregion memory blocks
 
+        #region report items
+
+        /// <summary>All items of the report enumeration: the default choice.</summary>
+        protected static EnumSet<T> DocumentImagesAll<T>() where T : struct
+        {
+            return new EnumSet<T>((T[])Enum.GetValues(typeof(T)));
+        }
+
+        /// <summary>Sets the chosen report items (null chooses none); only a different choice is a modification.</summary>
+        protected void DocumentImagesAssign<T>(ref EnumSet<T> DocumentImages, EnumSet<T> value) where T : struct
+        {
+            if (value == null) value = new EnumSet<T>(new T[0]);
+            if (value.ToArray().SequenceEqual(DocumentImages.ToArray())) return;
+            DocumentImages = value;
+            DataChanged = true;
+        }
+
+        /// <summary>The chosen report items in the order of their enumeration, the order of the report.</summary>
+        protected static IEnumerable<T> DocumentImagesOrdered<T>(EnumSet<T> DocumentImages) where T : struct
+        {
+            return ((T[])Enum.GetValues(typeof(T))).Where(DocumentImages.Contains);
+        }
+
+        #endregion report items
+
+        #region ParameterPanel
+
+        BaseControl ParameterPanel_;
+
+        /// <summary>Parameter control of this documentor, made on first use.</summary>
+        public BaseControl ParameterPanel
+        {
+            get
+            {
+                if (ParameterPanel_ == null) ParameterPanel_ = ParameterPanelNew();
+                return ParameterPanel_;
+            }
+        }
+
+        /// <summary>A new parameter control of this documentor.</summary>
+        protected abstract BaseControl ParameterPanelNew();
+
+        #endregion ParameterPanel
+
         #region page layout
 
         /// <summary>

@@ -196,19 +196,13 @@ namespace FilmQaWinCtrl
             }
         }
 
-        EnumSet<DoseToPlanComparisonDocumentImages> DocumentImages_ = new EnumSet<DoseToPlanComparisonDocumentImages>((DoseToPlanComparisonDocumentImages[])Enum.GetValues(typeof(DoseToPlanComparisonDocumentImages)));
+        EnumSet<DoseToPlanComparisonDocumentImages> DocumentImages_ = DocumentImagesAll<DoseToPlanComparisonDocumentImages>();
 
         /// <summary>Report items; all of them by default.</summary>
         public EnumSet<DoseToPlanComparisonDocumentImages> DocumentImages
         {
             get { return DocumentImages_; }
-            set
-            {
-                if (value == null) value = new EnumSet<DoseToPlanComparisonDocumentImages>(new DoseToPlanComparisonDocumentImages[0]);
-                if (value.ToArray().SequenceEqual(DocumentImages_.ToArray())) return;
-                DocumentImages_ = value;
-                DataChanged = true;
-            }
+            set { DocumentImagesAssign(ref DocumentImages_, value); }
         }
 
         bool SuppressChartTitle_ = false;
@@ -243,16 +237,9 @@ namespace FilmQaWinCtrl
 
         #region ParameterPanel
 
-        BaseControl ParameterPanel_;
-
-        /// <summary>Parameter control of this documentor, made on first use.</summary>
-        public BaseControl ParameterPanel
+        protected override BaseControl ParameterPanelNew()
         {
-            get
-            {
-                if (ParameterPanel_ == null) ParameterPanel_ = new DoseToPlanComparisonDocumentorParameterWinCtrl(this);
-                return ParameterPanel_;
-            }
+            return new DoseToPlanComparisonDocumentorParameterWinCtrl(this);
         }
 
         #endregion ParameterPanel
@@ -284,42 +271,37 @@ namespace FilmQaWinCtrl
             IBitmapComparerMapping Mapping = BitmapComparerMappingUsed;
             ColorsRGB Colors = Colors_;
             bool ShowAxisTitle = !SuppressChartAxisTitle_;
-            DoseToPlanComparisonDocumentImages[] Items = DocumentImages_.ToArray();
 
             var Images = new List<(string Caption, Func<Size, Bitmap> Draw)>();
             Action<string, Func<Size, Bitmap>> Add = (Caption, Draw) => Images.Add(DocumentImage(SuppressChartTitle_ ? null : Caption, Draw));
-            foreach (DoseToPlanComparisonDocumentImages Item in ((DoseToPlanComparisonDocumentImages[])Enum.GetValues(typeof(DoseToPlanComparisonDocumentImages))).Where(ix => Items.Contains(ix)))
+
+            // A comparison chart or map, drawn by its comparer control with the chosen mapping.
+            Func<Size, Bitmap> Comparer<T>(byte[] Mem, Action<T> Configure = null) where T : BitmapManagedComparerBaseWinCtrl, new()
+            {
+                return sx => DrawControl<T>(Mem, sx, cx =>
+                {
+                    cx.ChartAxisTitleVisible = ShowAxisTitle;
+                    cx.Colors = Colors;
+                    Configure?.Invoke(cx);
+                    cx.Assign(Plan, Dose, CoordinateSystem, Mapping);
+                    cx.UpdateDataNow();
+                });
+            }
+
+            foreach (DoseToPlanComparisonDocumentImages Item in DocumentImagesOrdered(DocumentImages_))
             {
                 switch (Item)
                 {
                     case DoseToPlanComparisonDocumentImages.Histogram:
-                        Add(Item.DisplayName(), sx => DrawControl<BitmapManagedComparerHistogramWinCtrl>(BitmapManagedComparerHistogramWinCtrlMem, sx, cx =>
-                        {
-                            cx.ChartAxisTitleVisible = ShowAxisTitle;
-                            cx.Colors = Colors;
-                            cx.Assign(Plan, Dose, CoordinateSystem, Mapping);
-                            cx.UpdateDataNow();
-                        }));
+                        Add(Item.DisplayName(), Comparer<BitmapManagedComparerHistogramWinCtrl>(BitmapManagedComparerHistogramWinCtrlMem));
                         break;
 
                     case DoseToPlanComparisonDocumentImages.IsoMap:
-                        Add(Item.DisplayName(), sx => DrawControl<BitmapManagedComparerIsoMapWinCtrl>(BitmapManagedComparerIsoMapWinCtrlMem, sx, cx =>
-                        {
-                            cx.ChartAxisTitleVisible = ShowAxisTitle;
-                            cx.Colors = Colors;
-                            cx.Assign(Plan, Dose, CoordinateSystem, Mapping);
-                            cx.UpdateDataNow();
-                        }));
+                        Add(Item.DisplayName(), Comparer<BitmapManagedComparerIsoMapWinCtrl>(BitmapManagedComparerIsoMapWinCtrlMem));
                         break;
 
                     case DoseToPlanComparisonDocumentImages.IsoLines:
-                        Add(Item.DisplayName(), sx => DrawControl<BitmapManagedComparerIsoLinesWinCtrl>(BitmapManagedComparerIsoLinesWinCtrlMem, sx, cx =>
-                        {
-                            cx.ChartAxisTitleVisible = ShowAxisTitle;
-                            cx.Colors = Colors;
-                            cx.Assign(Plan, Dose, CoordinateSystem, Mapping);
-                            cx.UpdateDataNow();
-                        }));
+                        Add(Item.DisplayName(), Comparer<BitmapManagedComparerIsoLinesWinCtrl>(BitmapManagedComparerIsoLinesWinCtrlMem));
                         break;
 
                     case DoseToPlanComparisonDocumentImages.ProfileIsoCenterHorizontal:
@@ -327,14 +309,7 @@ namespace FilmQaWinCtrl
                     case DoseToPlanComparisonDocumentImages.ProfileUserDefined:
                         {
                             DoseToPlanComparisonDocumentImages ItemProfile = Item;
-                            Add(Item.DisplayName(), sx => DrawControl<BitmapManagedComparerProfileWinCtrl>(BitmapManagedComparerProfileWinCtrlMem, sx, cx =>
-                            {
-                                cx.ChartAxisTitleVisible = ShowAxisTitle;
-                                cx.Colors = Colors;
-                                cx.BitmapPathSelector = ProfilePath(ItemProfile, Plan);
-                                cx.Assign(Plan, Dose, CoordinateSystem, Mapping);
-                                cx.UpdateDataNow();
-                            }));
+                            Add(Item.DisplayName(), Comparer<BitmapManagedComparerProfileWinCtrl>(BitmapManagedComparerProfileWinCtrlMem, cx => cx.BitmapPathSelector = ProfilePath(ItemProfile, Plan)));
                         }
                         break;
 
@@ -343,23 +318,11 @@ namespace FilmQaWinCtrl
                         break;
 
                     case DoseToPlanComparisonDocumentImages.AreaHistogram:
-                        Add(Item.DisplayName(), sx => DrawControl<BitmapManagedComparerAreaHistogramWinCtrl>(BitmapManagedComparerAreaHistogramWinCtrlMem, sx, cx =>
-                        {
-                            cx.ChartAxisTitleVisible = ShowAxisTitle;
-                            cx.Colors = Colors;
-                            cx.Assign(Plan, Dose, CoordinateSystem, Mapping);
-                            cx.UpdateDataNow();
-                        }));
+                        Add(Item.DisplayName(), Comparer<BitmapManagedComparerAreaHistogramWinCtrl>(BitmapManagedComparerAreaHistogramWinCtrlMem));
                         break;
 
                     case DoseToPlanComparisonDocumentImages.PassRateDependency:
-                        Add(Item.DisplayName(), sx => DrawControl<BitmapManagedComparerPassingRateVsParameterWinCtrl>(BitmapManagedComparerPassingRateVsParameterWinCtrlMem, sx, cx =>
-                        {
-                            cx.ChartAxisTitleVisible = ShowAxisTitle;
-                            cx.Colors = Colors;
-                            cx.Assign(Plan, Dose, CoordinateSystem, Mapping);
-                            cx.UpdateDataNow();
-                        }));
+                        Add(Item.DisplayName(), Comparer<BitmapManagedComparerPassingRateVsParameterWinCtrl>(BitmapManagedComparerPassingRateVsParameterWinCtrlMem));
                         break;
                 }
             }

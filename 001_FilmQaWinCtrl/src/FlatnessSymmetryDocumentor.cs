@@ -98,35 +98,22 @@ namespace FilmQaWinCtrl
 
         #region IFlatnessSymmetryDocumentorParameter
 
-        EnumSet<FlatnessSymmetryDocumentImages> DocumentImages_ = new EnumSet<FlatnessSymmetryDocumentImages>((FlatnessSymmetryDocumentImages[])Enum.GetValues(typeof(FlatnessSymmetryDocumentImages)));
+        EnumSet<FlatnessSymmetryDocumentImages> DocumentImages_ = DocumentImagesAll<FlatnessSymmetryDocumentImages>();
 
         /// <summary>Report items; all of them by default.</summary>
         public EnumSet<FlatnessSymmetryDocumentImages> DocumentImages
         {
             get { return DocumentImages_; }
-            set
-            {
-                if (value == null) value = new EnumSet<FlatnessSymmetryDocumentImages>(new FlatnessSymmetryDocumentImages[0]);
-                if (value.ToArray().SequenceEqual(DocumentImages_.ToArray())) return;
-                DocumentImages_ = value;
-                DataChanged = true;
-            }
+            set { DocumentImagesAssign(ref DocumentImages_, value); }
         }
 
         #endregion IFlatnessSymmetryDocumentorParameter
 
         #region ParameterPanel
 
-        BaseControl ParameterPanel_;
-
-        /// <summary>Parameter control of this documentor, made on first use.</summary>
-        public BaseControl ParameterPanel
+        protected override BaseControl ParameterPanelNew()
         {
-            get
-            {
-                if (ParameterPanel_ == null) ParameterPanel_ = new FlatnessSymmetryDocumentorParameterWinCtrl(this);
-                return ParameterPanel_;
-            }
+            return new FlatnessSymmetryDocumentorParameterWinCtrl(this);
         }
 
         #endregion ParameterPanel
@@ -141,12 +128,11 @@ namespace FilmQaWinCtrl
         {
             FlatnessSymmetryData FlatnessSymmetryData = this.FlatnessSymmetryData;
             BitmapManaged BitmapManaged = this.BitmapManaged;
-            FlatnessSymmetryDocumentImages[] Items = DocumentImages_.ToArray();
             int nProfiles = FlatnessSymmetryData == null || FlatnessSymmetryData.Profiles == null ? 0 : FlatnessSymmetryData.Profiles.Length;
 
             var Tables = new List<(string Caption, string[][] Rows)>();
             var Images = new List<(string Caption, Func<Size, Bitmap> Draw)>();
-            foreach (FlatnessSymmetryDocumentImages Item in ((FlatnessSymmetryDocumentImages[])Enum.GetValues(typeof(FlatnessSymmetryDocumentImages))).Where(ix => Items.Contains(ix)))
+            foreach (FlatnessSymmetryDocumentImages Item in DocumentImagesOrdered(DocumentImages_))
             {
                 switch (Item)
                 {

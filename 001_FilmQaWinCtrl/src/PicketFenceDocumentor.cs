@@ -110,35 +110,22 @@ namespace FilmQaWinCtrl
 
         #region IPicketFenceDocumentorParameter
 
-        EnumSet<PicketFenceDocumentImages> DocumentImages_ = new EnumSet<PicketFenceDocumentImages>((PicketFenceDocumentImages[])Enum.GetValues(typeof(PicketFenceDocumentImages)));
+        EnumSet<PicketFenceDocumentImages> DocumentImages_ = DocumentImagesAll<PicketFenceDocumentImages>();
 
         /// <summary>Report items; all of them by default.</summary>
         public EnumSet<PicketFenceDocumentImages> DocumentImages
         {
             get { return DocumentImages_; }
-            set
-            {
-                if (value == null) value = new EnumSet<PicketFenceDocumentImages>(new PicketFenceDocumentImages[0]);
-                if (value.ToArray().SequenceEqual(DocumentImages_.ToArray())) return;
-                DocumentImages_ = value;
-                DataChanged = true;
-            }
+            set { DocumentImagesAssign(ref DocumentImages_, value); }
         }
 
         #endregion IPicketFenceDocumentorParameter
 
         #region ParameterPanel
 
-        BaseControl ParameterPanel_;
-
-        /// <summary>Parameter control of this documentor, made on first use.</summary>
-        public BaseControl ParameterPanel
+        protected override BaseControl ParameterPanelNew()
         {
-            get
-            {
-                if (ParameterPanel_ == null) ParameterPanel_ = new PicketFenceDocumentorParameterWinCtrl(this);
-                return ParameterPanel_;
-            }
+            return new PicketFenceDocumentorParameterWinCtrl(this);
         }
 
         #endregion ParameterPanel
@@ -153,7 +140,6 @@ namespace FilmQaWinCtrl
         {
             PicketFenceData[] PicketFenceData = this.PicketFenceData ?? new PicketFenceData[0];
             BitmapManaged[] BitmapManaged = this.BitmapManaged ?? new BitmapManaged[0];
-            PicketFenceDocumentImages[] Items = DocumentImages_.ToArray();
             int[] Indices = Enumerable.Range(0, PicketFenceData.Length).Where(ix => PicketFenceData[ix] != null).ToArray();
             Func<int, BitmapManaged> BitmapAt = ix => ix < BitmapManaged.Length ? BitmapManaged[ix] : PicketFenceData[ix].BitmapManaged;
             Func<int, string> ImageName = ix => "image " + (ix + 1).ToString() + " '" + PicketFenceData[ix].BitmapManagedName + "'";
@@ -179,7 +165,7 @@ namespace FilmQaWinCtrl
 
             var Tables = new List<(string Caption, string[][] Rows)>();
             var Images = new List<(string Caption, Func<Size, Bitmap> Draw)>();
-            foreach (PicketFenceDocumentImages Item in ((PicketFenceDocumentImages[])Enum.GetValues(typeof(PicketFenceDocumentImages))).Where(ix => Items.Contains(ix)))
+            foreach (PicketFenceDocumentImages Item in DocumentImagesOrdered(DocumentImages_))
             {
                 switch (Item)
                 {

@@ -126,22 +126,6 @@ namespace FilmQaWinCtrl
     #endregion
 
     #region Access actions
-    public static bool Exists() { return Exists(DataBaseNameDefault); }
-    public static bool Exists(string FileNameColl)
-    {
-      try
-      {
-        FileNameColl = PathManager.Path(FileNameColl);
-        return File.Exists(FileNameColl);
-      }
-      catch (Exception ex)
-      {
-        ExceptionRequest("ScannerHeaderColl.Exists: Exception verifying data base at '" + FileNameColl + "'.", ex);
-        return false;
-      }
-    }
-
-    public static bool Access() { return Access(DataBaseNameDefault); }
     /// <summary>Replaces the list by the one read from the file.</summary>
     public static bool Access(string FileNameColl)
     {
@@ -165,7 +149,6 @@ namespace FilmQaWinCtrl
       }
     }
 
-    public static bool Save() { return Save(DataBaseNameDefault); }
     /// <summary>Writes the list to the file; an existing file is kept as ".bak".</summary>
     public static bool Save(string FileNameColl)
     {
@@ -191,14 +174,6 @@ namespace FilmQaWinCtrl
         ExceptionRequest("ScannerHeaderColl.Save: Exception writing data base to '" + FileNameColl + "'.", ex);
         return false;
       }
-    }
-
-    public static void Clear()
-    {
-      if (sh_Coll.Length == 0) return;
-      sh_Coll = new ScannerHeader[0];
-      DataChanged = true;
-      if (CollChanged != null) CollChanged(typeof(ScannerHeaderColl), EventArgs.Empty);
     }
     #endregion
 

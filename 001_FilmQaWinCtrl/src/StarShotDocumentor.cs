@@ -98,35 +98,22 @@ namespace FilmQaWinCtrl
 
         #region IStarShotDocumentorParameter
 
-        EnumSet<StarShotDocumentImages> DocumentImages_ = new EnumSet<StarShotDocumentImages>((StarShotDocumentImages[])Enum.GetValues(typeof(StarShotDocumentImages)));
+        EnumSet<StarShotDocumentImages> DocumentImages_ = DocumentImagesAll<StarShotDocumentImages>();
 
         /// <summary>Report items; all of them by default.</summary>
         public EnumSet<StarShotDocumentImages> DocumentImages
         {
             get { return DocumentImages_; }
-            set
-            {
-                if (value == null) value = new EnumSet<StarShotDocumentImages>(new StarShotDocumentImages[0]);
-                if (value.ToArray().SequenceEqual(DocumentImages_.ToArray())) return;
-                DocumentImages_ = value;
-                DataChanged = true;
-            }
+            set { DocumentImagesAssign(ref DocumentImages_, value); }
         }
 
         #endregion IStarShotDocumentorParameter
 
         #region ParameterPanel
 
-        BaseControl ParameterPanel_;
-
-        /// <summary>Parameter control of this documentor, made on first use.</summary>
-        public BaseControl ParameterPanel
+        protected override BaseControl ParameterPanelNew()
         {
-            get
-            {
-                if (ParameterPanel_ == null) ParameterPanel_ = new StarShotDocumentorParameterWinCtrl(this);
-                return ParameterPanel_;
-            }
+            return new StarShotDocumentorParameterWinCtrl(this);
         }
 
         #endregion ParameterPanel
@@ -140,11 +127,10 @@ namespace FilmQaWinCtrl
         {
             StarShotData StarShotData = this.StarShotData;
             BitmapManaged BitmapManaged = this.BitmapManaged;
-            StarShotDocumentImages[] Items = DocumentImages_.ToArray();
 
             var Tables = new List<(string Caption, string[][] Rows)>();
             var Images = new List<(string Caption, Func<Size, Bitmap> Draw)>();
-            foreach (StarShotDocumentImages Item in ((StarShotDocumentImages[])Enum.GetValues(typeof(StarShotDocumentImages))).Where(ix => Items.Contains(ix)))
+            foreach (StarShotDocumentImages Item in DocumentImagesOrdered(DocumentImages_))
             {
                 switch (Item)
                 {

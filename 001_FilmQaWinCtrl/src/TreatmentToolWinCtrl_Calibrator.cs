@@ -25,8 +25,6 @@ namespace FilmQaWinCtrl
   {
     #region ControlArrangement
 
-    public static new Icon Icon => Resources.Icons.PreDef.FilmCalibrationDose;
-
     private CalibrationTableWinCtrl ct_Table;
     private CalibrationFunctionEquationWinCtrl cfe_Equation;
     private CalibrationFunctionWinCtrl cf_Chart;

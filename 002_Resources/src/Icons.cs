@@ -109,8 +109,6 @@ namespace Resources
             public static Icon CalibrationMultiChannel { get { return Icons.Get("CalibrationMultiChannel"); } }
             public static Icon CalibrationSingleChannel { get { return Icons.Get("CalibrationSingleChannel"); } }
             public static Icon CalibrationSingleChannelSeparatePixelTotalLeastSquare { get { return Icons.Get("CalibrationSingleChannelSeparatePixelTotalLeastSquare"); } }
-            public static Icon CenterIsoCenterDetected { get { return Icons.Get("CenterIsoCenterDetected"); } }
-            public static Icon CenterIsoCenterMachine { get { return Icons.Get("CenterIsoCenterMachine"); } }
             public static Icon ChartSymbols { get { return Icons.Get("ChartSymbols"); } }
             public static Icon CheckBoxCheckedWin { get { return Icons.Get("CheckBoxCheckedWin"); } }
             public static Icon CheckBoxUncheckedWin { get { return Icons.Get("CheckBoxUncheckedWin"); } }

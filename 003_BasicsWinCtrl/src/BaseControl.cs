@@ -104,7 +104,6 @@ namespace BasicsWinCtrl
         /// Raises the event (if anyone listens) with this control as sender and empty arguments.
         /// </summary>
         protected void OnEvent(EventHandler Handler) => Handler?.Invoke(this, EventArgs.Empty);
-        protected void OnEvent<T>(EventHandler<T> Handler, T Args) where T : EventArgs => Handler?.Invoke(this, Args);
         #endregion Events
 
         #region Layout
@@ -209,12 +208,6 @@ namespace BasicsWinCtrl
             if (Handler == null) return;
             if (IsHandleCreated && InvokeRequired) Invoke(Handler, this, EventArgs.Empty);
             else Handler(this, EventArgs.Empty);
-        }
-        public void InvokeSmart(Delegate Method)
-        {
-            if (Method == null) return;
-            if (IsHandleCreated && InvokeRequired) Invoke(Method);
-            else Method.DynamicInvoke();
         }
         #endregion Layout
 
@@ -577,11 +570,10 @@ namespace BasicsWinCtrl
             }
         }
 
-        private readonly List<string> ConfigurationHistory_ = new List<string>();
         /// <summary>
         /// Configuration files used last, the most recent first.
         /// </summary>
-        public string[] ConfigurationHistory => ConfigurationHistory_.ToArray();
+        private readonly List<string> ConfigurationHistory_ = new List<string>();
         private void ConfigurationHistory_Add(string FileName)
         {
             ConfigurationHistory_.Remove(FileName);
@@ -743,18 +735,6 @@ namespace BasicsWinCtrl
             mi.Visible = visible;
             if (toolTipText != null) mi.ToolTipText = toolTipText;
             return mi;
-        }
-        /// <summary>
-        /// For handlers without arguments (a lambda "() => ..."); a null or two-argument handler
-        /// takes the EventHandler overloads.
-        /// </summary>
-        public static ToolStripMenuItem ToolStripMenuItemNew(string text, Delegate onClick, bool isChecked = false, bool enabled = true, string toolTipText = null)
-        {
-            return ToolStripMenuItemNew(null, text, onClick, isChecked, enabled, toolTipText);
-        }
-        public static ToolStripMenuItem ToolStripMenuItemNew(Image icon, string text, Delegate onClick, bool isChecked = false, bool enabled = true, string toolTipText = null)
-        {
-            return ToolStripMenuItemNew(icon, text, onClick == null ? (EventHandler)null : (s, e) => onClick.DynamicInvoke(), isChecked, enabled, toolTipText);
         }
         public static ToolStripMenuItem ToolStripMenuItemNew(string text, IEnumerable<ToolStripItem> items)
         {

@@ -51,9 +51,6 @@ namespace BasicsWinCtrl
       set { this[Position.X, Position.Y] = value; }
     }
 
-    public bool IsPositionInside(Point Position)
-    { return Position.X >= 0 && Position.Y >= 0 && Position.X < Size.Width && Position.Y < Size.Height; }
-
     public bool IsPositionInside(PointF Position)
     { return Position.X >= 0 && Position.Y >= 0 && Position.X < Size.Width && Position.Y < Size.Height; }
 

@@ -29,9 +29,6 @@ namespace BasicsWinCtrl
       set { UnitId_ = value; }
     }
 
-    /// <summary>The ranges the map scales its channels with.</summary>
-    public ArrayOfAnyType<ColorChannel, IRangeScalar> ColorMapRange => Range;
-
     protected BitmapColorMap()
     {
       Icon = Resources.Icons.PreDef.ColorMapCalibration;
@@ -81,16 +78,6 @@ namespace BasicsWinCtrl
       foreach (ColorChannel ccx in U.ToIndexArray()) U[ccx] = UnitId;
       this.UnitId = U;
       DataChanged = true;
-    }
-
-    /// <summary>A map that keeps the colours, with the given channel ranges.</summary>
-    public static BitmapColorMap ColorMapSet(ArrayOfAnyType<ColorChannel, IRangeScalar> Range, bool AutoRange)
-    {
-      BitmapColorMap M = new BitmapColorMapFromColorMatrix(BitmapColorMatrix.Identity);
-      if (Range != null)
-        foreach (ColorChannel ccx in Range.ToIndexArray()) M.Range[ccx] = Range[ccx];
-      M.AutoRangeDefault = AutoRange;
-      return M;
     }
 
     /// <summary>Whether Map(BitmapManaged) fits the ranges to the data.</summary>

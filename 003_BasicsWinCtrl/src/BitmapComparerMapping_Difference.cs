@@ -10,8 +10,9 @@ namespace BasicsWinCtrl
   /// The default comparison: per channel the difference registrant − reference of the scaled
   /// quantities, relative to the reference maximum unless Absolute.
   /// </summary>
+  [Serializable]
   [DisplayName("Dose difference")]
-  public class BitmapComparerMapping_Difference : ObjectBaseExceptionRequester, IBitmapComparerMapping
+  public class BitmapComparerMapping_Difference : ObjectBaseExceptionRequester, IBitmapComparerMapping, IRecurSerializable
   {
     public bool Absolute { get; set; }
 
@@ -68,6 +69,12 @@ namespace BasicsWinCtrl
       }
       return D;
     }
+
+    public void GetObjectData(string prefix, ISerializationInfo info, IStreamingContext context)
+    { info.AddValue(prefix + "_0", Absolute); }
+
+    public void SetObjectData(string prefix, ISerializationInfo info, IStreamingContext context)
+    { Absolute = info.GetBoolean(prefix + "_0"); }
 
     public object Clone() { return new BitmapComparerMapping_Difference { Absolute = Absolute }; }
   }

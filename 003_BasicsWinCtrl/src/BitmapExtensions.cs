@@ -81,9 +81,6 @@ namespace BasicsWinCtrl
     public static bool IsNotNullOrEmpty(this IBitmapF Bitmap)
     { return Bitmap != null && Bitmap.Size.Width > 0 && Bitmap.Size.Height > 0; }
 
-    public static bool IsNullOrEmpty(this IBitmapF Bitmap)
-    { return !Bitmap.IsNotNullOrEmpty(); }
-
     #endregion
 
 

@@ -16,13 +16,6 @@ namespace BasicsWinCtrl
       Convolve(Bitmap, Filter.Apply);
     }
 
-    /// <summary>Filters Bitmap with a convolution (median, bilateral, kernel); null leaves it unchanged.</summary>
-    public static void Filter(IBitmap64 Bitmap, IBitmapFConvolution Convolution)
-    {
-      if (Bitmap == null || Convolution == null) return;
-      Convolve(Bitmap, Convolution.Convolve);
-    }
-
     private static void Convolve(IBitmap64 Bitmap, Action<IBitmapF, IBitmapF> Worker)
     {
       var Source = new BitmapFloatARGB(Bitmap);

@@ -359,9 +359,6 @@ namespace BasicsWinCtrl
     /// <summary>The colour map the pixels were mapped with, null if none.</summary>
     public BitmapColorMap BitmapColorMap { get; set; }
 
-    /// <summary>The channel ranges of the pixel values (those of the image info).</summary>
-    public ArrayOfAnyType<ColorChannel, IRangeScalar> ColorMapRange => ImageContext_ != null && ImageContext_.ImageInfo != null ? ImageContext_.ImageInfo.Range : null;
-
     /// <summary>True if the pixel values stand for a quantity other than the colour channel (e.g. a dose map).</summary>
     public bool IsMappedImage()
     {

@@ -6,7 +6,6 @@ namespace BasicsWinCtrl
   public abstract class BitmapRow
   {
     public int Row { get; protected set; }
-    public abstract int Width { get; }
     public abstract Color64 this[int x] { get; set; }
   }
 }

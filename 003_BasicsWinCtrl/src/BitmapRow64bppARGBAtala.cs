@@ -13,8 +13,6 @@ namespace BasicsWinCtrl
       this.Row = Row;
     }
 
-    public override int Width => Accessor.Width;
-
     public override Color64 this[int x]
     {
       get { return Color64.FromArgb(Accessor.GetChannel(x, Row, 3), Accessor.GetChannel(x, Row, 2), Accessor.GetChannel(x, Row, 1), Accessor.GetChannel(x, Row, 0)); }

@@ -13,8 +13,6 @@ namespace BasicsWinCtrl
       this.Row = Row;
     }
 
-    public override int Width => Bitmap.Size.Width;
-
     public override Color64 this[int x]
     {
       get { return Bitmap[x, Row]; }

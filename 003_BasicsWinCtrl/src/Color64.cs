@@ -66,10 +66,6 @@ namespace BasicsWinCtrl
       return Array.ConvertAll(Colors.ToColorChannels(), ccx => c[ccx]);
     }
 
-    /// <summary>The 32 bit colour of the upper 8 bits of each channel.</summary>
-    public Color ToColor()
-    { return Color.FromArgb(A >> 8, R >> 8, G >> 8, B >> 8); }
-
     public static Color64 FromColor(Color Color)
     { return FromArgb(Color.A * 257, Color.R * 257, Color.G * 257, Color.B * 257); }
 

@@ -10,8 +10,6 @@ namespace BasicsWinCtrl
   {
     public double A, R, G, B;
 
-    public static readonly ColorDbl Empty = new ColorDbl();
-
     public static ColorDbl FromArgb(double A, double R, double G, double B)
     { return new ColorDbl { A = A, R = R, G = G, B = B }; }
 
@@ -47,21 +45,6 @@ namespace BasicsWinCtrl
 
     public ColorF ToColorF()
     { return ColorF.FromArgb((float)A, (float)R, (float)G, (float)B); }
-
-    public double this[ColorChannel ColorChannel]
-    {
-      get
-      {
-        switch (ColorChannel)
-        {
-          case ColorChannel.R: return R;
-          case ColorChannel.G: return G;
-          case ColorChannel.B: return B;
-          case ColorChannel.A: return A;
-          default:             return ColorChannel.ToColorFFilter()(ToColorF());
-        }
-      }
-    }
 
     public override string ToString()
     { return "ColorDbl [A=" + A + ", R=" + R + ", G=" + G + ", B=" + B + "]"; }

@@ -45,9 +45,6 @@ namespace BasicsWinCtrl
       return new Color64 { A = Color64.Clip(A * m), R = Color64.Clip(R * m), G = Color64.Clip(G * m), B = Color64.Clip(B * m) };
     }
 
-    public Color ToColor()
-    { return ToColor64().ToColor(); }
-
     /// <summary>True if any channel is not a number.</summary>
     public bool IsNaN => float.IsNaN(A) || float.IsNaN(R) || float.IsNaN(G) || float.IsNaN(B);
 

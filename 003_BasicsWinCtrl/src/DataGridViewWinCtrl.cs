@@ -162,7 +162,6 @@ namespace BasicsWinCtrl
             }
             return dt;
         }
-        public static DataTable DataTableFromString(string[][] Rows, bool FirstRowIsHeader) => DataTableFromString(StringArrayToStringMatrix(Rows), FirstRowIsHeader);
         #endregion Text tables
 
         #region IRecurSerializable

@@ -19,7 +19,6 @@ namespace BasicsWinCtrl
 
         #region Properties
         private readonly string IconName_;
-        public string IconName => IconName_;
 
         /// <summary>
         /// A fresh Icon read from the resources on every call, so the caller owns it.

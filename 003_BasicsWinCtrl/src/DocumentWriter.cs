@@ -32,11 +32,6 @@ namespace BasicsWinCtrl
 
     public abstract void Write(Stream Stream);
 
-    public void Write(string FileName)
-    {
-      using (FileStream F = File.Create(FileName)) Write(F);
-    }
-
     /// <summary>Drops the pages; their bitmaps belong to the generator that made them.</summary>
     public void Dispose() { Clear(); }
   }

@@ -489,18 +489,13 @@ namespace BasicsWinCtrl
 
         #region Vector geometry
         public static PointF Add(this PointF a, PointF b) => new PointF(a.X + b.X, a.Y + b.Y);
-        public static PointF Add(this PointF a, Size b) => new PointF(a.X + b.Width, a.Y + b.Height);
         public static PointF Add(this PointF a, float X, float Y) => new PointF(a.X + X, a.Y + Y);
-        public static PointF Add(this Point a, float X, float Y) => new PointF(a.X + X, a.Y + Y);
         public static PointF Subtract(this PointF a, PointF b) => new PointF(a.X - b.X, a.Y - b.Y);
         public static PointF Multiply(this PointF a, float f) => new PointF(a.X * f, a.Y * f);
-        public static PointF Multiply(this PointF a, double f) => new PointF((float)(a.X * f), (float)(a.Y * f));
         /// <summary>
         /// Component-wise product.
         /// </summary>
         public static PointF Multiply(this PointF a, PointF b) => new PointF(a.X * b.X, a.Y * b.Y);
-        public static double[] Multiply(this double[] a, float f) => a?.Select(dx => dx * f).ToArray();
-        public static PointF Divide(this PointF a, float f) => new PointF(a.X / f, a.Y / f);
         /// <summary>
         /// Component-wise quotient.
         /// </summary>
@@ -528,7 +523,6 @@ namespace BasicsWinCtrl
             float n = a.NormSqr();
             return n == 0 ? PointF.Empty : a.Multiply(Length / n);
         }
-        public static PointF NormSqrTo(this Size a, float Length) => new PointF(a.Width, a.Height).NormSqrTo(Length);
         /// <summary>
         /// The point Fraction of the way from a to b.
         /// </summary>
@@ -542,7 +536,6 @@ namespace BasicsWinCtrl
         /// </summary>
         public static PointF MapInv(this PointF a, PointF Offset, PointF Stretch) => a.Divide(Stretch).Add(Offset);
         public static RectangleF Map(this RectangleF r, PointF Offset, PointF Stretch) => RectangleF.FromLTRB(r.Left, r.Top, r.Right, r.Bottom).MapCorners(p => p.Map(Offset, Stretch));
-        public static RectangleF Map(this Rectangle r, PointF Offset, PointF Stretch) => ((RectangleF)r).Map(Offset, Stretch);
         private static RectangleF MapCorners(this RectangleF r, Func<PointF, PointF> f)
         {
             PointF p1 = f(new PointF(r.Left, r.Top)), p2 = f(new PointF(r.Right, r.Bottom));
@@ -563,7 +556,6 @@ namespace BasicsWinCtrl
         public static bool IsRegular(this RectangleF r) => new PointF(r.X, r.Y).IsRegular() && new PointF(r.Width, r.Height).IsRegular();
         public static Point ToPoint(this PointF a) => new Point((int)Math.Round(a.X), (int)Math.Round(a.Y));
         public static PointF ToPointF(this Point a) => new PointF(a.X, a.Y);
-        public static PointF ToPointF(this SizeF a) => new PointF(a.Width, a.Height);
         public static Size ToSize(this PointF a) => new Size((int)Math.Round(a.X), (int)Math.Round(a.Y));
         /// <summary>
         /// The point as tab separated text, with the unit cast's values where given.
@@ -582,7 +574,6 @@ namespace BasicsWinCtrl
         /// Pixels to metres at the resolution (dots per inch) of each axis.
         /// </summary>
         public static PointF ToLength(this PointF a, PointF ResolutionDpi) => new PointF((float)(a.X * MetrePerInch / ResolutionDpi.X), (float)(a.Y * MetrePerInch / ResolutionDpi.Y));
-        public static PointF ToLength(this Point a, PointF ResolutionDpi) => ((PointF)a).ToLength(ResolutionDpi);
         public static SizeF ToLength(this Size a, PointF ResolutionDpi) => new SizeF((float)(a.Width * MetrePerInch / ResolutionDpi.X), (float)(a.Height * MetrePerInch / ResolutionDpi.Y));
         public static RectangleF ToLength(this RectangleF r, PointF ResolutionDpi) => new RectangleF(new PointF(r.X, r.Y).ToLength(ResolutionDpi), new SizeF(new PointF(r.Width, r.Height).ToLength(ResolutionDpi).ToSizeF()));
         /// <summary>
@@ -610,7 +601,6 @@ namespace BasicsWinCtrl
         #region Sizes
         public static SizeF ToSizeF(this Size a) => new SizeF(a.Width, a.Height);
         public static SizeF ToSizeF(this PointF a) => new SizeF(a.X, a.Y);
-        public static Size ToSize(this SizeF a) => new Size((int)Math.Round(a.Width), (int)Math.Round(a.Height));
         public static Size Max(this Size a, Size b) => new Size(Math.Max(a.Width, b.Width), Math.Max(a.Height, b.Height));
         public static Size Min(this Size a, Size b) => new Size(Math.Min(a.Width, b.Width), Math.Min(a.Height, b.Height));
         public static SizeF Max(this SizeF a, SizeF b) => new SizeF(Math.Max(a.Width, b.Width), Math.Max(a.Height, b.Height));
@@ -631,11 +621,8 @@ namespace BasicsWinCtrl
         #region Rectangles
         public static RectangleF ToRectangleF(this Rectangle r) => r;
         public static Rectangle ToRectangle(this RectangleF r) => Rectangle.Round(r);
-        public static Rectangle ToRectangle(this Rectangle r) => r;
         public static Rectangle ToRectangle(this Point Point, Size Size) => new Rectangle(Point, Size);
-        public static RectangleF ToRectangle(this Point Point, SizeF Size) => new RectangleF(Point, Size);
         public static RectangleF ToRectangle(this PointF Point, SizeF Size) => new RectangleF(Point, Size);
-        public static RectangleF ToRectangle(this PointF Point, Size Size) => new RectangleF(Point, Size);
         /// <summary>
         /// A rectangle of the size whose point named by Alignment lies at Point.
         /// </summary>
@@ -706,38 +693,6 @@ namespace BasicsWinCtrl
         }
         public static void DrawLine(this Graphics Graphics, Pen Pen, Numerics.LineF Line) => Graphics.DrawLine(Pen, Line.p1, Line.p2);
         #endregion Graphics
-
-        #region Forms
-        /// <summary>
-        /// The form takes font and colours of the control (and the icon of a form).
-        /// </summary>
-        public static void CopyFrom(this Form Form, Control Control)
-        {
-            if (Control == null) return;
-            Form.Font = Control.Font;
-            Form.BackColor = Control.BackColor;
-            Form.ForeColor = Control.ForeColor;
-            if (Control is Form f && f.Icon != null) Form.Icon = f.Icon;
-        }
-        /// <summary>
-        /// Shows the form centred over the other form, or on the screen without one.
-        /// </summary>
-        public static void CenterToForm(this Form Form, Form Other)
-        {
-            if (Other == null) { Form.StartPosition = FormStartPosition.CenterScreen; return; }
-            Form.StartPosition = FormStartPosition.Manual;
-            Form.Location = Other.Bounds.Align(Form.Size, ContentAlignment.MiddleCenter).Location;
-        }
-        /// <summary>
-        /// Shows the form centred over the control.
-        /// </summary>
-        public static void CenterToControl(this Form Form, Control Control)
-        {
-            if (Control == null) { Form.StartPosition = FormStartPosition.CenterScreen; return; }
-            Form.StartPosition = FormStartPosition.Manual;
-            Form.Location = Control.RectangleToScreen(Control.ClientRectangle).Align(Form.Size, ContentAlignment.MiddleCenter).Location;
-        }
-        #endregion Forms
 
         #region Bitmaps
         /// <summary>
@@ -826,26 +781,22 @@ namespace BasicsWinCtrl
 
         #region More geometry
         public static RectangleF ToRectangleF(this SizeF Size) => new RectangleF(PointF.Empty, Size);
-        public static RectangleF ToRectangleF(this Size Size) => new RectangleF(PointF.Empty, Size);
         public static PointF ToPointF(this PointF Point) => Point;
         /// <summary>
         /// True if both coordinates are (nearly) zero.
         /// </summary>
         public static bool IsNearEmpty(this PointF Point, float Tolerance = 1e-6f) => Math.Abs(Point.X) <= Tolerance && Math.Abs(Point.Y) <= Tolerance;
         public static float DimMin(this PointF Point) => Math.Min(Point.X, Point.Y);
-        public static float DimMax(this PointF Point) => Math.Max(Point.X, Point.Y);
         public static float DimMax(this SizeF Size) => Math.Max(Size.Width, Size.Height);
         /// <summary>
         /// Each dimension at least Min.
         /// </summary>
         public static SizeF Max(this SizeF Size, float Min) => new SizeF(Math.Max(Size.Width, Min), Math.Max(Size.Height, Min));
-        public static SizeF Min(this SizeF Size, float Max) => new SizeF(Math.Min(Size.Width, Max), Math.Min(Size.Height, Max));
         public static SizeF ToLength(this SizeF Size, PointF ResolutionDpi) => new SizeF((float)(Size.Width * MetrePerInch / ResolutionDpi.X), (float)(Size.Height * MetrePerInch / ResolutionDpi.Y));
         /// <summary>
         /// The square that encloses the size (edge = the larger dimension).
         /// </summary>
         public static Size ToSquareEnclosed(this Size Size) { int d = Math.Max(Size.Width, Size.Height); return new Size(d, d); }
-        public static SizeF ToSquareEnclosed(this SizeF Size) { float d = Math.Max(Size.Width, Size.Height); return new SizeF(d, d); }
         /// <summary>
         /// The size made smaller by Width on each side (2 * Width in each dimension).
         /// </summary>
@@ -872,7 +823,6 @@ namespace BasicsWinCtrl
             return new RectangleF(x, y, r.Width, r.Height);
         }
         public static RectangleF RestrictLocation(this RectangleF r, Rectangle Bounds) => r.RestrictLocation((RectangleF)Bounds);
-        public static RectangleF RestrictLocation(this RectangleF r, Size Bounds) => r.RestrictLocation(new RectangleF(PointF.Empty, Bounds));
         /// <summary>
         /// The smallest rectangle holding both (an empty one adds nothing).
         /// </summary>
@@ -882,22 +832,14 @@ namespace BasicsWinCtrl
             if (b.Width <= 0 && b.Height <= 0) return a;
             return RectangleF.Union(a, b);
         }
-        public static Rectangle ToEnvelope(this Rectangle a, Rectangle b)
-        {
-            if (a.Width <= 0 && a.Height <= 0) return b;
-            if (b.Width <= 0 && b.Height <= 0) return a;
-            return System.Drawing.Rectangle.Union(a, b);
-        }
         /// <summary>
         /// "x, y, width x height".
         /// </summary>
         public static string ToStringValue(this Rectangle r) => r.X + ", " + r.Y + ", " + r.Width + " x " + r.Height;
-        public static string ToStringValue(this RectangleF r) => r.X.ToString("G5") + ", " + r.Y.ToString("G5") + ", " + r.Width.ToString("G5") + " x " + r.Height.ToString("G5");
         /// <summary>
         /// Both coordinates converted from SI to the cast.
         /// </summary>
         public static PointF FromSI(this PointF Point, Basics.IUnitCast UnitCast) => new PointF((float)UnitCast.FromSI(Point.X), (float)UnitCast.FromSI(Point.Y));
-        public static PointF ToSI(this PointF Point, Basics.IUnitCast UnitCast) => new PointF((float)UnitCast.ToSI(Point.X), (float)UnitCast.ToSI(Point.Y));
         /// <summary>
         /// The vector in polar coordinates.
         /// </summary>
@@ -914,17 +856,6 @@ namespace BasicsWinCtrl
         {
             if (CoordinateSystem == null) return r;
             PointF[] p = CoordinateSystem.FromOrg(new[] { r.TopLeft(), r.TopRight(), r.BottomLeft(), r.BottomRight() });
-            float l = p.Min(px => px.X), t = p.Min(px => px.Y), rr = p.Max(px => px.X), b = p.Max(px => px.Y);
-            return RectangleF.FromLTRB(l, t, rr, b);
-        }
-        /// <summary>
-        /// The envelope of the rectangle's corners taken from the coordinate system into image
-        /// coordinates (CoordinateSystemF.ToOrg).
-        /// </summary>
-        public static RectangleF ToRectangleImage(this RectangleF r, CoordinateSystemF CoordinateSystem)
-        {
-            if (CoordinateSystem == null) return r;
-            PointF[] p = CoordinateSystem.ToOrg(new[] { r.TopLeft(), r.TopRight(), r.BottomLeft(), r.BottomRight() });
             float l = p.Min(px => px.X), t = p.Min(px => px.Y), rr = p.Max(px => px.X), b = p.Max(px => px.Y);
             return RectangleF.FromLTRB(l, t, rr, b);
         }
@@ -963,7 +894,6 @@ namespace BasicsWinCtrl
         /// The corners: top left, top right, bottom right, bottom left.
         /// </summary>
         public static PointF[] Points(this RectangleF r) => new[] { new PointF(r.Left, r.Top), new PointF(r.Right, r.Top), new PointF(r.Right, r.Bottom), new PointF(r.Left, r.Bottom) };
-        public static Point[] Points(this Rectangle r) => new[] { new Point(r.Left, r.Top), new Point(r.Right, r.Top), new Point(r.Right, r.Bottom), new Point(r.Left, r.Bottom) };
         public static string ToStringConverter_StretchFactor(this float StretchFactor) => ImageToolBase.ToStringConverter_StretchFactor(StretchFactor);
         /// <summary>
         /// The control's client area in screen coordinates.

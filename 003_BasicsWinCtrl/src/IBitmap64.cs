@@ -18,7 +18,6 @@ namespace BasicsWinCtrl
     /// <summary>The pixel at Position (X column, Y row).</summary>
     Color64 this[Point Position] { get; set; }
 
-    bool IsPositionInside(Point Position);
     bool IsPositionInside(PointF Position);
 
     /// <summary>Replaces every pixel by the result of the map.</summary>

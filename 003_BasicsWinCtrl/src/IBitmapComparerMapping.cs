@@ -6,9 +6,10 @@ namespace BasicsWinCtrl
 {
   /// <summary>
   /// Compares two images of the same size pixel by pixel (e.g. a dose map with the planned dose)
-  /// and gives the comparison map.
+  /// and gives the comparison map. Treatment objects, tool panels and report templates save the
+  /// mapping with their own data, so it is serializable.
   /// </summary>
-  public interface IBitmapComparerMapping : IExceptionRequester, ICloneable
+  public interface IBitmapComparerMapping : IExceptionRequester, ICloneable, IRecurSerializable
   {
     string DisplayName { get; }
     /// <summary>The control that edits the mapping's parameters.</summary>

@@ -88,6 +88,11 @@ namespace BasicsWinCtrl
       if (I == null) return null;
       if (Cache != null) return Cache;
       Bitmap B = new Bitmap(I.Width, I.Height, PixelFormat.Format32bppArgb);
+      // Under Mono a colour matrix's opacity darkens an image without alpha channel (such as
+      // BitmapManaged.Bitmap) but leaves it opaque, so such an image is given one first.
+      Image S = Image.IsAlphaPixelFormat(I.PixelFormat) ? I : new Bitmap(I.Width, I.Height, PixelFormat.Format32bppArgb);
+      if (S != I)
+        using (Graphics GS = Graphics.FromImage(S)) GS.DrawImage(I, new Rectangle(0, 0, I.Width, I.Height));
       using (Graphics G = Graphics.FromImage(B))
       using (ImageAttributes A = new ImageAttributes())
       {
@@ -112,8 +117,9 @@ namespace BasicsWinCtrl
           for (int c = 0; c < 3; c++) { for (int i = 0; i < 4; i++) E[i][c] = -E[i][c]; E[4][c] = 1 - E[4][c]; }
         E[3][3] *= Opacity;
         A.SetColorMatrix(new ColorMatrix(E));
-        G.DrawImage(I, new Rectangle(0, 0, I.Width, I.Height), 0, 0, I.Width, I.Height, GraphicsUnit.Pixel, A);
+        G.DrawImage(S, new Rectangle(0, 0, I.Width, I.Height), 0, 0, I.Width, I.Height, GraphicsUnit.Pixel, A);
       }
+      if (S != I) S.Dispose();
       return Cache = B;
     }
 
@@ -231,10 +237,13 @@ namespace BasicsWinCtrl
       foreach (BitmapPointSelector p in Points ?? new BitmapPointSelector[0]) if (p != null) p.Draw(G, StretchFactorOverlay_);
     }
 
+    /// <summary>Draws the content, then raises Paint, so that what the handlers draw lies over the image.</summary>
     protected override void OnPaint(PaintEventArgs e)
     {
-      base.OnPaint(e);
+      GraphicsState S = e.Graphics.Save();
       DrawContent(e.Graphics);
+      e.Graphics.Restore(S);
+      base.OnPaint(e);
     }
 
     private Point DragStart;

@@ -122,6 +122,42 @@ namespace BasicsWinCtrl
       }
     }
 
+    /// <summary>
+    /// Draws the view as shown on screen (axes, buttons and the image area with what its Paint
+    /// handlers draw over it) into the bitmap at the bound's location, cut to the bound. Unlike
+    /// Control.DrawToBitmap under Mono, which paints the control alone, the child controls are
+    /// painted too.
+    /// </summary>
+    public new void DrawToBitmap(Bitmap Bitmap, Rectangle BitmapTargetBound)
+    {
+      using (Graphics G = Graphics.FromImage(Bitmap))
+      {
+        G.SetClip(BitmapTargetBound);
+        G.TranslateTransform(BitmapTargetBound.X, BitmapTargetBound.Y);
+        PaintWithChildren(this, G);
+      }
+    }
+
+    /// <summary>Paints the control and then its visible children, back to front, each at its place.</summary>
+    private void PaintWithChildren(Control C, Graphics G)
+    {
+      System.Drawing.Drawing2D.GraphicsState S = G.Save();
+      PaintEventArgs e = new PaintEventArgs(G, C.ClientRectangle);
+      InvokePaintBackground(C, e);
+      InvokePaint(C, e);
+      G.Restore(S);
+      for (int i = C.Controls.Count - 1; i >= 0; i--)
+      {
+        Control c = C.Controls[i];
+        if (!c.Visible || c.Width <= 0 || c.Height <= 0) continue;
+        S = G.Save();
+        G.TranslateTransform(c.Left, c.Top);
+        G.IntersectClip(new Rectangle(0, 0, c.Width, c.Height));
+        PaintWithChildren(c, G);
+        G.Restore(S);
+      }
+    }
+
     private string AxisLabel(float Pixel, float Dpi)
     { return AxisUnitMode_ == AxisUnitModes.Pixel || Dpi <= 0 ? Pixel.ToString("0") : (Pixel / Dpi * 25.4).ToString("0.#"); }
 

@@ -62,13 +62,10 @@ namespace BasicsWinCtrl
     #region Image and source coordinates
 
     public Point PointToSource(Point Point)         { return new Point(Point.X + Frame.X, Point.Y + Frame.Y); }
-    public Point PointToSource(int X, int Y)        { return PointToSource(new Point(X, Y)); }
     public Point PointToImage(Point Point)          { return new Point(Point.X - Frame.X, Point.Y - Frame.Y); }
     public Point PointToImage(int X, int Y)         { return PointToImage(new Point(X, Y)); }
     public Rectangle  RectangleToSource(Rectangle R)  { return new Rectangle(PointToSource(R.Location), R.Size); }
-    public RectangleF RectangleToSource(RectangleF R) { return new RectangleF(R.X + Frame.X, R.Y + Frame.Y, R.Width, R.Height); }
     public Rectangle  RectangleToImage(Rectangle R)   { return new Rectangle(PointToImage(R.Location), R.Size); }
-    public RectangleF RectangleToImage(RectangleF R)  { return new RectangleF(R.X - Frame.X, R.Y - Frame.Y, R.Width, R.Height); }
 
     #endregion
 

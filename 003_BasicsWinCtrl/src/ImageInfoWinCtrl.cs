@@ -79,7 +79,6 @@ namespace BasicsWinCtrl
         private readonly FlowLayoutPanel fp_Settings;
         private readonly Control ClientControl_;
 
-        public DataGridView DataGridView => dgv;
         /// <summary>
         /// The caller's control shown below the editor, or null.
         /// </summary>

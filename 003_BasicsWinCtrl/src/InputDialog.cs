@@ -57,14 +57,6 @@ namespace BasicsWinCtrl
             }
         }
         private bool SizeAutoAdapt_ = false;
-
-        /// <summary>
-        /// The dialog size for a given width of its client area.
-        /// </summary>
-        public Size SizeFromClientWidth(int ClientWidth)
-        {
-            return new Size(ClientWidth + (Width - ClientSize.Width), Height);
-        }
         #endregion Controls
 
         #region Appearance and position

@@ -87,7 +87,6 @@ namespace BasicsWinCtrl
 
         #region Buttons
         public bool ButtonOK_Enabled { get => bt_OK.Enabled; set => bt_OK.Enabled = value; }
-        public bool ButtonOK_Visisble { get => bt_OK.Visible; set => bt_OK.Visible = value; }
         public bool ButtonCancel_Visisble { get => bt_Cancel.Visible; set => bt_Cancel.Visible = value; }
         public bool ButtonApply_Enabled { get => bt_Apply.Enabled; set => bt_Apply.Enabled = value; }
         public bool ButtonApply_Visisble { get => bt_Apply.Visible; set => bt_Apply.Visible = value; }

@@ -84,14 +84,6 @@ namespace BasicsWinCtrl
             MatrixSize = CellAt(e.Location);
             MatrixSizeSelected?.Invoke(this, EventArgs.Empty);
         }
-        /// <summary>
-        /// Selects a size as a click does.
-        /// </summary>
-        public void Select(Size MatrixSize)
-        {
-            this.MatrixSize = MatrixSize;
-            MatrixSizeSelected?.Invoke(this, EventArgs.Empty);
-        }
 
         protected override void OnPaint(PaintEventArgs e)
         {

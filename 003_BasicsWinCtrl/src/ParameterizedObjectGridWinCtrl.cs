@@ -15,8 +15,7 @@ namespace BasicsWinCtrl
     /// Labelled table of the parameters of a parameterized object (e.g. a fitted function): one
     /// row a parameter with its name and value. With ShowObjReference a line above the table names
     /// the object. IParameterizedObject has no setter of its values, so an edit (ReadOnly false)
-    /// is only kept in ParameterValuesEdited and announced by ParameterValuesEditedChanged; the
-    /// object is left as it is.
+    /// is only kept for the copied parameters; the object is left as it is.
     /// </summary>
     public class ParameterizedObjectGridWinCtrl : BaseControl, IRecurSerializable
     {
@@ -60,7 +59,6 @@ namespace BasicsWinCtrl
         private readonly Panel panel;
         private readonly BaseControlLabelled bcl_Grid;
 
-        public DataGridView DataGridView => dgv;
         public Label Label => bcl_Grid.Label;
 
         private bool ReadOnly_ = true;
@@ -142,13 +140,11 @@ namespace BasicsWinCtrl
         }
         private string Format(double v) => Decimals_ >= 0 ? v.ToString("F" + Decimals_, CultureInfo.CurrentCulture) : v.ToString("G6", CultureInfo.CurrentCulture);
 
-        private double[] ParameterValuesEdited_ = new double[0];
         /// <summary>
         /// The values as edited in the table (the object's values unless ReadOnly was cleared and
         /// the user edited them).
         /// </summary>
-        public double[] ParameterValuesEdited => (double[])ParameterValuesEdited_.Clone();
-        public event EventHandler ParameterValuesEditedChanged;
+        private double[] ParameterValuesEdited_ = new double[0];
 
         private bool UpdateActive = false;
         private void UpdateGrid()
@@ -179,10 +175,7 @@ namespace BasicsWinCtrl
             if (UpdateActive || e.RowIndex < 0 || e.RowIndex >= ParameterValuesEdited_.Length || e.ColumnIndex != 1) return;
             string t = dgv.Rows[e.RowIndex].Cells[1].Value as string;
             if (double.TryParse((t ?? string.Empty).Trim(), NumberStyles.Float, CultureInfo.CurrentCulture, out double v))
-            {
                 ParameterValuesEdited_[e.RowIndex] = v;
-                ParameterValuesEditedChanged?.Invoke(this, EventArgs.Empty);
-            }
             UpdateActive = true;
             try { dgv.Rows[e.RowIndex].Cells[1].Value = Format(ParameterValuesEdited_[e.RowIndex]); }
             finally { UpdateActive = false; }

@@ -31,8 +31,6 @@ namespace BasicsWinCtrl
 
         private readonly TextBox tb_X, tb_Y;
         private readonly BaseControlLabelled bcl_X, bcl_Y;
-        public BaseControlLabelled LabelledX => bcl_X;
-        public BaseControlLabelled LabelledY => bcl_Y;
 
         private PointF Point_ = PointF.Empty;
         public PointF Point

@@ -28,7 +28,6 @@ namespace BasicsWinCtrl
             get => (float)(Alpha * 180.0 / Math.PI);
             set => Alpha = (float)(value * Math.PI / 180.0);
         }
-        public PointF ToPointF() => new PointF((float)(Radius * Math.Cos(Alpha)), (float)(Radius * Math.Sin(Alpha)));
         public override string ToString() => Radius.ToString("G5") + " @ " + AlphaDeg.ToString("G5") + "°";
     }
 }

@@ -79,9 +79,6 @@ namespace BasicsWinCtrl
         private object[] PropertyObjArray_ = new object[0];
         private string[] PropertyNames_ = new string[0];
 
-        public Type PropertyType => PropertyType_;
-        public string[] PropertyNames => (string[])PropertyNames_.Clone();
-
         /// <summary>
         /// Shows the objects (elements of Type) with one column a property of Type.
         /// </summary>
@@ -132,7 +129,14 @@ namespace BasicsWinCtrl
         /// <summary>
         /// Value of a text: (type of the value, property name, text) -> value.
         /// </summary>
-        public Func<Type, string, string, object> PropertyFormatterFromString { get; set; } = PropertyGridWinCtrl.ValueFromString;
+        public Func<Type, string, string, object> PropertyFormatterFromString { get; set; } = ValueFromString;
+
+        private static object ValueFromString(Type ValueType, string PropertyName, string Text)
+        {
+            if (ValueType == null || ValueType == typeof(string)) return Text;
+            if (Text == null) return null;
+            return TypeDescriptor.GetConverter(ValueType).ConvertFromString(Text);
+        }
 
         private void UpdateColumns()
         {

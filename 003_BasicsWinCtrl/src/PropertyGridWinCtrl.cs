@@ -91,13 +91,6 @@ namespace BasicsWinCtrl
             Point p = dgv.PointToClient(Control.MousePosition);
             return dgv.HitTest(p.X, p.Y);
         }
-        /// <summary>
-        /// Grid cell at a point given in this control's coordinates.
-        /// </summary>
-        public DataGridView.HitTestInfo HitTest(Point Point)
-        {
-            return dgv.HitTest(Point.X - dgv.Left, Point.Y - dgv.Top);
-        }
         #endregion Controls
 
         #region Properties shown
@@ -106,10 +99,6 @@ namespace BasicsWinCtrl
         private string[] PropertyNames_ = new string[0];
         private bool[] PropertyReadOnly_ = new bool[0];
 
-        /// <summary>
-        /// The type whose properties are shown.
-        /// </summary>
-        public Type PropertyType => PropertyType_;
         /// <summary>
         /// Names of the shown properties, one a row.
         /// </summary>
@@ -166,18 +155,6 @@ namespace BasicsWinCtrl
         /// Text of a value: (type of the object, property name, value) -> text.
         /// </summary>
         public Func<Type, string, object, string> PropertyFormatterFromValue { get; set; } = ClassExtensions.FormatterToString;
-        /// <summary>
-        /// Value of a text: (type of the value, property name, text) -> value.
-        /// </summary>
-        public Func<Type, string, string, object> PropertyFormatterFromString { get; set; } = ValueFromString;
-
-        internal static object ValueFromString(Type ValueType, string PropertyName, string Text)
-        {
-            if (ValueType == null || ValueType == typeof(string)) return Text;
-            if (Text == null) return null;
-            return TypeDescriptor.GetConverter(ValueType).ConvertFromString(Text);
-        }
-
         /// <summary>
         /// Public readable instance properties of the type in declaration order, without those
         /// marked Browsable(false) and without indexers.

@@ -32,7 +32,6 @@ namespace BasicsWinCtrl
 
         private readonly string Caption_;
         private readonly string[] Choices_;
-        public string[] Choices => (string[])Choices_.Clone();
 
         private int SelectedIndex_ = -1;
         public int SelectedIndex
@@ -46,7 +45,6 @@ namespace BasicsWinCtrl
                 SelectedIndexChanged?.Invoke(this, EventArgs.Empty);
             }
         }
-        public string SelectedChoice => SelectedIndex_ >= 0 ? Choices_[SelectedIndex_] : null;
         public event EventHandler SelectedIndexChanged;
 
         private void UpdateItems()

@@ -13,7 +13,6 @@ namespace BasicsWinCtrl
         public Point A { get; }
         public Point B { get; }
         public Point C { get; }
-        public Point[] Points => new[] { A, B, C };
 
         private static long Cross(Point o, Point p, Point q) => (long)(p.X - o.X) * (q.Y - o.Y) - (long)(p.Y - o.Y) * (q.X - o.X);
 
@@ -23,7 +22,6 @@ namespace BasicsWinCtrl
             bool hasNeg = d1 < 0 || d2 < 0 || d3 < 0, hasPos = d1 > 0 || d2 > 0 || d3 > 0;
             return !(hasNeg && hasPos);
         }
-        public Rectangle Bounds => Rectangle.FromLTRB(Math.Min(A.X, Math.Min(B.X, C.X)), Math.Min(A.Y, Math.Min(B.Y, C.Y)), Math.Max(A.X, Math.Max(B.X, C.X)), Math.Max(A.Y, Math.Max(B.Y, C.Y)));
         public override string ToString() => "(" + A + ", " + B + ", " + C + ")";
     }
 }

@@ -224,7 +224,6 @@ namespace BasicsWinCtrl
             RowHeaders_[Row] = Text ?? string.Empty;
             UpdateRowHeaders();
         }
-        public string RowHeader_get(int Row) => Row >= 0 && Row < RowHeaders_.Length ? RowHeaders_[Row] : string.Empty;
         private void UpdateRowHeaders()
         {
             bool any = RowHeaders_.Any(hx => !string.IsNullOrEmpty(hx));

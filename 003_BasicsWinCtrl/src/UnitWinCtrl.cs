@@ -46,10 +46,6 @@ namespace BasicsWinCtrl
         /// <summary>
         /// Item whose drop-down picks the number format of the unit's values.
         /// </summary>
-        public static ToolStripMenuItem ToolStripMenuItemFromUnitFormat(IUnit Unit)
-        {
-            return ToolStripMenuItemFromUnitFormat(Unit == null ? "Format" : "Format of " + (Unit.DedicatedQuantity ?? Unit.Id?.Name ?? string.Empty).ToLower(), Unit);
-        }
         public static ToolStripMenuItem ToolStripMenuItemFromUnitFormat(string Text, IUnit Unit)
         {
             ToolStripMenuItem mi = BaseControl.ToolStripMenuItemNew(Text);

@@ -124,20 +124,6 @@ namespace Basics {
         }
 
         /// <summary>
-        /// Gets the object of an index, as the indexer does.
-        /// </summary>
-        public V GetFor(K Index) {
-            return this[Index];
-        }
-
-        /// <summary>
-        /// Sets the object of an index, as the indexer does.
-        /// </summary>
-        public void SetFor(K Index, V Obj) {
-            this[Index] = Obj;
-        }
-
-        /// <summary>
         /// Takes over the indices and objects of <paramref name="From"/> (see <see cref="Assign(ArrayOfAnyType{K, V})"/>).
         /// </summary>
         public void CopyFrom(ArrayOfAnyType<K, V> From) {

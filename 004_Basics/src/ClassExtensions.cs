@@ -1263,10 +1263,6 @@ namespace Basics {
             }
         }
 
-        public static T New<T>(this Type Type, params object[] Arguments) {
-            return (T)Type.New(Arguments);
-        }
-
         /// <summary>
         /// Makes an instance through the constructor with the parameter types <paramref name="ArgumentTypes"/>;
         /// a missing constructor or its exception is reported to <paramref name="ExceptionRequester"/> and

@@ -14,9 +14,5 @@ namespace Basics {
         /// </summary>
         double FromSI_diff(double SI);
 
-        /// <summary>
-        /// Converts a difference given in this cast to SI.
-        /// </summary>
-        double ToSI_diff(double Value);
     }
 }

@@ -64,10 +64,6 @@ namespace Basics {
             return SI * Multiplier_;
         }
 
-        public double ToSI_diff(double Value) {
-            return Value / Multiplier_;
-        }
-
         private static bool Similar(double a, double b) {
             return Math.Abs(a - b) <= SimilarityTolerance * Math.Max(Math.Abs(a), Math.Abs(b));
         }

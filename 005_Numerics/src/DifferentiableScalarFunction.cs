@@ -25,16 +25,47 @@ namespace Numerics
 
         public override void GetObjectData(string prefix, ISerializationInfo info, IStreamingContext context)
         {
+            RangeGetObjectData(prefix, info, context);
+        }
+
+        public override void SetObjectData(string prefix, ISerializationInfo info, IStreamingContext context)
+        {
+            RangeSetObjectData(prefix, info, context);
+        }
+
+        private void RangeGetObjectData(string prefix, ISerializationInfo info, IStreamingContext context)
+        {
             prefix = prefix + "_";
             base.GetObjectData(prefix + 0.ToString(), info, context);
             info.AddValue(prefix + 1.ToString(), Range_);
         }
 
-        public override void SetObjectData(string prefix, ISerializationInfo info, IStreamingContext context)
+        private void RangeSetObjectData(string prefix, ISerializationInfo info, IStreamingContext context)
         {
             prefix = prefix + "_";
             base.SetObjectData(prefix + 0.ToString(), info, context);
             Range_ = info.GetValue(prefix + 1.ToString(), typeof(IRangeScalar)) as IRangeScalar;
+        }
+
+        /// <summary>
+        /// Serialization of a function whose state is its coefficients: the data of this class
+        /// under prefix_0, the coefficients under prefix_1, prefix_2, ... in the order given.
+        /// </summary>
+        protected void CoefficientsGetObjectData(string prefix, ISerializationInfo info, IStreamingContext context, params double[] Coefficients)
+        {
+            prefix = prefix + "_";
+            RangeGetObjectData(prefix + 0.ToString(), info, context);
+            for (int i = 0; i < Coefficients.Length; i++) info.AddValue(prefix + (i + 1).ToString(), Coefficients[i]);
+        }
+
+        /// <summary>Reads what <see cref="CoefficientsGetObjectData"/> wrote; returns the Count coefficients.</summary>
+        protected double[] CoefficientsSetObjectData(string prefix, ISerializationInfo info, IStreamingContext context, int Count)
+        {
+            prefix = prefix + "_";
+            RangeSetObjectData(prefix + 0.ToString(), info, context);
+            double[] Coefficients = new double[Count];
+            for (int i = 0; i < Count; i++) Coefficients[i] = info.GetDouble(prefix + (i + 1).ToString());
+            return Coefficients;
         }
 
         #endregion IRecurSerializable interface

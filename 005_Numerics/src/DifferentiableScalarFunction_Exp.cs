@@ -48,20 +48,13 @@ namespace Numerics
 
         public override void GetObjectData(string prefix, ISerializationInfo info, IStreamingContext context)
         {
-            prefix = prefix + "_";
-            base.GetObjectData(prefix + 0.ToString(), info, context);
-            info.AddValue(prefix + 1.ToString(), A);
-            info.AddValue(prefix + 2.ToString(), B);
-            info.AddValue(prefix + 3.ToString(), C);
+            CoefficientsGetObjectData(prefix, info, context, A, B, C);
         }
 
         public override void SetObjectData(string prefix, ISerializationInfo info, IStreamingContext context)
         {
-            prefix = prefix + "_";
-            base.SetObjectData(prefix + 0.ToString(), info, context);
-            A = info.GetDouble(prefix + 1.ToString());
-            B = info.GetDouble(prefix + 2.ToString());
-            C = info.GetDouble(prefix + 3.ToString());
+            double[] p = CoefficientsSetObjectData(prefix, info, context, 3);
+            A = p[0]; B = p[1]; C = p[2];
         }
 
         public override double Fct(double x) { return A + B * Math.Exp(C * x); }

@@ -31,18 +31,13 @@ namespace Numerics
 
         public override void GetObjectData(string prefix, ISerializationInfo info, IStreamingContext context)
         {
-            prefix = prefix + "_";
-            base.GetObjectData(prefix + 0.ToString(), info, context);
-            info.AddValue(prefix + 1.ToString(), A);
-            info.AddValue(prefix + 2.ToString(), B);
+            CoefficientsGetObjectData(prefix, info, context, A, B);
         }
 
         public override void SetObjectData(string prefix, ISerializationInfo info, IStreamingContext context)
         {
-            prefix = prefix + "_";
-            base.SetObjectData(prefix + 0.ToString(), info, context);
-            A = info.GetDouble(prefix + 1.ToString());
-            B = info.GetDouble(prefix + 2.ToString());
+            double[] p = CoefficientsSetObjectData(prefix, info, context, 2);
+            A = p[0]; B = p[1];
         }
 
         public override double Fct(double x) { return A + B * x; }

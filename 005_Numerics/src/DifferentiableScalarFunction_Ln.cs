@@ -20,22 +20,13 @@ namespace Numerics
 
         public override void GetObjectData(string prefix, ISerializationInfo info, IStreamingContext context)
         {
-            prefix = prefix + "_";
-            base.GetObjectData(prefix + 0.ToString(), info, context);
-            info.AddValue(prefix + 1.ToString(), A);
-            info.AddValue(prefix + 2.ToString(), B);
-            info.AddValue(prefix + 3.ToString(), C);
-            info.AddValue(prefix + 4.ToString(), D);
+            CoefficientsGetObjectData(prefix, info, context, A, B, C, D);
         }
 
         public override void SetObjectData(string prefix, ISerializationInfo info, IStreamingContext context)
         {
-            prefix = prefix + "_";
-            base.SetObjectData(prefix + 0.ToString(), info, context);
-            A = info.GetDouble(prefix + 1.ToString());
-            B = info.GetDouble(prefix + 2.ToString());
-            C = info.GetDouble(prefix + 3.ToString());
-            D = info.GetDouble(prefix + 4.ToString());
+            double[] p = CoefficientsSetObjectData(prefix, info, context, 4);
+            A = p[0]; B = p[1]; C = p[2]; D = p[3];
         }
 
         public override double Fct(double x)

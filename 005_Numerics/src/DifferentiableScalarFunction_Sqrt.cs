@@ -19,33 +19,29 @@ namespace Numerics
 
         public override void GetObjectData(string prefix, ISerializationInfo info, IStreamingContext context)
         {
-            prefix = prefix + "_";
-            base.GetObjectData(prefix + 0.ToString(), info, context);
-            info.AddValue(prefix + 1.ToString(), A);
-            info.AddValue(prefix + 2.ToString(), B);
-            info.AddValue(prefix + 3.ToString(), C);
+            CoefficientsGetObjectData(prefix, info, context, A, B, C);
         }
 
         public override void SetObjectData(string prefix, ISerializationInfo info, IStreamingContext context)
         {
-            prefix = prefix + "_";
-            base.SetObjectData(prefix + 0.ToString(), info, context);
-            A = info.GetDouble(prefix + 1.ToString());
-            B = info.GetDouble(prefix + 2.ToString());
-            C = info.GetDouble(prefix + 3.ToString());
+            double[] p = CoefficientsSetObjectData(prefix, info, context, 3);
+            A = p[0]; B = p[1]; C = p[2];
         }
 
-        public override double Fct(double x) { return A + B * Math.Sqrt(x + C); }
+        /// <summary>Sign of x under the root, f(x) = A + B sqrt(Sign x + C).</summary>
+        protected virtual double Sign => 1;
+
+        public override double Fct(double x) { return A + B * Math.Sqrt(Sign * x + C); }
 
         public override double[] Fcts(double x, int jMax)
         {
-            // With u = x + C: d^j/dx^j sqrt(u) = (1)^j (1/2)(1/2 - 1)...(1/2 - j + 1) u^(1/2 - j).
+            // With u = Sign x + C: d^j/dx^j sqrt(u) = Sign^j (1/2)(1/2 - 1)...(1/2 - j + 1) u^(1/2 - j).
             double[] f = NewFcts(jMax);
             if (jMax < 0) return f;
-            double u = x + C;
+            double u = Sign * x + C;
             double d = B * Math.Sqrt(u);
             f[0] = A + d;
-            for (int j = 1; j <= jMax; j++) { d *= (1) * (0.5 - (j - 1)) / u; f[j] = d; }
+            for (int j = 1; j <= jMax; j++) { d *= Sign * (0.5 - (j - 1)) / u; f[j] = d; }
             return f;
         }
 

@@ -88,9 +88,8 @@ namespace FilmQa.Tests
             b.Bitmap64[1, 0] = Color64.FromArgb((int)(0.5 * M), 0, (int)(0.1 * M));
 
             // the channel range [0, 0.5] is spread over the full channel range
-            var range = new ArrayOfAnyType<ColorChannel, IRangeScalar>(new[] { ColorChannel.R, ColorChannel.G, ColorChannel.B },
-                new IRangeScalar[] { new RangeScalar(0, 0.5), new RangeScalar(0, 0.5), new RangeScalar(0, 0.5) });
-            BitmapColorMap map = BitmapColorMap.ColorMapSet(range, false);
+            BitmapColorMap map = new BitmapColorMapFromColorMatrix(BitmapColorMatrix.Identity);
+            foreach (var cc in new[] { ColorChannel.R, ColorChannel.G, ColorChannel.B }) map.Range[cc] = new RangeScalar(0, 0.5);
             Assert.False(map.Map(b));
             Assert.Equal(0.5, b.Bitmap64[0, 0].R / M, 3);
             Assert.Equal(1.0, b.Bitmap64[1, 0].R / M, 3);

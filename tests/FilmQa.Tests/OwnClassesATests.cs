@@ -247,7 +247,7 @@ namespace FilmQa.Tests
         [Fact]
         public void ScannerListKeepsAndFindsScanners()
         {
-            ScannerHeaderColl.Clear();
+            ScannerHeaderColl.Remove(ScannerHeaderColl.Query(shx => true));
             PointF dpi = new PointF(72, 72);
             SizeF a4 = new Size(595, 842).ToSizeAbs(dpi);
             var epson = new ScannerHeader() { Manufacturer = "Epson", ProductName = "10000XL", FrameWidth = a4.Width, FrameHeight = a4.Height, FullFrameWidth = a4.Width, FullFrameHeight = a4.Height };
@@ -275,12 +275,12 @@ namespace FilmQa.Tests
             {
                 Assert.True(ScannerHeaderColl.Save(file));
                 Assert.False(ScannerHeaderColl.DataChanged);
-                ScannerHeaderColl.Clear();
+                ScannerHeaderColl.Remove(ScannerHeaderColl.Query(shx => true));
                 Assert.True(ScannerHeaderColl.Access(file));
                 Assert.Equal(2, ScannerHeaderColl.Length);
                 Assert.Equal(0, ScannerHeaderColl.ScannerHeaderAvailable[0].CompareTo(epson));
             }
-            finally { File.Delete(file); ScannerHeaderColl.Clear(); }
+            finally { File.Delete(file); ScannerHeaderColl.Remove(ScannerHeaderColl.Query(shx => true)); }
         }
     }
 }

@@ -21,7 +21,5 @@ namespace Atalasoft.Imaging.Codec
 
     public ImageDecoder Find(Predicate<ImageDecoder> Match)
     { lock (List) return List.Find(Match); }
-
-    public int Count { get { lock (List) return List.Count; } }
   }
 }

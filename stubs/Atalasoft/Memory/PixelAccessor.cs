@@ -12,9 +12,6 @@ namespace Atalasoft.Imaging.Memory
 
     public bool Valid => Image != null;
 
-    public int Width => Image.Width;
-    public int Channels => Image.Channels;
-    public PixelFormat PixelFormat => Image.PixelFormat;
 
     /// <summary>Channel c of pixel x of row y, in the image's own depth.</summary>
     public ushort GetChannel(int x, int y, int c)
