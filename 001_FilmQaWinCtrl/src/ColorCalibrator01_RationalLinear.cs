@@ -86,34 +86,14 @@ namespace FilmQaWinCtrl
             return new double[] { 0, xm != 0 ? y.Average() / xm : 1, 0 };
         }
 
-        /// <summary>Solves the normal equations of the rows; null when they are singular.</summary>
+        /// <summary>Least squares solution for the rows; null when they do not determine it.</summary>
         private static double[] LeastSquares(double[][] Rows, double[] y)
         {
-            int m = Rows[0].Length;
-            double[,] a = new double[m, m + 1];
+            double[,] a = new double[Rows.Length, Rows[0].Length];
             for (int k = 0; k < Rows.Length; k++)
-                for (int i = 0; i < m; i++)
-                {
-                    for (int j = 0; j < m; j++) a[i, j] += Rows[k][i] * Rows[k][j];
-                    a[i, m] += Rows[k][i] * y[k];
-                }
-            // Gauss-Jordan elimination with partial pivoting.
-            for (int col = 0; col < m; col++)
-            {
-                int piv = col;
-                for (int i = col + 1; i < m; i++) if (Math.Abs(a[i, col]) > Math.Abs(a[piv, col])) piv = i;
-                if (Math.Abs(a[piv, col]) < 1e-12) return null;
-                for (int j = 0; j <= m; j++) { double t = a[col, j]; a[col, j] = a[piv, j]; a[piv, j] = t; }
-                for (int i = 0; i < m; i++)
-                {
-                    if (i == col) continue;
-                    double f = a[i, col] / a[col, col];
-                    for (int j = col; j <= m; j++) a[i, j] -= f * a[col, j];
-                }
-            }
-            double[] r = new double[m];
-            for (int i = 0; i < m; i++) r[i] = a[i, m] / a[i, i];
-            return r;
+                for (int i = 0; i < Rows[k].Length; i++) a[k, i] = Rows[k][i];
+            try { return Numerics.LeastSquares.Solve(a, y, null); }
+            catch (ArithmeticException) { return null; }
         }
 
         public virtual void GetObjectData(string prefix, ISerializationInfo info, IStreamingContext context)

@@ -204,7 +204,7 @@ namespace FilmQaWinCtrl
                 {
                     double[,] M = (double[,])JtJ.Clone();
                     for (int k = 0; k < n; k++) M[k, k] += lambda * Math.Max(JtJ[k, k], 1e-12);
-                    double[] Step = Solve(M, Jtr);
+                    double[] Step = LeastSquares.SolveSquare(M, Jtr);
                     if (Step == null) { lambda *= 10; continue; }
                     double[] cNew = new double[n];
                     for (int k = 0; k < n; k++) cNew[k] = cBest[k] + Step[k];
@@ -235,35 +235,6 @@ namespace FilmQaWinCtrl
                 for (int k = 0; k < cb.Length && k < DoubleRange.Length; k++)
                     if (DoubleRange[k] != null) cb[k] = Math.Max(DoubleRange[k].Min, Math.Min(DoubleRange[k].Max, cb[k]));
             return cb;
-        }
-
-        /// <summary>Gaussian elimination with partial pivoting; null for a singular matrix.</summary>
-        static double[] Solve(double[,] M, double[] b)
-        {
-            int n = b.Length;
-            double[,] A = (double[,])M.Clone();
-            double[] x = (double[])b.Clone();
-            for (int p = 0; p < n; p++)
-            {
-                int Pivot = p;
-                for (int i = p + 1; i < n; i++) if (Math.Abs(A[i, p]) > Math.Abs(A[Pivot, p])) Pivot = i;
-                if (!(Math.Abs(A[Pivot, p]) > 0) || !IsFinite(A[Pivot, p])) return null;
-                for (int j = 0; j < n; j++) { double t = A[p, j]; A[p, j] = A[Pivot, j]; A[Pivot, j] = t; }
-                { double t = x[p]; x[p] = x[Pivot]; x[Pivot] = t; }
-                for (int i = p + 1; i < n; i++)
-                {
-                    double f = A[i, p] / A[p, p];
-                    for (int j = p; j < n; j++) A[i, j] -= f * A[p, j];
-                    x[i] -= f * x[p];
-                }
-            }
-            for (int i = n - 1; i >= 0; i--)
-            {
-                double s = x[i];
-                for (int j = i + 1; j < n; j++) s -= A[i, j] * x[j];
-                x[i] = s / A[i, i];
-            }
-            return x;
         }
 
         #endregion Least square fit

@@ -48,7 +48,7 @@ namespace BasicsWinCtrl
             dgv.DragOver += (s, e) => OnDragOver(e);
             dgv.DragDrop += (s, e) => OnDragDrop(e);
             dgv.DragLeave += (s, e) => OnDragLeave(e);
-            cms_Own = ContextMenuStripNew((s, e) => cms_Opening(s as ContextMenuStrip, e, false));
+            cms_Own = ContextMenuStripNew((s, e) => cms_Opening(s as ContextMenuStrip, e));
             dgv.ContextMenuStrip = cms_Own;
             Label.ContextMenuStrip = cms_Own;
             Size = new Size(250, 200);
@@ -281,14 +281,14 @@ namespace BasicsWinCtrl
             var cms = sender as ContextMenuStrip;
             Control src = cms?.SourceControl;
             if (src != null && src != dgv && src != Label && src != this) return;
-            cms_Opening(cms, e, true);
+            cms_Opening(cms, e);
         }
         /// <summary>
         /// Raised while the grid's context menu opens; sender is the ContextMenuStrip.
         /// </summary>
         public event CancelEventHandler ContextMenuStrip_Opening;
 
-        private void cms_Opening(ContextMenuStrip cms, CancelEventArgs e, bool External)
+        private void cms_Opening(ContextMenuStrip cms, CancelEventArgs e)
         {
             if (cms == null) return;
             foreach (var ix in cms_ItemsAdded) cms.Items.Remove(ix);
