@@ -35,10 +35,10 @@ namespace FilmQaWinCtrl
         private bool ReadOnly_ = false;
         private ItemAddingModes CalibrationFromHyperScanAddingMode_ = ItemAddingModes.AlwaysIgnore;
         /// <summary>
-        /// Holds type GUIDs, or instantiation-argument GUIDs, of equations the user chose to
+        /// Holds type full names, or instantiation-argument GUIDs, of equations the user chose to
         /// ignore. It is per instance and is not serialized.
         /// </summary>
-        private List<Guid> CalibrationFromHyperScanIgnoreToAdd = new List<Guid>();
+        private List<object> CalibrationFromHyperScanIgnoreToAdd = new List<object>();
         private bool CalibrationFromHyperScanActive = false;
         private bool UpdateControlActive = false;
         private bool UpdateEquSelectorActive = false;
@@ -467,9 +467,9 @@ namespace FilmQaWinCtrl
         private bool CalibrationFromHyperScanIgnoreToAdd_Contains(TypeLoaderWinCtrl.NamedType nt_New)
         {
             // Entries built with instantiation arguments are keyed by their argument GUID. Other
-            // entries are keyed by the type GUID, so all plain entries of one type share one key.
+            // entries are keyed by the type full name, so all plain entries of one type share one key.
             if (nt_New.InstantiationArgumentData != null) return CalibrationFromHyperScanIgnoreToAdd.Contains(nt_New.InstantiationArgumentData.InstantiationArgumentGuid);
-            return CalibrationFromHyperScanIgnoreToAdd.Contains(nt_New.Type.GUID);
+            return CalibrationFromHyperScanIgnoreToAdd.Contains(nt_New.Type.FullName);
         } // CalibrationFromHyperScanIgnoreToAdd_Contains()
 
         private void CalibrationFromHyperScanIgnoreToAdd_Add(CalibrationFromHyperScanBase CalibrationFromHyperScanNew)
@@ -483,7 +483,7 @@ namespace FilmQaWinCtrl
             // The same key rule as in Contains must apply here, or Contains and Remove would not
             // find this entry.
             if (nt_New.InstantiationArgumentData != null) CalibrationFromHyperScanIgnoreToAdd.Add(nt_New.InstantiationArgumentData.InstantiationArgumentGuid);
-            else CalibrationFromHyperScanIgnoreToAdd.Add(nt_New.Type.GUID);
+            else CalibrationFromHyperScanIgnoreToAdd.Add(nt_New.Type.FullName);
             ProgressStatusRequest("Calibration function type '" + nt_New.DisplayName + "' added to ignore list.");
         } // CalibrationFromHyperScanIgnoreToAdd_Add()
 
@@ -496,7 +496,7 @@ namespace FilmQaWinCtrl
         private void CalibrationFromHyperScanIgnoreToAdd_Remove(TypeLoaderWinCtrl.NamedType nt_New)
         {
             if (nt_New.InstantiationArgumentData != null) CalibrationFromHyperScanIgnoreToAdd.Remove(nt_New.InstantiationArgumentData.InstantiationArgumentGuid);
-            else CalibrationFromHyperScanIgnoreToAdd.Remove(nt_New.Type.GUID);
+            else CalibrationFromHyperScanIgnoreToAdd.Remove(nt_New.Type.FullName);
         } // CalibrationFromHyperScanIgnoreToAdd_Remove()
 
         /// <summary>

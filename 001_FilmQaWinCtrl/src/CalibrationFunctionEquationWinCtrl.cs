@@ -302,7 +302,7 @@ namespace FilmQaWinCtrl
         private bool ReadOnly_ = false;
         private ItemAddingModes CalibrationEquationAddingMode_ = ItemAddingModes.ignore;
         private FilmQaWinCtrl.CalibrationQualityTableWinCtrl.CalibrationStatisticsArguments CalibrationStatisticsArgument = new CalibrationQualityTableWinCtrl.CalibrationStatisticsArguments(); // Record the statistic arguments used in calculating the current CalibrationFunction.
-        List<Guid> CalibrationEquationIgnoreToAdd = new List<Guid>();
+        List<object> CalibrationEquationIgnoreToAdd = new List<object>();
         #endregion
 
         #region Implementation of IRecurSerializable
@@ -657,7 +657,7 @@ namespace FilmQaWinCtrl
         bool CalibrationEquationIgnoreToAdd_Contains(NamedType nt_New)
         {
             if (nt_New.InstantiationArgumentData != null) return CalibrationEquationIgnoreToAdd.Contains(nt_New.InstantiationArgumentData.InstantiationArgumentGuid);
-            else return CalibrationEquationIgnoreToAdd.Contains(nt_New.Type.GUID);
+            else return CalibrationEquationIgnoreToAdd.Contains(nt_New.Type.FullName);
         }
         void CalibrationEquationIgnoreToAdd_Add(CalibrationEquation CalibrationEquationNew)
         {
@@ -667,7 +667,7 @@ namespace FilmQaWinCtrl
         void CalibrationEquationIgnoreToAdd_Add(NamedType nt_New)
         {
             if (nt_New.InstantiationArgumentData != null) CalibrationEquationIgnoreToAdd.Add(nt_New.InstantiationArgumentData.InstantiationArgumentGuid);
-            else CalibrationEquationIgnoreToAdd.Add(nt_New.Type.GUID);
+            else CalibrationEquationIgnoreToAdd.Add(nt_New.Type.FullName);
             ProgressStatusRequest("Calibration function type '" + nt_New.DisplayName + "' added to ignore list.");
         }
         void CalibrationEquationIgnoreToAdd_Remove(CalibrationEquation CalibrationEquationNew)
@@ -678,7 +678,7 @@ namespace FilmQaWinCtrl
         void CalibrationEquationIgnoreToAdd_Remove(NamedType nt_New)
         {
             if (nt_New.InstantiationArgumentData != null) CalibrationEquationIgnoreToAdd.Remove(nt_New.InstantiationArgumentData.InstantiationArgumentGuid);
-            else CalibrationEquationIgnoreToAdd.Remove(nt_New.Type.GUID);
+            else CalibrationEquationIgnoreToAdd.Remove(nt_New.Type.FullName);
         }
 
         bool CalibrationEquation_Correlate()

@@ -581,10 +581,10 @@ namespace FilmQaWinCtrl
 
         for (int i = 0; i < DosePlanReaderType.Length; i++)
         {
-          System.Guid DosePlanReaderTypeGuid = DosePlanReaderType[i].GUID;
-          // Reader types are matched by GUID rather than by reference, so a matching type that is
-          // already registered reuses its existing NamedTypeWithObj.
-          ntx = Types.First(ntwox => ntwox.Type.GUID == DosePlanReaderTypeGuid);
+          string DosePlanReaderTypeName = DosePlanReaderType[i].FullName;
+          // Reader types are matched by full name rather than by reference, so a matching type
+          // that is already registered reuses its existing NamedTypeWithObj.
+          ntx = Types.First(ntwox => ntwox.Type.FullName == DosePlanReaderTypeName);
           if (ntx == null)
             NewTypes.Add(new TypeLoaderWinCtrl.NamedTypeWithObj(DosePlanReaderType[i]));
         }
@@ -653,10 +653,10 @@ namespace FilmQaWinCtrl
 
       // Object type ...
 
-      System.Guid DosePlanReaderTypeGuid = DosePlanReaderType.GUID;
+      string DosePlanReaderTypeName = DosePlanReaderType.FullName;
       // The reader instance comes from the registered NamedTypeWithObj. An unregistered type is
       // added at index 0 first, so the reader object is shared with later reads of the same type.
-      TypeLoaderWinCtrl.NamedTypeWithObj ntx = Types.First(ntwox => ntwox.Type.GUID == DosePlanReaderTypeGuid);
+      TypeLoaderWinCtrl.NamedTypeWithObj ntx = Types.First(ntwox => ntwox.Type.FullName == DosePlanReaderTypeName);
       if (ntx == null)
       {
         ntx = new TypeLoaderWinCtrl.NamedTypeWithObj(DosePlanReaderType);
@@ -806,8 +806,8 @@ namespace FilmQaWinCtrl
 
       // Update reader type selection ...
 
-      System.Guid DosePlanReaderTypeGuid = DosePlanReaderType.GUID;
-      TypeLoaderWinCtrl.NamedTypeWithObj ntx = Types.First(ntwox => ntwox.Type.GUID == DosePlanReaderTypeGuid);
+      string DosePlanReaderTypeName = DosePlanReaderType.FullName;
+      TypeLoaderWinCtrl.NamedTypeWithObj ntx = Types.First(ntwox => ntwox.Type.FullName == DosePlanReaderTypeName);
       if (ntx == null)
       {
         ntx = new TypeLoaderWinCtrl.NamedTypeWithObj(DosePlanReaderType);

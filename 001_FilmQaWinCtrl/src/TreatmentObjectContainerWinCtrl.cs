@@ -763,17 +763,17 @@ namespace FilmQaWinCtrl
         }
         /// <summary>
         /// With ReuseControlObj, the new entry shares the control instance of the registered tool
-        /// with the same Type.GUID, so both entries drive the same panel. Without a match, or
+        /// with the same Type.FullName, so both entries drive the same panel. Without a match, or
         /// without reuse, a separate entry is created.
         /// </summary>
         private TreatmentObjectToolTypes.NamedTypeWithControlObj NamedTypeWithControlObjNew(TypeLoaderWinCtrl.NamedType nt, bool ReuseControlObj)
         {
             if (ReuseControlObj)
             {
-                Guid g = nt.Type.GUID;
+                string g = nt.Type.FullName;
                 for (int xtype = 0; xtype < TreatmentObjectToolTypes.Types.Length; xtype++) // Loop for every item of array
                 {
-                    if (TreatmentObjectToolTypes.Types[xtype].Type.GUID == g)
+                    if (TreatmentObjectToolTypes.Types[xtype].Type.FullName == g)
                     {
                         return new TreatmentObjectToolTypes.NamedTypeWithControlObj(nt, TreatmentObjectToolTypes.Types[xtype].Control);
                     }
@@ -999,18 +999,12 @@ namespace FilmQaWinCtrl
             ActiveControl = ntwcoDCTO == null ? ctrlAC : ntwcoDCTO.Control;
         }
         /// <summary>
-        /// Returns the position of the registered tool whose Type.GUID matches, or -1. Callers
+        /// Returns the position of the registered tool whose Type.FullName matches, or -1. Callers
         /// index Types with the result directly, so an unregistered type throws there.
         /// </summary>
         private int TreatmentToolTypeIndex(Type ControlType)
         {
-            TreatmentObjectToolTypes.NamedTypeWithControlObj[] types = TreatmentObjectToolTypes.Types;
-            Guid guid = ControlType.GUID;
-            for (int i = 0; i < types.Length; i++)
-            {
-                if (guid == types[i].Type.GUID) return i;
-            }
-            return -1;
+            return TreatmentToolTypeIndex(ControlType.FullName);
         }
         /// <summary>
         /// Exact, case-sensitive match on the full type name. Returns -1 when there is no match.
@@ -1451,34 +1445,34 @@ namespace FilmQaWinCtrl
                             // The Panel menu is rebuilt from scratch on each opening, so it always
                             // lists the tools for the object selected now.
                             mi_Panel.DropDownItems.Clear();
-                            Guid guidActive = Guid.Empty;
-                            if (ActiveControl != null) guidActive = ActiveControl.GetType().GUID;
+                            string nameActive = null;
+                            if (ActiveControl != null) nameActive = ActiveControl.GetType().FullName;
                             ITreatmentObject toSelected = null;
                             if (TreatmentCase_ != null) toSelected = TreatmentCase_.SelectedTreatmentObject;
                             if (toSelected != null) WorkCtrlType = WorkCtrlType_Applicable(toSelected.GetType());
                             else WorkCtrlType = new TreatmentObjectToolTypes.NamedTypeWithControlObj[0];
                             EventHandler eh_mi_Panel_Click = (ss, ee) =>
                             {
-                                // Each tool item carries its tool's Type.GUID in Name. The click
+                                // Each tool item carries its tool's Type.FullName in Name. The click
                                 // handler maps it back through the list captured when the menu
                                 // opened.
-                                Guid guidRequested = new Guid((ss as ToolStripMenuItem).Name);
+                                string nameRequested = (ss as ToolStripMenuItem).Name;
                                 for (int i = 0; i < WorkCtrlType.Length; i++)
                                 {
-                                    if (guidRequested.CompareTo(WorkCtrlType[i].Type.GUID) == 0)
+                                    if (nameRequested.CompareTo(WorkCtrlType[i].Type.FullName) == 0)
                                     {
                                         ActiveControl = WorkCtrlType[i].Control;
                                         return;
                                     }
                                 }
-                                ExceptionRequest("PureSubstanceContainerWinCtrl.eh_mi_Panel_Click: WorkCtrlType with requested Guid = '" + guidRequested.ToString() + "' does not exists.");
+                                ExceptionRequest("PureSubstanceContainerWinCtrl.eh_mi_Panel_Click: WorkCtrlType with requested type '" + nameRequested + "' does not exists.");
                             };
                             // Items are inserted at 0 while walking backwards, so they keep the
                             // registry order.
                             for (int i = WorkCtrlType.Length - 1; i >= 0; i--)
                             {
-                                ToolStripMenuItem mi = ToolStripMenuItemNew(WorkCtrlType[i].DisplayName, eh_mi_Panel_Click, WorkCtrlType[i].Type.GUID == guidActive);
-                                mi.Name = WorkCtrlType[i].Type.GUID.ToString();
+                                ToolStripMenuItem mi = ToolStripMenuItemNew(WorkCtrlType[i].DisplayName, eh_mi_Panel_Click, WorkCtrlType[i].Type.FullName == nameActive);
+                                mi.Name = WorkCtrlType[i].Type.FullName;
                                 mi.ToolTipText = WorkCtrlType[i].Type.Description();
                                 // Tools that are not current get a half-transparent icon. The
                                 // current one shows only its check mark.

@@ -133,33 +133,33 @@ namespace FilmQaWinCtrl
 			}
 
 			/// <summary>
-			/// Matches by Type.GUID rather than by reference, so equal types loaded separately are
+			/// Matches by Type.FullName rather than by reference, so equal types loaded separately are
 			/// still found; returns -1 for null or no match.
 			/// </summary>
 			public static int IndexOf(Type Type, NamedTypeWithControlObj[] WorkCtrlType)
 			{
 				if (Type == null) return -1;
 
-				Guid GUID = Type.GUID;
+				string FullName = Type.FullName;
 
 				for (int indx = 0; indx < WorkCtrlType.Length; indx++)
 				{
-					if (WorkCtrlType[indx].Type.GUID == GUID) return indx;
+					if (WorkCtrlType[indx].Type.FullName == FullName) return indx;
 				}
 
 				return -1;
 			}
 
 			/// <summary>
-			/// Same GUID match as IndexOf, but returns the entry, or null when nothing matches.
+			/// Same full name match as IndexOf, but returns the entry, or null when nothing matches.
 			/// </summary>
 			public static NamedTypeWithControlObj FromType(Type Type, NamedTypeWithControlObj[] WorkCtrlType)
 			{
-				Guid GUID = Type.GUID;
+				string FullName = Type.FullName;
 
 				for (int indx = 0; indx < WorkCtrlType.Length; indx++)
 				{
-					if (WorkCtrlType[indx].Type.GUID == GUID) return WorkCtrlType[indx];
+					if (WorkCtrlType[indx].Type.FullName == FullName) return WorkCtrlType[indx];
 				}
 
 				return null;
@@ -195,9 +195,9 @@ namespace FilmQaWinCtrl
 			{
 				if (control == null) return;
 
-				// A given control must match the type by GUID, so Control never returns an
+				// A given control must match the type by full name, so Control never returns an
 				// instance of a different tool.
-				if (control.GetType().GUID != type.GUID)
+				if (control.GetType().FullName != type.FullName)
 				{
 					throw new Exception("NamedTypeWithControlObj.ctor: Control has type '" + control.GetType() + "', expected type is '" + type.Name + "' .");
 				}

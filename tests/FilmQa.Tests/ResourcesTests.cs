@@ -79,10 +79,10 @@ namespace FilmQa.Tests
         }
 
         #region DICOM writer
-        private static byte[] RtDose(bool ExplicitVR, int Bits, bool Geometry = false)
+        internal static byte[] RtDose(bool ExplicitVR, int Bits, bool Geometry = false, int FrameCount = Frames)
         {
             var Pixels = new List<byte>();
-            for (int f = 0; f < Frames; f++)
+            for (int f = 0; f < FrameCount; f++)
                 for (int y = 0; y < Rows; y++)
                     for (int x = 0; x < Columns; x++)
                     {
@@ -98,7 +98,7 @@ namespace FilmQa.Tests
                 Element(Data, ExplicitVR, 0x0020, 0x0037, "DS", Text("0\\1\\0\\1\\0\\0"));
             }
             Element(Data, ExplicitVR, 0x0028, 0x0002, "US", BitConverter.GetBytes((ushort)1));
-            Element(Data, ExplicitVR, 0x0028, 0x0008, "IS", Text(Frames.ToString()));
+            Element(Data, ExplicitVR, 0x0028, 0x0008, "IS", Text(FrameCount.ToString()));
             Element(Data, ExplicitVR, 0x0028, 0x0010, "US", BitConverter.GetBytes((ushort)Rows));
             Element(Data, ExplicitVR, 0x0028, 0x0011, "US", BitConverter.GetBytes((ushort)Columns));
             Element(Data, ExplicitVR, 0x0028, 0x0030, "DS", Text("2.5\\2"));
