@@ -10,7 +10,8 @@ namespace BasicsWinCtrl
 {
   /// <summary>
   /// FITS image files: reads 2D (grey) and 3D (three planes R, G, B) images of 8, 16, 32 bit
-  /// integer or 32/64 bit float pixels; writes 16 bit RGB (BZERO 32768). FITS rows run bottom up.
+  /// integer or 32/64 bit float pixels; writes 16 bit RGB (BZERO 32768). FITS rows run bottom up;
+  /// the resolution is kept as the pixel size in µm (XPIXSZ, YPIXSZ).
   /// </summary>
   [FileExtension("fits", "fit", "fts")]
   public class BitmapManagedFileHandlerFits : IFileHandler<BitmapManaged>
@@ -70,7 +71,8 @@ namespace BasicsWinCtrl
       // integer data that fits the 16 bit range is taken as is, other data is scaled to it
       bool asIs = bitpix > 0 && min >= 0 && max <= Color64.ColorChannelMax;
       Func<double, int> Q = v => (int)Math.Round(asIs ? v : max > min ? (v - min) / (max - min) * Color64.ColorChannelMax : 0);
-      Bitmap48bppRGB B = new Bitmap48bppRGB(new System.Drawing.Size(w, h), BitmapManaged.ResolutionDpiDefault);
+      double px = Num("XPIXSZ", 0), py = Num("YPIXSZ", px);
+      Bitmap48bppRGB B = new Bitmap48bppRGB(new System.Drawing.Size(w, h), px > 0 && py > 0 ? new System.Drawing.PointF((float)(25400 / px), (float)(25400 / py)) : BitmapManaged.ResolutionDpiDefault);
       for (int y = 0; y < h; y++)
         for (int x = 0; x < w; x++)
         {
@@ -93,6 +95,7 @@ namespace BasicsWinCtrl
       Card("SIMPLE", "T"); Card("BITPIX", "16"); Card("NAXIS", "3");
       Card("NAXIS1", w.ToString()); Card("NAXIS2", h.ToString()); Card("NAXIS3", "3");
       Card("BZERO", "32768"); Card("BSCALE", "1");
+      Card("XPIXSZ", (25400.0 / Obj.Resolution.X).ToString("R", CultureInfo.InvariantCulture)); Card("YPIXSZ", (25400.0 / Obj.Resolution.Y).ToString("R", CultureInfo.InvariantCulture));
       Card("OBJECT", "'" + (Obj.Name ?? "").Replace("'", "") + "'");
       Card("END", null);
       while (S.Length % Block != 0) S.Append(' ');

@@ -5,7 +5,8 @@ namespace BasicsWinCtrl
     /// name in reading order, decimal for DS, int for IS, DateTime for DA, the number for binary
     /// VRs; object[] when the element holds several values; byte[], ushort[], float[] or double[]
     /// for OB, OW, OF and OD). strData holds the value as it stands in the stream as text (values
-    /// separated by '\'; empty for OB, OW, OF, OD and UN).
+    /// separated by '\'; empty for OB, OW, OF, OD and UN, but for the pixel data the stored value
+    /// per step of the decoded image's channel).
     /// </summary>
     public class DicomTagData : DicomTagDefinition
     {

@@ -204,7 +204,8 @@ namespace BasicsWinCtrl
             PlaneNormals AxisV = PlaneNormal_ == PlaneNormals.BasisY ? PlaneNormals.Normal : PlaneNormals.BasisY;
             Extent(AxisU, out uMin, out uMax);
             Extent(AxisV, out vMin, out vMax);
-            int Width = (int)Math.Floor((uMax - uMin) / du + 1e-9) + 1, Height = (int)Math.Floor((vMax - vMin) / dv + 1e-9) + 1;
+            // The resolution is single precision: the step count is taken to a relative tolerance.
+            int Width = (int)Math.Floor((uMax - uMin) / du * (1 + 1e-6)) + 1, Height = (int)Math.Floor((vMax - vMin) / dv * (1 + 1e-6)) + 1;
 
             float[][] Rows = new float[Height][];
             float Min = float.MaxValue, Max = float.MinValue;

@@ -1165,13 +1165,14 @@ namespace Basics {
         /// <summary>
         /// Reads text rows into columns: each row is split at <paramref name="Separator"/> and field
         /// j is read with <paramref name="Parser"/>[j] (the last parser serves further columns).
-        /// A field that does not read gives <paramref name="Default"/>; with
-        /// <paramref name="SkipUnreadableRows"/>, a row of which no field reads is left out.
+        /// A blank row (as the line end after the last row leaves) is left out. A field that does
+        /// not read gives <paramref name="Default"/>; with <paramref name="SkipUnreadableRows"/>,
+        /// a row of which no field reads is left out.
         /// </summary>
         public static T[][] CsvToColumnArray<T>(this IReadOnlyList<string> Rows, TryParser<T>[] Parser, string Separator, bool SkipUnreadableRows = false, T Default = default(T)) {
             List<T[]> rows = new List<T[]>();
             for (int i = 0; i < Rows.LengthSafe(); i++) {
-                if (Rows[i] == null)
+                if (string.IsNullOrWhiteSpace(Rows[i]))
                     continue;
                 string[] f = Rows[i].Split(new string[] { Separator }, StringSplitOptions.None);
                 T[] r = new T[f.Length];

@@ -1,6 +1,7 @@
 // Stand-in for the outside DICOM module TorteRenOpenDicom.dll: turns the pixel data of parsed tags
 // into one grey image per frame (monochrome, 8, 16 or 32 bits). With a dose grid scaling the grey
-// range carries the dose in Gy; otherwise the stored values span the channel range.
+// range carries the dose in Gy (the 32 bit zero-dose marker 2147483647 read as 0); otherwise the
+// stored values span the channel range.
 using System;
 using System.Drawing;
 using System.Globalization;
@@ -55,7 +56,10 @@ namespace BasicsWinCtrl
             {
                 double[] Values = new double[Width * Height];
                 for (int i = 0; i < Values.Length; i++)
+                {
                     Values[i] = Value(Bytes, ((long)f * Values.Length + i) * BytesPerPixel, BytesPerPixel, Signed);
+                    if (BytesPerPixel == 4 && !double.IsNaN(GyPerValue) && Values[i] == int.MaxValue) Values[i] = 0;
+                }
                 Images[f] = Image(Values, Width, Height, Resolution, GyPerValue, Bits, Signed, Frames > 1 ? Name + " frame " + (f + 1) : Name);
             }
             return Images;

@@ -205,7 +205,10 @@ namespace BasicsWinCtrl
                 case "FL": return Numbers(Element, 4, ix => BitConverter.ToSingle(v, ix));
                 case "FD": return Numbers(Element, 8, ix => BitConverter.ToDouble(v, ix));
                 case "AT": return Numbers(Element, 4, ix => ((uint)BitConverter.ToUInt16(v, ix) << 16) | BitConverter.ToUInt16(v, ix + 2));
-                case "OW": return new DicomTagData(Element.Tag, Array<ushort>(v, 2), string.Empty);
+                // The pixel data's text is the stored value per step of the decoded image's grey
+                // channel, which BitmapManagedAtala turns with the dose grid scaling into the
+                // channel range (the words are decoded as they stand).
+                case "OW": return new DicomTagData(Element.Tag, Array<ushort>(v, 2), Key(Element.Tag.GroupId, Element.Tag.ElementId) == 0x7FE00010 ? (ushort.MaxValue / (double)Color64.ColorChannelMax).ToString(CultureInfo.InvariantCulture) : string.Empty);
                 case "OF": return new DicomTagData(Element.Tag, Array<float>(v, 4), string.Empty);
                 case "OD": return new DicomTagData(Element.Tag, Array<double>(v, 8), string.Empty);
                 default: return new DicomTagData(Element.Tag, v, string.Empty);
