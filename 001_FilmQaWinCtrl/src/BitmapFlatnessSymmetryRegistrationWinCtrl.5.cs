@@ -278,9 +278,8 @@ namespace FilmQaWinCtrl
                 )
               );
 
-          // The centre sample is the path point that lies farthest from its own registered
-          // position, not the point nearest the middle of the path.
-          IndexCenter = PathPointsPixel.IndexOfMaximum(p => p.NormSqr(cs.FromOrg(p)));
+          // The centre sample is the path point nearest the machine isocentre.
+          IndexCenter = PathPointsPixel.IndexOfMaximum(p => -p.NormSqr(fsd.IsoCenterMachine));
 
           // Ratio of squared distances: isocentre to the path start, over path start to path end.
           // With the isocentre 30 px from the start on a 100 px path this gives 900 / 10000 =

@@ -46,7 +46,7 @@ namespace FilmQaWinCtrl
 		/// <summary>Start angle of the circular profiles, the default of the star shot data.</summary>
 		private static readonly float ProfileStartAngleDegDefault = new StarShotData().ProfileStartAngleDeg;
 		/// <summary>
-		/// Peaks on a circle within this angle of the opposite of a peak belong to the same beam.
+		/// Peaks on a circle within this angle of the predicted crossing of a beam belong to that beam.
 		/// </summary>
 		private const float BeamPairingToleranceDeg = 12;
 		
@@ -410,11 +410,13 @@ namespace FilmQaWinCtrl
 				ssd.Profiles[ic] = new ArrayLocalMinMax(Angle, Value, Window, Window, ArrayLocalMinMax.ConsolidationModes.CutoffOnly, new RangeScalar(ProfileStartAngleDeg_, ProfileStartAngleDeg_ + 360), MinMaxCutoffRelative_);
 			}
 
-			// Beams: each beam crosses every circle twice, 180° apart. The opposite peaks of the
-			// inner circle define the beams; the peaks of the other circles closest to those
-			// angles add their points.
+			// Beams: a beam with the normal angle Normal at the distance d from the circle centre
+			// crosses a circle of radius R at Normal ± acos(d / R). Two peaks of the inner circle give
+			// Normal and d; of all partners of a peak, the one whose predicted crossings lie closest
+			// to the peaks of the other circles belongs to the same beam, and those peaks add their
+			// points.
 			double[][] PeakAngles = ssd.Profiles.Convert(almx => (UseDarkColor_ ? almx.MinData : almx.MaxData).Convert(mmdx => mmdx.x));
-			List<double> BeamAngles = new List<double>();
+			List<LineF> Lines = new List<LineF>();
 			if(PeakAngles.Length > 0)
 			{
 				double[] Peaks = PeakAngles[0];
@@ -422,23 +424,29 @@ namespace FilmQaWinCtrl
 				for(int k = 0; k < Peaks.Length; k++)
 				{
 					if(Used[k]) continue;
-					int m = NearestPeak(Peaks, Peaks[k] + 180, Used, k);
-					if(m < 0) continue;
-					Used[k] = Used[m] = true;
-					BeamAngles.Add(Peaks[k]);
-				}
-			}
-			List<LineF> Lines = new List<LineF>();
-			foreach(double BeamAngle in BeamAngles)
-			{
-				List<PointF> Points = new List<PointF>();
-				for(int ic = 0; ic < Radius.Length; ic++)
-					foreach(double Direction in new [] {BeamAngle, BeamAngle + 180})
+					int mBest = -1;
+					double MisfitBest = double.MaxValue;
+					List<PointF> PointsBest = null;
+					for(int m = 0; m < Peaks.Length; m++)
 					{
-						int ip = NearestPeak(PeakAngles[ic], Direction, new bool[PeakAngles[ic].Length], -1);
-						if(ip >= 0) Points.Add(CirclePoint(Center, Radius[ic], PeakAngles[ic][ip]));
+						if(m == k || Used[m]) continue;
+						double Half = ((Peaks[m] - Peaks[k]) % 360 + 360) % 360 / 2;
+						double Normal = Peaks[k] + Half, Distance = Radius[0] * Math.Cos(Half * Math.PI / 180), Misfit = 0;
+						List<PointF> Points = new List<PointF> {CirclePoint(Center, Radius[0], Peaks[k]), CirclePoint(Center, Radius[0], Peaks[m])};
+						for(int ic = 1; ic < Radius.Length && Misfit < MisfitBest; ic++)
+							foreach(int Sign in new [] {-1, 1})
+							{
+								double Direction = Normal + Sign * Math.Acos(Distance / Radius[ic]) * 180 / Math.PI;
+								int ip = NearestPeak(PeakAngles[ic], Direction, new bool[PeakAngles[ic].Length], -1);
+								Misfit += ip >= 0 ? Math.Abs(((PeakAngles[ic][ip] - Direction) % 360 + 540) % 360 - 180) : double.MaxValue;
+								if(ip >= 0) Points.Add(CirclePoint(Center, Radius[ic], PeakAngles[ic][ip]));
+							}
+						if(Misfit < MisfitBest) { MisfitBest = Misfit; mBest = m; PointsBest = Points; }
 					}
-				if(Points.Count >= 2) Lines.Add(FitLine(Points, 2 * Radius.Max()));
+					if(mBest < 0) continue;
+					Used[k] = Used[mBest] = true;
+					Lines.Add(FitLine(PointsBest, 2 * Radius.Max()));
+				}
 			}
 			ssd.Lines = Lines.ToArray();
 

@@ -386,7 +386,7 @@ public class MlcData : UserInterfaceItem, IUserInterfaceItemParameterized, IExce
   #endregion
 
   #region ICloneable Members
-  public virtual object Clone()
+  public override object Clone()
   {
     return new MlcData(this);
   }
