@@ -27,8 +27,10 @@ namespace FilmQaWinCtrl
 
     private CalibrationTableWinCtrl ct_Table;
     private CalibrationFunctionEquationWinCtrl cfe_Equation;
+    private CalibrationFunctionParameterWinCtrl cfp_Parameter;
     private CalibrationFunctionWinCtrl cf_Chart;
     private CalibrationQualityTableWinCtrl cqt_Quality;
+    private SplitContainerWinCtrl sc_Fit;
     private SplitContainerWinCtrl sc_Data;
     private SplitContainerWinCtrl sc_Result;
     private SplitContainerWinCtrl sc_Main;
@@ -40,10 +42,12 @@ namespace FilmQaWinCtrl
     {
       ct_Table = new CalibrationTableWinCtrl();
       cfe_Equation = new CalibrationFunctionEquationWinCtrl();
+      cfp_Parameter = new CalibrationFunctionParameterWinCtrl();
       cf_Chart = new CalibrationFunctionWinCtrl();
       cqt_Quality = new CalibrationQualityTableWinCtrl();
-      // Points and equation on the left, function chart and quality table on the right.
-      sc_Data = new SplitContainerWinCtrl(SplitContainerWinCtrl.PanelOrientation.Horizontal, ct_Table, cfe_Equation);
+      // Points, equation and its parameters on the left, function chart and quality table on the right.
+      sc_Fit = new SplitContainerWinCtrl(SplitContainerWinCtrl.PanelOrientation.Horizontal, cfe_Equation, cfp_Parameter);
+      sc_Data = new SplitContainerWinCtrl(SplitContainerWinCtrl.PanelOrientation.Horizontal, ct_Table, sc_Fit);
       sc_Result = new SplitContainerWinCtrl(SplitContainerWinCtrl.PanelOrientation.Horizontal, cf_Chart, cqt_Quality);
       sc_Main = new SplitContainerWinCtrl(SplitContainerWinCtrl.PanelOrientation.Vertical, sc_Data, sc_Result);
       Controls_Add(sc_Main);
@@ -73,6 +77,8 @@ namespace FilmQaWinCtrl
       sc_Data.GetObjectData(prefix + 6.ToString(), info, context);
       sc_Result.GetObjectData(prefix + 7.ToString(), info, context);
       sc_Main.GetObjectData(prefix + 8.ToString(), info, context);
+      cfp_Parameter.GetObjectData(prefix + 9.ToString(), info, context);
+      sc_Fit.GetObjectData(prefix + 10.ToString(), info, context);
     }
 
     /// <inheritdoc/>
@@ -87,6 +93,8 @@ namespace FilmQaWinCtrl
       sc_Data.SetObjectData(prefix + 6.ToString(), info, context);
       sc_Result.SetObjectData(prefix + 7.ToString(), info, context);
       sc_Main.SetObjectData(prefix + 8.ToString(), info, context);
+      cfp_Parameter.SetObjectData(prefix + 9.ToString(), info, context);
+      sc_Fit.SetObjectData(prefix + 10.ToString(), info, context);
     }
 
     #endregion
@@ -215,6 +223,7 @@ namespace FilmQaWinCtrl
           ct_Table.CalibrationPointsAssign(null, null);
           cfe_Equation.CalibrationPointsAssign(null, null, null, null);
           cf_Chart.Assign(null, null);
+          cfp_Parameter.CalibrationFunction = null;
           cqt_Quality.Clear();
           return;
         }
@@ -242,7 +251,10 @@ namespace FilmQaWinCtrl
         }
         ct_Table.ReadOnly = obj.ReadOnly;
         cfe_Equation.ReadOnly = obj.ReadOnly;
-        ct_Table.CalibrationPointsAssign(obj.CalibrationPoints, obj.CalibrationPointEnable);
+        // A dose map from a hyper scan has no points of its own (it refuses them); its calibration
+        // function is shown without points.
+        ArrayOfAnyType<CalibrationPointIndices, double[]> objPoints = obj is TreatmentObject_DoseFromFilmHyperScan ? null : obj.CalibrationPoints;
+        ct_Table.CalibrationPointsAssign(objPoints, obj.CalibrationPointEnable);
         // The equation stored with a calibration table is selected before the points are fitted.
         if (obj is TreatmentObject_FilmCalibrationFromTable table && table.CalibrationEquationType != null
             && (cfe_Equation.CalibrationEquation == null || cfe_Equation.CalibrationEquation.GetType() != table.CalibrationEquationType))
@@ -252,12 +264,15 @@ namespace FilmQaWinCtrl
           if (equation != null) cfe_Equation.CalibrationEquation = equation;
         }
         cfe_Equation.BitmapManaged = bitmap;
-        cfe_Equation.CalibrationPointsAssign(obj.CalibrationPoints, obj.CalibrationPointEnable, bitmap, frames);
+        cfe_Equation.CalibrationPointsAssign(objPoints, obj.CalibrationPointEnable, bitmap, frames);
         if (FunctionWriteBackPending || !obj.CalibrationFunction.IsNotNullAndValid()) CalibrationFunctionWriteBack();
         FunctionWriteBackPending = false;
-        cf_Chart.Assign(obj.CalibrationFunction, obj.CalibrationPoints);
+        cf_Chart.Assign(obj.CalibrationFunction, objPoints);
+        // The function is refitted in place, so the parameters are shown again.
+        cfp_Parameter.CalibrationFunction = obj.CalibrationFunction;
+        cfp_Parameter.UpdateData();
         if (bitmap != null && obj.CalibrationFunction.IsNotNullAndValid())
-          cqt_Quality.AssignData(bitmap, frames, obj.CalibrationPoints[CalibrationPointIndices.Target], obj.CalibrationFunction);
+          cqt_Quality.AssignData(bitmap, frames, objPoints[CalibrationPointIndices.Target], obj.CalibrationFunction);
         else cqt_Quality.Clear();
       }
       catch (Exception ex)
