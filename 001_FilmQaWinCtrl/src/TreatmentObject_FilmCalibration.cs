@@ -27,6 +27,7 @@ namespace FilmQaWinCtrl
 	public class TreatmentObject_FilmCalibration
 		: TreatmentObject
 		, ITreatmentObject_FilmCalibration
+		, ITreatmentObject_FilmCalibrationHyperScan
 	{
 		/// =======================================================================
 		// Editor

@@ -189,10 +189,12 @@ namespace FilmQaWinCtrl
     private void UpdateControl(object sender, EventArgs e) { UpdateControl(); }
 
     private bool UpdateDataActive = false;
+    private bool ImageAssignActive = false;
     private void UpdateData()
     {
       // This re-entry guard also makes chs_Calibrator_CalibrationFromHyperScanChanged ignore the
-      // changes UpdateData makes itself, so loading a calibration is never written back.
+      // changes UpdateData makes itself, so loading a calibration is never written back; the
+      // correlation of the assigned image is (ImageAssignActive).
       if (UpdateDataActive) return;
       try
       {
@@ -201,14 +203,16 @@ namespace FilmQaWinCtrl
         if ((obj != null) && obj.BitmapManagedSelected().IsNotNullOrEmpty())
         { 
           BitmapManagedCalibration = obj.BitmapManagedSelected();
-          chs_Calibrator.BitmapManaged = BitmapManagedCalibration;
           // A stored hyper-scan calibration is loaded into the calibrator only when it is valid.
-          // Otherwise the calibrator keeps whatever calibration it had.
+          // Otherwise the calibrator keeps whatever calibration it had. The image then correlates
+          // it, and that result is written back to the object.
           if (obj is ITreatmentObject_FilmCalibrationHyperScan)
           {
             CalibrationFromHyperScanBase calibrationFromHyperScan = (obj as ITreatmentObject_FilmCalibrationHyperScan).CalibrationFromHyperScan;
             if (calibrationFromHyperScan.IsNotNullAndValid()) chs_Calibrator.CalibrationFromHyperScan = calibrationFromHyperScan;
           }
+          ImageAssignActive = true;
+          chs_Calibrator.BitmapManaged = BitmapManagedCalibration;
         }
         else
         { 
@@ -223,7 +227,7 @@ namespace FilmQaWinCtrl
       }
       finally
       {
-        UpdateDataActive = false;
+        UpdateDataActive = ImageAssignActive = false;
       }
     }
     private void UpdateData(object sender, EventArgs e) { UpdateData(); }
@@ -302,8 +306,8 @@ namespace FilmQaWinCtrl
     private void chs_Calibrator_CalibrationFromHyperScanChanged(object sender, EventArgs e)
     {
       // Changes raised while UpdateData is loading data are not written back to the treatment
-      // object.
-      if (UpdateDataActive) return;
+      // object; the correlation of the image it assigns is.
+      if (UpdateDataActive && !ImageAssignActive) return;
       try
       {
         if (TreatmentObjectSelected != null)
