@@ -1,10 +1,12 @@
 // Stand-in for a TWAIN scanner and its driver (a device, see README). It implements the program's
 // own ITwain: the "scanner" is the image file that the environment variable FILMQA_SCANNER_IMAGE
 // names. A scan reads that file and delivers it labelled with the resolution and light path asked
-// for; its pixel format is the file's own, so the program's format check applies. With the variable
-// unset, or naming no file, there is no scanner. The host registers the type:
+// for and, as a driver does, with its source (this stand-in, framing the whole file at that
+// resolution); its pixel format is the file's own, so the program's format check applies. With the
+// variable unset, or naming no file, there is no scanner. The host registers the type:
 // TwainAcquisitionWinCtrl.TwainType = typeof(TwainStandIn.TwainScannerFromFile).
 using System;
+using System.Drawing;
 using System.IO;
 using System.Windows.Forms;
 
@@ -112,6 +114,9 @@ namespace TwainStandIn
                     Info.Resolution = ImageInfoTarget.Resolution;
                     Info.LightPathMode = ImageInfoTarget.LightPathMode;
                 }
+                SizeF Frame = Scan.Size.ToSizeAbs(Info.Resolution);
+                Scan.ImageContext.SourceInfo = new SourceInfo { Manufacturer = "TwainStandIn", ProductName = nameof(TwainScannerFromFile),
+                    FrameWidth = Frame.Width, FrameHeight = Frame.Height, FullFrameWidth = Frame.Width, FullFrameHeight = Frame.Height };
 
                 var Starting = new CancelTransferEventArgs() { ImageInfo = Info };
                 AcquireStarting?.Invoke(this, Starting);

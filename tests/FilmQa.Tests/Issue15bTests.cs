@@ -40,5 +40,37 @@ namespace FilmQa.Tests
             }
             finally { File.Delete(file); }
         }
+
+        // Item 11 (O3): each scan of the scanner stand-in names its source, so the scanner header the
+        // quick scan takes from a scan matches that of a calibration made from an earlier scan (the
+        // quick scan's own comparison), and the source's full frame is the scanned image.
+        [Fact]
+        public void StandInScansMatchTheScannerOfTheirCalibration()
+        {
+            // the bitmap reader the case tree registers; other formats go through the imaging SDK's licence
+            FileHandlerColl.AddToKnown(new BitmapManagedFileHandlerBmp());
+            string file = TempFile(".bmp");
+            string variable = Environment.GetEnvironmentVariable(TwainScannerFromFile.SourceVariable);
+            using (var image = new Bitmap(40, 30, System.Drawing.Imaging.PixelFormat.Format24bppRgb)) image.Save(file, ImageFormat.Bmp);
+            Environment.SetEnvironmentVariable(TwainScannerFromFile.SourceVariable, file);
+            try
+            {
+                var twain = new TwainScannerFromFile() { ImageInfoTarget = new ImageInfo() { Resolution = new PointF(50, 50) } };
+                BitmapManaged scan = null;
+                twain.AcquiredImage += (s, e) => scan = e.BitmapManaged;
+                Func<BitmapManaged> Scan = () => { Assert.True(twain.OpenSource()); twain.Acquire(); twain.CloseSource(); return scan; };
+                // the calibration takes its scanner from the calibration scan, as the quick scan does
+                var calibration = new CalibrationFunction() { ScannerHeader = Scan().ImageContext.SourceInfo.ToScannerHeader() };
+                BitmapManaged film = Scan();
+                Assert.True(film.ImageContext.SourceInfo.IsNotNullAndValid());
+                Assert.Equal(0, film.ImageContext.SourceInfo.ToScannerHeader().CompareTo(calibration.ScannerHeader));
+                Assert.Equal(new Rectangle(0, 0, 40, 30), film.ImageContext.SourceFullFrame);
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable(TwainScannerFromFile.SourceVariable, variable);
+                File.Delete(file);
+            }
+        }
     }
 }
