@@ -8,7 +8,8 @@ namespace FilmQa
 {
     /// <summary>
     /// The program's start: hosts the case container (or, with the first argument QuickScan, the
-    /// quick-scan control) in the main window. Any other first argument names the StartupMode.
+    /// quick-scan control) in the main window. Any other first argument names the StartupMode;
+    /// a second one names a case file to open (e.g. TreatmentCaseAtLoad file.Case).
     /// </summary>
     public static class Program
     {
@@ -40,8 +41,12 @@ namespace FilmQa
             if (Argument != null && Argument != QuickScanArgument)
                 BaseControl.StartupMode = (StartupMode)Enum.Parse(typeof(StartupMode), Argument);
             TwainAcquisitionWinCtrl.TwainType = typeof(TwainStandIn.TwainScannerFromFile);
-            Control Client = Argument == QuickScanArgument ? (Control)new SingleExposureQuickScanWinCtrl() : new TreatmentObjectContainerWinCtrl();
-            return new FormFromControl(Client);
+            if (Argument == QuickScanArgument) return new FormFromControl(new SingleExposureQuickScanWinCtrl());
+            // A null case parks a new case, seeded for the startup mode, until the container loads;
+            // a second argument names a case file opened in its place.
+            TreatmentObjectContainerWinCtrl Container = new TreatmentObjectContainerWinCtrl() { TreatmentCase = null };
+            if (args.Length > 1) Container.TreatmentCase_AssignAtLoad_FileName = args[1];
+            return new FormFromControl(Container);
         }
 
         /// <summary>

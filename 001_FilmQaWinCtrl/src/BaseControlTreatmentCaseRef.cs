@@ -11,7 +11,7 @@ namespace FilmQaWinCtrl
 	/// <summary>
 	/// Implements user control holding a reference to TreatmentCase.
 	/// </summary>
-	public class BaseControlTreatmentCaseRef : BaseControl, ITreatmentCaseRef
+	public class BaseControlTreatmentCaseRef : BaseControl, ITreatmentCaseRef, IRecurSerializable
 		{
 		protected static IconSize ComboBoxIconSize { get => ComboBoxItemIconSize; }
 

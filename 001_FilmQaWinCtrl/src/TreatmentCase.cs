@@ -98,17 +98,14 @@ namespace FilmQaWinCtrl
 
         /// <summary>
         /// Constructs a case from a header and objects, as a case template does. Null entries are
-        /// left out; the dependences of the objects are bound among them.
+        /// left out; the objects are added one by one as TObjAdd adds them, so their dependences
+        /// are bound among them and unmet ones get their default objects.
         /// </summary>
         public TreatmentCase(TreatmentCaseHeader Header, ITreatmentObject[] TObj) : this()
         {
             this.Header = Header;
-            ITreatmentObject[] tobj = (TObj ?? new ITreatmentObject[0]).Where(tox => tox != null).ToArray();
-            for (int i = 0; i < tobj.Length; i++)
-                tobj[i].AssignUniqueName(tobj.Take(i).ToArray());
-            foreach (ITreatmentObject tox in tobj)
-                AssignDependence(~tox.Dependence, tobj.Where(toy => toy != tox).ToArray());
-            this.TObj = new ArrayReadOnlyScalar<ITreatmentObject>(tobj);
+            foreach (ITreatmentObject tox in (TObj ?? new ITreatmentObject[0]).Where(tox => tox != null))
+                this.TObjAdd(tox);
             DataChanged = false;
         }
 

@@ -10,10 +10,10 @@ namespace FilmQaWinCtrl
 	public partial class TreatmentCaseTreeViewWinCtrl : BaseControlTreatmentCaseRef
 		{
 		/// <summary>
-		/// Menu of the plain nodes: a treatment object node offers the object's own items, copy and
-		/// save; the case description nodes the header edit items; the case management nodes the
-		/// removed objects. The default items follow. CancelEventArgs.Cancel = true does not open
-		/// the menu.
+		/// Menu of the plain nodes: a treatment object node offers the object's own items, copy,
+		/// save and remove; the case description nodes the header edit items; the case management
+		/// nodes the removed objects. The default items follow. CancelEventArgs.Cancel = true does
+		/// not open the menu.
 		/// </summary>
 		private void this_ContextMenuStrip_Node_Opening(object sender, CancelEventArgs e)
 			{
@@ -34,6 +34,7 @@ namespace FilmQaWinCtrl
 				toolStripItemCollection.SeparatorAddIfNonEmpty();
 				toolStripItemCollection.Add(CopyTreatmentObjectToolStripMenuItem(to));
 				toolStripItemCollection.Add(SaveAsTreatmentObjectToolStripMenuItem(to));
+				toolStripItemCollection.Add(RemoveTreatmentObjectToolStripMenuItem(to));
 				}
 			else if(node != null && (node == _nodeCaseDescription || node == _nodeTreatmentHeader || node == _nodeTreatmentCaseHeader))
 				AddMenuItem_TreatmentHeaders(toolStripItemCollection, -1);
@@ -96,6 +97,29 @@ namespace FilmQaWinCtrl
 						catch(Exception ex)
 							{
 							ExceptionRequest(GetType().Name + ".this_ContextMenuStrip_Node_Opening: Exception copying case object to clipboard.", ex);
+							}
+					}));
+			}
+
+		/// <summary>
+		/// ToolStripMenuItem to remove the treatment object from the case; "Recover removed object"
+		/// of the case management nodes adds it again.
+		/// </summary>
+		private ToolStripMenuItem RemoveTreatmentObjectToolStripMenuItem(ITreatmentObject treatmentObject)
+			{
+			string name = treatmentObject.Name.DefaultIfEmpty("unnamed");
+			return ToolStripMenuItemNew((Resources.Icons.PreDef.DeleteRed.ToBitmap(FormFromControl.ToolStripMenuItemIconSize)), // image
+				"Remove case object '" + name + "'",
+				((a, b) =>
+					{
+						try
+							{
+							TreatmentObjectRemove(treatmentObject);
+							UpdateCaseTree(false);
+							}
+						catch(Exception ex)
+							{
+							ExceptionRequest(GetType().Name + ".RemoveTreatmentObjectToolStripMenuItem: Exception removing case object '" + name + "'.", ex);
 							}
 					}));
 			}

@@ -274,11 +274,9 @@ namespace FilmQaWinCtrl
 						var tObj = ((TreeNodeWithTreatmentObject) _tvCaseTree.Nodes[1]).TObj;
 
 						// remove current film calibration
-						_treatmentCase.TObjRemove(tObj);
 						// The removed calibration goes into history before the new one is
 						// inserted, so the swap can be undone from history.
-						TreatmentObjectHistory_Add(tObj);
-						ProgressStatusRequest("'" + tObj.Name + "' object removed.");
+						TreatmentObjectRemove(tObj);
 
 						InsertTreatmentObjectAtTop(obj as ITreatmentObject);
 						SelectFirstNode();

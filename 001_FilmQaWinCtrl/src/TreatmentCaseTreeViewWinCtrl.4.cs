@@ -45,6 +45,17 @@ namespace FilmQaWinCtrl
             }
         }
 
+        /// <summary>
+        /// Removes the object from the case (the links of the other objects to it are cleared)
+        /// and puts it into the history, from which "Recover removed object" adds it again.
+        /// </summary>
+        private void TreatmentObjectRemove(ITreatmentObject obj)
+        {
+            _treatmentCase.TObjRemove(obj);
+            TreatmentObjectHistory_Add(obj);
+            ProgressStatusRequest("'" + obj.Name + "' object removed.");
+        }
+
         private void TreatmentObjectHistory_Remove(ITreatmentObject obj)
         {
             // A null object is ignored.

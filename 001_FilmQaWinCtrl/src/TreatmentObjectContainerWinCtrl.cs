@@ -626,10 +626,10 @@ namespace FilmQaWinCtrl
                     if (value is null)
                     {
                         value = new TreatmentCase();
-                        // A new empty case gets one treatment object of the startup type, unless
-                        // the startup mode expects a case file. StartupType returns null for the
-                        // modes None and TreatmentCaseAtLoad.
-                        if (StartupMode != StartupMode.TreatmentCaseAtLoad)
+                        // A new empty case gets one treatment object of the startup type.
+                        // StartupType returns null for the modes without one (None,
+                        // TreatmentCaseAtLoad, ...), whose new case stays empty.
+                        if (StartupType(StartupMode) != null)
                         {
                             value.TObjAdd(StartupType(StartupMode));
                         }
@@ -711,9 +711,8 @@ namespace FilmQaWinCtrl
             }
         }
         /// <summary>
-        /// Maps a startup mode to the treatment object type a new empty case starts with. None and
-        /// TreatmentCaseAtLoad give null. Any other unhandled value throws
-        /// ArgumentOutOfRangeException.
+        /// Maps a startup mode to the treatment object type a new empty case starts with. None,
+        /// TreatmentCaseAtLoad and the modes that name no object type give null.
         /// </summary>
         static Type StartupType(StartupMode mode)
         {
@@ -728,7 +727,7 @@ namespace FilmQaWinCtrl
                 case StartupMode.LateralCorrectionAtLoad: type = typeof(TreatmentObject_MultipleStripLateralCorrectionCalibration); break;
                 case StartupMode.None:
                 case StartupMode.TreatmentCaseAtLoad: break;
-                default: throw new ArgumentOutOfRangeException();
+                default: break;
             }
             return type;
         }

@@ -56,7 +56,9 @@ namespace BasicsWinCtrl
             MainMenuStripChanged?.Invoke(this, EventArgs.Empty);
             if (ClientControl is BaseControl bc) bc.OnMainMenuStripChanged();
 
-            Load += this_Load;
+            // The start-up configuration is applied before the hosted control loads (a child's
+            // Load runs before the form's), so the control finds it in its own Load.
+            ConfigurationLoadDefault();
             FormClosing += this_FormClosing;
         }
         #endregion Constructor
@@ -203,7 +205,7 @@ namespace BasicsWinCtrl
         #endregion Configuration
 
         #region Start and exit
-        private void this_Load(object sender, EventArgs e)
+        private void ConfigurationLoadDefault()
         {
             if (!ConfigurationLoadAtStart || !File.Exists(ConfigurationFileNameDefault)) return;
             try { ConfigurationLoad(ConfigurationFileNameDefault); }

@@ -327,11 +327,14 @@ namespace BasicsWinCtrl
             if ((DisplayMode_ & DisplayModes.dataSaveable) != 0)
             {
                 items.Add(ToolStripMenuItemNew(Resources.Icons.PreDef.CSV.ToBitmap(ToolStripMenuItemIconSize), "Copy data", (s, ee) => Clipboard.SetText(DataToCsv())));
+                // One filter for each registered profile writer; the filter picked picks the writer.
+                IFileHandler<UnitNumberChartWinCtrl>[] writers = (~UnitNumberProfileFileHandlerColl.HandlerTypes).Select(tx => Activator.CreateInstance(tx) as IFileHandler<UnitNumberChartWinCtrl>).Where(hx => hx != null && hx.CanWrite).ToArray();
+                string[] patterns = writers.Select(hx => "*." + string.Join(";*.", FileExtensionAttribute.GetExtensions(hx.GetType()))).ToArray();
                 items.Add(ToolStripMenuItemNew(Resources.Icons.PreDef.DiskSave.ToBitmap(ToolStripMenuItemIconSize), "Save data as ...", (s, ee) =>
                 {
-                    using (SaveFileDialog sfd = new SaveFileDialog() { Filter = "Text (*.txt)|*.txt|All files (*.*)|*.*" })
-                        if (sfd.ShowDialog(this) == DialogResult.OK) File.WriteAllText(sfd.FileName, DataToCsv());
-                }));
+                    using (SaveFileDialog sfd = new SaveFileDialog() { Filter = string.Join("|", writers.Select((hx, ix) => hx.GetType().DisplayName() + " (" + patterns[ix] + ")|" + patterns[ix])) })
+                        if (sfd.ShowDialog(this) == DialogResult.OK) writers[sfd.FilterIndex - 1].Writer(this, sfd.FileName);
+                }, false, writers.Length > 0));
             }
             if (ShowRangeLockButtonsUserChangeable) items.Add(ToolStripMenuItemNew("Show range lock buttons", (s, ee) => ShowRangeLockButtons = !ShowRangeLockButtons, ShowRangeLockButtons));
             if (ShowRangeNormalizationUserChangeable) items.Add(ToolStripMenuItemNew("Normalize to maximum", (s, ee) => { Normalize_ = !Normalize_; DataSource_Update(); }, Normalize_));
@@ -344,7 +347,7 @@ namespace BasicsWinCtrl
         /// <summary>
         /// The series as tab separated columns (x and y of each series, display units).
         /// </summary>
-        private string DataToCsv()
+        public string DataToCsv()
         {
             StringBuilder sb = new StringBuilder();
             sb.AppendLine(string.Join("\t", Series_.SelectMany(sx => new[] { sx.Name + " " + AxisTitle(LabelX_, SymbolX_, UnitX_), sx.Name + " " + AxisTitle(LabelY_, SymbolY_, UnitY_) })));

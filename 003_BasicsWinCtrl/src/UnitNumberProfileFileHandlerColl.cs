@@ -7,16 +7,17 @@ using Basics;
 namespace BasicsWinCtrl
 {
     /// <summary>
-    /// Registry of the profile writer types (classes that write unit number profiles to files).
-    /// The program ships no writer, so the default list is empty; further writers are added from
-    /// assemblies with TypeDialogEdit (a TypeLoaderDialog).
+    /// Registry of the profile writer types (IFileHandler of UnitNumberChartWinCtrl: classes that
+    /// write the profiles of a chart to files), offered by the charts' "Save data as ...". The
+    /// program ships the tab separated writer; further writers are added from assemblies with
+    /// TypeDialogEdit (a TypeLoaderDialog).
     /// </summary>
     public static class UnitNumberProfileFileHandlerColl
     {
         /// <summary>
         /// The writer types the program starts with.
         /// </summary>
-        public static Type[] HandlerTypesDefault => new Type[0];
+        public static Type[] HandlerTypesDefault => new Type[] { typeof(UnitNumberProfileFileHandlerCsv) };
 
         private static ArrayReadOnlyScalar<Type> HandlerTypes_ = HandlerTypesDefault;
         /// <summary>
