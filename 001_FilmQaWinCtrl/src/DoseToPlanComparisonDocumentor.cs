@@ -345,7 +345,7 @@ namespace FilmQaWinCtrl
                 if (DoseUnregistered != null && CoordinateSystem != null)
                 {
                     Control.Assign(Plan, DoseUnregistered);
-                    Control.ImageRegistrationWinCtrl.CoordinateSystemRegistration = CoordinateSystem;
+                    Control.ImageRegistrationWinCtrl.CoordinateSystemRegistration = BitmapManagedRegistrationWinCtrl.CoordinateSystemFromBitmap(Plan, DoseUnregistered);
                 }
                 else Control.Assign(Plan, DoseRegistered);
                 Bitmap Bitmap = new Bitmap(ContentSize.Width, ContentSize.Height);

@@ -14,10 +14,12 @@ namespace BasicsWinCtrl
   public class BitmapManagedTool_BitmapRegionSelector : BitmapManagedToolBase
   {
     private readonly ComboBox Types = new ComboBox { Dock = DockStyle.Top, DropDownStyle = ComboBoxStyle.DropDownList };
+    private readonly TextBox Statistics_ = new TextBox { Dock = DockStyle.Fill, Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Vertical };
     private readonly System.Collections.Generic.Dictionary<BitmapRegionSelector.RegionTypes, BitmapRegionSelector> Templates = new System.Collections.Generic.Dictionary<BitmapRegionSelector.RegionTypes, BitmapRegionSelector>();
 
     public BitmapManagedTool_BitmapRegionSelector()
     {
+      Controls.Add(Statistics_);
       Controls.Add(Types);
       FramesRegionTypesAvailable = new ArrayReadOnlyScalar<BitmapRegionSelector.RegionTypes>((BitmapRegionSelector.RegionTypes[])Enum.GetValues(typeof(BitmapRegionSelector.RegionTypes)));
     }
@@ -75,6 +77,29 @@ namespace BasicsWinCtrl
       return true;
     }
 
-    protected override void UpdateData() { }
+    /// <summary>
+    /// Shows the pixel statistics of the selected region (the last one drawn while none is
+    /// selected): mean, SD, min and max of each channel in the image's units.
+    /// </summary>
+    protected override void UpdateData()
+    {
+      BitmapManaged B = BitmapManaged;
+      BitmapRegionSelector[] F = B.IsNullOrEmpty() ? null : ~B.Frames;
+      BitmapRegionSelector R = F == null ? null : Array.FindLast(F, f => f != null && f.Selected) ?? Array.FindLast(F, f => f != null);
+      if (R == null) { Statistics_.Text = "No region."; return; }
+      ImageInfo I = B.ImageContext.ImageInfo;
+      ArrayOfAnyType<ColorChannel, Numerics.ArrayStatistics> S = B.Bitmap64.Statistics(R.Frame.ToRectangle(), (x, y) => R.InSelector(x, y));
+      string s = R.RegionType + " region: " + S[ColorChannel.R].Length + " pixels";
+      foreach (ColorChannel c in new[] { ColorChannel.R, ColorChannel.G, ColorChannel.B })
+      {
+        IRangeScalar r = (I != null && I.Range.Contains(c) ? I.Range[c] : null) ?? RangeScalar.Zero2One;
+        IUnitCast u = I != null && I.UnitId.Contains(c) && I.UnitId[c] != null ? I.UnitId[c].SI : null;
+        Func<double, string> f = v => u != null ? u.FromSI(v).ToString(u.Format) : v.ToString("G4");
+        Numerics.ArrayStatistics a = S[c];
+        double k = r.Max - r.Min;
+        s += "\r\n" + ColorChannelExtensions.DisplayNameOf(c) + ": mean " + f(r.Min + k * a.Ave) + ", SD " + f(k * a.StdDev) + ", min " + f(r.Min + k * a.Min) + ", max " + f(r.Min + k * a.Max) + (u != null ? " " + u.ShortName : string.Empty);
+      }
+      Statistics_.Text = s;
+    }
   }
 }

@@ -2,9 +2,12 @@ using System;
 using System.Drawing;
 using System.IO;
 
+using Basics;
+
 namespace BasicsWinCtrl
 {
   /// <summary>Writes the pages as one BMP image, the pages stacked top to bottom.</summary>
+  [FileExtension("bmp")]
   public class DocumentWriterBmp : DocumentWriter
   {
     public override void Write(Stream Stream)

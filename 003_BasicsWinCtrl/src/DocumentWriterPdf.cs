@@ -7,12 +7,15 @@ using System.IO;
 using System.IO.Compression;
 using System.Text;
 
+using Basics;
+
 namespace BasicsWinCtrl
 {
   /// <summary>
   /// Writes the pages as a plain PDF: one page per page image, sized by the image's resolution,
   /// each image a Flate compressed RGB picture filling its page.
   /// </summary>
+  [FileExtension("pdf")]
   public class DocumentWriterPdf : DocumentWriter
   {
     public override void Write(Stream Stream)
