@@ -128,9 +128,6 @@ namespace FilmQaWinCtrl
             // '2d rotation must considered
             bmrc_Registrant.ColorMatrixMode = BitmapManagedRegistrationWinCtrl.ColorMatrixModes.Complex2x2Rot;
             bmrc_Registrant.ValidationPeriod_ms = 200;
-            // The frame object is cached here, so later handlers compare against or reuse the same
-            // instance the registrant exposes.
-            bmrc_Registrant_BitmapManagedReferenceSelectionFrame = bmrc_Registrant.BitmapManagedReferenceSelectionFrame;
             bmrc_Registrant.ImageAreaWithAxisWinCtrl_Registrant.ClientControl.ToolTip_Assign = false;
 
             BaseControlLabelled blRegistrant = bmrc_Registrant.ImageRegistrationWinCtrl.BaseControlLabelled_Registrant;
@@ -194,6 +191,10 @@ namespace FilmQaWinCtrl
             ps_PathEnvelope.Enabled = true;
             ps_PathEnvelope.SplitRatioHorizontal = 0.1f;
             ps_PathEnvelope.SplitContainerWinCtrl.WidthAutoAdapt = true;
+            // The frame object is cached here, once ps_PathEnvelope (which its handlers set) exists,
+            // so later handlers compare against or reuse the same
+            // instance the registrant exposes.
+            bmrc_Registrant_BitmapManagedReferenceSelectionFrame = bmrc_Registrant.BitmapManagedReferenceSelectionFrame;
 
             ds_PathRange = new DimensionSliderWinCtrl();
             ds_PathRange.AxisUnitMode = AxisUnitMode;
