@@ -134,9 +134,10 @@ namespace FilmQaWinCtrl
       }
 
     /// <summary>
-    /// Fits (A + B D)^C per channel by least squares, starting from A = 0, B = 1, C = 1; the
-    /// inverse D = (X^(1/C) - A) / B fills the colour-to-dose slots. As in the exponential
-    /// equation, each channel has its own try.
+    /// Fits (A + B D)^C per channel by least squares, starting from A = 0, B = 1, C = 1 and from
+    /// A = 1, B = 1, C = -1, the fit with the smaller residual kept; the inverse
+    /// D = (X^(1/C) - A) / B fills the colour-to-dose slots. As in the exponential equation, each
+    /// channel has its own try.
     /// </summary>
     public override void Correlate( ArrayOfAnyType<CalibrationPointIndices, double[]> CalibrationPoints )
       {
@@ -154,11 +155,20 @@ namespace FilmQaWinCtrl
         ArrayOfAnyType<CalibrationPointIndices, ArrayStatistics> Stats = CalibrationPoints.Statistics();
         // The power stage acts directly on the dose: an empty composite is the identity x(D) = D.
         IInvertibleScalarFunction Identity = new DifferentiableScalarFunction_Composite( null, null );
+        // From a rising start alone the fit of a falling curve settles in a wrong minimum.
+        double[] Dose = CalibrationPoints[CalibrationPointIndices.Target];
+        Func<double[], DifferentiableScalarFunction_CompositePowerOuter> Fit = X =>
+          {
+          var Rising = new DifferentiableScalarFunction_CompositePowerOuter( Identity, 0, 1, 1 );
+          var Falling = new DifferentiableScalarFunction_CompositePowerOuter( Identity, 1, 1, -1 );
+          Rising.AssignLeastSquareCoeff( Dose, X );
+          Falling.AssignLeastSquareCoeff( Dose, X );
+          return LeastSquares.SumOfSquares( Falling.Fct, Dose, X, null ) < LeastSquares.SumOfSquares( Rising.Fct, Dose, X, null ) ? Falling : Rising;
+          };
 
         try
           {
-          f2 = new DifferentiableScalarFunction_CompositePowerOuter( Identity, 0, 1, 1 );
-          ( f2 as DifferentiableScalarFunction_CompositePowerOuter ).AssignLeastSquareCoeff( CalibrationPoints[CalibrationPointIndices.Target], CalibrationPoints[CalibrationPointIndices.Red] );
+          f2 = Fit( CalibrationPoints[CalibrationPointIndices.Red] );
           f1 = ( f2 as IInvertibleScalarFunction ).Inverse;
           }
         catch( Exception e )
@@ -168,8 +178,7 @@ namespace FilmQaWinCtrl
 
         try
           {
-          f4 = new DifferentiableScalarFunction_CompositePowerOuter( Identity, 0, 1, 1 );
-          ( f4 as DifferentiableScalarFunction_CompositePowerOuter ).AssignLeastSquareCoeff( CalibrationPoints[CalibrationPointIndices.Target], CalibrationPoints[CalibrationPointIndices.Green] );
+          f4 = Fit( CalibrationPoints[CalibrationPointIndices.Green] );
           f3 = ( f4 as IInvertibleScalarFunction ).Inverse;
           }
         catch( Exception e )
@@ -179,8 +188,7 @@ namespace FilmQaWinCtrl
 
         try
           {
-          f6 = new DifferentiableScalarFunction_CompositePowerOuter( Identity, 0, 1, 1 );
-          ( f6 as DifferentiableScalarFunction_CompositePowerOuter ).AssignLeastSquareCoeff( CalibrationPoints[CalibrationPointIndices.Target], CalibrationPoints[CalibrationPointIndices.Blue] );
+          f6 = Fit( CalibrationPoints[CalibrationPointIndices.Blue] );
           f5 = ( f6 as IInvertibleScalarFunction ).Inverse;
           }
         catch( Exception e )

@@ -19,10 +19,10 @@ namespace FilmQaWinCtrl
   public static class LateralCorrectionToolForm
   {
     /// <summary>
-    /// Folder of the coefficient files, "Lateral_Correction_Coefficients" beside the program; a
-    /// file's name without ".txt" names the correction.
+    /// Folder of the coefficient files, "Lateral_Correction_Coefficients" beside the program,
+    /// created when missing; a file's name without ".txt" names the correction.
     /// </summary>
-    public static string pathName => Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Lateral_Correction_Coefficients");
+    public static string pathName => Directory.CreateDirectory(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Lateral_Correction_Coefficients")).FullName;
 
     /// <summary>
     /// Coefficients of one strip: pixel column of the strip and offset/slope of R, G and B.
@@ -51,8 +51,9 @@ namespace FilmQaWinCtrl
       corrected.CopyFrom(Image);
       IBitmap64 bitmap64 = corrected.Bitmap64;
       // Columns of the image are taken to the resolution of the strip scans, e.g. column 100 of a
-      // 72 dpi image is column 200 of 144 dpi strips.
-      double columnScale = (resolutionX > 0 && bitmap64.Resolution.X > 0) ? resolutionX / bitmap64.Resolution.X : 1;
+      // 72 dpi image is column 200 of 144 dpi strips; the image's Resolution, as the case tree
+      // writes that of the strips.
+      double columnScale = (resolutionX > 0 && Image.Resolution.X > 0) ? resolutionX / Image.Resolution.X : 1;
       int width = bitmap64.Size.Width, height = bitmap64.Size.Height;
       for (int x = 0; x < width; x++)
       {

@@ -512,7 +512,6 @@ namespace FilmQaWinCtrl
                 LateralCorrectionsAvailable_ = new List<string>();
                 String folderPath = LateralCorrectionToolForm.pathName;
                 DirectoryInfo di = new DirectoryInfo(folderPath);
-                // A missing folder makes GetFiles throw, which is not caught here.
                 FileInfo[] fi = di.GetFiles("*.txt");
 
                 for (int i = 0; i < fi.Length; i++)

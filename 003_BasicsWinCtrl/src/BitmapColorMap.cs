@@ -113,7 +113,8 @@ namespace BasicsWinCtrl
 
     /// <summary>
     /// As Map, but pixels outside every frame of the valid region type get ValueOutOfRegion (on the
-    /// scale of the mapped values, [0,1] of the channel ranges).
+    /// scale of the mapped values, [0,1] of the channel ranges). The caller has scaled that value on
+    /// the ranges it set, so AutoRange fits only the channels without a range.
     /// </summary>
     public bool Map(BitmapManaged BitmapManaged, BitmapRegionSelector.RegionTypes ValidRegion, ColorF ValueOutOfRegion, bool AutoRange, Func<bool> CancelledTest)
     { return Map(BitmapManaged, (BitmapRegionSelector.RegionTypes?)ValidRegion, ValueOutOfRegion, AutoRange, false, CancelledTest); }
@@ -127,13 +128,16 @@ namespace BasicsWinCtrl
       BitmapRegionSelector[] Valid = ValidRegion == null ? null
         : Array.FindAll(~BitmapManaged.Frames, brsx => brsx != null && brsx.Enabled && brsx.RegionType == ValidRegion.Value);
 
-      // raw mapping with identity ranges, so the values can be scaled afterwards
+      // mapping on the channels' ranges (0..1 for a channel without one), the values taken back to
+      // the channels' quantities, so they can be scaled afterwards; a map that clips its output to
+      // [0,1] so clips to its range, not to 0..1 of the quantity
       ArrayOfAnyType<ColorChannel, IRangeScalar> RangeKept = Range;
+      IRangeScalar[] R0 = Array.ConvertAll(ChannelsRGB, ccx => RangeKept[ccx] ?? RangeScalar.Zero2One);
       ColorF[] Raw = new ColorF[S.Width * S.Height];
       bool[] Out = new bool[Raw.Length];
       try
       {
-        Range = new ArrayOfAnyType<ColorChannel, IRangeScalar>(ChannelsRGB, Array.ConvertAll(ChannelsRGB, ccx => (IRangeScalar)RangeScalar.Zero2One));
+        Range = new ArrayOfAnyType<ColorChannel, IRangeScalar>(ChannelsRGB, R0);
         for (int y = 0; y < S.Height; y++)
         {
           if (CancelledTest != null && CancelledTest()) return true;
@@ -142,7 +146,8 @@ namespace BasicsWinCtrl
             int i = y * S.Width + x;
             if (Valid != null && Valid.Length > 0 && !Array.Exists(Valid, brsx => brsx.InSelector(new PointF(x, y))))
             { Out[i] = true; continue; }
-            Raw[i] = ColorFMap(ColorF.FromColor64(Source[x, y]));
+            ColorF c = ColorFMap(ColorF.FromColor64(Source[x, y]));
+            Raw[i] = ColorF.FromArgb(c.A, (float)R0[0].ScaleFrom01(c.R), (float)R0[1].ScaleFrom01(c.G), (float)R0[2].ScaleFrom01(c.B));
           }
         }
       }
@@ -151,6 +156,7 @@ namespace BasicsWinCtrl
       if (AutoRange)
         foreach (ColorChannel ccx in ChannelsRGB)
         {
+          if (ValidRegion != null && RangeKept[ccx] != null) continue;
           double min = double.PositiveInfinity, max = double.NegativeInfinity;
           for (int i = 0; i < Raw.Length; i++)
             if (!Out[i])

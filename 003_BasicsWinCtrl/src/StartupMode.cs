@@ -18,7 +18,7 @@ namespace BasicsWinCtrl
         LateralCorrectionAtLoad = 8,
         Management = 9,
         BasicTreatment = 10,
-        LateralCorrection = 11,
+        LateralCorrection = LateralCorrectionAtLoad,   // one mode: the strips and "Create Lateral Correction"
         DoseMap = 12,
         Basic = 13,
         BasicOperation = 14,

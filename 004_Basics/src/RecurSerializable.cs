@@ -28,11 +28,19 @@ namespace Basics {
         /// </summary>
         private const string Root = "";
 
+        /// <summary>
+        /// Name under which flat data written by an object's own GetObjectData hold its type, so
+        /// that <see cref="DeserializeFromFile"/> can make the object again.
+        /// </summary>
+        private const string RootType = "RecurSerializable.RootType";
+
         #region flat
 
         private static RecurSerializable_BinaryFormatter Flat(GetObjectData GetObjectData) {
             RecurSerializable_BinaryFormatter bf = new RecurSerializable_BinaryFormatter();
             GetObjectData(Root, bf, bf);
+            if (GetObjectData.Target is IRecurSerializable)
+                bf.AddValue(RootType, GetObjectData.Target.GetType());
             return bf;
         }
 
@@ -89,11 +97,20 @@ namespace Basics {
         }
 
         /// <summary>
-        /// Reads the object written by <see cref="SerializeToFile"/>; null if the file holds none.
+        /// Reads the object written by <see cref="SerializeToFile"/>, or by
+        /// <see cref="SerializeFlatToFile(string, GetObjectData)"/> of an object's GetObjectData;
+        /// null if the file holds none.
         /// </summary>
         public static object DeserializeFromFile(string FileName) {
             object obj = null;
-            DeserializeFlatFromFile(FileName, (prefix, info, context) => { obj = info.GetValue(prefix, typeof(object)); });
+            DeserializeFlatFromFile(FileName, (prefix, info, context) => {
+                obj = info.GetValue(prefix, typeof(object));
+                Type t = obj == null ? info.GetValue<Type>(RootType) : null;
+                if (t != null) {
+                    obj = RecurType.Instantiate(t);
+                    ((IRecurSerializable)obj).SetObjectData(prefix, info, context);
+                }
+            });
             return obj;
         }
 

@@ -42,6 +42,12 @@ namespace FilmQa.Tests
             Assert.Equal(2.5, cf.FromRed.Fct(Power(0.2, 0.05, 0.8, 2.5)), 5);
             Assert.Equal(5.0, cf.FromGreen.Fct(Power(0.3, 0.06, 1.3, 5.0)), 5);
             Assert.Equal(7.0, cf.FromBlue.Fct(Power(0.1, 0.1, 0.6, 7.0)), 5);
+
+            // a falling curve (C < 0), as film darkening with dose, is found from the falling start
+            double[] Falling = Doses.Select(d => Power(1.4, 0.6, -0.7, d)).ToArray();
+            Equation.Correlate(Points(Doses, Falling, Falling, Falling));
+            var Fit = Assert.IsType<DifferentiableScalarFunction_CompositePowerOuter>(Equation.CalibrationFunction.ToGreen);
+            Assert.Equal(new[] { 1.4, 0.6, -0.7 }, new[] { Fit.A, Fit.B, Fit.C }, new Close(1e-5));
         }
 
         [Fact]
