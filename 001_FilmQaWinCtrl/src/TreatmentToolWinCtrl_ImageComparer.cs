@@ -251,10 +251,10 @@ namespace FilmQaWinCtrl
       {
         BitmapManaged BmgReference = TreatmentObjectSelected_Reference;
         BitmapManaged BmgRegistrantProjected = bmrrt_Registrar.BitmapManagedRegistrantProjected;
-        IBitmapComparerMapping BitmapComparerMapping_ = BitmapComparerMapping ?? TreatmentObjectSelected?.BitmapComparerMapping;
-        // The mapping falls back to the treatment object's mapping and is cached here, so the
-        // later status message in RegistrantProjectedAndComparisonMapToTObj can read its display
-        // name.
+        IBitmapComparerMapping BitmapComparerMapping_ = bmrrt_Registrar.BitmapComparerMapping ?? TreatmentObjectSelected?.BitmapComparerMapping;
+        // The mapping is the one the panel shows (else the treatment object's) and is cached here,
+        // so the later status message in RegistrantProjectedAndComparisonMapToTObj can read its
+        // display name.
         BitmapComparerMapping = BitmapComparerMapping_;
 
         if(BmgReference.IsNullOrEmpty())
@@ -342,6 +342,7 @@ namespace FilmQaWinCtrl
         // references, so its change subscriptions stay attached.
         TObj.ClientRegistered.CopyFrom(BitmapManagedRegistrantProjected.Bitmap64, BitmapManagedRegistrantProjected.ImageContext);
         TObj.ComparisonMap.CopyFrom(BitmapManagedComparisonMap.Bitmap64, BitmapManagedComparisonMap.ImageContext);
+        TObj.BitmapComparerMapping = BitmapComparerMapping;
         ProgressStatusRequest("Registered dose map and comparison map assigned to '" + TObj.Name + "' using '" + BitmapComparerMapping.DisplayName + "'.");
       }
     }

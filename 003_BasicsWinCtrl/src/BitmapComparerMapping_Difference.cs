@@ -60,7 +60,7 @@ namespace BasicsWinCtrl
         {
           if (CancelledTest != null && CancelledTest()) return null;
           for (int x = 0; x < S.Width; x++)
-            V[y * S.Width + x] = Region != null && !Region.InSelector(new System.Drawing.PointF(x, y)) ? double.NaN
+            V[y * S.Width + x] = Region != null && !Region.InSelector(new System.Drawing.PointF(x, y)) || Registrant[x, y].A == 0 ? double.NaN
               : (Scaled(RangeRegistrant, c, Registrant[x, y][c]) - Scaled(RangeReference, c, Reference[x, y][c])) / norm;
         }
         D.NameColorChannel[c] = DisplayName + " " + ColorChannelExtensions.DisplayNameOf(c).ToLower();

@@ -9,9 +9,10 @@ namespace BasicsWinCtrl
   /// <summary>
   /// Base of the charts of a comparison of an image (client, e.g. the film dose map) with a
   /// reference (e.g. the plan): Assign gives the images, the registration (reference into client
-  /// pixels) and the comparison mapping; the chart is computed from the client projected into the
-  /// reference's pixels and the comparison map, for the colour channels in Colors, and drawn in
-  /// the control (DrawChart) and into report bitmaps (DrawContentToBitmap).
+  /// pixels), the comparison mapping and the region of the reference compared; the chart is
+  /// computed from the client projected into the reference's pixels and the comparison map, for
+  /// the colour channels in Colors, and drawn in the control (DrawChart) and into report bitmaps
+  /// (DrawContentToBitmap).
   /// </summary>
   public abstract class BitmapManagedComparerBaseWinCtrl : BaseControl, IRecurSerializable, IGraphicsContent, IGraphicsContentControl, IPausable
   {
@@ -37,6 +38,8 @@ namespace BasicsWinCtrl
     public BitmapManaged Client { get; private set; }
     public CoordinateSystemF CoordinateSystem { get; private set; }
     public IBitmapComparerMapping BitmapComparerMapping { get; private set; }
+    /// <summary>The part of the reference compared (e.g. the frame of the registration view); null compares all.</summary>
+    public BitmapRegionSelector Region { get; private set; }
 
     /// <summary>The client projected into the reference's pixels.</summary>
     protected BitmapManaged ClientProjected { get; private set; }
@@ -45,8 +48,9 @@ namespace BasicsWinCtrl
 
     private bool DataValid;
 
-    public void Assign(BitmapManaged Reference, BitmapManaged Client, CoordinateSystemF CoordinateSystem, IBitmapComparerMapping BitmapComparerMapping)
+    public void Assign(BitmapManaged Reference, BitmapManaged Client, CoordinateSystemF CoordinateSystem, IBitmapComparerMapping BitmapComparerMapping, BitmapRegionSelector Region = null)
     {
+      this.Region = Region;
       this.Reference = Reference;
       this.Client = Client;
       this.CoordinateSystem = CoordinateSystem ?? BitmapManagedRegistrationWinCtrl.CoordinateSystemFromBitmap(Reference, Client);
@@ -65,7 +69,7 @@ namespace BasicsWinCtrl
         ExceptionInvoker_Add(BitmapComparerMapping);
         try
         {
-          Comparison = BitmapComparerMapping.Map(Reference.BitmapF, Reference.ImageContext.ImageInfo.Range, ClientProjected.BitmapF, ClientProjected.ImageContext.ImageInfo.Range, null, null);
+          Comparison = BitmapComparerMapping.Map(Reference.BitmapF, Reference.ImageContext.ImageInfo.Range, ClientProjected.BitmapF, ClientProjected.ImageContext.ImageInfo.Range, Region, null);
         }
         finally { ExceptionInvoker_Remove(BitmapComparerMapping); }
       }

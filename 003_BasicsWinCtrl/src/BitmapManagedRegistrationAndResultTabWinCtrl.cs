@@ -35,11 +35,15 @@ namespace BasicsWinCtrl
       Tabs.SelectedIndexChanged += (s, e) => { CreateTab(Tabs.SelectedIndex); TabControlSelectedTabPosChanged?.Invoke(this, EventArgs.Empty); };
       CreateTab(0);
       WinCtrlRegistration.BitmapManagedRegistrantProjectedChanged += (s, e) => { UpdateResults(); BitmapManagedRegistrantProjectedChanged?.Invoke(this, EventArgs.Empty); };
+      WinCtrlRegistration.BitmapManagedReferenceSelectionFrameChanged += (s, e) => UpdateResults();
+      WinCtrlRegistration.BitmapManagedReferenceSelectionFrameFrameChanged += (s, e) => UpdateResults();
+      WinCtrlRegistration.BitmapPathSelectorChanged += (s, e) => { WinTabCtrlProfile.BitmapPathSelector = WinCtrlRegistration.BitmapPathSelector; WinTabCtrlProfile.Invalidate(); };
       bt_Mapping.BitmapComparerMappingChanged += (s, e) =>
       {
         if (BitmapComparerMapping_ != null && bt_Mapping.BitmapComparerMapping != null && bt_Mapping.BitmapComparerMapping.SameAs(BitmapComparerMapping_)) return;
         BitmapComparerMapping = bt_Mapping.BitmapComparerMapping;
       };
+      BitmapComparerMapping = bt_Mapping.BitmapComparerMapping;
     }
 
     #region Tabs
@@ -95,9 +99,12 @@ namespace BasicsWinCtrl
       {
         if (BitmapComparerMapping_ is IBitmapComparerMapping && BitmapComparerMapping_.ParameterPanel is BitmapComparerParameterBaseWinCtrl)
           ((BitmapComparerParameterBaseWinCtrl)BitmapComparerMapping_.ParameterPanel).ParameterChanged -= Mapping_ParameterChanged;
+        if (BitmapComparerMapping_ != null) Controls.Remove(BitmapComparerMapping_.ParameterPanel);
         BitmapComparerMapping_ = value;
         if (value != null && value.ParameterPanel is BitmapComparerParameterBaseWinCtrl)
           ((BitmapComparerParameterBaseWinCtrl)value.ParameterPanel).ParameterChanged += Mapping_ParameterChanged;
+        // the mapping's parameters are edited below the mapping button
+        if (value != null && value.ParameterPanel != null) { value.ParameterPanel.Dock = DockStyle.Top; Controls.Add(value.ParameterPanel); Controls.SetChildIndex(value.ParameterPanel, 1); }
         if (value != null && bt_Mapping.BitmapComparerMapping != value) bt_Mapping.BitmapComparerMapping = value;
         UpdateResults();
         BitmapComparerMappingChanged?.Invoke(this, EventArgs.Empty);
@@ -109,6 +116,7 @@ namespace BasicsWinCtrl
 
     private void Mapping_ParameterChanged(object sender, EventArgs e)
     {
+      bt_Mapping.Text = BitmapComparerMapping_.DisplayName;
       UpdateResults();
       BitmapComparerMappingParameterModified?.Invoke(this, EventArgs.Empty);
     }
@@ -118,7 +126,8 @@ namespace BasicsWinCtrl
 
     public void Assign(BitmapManaged Reference, BitmapManaged Client, IBitmapComparerMapping BitmapComparerMapping)
     {
-      BitmapComparerMapping_ = BitmapComparerMapping;
+      // a comparison without a mapping of its own keeps the one shown
+      if (BitmapComparerMapping != null && BitmapComparerMapping != BitmapComparerMapping_) this.BitmapComparerMapping = BitmapComparerMapping;
       Assign(Reference, Client);
     }
 
@@ -132,7 +141,7 @@ namespace BasicsWinCtrl
     {
       if (BitmapManagedReference.IsNullOrEmpty() || BitmapManagedRegistrant.IsNullOrEmpty()) return;
       C.Pause = Pause_;
-      C.Assign(BitmapManagedReference, BitmapManagedRegistrant, WinCtrlRegistration.CoordinateSystemRegistrationDisplayed, BitmapComparerMapping_);
+      C.Assign(BitmapManagedReference, BitmapManagedRegistrant, WinCtrlRegistration.CoordinateSystemRegistrationDisplayed, BitmapComparerMapping_, WinCtrlRegistration.BitmapManagedReferenceSelectionFrame);
     }
 
     private void UpdateResults()

@@ -42,6 +42,16 @@ namespace BasicsWinCtrl
       ImageRegistrationWinCtrl.CoordinateSystemDataChanged += (s, e) => InvalidateBitmapManagedRegistrantProjected();
       ValidationTimer.Tick += (s, e) => { ValidationTimer.Stop(); UpdateBitmapManagedRegistrantProjectedNow(); };
       BitmapManagedReferenceSelectionFrame = new BitmapRegionSelector { RegionType = BitmapRegionSelector.RegionTypes.Frame };
+      // the path (e.g. the profile line) is drawn with the left mouse button on the reference
+      ImageAreaControl A = ImageAreaWithAxisWinCtrl_Reference.ClientControl;
+      PointF PathFrom = PointF.Empty;
+      A.MouseDown += (s, e) => PathFrom = A.ClientToImage(e.Location);
+      A.MouseUp += (s, e) =>
+      {
+        PointF p = A.ClientToImage(e.Location);
+        if (ShowBitmapPathSelector && e.Button == MouseButtons.Left && (Math.Abs(p.X - PathFrom.X) > 2 || Math.Abs(p.Y - PathFrom.Y) > 2))
+          BitmapPathSelector = new BitmapPathSelector { Path = new Numerics.PolygonF(new[] { PathFrom, p }) { Closed = false } };
+      };
     }
 
     #region Images
@@ -50,7 +60,10 @@ namespace BasicsWinCtrl
     public BitmapManaged BitmapManagedRegistrant { get; private set; }
     public event EventHandler BitmapManagedChanged;
 
-    /// <summary>Shows the images and starts from the registration their resolutions give.</summary>
+    /// <summary>The images and the registration they gave that the registration shown stems from; null (after loading) keeps it for the next images.</summary>
+    private object RegistrationSource = new object();
+
+    /// <summary>Shows the images and, for other images or fiducials, starts from the registration they give.</summary>
     public void Assign(BitmapManaged Reference, BitmapManaged Registrant)
     {
       BitmapManagedReference = Reference;
@@ -66,7 +79,12 @@ namespace BasicsWinCtrl
         ShowReferenceFrame();
       }
       if (Reference.IsNotNullOrEmpty() && Registrant.IsNotNullOrEmpty())
-        ImageRegistrationWinCtrl.CoordinateSystemRegistration = CoordinateSystemFromBitmap(Reference, Registrant);
+      {
+        CoordinateSystemF cs = CoordinateSystemFromBitmap(Reference, Registrant);
+        object Source = Tuple.Create(Reference, Registrant, string.Join(" ", cs.Matrix.Elements));
+        if (RegistrationSource != null && !Source.Equals(RegistrationSource)) ImageRegistrationWinCtrl.CoordinateSystemRegistration = cs;
+        RegistrationSource = Source;
+      }
       BitmapManagedChanged?.Invoke(this, EventArgs.Empty);
       InvalidateBitmapManagedRegistrantProjected();
     }
@@ -247,6 +265,22 @@ namespace BasicsWinCtrl
       BitmapManagedReferenceSelectionFrame = args.Data;
     }
 
+    private BitmapPathSelector BitmapPathSelector_;
+    /// <summary>The path drawn on the reference (e.g. the profile line), in reference pixels; shown on both images.</summary>
+    public BitmapPathSelector BitmapPathSelector
+    {
+      get { return BitmapPathSelector_; }
+      set
+      {
+        BitmapPathSelector_ = value;
+        ImageAreaWithAxisWinCtrl_Reference.ClientControl.Paths = ImageAreaWithAxisWinCtrl_Registrant.ClientControl.Paths = value != null ? new[] { value } : new BitmapPathSelector[0];
+        ImageAreaWithAxisWinCtrl_Reference.ClientControl.Invalidate();
+        ImageAreaWithAxisWinCtrl_Registrant.ClientControl.Invalidate();
+        BitmapPathSelectorChanged?.Invoke(this, EventArgs.Empty);
+      }
+    }
+    public event EventHandler BitmapPathSelectorChanged;
+
     #endregion
 
     #region Display options
@@ -331,7 +365,7 @@ namespace BasicsWinCtrl
     {
       prefix += "_";
       CoordinateSystemF cs = info.GetValue(prefix + "1", typeof(CoordinateSystemF)) as CoordinateSystemF;
-      if (cs != null) ImageRegistrationWinCtrl.CoordinateSystemRegistration = cs;
+      if (cs != null) { ImageRegistrationWinCtrl.CoordinateSystemRegistration = cs; RegistrationSource = null; }
       ColorMatrixMode = (ColorMatrixModes)info.GetInt32(prefix + "2");
       BitmapManagedRegistrantProjectedUpdateMode = (EventDoubleSynchronizerValidationModes)info.GetInt32(prefix + "3");
       BitmapRegionSelector f = info.GetValue(prefix + "4", typeof(BitmapRegionSelector)) as BitmapRegionSelector;
