@@ -61,7 +61,7 @@ namespace BasicsWinCtrl
             dgv.CurrentCellDirtyStateChanged += (s, e) => { if (dgv.IsCurrentCellDirty && dgv.CurrentCell is DataGridViewCheckBoxCell) dgv.CommitEdit(DataGridViewDataErrorContexts.Commit); };
             dgv.CellBeginEdit += dgv_CellBeginEdit;
             dgv.RowsAdded += (s, e) => { if (!UpdateActive) DataChanged?.Invoke(this, EventArgs.Empty); };
-            dgv.RowsRemoved += (s, e) => { if (!UpdateActive) DataChanged?.Invoke(this, EventArgs.Empty); };
+            dgv.RowsRemoved += (s, e) => { if (!UpdateActive && !Disposing) DataChanged?.Invoke(this, EventArgs.Empty); };
             dgv.ContextMenuStrip = ContextMenuStripNew(dgv_ContextMenuStrip_Opening);
             UnitsWatchedStandardChanged += (s, e) => InvokeSmart((ss, ee) => UpdateGrid());
             Size = new Size(250, 150);

@@ -75,5 +75,12 @@ namespace FilmQa.Tests
                 }
             }
         }
+
+        [Fact]
+        public void MlcEditorClosesWithoutError()
+        {
+            // O4: closing the MLC editor disposes its leaf grid; the rows it removes are no edit.
+            using (var Form = new MlcDataDialog()) { }
+        }
     }
 }
