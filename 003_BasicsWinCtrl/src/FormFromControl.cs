@@ -172,13 +172,15 @@ namespace BasicsWinCtrl
             });
             StatusLabel_Text = "Configuration saved to '" + FileName + "'.";
         }
-        private void ConfigurationLoad(string FileName)
+        private void ConfigurationLoad(string FileName, bool AtStart = false)
         {
             if (!(ClientControl is IRecurSerializable rs)) return;
             RecurSerializable.DeserializeFlatFromFile(FileName, (prefix, info, context) =>
             {
-                ConfigurationSaveAtExit = info.GetBoolean(prefix + "FormFromControl_0");
+                // At start the stored flag is read first: unticked, it is all that is applied.
                 ConfigurationLoadAtStart = info.GetBoolean(prefix + "FormFromControl_1");
+                if (AtStart && !ConfigurationLoadAtStart) return;
+                ConfigurationSaveAtExit = info.GetBoolean(prefix + "FormFromControl_0");
                 AskBeforeExiting = info.GetBoolean(prefix + "FormFromControl_2");
                 rs.SetObjectData(prefix, info, context);
             });
@@ -208,7 +210,7 @@ namespace BasicsWinCtrl
         private void ConfigurationLoadDefault()
         {
             if (!ConfigurationLoadAtStart || !File.Exists(ConfigurationFileNameDefault)) return;
-            try { ConfigurationLoad(ConfigurationFileNameDefault); }
+            try { ConfigurationLoad(ConfigurationFileNameDefault, true); }
             catch (Exception ex) { ExceptionRequest("FormFromControl: Exception reading the configuration at start.", ex); }
         }
 

@@ -52,6 +52,44 @@ namespace FilmQa.Tests
             }
         }
 
+        // A hosted control that keeps one value in the configuration.
+        class SavedValueControl : BaseControlTreatmentCaseRef
+        {
+            public int Value;
+            public override void GetObjectData(string prefix, ISerializationInfo info, IStreamingContext context) => info.AddValue(prefix + "Value", Value);
+            public override void SetObjectData(string prefix, ISerializationInfo info, IStreamingContext context) => Value = info.GetInt32(prefix + "Value");
+        }
+
+        // With "Load configuration at start" unticked, the next start applies none of the saved
+        // configuration, and the item stays unticked.
+        [Fact]
+        public void ConfigurationIsNotAppliedAtTheNextStartWhenLoadAtStartIsUnticked()
+        {
+            string configHomeBefore = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
+            string configHome = Path.Combine(Path.GetTempPath(), "i22-" + Guid.NewGuid().ToString("N"));
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", configHome);
+            try
+            {
+                using (var first = new FormFromControl(new SavedValueControl() { Value = 42 }))
+                {
+                    first.ConfigurationLoadAtStart = false;
+                    ShowAndClose(first);
+                }
+
+                var client = new SavedValueControl();
+                using (var next = new FormFromControl(client))
+                {
+                    Assert.Equal(0, client.Value);
+                    Assert.False(next.ConfigurationLoadAtStart);
+                }
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", configHomeBefore);
+                if (Directory.Exists(configHome)) Directory.Delete(configHome, true);
+            }
+        }
+
         // A case made from objects, as a template makes it, gets the default objects their unmet
         // dependences name, placed and linked as TObjAdd does.
         [Fact]
