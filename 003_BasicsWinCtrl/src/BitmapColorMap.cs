@@ -128,11 +128,12 @@ namespace BasicsWinCtrl
       BitmapRegionSelector[] Valid = ValidRegion == null ? null
         : Array.FindAll(~BitmapManaged.Frames, brsx => brsx != null && brsx.Enabled && brsx.RegionType == ValidRegion.Value);
 
-      // mapping on the channels' ranges (0..1 for a channel without one), the values taken back to
-      // the channels' quantities, so they can be scaled afterwards; a map that clips its output to
-      // [0,1] so clips to its range, not to 0..1 of the quantity
+      // mapping on the channels' ranges (a channel without one on the range a copy of the map gives
+      // itself, e.g. a calibration's doses, else 0..1), the values taken back to the channels'
+      // quantities, so they can be scaled afterwards; a map that clips its output to [0,1] so clips
+      // to its range, not to 0..1 of the quantity
       ArrayOfAnyType<ColorChannel, IRangeScalar> RangeKept = Range;
-      IRangeScalar[] R0 = Array.ConvertAll(ChannelsRGB, ccx => RangeKept[ccx] ?? RangeScalar.Zero2One);
+      IRangeScalar[] R0 = Array.ConvertAll(ChannelsRGB, ccx => RangeKept[ccx] ?? ((BitmapColorMap)Clone()).Range[ccx] ?? RangeScalar.Zero2One);
       ColorF[] Raw = new ColorF[S.Width * S.Height];
       bool[] Out = new bool[Raw.Length];
       try

@@ -88,6 +88,23 @@ namespace FilmQa.Tests
             Assert.Equal(0, Dose(film, Doses.Length), 3);
         }
 
+        // Issue 22 item 2 (T8): with auto dose range the worker of DoseFromMultipleFilm01 sets the
+        // ranges to null (EnforceSameDoseRangeRGB's enclosure of them too); the map finds the range.
+        [Fact]
+        public void DoseMapWithoutRangeFindsTheDosesOfTheFilm()
+        {
+            CalibrationFunction cf = Calibration(out BitmapManaged film);
+            var map = new BitmapColorMapFromCalibrationFunction_TripleChannelDensity(cf);
+            double[] expected = PixelDoses(map, film);
+            map.RangeSet(null);
+
+            Assert.False(map.Map(film, BitmapRegionSelector.RegionTypes.Rectangle, ColorF.FromArgb(0, 0, 0), true, null));
+
+            Assert.Equal(expected.Min(), film.ImageContext.ImageInfo.Range[ColorChannel.R].Min, 3);
+            Assert.Equal(expected.Max(), film.ImageContext.ImageInfo.Range[ColorChannel.R].Max, 3);
+            for (int k = 0; k < Doses.Length; k++) Assert.Equal(expected[k], Dose(film, k), 3);
+        }
+
         // Items 3 and 4 (O5, T1, T4): the object menus list the files of the lateral correction
         // folder, which need not exist yet; a correction file holds the Resolution of the strips
         // as the case tree read it, and a film so labelled maps column by column onto the strips.
