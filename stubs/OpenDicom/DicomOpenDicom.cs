@@ -43,7 +43,8 @@ namespace BasicsWinCtrl
         public DicomTagData[] ParseTags(Stream Stream, DicomTagDefinition[] Tags)
         {
             var Wanted = new HashSet<uint>((Tags ?? new DicomTagDefinition[0]).Where(tx => tx != null).Select(tx => Key(tx.GroupId, tx.ElementId)));
-            return Parse(Stream).Where(ex => Wanted.Contains(Key(ex.Tag.GroupId, ex.Tag.ElementId))).Select(ex => ToTagData(ex)).ToArray();
+            List<Element> Elements = Parse(Stream);
+            return Elements.Where(ex => Wanted.Contains(Key(ex.Tag.GroupId, ex.Tag.ElementId))).Select(ex => ToTagData(ex, Elements)).ToArray();
         }
 
         public BitmapManaged[] Read(Stream Stream)
@@ -184,7 +185,7 @@ namespace BasicsWinCtrl
         #endregion Parsing
 
         #region Values
-        private static DicomTagData ToTagData(Element Element)
+        private static DicomTagData ToTagData(Element Element, List<Element> Elements)
         {
             string Vr = Element.Tag.VR;
             byte[] v = Element.Value;
@@ -207,12 +208,21 @@ namespace BasicsWinCtrl
                 case "AT": return Numbers(Element, 4, ix => ((uint)BitConverter.ToUInt16(v, ix) << 16) | BitConverter.ToUInt16(v, ix + 2));
                 // The pixel data's text is the stored value per step of the decoded image's grey
                 // channel, which BitmapManagedAtala turns with the dose grid scaling into the
-                // channel range (the words are decoded as they stand).
-                case "OW": return new DicomTagData(Element.Tag, Array<ushort>(v, 2), Key(Element.Tag.GroupId, Element.Tag.ElementId) == 0x7FE00010 ? (ushort.MaxValue / (double)Color64.ColorChannelMax).ToString(CultureInfo.InvariantCulture) : string.Empty);
+                // channel range (16 bit words are decoded as they stand, 32 bit values by the first
+                // frame's maximum).
+                case "OW": return new DicomTagData(Element.Tag, Array<ushort>(v, 2), Key(Element.Tag.GroupId, Element.Tag.ElementId) == 0x7FE00010 ? (PixelMaximum(v, Elements) / (double)Color64.ColorChannelMax).ToString(CultureInfo.InvariantCulture) : string.Empty);
                 case "OF": return new DicomTagData(Element.Tag, Array<float>(v, 4), string.Empty);
                 case "OD": return new DicomTagData(Element.Tag, Array<double>(v, 8), string.Empty);
                 default: return new DicomTagData(Element.Tag, v, string.Empty);
             }
+        }
+
+        /// <summary>The stored value the decoder brings to the top of the grey channel: 65535 for 16 bit words, the first frame's maximum for 32 bit values.</summary>
+        private static double PixelMaximum(byte[] Value, List<Element> Elements)
+        {
+            Func<ushort, int> Number = ElementId => Elements.Where(ex => ex.Tag.GroupId == 0x0028 && ex.Tag.ElementId == ElementId && ex.Value.Length >= 2).Select(ex => (int)BitConverter.ToUInt16(ex.Value, 0)).FirstOrDefault();
+            if (Number(0x0100) != 32) return ushort.MaxValue;
+            return Enumerable.Range(0, Math.Min(Number(0x0010) * Number(0x0011), Value.Length / 4)).Select(ix => BitConverter.ToUInt32(Value, 4 * ix)).DefaultIfEmpty().Max();
         }
 
         /// <summary>

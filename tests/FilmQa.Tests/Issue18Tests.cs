@@ -47,6 +47,33 @@ namespace FilmQa.Tests
             finally { File.Delete(FileName); }
         }
 
+        // A 32 bit dose grid opened as an image: the decoder brings it into the grey channel by its
+        // maximum, and the pixel data factor of the DICOM module follows it.
+        [Fact]
+        public void DicomModuleAndDecoderGiveTheDoseOf32BitGrids()
+        {
+            string FileName = RtDose(32, 1, (f, y, x) => (uint)(100000 + 1000 * (y * Columns + x)));
+            try
+            {
+                IDicom DicomAccessor = BasicsWinCtrl.Dicom.Accessor;
+                DicomTagData[] Tags;
+                using (var StreamDicom = File.OpenRead(FileName))
+                    Tags = DicomAccessor.ParseTags(StreamDicom, DicomAccessor.ParseTagsAvailable(StreamDicom));
+                var TagPixel = Tags.First(dtdx => dtdx.Name == DicomTags.Tag("Pixel Data").Name);
+                var TagDose = Tags.First(dtdx => dtdx.Name == DicomTags.Tag("Dose Grid Scaling").Name);
+                Double PixelData = TagPixel.Data is Double ? Convert.ToDouble(TagPixel.Data) : Double.Parse(TagPixel.strData);
+                Double DoseData = TagDose.Data is Double ? Convert.ToDouble(TagDose.Data) : Double.Parse(TagDose.strData);
+                var DoseUnitRange = new RangeScalar(0, DoseData * PixelData * Color64.ColorChannelMax);
+
+                AtalaImage Image = new DicomDecoder().Read(File.ReadAllBytes(FileName)).GetChangedPixelFormat(PixelFormat.Pixel48bppBgr);
+                using (var Pixels = Image.PixelMemory.AcquirePixelAccessor())
+                    for (int y = 0; y < Rows; y++)
+                        for (int x = 0; x < Columns; x++)
+                            Assert.Equal(100 + y * Columns + x, Pixels.GetChannel(x, y, 2) * DoseUnitRange.Max / Color64.ColorChannelMax, 2);
+            }
+            finally { File.Delete(FileName); }
+        }
+
         // As the treatment case tree registers the FITS handler for saving and opening images.
         [Fact]
         public void FitsFileKeepsTheResolution()

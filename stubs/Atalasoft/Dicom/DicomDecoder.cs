@@ -1,5 +1,6 @@
 // Stand-in for Atalasoft.Imaging.Codec.Dicom.DicomDecoder (Atalasoft DotImage): reads the pixel data
-// of uncompressed DICOM images (grey, 8 or 16 bit; RGB 8 bit) with the pixel spacing as resolution.
+// of uncompressed DICOM images (grey, 8 or 16 bit, 32 bit brought into 16 by the frame's maximum;
+// RGB 8 bit) with the pixel spacing as resolution.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -29,6 +30,14 @@ namespace Atalasoft.Imaging.Codec.Dicom
       {
         I = new AtalaImage(cols, rows, PixelFormat.Pixel8bppGrayscale);
         for (int i = 0; i < rows * cols && i < P.Length; i++) I.Data[i] = P[i];
+      }
+      else if (bits == 32)
+      {
+        I = new AtalaImage(cols, rows, PixelFormat.Pixel16bppGrayscale);
+        int n = Math.Min(rows * cols, P.Length / 4);
+        uint max = 0;
+        for (int i = 0; i < n; i++) max = Math.Max(max, BitConverter.ToUInt32(P, 4 * i));
+        for (int i = 0; i < n; i++) I.Data[i] = (ushort)(max == 0 ? 0 : Math.Round(BitConverter.ToUInt32(P, 4 * i) * (double)ushort.MaxValue / max));
       }
       else
       {
