@@ -314,7 +314,7 @@ namespace FilmQaWinCtrl
                         break;
 
                     case DoseToPlanComparisonDocumentImages.PlanDoseMapOverlayImage:
-                        Add(Item.DisplayName(), sx => DrawOverlay(sx, Plan, DoseMapUnregistered_, Dose, CoordinateSystem));
+                        Add(Item.DisplayName(), sx => DrawOverlay(sx, Plan, Dose));
                         break;
 
                     case DoseToPlanComparisonDocumentImages.AreaHistogram:
@@ -332,22 +332,18 @@ namespace FilmQaWinCtrl
 
         /// <summary>
         /// Plan with the dose map laid over it, drawn by the registration view with its settings
-        /// block: the unregistered dose map placed by the registration, or the registered one as it
-        /// is.
+        /// block: the registered dose map, projected with the registration in force.
         /// </summary>
-        Bitmap DrawOverlay(Size ContentSize, BitmapManaged Plan, BitmapManaged DoseUnregistered, BitmapManaged DoseRegistered, CoordinateSystemF CoordinateSystem)
+        Bitmap DrawOverlay(Size ContentSize, BitmapManaged Plan, BitmapManaged DoseRegistered)
         {
             byte[] Mem = BitmapManagedRegistrationWinCtrlMem;
             BitmapManagedRegistrationWinCtrl Control = (Mem != null ? RecurSerializable.DeserializeFromMem(Mem) as BitmapManagedRegistrationWinCtrl : null) ?? new BitmapManagedRegistrationWinCtrl();
             try
             {
                 Control.Size = Control.ImageAreaWithAxisWinCtrl_Registrant.SizeFromContentSize(ContentSize);
-                if (DoseUnregistered != null && CoordinateSystem != null)
-                {
-                    Control.Assign(Plan, DoseUnregistered);
-                    Control.ImageRegistrationWinCtrl.CoordinateSystemRegistration = BitmapManagedRegistrationWinCtrl.CoordinateSystemFromBitmap(Plan, DoseUnregistered);
-                }
-                else Control.Assign(Plan, DoseRegistered);
+                Control.Assign(Plan, DoseRegistered);
+                // the registered map lies in the plan's pixels: a registration kept in the settings block would move it again
+                Control.ImageRegistrationWinCtrl.CoordinateSystemRegistration = BitmapManagedRegistrationWinCtrl.CoordinateSystemFromBitmap(Plan, DoseRegistered);
                 Bitmap Bitmap = new Bitmap(ContentSize.Width, ContentSize.Height);
                 Control.ImageAreaWithAxisWinCtrl_Registrant.DrawContentToBitmap(Bitmap, new Rectangle(Point.Empty, ContentSize));
                 return Bitmap;

@@ -92,6 +92,39 @@ namespace FilmQa.Tests
         }
 
         [Fact]
+        public void ReportOverlayShowsTheFilmWhereAManualRegistrationPutsIt()
+        {
+            var None = new ArrayReadOnlyScalar<BitmapPointSelector>(new BitmapPointSelector[0]);
+            var Plan = Film(30000, Rectangle.Empty, PointF.Empty);
+            var Dose = Film(8000, new Rectangle(120, 90, 20, 20), PointF.Empty);
+            Plan.Fiducials = Dose.Fiducials = None;
+            // the registration view with a manual registration, its settings block replicated into the documentor
+            var View = new BitmapManagedRegistrationWinCtrl();
+            View.Assign(Plan, Dose);
+            View.ImageRegistrationWinCtrl.CoordinateSystemRegistration = new CoordinateSystemF(new System.Drawing.Drawing2D.Matrix(1, 0, 0, 1, 20, 12));
+            var Registered = View.BitmapManagedRegistrantProjected;
+            var Documentor = new DoseToPlanComparisonDocumentor { DocumentImages = new EnumSet<DoseToPlanComparisonDocumentImages>(new[] { DoseToPlanComparisonDocumentImages.PlanDoseMapOverlayImage }), BitmapManagedRegistrationWinCtrlMem = RecurSerializable.SerializeToMem(View) };
+            Documentor.Assign(Plan, Registered, Dose, BitmapManagedRegistrationWinCtrl.CoordinateSystemFromBitmap(Plan, Registered));
+            var Writer = new DocumentWriterBmp();
+            Documentor.Create(Writer, null);
+            var Overlay = Square((~Writer.Pages)[0]);
+            // expected: the film's square 20,12 plan pixels up and left, as a film lying on the plan
+            var Placed = Film(8000, new Rectangle(100, 78, 20, 20), PointF.Empty);
+            Placed.Fiducials = None;
+            Placed.Name = Registered.Name;
+            var Plain = new DoseToPlanComparisonDocumentor { DocumentImages = Documentor.DocumentImages };
+            Plain.Assign(Plan, Placed, null, null);
+            var WriterPlaced = new DocumentWriterBmp();
+            Plain.Create(WriterPlaced, null);
+            var Expected = Square((~WriterPlaced.Pages)[0]);
+
+            Assert.True(Expected.Count > 50, "square pixels: " + Expected.Count);
+            Assert.Equal(Expected.Centre.X, Overlay.Centre.X, 0);
+            Assert.Equal(Expected.Centre.Y, Overlay.Centre.Y, 0);
+            Assert.Equal(Expected.Count, Overlay.Count);
+        }
+
+        [Fact]
         public void EditorRegionToolShowsTheRegionsPixelStatistics()
         {
             // 0-4 Gy: the left half 1 Gy, the right half 3 Gy
