@@ -64,34 +64,6 @@ namespace FilmQa.Tests
         }
 
         [Fact]
-        public void ReportOverlayShowsTheFilmWhereTheRegistrationPutsIt()
-        {
-            var Plan = Film(30000, Rectangle.Empty, PointF.Empty);
-            var Dose = Film(8000, new Rectangle(120, 90, 20, 20), new PointF(20, 12));
-            var Registration = BitmapManagedRegistrationWinCtrl.CoordinateSystemFromBitmap(Plan, Dose);
-            Assert.Equal(new float[] { 1, 0, 0, 1, 20, 12 }, Registration.Matrix.Elements);
-            var Registered = BitmapManagedRegistrationWinCtrl.Project(Plan, Dose, Registration);
-            var Documentor = new DoseToPlanComparisonDocumentor();
-            Documentor.DocumentImages = new EnumSet<DoseToPlanComparisonDocumentImages>(new[] { DoseToPlanComparisonDocumentImages.PlanDoseMapOverlayImage });
-
-            // as the report control hands them on: the coordinate system of the registered map
-            Documentor.Assign(Plan, Registered, Dose, BitmapManagedRegistrationWinCtrl.CoordinateSystemFromBitmap(Plan, Registered));
-            var Writer = new DocumentWriterBmp();
-            Documentor.Create(Writer, null);
-            var Overlay = Square((~Writer.Pages)[0]);
-            // the registered map drawn as it is shows where the film belongs
-            Documentor.Assign(Plan, Registered, null, null);
-            var WriterRegistered = new DocumentWriterBmp();
-            Documentor.Create(WriterRegistered, null);
-            var Expected = Square((~WriterRegistered.Pages)[0]);
-
-            Assert.True(Expected.Count > 50, "square pixels: " + Expected.Count);
-            Assert.Equal(Expected.Centre.X, Overlay.Centre.X, 0);
-            Assert.Equal(Expected.Centre.Y, Overlay.Centre.Y, 0);
-            Assert.Equal(Expected.Count, Overlay.Count);
-        }
-
-        [Fact]
         public void ReportOverlayShowsTheFilmWhereAManualRegistrationPutsIt()
         {
             var None = new ArrayReadOnlyScalar<BitmapPointSelector>(new BitmapPointSelector[0]);

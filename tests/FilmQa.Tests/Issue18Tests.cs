@@ -21,11 +21,14 @@ namespace FilmQa.Tests
         private static uint Raw(int Frame, int y, int x) => (uint)(1000 * (Frame + 1) + 100 * y + 10 * x);
 
         // BitmapManagedAtala reads the pixel data tag of the DICOM module as the factor that with
-        // the dose grid scaling gives the channel range of the image the decoder makes of the file.
-        [Fact]
-        public void DicomModuleGivesPixelDataFactorForTheDoseRange()
+        // the dose grid scaling gives the channel range of the image the decoder makes of the file;
+        // a 32 bit grid the decoder brings into the grey channel by its maximum, and the factor follows it.
+        [Theory]
+        [InlineData(16, 1, 9)]
+        [InlineData(32, 100, 2)]
+        public void DicomModuleGivesPixelDataFactorForTheDoseRange(int Bits, uint Factor, int Precision)
         {
-            string FileName = RtDose(16, 1, Raw);
+            string FileName = RtDose(Bits, 1, (f, y, x) => Factor * Raw(f, y, x));
             try
             {
                 IDicom DicomAccessor = BasicsWinCtrl.Dicom.Accessor;
@@ -42,34 +45,7 @@ namespace FilmQa.Tests
                 using (var Pixels = Image.PixelMemory.AcquirePixelAccessor())
                     for (int y = 0; y < Rows; y++)
                         for (int x = 0; x < Columns; x++)
-                            Assert.Equal(Raw(0, y, x) * 0.001, Pixels.GetChannel(x, y, 2) * DoseUnitRange.Max / Color64.ColorChannelMax, 9);
-            }
-            finally { File.Delete(FileName); }
-        }
-
-        // A 32 bit dose grid opened as an image: the decoder brings it into the grey channel by its
-        // maximum, and the pixel data factor of the DICOM module follows it.
-        [Fact]
-        public void DicomModuleAndDecoderGiveTheDoseOf32BitGrids()
-        {
-            string FileName = RtDose(32, 1, (f, y, x) => (uint)(100000 + 1000 * (y * Columns + x)));
-            try
-            {
-                IDicom DicomAccessor = BasicsWinCtrl.Dicom.Accessor;
-                DicomTagData[] Tags;
-                using (var StreamDicom = File.OpenRead(FileName))
-                    Tags = DicomAccessor.ParseTags(StreamDicom, DicomAccessor.ParseTagsAvailable(StreamDicom));
-                var TagPixel = Tags.First(dtdx => dtdx.Name == DicomTags.Tag("Pixel Data").Name);
-                var TagDose = Tags.First(dtdx => dtdx.Name == DicomTags.Tag("Dose Grid Scaling").Name);
-                Double PixelData = TagPixel.Data is Double ? Convert.ToDouble(TagPixel.Data) : Double.Parse(TagPixel.strData);
-                Double DoseData = TagDose.Data is Double ? Convert.ToDouble(TagDose.Data) : Double.Parse(TagDose.strData);
-                var DoseUnitRange = new RangeScalar(0, DoseData * PixelData * Color64.ColorChannelMax);
-
-                AtalaImage Image = new DicomDecoder().Read(File.ReadAllBytes(FileName)).GetChangedPixelFormat(PixelFormat.Pixel48bppBgr);
-                using (var Pixels = Image.PixelMemory.AcquirePixelAccessor())
-                    for (int y = 0; y < Rows; y++)
-                        for (int x = 0; x < Columns; x++)
-                            Assert.Equal(100 + y * Columns + x, Pixels.GetChannel(x, y, 2) * DoseUnitRange.Max / Color64.ColorChannelMax, 2);
+                            Assert.Equal(Factor * Raw(0, y, x) * 0.001, Pixels.GetChannel(x, y, 2) * DoseUnitRange.Max / Color64.ColorChannelMax, Precision);
             }
             finally { File.Delete(FileName); }
         }
