@@ -35,8 +35,8 @@ namespace FilmQa.Tests
             }
         }
 
-        /// <summary>A 200 x 160 image of the grey value with a bright square, and three fiducials shifted by Shift.</summary>
-        static BitmapManaged Film(int Value, Rectangle Square, PointF Shift)
+        /// <summary>A 200 x 160 image of the grey value with a bright square, without fiducials.</summary>
+        static BitmapManaged Film(int Value, Rectangle Square)
         {
             var B = new BitmapManaged(new Size(200, 160), new PointF(72, 72));
             for (int y = 0; y < 160; y++)
@@ -45,8 +45,6 @@ namespace FilmQa.Tests
                     int v = Square.Contains(x, y) ? 60000 : Value;
                     B.Bitmap64[x, y] = Color64.FromArgb(v, v, v);
                 }
-            B.Fiducials = new ArrayReadOnlyScalar<BitmapPointSelector>(Array.ConvertAll(new[] { new PointF(30, 30), new PointF(150, 30), new PointF(30, 120) },
-                px => new BitmapPointSelector { Point = new PointF(px.X + Shift.X, px.Y + Shift.Y), PointType = BitmapPointSelector.PointTypes.Fiducial }));
             return B;
         }
 
@@ -66,10 +64,8 @@ namespace FilmQa.Tests
         [Fact]
         public void ReportOverlayShowsTheFilmWhereAManualRegistrationPutsIt()
         {
-            var None = new ArrayReadOnlyScalar<BitmapPointSelector>(new BitmapPointSelector[0]);
-            var Plan = Film(30000, Rectangle.Empty, PointF.Empty);
-            var Dose = Film(8000, new Rectangle(120, 90, 20, 20), PointF.Empty);
-            Plan.Fiducials = Dose.Fiducials = None;
+            var Plan = Film(30000, Rectangle.Empty);
+            var Dose = Film(8000, new Rectangle(120, 90, 20, 20));
             // the registration view with a manual registration, its settings block replicated into the documentor
             var View = new BitmapManagedRegistrationWinCtrl();
             View.Assign(Plan, Dose);
@@ -81,8 +77,7 @@ namespace FilmQa.Tests
             Documentor.Create(Writer, null);
             var Overlay = Square((~Writer.Pages)[0]);
             // expected: the film's square 20,12 plan pixels up and left, as a film lying on the plan
-            var Placed = Film(8000, new Rectangle(100, 78, 20, 20), PointF.Empty);
-            Placed.Fiducials = None;
+            var Placed = Film(8000, new Rectangle(100, 78, 20, 20));
             Placed.Name = Registered.Name;
             var Plain = new DoseToPlanComparisonDocumentor { DocumentImages = Documentor.DocumentImages };
             Plain.Assign(Plan, Placed, null, null);
