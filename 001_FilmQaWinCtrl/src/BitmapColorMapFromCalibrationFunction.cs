@@ -289,9 +289,8 @@ namespace FilmQaWinCtrl
 				{
 				try
 					{
-					// Once the held function is invalid, any new value is dropped and the map is
-					// cleared.
-					if ( CalibrationFunction_ != null && !CalibrationFunction_.IsValid )
+					// An invalid new value is dropped and the map is cleared.
+					if ( value != null && !value.IsValid )
 						value = null;
 
 					// Compared by reference: assigning the same object again raises no event, even
