@@ -73,7 +73,7 @@ namespace FilmQaWinCtrl
 			base ( CalibrationFunction )
 			{
 			// In the base constructor the calibration function was assigned before the handler
-			// existed, so these fields are still null after this constructor.
+			// existed, so Initialize fills these fields from it directly.
 			this.ColorChannel_CalibrationReference = ColorChannel_CalibrationReference;
 			UpdateData ();
 			Initialize ();
@@ -94,9 +94,9 @@ namespace FilmQaWinCtrl
 
 		private void Initialize ()
 			{
-			// Only a later change of the calibration function fills these fields; a function set
-			// by a constructor leaves IsValid false until it is replaced.
-			CalibrationFunctionChanged += ( sender , args ) =>
+			// These fields are filled from the current calibration function now and again on
+			// every later change of it.
+			Action update = () =>
 				{
 				CalibrationFunction cf = CalibrationFunction;
 				if ( cf != null )
@@ -126,6 +126,8 @@ namespace FilmQaWinCtrl
 
 				UpdateData ();
 				};
+			CalibrationFunctionChanged += ( sender , args ) => update ();
+			update ();
 			}
 
 		/// <summary>
