@@ -341,7 +341,7 @@ namespace FilmQaWinCtrl {
 										return;
 								ColorChannelActive = true;
 								try {
-										if (Enum.IsDefined (typeof (ColorChannel), value) || !value.IsRGB ())
+										if (!Enum.IsDefined (typeof (ColorChannel), value) || !value.IsRGB ())
 												value = ColorChannel.RGB;
 										// ColorChannelChanged is raised only on an actual change.
 										if (ColorChannel_ == value)
@@ -519,7 +519,7 @@ namespace FilmQaWinCtrl {
 								if (stretchImage.IsEmpty)
 										stretchImage = stretchOverlay.Divide(bfsr_Registrar.BitmapManagedRegistrationToCenterWinCtrl.ImageAreaWithAxisWinCtrl_Registrant.StretchFactorRatioImageVsImageOverlay);
 								if (!stretchOverlay.IsEmpty)
-										bfsr_Registrar.BitmapManagedRegistrationToCenterWinCtrl.ImageAreaWithAxisWinCtrl_Registrant.StretchFactorOverlay = stretchImage;
+										bfsr_Registrar.BitmapManagedRegistrationToCenterWinCtrl.ImageAreaWithAxisWinCtrl_Reference.StretchFactorOverlay = stretchOverlay;
 						} catch (Exception exc) {
 								ExceptionRequest ("TreatmentToolWinCtrl_ImageComparer.ImageWithAxisWinCtrl_StretchFactorChanged: Exception assigning image stretch factor.", exc);
 						} finally {
