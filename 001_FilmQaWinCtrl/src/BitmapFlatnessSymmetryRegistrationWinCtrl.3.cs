@@ -430,7 +430,7 @@ namespace FilmQaWinCtrl
                     int Index = CBII.IndexOfFirst(cbix => value.Equals(cbix.Tag));
                     if (Index < 0)
                     {
-                        cbi_FlatnessType.Items_Add(FlatnessSymmetryData.ProtocolTypeFlatness.DisplayIcon(Icons.PreDef.Empty, true).ToBitmap(ComboBoxItemIconSize), FlatnessSymmetryData.ProtocolTypeFlatness.DisplayName(FlatnessSymmetryData.ProtocolTypeFlatness.Name), FlatnessSymmetryData.ProtocolTypeFlatness);
+                        cbi_FlatnessType.Items_Add(value.DisplayIcon(Icons.PreDef.Empty, true).ToBitmap(ComboBoxItemIconSize), value.DisplayName(value.Name), value);
                         Index = cbi_FlatnessType.Items.Count - 1;
                     }
 
@@ -471,7 +471,7 @@ namespace FilmQaWinCtrl
                     int Index = CBII.IndexOfFirst(cbix => value.Equals(cbix.Tag));
                     if (Index < 0)
                     {
-                        cbi_SymmetryType.Items_Add(FlatnessSymmetryData.ProtocolTypeSymmetry.DisplayIcon(Icons.PreDef.Empty, true).ToBitmap(ComboBoxItemIconSize), FlatnessSymmetryData.ProtocolTypeSymmetry.DisplayName(FlatnessSymmetryData.ProtocolTypeSymmetry.Name), FlatnessSymmetryData.ProtocolTypeSymmetry);
+                        cbi_SymmetryType.Items_Add(value.DisplayIcon(Icons.PreDef.Empty, true).ToBitmap(ComboBoxItemIconSize), value.DisplayName(value.Name), value);
                         Index = cbi_SymmetryType.Items.Count - 1;
                     }
 
@@ -512,7 +512,7 @@ namespace FilmQaWinCtrl
                     int Index = CBII.IndexOfFirst(cbix => value.Equals(cbix.Tag));
                     if (Index < 0)
                     {
-                        cbi_PenumbraType.Items_Add(FlatnessSymmetryData.ProtocolTypePenumbra.DisplayIcon(Icons.PreDef.Empty, true).ToBitmap(ComboBoxItemIconSize), FlatnessSymmetryData.ProtocolTypePenumbra.DisplayName(FlatnessSymmetryData.ProtocolTypePenumbra.Name), FlatnessSymmetryData.ProtocolTypePenumbra);
+                        cbi_PenumbraType.Items_Add(value.DisplayIcon(Icons.PreDef.Empty, true).ToBitmap(ComboBoxItemIconSize), value.DisplayName(value.Name), value);
                         Index = cbi_PenumbraType.Items.Count - 1;
                     }
 
