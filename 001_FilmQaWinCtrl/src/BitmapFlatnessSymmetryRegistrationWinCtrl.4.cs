@@ -320,7 +320,7 @@ namespace FilmQaWinCtrl
         /// Returns the fractional sample index at which the running sum of Y first passes half of
         /// its total, so a symmetric profile gives its middle. For Y = {1,1,1,1} the sums are
         /// {1,2,3,4}, the target is 2, the crossing is found at ix = 2 with fraction (2-2)/(3-2) =
-        /// 0, and the result is 1. Empty input returns NaN.
+        /// 0, and the result is 2. Empty input returns NaN.
         /// </summary>
         float CenterSymmetryIndex(double[] Y)
         {
@@ -335,7 +335,7 @@ namespace FilmQaWinCtrl
                     integral[ix] = integral[ix - 1] + Y[ix];
                 // The half target comes from the last non-NaN running sum, because a NaN sample
                 // makes every later sum NaN.
-                double target = 0.5 * integral.Last(dx => !(double.IsNaN(dx)));
+                double target = 0.5 * integral.LastOrDefault(dx => !(double.IsNaN(dx)));
                 // Only indices 1 to n-2 are tested, so profiles shorter than three samples, or a
                 // target not reached before the last sample, give NaN.
                 for (int ix = 1; ix < n - 1; ix++)
@@ -345,7 +345,7 @@ namespace FilmQaWinCtrl
                         // Linear interpolation between the two running sums that bracket the
                         // target.
                         double extrapolation = (target - integral[ix - 1]) / (integral[ix] - integral[ix - 1]); // linear extrapolation
-                        return (ix - 1 + extrapolation).ToFloat();// <-- numerical integral2 summation of increments over dA.
+                        return (ix + extrapolation).ToFloat();// <-- numerical integral2 summation of increments over dA.
                     }
                 }
                 return float.NaN;
