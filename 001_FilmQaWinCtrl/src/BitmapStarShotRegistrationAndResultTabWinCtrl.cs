@@ -918,7 +918,7 @@ namespace FilmQaWinCtrl
         if (sfi.IsEmpty)
           sfi = sfo.Divide (bssr_Registrar.BitmapManagedRegistrationToCenterWinCtrl.ImageAreaWithAxisWinCtrl_Registrant.StretchFactorRatioImageVsImageOverlay);
         if (!sfo.IsEmpty)
-          bssr_Registrar.BitmapManagedRegistrationToCenterWinCtrl.ImageAreaWithAxisWinCtrl_Registrant.StretchFactorOverlay = sfi;
+          bssr_Registrar.BitmapManagedRegistrationToCenterWinCtrl.ImageAreaWithAxisWinCtrl_Reference.StretchFactorOverlay = sfo;
       }
       catch (Exception ex)
       {
