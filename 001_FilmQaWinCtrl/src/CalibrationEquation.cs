@@ -425,7 +425,8 @@ namespace FilmQaWinCtrl
       if (Weight == null) Weight = new double[ValueTargetNum].AssignConst(1);
      
       // Each calibration point is one sample with a single colour value per channel.
-      Correlate(Weight, new double[][] { R }, new double[][] { G }, new double[][] { B}, ValueTarget_SI);
+      Correlate(Weight, R.Select(v => new double[] { v }).ToArray(), G.Select(v => new double[] { v }).ToArray(),
+        B.Select(v => new double[] { v }).ToArray(), ValueTarget_SI);
     }
   }
   #endregion
