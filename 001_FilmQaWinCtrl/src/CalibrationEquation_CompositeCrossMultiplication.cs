@@ -48,24 +48,24 @@ namespace FilmQaWinCtrl
       IDifferentiableScalarFunction       ToBlueI   = CalibrationFunction_Outer.ToBlue;
       
       // For a curve that already has an inner linear stage, the outer function becomes the new
-      // forward base curve. The inverse, however, is taken from the whole composite, inner stage
-      // included, so the forward and inverse curves no longer describe the same stage.
+      // forward base curve. The inverse is taken from that outer function as well, so the forward
+      // and inverse curves describe the same stage.
       if(ToRedI is DifferentiableScalarFunction_CompositeLinearInner)
       {
         ToRedI    = (                           CalibrationFunction_Outer.ToRed as DifferentiableScalarFunction_CompositeLinearInner).FctOuter;
-        FromRedI  = ((IInvertibleScalarFunction)CalibrationFunction_Outer.ToRed                                                           ).Inverse;
+        FromRedI  = ((IInvertibleScalarFunction)ToRedI                                                                                    ).Inverse;
       }
 
       if(ToGreenI is DifferentiableScalarFunction_CompositeLinearInner)
       {
         ToGreenI    = (                             CalibrationFunction_Outer.ToGreen as DifferentiableScalarFunction_CompositeLinearInner).FctOuter;
-        FromGreenI  = ((IInvertibleScalarFunction)  CalibrationFunction_Outer.ToGreen                                                           ).Inverse;
+        FromGreenI  = ((IInvertibleScalarFunction)  ToGreenI                                                                                    ).Inverse;
       }
 
       if(ToBlueI is DifferentiableScalarFunction_CompositeLinearInner)
       {
         ToBlueI   = (                             CalibrationFunction_Outer.ToBlue as DifferentiableScalarFunction_CompositeLinearInner).FctOuter;
-        FromBlueI = ((IInvertibleScalarFunction)  CalibrationFunction_Outer.ToBlue                                                          ).Inverse;
+        FromBlueI = ((IInvertibleScalarFunction)  ToBlueI                                                                                   ).Inverse;
       }
 
       CalibrationFunction_Outer.Assign(FromRedI, ToRedI, FromGreenI, ToGreenI, FromBlueI, ToBlueI);
