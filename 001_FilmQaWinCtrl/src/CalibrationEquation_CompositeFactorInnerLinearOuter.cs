@@ -46,24 +46,24 @@ namespace FilmQaWinCtrl
 
             // When the inner function is itself already a scaled composite, it is unwrapped to its
             // own inner function, so wrappers never stack when a fitted equation is used as the
-            // inner one. The inverse is taken from the full wrapper, not from the unwrapped
-            // function.
+            // inner one. The inverse is taken from the unwrapped function, not from the full
+            // wrapper.
             if( ToRed is DifferentiableScalarFunction_CompositeFactorInnerLinearOuter ) // Red channel  
             {
                 ToRed = ( CalibrationFunction_Inner.ToRed as DifferentiableScalarFunction_CompositeFactorInnerLinearOuter ).FctInner as IDifferentiableScalarFunction;
-                FromRed = ( CalibrationFunction_Inner.ToRed as IInvertibleScalarFunction ).Inverse;
+                FromRed = ( ToRed as IInvertibleScalarFunction ).Inverse;
             }
 
             if( ToGreen is DifferentiableScalarFunction_CompositeFactorInnerLinearOuter ) // Green channel  
             {
                 ToGreen = ( CalibrationFunction_Inner.ToGreen as DifferentiableScalarFunction_CompositeFactorInnerLinearOuter ).FctInner as IDifferentiableScalarFunction;
-                FromGreen = ( CalibrationFunction_Inner.ToGreen as IInvertibleScalarFunction ).Inverse;
+                FromGreen = ( ToGreen as IInvertibleScalarFunction ).Inverse;
             }
 
             if( ToBlue is DifferentiableScalarFunction_CompositeFactorInnerLinearOuter ) // Blue channel  
             {
                 ToBlue = ( CalibrationFunction_Inner.ToBlue as DifferentiableScalarFunction_CompositeFactorInnerLinearOuter ).FctInner as IDifferentiableScalarFunction;
-                FromBlue = ( CalibrationFunction_Inner.ToBlue as IInvertibleScalarFunction ).Inverse;
+                FromBlue = ( ToBlue as IInvertibleScalarFunction ).Inverse;
             }
 
             // Each channel is handled on its own, so a calibration may end up with some channels
