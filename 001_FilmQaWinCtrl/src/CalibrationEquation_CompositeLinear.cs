@@ -44,23 +44,24 @@ namespace FilmQaWinCtrl
             IDifferentiableScalarFunction FromBlue = CalibrationFunction_Inner.FromBlue, ToBlue = CalibrationFunction_Inner.ToBlue;
 
             // Only CompositeLinear wrappers are unwrapped here. Other composite types are kept as
-            // the inner function.
+            // the inner function. An unwrapped function without an inverse of its own, such as a
+            // polynomial, is inverted through an unscaled composite.
             if( ToRed is DifferentiableScalarFunction_CompositeLinear ) // Red channel  
             {
                 ToRed = ( CalibrationFunction_Inner.ToRed as DifferentiableScalarFunction_CompositeLinear ).FctInner as IDifferentiableScalarFunction;
-                FromRed = ( CalibrationFunction_Inner.ToRed as IInvertibleScalarFunction ).Inverse;
+                FromRed = ( ToRed as IInvertibleScalarFunction )?.Inverse ?? new DifferentiableScalarFunction_CompositeLinear( ToRed ).Inverse;
             }
 
             if( ToGreen is DifferentiableScalarFunction_CompositeLinear ) // Green channel  
             {
                 ToGreen = ( CalibrationFunction_Inner.ToGreen as DifferentiableScalarFunction_CompositeLinear ).FctInner as IDifferentiableScalarFunction;
-                FromGreen = ( CalibrationFunction_Inner.ToGreen as IInvertibleScalarFunction ).Inverse;
+                FromGreen = ( ToGreen as IInvertibleScalarFunction )?.Inverse ?? new DifferentiableScalarFunction_CompositeLinear( ToGreen ).Inverse;
             }
 
             if( ToBlue is DifferentiableScalarFunction_CompositeLinear ) // Blue channel  
             {
                 ToBlue = ( CalibrationFunction_Inner.ToBlue as DifferentiableScalarFunction_CompositeLinear ).FctInner as IDifferentiableScalarFunction;
-                FromBlue = ( CalibrationFunction_Inner.ToBlue as IInvertibleScalarFunction ).Inverse;
+                FromBlue = ( ToBlue as IInvertibleScalarFunction )?.Inverse ?? new DifferentiableScalarFunction_CompositeLinear( ToBlue ).Inverse;
             }
 
             CalibrationFunction_Inner.Assign( FromRed, ToRed, FromGreen, ToGreen, FromBlue, ToBlue );
