@@ -83,24 +83,24 @@ namespace FilmQaWinCtrl
             var ToBlue = CalibrationFunction_Outer.ToBlue;
 
             // For an already rescaled channel, the outer function becomes the base for the new
-            // fit. The inverse of the whole composite becomes the matching reverse direction, so
+            // fit. The inverse of that outer function becomes the matching reverse direction, so
             // the pair stays consistent.
             if (ToRed is DifferentiableScalarFunction_CompositeLinearInner)
             {
                 ToRed = (CalibrationFunction_Outer.ToRed as DifferentiableScalarFunction_CompositeLinearInner).FctOuter;
-                FromRed = (CalibrationFunction_Outer.ToRed as IInvertibleScalarFunction).Inverse;
+                FromRed = (ToRed as IInvertibleScalarFunction).Inverse;
             }
 
             if (ToGreen is DifferentiableScalarFunction_CompositeLinearInner)
             {
                 ToGreen = (CalibrationFunction_Outer.ToGreen as DifferentiableScalarFunction_CompositeLinearInner).FctOuter;
-                FromGreen = (CalibrationFunction_Outer.ToGreen as IInvertibleScalarFunction).Inverse;
+                FromGreen = (ToGreen as IInvertibleScalarFunction).Inverse;
             }
 
             if (ToBlue is DifferentiableScalarFunction_CompositeLinearInner)
             {
                 ToBlue = (CalibrationFunction_Outer.ToBlue as DifferentiableScalarFunction_CompositeLinearInner).FctOuter;
-                FromBlue = (CalibrationFunction_Outer.ToBlue as IInvertibleScalarFunction).Inverse;
+                FromBlue = (ToBlue as IInvertibleScalarFunction).Inverse;
             }
 
             // Channels that are not composite keep their original From and To pair unchanged.
@@ -316,7 +316,7 @@ namespace FilmQaWinCtrl
                 (FromGreen_TidyOffset as DifferentiableScalarFunction_Composite).Range =
                     Stats[CalibrationPointIndices.Green].Range.
                     WidenRelative(0.25).Restrict(RangeScalar.Zero2One).
-                    Max(CalibrationFunction_Outer.FromGreen.Range);
+                    Envelope(CalibrationFunction_Outer.FromGreen.Range);
 
             if (FromBlue_TidyOffset != null)
                 (FromBlue_TidyOffset as DifferentiableScalarFunction_Composite).Range =
