@@ -80,24 +80,24 @@ namespace FilmQaWinCtrl
             var FromBlue = CalibrationFunction_Outer.FromBlue;
             var ToBlue = CalibrationFunction_Outer.ToBlue;
 
-            // The outer function becomes the base for the fit. The inverse of the whole composite
+            // The outer function becomes the base for the fit. The inverse of the outer function
             // becomes the reverse direction.
             if (ToRed is DifferentiableScalarFunction_CompositeLinearInner)
             {
                 ToRed = (CalibrationFunction_Outer.ToRed as DifferentiableScalarFunction_CompositeLinearInner).FctOuter;
-                FromRed = (CalibrationFunction_Outer.ToRed as IInvertibleScalarFunction).Inverse;
+                FromRed = (ToRed as IInvertibleScalarFunction).Inverse;
             }
 
             if (ToGreen is DifferentiableScalarFunction_CompositeLinearInner)
             {
                 ToGreen = (CalibrationFunction_Outer.ToGreen as DifferentiableScalarFunction_CompositeLinearInner).FctOuter;
-                FromGreen = (CalibrationFunction_Outer.ToGreen as IInvertibleScalarFunction).Inverse;
+                FromGreen = (ToGreen as IInvertibleScalarFunction).Inverse;
             }
 
             if (ToBlue is DifferentiableScalarFunction_CompositeLinearInner)
             {
                 ToBlue = (CalibrationFunction_Outer.ToBlue as DifferentiableScalarFunction_CompositeLinearInner).FctOuter;
-                FromBlue = (CalibrationFunction_Outer.ToBlue as IInvertibleScalarFunction).Inverse;
+                FromBlue = (ToBlue as IInvertibleScalarFunction).Inverse;
             }
 
             CalibrationFunction_Outer.Assign(
