@@ -41,15 +41,15 @@ namespace FilmQaWinCtrl {
             // earlier linear scaling.
             if (RedToRed is DifferentiableScalarFunction_CompositeLinearInner) {
                 RedToRed = (CalibrationFunction_Inner.ToRed as DifferentiableScalarFunction_CompositeLinearInner).FctOuter;
-                RedFromRed = (CalibrationFunction_Inner.ToRed as IInvertibleScalarFunction).Inverse;
+                RedFromRed = (RedToRed as IInvertibleScalarFunction).Inverse;
             }
             if (GreenToGreen is DifferentiableScalarFunction_CompositeLinearInner) {
                 GreenToGreen = (CalibrationFunction_Inner.ToGreen as DifferentiableScalarFunction_CompositeLinearInner).FctOuter;
-                GreenFromGreen = (CalibrationFunction_Inner.ToGreen as IInvertibleScalarFunction).Inverse;
+                GreenFromGreen = (GreenToGreen as IInvertibleScalarFunction).Inverse;
             }
             if (BlueToBlue is DifferentiableScalarFunction_CompositeLinearInner) {
                 BlueToBlue = (CalibrationFunction_Inner.ToBlue as DifferentiableScalarFunction_CompositeLinearInner).FctOuter;
-                BlueFromBlue = (CalibrationFunction_Inner.ToBlue as IInvertibleScalarFunction).Inverse;
+                BlueFromBlue = (BlueToBlue as IInvertibleScalarFunction).Inverse;
             }
             // Assign takes each channel as From then To. The unwrapped functions replace the
             // clone's channels before the clone is stored.
