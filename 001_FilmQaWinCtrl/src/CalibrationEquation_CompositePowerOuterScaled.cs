@@ -160,7 +160,7 @@ namespace FilmQaWinCtrl
 				if ( FromRed   is not null ) (FromRed   as DifferentiableScalarFunction_Composite).Range = statistics[CalibrationPointIndices.Red  ].Range.WidenRelative(0.25).Restrict(RangeScalar.Zero2One).Envelope(CalibrationFunction_Inner.FromRed  .Range);
 				// The scan value range is widened around the measured values, clipped to 0..1 and
 				// combined with the inner calibration's range.
-				if ( FromGreen is not null ) (FromGreen as DifferentiableScalarFunction_Composite).Range = statistics[CalibrationPointIndices.Green].Range.WidenRelative(0.25).Restrict(RangeScalar.Zero2One).Max     (CalibrationFunction_Inner.FromGreen.Range);
+				if ( FromGreen is not null ) (FromGreen as DifferentiableScalarFunction_Composite).Range = statistics[CalibrationPointIndices.Green].Range.WidenRelative(0.25).Restrict(RangeScalar.Zero2One).Envelope(CalibrationFunction_Inner.FromGreen.Range);
 				if ( FromBlue  is not null ) (FromBlue  as DifferentiableScalarFunction_Composite).Range = statistics[CalibrationPointIndices.Blue ].Range.WidenRelative(0.25).Restrict(RangeScalar.Zero2One).Envelope(CalibrationFunction_Inner.FromBlue .Range);
 				// The dose range is widened around the calibration doses and clipped so that it
 				// never goes below zero.
