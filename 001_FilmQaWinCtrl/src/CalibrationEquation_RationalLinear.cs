@@ -180,8 +180,8 @@ namespace FilmQaWinCtrl {
             CalibrationPoints[CalibrationPointIndices.Red] = R.Convert<double[], double>(dax => dax.Average());
             CalibrationPoints[CalibrationPointIndices.Green] = G.Convert<double[], double>(dax => dax.Average());
             CalibrationPoints[CalibrationPointIndices.Blue] = B.Convert<double[], double>(dax => dax.Average());
-            // Weight is never set in this collection, so Weights below is whatever an empty Weight
-            // entry returns.
+            // Weight holds the weight factors w passed by the caller.
+            CalibrationPoints[CalibrationPointIndices.Weight] = w;
             CalibrationPoints[CalibrationPointIndices.Target] = ValueTarget_SI;
             if (ValueTarget_SI.LengthSafe() >= CalibrationMinNumOfPoints)
             {
