@@ -378,10 +378,10 @@ namespace FilmQaWinCtrl
         try
           {
           // The quadratic is fitted with dose as the input and colour as the output. Its Range is
-          // set from the colour statistics before InverseFunction is called, because
+          // set from the dose statistics before InverseFunction is called, because
           // InverseFunction samples that Range to build the inverse's range.
           f2 = new Polynomial( CalibrationPoints[CalibrationPointIndices.Target], CalibrationPoints[CalibrationPointIndices.Red], 2 );
-          ( f2 as Polynomial ).Range = Stats[CalibrationPointIndices.Red].Range.WidenRelative( 0.05 ).Restrict( RangeScalar.Zero2One );
+          ( f2 as Polynomial ).Range = Stats[CalibrationPointIndices.Target].Range.WidenRelative( 0.05 ).Restrict( RangeScalar.Zero2PosInf );
           // The inverse is chosen by checking it against the raw calibration points, not only the
           // fitted coefficients.
           f1 = InverseFunction( f2 as Polynomial, CalibrationPoints[CalibrationPointIndices.Target], CalibrationPoints[CalibrationPointIndices.Red] );
@@ -394,7 +394,7 @@ namespace FilmQaWinCtrl
         try
           {
           f4 = new Polynomial( CalibrationPoints[CalibrationPointIndices.Target], CalibrationPoints[CalibrationPointIndices.Green], 2 );
-          ( f4 as Polynomial ).Range = Stats[CalibrationPointIndices.Green].Range.WidenRelative( 0.05 ).Restrict( RangeScalar.Zero2One );
+          ( f4 as Polynomial ).Range = Stats[CalibrationPointIndices.Target].Range.WidenRelative( 0.05 ).Restrict( RangeScalar.Zero2PosInf );
           f3 = InverseFunction( f4 as Polynomial, CalibrationPoints[CalibrationPointIndices.Target], CalibrationPoints[CalibrationPointIndices.Green] );
           }
         catch( Exception e )
@@ -405,7 +405,7 @@ namespace FilmQaWinCtrl
         try
           {
           f6 = new Polynomial( CalibrationPoints[CalibrationPointIndices.Target], CalibrationPoints[CalibrationPointIndices.Blue], 2 );
-          ( f6 as Polynomial ).Range = Stats[CalibrationPointIndices.Blue].Range.WidenRelative( 0.05 ).Restrict( RangeScalar.Zero2One );
+          ( f6 as Polynomial ).Range = Stats[CalibrationPointIndices.Target].Range.WidenRelative( 0.05 ).Restrict( RangeScalar.Zero2PosInf );
           f5 = InverseFunction( f6 as Polynomial, CalibrationPoints[CalibrationPointIndices.Target], CalibrationPoints[CalibrationPointIndices.Blue] );
           }
         catch( Exception e )
