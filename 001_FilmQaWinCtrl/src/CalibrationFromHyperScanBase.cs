@@ -173,9 +173,9 @@ namespace FilmQaWinCtrl
                             ColorF c_x = bm_Xx[x, y];
                             double Δ_RGBx = bm_Δdx[x, y];
                             bm_Dx[x, y] = ColorDbl.FromArgb(c_x.A,
-                                redFct(BitmapColorMapFromCalibrationFunction.d2X(BitmapColorMapFromCalibrationFunction.X2d(c_x.R) / Δ_RGBx)),
-                                greenFct(BitmapColorMapFromCalibrationFunction.d2X(BitmapColorMapFromCalibrationFunction.X2d(c_x.G) / Δ_RGBx)),
-                                blueFct(BitmapColorMapFromCalibrationFunction.d2X(BitmapColorMapFromCalibrationFunction.X2d(c_x.B) / Δ_RGBx)),
+                                redFct(BitmapColorMapFromCalibrationFunction.d2X(BitmapColorMapFromCalibrationFunction.X2d(c_x.R) * Δ_RGBx)),
+                                greenFct(BitmapColorMapFromCalibrationFunction.d2X(BitmapColorMapFromCalibrationFunction.X2d(c_x.G) * Δ_RGBx)),
+                                blueFct(BitmapColorMapFromCalibrationFunction.d2X(BitmapColorMapFromCalibrationFunction.X2d(c_x.B) * Δ_RGBx)),
                                 false, false);
                         }
             }
