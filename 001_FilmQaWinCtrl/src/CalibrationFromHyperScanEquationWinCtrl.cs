@@ -102,6 +102,7 @@ namespace FilmQaWinCtrl
             // must be wired before the assignment at line 90, or the first list fill would not
             // reach the combo box.
             CalibrationFromHyperScanEquationTypesChanged += this_CalibrationFromHyperScanEquationTypesChanged;
+            Disposed += (ss, ee) => CalibrationFromHyperScanEquationTypesChanged -= this_CalibrationFromHyperScanEquationTypesChanged;
             bt_Settings.Click += bt_Settings_Click;
             cbi_EquSelector.SelectedIndexChanged += cbi_EquSelector_SelectedIndexChanged;
             bt_Settings.ContextMenuStrip = ContextMenuStripNew(bt_Settings_ContextMenuStrip_Opening);
@@ -789,9 +790,9 @@ namespace FilmQaWinCtrl
                             DialogResult dr = MessageBox.Show("Calibration type with name '" + nt_Edit_Name + "' already exists in list.\nOverride  '" + nt_Edit_Name + "'?", "Override Calibration type", MessageBoxButtons.YesNo);
                             // Answering No ends the edit without applying the new name.
                             if (dr != DialogResult.Yes) return;
-                            // This drops the entries whose names match the edited entry's current
-                            // name, before the rename is applied below.
-                            CalibrationFromHyperScanEquationTypes = types.Remove(ntx => nt_Edit.DisplayName.CompareToSafe(ntx.DisplayName) == 0);
+                            // This drops the other entries whose names match the new name, before
+                            // the rename is applied below.
+                            CalibrationFromHyperScanEquationTypes = types.Remove(types.Remove(new TypeLoaderWinCtrl.NamedType[] { nt_Edit }).Filter(ntx => nt_Edit_Name.CompareTo(ntx.DisplayName) == 0));
                             replaced = true;
                         } // if
                         // The new name is written into the entry object itself, then the selector
