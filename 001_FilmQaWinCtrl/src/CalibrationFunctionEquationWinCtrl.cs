@@ -468,6 +468,7 @@ namespace FilmQaWinCtrl
             EnabledChanged += UpdateEnable;
 
             CalibrationEquationTypesChanged += this_CalibrationEquationTypesChanged;
+            Disposed += (ss, ee) => CalibrationEquationTypesChanged -= this_CalibrationEquationTypesChanged;
 
             bt_ShownParameters.Click += new EventHandler(bt_ShownParameters_Click);
             bt_Settings.Click += new EventHandler(bt_Settings_Click);
@@ -1434,7 +1435,7 @@ namespace FilmQaWinCtrl
                             {
                                 DialogResult ovr = MessageBox.Show("Calibration type with name '" + nt_Edit_Name + "' already exists in list.\nOverride  '" + nt_Edit_Name + "'?", "Override Calibration type", System.Windows.Forms.MessageBoxButtons.YesNo);
                                 if (ovr != DialogResult.Yes) return;
-                                CalibrationEquationTypes = nts.Remove(ntx => (nt_Edit.DisplayName.CompareToSafe(ntx.DisplayName) == 0));
+                                CalibrationEquationTypes = nts.Remove(ntx => (!nt_Edit.Equals(ntx) && (nt_Edit_Name.CompareToSafe(ntx.DisplayName) == 0)));
                                 replace = true;
                             }
                             nt_Edit.CopyFrom(uii);
