@@ -287,11 +287,11 @@ namespace FilmQaWinCtrl {
 		/// Update the displayed data.
 		/// </summary>
 		public void UpdateData() {
-			// The flag is tested here but never set in this method, so this guard does not stop
-			// re-entry.
+			// The flag is set while this method runs, so this guard stops re-entry.
 			if (UpdateDataActive)
 				return;
 			try {
+				UpdateDataActive = true;
 				if (ShowInvers) {
 					pog_ParamR.Label.Text = "Parameters 'Dose vs Red'";
 					pog_ParamG.Label.Text = "Parameters 'Dose vs Green'";
@@ -321,8 +321,8 @@ namespace FilmQaWinCtrl {
 				}
 			} catch (Exception exc) {
 				ExceptionRequest(GetType().Name + ".UpdateData: Exception assigning calibration data.", exc);
-				// On failure a new empty calibration function is assigned, which re-enters
-				// UpdateData through the property setter.
+				// On failure a new empty calibration function is assigned; the property setter
+				// calls UpdateData, which returns at once because of the guard.
 				CalibrationFunction = new CalibrationFunction();
 			} finally {
 				UpdateDataActive = false;
