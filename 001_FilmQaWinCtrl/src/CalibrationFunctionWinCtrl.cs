@@ -382,6 +382,7 @@ namespace FilmQaWinCtrl
         // The watched units are rebuilt so that changes to the new dose unit are still observed.
         UnitsWatched = new IUnitId[] { UnitIdTarget, UnitId.ColorChannel };
         if (CalibrationFunction_ != null) CalibrationFunction_.UnitId = UnitIdTarget_;
+        if (CalibrationFunctionMinor_ != null) CalibrationFunctionMinor_.UnitId = UnitIdTarget_;
 
         if (Loaded && !SetObjectDataActive) UpdateData();
         if (UnitIdTargetChanged != null) UnitIdTargetChanged(this, EventArgs.Empty);
