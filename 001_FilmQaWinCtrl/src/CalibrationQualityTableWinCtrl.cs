@@ -683,16 +683,23 @@ namespace FilmQaWinCtrl
 
                 // Every patch starts with a zero count and all sums at zero, and carries its own
                 // reference dose.
-                statistics = new CalibrationStatistics() { Length = 0, D_Si = DoseSi[f], };
+                statistics = new CalibrationStatistics()
+                {
+                    Length = 0, D_Si = DoseSi[f],
+                    R_Min = double.MaxValue, G_Min = double.MaxValue, B_Min = double.MaxValue,
+                    D_R_Min = double.MaxValue, D_G_Min = double.MaxValue, D_B_Min = double.MaxValue,
+                    dD_R_Min = double.MaxValue, dD_G_Min = double.MaxValue, dD_B_Min = double.MaxValue,
+                    ConAve_Min = double.MaxValue, ConMax_Min = double.MaxValue, ConAveRel_Min = double.MaxValue, ConMaxRel_Min = double.MaxValue,
+                };
 
                 int len = 0;
                 statistics.BitmapSize = bitmap64.Size;
                 statistics.BitmapResolution_dpi = bitmap64.Resolution;
 
-                // The bounds are inclusive, so a frame covers one more row and one more column
-                // than its integer Width and Height.
-                for (int y = recFrame.Top; y <= recFrame.Bottom; y++)
-                    for (int x = recFrame.Left; x <= recFrame.Right; x++)
+                // Bottom and Right are exclusive, so a frame covers exactly its integer Width and
+                // Height.
+                for (int y = recFrame.Top; y < recFrame.Bottom; y++)
+                    for (int x = recFrame.Left; x < recFrame.Right; x++)
                         if (FInSelector(x, y))
                         {
                             Color64 color64 = bitmap64[x, y];
@@ -755,11 +762,11 @@ namespace FilmQaWinCtrl
                             statistics.B_StdDev += b * b;
 
                             if (r < statistics.R_Min) statistics.R_Min = r;
-                            else if (r > statistics.R_Max) statistics.R_Max = r;
+                            if (r > statistics.R_Max) statistics.R_Max = r;
                             if (g < statistics.G_Min) statistics.G_Min = g;
-                            else if (g > statistics.G_Max) statistics.G_Max = g;
+                            if (g > statistics.G_Max) statistics.G_Max = g;
                             if (b < statistics.B_Min) statistics.B_Min = b;
-                            else if (b > statistics.B_Max) statistics.B_Max = b;
+                            if (b > statistics.B_Max) statistics.B_Max = b;
 
                             statistics.D_R_Ave += color_R;
                             statistics.D_G_Ave += color_G;
@@ -769,11 +776,11 @@ namespace FilmQaWinCtrl
                             statistics.D_B_StdDev += color_B * color_B;
 
                             if (color_R < statistics.D_R_Min) statistics.D_R_Min = color_R;
-                            else if (color_R > statistics.D_R_Max) statistics.D_R_Max = color_R;
+                            if (color_R > statistics.D_R_Max) statistics.D_R_Max = color_R;
                             if (color_G < statistics.D_G_Min) statistics.D_G_Min = color_G;
-                            else if (color_G > statistics.D_G_Max) statistics.D_G_Max = color_G;
+                            if (color_G > statistics.D_G_Max) statistics.D_G_Max = color_G;
                             if (color_B < statistics.D_B_Min) statistics.D_B_Min = color_B;
-                            else if (color_B > statistics.D_B_Max) statistics.D_B_Max = color_B;
+                            if (color_B > statistics.D_B_Max) statistics.D_B_Max = color_B;
 
                             statistics.dD_R_Ave += color_dR;
                             statistics.dD_G_Ave += color_dG;
@@ -783,11 +790,11 @@ namespace FilmQaWinCtrl
                             statistics.dD_B_StdDev += color_dB * color_dB;
 
                             if (color_dR < statistics.dD_R_Min) statistics.dD_R_Min = color_dR;
-                            else if (color_dR > statistics.dD_R_Max) statistics.dD_R_Max = color_dR;
+                            if (color_dR > statistics.dD_R_Max) statistics.dD_R_Max = color_dR;
                             if (color_dG < statistics.dD_G_Min) statistics.dD_G_Min = color_dG;
-                            else if (color_dG > statistics.dD_G_Max) statistics.dD_G_Max = color_dG;
+                            if (color_dG > statistics.dD_G_Max) statistics.dD_G_Max = color_dG;
                             if (color_dB < statistics.dD_B_Min) statistics.dD_B_Min = color_dB;
-                            else if (color_dB > statistics.dD_B_Max) statistics.dD_B_Max = color_dB;
+                            if (color_dB > statistics.dD_B_Max) statistics.dD_B_Max = color_dB;
 
                             statistics.ConAve_Ave += consistencyAve;
                             statistics.ConMax_Ave += consistencyMax;
@@ -800,13 +807,13 @@ namespace FilmQaWinCtrl
                             statistics.ConMaxRel_StdDev += consistencyMaxRelative * consistencyMaxRelative;
 
                             if (consistencyAve < statistics.ConAve_Min) statistics.ConAve_Min = consistencyAve;
-                            else if (consistencyAve > statistics.ConAve_Max) statistics.ConAve_Max = consistencyAve;
+                            if (consistencyAve > statistics.ConAve_Max) statistics.ConAve_Max = consistencyAve;
                             if (consistencyMax < statistics.ConMax_Min) statistics.ConMax_Min = consistencyMax;
-                            else if (consistencyMax > statistics.ConMax_Max) statistics.ConMax_Max = consistencyMax;
+                            if (consistencyMax > statistics.ConMax_Max) statistics.ConMax_Max = consistencyMax;
                             if (consistencyAveRelative < statistics.ConAveRel_Min) statistics.ConAveRel_Min = consistencyAveRelative;
-                            else if (consistencyAveRelative > statistics.ConAveRel_Max) statistics.ConAveRel_Max = consistencyAveRelative;
+                            if (consistencyAveRelative > statistics.ConAveRel_Max) statistics.ConAveRel_Max = consistencyAveRelative;
                             if (consistencyMaxRelative < statistics.ConMaxRel_Min) statistics.ConMaxRel_Min = consistencyMaxRelative;
-                            else if (consistencyMaxRelative > statistics.ConMaxRel_Max) statistics.ConMaxRel_Max = consistencyMaxRelative;
+                            if (consistencyMaxRelative > statistics.ConMaxRel_Max) statistics.ConMaxRel_Max = consistencyMaxRelative;
 
                             len++;
                         }
