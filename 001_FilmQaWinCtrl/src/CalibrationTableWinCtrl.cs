@@ -386,9 +386,9 @@ namespace FilmQaWinCtrl
             {
                 string HeaderText = ung_Table.DataGridView.Columns[HTI.ColumnIndex].HeaderText;
                 // The column is found by header prefix against DisplayName() without a unit
-                // argument. First throws if no enum name matches, for example for the flag column
-                // header.
-                SelectedIndex = (System.Enum.GetValues(typeof(CalibrationPointIndices)) as CalibrationPointIndices[]).First(cpix => HeaderText.StartsWith(cpix.DisplayName()));
+                // argument. If no enum name matches, for example for the flag column header, the
+                // index stays -1.
+                SelectedIndex = (System.Enum.GetValues(typeof(CalibrationPointIndices)) as CalibrationPointIndices[]).Where(cpix => HeaderText.StartsWith(cpix.DisplayName())).DefaultIfEmpty((CalibrationPointIndices)(-1)).First();
             }
             if (System.Enum.IsDefined(typeof(CalibrationPointIndices), SelectedIndex))
             {
