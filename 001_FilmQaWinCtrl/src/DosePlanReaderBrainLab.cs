@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Drawing;
 using System.IO;
+using System.Globalization;
 using System.Linq;
 using System.Windows.Forms;
 
@@ -32,7 +33,7 @@ namespace FilmQaWinCtrl
       float fp;
       for (int ix = 0; ix < sVectSplit.Length; ix++)
       {
-        if (float.TryParse(sVectSplit[ix], out fp))
+        if (float.TryParse(sVectSplit[ix], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out fp))
         {
           fOut[iOut] = fp;
           iOut++;
@@ -147,7 +148,7 @@ namespace FilmQaWinCtrl
           case "Prescribed treatment dose in Gy (= 100%)":
             // Prescribed dose is parsed with the current culture, so a comma-decimal locale
             // changes how "1.8" is read.
-            PrescribedDoseGy = float.Parse(sValue);
+            PrescribedDoseGy = float.Parse(sValue, CultureInfo.InvariantCulture);
             break;
           case "Export Parameters":
             sExportParameters = sValue;
@@ -216,7 +217,7 @@ namespace FilmQaWinCtrl
         List<float> lf = new List<float>(s.Length);
         for (int ix = 0; ix < s.Length; ix++)
         {
-          if (float.TryParse(s[ix], out p)) lf.Add(p);
+          if (float.TryParse(s[ix], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out p)) lf.Add(p);
         }
 
         float[] fc = lf.ToArray();
@@ -237,7 +238,7 @@ namespace FilmQaWinCtrl
           IsDataLine = s.Length != 0;
           for (int ix = 0; ix < s.Length; ix++)
           {
-            if (float.TryParse(s[ix], out p)) fLine[ix] = p;
+            if (float.TryParse(s[ix], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out p)) fLine[ix] = p;
             else { IsDataLine = false; break; }
           }
           if (IsDataLine)
@@ -252,6 +253,7 @@ namespace FilmQaWinCtrl
 
 
         float[] fTops = fHeights.ToArray();
+        if (fc.Length == 0 || fTops.Length == 0) continue;
 
         // Isocentre is the fractional column index where the coordinate is 0, assuming even
         // spacing. Example: columns -10..10 in 21 entries give 10 * 20 / 20 = 10.
