@@ -87,7 +87,7 @@ namespace FilmQaWinCtrl
       BitmapCube3D_Z_m = new double[Bitmaps.Length].Assign(ix => ix * BitmapCube3DDistance_m);
       if (GridFrameOffsetVector != null)
       {
-        object[] Data = GridFrameOffsetVector.Data as object[];
+        object[] Data = GridFrameOffsetVector.Data as object[] ?? new object[] { GridFrameOffsetVector.Data };
         // Offsets are given in mm and converted to metres; fewer offsets than frames keeps the
         // default spacing.
         if (Data.Length >= BitmapCube3D_Z_m.Length)
