@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Drawing;
 using System.IO;
+using System.Globalization;
 using System.Linq;
 using System.Text;
 using BasicsWinCtrl;
@@ -74,7 +75,7 @@ namespace FilmQaWinCtrl
 					int ColVoxel = -1, RowVoxel = -1;
 					// The matrix line is split on '=' and space, so tokens 1 and 3 carry the two
 					// counts after the key and the second label.
-					string[] t = LinesAscii.Last(sx => sx.StartsWith(Key_Col)).IsNullOrTrimmedEmpty() ? new string[0] : LinesAscii.Last(sx => sx.StartsWith(Key_Col)).Split(new string[] { "=", " " }, StringSplitOptions.None).Filter(sx => !sx.IsNullOrTrimmedEmpty());
+					string[] t = LinesAscii.LastOrDefault(sx => sx.StartsWith(Key_Col)).IsNullOrTrimmedEmpty() ? new string[0] : LinesAscii.Last(sx => sx.StartsWith(Key_Col)).Split(new string[] { "=", " " }, StringSplitOptions.None).Filter(sx => !sx.IsNullOrTrimmedEmpty());
 					if (t.Length >= 4)
 					{
 						int.TryParse(t[1], out RowVoxel);
@@ -84,7 +85,7 @@ namespace FilmQaWinCtrl
 					// RowVoxel must be positive; ColVoxel only has to be non-negative here.
 					if (RowVoxel <= 0 || ColVoxel < 0)
 					{
-						ExceptionRequest(GetType().DisplayName() + ": Unable to parsed matrix size from line '" + LinesAscii.Last(sx => sx.StartsWith(Key_Col)) + "' in file '" + ExtFileAscii + "'.");
+						ExceptionRequest(GetType().DisplayName() + ": Unable to parsed matrix size from line '" + LinesAscii.LastOrDefault(sx => sx.StartsWith(Key_Col)) + "' in file '" + ExtFileAscii + "'.");
 						return null;
 					}
 
@@ -145,7 +146,7 @@ namespace FilmQaWinCtrl
 					float StepCm = -1, ResolutionDpi = -1;
 					string[] Grid = LinesAscii.Last(sx => sx.StartsWith(Key_Grid)).IsNullOrTrimmedEmpty() ? new string[0] : LinesAscii.Last(sx => sx.StartsWith(Key_Grid)).Split(new string[] { ":", " " }, StringSplitOptions.None).Filter(sx => !sx.IsNullOrTrimmedEmpty());
 					if (Grid.Length >= 2)
-						float.TryParse(Grid[1], out StepCm);
+						float.TryParse(Grid[1], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out StepCm);
 
 					if (StepCm <= 0)
 					{
@@ -159,15 +160,15 @@ namespace FilmQaWinCtrl
 					ResolutionDpi = (float)(1.0d / Unit.Length["in"].FromSI(StepInch));
 					DosePlanSingle.ResolutionDpi = new PointF(ResolutionDpi, ResolutionDpi);
 
-					string[] IsoUser = LinesAscii.Last(sx => sx.StartsWith(Key_IsocenterUser)).IsNullOrTrimmedEmpty() ? new string[0] : LinesAscii.Last(sx => sx.StartsWith(Key_IsocenterUser)).Split(new string[] { ":", " " }, StringSplitOptions.None).Filter(sx => !sx.IsNullOrTrimmedEmpty());
+					string[] IsoUser = LinesAscii.LastOrDefault(sx => sx.StartsWith(Key_IsocenterUser)).IsNullOrTrimmedEmpty() ? new string[0] : LinesAscii.Last(sx => sx.StartsWith(Key_IsocenterUser)).Split(new string[] { ":", " " }, StringSplitOptions.None).Filter(sx => !sx.IsNullOrTrimmedEmpty());
 					// The isocenter defaults to the grid centre and is then shifted by the user
 					// isocenter, converted from cm to voxels by dividing by the step.
 					DosePlanSingle.IsoCenter = DosePlanSingle.Size.ToSizeF().ToRectangleF().MiddleCenter();
 					if (IsoUser.Length >= 3)
 					{
 						float IsoX = 0, IsoZ = 0;
-						if (float.TryParse(IsoUser[1], out IsoX) && float.TryParse(IsoUser[2], out IsoZ))
-							DosePlanSingle.IsoCenter.Add(IsoX / StepCm, IsoZ / StepCm);
+						if (float.TryParse(IsoUser[1], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out IsoX) && float.TryParse(IsoUser[2], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out IsoZ))
+							DosePlanSingle.IsoCenter = DosePlanSingle.IsoCenter.Add(IsoX / StepCm, IsoZ / StepCm);
 					}
 
 					break;
