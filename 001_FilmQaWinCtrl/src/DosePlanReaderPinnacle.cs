@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Drawing;
 using System.IO;
+using System.Globalization;
 using System.Linq;
 using System.Text;
 using BasicsWinCtrl;
@@ -93,6 +94,8 @@ namespace FilmQaWinCtrl
 							// Header keys and values are separated by ':', '=' or ';'; a line with
 							// no separator gives an empty Value.
 							sp = s.Trim().Split(new char[] { ':', '=', ';' }, StringSplitOptions.RemoveEmptyEntries).Convert(sx => sx.Trim());
+							if (sp.Length == 0)
+								continue;
 
 							if (sp.Length > 1)
 								Value = sp[1].Trim();
@@ -154,37 +157,37 @@ namespace FilmQaWinCtrl
 									z_dim = int.Parse(Value);
 									break;
 								case "t_pixdim":
-									t_pixdim = float.Parse(Value);
+									t_pixdim = float.Parse(Value, CultureInfo.InvariantCulture);
 									break;
 								case "x_pixdim":
-									x_pixdim = float.Parse(Value);
+									x_pixdim = float.Parse(Value, CultureInfo.InvariantCulture);
 									break;
 								case "y_pixdim":
-									y_pixdim = float.Parse(Value);
+									y_pixdim = float.Parse(Value, CultureInfo.InvariantCulture);
 									break;
 								case "z_pixdim":
-									z_pixdim = float.Parse(Value);
+									z_pixdim = float.Parse(Value, CultureInfo.InvariantCulture);
 									break;
 								case "t_start":
-									t_start = float.Parse(Value);
+									t_start = float.Parse(Value, CultureInfo.InvariantCulture);
 									break;
 								case "x_start":
-									x_start = float.Parse(Value);
+									x_start = float.Parse(Value, CultureInfo.InvariantCulture);
 									break;
 								case "y_start":
-									y_start = float.Parse(Value);
+									y_start = float.Parse(Value, CultureInfo.InvariantCulture);
 									break;
 								case "z_start":
-									z_start = float.Parse(Value);
+									z_start = float.Parse(Value, CultureInfo.InvariantCulture);
 									break;
 								case "z_time":
-									z_time = float.Parse(Value);
+									z_time = float.Parse(Value, CultureInfo.InvariantCulture);
 									break;
 								case "vol_min":
-									vol_min = float.Parse(Value);
+									vol_min = float.Parse(Value, CultureInfo.InvariantCulture);
 									break;
 								case "vol_max":
-									vol_max = float.Parse(Value);
+									vol_max = float.Parse(Value, CultureInfo.InvariantCulture);
 									break;
 							}
 						}
@@ -313,7 +316,7 @@ namespace FilmQaWinCtrl
 					sp = s != null ? s.Trim().Split(CharTokenVal, StringSplitOptions.RemoveEmptyEntries).Convert(sx => sx.Trim()) : new string[0];
 					float[] x = new float[sp.Length];
 					for (int i = 0; i < sp.Length; i++)
-						x[i] = float.Parse(sp[i]);
+						x[i] = float.Parse(sp[i], CultureInfo.InvariantCulture);
 
 					float[] y = null;
 					float[][] values = null;
@@ -325,9 +328,11 @@ namespace FilmQaWinCtrl
 					while ((s = srArrayAscii.ReadLine()) != null)
 					{
 						sp = s.Trim().Split(CharTokenVal, StringSplitOptions.RemoveEmptyEntries).Convert(sx => sx.Trim());
+						if (sp.Length == 0)
+							continue;
 						float[] v = new float[sp.Length];
 						for (int i = 0; i < sp.Length; i++)
-							if (float.TryParse(sp[i], out Fx t))
+							if (float.TryParse(sp[i], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out Fx t))
 								v[i] = t;
 							else
 							{
