@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Drawing;
 using System.IO;
+using System.Globalization;
 using System.Linq;
 using System.Text;
 using Basics;
@@ -89,7 +90,7 @@ namespace FilmQaWinCtrl
 							float SPDInt;
 							// A numeric SPD is labelled in cm; any other text is kept as it
 							// stands.
-							if (float.TryParse(SPD, out SPDInt))
+							if (float.TryParse(SPD, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out SPDInt))
 								SPD += " cm";
 							DosePlanSingle.TagMachine = DosePlanSingle.TagMachine is sz ? (DosePlanSingle.TagMachine as sz) + " (SPD=" + SPD + ")" : SPD;
 							break;
@@ -113,7 +114,7 @@ namespace FilmQaWinCtrl
 				AllValid = true;
 				for (i32 j = 0; j < StringSplit.Length; j++)
 				{
-					if (float.TryParse(StringSplit[j], out Float))
+					if (float.TryParse(StringSplit[j], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out Float))
 						FloatSplit[j] = Float;
 					else
 					{
@@ -164,12 +165,12 @@ namespace FilmQaWinCtrl
 				return null;
 			}
 
-			// Resolution is sample count per inch of axis span: 41 samples over 20 cm give 41 /
-			// 7.874 = 5.2 dpi.
-			DosePlanSingle.ResolutionDpi = new PointF(XLineSplit.Length / LengthIn.FromSI(LengthCm.ToSI(XRSF.ToRangeScalar().Width)).ToFloat(), YLineSplit.Length / LengthIn.FromSI(LengthCm.ToSI(YRSF.ToRangeScalar().Width)).ToFloat());
-			// The isocenter is the position of coordinate zero along each axis, scaled by count
-			// over span; from -10 to 10 cm with 41 samples it is 20.5.
-			DosePlanSingle.IsoCenter = new PointF(-XRSF.Min * XLineSplit.Length / (XRSF.Max - XRSF.Min), -YRSF.Min * YLineSplit.Length / (YRSF.Max - YRSF.Min));
+			// Resolution is interval count per inch of axis span: 41 samples over 20 cm give 40 /
+			// 7.874 = 5.1 dpi.
+			DosePlanSingle.ResolutionDpi = new PointF((XLineSplit.Length - 1) / LengthIn.FromSI(LengthCm.ToSI(XRSF.ToRangeScalar().Width)).ToFloat(), (YLineSplit.Length - 1) / LengthIn.FromSI(LengthCm.ToSI(YRSF.ToRangeScalar().Width)).ToFloat());
+			// The isocenter is the position of coordinate zero along each axis, scaled by interval
+			// count over span; from -10 to 10 cm with 41 samples it is 20.
+			DosePlanSingle.IsoCenter = new PointF(-XRSF.Min * (XLineSplit.Length - 1) / (XRSF.Max - XRSF.Min), -YRSF.Min * (YLineSplit.Length - 1) / (YRSF.Max - YRSF.Min));
 			return new DosePlanFloat[] { DosePlanSingle };
 		}
 
