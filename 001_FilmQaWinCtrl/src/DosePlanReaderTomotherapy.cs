@@ -4,6 +4,7 @@ using System;
 using System.ComponentModel;
 using System.Drawing;
 using System.IO;
+using System.Globalization;
 using System.Windows.Forms;
 
 namespace FilmQaWinCtrl
@@ -118,8 +119,8 @@ namespace FilmQaWinCtrl
             temp = "";
           }
 
-          // A blank line leaves an empty array here, and indexing it throws.
-          switch (lines[0])
+          // A blank line leaves an empty array here, which is treated as an empty key.
+          switch (lines.Length > 0 ? lines[0] : "")
           {
             case "byte_order":
               byte_order = int.Parse(temp);
@@ -171,28 +172,28 @@ namespace FilmQaWinCtrl
               z_dim = int.Parse(temp);
               break;
             case "x_pixdim":
-              x_pixdim = float.Parse(temp);
+              x_pixdim = float.Parse(temp, CultureInfo.InvariantCulture);
               break;
             case "y_pixdim":
-              y_pixdim = float.Parse(temp);
+              y_pixdim = float.Parse(temp, CultureInfo.InvariantCulture);
               break;
             case "z_pixdim":
-              z_pixdim = float.Parse(temp);
+              z_pixdim = float.Parse(temp, CultureInfo.InvariantCulture);
               break;
             case "x_start":
-              x_start = float.Parse(temp);
+              x_start = float.Parse(temp, CultureInfo.InvariantCulture);
               break;
             case "y_start":
-              y_start = float.Parse(temp);
+              y_start = float.Parse(temp, CultureInfo.InvariantCulture);
               break;
             case "z_start":
-              z_start = float.Parse(temp);
+              z_start = float.Parse(temp, CultureInfo.InvariantCulture);
               break;
             case "vol_min":
-              vol_min = float.Parse(temp);
+              vol_min = float.Parse(temp, CultureInfo.InvariantCulture);
               break;
             case "vol_max":
-              vol_max = float.Parse(temp);
+              vol_max = float.Parse(temp, CultureInfo.InvariantCulture);
               break;
             default:
               break;
