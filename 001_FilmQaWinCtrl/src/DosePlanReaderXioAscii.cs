@@ -5,6 +5,7 @@ using System.Text;
 using System.Drawing;
 using System.Windows.Forms;
 using System.IO;
+using System.Globalization;
 
 using Basics;
 using BasicsWinCtrl;
@@ -120,7 +121,7 @@ namespace FilmQaWinCtrl
                         break;
 
                     case Key_Upperleft:
-                        if ((_KeyLineSplit.Length > 2) && float.TryParse(_KeyLineSplit[1], out float _UpperLeft_X) && float.TryParse(_KeyLineSplit[2], out float _UpperLeft_Y))
+                        if ((_KeyLineSplit.Length > 2) && float.TryParse(_KeyLineSplit[1], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out float _UpperLeft_X) && float.TryParse(_KeyLineSplit[2], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out float _UpperLeft_Y))
                             _UpperLeft = new PointF(_UpperLeft_X, _UpperLeft_Y);
                         break;
 
@@ -131,13 +132,13 @@ namespace FilmQaWinCtrl
                         // only x and y are kept.
                         _KeyLineSplit = l.Substring(Key_CalcGridResmmFull.Length).Split(new char[] { HyphenKey }, StringSplitOptions.RemoveEmptyEntries).Convert(sx => sx.Trim());
 
-                        if ((_KeyLineSplit.Length > 2) && float.TryParse(_KeyLineSplit[0], out float _CalcGridResmm_X) && float.TryParse(_KeyLineSplit[1], out float _CalcGridResmm_Y) && float.TryParse(_KeyLineSplit[2], out float _CalcGridResmm_Z))
+                        if ((_KeyLineSplit.Length > 2) && float.TryParse(_KeyLineSplit[0], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out float _CalcGridResmm_X) && float.TryParse(_KeyLineSplit[1], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out float _CalcGridResmm_Y) && float.TryParse(_KeyLineSplit[2], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out float _CalcGridResmm_Z))
                             _CalcGridResmm = new PointF(_CalcGridResmm_X, _CalcGridResmm_Y);
                         break;
 
                     // Only the first value after the key is read.
                     case Key_DoseResmm:
-                        if (float.TryParse(_KeyLineSplit[1], out float _DoseResmmM))
+                        if (float.TryParse(_KeyLineSplit[1], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out float _DoseResmmM))
                             _DoseResmm = _DoseResmmM;
                         break;
 
@@ -174,7 +175,7 @@ namespace FilmQaWinCtrl
                 bool _IsNumbers = true;
                 for (int i = 0; i < _LineSplit.Length; i++)
                 {
-                    if (float.TryParse(_LineSplit[i], out float v))
+                    if (float.TryParse(_LineSplit[i], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out float v))
                         _M[i] = v;
                     else
                     {
@@ -202,10 +203,10 @@ namespace FilmQaWinCtrl
             IUnitCast _Mmtoin = Basics.Unit.Length["in"];
             IUnitCast _MmtoinIn = Basics.Unit.Length["mm"];
 
-            // Resolution is points per inch across the span between the first and last grid
+            // Resolution is intervals per inch across the span between the first and last grid
             // points, so the span is (n - 1) steps. For example, 101 points at 2 mm give a span of
-            // 200 mm, about 7.874 in, which is about 12.83 dpi.
-            _DosePlan.ResolutionDpi = new PointF(((float)_DosePtsxy_X) / _Mmtoin.FromSI(_MmtoinIn.ToSI(_DoseResmm * (((float)_DosePtsxy_X) - 1.0))).ToFloat(), ((float)_DosePtsxy_Y) / _Mmtoin.FromSI(_MmtoinIn.ToSI(_DoseResmm * (((float)_DosePtsxy_Y) - 1.0))).ToFloat());
+            // 200 mm, about 7.874 in, which is 12.7 dpi.
+            _DosePlan.ResolutionDpi = new PointF((((float)_DosePtsxy_X) - 1.0f) / _Mmtoin.FromSI(_MmtoinIn.ToSI(_DoseResmm * (((float)_DosePtsxy_X) - 1.0))).ToFloat(), (((float)_DosePtsxy_Y) - 1.0f) / _Mmtoin.FromSI(_MmtoinIn.ToSI(_DoseResmm * (((float)_DosePtsxy_Y) - 1.0))).ToFloat());
 
             // With an Upperleft entry, the isocenter is the negated X and the Y flipped against
             // the last row index (DosePtsxy_Y - 1). Without one, the center of the plan's size is
