@@ -187,7 +187,14 @@ namespace FilmQaWinCtrl
                 ParameterActive = true;
                 try
                 {
+                    if (Parameter_ != null)
+                        Parameter_.DataModified -= Parameter_DataModified;
                     Parameter_ = value;
+                    if (Parameter_ != null)
+                    {
+                        Parameter_.DataModified -= Parameter_DataModified;
+                        Parameter_.DataModified += Parameter_DataModified;
+                    }
                     // Controls are refreshed from the new parameter before listeners are told
                     // about the change.
                     UpdateDataFromParameter ();
@@ -345,12 +352,13 @@ namespace FilmQaWinCtrl
         {
             get
             {
+                var textUserDefWasActiv = TextUserDefActiv;
                 TextUserDefActiv = true;
                 try
                 {
                     if (Parameter != null)
                     {
-                        if (TextUserDefInvalidated && !TextUserDefActiv)
+                        if (TextUserDefInvalidated && !textUserDefWasActiv)
                         {
                             Parameter.TextUserDef = tb_TextUserDef.Text.Split ('\n');
                             TextUserDefInvalidated = false;
