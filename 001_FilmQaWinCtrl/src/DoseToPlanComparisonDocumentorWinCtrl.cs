@@ -613,8 +613,8 @@ namespace FilmQaWinCtrl {
 		}
 		private void UpdateControl ( object sender, System.EventArgs args ) { UpdateControl(); }
 
-		public void ShowLoading () { LoadingDisplayWinCtrl_.BringToFront(); }
-		public void HideLoading () { LoadingDisplayWinCtrl_.SendToBack(); }
+		public void ShowLoading () { this.InvokeSmart( ( ss, ee ) => LoadingDisplayWinCtrl_.BringToFront() ); }
+		public void HideLoading () { this.InvokeSmart( ( ss, ee ) => LoadingDisplayWinCtrl_.SendToBack() ); }
 		public bool Loading {
 			get { return Loading_; }
 			set {
@@ -1121,11 +1121,12 @@ namespace FilmQaWinCtrl {
 						// UpdateEnable in finally, even after a failure.
 						bt_Save.Enabled = false;
 						// Runs on the same worker as the preview rebuild, so a save and a rebuild
-						// do not use the documentor at the same time.
-						emt_UpdateData.InvokeOnce( ( ss, ee ) => {
+						// do not use the documentor at the same time. While paused there is no
+						// worker, and the save runs directly.
+						System.EventHandler SaveDocument = ( ss, ee ) => {
 							try {
 								ProgressStatusRequest( "Generating document '" + System.IO.Path.GetFileNameWithoutExtension( FileName ) + "' ..." );
-								var DocumentWriter_ = DocumentWriterOutput;
+								var DocumentWriter_ = DocumentWriterOutputType.New() as BasicsWinCtrl.DocumentWriter;
 								DoseToPlanComparisonDocumentor_.Create( DocumentWriter_, null );
 								ProgressStatusRequest( "Writting document to '" + FileName + "' ..." );
 								// The existing file is deleted because CreateNew throws when the
@@ -1141,7 +1142,9 @@ namespace FilmQaWinCtrl {
 							} finally {
 								this.InvokeSmart( UpdateEnable );
 							}
-						} );
+						};
+						if ( emt_UpdateData != null ) emt_UpdateData.InvokeOnce( ( ss, ee ) => SaveDocument( ss, ee ) );
+						else SaveDocument( this, System.EventArgs.Empty );
 					} else ExceptionRequest( "Unable to detect document writer for file type '" + System.IO.Path.GetFileNameWithoutExtension( FileName ) + "'." );
 				}
 			}
