@@ -343,6 +343,7 @@ namespace FilmQaWinCtrl
             UnitId[ColorChannel.Green] = From.UnitId[ColorChannel.Green];
             UnitId[ColorChannel.Blue] = From.UnitId[ColorChannel.Blue];
 
+            RangeRelative = new ArrayOfAnyType<ColorChannel, Basics.IRangeScalar>();
             RangeRelative[ColorChannel.Red] = From.RangeRelative[ColorChannel.Red];
             RangeRelative[ColorChannel.Green] = From.RangeRelative[ColorChannel.Green];
             RangeRelative[ColorChannel.Blue] = From.RangeRelative[ColorChannel.Blue];
@@ -523,7 +524,7 @@ namespace FilmQaWinCtrl
             Initialize();
             // The calibration is cloned so that the copy and the source never share one
             // calibration object.
-            this.CalibrationFunction = From.CalibrationFunction_.Clone() as CalibrationFunction;
+            this.CalibrationFunction = From.CalibrationFunction_ == null ? null : From.CalibrationFunction_.Clone() as CalibrationFunction;
         }
 
         void Initialize()
@@ -561,7 +562,7 @@ namespace FilmQaWinCtrl
         public void CopyFrom(BitmapColorMapTripleFromDosePixelToRelThickness From)
         {
             base.CopyFrom(From);
-            this.CalibrationFunction = From.CalibrationFunction.Clone() as CalibrationFunction;
+            this.CalibrationFunction = From.CalibrationFunction == null ? null : From.CalibrationFunction.Clone() as CalibrationFunction;
         }
         
 
@@ -601,9 +602,9 @@ namespace FilmQaWinCtrl
             {
                 try
                 {
-                    // While the current calibration is invalid, any incoming value is replaced by
+                    // An invalid incoming value is replaced by
                     // null.
-                    if (CalibrationFunction_ != null && !CalibrationFunction_.IsValid) value = null;
+                    if (value != null && !value.IsValid) value = null;
 
                     // Assigning the same reference returns early, so no event fires and
                     // DataChanged is not set.
