@@ -169,10 +169,10 @@ namespace FilmQaWinCtrl
         private static void SetObjectData(String prefix, ISerializationInfo info, IStreamingContext context)
         {
             prefix += "_";
-            // The stored version replaces the static field, so GetObjectData later writes whatever
-            // version was last read.
-            ClassVersion = info.GetInt32(prefix + 0.ToString());
-            if (ClassVersion >= 3)
+            // The stored version is kept locally, so GetObjectData always writes the current
+            // format version.
+            int StoredVersion = info.GetInt32(prefix + 0.ToString());
+            if (StoredVersion >= 3)
             {
                 // From version 3 on, the settings hold one data object per dialog, matched by id
                 // instead of by position.
@@ -220,7 +220,7 @@ namespace FilmQaWinCtrl
 
                         // Versions 1 and up add the calibration type collection folders after the
                         // first nine slots.
-                        if (ClassVersion > 0)
+                        if (StoredVersion > 0)
                         {
                             if ((strx = strs = strings[i++]).IsNullOrTrimmedEmpty() == false && Directory.Exists(strs))
                                 CalibrationFunctionTypeCollFileSelectionDialog.InitialDirectory = strs;
@@ -231,7 +231,7 @@ namespace FilmQaWinCtrl
                         // Versions 2 and up add the MLC folders next. A shorter array throws on
                         // indexing, and the catch below leaves the remaining dialogs at their
                         // defaults.
-                        if (ClassVersion > 1)
+                        if (StoredVersion > 1)
                         {
                             if ((strx = strs = strings[i++]).IsNullOrTrimmedEmpty() == false && Directory.Exists(strs))
                                 MlcDataFileSelectionDialog.InitialDirectory = strs;
