@@ -51,7 +51,7 @@ namespace FilmQaWinCtrl
             tb_TextUserDef.TextChanged += tb_TextUserDef_TextChanged;
             tb_TextUserDef.KeyPress += tb_TextUserDef_KeyPress;
 
-            this.Parameter = Parameter; CustomerLogo = null; UpdateButtons();
+            this.Parameter = Parameter; if (CustomerLogo == null) CustomerLogo = null; UpdateButtons();
         }
 
         private bool TextUserDefInvalidated = false;
@@ -67,7 +67,9 @@ namespace FilmQaWinCtrl
                 ParameterActive = true;
                 try
                 {
+                    if (Parameter_ != null) Parameter_.DataModified -= Parameter_DataModified;
                     Parameter_ = value;
+                    if (value != null) { value.DataModified -= Parameter_DataModified; value.DataModified += Parameter_DataModified; }
                     UpdateDataFromParameter();
                     UpdateToolTips();
                     if (ParameterChanged != null) ParameterChanged(this, EventArgs.Empty);
@@ -101,20 +103,20 @@ namespace FilmQaWinCtrl
             {
                 // Marks the getter as running so a re-entrant read through the Parameter setter
                 // cannot write the text back a second time.
+                bool TextUserDefWasActiv = TextUserDefActiv;
                 TextUserDefActiv = true;
                 try
                 {
                     if (Parameter != null)
                     {
                         // This branch runs only when the text was edited and the getter is not
-                        // already running, but line 100 sets TextUserDefActiv first, so as written
-                        // the getter returns Parameter.TextUserDef without pushing pending edits.
-                        if (TextUserDefInvalidated && !TextUserDefActiv) { Parameter.TextUserDef = tb_TextUserDef.Text.Split('\n'); TextUserDefInvalidated = false; }
+                        // already running, so pending edits are pushed to the parameter once.
+                        if (TextUserDefInvalidated && !TextUserDefWasActiv) { Parameter.TextUserDef = tb_TextUserDef.Text.Split('\n'); TextUserDefInvalidated = false; }
                         return Parameter.TextUserDef;
                     }
                     else { return tb_TextUserDef.Text.Split('\n'); }
                 }
-                finally { TextUserDefActiv = false; }
+                finally { TextUserDefActiv = TextUserDefWasActiv; }
             }
             set
             {
