@@ -348,11 +348,11 @@ namespace FilmQaWinCtrl {
 				// holders, with any documentor already created in them, are kept.
 				Type[] tl = (~value).Filter((tx) => FlatnessSymmetryDocumentorTypes_.First((ntwox)=>
 					ntwox.Type == tx) == null);
-				// The Remove predicate returns true for types that are still wanted and
+				// The Remove predicate returns true for types that are no longer wanted and
 				// disconnects those that were created. The result is then appended with the new
 				// holders.
 				FlatnessSymmetryDocumentorTypes_ = FlatnessSymmetryDocumentorTypes_.Remove((ntwox)=>{
-					bool b = (~value).First((tx)=>tx == ntwox.Type) != null;
+					bool b = (~value).First((tx)=>tx == ntwox.Type) == null;
 					if (b && ntwox.ObjectCreated) FlatnessSymmetryDocumentorDisconnect(ntwox.Object as FlatnessSymmetryDocumentor);
 					return b;}).Append(tl.Convert((tx) => new TypeLoaderWinCtrl.NamedTypeWithObj(tx)));
 				// The selection is remapped to the type that was selected before the change. If
@@ -902,10 +902,13 @@ namespace FilmQaWinCtrl {
 						// The report is regenerated into the output writer on the worker thread
 						// rather than reusing the preview, so the saved file is rendered by its
 						// own writer type.
-						emt_UpdateData.InvokeOnce((ss, ee) => {
+						if (emt_UpdateData == null) {
+							ExceptionRequest("Unable to write document '" + Path.GetFileNameWithoutExtension(FileName) + "' while paused.");
+							UpdateEnable();
+						} else emt_UpdateData.InvokeOnce((ss, ee) => {
 							try {
 								ProgressStatusRequest("Generating document '" + Path.GetFileNameWithoutExtension(FileName) + "' ...");
-								DocumentWriter dw = DocumentWriterOutput;
+								DocumentWriter dw = DocumentWriterOutputType.New() as DocumentWriter;
 								FlatnessSymmetryDocumentor.Create(dw, null);
 								ProgressStatusRequest("Writting document to '" + FileName + "' ...");
 								// An existing file is deleted first because CreateNew throws if
