@@ -210,16 +210,16 @@ namespace FilmQaWinCtrl
                                             Profile.x[i_maxleft] + fi_maxleft * (Profile.x[i_maxleft - 1] - Profile.x[i_maxleft]));
         // search RightLeft.Min,Max from x[N-1] in steps of -pitch_y up to center of the profile
         // make sure at least x[0] or x[N-1] is included in the range
-        int i_minright = Profile.y_Norm.IndexOfLast(dx => dx >= RangeRightY.Min).Max(1);
-        int i_maxright = Profile.y_Norm.IndexOfLast(i_minright, dx => dx >= RangeRightY.Max).Max(1);
+        int i_minright = Profile.y_Norm.IndexOfLast(dx => dx >= RangeRightY.Min).Min(Profile.y_Norm.Length - 2);
+        int i_maxright = Profile.y_Norm.IndexOfLast(i_minright, dx => dx >= RangeRightY.Max).Min(Profile.y_Norm.Length - 2);
         // interploate between left and right points for x to dose left and dose right
-        double fi_maxright = (RangeRightY.Max - Profile.y_Norm[i_maxright]) / (Profile.y_Norm[i_maxright - 1] - Profile.y_Norm[i_maxright]);
-        double fi_minright = (RangeRightY.Min - Profile.y_Norm[i_minright]) / (Profile.y_Norm[i_minright - 1] - Profile.y_Norm[i_minright]);
+        double fi_maxright = (RangeRightY.Max - Profile.y_Norm[i_maxright]) / (Profile.y_Norm[i_maxright + 1] - Profile.y_Norm[i_maxright]);
+        double fi_minright = (RangeRightY.Min - Profile.y_Norm[i_minright]) / (Profile.y_Norm[i_minright + 1] - Profile.y_Norm[i_minright]);
         // On the falling right edge the higher dose lies at smaller x, so the upper-dose point
         // becomes the range minimum and the lower-dose point the maximum. This keeps Min below
         // Max.
-        RangeRightX = new Basics.RangeScalar(Profile.x[i_maxright] + fi_maxright * (Profile.x[i_maxright - 1] - Profile.x[i_maxright]), 
-                                             Profile.x[i_minright] + fi_minright * (Profile.x[i_minright - 1] - Profile.x[i_minright]));
+        RangeRightX = new Basics.RangeScalar(Profile.x[i_maxright] + fi_maxright * (Profile.x[i_maxright + 1] - Profile.x[i_maxright]), 
+                                             Profile.x[i_minright] + fi_minright * (Profile.x[i_minright + 1] - Profile.x[i_minright]));
       }
     }
   }
@@ -419,17 +419,15 @@ namespace FilmQaWinCtrl
         var y = Profile.y_Norm;
         // This seeds the maximum with the outermost pair. The first loop pass evaluates the same
         // pair again, which leaves the result unchanged.
-        Symmetry = System.Math.Abs(y[i_max] - y[i_min]);
+        Symmetry = System.Math.Abs(y[i_max] - y[i_min]) / (y[i_max] + y[i_min]);
         while (true)
         {
-          Symmetry = System.Math.Max(Symmetry, System.Math.Abs(y[i_max] - y[i_min]));
+          Symmetry = System.Math.Max(Symmetry, System.Math.Abs(y[i_max] - y[i_min]) / (y[i_max] + y[i_min]));
           i_min++;
           i_max--;
           if (i_max - i_min < 2) break;
         }
-        // The largest absolute left-right difference is expressed relative to the central-axis
-        // dose. For example, a difference of 0.02 with Y_CAX = 1.0 gives 0.02.
-        Symmetry = Symmetry / Profile.Y_CAX;
+        // The result is the largest relative left-right difference of all evaluated pairs.
       }
     }
   }
