@@ -526,10 +526,10 @@ public class FlatnessSymmetryProfile : PointArrayDbl, IRecurSerializable, IClone
         // Right side is searched from the end, so the 50% crossing lies right of the 90% crossing.
         int RightHalfMinIndex = profile.y_Norm.IndexOfLast(dx => dx >= RangeRightY.Min);
         int RightHalfMaxIndex = profile.y_Norm.IndexOfLast(RightHalfMinIndex, dx => dx >= RangeRightY.Max);
-        double RightHalfDxMin = (RangeRightY.Max - profile.y_Norm[RightHalfMaxIndex]) / (profile.y_Norm[RightHalfMaxIndex - 1] - profile.y_Norm[RightHalfMaxIndex]);
-        double RightHalfDxMax = (RangeRightY.Min - profile.y_Norm[RightHalfMinIndex]) / (profile.y_Norm[RightHalfMinIndex - 1] - profile.y_Norm[RightHalfMinIndex]);
-        RangeRightX = new RangeScalar(profile.x[RightHalfMaxIndex] + RightHalfDxMin * (profile.x[RightHalfMaxIndex - 1] - profile.x[RightHalfMaxIndex]), 
-                                      profile.x[RightHalfMinIndex] + RightHalfDxMax * (profile.x[RightHalfMinIndex - 1] - profile.x[RightHalfMinIndex]));
+        double RightHalfDxMin = (RangeRightY.Max - profile.y_Norm[RightHalfMaxIndex]) / (profile.y_Norm[RightHalfMaxIndex + 1] - profile.y_Norm[RightHalfMaxIndex]);
+        double RightHalfDxMax = (RangeRightY.Min - profile.y_Norm[RightHalfMinIndex]) / (profile.y_Norm[RightHalfMinIndex + 1] - profile.y_Norm[RightHalfMinIndex]);
+        RangeRightX = new RangeScalar(profile.x[RightHalfMaxIndex] + RightHalfDxMin * (profile.x[RightHalfMaxIndex + 1] - profile.x[RightHalfMaxIndex]), 
+                                      profile.x[RightHalfMinIndex] + RightHalfDxMax * (profile.x[RightHalfMinIndex + 1] - profile.x[RightHalfMinIndex]));
         //
         RangeX = new RangeScalar(RangeLeftX.Min, RangeRightX.Max);
         // Ratio of the inner 90% width to the outer 50% width. Example: 90% points at -45 and 45
