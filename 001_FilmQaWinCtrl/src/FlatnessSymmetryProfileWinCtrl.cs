@@ -477,6 +477,8 @@ namespace FilmQaWinCtrl
                                     // of 100 they span 94 to 106; when the peak is 0 they collapse
                                     // to a single point.
                                     RangeScalar rsMinMax = new RangeScalar((1 - RangeLineHeightRelative) * rs.Max, (1 + RangeLineHeightRelative) * rs.Max);
+                                    if (p.FlatnessRangeX != null)
+                                    {
                                     PointerStylesChart.Add(PointerStyles.Nothing);
                                     ColorsUserDefChart.Add(ColorsUserDef[iProfile % ColorsUserDef.Length].Lighten(32));
                                     // Dotted vertical line at the left edge of the flattened
@@ -490,6 +492,9 @@ namespace FilmQaWinCtrl
                                     unc_Profile.DataSource_Value(fsd.AnalysisPathTypeArray[iProfile].DisplayName() + " max",
                                                                  new double[] { p.FlatnessRangeX.Max, p.FlatnessRangeX.Max }.Convert(dx => AxisUnitMode.ToAxisUnitValue(dx, ResolutionDpi, ReferenceRange)),
                                                                  rsMinMax.ToArray(), false, 2, DashStyle.Dot);
+                                    }
+                                    if (p.RangeX_HalfValue != null)
+                                    {
                                     PointerStylesChart.Add(PointerStyles.Nothing);
                                     ColorsUserDefChart.Add(ColorsUserDef[iProfile % ColorsUserDef.Length].Darken(32));
                                     // Horizontal dotted line at the half-maximum level across the
@@ -498,8 +503,11 @@ namespace FilmQaWinCtrl
                                                                  p.RangeX_HalfValue.ToArray().Convert(dx => AxisUnitMode.ToAxisUnitValue(dx, ResolutionDpi, ReferenceRange)),
                                                                  new double[] { p.Y_HalfValue, p.Y_HalfValue },
                                                                  false, 2, DashStyle.Dot);
+                                    }
 
 
+                                    if (p.PenumbraRangeLeftX != null)
+                                    {
                                     PointerStylesChart.Add(PointerStyles.Nothing);
                                     ColorsUserDefChart.Add(ColorsUserDef[iProfile % ColorsUserDef.Length].Blend(Color.Orange, 0.5f));
                                     // Closed rectangle around the left penumbra: x runs Min, Max,
@@ -514,7 +522,10 @@ namespace FilmQaWinCtrl
                                                                     .Convert(dx => AxisUnitMode.ToAxisUnitValue(dx, ResolutionDpi, ReferenceRange)),
                                                                  new double[] { p.PenumbraRangeLeftY.Max, p.PenumbraRangeLeftY.Min, p.PenumbraRangeLeftY.Min, p.PenumbraRangeLeftY.Max, p.PenumbraRangeLeftY.Max },
                                                                  false, 2, DashStyle.Dash);
+                                    }
 
+                                    if (p.PenumbraRangeRightX != null)
+                                    {
                                     PointerStylesChart.Add(PointerStyles.Nothing);
                                     ColorsUserDefChart.Add(ColorsUserDef[iProfile % ColorsUserDef.Length].Blend(Color.Orange, 0.5f));
                                     unc_Profile.DataSource_Value(fsd.AnalysisPathTypeArray[iProfile].DisplayName() + " penumbra right",
@@ -524,6 +535,7 @@ namespace FilmQaWinCtrl
                                                                     .Convert(dx => AxisUnitMode.ToAxisUnitValue(dx, ResolutionDpi, ReferenceRange)),
                                                                  new double[] { p.PenumbraRangeRightY.Max, p.PenumbraRangeRightY.Min, p.PenumbraRangeRightY.Min, p.PenumbraRangeRightY.Max, p.PenumbraRangeRightY.Max },
                                                                  false, 2, DashStyle.Dash);
+                                    }
                                 }
                             }
                         }
