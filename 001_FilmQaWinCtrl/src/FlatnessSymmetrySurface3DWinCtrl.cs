@@ -252,7 +252,7 @@ namespace FilmQaWinCtrl
 
                     "Width of left penumbra region",
                     "Width of right penumbra region",
-                    ("Ratio of distances between inner (higher dose) and outer (lower dose) penumbra limits.  Ratio must be < 1." + FlatnessSymmetryData.ProtocolTypePenumbra)?.ToString() != null ? FlatnessSymmetryData.ProtocolTypePenumbra.DisplayName() + ": " + FlatnessSymmetryData.ProtocolTypePenumbra.Description() : "N/A"
+                    "Ratio of distances between inner (higher dose) and outer (lower dose) penumbra limits.  Ratio must be < 1." + (FlatnessSymmetryData.ProtocolTypePenumbra != null ? " " + FlatnessSymmetryData.ProtocolTypePenumbra.DisplayName() + ": " + FlatnessSymmetryData.ProtocolTypePenumbra.Description() : "")
                 };
             }
         }
@@ -268,7 +268,7 @@ namespace FilmQaWinCtrl
             var result = new List<string[]>();
 
             // With no profiles the table is empty, not even a header row.
-            if (FlatnessSymmetryData.Profiles.LengthSafe() >= 1)
+            if (FlatnessSymmetryData?.Profiles.LengthSafe() >= 1)
             {
                 var uc_Length         = this.UnitSystem[UnitId.Length        ].Standard;
                 var uc_RelativeValue  = this.UnitSystem[UnitId.RelativeValue ].Standard;
