@@ -231,7 +231,7 @@ public class MlcData : UserInterfaceItem, IUserInterfaceItemParameterized, IExce
       YMargin = y0.ToFloat();
       // Positions are relative, -1 at the left edge and 1 at the right; values outside are
       // clamped.
-      o12 = LeafOpeningRelative[ix] == null ? new RangeScalar(-1, 1) : LeafOpeningRelative[ix].Restrict(-1, 1);
+      o12 = (LeafOpeningRelative == null || LeafOpeningRelative[ix] == null) ? new RangeScalar(-1, 1) : LeafOpeningRelative[ix].Restrict(-1, 1);
       X2 = X0 + w * ((o12.Min + 1).ToFloat());
       X21 = X1 - w * ((1 - o12.Max).ToFloat());
       // A NaN width gives a zero-height leaf instead of a NaN coordinate.
