@@ -425,7 +425,7 @@ namespace FilmQaWinCtrl
     }
     void bt_Reset_Click(object sender, EventArgs e)
     {
-      MlcData=MlcData_Reset;
+      MlcData=MlcData_Reset.CloneSmart();
     }
     void bt_Show_Click(object sender, EventArgs e)
     {
