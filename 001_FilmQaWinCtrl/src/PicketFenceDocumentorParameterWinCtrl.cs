@@ -107,9 +107,10 @@ namespace FilmQaWinCtrl
       // flags keep those events from writing values back.
       this.Parameter = Parameter;
       // Null here always falls back to the default 48-pixel icon. During construction
-      // UpdateDataFromParameterActive is false, so a non-null Parameter gets that icon as its
-      // logo.
-      this.CustomerLogo = null;
+      // UpdateDataFromParameterActive is false, so a non-null Parameter without a logo gets that
+      // icon as its logo.
+      if (this.CustomerLogo == null)
+        this.CustomerLogo = null;
       this.UpdateButtons();
     } // public PicketFenceDocumentorParameterWinCtrl(IPicketFenceDocumentorParameter Parameter)
 
@@ -139,7 +140,14 @@ namespace FilmQaWinCtrl
         ParameterActive = true;
         try
         {
+          if (Parameter_ != null)
+            Parameter_.DataModified -= Parameter_DataModified;
           Parameter_ = value;
+          if (value != null)
+          {
+            value.DataModified -= Parameter_DataModified;
+            value.DataModified += Parameter_DataModified;
+          }
           UpdateDataFromParameter();
           UpdateToolTips();
 
@@ -265,12 +273,13 @@ namespace FilmQaWinCtrl
     {
       get
       {
+        var TextUserDefReentered = TextUserDefActiv;
         TextUserDefActiv = true;
         try
         {
           if (Parameter != null)
           {
-            if (TextUserDefInvalidated && !TextUserDefActiv)
+            if (TextUserDefInvalidated && !TextUserDefReentered)
             {
               Parameter.TextUserDef = this.tb_TextUserDef.Text.Split('\n');
               TextUserDefInvalidated = false;
