@@ -579,7 +579,7 @@ namespace FilmQaWinCtrl
 				}).Append(PicketFenceDocumentorTypePlus.Convert(tx => new TypeLoaderWinCtrl.NamedTypeWithObj(tx)));
 				// The selection is re-resolved by type after the list changed, because removals
 				// and appends shift the positions.
-				PicketFenceDocumentorTypeSelectedIndex = PicketFenceDocumentorTypes_.IndexOfFirst(ntwox => ntwox.Type == PicketFenceDocumentorTypeSelected);
+				PicketFenceDocumentorTypeSelectedIndex = PicketFenceDocumentorTypes_.IndexOfFirst(ntwox => ntwox.Type == PicketFenceDocumentorType);
 				PicketFenceDocumentorTypesChanged?.Invoke(this, EventArgs.Empty);
 			}
 		}
@@ -1322,6 +1322,12 @@ namespace FilmQaWinCtrl
 					PicketFenceDocumentor.BitmapManaged = BitmapManaged;
 					if (DocumentWriterOutputType != null)
 					{
+						if (emt_UpdateData == null)
+						{
+							ExceptionRequest("Unable to write document '" + Path.GetFileNameWithoutExtension(FileName) + "' while updates are paused.");
+							return;
+						}
+
 						bt_Save.Enabled = false;
 						// The document is built and written on the mono thread; the save button
 						// stays disabled until UpdateEnable runs back on the UI thread in the
@@ -1333,7 +1339,7 @@ namespace FilmQaWinCtrl
 								try
 								{
 									ProgressStatusRequest("Generating document '" + Path.GetFileNameWithoutExtension(FileName) + "' ...");
-									DocumentWriter DocumentWriterOutput = this.DocumentWriterOutput;
+									DocumentWriter DocumentWriterOutput = this.DocumentWriterOutput.GetType().New() as DocumentWriter;
 									PicketFenceDocumentor.Create(DocumentWriterOutput, null);
 									ProgressStatusRequest("Writting document to '" + FileName + "' ...");
 									// An existing file is deleted first because FileMode.CreateNew
