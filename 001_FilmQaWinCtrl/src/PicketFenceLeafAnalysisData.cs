@@ -333,8 +333,9 @@ namespace FilmQaWinCtrl {
           float BeamLine_X = beamLine.XfromY(leafCenter_pix[li[iLeaf]]);
           var SearchOpening = UseDarkColor ? SearchOpening_Dark : SearchOpening_Bright;
           // This is the first sample at or to the right of the beam line. A result of -1 means no
-          // such sample, and the left search then starts at 0.
+          // such sample, and the left search then starts at the last sample.
           int m_ix_opening = LeafProfiles[iLeaf].x.IndexOfFirst((dx) => dx >= BeamLine_X);
+          if(m_ix_opening < 0) m_ix_opening = LeafProfiles[iLeaf].x.LengthSafe();
 
           double x_opening_L = double.NaN, x_opening_R = double.NaN, y2 = double.NaN, y1 = double.NaN;
           double[] yAve_box = yNormalized[iLeaf];
@@ -347,7 +348,7 @@ namespace FilmQaWinCtrl {
               // example, with the threshold 0.5, a previous value y2 of 0.2, a hit Y_Ave of 0.8
               // and x values 10 and 11, the edge is x = 10.5. On a first-sample hit y2 is NaN, so
               // the edge is NaN.
-              x_opening_L = LeafProfiles[iLeaf].x[ix + 1] + (LeafProfiles[iLeaf].x[ix] - LeafProfiles[iLeaf].x[ix + 1]) * (LeafWidthThreshold - y2) / (Y_Ave - y2);
+              x_opening_L = ix + 1 >= LeafProfiles[iLeaf].x.LengthSafe() ? double.NaN : LeafProfiles[iLeaf].x[ix + 1] + (LeafProfiles[iLeaf].x[ix] - LeafProfiles[iLeaf].x[ix + 1]) * (LeafWidthThreshold - y2) / (Y_Ave - y2);
               break;
             }
             ix--;
@@ -357,10 +358,10 @@ namespace FilmQaWinCtrl {
 
           // The right search walks up from the beam line until the last sample, and the edge stays
           // NaN if it never hits.
-          for(int ix = m_ix_opening, _ix = LeafProfiles[iLeaf].x.LengthSafe(); ; ) {
+          for(int ix = m_ix_opening, _ix = LeafProfiles[iLeaf].x.LengthSafe(); ix < _ix; ) {
             Y_Ave = yAve_box.Average(ix, LengthAveragingLeafProfilesToOpening, LengthAveragingLeafProfilesToOpening);
             if(SearchOpening()) {
-              x_opening_R = LeafProfiles[iLeaf].x[ix - 1] + (LeafProfiles[iLeaf].x[ix] - LeafProfiles[iLeaf].x[ix - 1]) * (LeafWidthThreshold - y1) / (Y_Ave - y1);
+              x_opening_R = ix < 1 ? double.NaN : LeafProfiles[iLeaf].x[ix - 1] + (LeafProfiles[iLeaf].x[ix] - LeafProfiles[iLeaf].x[ix - 1]) * (LeafWidthThreshold - y1) / (Y_Ave - y1);
               break;
             }
             ix++;
