@@ -1652,7 +1652,7 @@ namespace FilmQaWinCtrl
                                 }
                             }
                         };
-                        MlcData.DrawOpenedMLC(gr, mlc_.LeafWidth_m, LeafOpeningRange_Indexed.Convert(rsx => rsx[iBeam]), offsetRange_pix_, rect, ShowLeafEdge ? PenOffsetEgde : null, null, ShowLeafEdge ? PenOffsetEgde : null, brushFunc);
+                        if (mlc_ != null) MlcData.DrawOpenedMLC(gr, mlc_.LeafWidth_m, LeafOpeningRange_Indexed.Convert(rsx => rsx[iBeam]), offsetRange_pix_, rect, ShowLeafEdge ? PenOffsetEgde : null, null, ShowLeafEdge ? PenOffsetEgde : null, brushFunc);
                     }
                     if (BrushOffsetContinuous != null) BrushOffsetContinuous.Dispose();
 
