@@ -706,7 +706,7 @@ namespace FilmQaWinCtrl
               lst_ValuesRelBeam.Add(ValuesRelBeamAve);
             }
 
-            if (GridBeamDiffPosRefImage)
+            if (GridBeamDiffPosRefImage && (imgIndexArray.LengthSafe () > 0))
             {
               // This divides by the number of non-reference images, because the reference adds no
               // difference column. NaN entries carry through into the average.
