@@ -220,7 +220,7 @@ namespace FilmQaWinCtrl
             // A frame reaching outside the image is moved back inside it; otherwise a frame whose
             // larger side is under 15 is replaced by a 15x15 frame around its center, so a region
             // never shrinks to a few pixels.
-            if (!img.Size.ToSizeF().ToRectangleF().Contains(bmsel.Frame.Normalize()))
+            if (!imgsize.ToRectangleF().Contains(bmsel.Frame.Normalize()))
                 bmsel.Frame = bmsel.Frame.Normalize().RestrictLocation(imgsize);
             else if (bmsel.Frame.Size.Abs().DimMax() < 15.0f)
                 bmsel.Frame = bmsel.Frame.MiddleCenter().ToRectangle(new System.Drawing.SizeF(15.0f, 15.0f));
