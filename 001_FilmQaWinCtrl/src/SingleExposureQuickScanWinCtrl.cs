@@ -150,6 +150,19 @@ namespace FilmQaWinCtrl
 				// Every added image is renamed, overwriting any name it came with.
 				BitmapManagedNew.Iterate(bmx => bmx.Name = CalibrationImageName_New());
 
+				// Points of images already in the list are dropped at their old index so the
+				// point arrays stay aligned once the images are moved to the front.
+				foreach (int iOld in BitmapManagedNew.Select(bmx => BitmapManagedCalibration.IndexOf(bmx)).Where(ix => ix >= 0).Distinct().OrderByDescending(ix => ix))
+				{
+					CalibrationPoints[CalibrationPointIndices.Red] = CalibrationPoints[CalibrationPointIndices.Red].RemoveAt(iOld);
+
+					CalibrationPoints[CalibrationPointIndices.Green] = CalibrationPoints[CalibrationPointIndices.Green].RemoveAt(iOld);
+
+					CalibrationPoints[CalibrationPointIndices.Blue] = CalibrationPoints[CalibrationPointIndices.Blue].RemoveAt(iOld);
+
+					CalibrationPoints[CalibrationPointIndices.Target] = CalibrationPoints[CalibrationPointIndices.Target].RemoveAt(iOld);
+				};
+
 				// Removing before prepending stops an image from appearing twice when it is
 				// already in the list.
 				BitmapManagedCalibration = BitmapManagedCalibration.Remove(BitmapManagedNew);
