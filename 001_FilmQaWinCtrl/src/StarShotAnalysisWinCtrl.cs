@@ -136,7 +136,6 @@ namespace FilmQaWinCtrl
 				SplitRatio = 0.49f
 			};
 
-			this.Controls_Add(this.bcl_FitLocal);
 			this.Controls_Add(this.sc_FitLocalAndTextResults);
 
 			#endregion Aggregation
@@ -967,7 +966,6 @@ namespace FilmQaWinCtrl
 						#endregion Main Extensions
 						#region Image Componentes
 
-						this.ShowStarShotImage = false;
 						if (this.ShowStarShotImage && ssd != null)
 						{
 							// Preparation
