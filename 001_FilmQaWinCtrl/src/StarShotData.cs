@@ -87,6 +87,7 @@ namespace FilmQaWinCtrl
             AngleRestrictedRadiusMax = float.NaN;
             AngleRestrictedRadiusAve = float.NaN;
             AngleRestrictedLineIntersectionsCentroid = new PointF(float.NaN, float.NaN);
+            AngleRestrictedIsoCenter = new PointF(float.NaN, float.NaN);
 
             var AngleRestrictedLineIntersections_pa = AngleRestrictedLineIntersections;
             if (!AngleRestrictedLineIntersections_pa.IsNullOrEmpty())
