@@ -124,10 +124,10 @@ namespace FilmQaWinCtrl {
       // The parameter is assigned only after all handlers are attached, so its first load goes
       // through the same update path as later changes.
       this.Parameter                                        = Parameter;
-      // Passing null puts the default icon on the logo button; if a parameter is set it replaces
-      // the parameter's logo with that icon, because UpdateDataFromParameter is not running at
-      // this point.
-      CustomerLogo                                          = null;
+      // Passing null puts the default icon on the logo button; if the parameter has no logo it
+      // stores that icon, because UpdateDataFromParameter is not running at this point.
+      if(CustomerLogo == null)
+        CustomerLogo                                        = null;
       UpdateButtons ();
       } // StarShotDocumentorParameterWinCtrl (Parameter)
     bool    ParameterActive   = false;
@@ -143,6 +143,12 @@ namespace FilmQaWinCtrl {
           return;
         ParameterActive = true;
         try {
+          if(Parameter_ != null)
+            Parameter_.DataModified                     -= Parameter_DataModified;
+          if(value != null) {
+            value.DataModified                          -= Parameter_DataModified;
+            value.DataModified                          += Parameter_DataModified;
+            }
           Parameter_                                    = value;
           UpdateDataFromParameter ();
           UpdateToolTips ();
@@ -253,13 +259,12 @@ namespace FilmQaWinCtrl {
     bool        TextUserDefActiv                            = false;
     string []   TextUserDef {
       get {
+        bool TextUserDefWasActiv = TextUserDefActiv;
         TextUserDefActiv = true;
         try {
           if(Parameter != null) {
-            // TextUserDefActiv is set to true just above, so this branch can never run and the
-            // getter never writes the pending text back; the stored lines are returned as they
-            // are.
-            if(TextUserDefInvalidated && !TextUserDefActiv) {
+            // Pending edits are pushed to the parameter once, unless the getter is already running.
+            if(TextUserDefInvalidated && !TextUserDefWasActiv) {
               Parameter.TextUserDef                         = tb_TextUserDef.Text.Split ('\n');
               TextUserDefInvalidated                        = false;
               }
@@ -270,7 +275,7 @@ namespace FilmQaWinCtrl {
           return tb_TextUserDef.Text.Split ('\n');
           } // try
         finally {
-          TextUserDefActiv                              = false;
+          TextUserDefActiv                              = TextUserDefWasActiv;
           }
         } // get
       set {
