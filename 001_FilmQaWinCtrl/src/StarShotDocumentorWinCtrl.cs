@@ -644,7 +644,7 @@ namespace FilmQaWinCtrl
 
                 StarShotDocumentorTypes_ = StarShotDocumentorTypes_.Remove(ntwox =>
                 {
-                    var IsRemoved = (~value).First(tx => tx == ntwox.Type) != null;
+                    var IsRemoved = (~value).First(tx => tx == ntwox.Type) == null;
 
                     if (IsRemoved && ntwox.ObjectCreated) StarShotDocumentorDisconnect(ntwox.Object as StarShotDocumentor);
 
@@ -653,7 +653,7 @@ namespace FilmQaWinCtrl
 
                 // The selection is re-resolved by type, so it follows the same type to its new
                 // position after entries are added or removed.
-                StarShotDocumentorTypeSelectedIndex = StarShotDocumentorTypes_.IndexOfFirst(ntwox => ntwox.Type == StarShotDocumentorTypeSelected);
+                StarShotDocumentorTypeSelectedIndex = StarShotDocumentorTypes_.IndexOfFirst(ntwox => ntwox.Type == StarShotDocumentorTypeItem);
 
                 if (StarShotDocumentorTypesChanged != null) StarShotDocumentorTypesChanged(this, EventArgs.Empty);
             }
@@ -1358,6 +1358,12 @@ namespace FilmQaWinCtrl
                     var DocumentWriter = DocumentWriterOutputType;
                     if (DocumentWriter != null)
                     {
+                        if (emt_UpdateData == null)
+                        {
+                            ExceptionRequest(@"Unable to write document '" + Path.GetFileNameWithoutExtension(FileName) + @"' while updates are paused.");
+                            return;
+                        }
+
                         // Save stays disabled until the worker finishes and UpdateEnable runs on
                         // the UI thread.
                         bt_Save.Enabled = false;
@@ -1369,7 +1375,7 @@ namespace FilmQaWinCtrl
                             {
                                 ProgressStatusRequest(@"Generating document '" + Path.GetFileNameWithoutExtension(FileName) + @"' ...");
 
-                                var DocumentWriterOutput = this.DocumentWriterOutput;
+                                var DocumentWriterOutput = this.DocumentWriterOutput.GetType().New() as DocumentWriter;
                                 StarShotDocumentor.Create(DocumentWriterOutput, null);
                                 ProgressStatusRequest(@"Writting document to '" + FileName + @"' ...");
 
