@@ -251,7 +251,7 @@ namespace FilmQaWinCtrl
 
          // prepare chart data
 
-         if(sd.Profiles.LengthSafe()>=2)
+         if(sd?.Profiles.LengthSafe()>=2)
             {
             // One pointer style per data series, in the order the series are added. The leading
             // entry is added before any series, and every profile or point series pushes its own,
