@@ -522,11 +522,14 @@ namespace FilmQaWinCtrl
         TreatmentCaseHeaderColl.PathManager.Directory = Path.GetDirectoryName(FileName);
         ProgressStatusRequest(TreatmentCaseHeaderColl.Length.ToLongString().CapitalizeFirst() 
           + " case data records loaded from '" + FileName  + "'.");
-        // chnew is not used.
         var chnew = TreatmentCaseHeaderColl.TreatmentCaseHeaderAvailable;
         if (MergeCollectionsWhenLoading)
         {
-          TreatmentCaseHeaderCollMergeData(chold);
+          // The old records are made current again and the file's records are merged into them.
+          TreatmentCaseHeaderColl.Clear();
+          for (int i = chold.Length - 1; i >= 0; i--)
+            TreatmentCaseHeaderColl.Add(chold[i], true);
+          TreatmentCaseHeaderCollMergeData(chnew);
         }
         pag_CaseHeaderColl.PropertyObjArray = TreatmentCaseHeaderColl.TreatmentCaseHeaderAvailable;
         return true;
@@ -737,7 +740,8 @@ namespace FilmQaWinCtrl
         ts.Insert(pos++, ToolStripMenuItemNew("Merge '" + CollName + "' when loading from file", (s, e) => { MergeCollectionsWhenLoading = !MergeCollectionsWhenLoading; }, MergeCollectionsWhenLoading));
         pos = 0;
         if (hti.RowIndex >= 0)
-        { var Guid = (System.Guid)(pag_CaseHeaderColl.DataGridView.Rows[hti.RowIndex].Cells[typeof(TreatmentCaseHeader).GetPropertyDisplayName(TreatmentCaseHeader_Guid_Name)].Value);
+        { var Guid = (System.Guid)pag_CaseHeaderColl.PropertyFormatterFromString(typeof(System.Guid), TreatmentCaseHeader_Guid_Name,
+                       pag_CaseHeaderColl.DataGridView.Rows[hti.RowIndex].Cells[typeof(TreatmentCaseHeader).GetPropertyDisplayName(TreatmentCaseHeader_Guid_Name)].Value as string);
           var tch = TreatmentCaseHeaderColl.Query(thx => thx.Guid == Guid)[0];
           ts.Insert(pos++, ToolStripMenuItemNew("Copy " + tch + " to current case data", (ss, ee) => { TreatmentCaseHeader = tch; }));
           ts.Insert(pos++, ToolStripMenuItemNew("Remove " + tch + " from '" + CollName + "'", (ss, ee) =>
