@@ -124,12 +124,16 @@ namespace FilmQaWinCtrl
           {
             prefix += "_";
 
-            // SuspendLayout is not matched by ResumeLayout here. The two setters below rebuild the
-            // combo box and rerun the layout.
+            // SuspendLayout is matched by ResumeLayout once both setters have run. The two setters
+            // below rebuild the combo box and rerun the layout.
             SuspendLayout ();
 
-            TreatmentCaseHeaderWithSameId = info.GetBoolean (prefix + 11.ToString ());
-            VisibleTextBoxes = info.GetBoolean (prefix + 12.ToString ());
+            try
+              {
+                TreatmentCaseHeaderWithSameId = info.GetBoolean (prefix + 11.ToString ());
+                VisibleTextBoxes = info.GetBoolean (prefix + 12.ToString ());
+              }
+            finally { ResumeLayout (); }
           }
 
         TreatmentCaseHeader TreatmentCaseHeader_ = TreatmentCaseHeader.Null;
