@@ -28,12 +28,13 @@ namespace FilmQaWinCtrl
           {
             this.Name = Name;
 
-            // Types are taken in the case's object order, not sorted, because this constructor
-            // writes the field directly and skips the setter's check and sort.
+            // Types are taken in the case's object order and then sorted by FullName, because this
+            // constructor writes the field directly and skips the setter's check and sort.
             ITreatmentObject[] TObj = ~TreatmentCase.TObj;
 
             TreatmentObjectTypes_ = new Type[TreatmentCase.TObj.Length];
             for (int i = 0; i < TreatmentObjectTypes_.Length; i++) TreatmentObjectTypes_[i] = TObj[i].GetType ();
+            Array.Sort (TreatmentObjectTypes_, (t1, t2) => t1.FullName.CompareTo (t2.FullName));
           }
 
         /// <summary>
