@@ -285,15 +285,15 @@ namespace FilmQaWinCtrl
         {
             // The current selection is captured before the list is cleared, because clearing
             // resets it.
-            TreatmentCaseTemplate SelectedTemplate = lb_Templates.SelectedValue as TreatmentCaseTemplate;
+            TreatmentCaseTemplate SelectedTemplate = lb_Templates.SelectedItem as TreatmentCaseTemplate;
 
             // Check if selected treatment still exists
             if (SelectedTemplate != null)
             {
-                // The match uses CompareTo equality rather than reference identity, so an equal
-                // template in the reloaded collection keeps the selection.
-                if (TreatmentCaseTemplateColl.Query(tctx => tctx.CompareTo(SelectedTemplate) == 0).Length == 0)
-                    SelectedTemplate = null;
+                // A template no longer in the collection is replaced by an equal one (CompareTo),
+                // so an equal template in the reloaded collection keeps the selection.
+                if (TreatmentCaseTemplateColl.TreatmentCaseTemplates.IndexOf(SelectedTemplate) < 0)
+                    SelectedTemplate = TreatmentCaseTemplateColl.Query(tctx => tctx.CompareTo(SelectedTemplate) == 0).First();
             }
             // Repopulate list
             lb_Templates.Items.Clear();
@@ -315,7 +315,7 @@ namespace FilmQaWinCtrl
 
             // Select again
             if (SelectedTemplate != null)
-                lb_Templates.SelectedValue = SelectedTemplate;
+                lb_Templates.SelectedItem = SelectedTemplate;
         }
 
         /// <summary>
@@ -568,7 +568,7 @@ namespace FilmQaWinCtrl
             try
             {
                 // The current templates are captured before Access replaces the collection. When
-                // merging, this array is added back on top of the loaded data.
+                // merging, this array is made current again and the loaded data is added on top.
                 TreatmentCaseTemplate[] tctx_old = ~TreatmentCaseTemplateColl.TreatmentCaseTemplates;
 
                 ProgressStatusRequest("Loading ...");
@@ -581,7 +581,11 @@ namespace FilmQaWinCtrl
                 if (MergeCollectionsWhenLoading)
                 {
                     // Make old collection current and add new collection
-                    TreatmentCaseTemplateCollMergeData(tctx_old);
+                    TreatmentCaseTemplate[] tctx_new = ~TreatmentCaseTemplateColl.TreatmentCaseTemplates;
+                    TreatmentCaseTemplateColl.Clear();
+                    for (int i = tctx_old.Length - 1; i >= 0; i--)
+                        TreatmentCaseTemplateColl.Add(tctx_old[i], true);
+                    TreatmentCaseTemplateCollMergeData(tctx_new);
                 }
                 
                 UpdateData_Templates();
