@@ -178,14 +178,14 @@ namespace FilmQaWinCtrl
         // In basic mode, left clicks on case or report nodes are handled completely there and skip
         // the drag and click handling below.
         if (StartupMode == StartupMode.BasicOperation && (hti.Node is TreeNodeWithTreatmentObject || 
-            hti.Node.Name == DoseToPlanComparisonReportTreeNodeName) && (e.Button & MouseButtons.Left) != 0)
+            hti.Node?.Name == DoseToPlanComparisonReportTreeNodeName) && (e.Button & MouseButtons.Left) != 0)
         {
           HandleCaseTreeMouseDownBasicMode(hti, e.Clicks);
           return;
         }
         #endregion
         if (StartupMode == StartupMode.LateralCorrection && (hti.Node is TreeNodeWithTreatmentObject || 
-            hti.Node.Name == CreateLateralCorrectionButtonTreeNodeName) && (e.Button & MouseButtons.Left) != 0 )
+            hti.Node?.Name == CreateLateralCorrectionButtonTreeNodeName) && (e.Button & MouseButtons.Left) != 0 )
         {
           #region
           bool isLCButtonNode = hti.Node.Name == CreateLateralCorrectionButtonTreeNodeName;
