@@ -63,17 +63,17 @@ namespace FilmQaWinCtrl {
                 BitmapManagedOpenImageFileDialog(hti.Node as TreeNodeWithObject<BitmapManaged>);
                 return true;
             }
-            if (hti.Node.Name == NodeNameNewCase) {
+            if (hti.Node?.Name == NodeNameNewCase) {
                 TreatmentCaseTemplateColl.TemplateCollEdit(this);
                 _tvCaseTree.SelectedNode = hti.Node;
                 return true;
             }
-            if (hti.Node.Name == NodeNameAddCaseObject) {
+            if (hti.Node?.Name == NodeNameAddCaseObject) {
                 if (TreatmentObjectTypes.TypeManagementPermission_TreatmentObject) TreatmentObjectTypes.TypeDialogEdit(this);
                 _tvCaseTree.SelectedNode = hti.Node;
                 return true;
             }
-            if (hti.Node.Name == NodeNameTool) {
+            if (hti.Node?.Name == NodeNameTool) {
                 if (TreatmentObjectToolTypes.TypeManagementPermission_TreatmentTool) TreatmentObjectToolTypes.TypeDialogEdit(this);
                 _tvCaseTree.SelectedNode = hti.Node;
                 return true;
@@ -135,9 +135,9 @@ namespace FilmQaWinCtrl {
                 if (nodeBit != null) selectedNodeBitmap = nodeBit;
             }
             if (nodeTol != null) {
-                // When a tool is found, the image name comes from nodeBit as well, so a tool node
-                // without an image node throws here.
-                PublishTreatmentObjectToolChanged(nodeTol.Object, nodeBit.Object.Name);
+                // When a tool is found, the image name comes from nodeBit as well, or is "" when
+                // there is no image node.
+                PublishTreatmentObjectToolChanged(nodeTol.Object, nodeBit == null ? "" : nodeBit.Object.Name);
             } else if (nodeBit != null) {
                 PublishBitmapNodeSelection(nodeBit.Object.Name);
             }
