@@ -717,11 +717,11 @@ namespace FilmQaWinCtrl
             // Remove all but tool CaseTool_ImageSelection if 'ManageOnlyImageSelectionNotIgnoredTool' is true
             if (ManageOnlyImageSelectionNotIgnoredTool && toolTypesImageSelectionIncluded.Length == 1)
             {
-                // The match is by reference to the type entry; when no node matches, Find returns
-                // null and Remove does nothing.
-                tnList.Remove(tnList.Find(tnx
+                // The match is by reference to the type entry; every node whose entry differs is
+                // removed.
+                tnList.RemoveAll(tnx
                     => (tnx as TreeNodeWithObject<TreatmentObjectToolTypes.NamedTypeWithControlObj>).Object
-                        == toolTypesImageSelectionIncluded[0]));
+                        != toolTypesImageSelectionIncluded[0]);
             }
             tnTitle.Nodes.AddRange(tnList.ToArray());
             // Show nodes
