@@ -421,7 +421,7 @@ namespace FilmQaWinCtrl
                             {
                                 o++;
 
-                                fileName = (Path.Combine(dirName, fileNameNoExt + " " + bmpa[i].Name + fileExt)).ToPathString();
+                                fileName = (Path.Combine(dirName, fileNameNoExt + " " + (!bmpa[i].Name.IsNullOrTrimmedEmpty() ? bmpa[i].Name : (i + 1).ToString()) + fileExt)).ToPathString();
 
                                 if (!fha.IsNullOrEmpty()) fha[0].Writer(bmpa[i], fileName);
                                 else bmpa[i].BitmapToFile(fileName);
