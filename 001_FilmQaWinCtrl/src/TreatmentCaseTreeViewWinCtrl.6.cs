@@ -275,7 +275,7 @@ namespace FilmQaWinCtrl
 								// Bitmaps already in the case that do not match the new resolution
 								// are reported as an exception, with at most three names listed,
 								// e.g. 5 mismatches list only the first 3.
-								BitmapManaged[] bmsWrong	= TreatmentCase.BitmapsWithoutResolution(resDpi, true);
+								BitmapManaged[] bmsWrong	= (TreatmentCase != null) ? TreatmentCase.BitmapsWithoutResolution(resDpi, true) : new BitmapManaged[0];
 								string							sRes					= "Twain resolution changed to " + Unit.UnitStringFromSI(res, UnitSystem[UnitId.Resolution]) + ".";
 								if (bmsWrong.Length > 0)
 								{
@@ -405,7 +405,7 @@ namespace FilmQaWinCtrl
 				// The clipboard is read when the menu opens and that data object is kept for the
 				// click, so later clipboard changes do not reach this paste.
 				IDataObject						dobAvailable				= Clipboard.GetDataObject();
-				if (dobAvailable.GetDataPresent(TreatmentObject.DataFormats_TreatmentObject))
+				if ((dobAvailable != null) && dobAvailable.GetDataPresent(TreatmentObject.DataFormats_TreatmentObject))
 					tsic.Add(ToolStripMenuItemNew(
 						Resources.Icons.PreDef.Paste.ToBitmap(FormFromControl.ToolStripMenuItemIconSize)
 							.Overlay(Resources.Icons.PreDef.Radiation.ToBitmap(FormFromControl.ToolStripMenuItemIconSize), 0.5f, ContentAlignment.BottomLeft),
