@@ -74,7 +74,7 @@ namespace FilmQaWinCtrl {
                     openContextMenuStip.Add(CopyImageToolStripMenuItem(bitmapManagedNode));
                     // The clipboard is read once here, and this data object is reused for every
                     // paste check below.
-                    IDataObject dobAvailable = Clipboard.GetDataObject();
+                    IDataObject dobAvailable = Clipboard.GetDataObject() ?? new DataObject();
                     // A copied BitmapManaged takes precedence. Plain text is offered as CSV only
                     // when no image format is on the clipboard.
                     if (dobAvailable.GetDataPresent(BitmapManaged.DataFormats_BitmapManaged)) {
@@ -230,7 +230,7 @@ namespace FilmQaWinCtrl {
                             dlg.InputWinCtrl.ButtonApply_Click += eh;
                             dlg.InputWinCtrl.ButtonOK_Click += eh;
                             dlg.ImageInfoWinCtrl.UnitIdAvailable = TreatmentToolWinCtrl_ImageEditor.BitmapManagedImageInfoUnitIdAvailableDefault;
-                            dlg.Text = "'" + treatmentCaseObjectParent.Name + TitleHyphen + bitmapManaged.Name + "' image info";
+                            dlg.Text = "'" + treatmentCaseObjectParent?.Name + TitleHyphen + bitmapManaged.Name + "' image info";
                             dlg.CopyFrom(this);
                             // The handlers are detached in finally, even if the dialog throws. If
                             // the same dialog instance is handed out again, handlers from earlier
@@ -290,7 +290,7 @@ namespace FilmQaWinCtrl {
                             dlg.InputWinCtrl.ButtonApply_Click += eh;
                             dlg.InputWinCtrl.ButtonOK_Click += eh;
                             dlg.ImageInfoWinCtrl.UnitIdAvailable = TreatmentToolWinCtrl_ImageEditor.BitmapManagedImageInfoUnitIdAvailableDefault;
-                            dlg.Text = "'" + treatmentCaseObjectParent.Name + TitleHyphen + bitmapManaged.Name + "' image info";
+                            dlg.Text = "'" + treatmentCaseObjectParent?.Name + TitleHyphen + bitmapManaged.Name + "' image info";
                             dlg.CopyFrom(this);
                             try {
                                 dlg.ShowDialog();
