@@ -473,7 +473,6 @@ namespace FilmQaWinCtrl
          _pixelFormatAcceptableDefault =
             new EnumSet<PixelFormat>(
                PixelFormat.Format48bppRgb,
-               PixelFormat.Format1bppIndexed,
                PixelFormat.Format64bppArgb);
       static TreatmentCaseTreeViewWinCtrl()
       {
