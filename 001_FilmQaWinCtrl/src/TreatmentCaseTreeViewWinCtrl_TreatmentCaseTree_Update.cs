@@ -62,9 +62,9 @@ partial class TreatmentCaseTreeViewWinCtrl
       // In BasicTreatment mode the title, dependency and tool nodes are not added to the tree.
       // They are kept in the dictionary, keyed by node text, for later use.
       var tnaaa = tnaa.Concat(AddDependencyNodes(tobj, imageList)).Concat(AddToolNodes(imageList, tobj.GetType())).ToArray(); // BasicTreatment mode
-      // Dictionary.Add throws on a repeated key. Two objects with the same text end the rebuild in
-      // the catch below, leaving the tree only partly filled.
-      _internalNodeDictionary.Add(node.Text, tnaaa);
+      // A repeated key replaces the earlier entry, so objects with the same text share the last
+      // entry stored.
+      _internalNodeDictionary[node.Text] = tnaaa;
      }
      else
      {
@@ -178,7 +178,7 @@ partial class TreatmentCaseTreeViewWinCtrl
     // The prefix is removed from the stored name and added back only for display, so it never
     // builds up on repeated refreshes.
     var tmp = "Data - "; if (ShowTitleNodeData) { tmp = string.Empty; }
-    while (uc.Name.StartsWith(tmp, true, null)) { uc.Name = uc.Name.Substring(tmp.Length).TrimStart(); }
+    while (tmp.Length > 0 && uc.Name.StartsWith(tmp, true, null)) { uc.Name = uc.Name.Substring(tmp.Length).TrimStart(); }
     node.Text = (StartupMode == StartupMode.BasicTreatment ? "" : tmp) + uc.Name;
     node.Name = NodeNameBitmap;
     if (node.ImageIndex >= 0) { imageList.Images[node.ImageIndex] = BitmapManaged.Image_BitmapMangedIcon(uc, IconSizeImageListCaseTree); }
