@@ -596,10 +596,13 @@ namespace FilmQaWinCtrl
                     TreatmentHeader[] th_merge = TreatmentHeaderColl.TreatmentHeaderAvailable;
                     if (MergeCollectionsWhenLoading)
                     {
-                        // Merging works in reverse: the file's content is already loaded, and the
-                        // old entries are added back on top of it. On an Id clash, "Override"
-                        // takes the old entry and "Skip" keeps the one read from file.
-                        TreatmentHeaderCollMergeData(th_old);
+                        // The old entries are made current again and the file's entries are
+                        // merged into them. On an Id clash, "Override" takes the entry read from
+                        // file and "Skip" keeps the existing one.
+                        TreatmentHeaderColl.Clear();
+                        for (int i = th_old.Length - 1; i >= 0; i--)
+                            TreatmentHeaderColl.Add(th_old[i]);
+                        TreatmentHeaderCollMergeData(th_merge);
                     }
                     pag_HeaderColl.PropertyObjArray = TreatmentHeaderColl.TreatmentHeaderAvailable; 
 
@@ -654,6 +657,7 @@ namespace FilmQaWinCtrl
                 ProgressStatusRequest(peArgs);
 
                 InputMultiButtonDialog dlg = null;
+                TreatmentHeaderReplaceEventArgs dlgArgs = null;
 
                 bool SkipAll = false;
                 bool OverrideAll = false;
@@ -691,11 +695,11 @@ namespace FilmQaWinCtrl
                                 {
                                     // Cancel leaves the current entry unreplaced. The loop stops
                                     // after this entry.
-                                    case "Cancel": Cancelled = true; e.Replace = false; break;
-                                    case "Override": e.Replace = true; Ovveriden++; break;
-                                    case "Override all": e.Replace = true; Ovveriden++; OverrideAll = true; SkipAll = false; break;
-                                    case "Skip": e.Replace = false; Skipped++; break;
-                                    case "Skip all": e.Replace = false; Skipped++; OverrideAll = false; SkipAll = true; break;
+                                    case "Cancel": Cancelled = true; dlgArgs.Replace = false; break;
+                                    case "Override": dlgArgs.Replace = true; Ovveriden++; break;
+                                    case "Override all": dlgArgs.Replace = true; Ovveriden++; OverrideAll = true; SkipAll = false; break;
+                                    case "Skip": dlgArgs.Replace = false; Skipped++; break;
+                                    case "Skip all": dlgArgs.Replace = false; Skipped++; OverrideAll = false; SkipAll = true; break;
                                 }
                                 // Closing the dialog returns control from ShowDialog, and with it
                                 // from the Replacing handler.
@@ -712,6 +716,7 @@ namespace FilmQaWinCtrl
                         dlg.InputMultiButtonWinCtrl.ToolTip.SetToolTip(dlg.InputMultiButtonWinCtrl.Button("Skip all"), "Skips always read data and keeps existing data in '" + CollName + "'.");
                         dlg.InputMultiButtonWinCtrl.ToolTip.SetToolTip(dlg.InputMultiButtonWinCtrl.Button("Cancel"), "Cancels data merging process.");
 
+                        dlgArgs = e;
                         dlg.CenterToForm(this.FindForm());
                         dlg.ShowDialog();
                     }
