@@ -506,8 +506,8 @@ namespace FilmQaWinCtrl
 			try
 			{
 				// The sender is the changed treatment object, not a dependence, so the index comes
-				// from looking that cast result up in the list.
-				DependenceObjectContentChanged?.Invoke(this, new EventArgsWithIndex(Dependence.IndexOf(sender as TreatmentDependence)));
+				// from the first dependence in the list that holds that object.
+				DependenceObjectContentChanged?.Invoke(this, new EventArgsWithIndex(Array.FindIndex(Dependence_, tdx => tdx != null && ReferenceEquals(tdx.Obj, sender))));
 			}
 			catch (Exception ex)
 			{
