@@ -550,7 +550,18 @@ namespace FilmQaWinCtrl
         public static ToolStripMenuItem[] ToolStripMenuItem_RecentTreatmentCaseLoad(bool RecententTreatmentCaseUseFileName, string LastKnownFileName, Control Parent)
         {
             TreatmentCaseHeader[] headers = (~TreatmentCaseHeaderColl.TreatmentCaseHeaderAvailable).Filter(tchx => tchx.LastKnownFileName != string.Empty);
-            return headers.Convert(tchx => ToolStripMenuItemNew(RecententTreatmentCaseUseFileName ? tchx.LastKnownFileName : TreatmentCaseHeaderToName(tchx), new EventHandler((ss, ee) => TreatmentCase_Access(tchx.LastKnownFileName, Parent)), LastKnownFileName == tchx.LastKnownFileName, true, !RecententTreatmentCaseUseFileName ? tchx.LastKnownFileName : TreatmentCaseHeaderToName(tchx)));
+            return headers.Convert(tchx => ToolStripMenuItemNew(RecententTreatmentCaseUseFileName ? tchx.LastKnownFileName : TreatmentCaseHeaderToName(tchx), new EventHandler((ss, ee) =>
+            {
+                // A changed current case is offered for saving first, as when a case is opened
+                // from file; Cancel or a failed save keeps it.
+                ITreatmentCase tc = (Parent as ITreatmentCaseRef)?.TreatmentCase;
+                if (tc is IChangeable changeable && changeable.DataChanged)
+                {
+                    DialogResult rslt = TreatmentCase_FileSaveMessageBox(tc);
+                    if (rslt == DialogResult.Cancel || (rslt == DialogResult.Yes && !TreatmentCase_FileSaveWithDialog(tc, Parent))) return;
+                }
+                TreatmentCase_Access(tchx.LastKnownFileName, Parent);
+            }), LastKnownFileName == tchx.LastKnownFileName, true, !RecententTreatmentCaseUseFileName ? tchx.LastKnownFileName : TreatmentCaseHeaderToName(tchx)));
         }
         /// <summary>
         /// Inserts the "read partial cases" toggle at pos. A negative pos, or one past the end,
