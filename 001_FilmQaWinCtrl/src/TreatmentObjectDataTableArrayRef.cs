@@ -29,6 +29,8 @@ namespace FilmQaWinCtrl
 		):
 		base(From)
 		{
+			DataTableArray_ = (DataTable[])From.DataTableArray_.Clone();
+			DataTableSelectedIndex_ = From.DataTableSelectedIndex_;
 		}
 		
 		public override void GetObjectData
