@@ -96,6 +96,8 @@ namespace FilmQaWinCtrl
             Film = From.Film.CloneSmart();
             Dose_ = From.Dose_.CloneSmart();
             RelThickness_ = From.RelThickness_.CloneSmart();
+            RangeRelThickness_UserDef_ = From.RangeRelThickness_UserDef_.CloneSmart() as IRangeScalar;
+            UpdateBitmapManagedArray();
         }
 
         void Initialize()
@@ -160,7 +162,9 @@ namespace FilmQaWinCtrl
                 AutoRangeDose_ = info.GetBoolean(prefix + "13");
                 AutoRangeRelThickness_ = info.GetBoolean(prefix + "14");
                 Film_.AssignFrom(info.GetValue(prefix + "15", typeof(BitmapManaged)) as BitmapManaged);
+                Dose_.ReadOnly = false;
                 Dose_.AssignFrom(info.GetValue(prefix + "16", typeof(BitmapManaged)) as BitmapManaged);
+                Dose_.ReadOnly = true;
                 // Film_ and Dose_ are filled in place with AssignFrom, so the array keeps
                 // referring to the same instances. RelThickness_ is filled later at key 20, but it
                 // is already in the array when AssignRelThicknessBitmap is true.
@@ -174,7 +178,9 @@ namespace FilmQaWinCtrl
                 {   
                     string BitmapColorMapType_RelativeThickness_FullName = info.GetString(prefix + "19");
                     BitmapColorMapType_RelativeThickness = BitmapColorMapTypes_RelativeThickness.First((tx) => tx.FullName == BitmapColorMapType_RelativeThickness_FullName);
+                    RelThickness_.ReadOnly = false;
                     RelThickness_.AssignFrom(info.GetValue(prefix + "20", typeof(BitmapManaged)) as BitmapManaged);
+                    RelThickness_.ReadOnly = true;
                 }
             }
             finally
@@ -408,7 +414,7 @@ namespace FilmQaWinCtrl
                 if (AutoRangeRelThickness_ == value) return;
                 AutoRangeRelThickness_ = value;
                 AutoRangeRelThickness_Default = AutoRangeRelThickness_;
-                if ((BitmapColorMapType != null) && typeof(IBitmapColorDoseMapExtension).IsAssignableFrom(BitmapColorMapType)) CompleteData();
+                if (AssignRelThicknessBitmap || ((BitmapColorMapType != null) && typeof(IBitmapColorDoseMapExtension).IsAssignableFrom(BitmapColorMapType))) CompleteData();
                 if (AutoRangeRelThicknessChanged != null) AutoRangeRelThicknessChanged(this, new EventArgs());
             }
         }
@@ -814,8 +820,9 @@ namespace FilmQaWinCtrl
                                     finally
                                     {                                        
                                         // Cleared in finally so a failed run does not leave a
-                                        // stale id for the next CompleteData to cancel.
-                                        WorkerId = Guid.Empty;
+                                        // stale id for the next CompleteData to cancel, unless a newer
+                                        // worker has been queued since.
+                                        if (WorkerId == args.TaskGuid) WorkerId = Guid.Empty;
                                     }
                                 }                                
                                 );
