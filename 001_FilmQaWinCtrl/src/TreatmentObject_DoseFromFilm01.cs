@@ -187,11 +187,13 @@ namespace FilmQaWinCtrl
             AutoRangeDose_ = From.AutoRangeDose_;
             AutoRangeRelThickness_ = From.AutoRangeRelThickness_;
             AssignRelThicknessBitmap_ = From.AssignRelThicknessBitmap_;
+            RangeRelThickness_UserDef_ = From.RangeRelThickness_UserDef_.CloneSmart() as IRangeScalar;
             // Unlike the default constructor, this reuses the source's range objects rather than
             // cloning them, so both objects share the same instances.
             RangeDose_UserDef_ = new ArrayOfAnyType<string, IRangeScalar>(From.RangeDose_UserDef_.ToIndexArray(), From.RangeDose_UserDef_.ToObjectArray());
             BitmapColorMapType_ = From.BitmapColorMapType_;
             BitmapColorMapType_RelativeThickness_ = From.BitmapColorMapType_RelativeThickness_;
+            UpdateBitmapManagedArray();
         }
 
 
@@ -258,7 +260,9 @@ namespace FilmQaWinCtrl
                 // Bitmaps are assigned into the existing instances, not replaced, so that
                 // references to them and event subscriptions stay valid.
                 Film_.AssignFrom(info.GetValue(prefix + 15.ToString(), typeof(BitmapManaged)) as BitmapManaged);
+                Dose_.ReadOnly = false;
                 Dose_.AssignFrom(info.GetValue(prefix + 16.ToString(), typeof(BitmapManaged)) as BitmapManaged);
+                Dose_.ReadOnly = true;
                 UpdateBitmapManagedArray();
                 ColorChannel_CalibrationReference_ = (ColorChannel)info.GetInt32(prefix + 17.ToString());
                 string BitmapColorMapType_FullName = info.GetString(prefix + 18.ToString());
@@ -269,7 +273,9 @@ namespace FilmQaWinCtrl
                 {
                     string BitmapColorMapType_RelativeThickness_FullName = info.GetString(prefix + 19.ToString());
                     BitmapColorMapType_RelativeThickness = BitmapColorMapTypes_RelativeThickness.First(tx => tx.FullName == BitmapColorMapType_RelativeThickness_FullName);
+                    RelThickness_.ReadOnly = false;
                     RelThickness_.AssignFrom(info.GetValue(prefix + 20.ToString(), typeof(BitmapManaged)) as BitmapManaged);
+                    RelThickness_.ReadOnly = true;
                 }
                 BitmapFilterPreMap = info.GetValue(prefix + 21.ToString(), typeof(BitmapFilter)) as BitmapFilter;
                 BitmapFilterPostMap = info.GetValue(prefix + 22.ToString(), typeof(BitmapFilter)) as BitmapFilter;
@@ -521,7 +527,7 @@ namespace FilmQaWinCtrl
 
                 AutoRangeRelThickness_ = value;
                 AutoRangeRelThickness_Default = AutoRangeRelThickness_;
-                if (BitmapColorMapType != null && typeof(IBitmapColorDoseMapExtension).IsAssignableFrom(BitmapColorMapType))
+                if (AssignRelThicknessBitmap || (BitmapColorMapType != null && typeof(IBitmapColorDoseMapExtension).IsAssignableFrom(BitmapColorMapType)))
                     CompleteData();
 
                 if (AutoRangeRelThicknessChanged != null) AutoRangeRelThicknessChanged(this, EventArgs.Empty);
@@ -947,8 +953,8 @@ namespace FilmQaWinCtrl
                                         }
                                         finally
                                         {
-                                            // worker complete
-                                            WorkerId = Guid.Empty;
+                                            // worker complete, unless a newer worker has been queued since
+                                            if (WorkerId == args.TaskGuid) WorkerId = Guid.Empty;
                                         }
                                     });
                             }
