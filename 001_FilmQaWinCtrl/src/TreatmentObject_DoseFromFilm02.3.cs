@@ -34,15 +34,16 @@ namespace FilmQaWinCtrl
                 string nl_ind = "\n  ";
                 BitmapRegionSelector[] brs_RegMask = Film_.Frames.Filter(brsx => brsx.RegionType == BitmapRegionSelector.RegionTypes.MaskIn).CloneArray();
                 BitmapRegionSelector[] brs_LatlRef = Film_.Frames.Filter(brsx => brsx.RegionType == BitmapRegionSelector.RegionTypes.LateralReference).CloneArray();
-                // The reference values and their unit are taken from the mask-in frames;
-                // brs_LatlRef is collected but not used below.
-                double[] dbl_LatlRef = brs_RegMask.Convert(brsx => brsx.UnitValue);
-                IUnitId unit_LatlRef = brs_RegMask.Length > 0 ? brs_RegMask[0].UnitId : null;
+                BitmapRegionSelector[] brs_CalRef = Film_.Frames.Filter(brsx => brsx.RegionType == BitmapRegionSelector.RegionTypes.RectangleCalibration && brsx.Enabled).CloneArray();
+                // The reference values and their unit are taken from the enabled calibration reference
+                // frames, the ones the recalibration uses; brs_RegMask and brs_LatlRef are not used below.
+                double[] dbl_LatlRef = brs_CalRef.Convert(brsx => brsx.UnitValue);
+                IUnitId unit_LatlRef = brs_CalRef.Length > 0 ? brs_CalRef[0].UnitId : null;
                 // Frame values are stored in SI units and converted to the standard unit of the
-                // first mask-in frame for display, so all references are shown in that one unit.
+                // first calibration reference frame for display, so all references are shown in that one unit.
                 IUnitCast FrameTargetUnit = unit_LatlRef != null ? UnitSystem.Default[unit_LatlRef].Standard : null;
                 // Recalibration is only reported as active when a mode is set and at least one
-                // mask-in frame supplies a unit and a value; otherwise the mode is shown as the
+                // calibration reference frame supplies a unit and a value; otherwise the mode is shown as the
                 // undefined value -1.
                 bool DoComposite = CalibrationEquationScaledCompositeMode != CalibrationEquationScaledCompositeModes.None && FrameTargetUnit != null && dbl_LatlRef.Length > 0;
                 CalibrationEquationScaledCompositeModes compMode = (CalibrationEquationScaledCompositeModes)(DoComposite ? (int)CalibrationEquationScaledCompositeMode : -1);
@@ -720,8 +721,7 @@ namespace FilmQaWinCtrl
         /// Gets or sets whether the same user-defined dose range should bue used for all channels.
         /// </summary>
         /// <remarks>
-        /// This setting has no effect if <see cref="AutoRangeDose"/> or <see cref="AutoRangeRelThickness"/> is true.
-        /// It is furthermore only applicable if <see cref="BitmapColorMapType"/> implements
+        /// It applies to automatic and user-defined dose ranges alike, and is only applicable if <see cref="BitmapColorMapType"/> implements
         /// <see cref="IBitmapColorDoseMapExtension"/>.
         /// </remarks>
         public Boolean EnforceSameDoseRangeRGB
@@ -736,8 +736,8 @@ namespace FilmQaWinCtrl
                     return;
                 EnforceSameDoseRangeRGB_ = value;
                 EnforceSameDoseRangeRGB_Default = EnforceSameDoseRangeRGB_;
-                // Only rebuilds when the object is valid and auto ranging is on.
-                if (IsValid && AutoRangeDose)
+                // Only rebuilds when the object is valid; the enclosure applies to auto and user ranges alike.
+                if (IsValid)
                     UpdateData();
                 if (EnforceSameDoseRangeRGBChanged != null)
                     EnforceSameDoseRangeRGBChanged(this, EventArgs.Empty);
