@@ -360,7 +360,7 @@ namespace FilmQaWinCtrl
                     && (BitmapFConvolutionPostMap == null)))
                 {
                     BasicsWinCtrl.DrawingFormsExtensions.SeparatorAdd(mi_Filtering.DropDownItems);
-                    mi_Filtering.DropDownItems.Add(BasicsWinCtrl.BaseControl.ToolStripMenuItemNew("No filtering", (ss, ee) => { BitmapFConvolutionPreMap = null; BitmapFConvolutionPostMap = null; BitmapFConvolutionRelThickness = null; }));
+                    mi_Filtering.DropDownItems.Add(BasicsWinCtrl.BaseControl.ToolStripMenuItemNew("No filtering", (ss, ee) => { BitmapFConvolutionPreMap = null; BitmapFConvolutionPreMapSameAsCalibration = false; BitmapFConvolutionPostMap = null; BitmapFConvolutionRelThickness = null; }));
                 }
 
                 L.Add(mi_Filtering);
