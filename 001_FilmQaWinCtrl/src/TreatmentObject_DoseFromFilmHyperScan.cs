@@ -161,6 +161,7 @@ namespace FilmQaWinCtrl
       AssignRelThicknessBitmap_ = From.AssignRelThicknessBitmap_;
       AssignConsistencyBitmap_ = From.AssignConsistencyBitmap_;
       RangeDose_UserDef_ = From.RangeDose_UserDef_.CloneSmart<ArrayOfAnyType<string, IRangeScalar>>();
+      RangeRelThickness_UserDef_ = From.RangeRelThickness_UserDef_.CloneSmart<IRangeScalar>();
       BitmapTypeFiducialDetection = From.BitmapTypeFiducialDetection;
 
       BitmapColorMapType_ = From.BitmapColorMapType_;
@@ -308,7 +309,9 @@ namespace FilmQaWinCtrl
         AutoRangeRelThickness_ = info.GetBoolean(prefix + 17);
         AutoRangeConsistency_ = info.GetBoolean(prefix + 18);
         Film_.AssignFrom(info.GetValue(prefix + 19, typeof(BitmapManaged)) as BitmapManaged);
+        Dose_.ReadOnly = false;
         Dose_.AssignFrom(info.GetValue(prefix + 20, typeof(BitmapManaged)) as BitmapManaged);
+        Dose_.ReadOnly = true;
         // The bitmap array must already contain Film and Dose before the remaining fields are
         // restored, as the existing note says.
         UpdateBitmapManagedArray(); // UserInterfaceItems Film and Dose need to be present in array for restoring changed BitmapManaged data.
@@ -320,7 +323,9 @@ namespace FilmQaWinCtrl
         {
           string BitmapColorMapType_RelativeThickness_FullName = info.GetString(prefix + 30);
           BitmapColorMapType_RelativeThickness = BitmapColorMapTypes_RelativeThickness.First(tx => tx.FullName == BitmapColorMapType_RelativeThickness_FullName);
+          RelThickness_.ReadOnly = false;
           RelThickness_.AssignFrom(info.GetValue(prefix + 31, typeof(BitmapManaged)) as BitmapManaged);
+          RelThickness_.ReadOnly = true;
         }
 
         // A value read at this key that is an int[] marks versioned data and holds the class
@@ -345,7 +350,9 @@ namespace FilmQaWinCtrl
           Type tp = BitmapColorMapTypes_Consistency.First(tx => tx.FullName == BitmapColorMapType_Consistency_FullName);
           if (tp != null) // Incorrect FullName may have been stored by initial release V3.0.0, fixed with later releases '3.0.1337.32403' and later. 
             BitmapColorMapType_Consistency = tp;
+          Consistency_.ReadOnly = false;
           Consistency_.AssignFrom(info.GetValue(prefix + 41, typeof(BitmapManaged)) as BitmapManaged);
+          Consistency_.ReadOnly = true;
         }
         // Each later field is read only when the stored version is high enough. Data from older
         // versions keeps defaults for newer fields; the range flag and the composite mode are
@@ -792,6 +799,7 @@ namespace FilmQaWinCtrl
     Type BitmapColorMapType_Consistency_ = typeof(BitmapColorMapFromDoseMapToConsistencyNorm);
     ColorChannel ColorChannel_CalibrationReference_ = ColorChannel_CalibrationReference_Default;
     Guid WorkerId = Guid.Empty;
+    int WorkerGeneration = 0;
     ArrayOfAnyType<string,IRangeScalar> RangeDose_UserDef_ = new ArrayOfAnyType<string, IRangeScalar>(RangeDose_UserDef_Default.ToIndexArray(), RangeDose_UserDef_Default.ToObjectArray().Clone() as IRangeScalar[]);
     IRangeScalar RangeRelThickness_UserDef_ = RangeRelThickness_UserDef_Default.CloneSmart<IRangeScalar>();
     IRangeScalar RangeConsistency_UserDef_ = RangeConsistency_UserDef_Default.CloneSmart<IRangeScalar>();
@@ -1133,7 +1141,7 @@ namespace FilmQaWinCtrl
           return;
         EnforceSameDoseRangeRGB_ = value;
         EnforceSameDoseRangeRGB_Default = EnforceSameDoseRangeRGB_;
-        if (IsValid && AutoRangeDose)
+        if (IsValid)
           CompleteData();
         if (EnforceSameDoseRangeRGBChanged != null)
           EnforceSameDoseRangeRGBChanged(this, EventArgs.Empty);
@@ -1474,6 +1482,7 @@ namespace FilmQaWinCtrl
                 // calibration function and the filtered calibration frames taken just above.
                 // Settings changed after this point therefore do not alter a run already queued;
                 // they call CompleteData again, which cancels this worker first.
+                int WorkerGenerationOwn = ++WorkerGeneration;
                 WorkerId = BitmapManagedCommandInvoker.Assign(args =>
                 {
                   try
@@ -1775,9 +1784,11 @@ namespace FilmQaWinCtrl
                   }
                   finally
                   {
-                    // WorkerId is cleared whether the worker finishes, returns early or throws.
+                    // WorkerId is cleared whether the worker finishes, returns early or throws,
+                    // unless a newer worker has been queued since this one.
                     // CancelWorker uses an empty id to mean that nothing is running.
-                    WorkerId = Guid.Empty;
+                    if (WorkerGenerationOwn == WorkerGeneration)
+                      WorkerId = Guid.Empty;
                   }
                 });
               }
