@@ -50,8 +50,8 @@ namespace FilmQaWinCtrl
 			Initialize();
 		}
 		/// <summary>
-		/// The channel is copied through the setter. The function fields stay null until the base
-		/// raises CalibrationFunctionChanged for this instance.
+		/// The channel is copied through the setter. The function fields are filled by Initialize
+		/// from the function the base copied.
 		/// </summary>
 		public BitmapColorMapFromCalibrationFunction_RefChannelDoseIndependent(BitmapColorMapFromCalibrationFunction_RefChannelDoseIndependent From)
 			: base(From)
@@ -64,7 +64,7 @@ namespace FilmQaWinCtrl
 		{
 			// The handler captures the current calibration function and rebuilds the derived data,
 			// keeping the cached curves and Ref0 in step with it.
-			CalibrationFunctionChanged += (sender, args) =>
+			EventHandler CalibrationFunction_Changed = (sender, args) =>
 			{
 				CalibrationFunction CalibrationFunction = this.CalibrationFunction;
 				if (CalibrationFunction != null)
@@ -81,6 +81,9 @@ namespace FilmQaWinCtrl
 				}
 				UpdateData();
 			};
+			CalibrationFunctionChanged += CalibrationFunction_Changed;
+			// The base constructor sets the function before this subscription, so the handler runs once here.
+			CalibrationFunction_Changed(this, EventArgs.Empty);
 		}
 
 		///<summary> Color channel of CalibrationFunction used as relative thickness.</summary>
@@ -221,7 +224,7 @@ namespace FilmQaWinCtrl
 
 		private void Initialize()
 		{
-			CalibrationFunctionChanged += (sender, args) =>
+			EventHandler CalibrationFunction_Changed = (sender, args) =>
 				{
 					CalibrationFunction CalibrationFunction = this.CalibrationFunction;
 					if (CalibrationFunction != null)
@@ -244,6 +247,9 @@ namespace FilmQaWinCtrl
 					}
 					UpdateData();
 				};
+			CalibrationFunctionChanged += CalibrationFunction_Changed;
+			// The base constructor sets the function before this subscription, so the handler runs once here.
+			CalibrationFunction_Changed(this, EventArgs.Empty);
 		}
 
 		///<summary> Color channel of CalibrationFunction used as relative thickness.</summary>
@@ -376,7 +382,7 @@ namespace FilmQaWinCtrl
 
 		private void Initialize()
 		{
-			CalibrationFunctionChanged += (sender, args) =>
+			EventHandler CalibrationFunction_Changed = (sender, args) =>
 			{
 				CalibrationFunction CalibrationFunction = this.CalibrationFunction;
 				if (CalibrationFunction != null)
@@ -407,6 +413,9 @@ namespace FilmQaWinCtrl
 				}
 				UpdateData();
 			};
+			CalibrationFunctionChanged += CalibrationFunction_Changed;
+			// The base constructor sets the function before this subscription, so the handler runs once here.
+			CalibrationFunction_Changed(this, EventArgs.Empty);
 		}
 
 		///<summary> Color channel of CalibrationFunction used as reference.</summary>
