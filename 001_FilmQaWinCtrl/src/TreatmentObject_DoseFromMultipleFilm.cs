@@ -187,8 +187,10 @@ public class TreatmentObject_DoseFromMultipleFilm
     AutoRangeRelThickness_ = From.AutoRangeRelThickness_;
     AssignRelThicknessBitmap_ = From.AssignRelThicknessBitmap_;
     RangeDose_UserDef_ = From.RangeDose_UserDef_.CloneSmart();
+    RangeRelThickness_UserDef_ = From.RangeRelThickness_UserDef_.CloneSmart();
     BitmapColorMapType_ = From.BitmapColorMapType_;
     BitmapColorMapType_RelativeThickness_ = From.BitmapColorMapType_RelativeThickness_;
+    UpdateBitmapManagedArray();
 
     // Done
     return;
@@ -275,7 +277,9 @@ public class TreatmentObject_DoseFromMultipleFilm
       RangeRelThickness_UserDef_ = info.GetValue(prefix + 12.ToString(), typeof(IRangeScalar)) as IRangeScalar;
       AutoRangeDose_ = info.GetBoolean(prefix + 13.ToString());
       AutoRangeRelThickness_ = info.GetBoolean(prefix + 14.ToString());
+      FilmDisconnect();
       Film_ = info.GetValue(prefix + 15.ToString(), typeof(BitmapManaged[])) as BitmapManaged[];
+      FilmConnect();
       Dose_ = info.GetValue(prefix + 16.ToString(), typeof(BitmapManaged[])) as BitmapManaged[];
       ColorChannel_CalibrationReference_ = (ColorChannel)info.GetInt32(prefix + 17.ToString());
 
@@ -288,6 +292,12 @@ public class TreatmentObject_DoseFromMultipleFilm
         BitmapColorMapType_RelativeThickness = BitmapColorMapTypes_RelativeThickness.First(tx => tx.FullName == BitmapColorMapType_RelativeThickness_FullName);
 
         RelThickness_ = info.GetValue(prefix + 20.ToString(), typeof(BitmapManaged[])) as BitmapManaged[];
+      }
+      else
+      {
+        RelThickness_ = new BitmapManaged[Film_.Length];
+        for (int ix = 0; ix < Film_.Length; ix++)
+          RelThickness_[ix] = BitmapManaged.New(TreatmentObject_DoseFromFilm01.txt_RelThickness_Name + " #" + (ix + 1).ToString(), true);
       }
 
       // The managed bitmap array is rebuilt after the arrays are replaced directly, because
@@ -1157,7 +1167,7 @@ public class TreatmentObject_DoseFromMultipleFilm
               // Let base class manage execution 
               BitmapManaged[] RelThickness = null;
               // The worker is handed to the shared invoker, and its id is stored so the next
-              // CompleteData call can cancel it. The finally block resets the id to empty whether
+              // CompleteData call can cancel it. The finally block resets its own id to empty whether
               // the worker succeeds or fails.
               WorkerId = TreatmentObject.BitmapManagedCommandInvoker.Assign(
                 delegate (BitmapManagedCommandArgs args)
@@ -1281,11 +1291,13 @@ public class TreatmentObject_DoseFromMultipleFilm
                     {
                       for (var ix = 0; ix < Dose.Length; ix++)
                       {
-                        // Unlike the pre-filter loop, this loop has no check for empty bitmaps, so
-                        // every slot goes through the post-filter.
-                        Bitmap64 = Dose[ix].Bitmap64;
-                        BitmapFiltering.Filter(Bitmap64, BitmapFilterPostMap);
-                        Dose[ix].Bitmap64 = Bitmap64;
+                        // As in the pre-filter loop, empty bitmaps are skipped.
+                        if (Dose[ix].IsNotNullOrEmpty())
+                        {
+                          Bitmap64 = Dose[ix].Bitmap64;
+                          BitmapFiltering.Filter(Bitmap64, BitmapFilterPostMap);
+                          Dose[ix].Bitmap64 = Bitmap64;
+                        }
                       }
                     }
 
@@ -1316,8 +1328,8 @@ public class TreatmentObject_DoseFromMultipleFilm
                   }
                   finally
                   {
-                    // Invalid ID
-                    WorkerId = Guid.Empty;
+                    // Invalid ID, unless a newer worker has been queued since
+                    if (WorkerId == args.TaskGuid) WorkerId = Guid.Empty;
                   }
                 }); // WorkerId
             }
