@@ -126,7 +126,7 @@ namespace FilmQaWinCtrl
       if (bmx.IsNotNullOrEmpty() && bmx.Fiducials.Length > 0 && FilmIx >= 0)
       {
 
-        // Passes the complement of the current fiducials to AssignFiducials, the call that records
+        // Passes a copy (~) of the current fiducials to AssignFiducials, the call that records
         // them as assigned by hand, and then reports how many there are.
         AssignFiducials(FilmIx, ~bmx.Fiducials, BitmapTypes.Scan);
         ProgressStatusRequest(Name + ": Fiducial auto detection disabled, " + bmx.Fiducials.Length.ToLongString() + " fiducial" + (bmx.Fiducials.Length == 1 ? "" : "s") + " assigned.");
@@ -163,8 +163,8 @@ namespace FilmQaWinCtrl
                 {
                   if ((sender as BitmapManaged).Frames.Length > 0)
                   {
-                    // First throws when no frame is selected, so the Frames[0] fallback below is
-                    // reached only through the catch, not by returning null.
+                    // First (Basics) returns null when no frame is selected, so the Frames[0]
+                    // fallback below is used in that case.
                     BitmapRegionSelector brsSenderEmptyGlass = (sender as BitmapManaged).Frames.First(brsx => brsx.IsSelected());
                     if (brsSenderEmptyGlass == null)
                       brsSenderEmptyGlass = (sender as BitmapManaged).Frames[0];
