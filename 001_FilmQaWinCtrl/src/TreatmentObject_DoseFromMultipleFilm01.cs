@@ -256,7 +256,7 @@ namespace FilmQaWinCtrl
       AutoRangeConsistency_Default = info.GetBoolean(prefix + ((int)IdentifierOffsetStatic.AutoRangeConsistency).ToString());
       // Streams written before version 12 carry this flag; read it to step past the value, but it
       // no longer sets anything here.
-      if ((Version < 12))
+      if ((Version > ClassVersion) && (Version < 12))
         info.GetBoolean(prefix + ((int)IdentifierOffsetStatic.AssignRelThicknessBitmap).ToString());
       RangeDose_ScalFromFrameExtensionRelative = info.GetDouble(prefix + ((int)IdentifierOffsetStatic.RangeDose_ScalFromFrameExtensionRelative).ToString());
       CalibrationEquationScaledCompositeModeDefault = ((CalibrationEquationScaledCompositeModes)info.GetInt32(prefix + ((int)IdentifierOffsetStatic.CalibrationEquationScaledCompositeMode).ToString()));
@@ -377,6 +377,7 @@ namespace FilmQaWinCtrl
       AssignRelThicknessBitmap_ = From.AssignRelThicknessBitmap_;
       AssignConsistencyBitmap_ = From.AssignConsistencyBitmap_;
       RangeDose_UserDef_ = From.RangeDose_UserDef_.CloneSmart();
+      RangeRelThickness_UserDef_ = From.RangeRelThickness_UserDef_.CloneSmart();
 
       BitmapColorMapType_ = From.BitmapColorMapType_;
       BitmapColorMapType_RelativeThickness_ = From.BitmapColorMapType_RelativeThickness_;
