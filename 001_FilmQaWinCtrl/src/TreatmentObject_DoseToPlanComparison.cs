@@ -151,8 +151,12 @@ namespace FilmQaWinCtrl
                 // setters. This keeps the ImageContextChanged subscription on Reference_ and skips
                 // the clearing that the Reference setter does.
                 Reference_.AssignFrom(info.GetValue(prefix + (10).ToString(), typeof(BitmapManaged)) as BitmapManaged);
+                ClientRegistered_.ReadOnly = false;
                 ClientRegistered_.AssignFrom(info.GetValue(prefix + (11).ToString(), typeof(BitmapManaged)) as BitmapManaged);
+                ClientRegistered_.ReadOnly = true;
+                ComparisonMap_.ReadOnly = false;
                 ComparisonMap_.AssignFrom(info.GetValue(prefix + (12).ToString(), typeof(BitmapManaged)) as BitmapManaged);
+                ComparisonMap_.ReadOnly = true;
 
                 if (ClassVersion_Read >= 1)
                 {
@@ -172,8 +176,8 @@ namespace FilmQaWinCtrl
                     BitmapComparerMapping_ = null;
 
                 // Data from before version 6 always selects the first dose map.
-                if (ClassVersion_Read >= 6) Client_DependencyIndex = info.GetInt32(prefix + (17).ToString());
-                else Client_DependencyIndex = 0;
+                if (ClassVersion_Read >= 6) Client_DependencyIndex_ = info.GetInt32(prefix + (17).ToString());
+                else Client_DependencyIndex_ = 0;
 
                 UpdateBitmapManagedArray();
             }
@@ -263,7 +267,7 @@ namespace FilmQaWinCtrl
             {
                 // The dose map is filled lazily from the current dependency with rotation and flip
                 // applied.
-                if (Client_.IsEmpty) Client_.AssignFrom(ClientRotatedFlipped());
+                if (Client_.IsEmpty) { Client_.ReadOnly = false; Client_.AssignFrom(ClientRotatedFlipped()); Client_.ReadOnly = true; }
 
                 return Client_;
             }
@@ -793,6 +797,7 @@ namespace FilmQaWinCtrl
 
         void ClientReset()
         {
+            Client_.ReadOnly = false;
             Client_.AssignFrom(ClientEmpty());
             Client_.ReadOnly = true;
             Client_.Name = txt_Client_Name;
@@ -921,7 +926,7 @@ namespace FilmQaWinCtrl
                 // and size. Plan points use the plan's resolution and size, so a pattern and a
                 // plan with different dpi still line up.
                 PointF[] RegistrationFiducials_Point_Float_au = RegistrationFiducials_Point_Float_iso.Convert(px => px.ToAxisUnit(AxisUnitMode, RegistrationFiducialPattern.BitmapResolution_dpi, RegistrationFiducialPattern.BitmapSize.ToRectangle()));
-                PointF RegistrationFiducial_Isocenter_Point_Float_iso = RegistrationFiducialPattern_Isocenter_Old.Point;
+                PointF RegistrationFiducial_Isocenter_Point_Float_iso = RegistrationFiducialPattern_Isocenter_Old != null ? RegistrationFiducialPattern_Isocenter_Old.Point : PointF.Empty;
                 PointF RegistrationFiducial_Isocenter_Point_Float_au = RegistrationFiducial_Isocenter_Point_Float_iso.ToAxisUnit(AxisUnitMode, RegistrationFiducialPattern.BitmapResolution_dpi, RegistrationFiducialPattern.BitmapSize.ToRectangle());
 
                 PointF PlanIsocenter_Point_Float = PlanIsocenter != null ? PlanIsocenter.Point : PointF.Empty;
@@ -1011,7 +1016,7 @@ namespace FilmQaWinCtrl
         }
 
         /// <summary>
-        /// ReadOnly is lifted only to clear the dose map and then restored before the reload.
+        /// ReadOnly is lifted only to clear and reload the dose map and then restored.
         /// Registered and comparison maps are cleared because they were derived from the old dose
         /// map.
         /// </summary>
@@ -1022,8 +1027,8 @@ namespace FilmQaWinCtrl
                 bool RO = Client_.ReadOnly;
                 Client_.ReadOnly = false;
                 Client_.BitmapClear();
-                Client_.ReadOnly = RO;
                 Client_.AssignFrom(ClientRotatedFlipped());
+                Client_.ReadOnly = RO;
             }
             // DataChanged is set both before and after the fiducial update so that it stays set
             // whatever that update changes.
