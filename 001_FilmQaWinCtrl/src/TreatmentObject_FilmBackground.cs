@@ -282,9 +282,9 @@ namespace FilmQaWinCtrl
 
                     RectangleF BitmapRegion_Frame = BitmapRegion_.Frame.Normalize();
 
-                    // Statistics are cached and reused across calls; Background_BitmapChanged
-                    // resets the cache to null, so they are recomputed only after the background
-                    // bitmap changes.
+                    // Statistics are cached and reused across calls; Background_BitmapChanged and
+                    // Background_FramesChanged reset the cache to null, so they are recomputed only
+                    // after the background bitmap or its frames change.
                     ArrayOfAnyType<ColorChannel, ArrayStatistics> Background_Statistics = BackgroundStatistics_;
                     if (Background_Statistics == null)
                     {
@@ -563,6 +563,7 @@ namespace FilmQaWinCtrl
         /// </summary>
         private void Background_FramesChanged(object sender, EventArgs e)
         {
+            BackgroundStatistics_ = null;
             if (Background.Frames.Length > 0)
             {
                 Background.Frames[0].Text = "Validity Region";
