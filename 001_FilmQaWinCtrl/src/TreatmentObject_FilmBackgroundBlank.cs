@@ -41,6 +41,7 @@ namespace FilmQaWinCtrl
 			: base(From)
 		{
 			EquilibrationFactor_ = From.EquilibrationFactor_;
+			EquilibrationChannel_ = From.EquilibrationChannel_;
 		}
 
 		// Serialization
@@ -84,6 +85,7 @@ namespace FilmQaWinCtrl
 				if (EquilibrationFactor_.Equals(value)) 
 					return;
 				EquilibrationFactor_ = value;
+				ContentChanged?.Invoke(this, System.EventArgs.Empty);
 			}
 		}
 
@@ -123,7 +125,7 @@ namespace FilmQaWinCtrl
 				(ss, ee) => EquilibrationFactor = (float)Basics.Unit.SI_FromUnitString((ss as System.Windows.Forms.ToolStripItem).Text, unit_EquilibrationFactor)
 			));
 			items = Basics.ClassExtensions.Append(items, new System.Windows.Forms.ToolStripItem[] { tsmiEquilFactor });
-			return items = new System.Windows.Forms.ToolStripItem[] { };
+			return items;
 		}
 		#endregion
 
