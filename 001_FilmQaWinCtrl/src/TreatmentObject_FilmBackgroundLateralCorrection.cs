@@ -127,7 +127,7 @@ namespace FilmQaWinCtrl
         {
             Initialize();
             // Each scan is cloned, so the copy does not share bitmaps with the source.
-            FilmScan_ = From.FilmScan_.Convert(bmx => bmx.CloneSmart()); 
+            FilmScan = From.FilmScan_.Convert(bmx => bmx.CloneSmart()); 
             ScannerCalibration_ = From.ScannerCalibration_.CloneSmart();
         }
 
