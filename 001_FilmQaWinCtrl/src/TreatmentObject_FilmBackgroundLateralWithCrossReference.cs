@@ -65,8 +65,10 @@ namespace FilmQaWinCtrl
 			: base(From)
 		{
 			Initialize();
+			FilmScanDisconnect();
 			FilmScanLateral_ = From.FilmScanLateral_.Convert(bmx => bmx.CloneSmart());
 			FilmScanReference_ = From.FilmScanReference_.Convert(bmx => bmx.CloneSmart());
+			FilmScanConnect();
 
 			FilmScanLateralCorr_ = From.FilmScanLateralCorr_.Convert(bmx => bmx.CloneSmart());
 			ScannerCalibration_ = From.ScannerCalibration_.CloneSmart();
@@ -391,7 +393,7 @@ namespace FilmQaWinCtrl
 
 				// ok
 				int FramesX = lx.Count(bmx => bmx.Frames.Length);
-				if (FramesX != rx.Length)
+				if (FramesX != rx.Count(bmx => bmx.Frames.Length))
 					return false;
 
 				return true;
