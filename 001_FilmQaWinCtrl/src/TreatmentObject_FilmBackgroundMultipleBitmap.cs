@@ -63,7 +63,7 @@ namespace FilmQaWinCtrl
             // events connect to the new bitmaps.
             Initialize();
             // Members properly treated by Linq
-            FilmScan_      = From.FilmScan_.Convert(bmx => bmx.CloneSmart());
+            FilmScan       = From.FilmScan_.Convert(bmx => bmx.CloneSmart());
             // The assignment goes through the setter so the clone gets its name, event handler and
             // reset cache.
             Background = From.Background_.CloneSmart();
@@ -452,7 +452,7 @@ namespace FilmQaWinCtrl
                 }
                 // Assign the image context of the compensated region
                 ImageContext imageContext = BitmapManaged.ImageContext.Clone() as ImageContext;
-                imageContext.ImageInfo.Frame = Dst_I_RC.FromIndexRectangle();
+                imageContext.ImageInfo.Frame = RC_nocorrect;
                 // The ReadOnly flag is lifted only for the copy and then set back to its previous
                 // value.
                 bool ReadOnly = BitmapManaged.ReadOnly;
