@@ -462,6 +462,7 @@ namespace FilmQaWinCtrl
 						};
 						// Map types with the extension interface get a submenu that picks the
 						// reference colour channel. Other types are assigned directly by clicking.
+						var bcm_Name = bcm.Name;
 						if (typeof(IBitmapColorDoseMapExtension).IsAssignableFrom(tx))
 						{
 							ColorsRGB.RGB.ToColorChannels() // create RGB map items for calibration reference
@@ -469,7 +470,9 @@ namespace FilmQaWinCtrl
 							{
 								// The chosen channel name is appended to the map name before the
 								// name dialog opens.
-								bcm.Name += " " + ccx.DisplayName();
+								bcm = tx.New() as BitmapColorMapFromCalibrationFunction;
+								bcm.CalibrationFunction = cf.CloneSmart() as CalibrationFunction;
+								bcm.Name = bcm_Name + " " + ccx.DisplayName();
 								(bcm as IBitmapColorDoseMapExtension).ColorChannel_CalibrationReference = ccx;
 								OnAssign(this, EventArgs.Empty);
 							}))
@@ -535,7 +538,7 @@ where a, b, A, B are parameters, D is the adsorbed dose and X, x = RGB.";
 										// stays as it was.
 										if (dlgres != DialogResult.Yes) return;
 										// remove old type with same name
-										CalibrationFunctionEquationWinCtrl.CalibrationEquationTypes_Default = CalibrationFunctionEquationWinCtrl.CalibrationEquationTypes_Default.Remove(ntx => nt_New.DisplayName.CompareToSafe(ntx.DisplayName) == 0);
+										CalibrationFunctionEquationWinCtrl.CalibrationEquationTypes_Default = CalibrationFunctionEquationWinCtrl.CalibrationEquationTypes_Default.Remove(ntx => nt_New_Name.CompareToSafe(ntx.DisplayName) == 0);
 										Replace = true;
 									}
 									// Name and icon edits made in the dialog are copied into the
