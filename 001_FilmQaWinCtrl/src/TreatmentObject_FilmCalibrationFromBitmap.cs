@@ -54,6 +54,7 @@ namespace FilmQaWinCtrl
             // only after the film has been assigned.
             if (From.Film_ != null) Film = From.Film_.Clone() as BitmapManaged;
             if (From.FilmCorr_ != null) FilmCorr_ = From.FilmCorr_.Clone() as BitmapManaged;
+            UpdateBitmapManagedArray();
         }
 
         void Initialize()
@@ -100,7 +101,9 @@ namespace FilmQaWinCtrl
             // Film_ and FilmCorr_ are filled in place with AssignFrom. This relies on the
             // constructor having already created both through the Film setter.
             Film_.AssignFrom(info.GetValue(prefix + nameof(Film_), typeof(BitmapManaged)) as BitmapManaged);
+            FilmCorr_.ReadOnly = false;
             FilmCorr_.AssignFrom(info.GetValue(prefix + nameof(FilmCorr_), typeof(BitmapManaged)) as BitmapManaged);
+            FilmCorr_.ReadOnly = true;
             // The bitmap array is rebuilt and the region settings are reapplied to the
             // deserialized bitmaps.
             UpdateBitmapManagedArray();
@@ -257,7 +260,7 @@ namespace FilmQaWinCtrl
                                 Background?.CorrectBackground(FilmCorr);
                                 // Cleared before the result is assigned, so a later call does not
                                 // cancel a worker that has already finished.
-                                WorkerId = Guid.Empty;
+                                if (WorkerId == args.TaskGuid) WorkerId = Guid.Empty;
                                 // The corrected film is read only to users, so the flag is lifted
                                 // only for the assignment and restored right after it.
                                 FilmCorr_.ReadOnly = false;
