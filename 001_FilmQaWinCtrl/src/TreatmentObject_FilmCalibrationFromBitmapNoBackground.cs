@@ -53,6 +53,9 @@ namespace FilmQaWinCtrl
             : base(From)
         {
             Initialize();
+            BitmapFConvolution_ = From.BitmapFConvolution_.CloneSmart();
+            archiveImage_ = From.archiveImage_.CloneSmart();
+            LateralCorrection_ = From.LateralCorrection_;
             if (From.Film_ != null) Film = From.Film_.Clone() as BitmapManaged;
         }
         /// <remarks>When implementing the cloning, don't forget to call this method to avoid null references.</remarks>
@@ -375,7 +378,7 @@ namespace FilmQaWinCtrl
                                 bitmapFConvolution_.Convolve(filmF_.CloneSmart(), filmF_, (~filmCorr.Frames), null);
                                 filmCorr.BitmapF = filmF_;
                             }
-                            WorkerId = Guid.Empty;
+                            if (WorkerId == a.TaskGuid) WorkerId = Guid.Empty;
                             // FilmCorr_ is held read-only for outside users; it is opened only
                             // around the assignment and closed again right after.
                             FilmCorr_.ReadOnly = false;
