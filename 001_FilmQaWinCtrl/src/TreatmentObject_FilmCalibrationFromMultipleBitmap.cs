@@ -62,8 +62,19 @@ namespace FilmQaWinCtrl
 			Initialize();
 			// Bitmaps are cloned so the copy and the source do not share film objects or their
 			// change handlers.
-			if (From.Film_ != null) Film = From.Film_.Convert(bmx => bmx.Clone() as BitmapManaged).ToArray();
-			if (From.FilmCorr_ != null) FilmCorr_ = From.FilmCorr_.Clone() as BitmapManaged;
+			try
+			{
+				SetObjectDataActive = true;
+				if (From.Film_ != null) Film = From.Film_.Convert(bmx => bmx.Clone() as BitmapManaged).ToArray();
+				if (From.FilmCorr_ != null)
+				{
+					FilmCorr_.ReadOnly = false;
+					FilmCorr_.AssignFrom(From.FilmCorr_.Clone() as BitmapManaged);
+					FilmCorr_.Name = txt_FilmCorr_Name;
+					FilmCorr_.ReadOnly = true;
+				}
+			}
+			finally { SetObjectDataActive = false; }
 		}
 
 		public TreatmentObject_FilmCalibrationFromMultipleBitmap(BitmapManaged[] Bitmaps, ArrayOfAnyType<CalibrationPointIndices, double[]> CalibrationPoints, bool[] CalibrationPointEnable, CalibrationFunction CalibrationFunction) : this()
@@ -116,7 +127,9 @@ namespace FilmQaWinCtrl
 				Film = info.GetValue(prefix + 10.ToString(), typeof(BitmapManaged[])) as BitmapManaged[];
 				// The saved mosaic is copied into the FilmCorr_ that the Film setter just created,
 				// instead of triggering a rebuild.
+				FilmCorr_.ReadOnly = false;
 				FilmCorr_.AssignFrom(info.GetValue(prefix + 11.ToString(), typeof(BitmapManaged)) as BitmapManaged);
+				FilmCorr_.ReadOnly = true;
 			}
 			finally { SetObjectDataActive = false; }
 		}
@@ -169,10 +182,10 @@ namespace FilmQaWinCtrl
 		{
 			try
 			{
-				// The mosaic is built only when at least one film is empty. Film_BitmapChanged
+				// The mosaic is built from the non-empty films. Film_BitmapChanged
 				// normally keeps exactly one empty placeholder at the end of the array, and the
 				// filter below leaves it out.
-				if (Film_.Count(bmx => !bmx.IsNotNullOrEmpty()) > 0)
+				if (Film_.Length > 0)
 				{
 					BitmapManaged[] Film = this.Film_.Filter(bmx => bmx.IsNotNullOrEmpty());
 					if (Dependence_AllValid || UseBackgroundNone)
@@ -268,10 +281,9 @@ namespace FilmQaWinCtrl
 											// The rest of a larger cell keeps the initial content
 											// of the target bitmap.
 											imageTarget.CopyFromBitmap(imageSource.Bitmap64, ImageTarget_Offset, Frames_Source[i][j].Size.Abs().ToRectangle());
-											// The target frame always uses the shared patch size,
-											// so every default frame on the mosaic has the same
-											// dimensions.
-											Frames_Target[i][j] = new System.Drawing.Rectangle(ImageTarget_Offset, ImagePatch_Size);
+											// The target frame uses the real size of the source
+											// region, so it covers only the copied pixels.
+											Frames_Target[i][j] = new System.Drawing.Rectangle(ImageTarget_Offset, Frames_Source[i][j].Size.Abs());
 
 											TextBlockG.Clear(Color.White);
 											TextBlockG.DrawString(
@@ -316,7 +328,7 @@ namespace FilmQaWinCtrl
 									// WorkerId is cleared before FilmCorr_ is assigned. A change
 									// event raised during the assignment that calls CompleteData
 									// again then does not cancel a task that has already finished.
-									WorkerId = Guid.Empty; // Reset Id naturally if the task finishes without cancel request.
+									if (WorkerId == args.TaskGuid) WorkerId = Guid.Empty; // Reset own Id naturally if the task finishes without cancel request.
 									// FilmCorr_ is kept read-only everywhere else. Each write here
 									// unlocks it, assigns, and relocks it, and the name is set
 									// again because AssignFrom brings over the name of the
@@ -569,7 +581,7 @@ namespace FilmQaWinCtrl
 									// The new placeholder inherits the selected frame, or else the
 									// first frame, of the film that changed, so the next scan
 									// opens with the same region.
-									EmptyBitmapManaged.Frames = new BitmapRegionSelector[] { tmpFrame };
+									EmptyBitmapManaged.Frames = new BitmapRegionSelector[] { tmpFrame.Clone() as BitmapRegionSelector };
 								}
 							}
 							BitmapManaged[] filmNoneEmpty = this.Film.Filter(bmx => bmx.IsNotNullOrEmpty());
