@@ -728,8 +728,9 @@ namespace FilmQaWinCtrl
                   finally
                   {
                     // Cleared in finally so a failed or cancelled worker is not cancelled again by
-                    // the next rebuild.
-                    WorkerId = System.Guid.Empty;
+                    // the next rebuild. A newer worker's id is left in place.
+                    if (WorkerId == args.TaskGuid)
+                      WorkerId = System.Guid.Empty;
                   }
                 });
               //
