@@ -321,7 +321,7 @@ namespace FilmQaWinCtrl
             Initialize();
 
             // Each bitmap is cloned, so the copy and the source do not share bitmap instances.
-            if (From.FilmScan_ != null) FilmScan_ = From.FilmScan_.Convert(bmx => bmx.CloneSmart());
+            if (From.FilmScan_ != null) FilmScan = From.FilmScan_.Convert(bmx => bmx.CloneSmart());
         }
 
         private const string txt_Film_Name_Default = "Flat field";
@@ -356,8 +356,10 @@ namespace FilmQaWinCtrl
             int ClassDeserializationVersion = info.GetInt32(prefix + Basics.ClassExtensions.ToInvString(Basics.SerializationInfoNames.ClassVersion));
 
             {
+                FilmScanDisconnect();
                 // The "as" cast yields null if the stored value is not a BitmapManaged array.
                 FilmScan_ = info.GetValue(prefix + nameof(FilmScan), typeof(BitmapManaged[])) as BitmapManaged[];
+                FilmScanConnect();
                 FlatnessSymmetryData = info.GetValue(prefix + nameof(FlatnessSymmetryData), typeof(FlatnessSymmetryData[])) as FlatnessSymmetryData[];
             }
 
