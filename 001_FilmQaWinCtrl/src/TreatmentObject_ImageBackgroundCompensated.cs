@@ -42,8 +42,13 @@ namespace FilmQaWinCtrl {
         /// <param name="From">The TreatmentObject_ImageBackgroundCompensated to be copied</param>
         public TreatmentObject_ImageBackgroundCompensated(TreatmentObject_ImageBackgroundCompensated From) : base(From) {
             Initialize();
-            if(From.FilmScan_  != null) FilmScan_  = From.FilmScan_.Clone() as BitmapManaged;
+            if(From.FilmScan_  != null) {
+                if (FilmScan_ != null) FilmScan_.BitmapChanged -= FilmScanToFilmCorr;
+                FilmScan_  = From.FilmScan_.Clone() as BitmapManaged;
+                if (FilmScan_ != null) FilmScan_.BitmapChanged += FilmScanToFilmCorr;
+            }
             if(From.FilmCorr_  != null) FilmCorr_  = From.FilmCorr_.Clone() as BitmapManaged;
+            UpdateBitmapManagedArray();
         }
 
         private void Initialize() {
@@ -73,8 +78,11 @@ namespace FilmQaWinCtrl {
             try {
                 prefix += "_";
                 base.SetObjectData(prefix + (1 - 1).ToString(), info, context);
+                if (FilmScan_ != null) FilmScan_.BitmapChanged -= FilmScanToFilmCorr;
                 FilmScan_  = info.GetValue(prefix + (10).ToString(),  typeof(BitmapManaged)) as BitmapManaged;
                 FilmCorr_  = info.GetValue(prefix + (11).ToString(),  typeof(BitmapManaged)) as BitmapManaged;
+                if (FilmScan_ != null) FilmScan_.BitmapChanged += FilmScanToFilmCorr;
+                UpdateBitmapManagedArray();
             } finally { SetObjectDataActive = false; }
         }
 
@@ -187,7 +195,7 @@ namespace FilmQaWinCtrl {
                                         // Cleared before assigning the result so a change event
                                         // raised by AssignFrom can start a new job without
                                         // cancelling this finished one.
-                                        WorkerId = Guid.Empty;
+                                        if (WorkerId == args.TaskGuid) WorkerId = Guid.Empty;
                                         FilmCorr_.AssignFrom(FilmCorr);
                                         if(ContentChanged != null) {
                                             ContentChanged(this, new EventArgs());
