@@ -48,8 +48,11 @@ namespace FilmQaWinCtrl {
         /// <param name="From">The TreatmentObject_ImageBackgroundCompensatedMultipleBitmap to be copied</param>
         public TreatmentObject_ImageBackgroundCompensatedMultipleBitmap(TreatmentObject_ImageBackgroundCompensatedMultipleBitmap From) : base(From) {
             Initialize();
+            FilmScanDisconnect();
             if(From.FilmScan_  != null) FilmScan_  = From.FilmScan_.Convert(bmx=>bmx.CloneSmart());
             if(From.FilmCorr_  != null) FilmCorr_  = From.FilmCorr_.Convert(bmx=>bmx.CloneSmart());
+            FilmScanConnect();
+            UpdateBitmapManagedArray();
         }
 
         private void Initialize() {
@@ -76,8 +79,11 @@ namespace FilmQaWinCtrl {
             try {
                 prefix += "_";
                 base.SetObjectData(prefix + (1 - 1).ToString(), info, context);
+                FilmScanDisconnect();
                 FilmScan_  = info.GetValue(prefix + (10).ToString(),  typeof(BitmapManaged[])) as BitmapManaged[];
                 FilmCorr_  = info.GetValue(prefix + (11).ToString(),  typeof(BitmapManaged[])) as BitmapManaged[];
+                FilmScanConnect();
+                UpdateBitmapManagedArray();
             } finally { SetObjectDataActive = false; }
         }
 
@@ -246,7 +252,7 @@ namespace FilmQaWinCtrl {
                         // invoker to react to the WorkerCommand on the queue till the end when the call does not return
                         WorkerId = BitmapManagedCommandInvoker.Assign(
                                         (args)=> { FilmCorr.Iterate((bmx, ix)=>{ if (bmx.IsNotNullOrEmpty()) Background.CorrectBackground(bmx); });
-                                                    WorkerId = Guid.Empty;
+                                                    if (WorkerId == args.TaskGuid) WorkerId = Guid.Empty;
                                                     // Only non-empty results are copied, so the slot
                                                     // paired with an empty scan keeps its current image.
                                                     FilmCorr_.Iterate((bmx, ix) => { if (FilmCorr[ix].IsNotNullOrEmpty()) bmx.AssignFrom(FilmCorr[ix]); });
@@ -259,6 +265,7 @@ namespace FilmQaWinCtrl {
                         // by an empty bitmap, keeping the length equal to FilmScan_.
                         FilmCorr_ = new BitmapManaged[FilmScan_.Length].Assign((ix)=> BitmapManaged.New());
                         FilmCorr_.Iterate((bmx, ix) => bmx.Name = txt_FilmCorr_Name + " #" + (ix + 1).ToString());
+                        UpdateBitmapManagedArray();
                         if(ContentChanged != null) ContentChanged(this, new EventArgs());
                     }
                 } else ExceptionRequest("Background corrections cannot be generated since " + ((Dependence.Length == 1) ? "dependence is" : "dependencies are") + " not valid.");
