@@ -46,7 +46,10 @@ namespace FilmQaWinCtrl
       // without raising events.
       Initialize();
       if (From.FilmScan_ != null)
+      {
         FilmScan_ = From.FilmScan_.Clone() as BitmapManaged;
+        UpdateBitmapManagedArray();
+      }
     }
 
     private void Initialize()
@@ -79,9 +82,9 @@ namespace FilmQaWinCtrl
         prefix += "_";
         base.SetObjectData(prefix + 1.ToString(), info, context);
 
-        // The field is assigned directly, so no rename or change event happens and the image array
-        // is left unchanged.
+        // The field is assigned directly, so no rename or change event happens.
         FilmScan_ = info.GetValue(prefix + 10.ToString(), typeof(BitmapManaged)) as BitmapManaged;
+        UpdateBitmapManagedArray();
       }
       finally
       {
