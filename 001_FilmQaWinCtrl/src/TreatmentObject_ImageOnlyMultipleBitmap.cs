@@ -34,6 +34,7 @@ namespace FilmQaWinCtrl
             // the single empty image set by Initialize.
             if (From.FilmScan_ != null)
                 FilmScan_ = From.FilmScan_.Convert((bmx) => bmx.CloneSmart());
+            UpdateBitmapManagedArray();
         }
         private void Initialize()
         {   FilmScan = null;
@@ -56,6 +57,7 @@ namespace FilmQaWinCtrl
             // The field is assigned directly, bypassing the setter, so stored names are kept and
             // no empty image is added or renumbering done.
             FilmScan_ = info.GetValue(prefix+10, typeof(BasicsWinCtrl.BitmapManaged[])) as BasicsWinCtrl.BitmapManaged[];
+            UpdateBitmapManagedArray();
             UpdateFilmFramesRegionTypesAvailable();
         }
 
