@@ -83,6 +83,7 @@ namespace FilmQaWinCtrl
 			// Each bitmap is cloned so the copy and the source do not share bitmap instances; this
 			// overwrites the single empty slot that Initialize created.
 			if (From.FilmScan_ != null) FilmScan_ = From.FilmScan_.Convert(bmx => bmx.CloneSmart());
+			UpdateBitmapManagedArray();
 		}
 
 		private void Initialize()
@@ -127,6 +128,7 @@ namespace FilmQaWinCtrl
 			// saved names and no change event fires during deserialization; the region types still
 			// need to be reapplied.
 			FilmScan_ = info.GetValue(prefix + 10, typeof(BitmapManaged[])) as BitmapManaged[];
+			UpdateBitmapManagedArray();
 			UpdateFilmFramesRegionTypesAvailable();
 		}
 
@@ -390,7 +392,16 @@ namespace FilmQaWinCtrl
 						{
 							// The group is looked up by menu text when clicked, so the history
 							// entry current at that moment is used.
-							BitmapManagedOpenImageGroup(TreatmentCaseTreeViewWinCtrl.BitmapFileGroupHistory[(ss as ToolStripMenuItem).Text].FileNames);
+							var FileNamesRecent = TreatmentCaseTreeViewWinCtrl.BitmapFileGroupHistory[(ss as ToolStripMenuItem).Text].FileNames;
+							if (FilmScan.Filter(bmx => bmx.IsNotNullOrEmpty()).LengthSafe() + FileNamesRecent.Length > 7)
+							{
+								MessageBox.Show("You can only add up to seven images in total. Please try again.",
+									"Too Many Images",
+									MessageBoxButtons.OK,
+									MessageBoxIcon.Exclamation);
+								return;
+							}
+							BitmapManagedOpenImageGroup(FileNamesRecent);
 						});
 					tool_strip_menu_item.ToolTipText = fnex.ToolTipText;
 					return tool_strip_menu_item;
