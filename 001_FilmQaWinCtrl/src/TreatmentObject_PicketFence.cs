@@ -76,7 +76,7 @@ namespace FilmQaWinCtrl
 			// Initialize first installs one empty bitmap. The cloned scans then overwrite it when
 			// the source has any.
 			Initialize();
-            if (From.FilmScan_ != null) FilmScan_ = From.FilmScan_.Convert(bmx => bmx.CloneSmart<BitmapManaged>());
+            if (From.FilmScan_ != null) FilmScan = From.FilmScan_.Convert(bmx => bmx.CloneSmart<BitmapManaged>());
 		}
 
 		private void Initialize()
@@ -109,7 +109,9 @@ namespace FilmQaWinCtrl
 
             int classVersion = info.GetInt32(prefix + 10.ToString());
 
+            FilmScanDisconnect();
             FilmScan_ = info.GetValue(prefix + 11.ToString(), typeof(BitmapManaged[])) as BitmapManaged[];
+            FilmScanConnect();
             // Data written before version 1 has no key 12 and keeps the empty analysis array.
             if(classVersion >= 1) PicketFenceData_ = info.GetValue(prefix + 12.ToString(), typeof(PicketFenceData[])) as PicketFenceData[];
 
