@@ -136,7 +136,7 @@ namespace FilmQaWinCtrl
         case PickedFenceBitmapManagedModes.Film: return BitmapManagedSelectedIndex % Film_Length;
         // Dose mode maps to the second block, Film_Length..2*Film_Length-1. With Film_Length 4,
         // base index 1 gives 5 and base index 6 gives 6.
-        case PickedFenceBitmapManagedModes.Dose: return Film_Length + BitmapManagedSelectedIndex % Film_Length;
+        case PickedFenceBitmapManagedModes.Dose: return BitmapManagedSelectedIndex < 0 ? BitmapManagedSelectedIndex : Film_Length + BitmapManagedSelectedIndex % Film_Length;
         default: return BitmapManagedSelectedIndex; } }
       set {
       var Film_Length = this.Film_Length;
