@@ -96,13 +96,13 @@ namespace FilmQaWinCtrl
         public TreatmentObject_StarShotMultipleBitmap(TreatmentObject_StarShotMultipleBitmap From)
             : base(From)
         {
-            // Initialize first installs the single empty slot; the copied scans then overwrite
-            // FilmScan_ directly, so they are neither renamed nor wired to FilmScan_BitmapChanged,
-            // and BitmapManagedArray still holds the placeholder from Initialize.
+            // Initialize first installs the single empty slot; the copied scans then replace it
+            // through the FilmScan property, so they are renamed, wired to FilmScan_BitmapChanged,
+            // and BitmapManagedArray is refreshed.
             Initialize();
             // test if null is save
             if (From.FilmScan_ != null)
-                FilmScan_ = From.FilmScan_.Convert(bmx => bmx.CloneSmart());
+                FilmScan = From.FilmScan_.Convert(bmx => bmx.CloneSmart());
         }
         /// <summary>
         /// Initializes an instance with default values.
@@ -150,9 +150,11 @@ namespace FilmQaWinCtrl
             int count = info.GetInt32(prefix + ((int)tag.count).ToString());
 
             //  deconstruct to allow notification calls
+            FilmScanDisconnect();
             FilmScan_ = info.GetValue(prefix + ((int)tag.FilmScan).ToString(), typeof(BitmapManaged[])) as BitmapManaged[];
+            FilmScanConnect();
             // Goes through the property so StarShotDataChanged listeners are notified on restore,
-            // while FilmScan_ is set through the field and skips renaming and event wiring.
+            // while FilmScan_ is set through the field and skips renaming.
             StarShotData = info.GetValue(prefix + ((int)tag.StarShotData).ToString(), typeof(StarShotData[])) as StarShotData[];
             // Without this call BitmapManagedArray would keep showing the images that existed
             // before the restore.
