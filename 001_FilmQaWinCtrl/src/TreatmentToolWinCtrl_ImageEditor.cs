@@ -114,6 +114,12 @@ namespace FilmQaWinCtrl
           TreatmentCase_.TObjBitmapManagedArrayChanged -= TreatmentCase_TObjBitmapManagedArrayChanged;
         }
 
+        if (TreatmentCase_SelectedTreatmentObject != null)
+        {
+          TreatmentCase_SelectedTreatmentObject.BitmapChanged -= TreatmentCase_SelectedTreatmentObject_BitmapChanged;
+          TreatmentCase_SelectedTreatmentObject.BitmapManagedSelectedIndexChanged -= TreatmentCase_SelectedTreatmentObject_BitmapManagedSelectedIndexChanged;
+        }
+
         TreatmentCase_SelectedTreatmentObject = null;
         bme_Editor.BitmapManaged = null;
         bme_Editor.ResetTools();
