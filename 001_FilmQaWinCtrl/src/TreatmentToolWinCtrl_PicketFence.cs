@@ -341,6 +341,7 @@ namespace FilmQaWinCtrl
             // Pausing on dispose disables the synchronizer, so a pending validation cannot call
             // UpdateData on a disposed control.
             Pause = true;
+            TreatmentObjectSelected = null;
         }
 
         private void this_TreatmentCaseChange(object sender, EventArgs e)
@@ -449,9 +450,8 @@ namespace FilmQaWinCtrl
             if (bpfrr_Registrar_PicketFenceDataChanged_Active)
                 return;
 
-            // Unlike UpdateData, this pushes the item's full PicketFenceData unsectioned and
-            // unfiltered.
-            bpfrr_Registrar.PicketFenceDataArray = TreatmentObjectSelected.PicketFenceData;
+            // Like UpdateData, this pushes the item's PicketFenceData sectioned and filtered.
+            bpfrr_Registrar_PicketFenceDataArrayRequested(sender, e);
         }
     }
  
