@@ -75,9 +75,11 @@ namespace FilmQaWinCtrl
                     TreatmentCase_.TObjChanged -= TreatmentCase_TObjChanged;
                 }
 
-                // The tracked item is nulled before the new case is set. This makes the next
-                // selection handler treat the case's current item as new and resubscribe.
-                TreatmentCase_SelectedTreatmentObject = null;
+                // The selection handler runs once with no case: it unsubscribes the tracked item
+                // and nulls it. This makes the next selection handler treat the case's current
+                // item as new and resubscribe.
+                TreatmentCase_ = null;
+                TreatmentCase_SelectedIndexChange(this, EventArgs.Empty);
 
                 TreatmentCase_ = value;
 
@@ -230,11 +232,11 @@ namespace FilmQaWinCtrl
                     TreatmentCase_SelectedTreatmentObject.ScannerCalibrationChanged += TreatmentCase_SelectedTreatmentObject_ScannerCalibrationChanged;
                     ((IBitmapManagedArrayRef)TreatmentCase_SelectedTreatmentObject).BitmapManagedArrayChange += TreatmentCase_SelectedTreatmentObject_BitmapManagedArrayChange;
                 }
-
-                // Forces one refresh for the new selection, including when the selected item is
-                // not a calibration item.
-                TreatmentCase_SelectedTreatmentObject_BitmapChanged(this, EventArgs.Empty);
             }
+
+            // Forces one refresh for the new selection, including when the selected item is
+            // not a calibration item.
+            TreatmentCase_SelectedTreatmentObject_BitmapChanged(this, EventArgs.Empty);
         }
 
         private void TreatmentCase_SelectedTreatmentObject_BitmapManagedArrayChange(object sender, EventArgs e)
