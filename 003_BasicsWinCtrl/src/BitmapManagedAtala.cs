@@ -180,7 +180,7 @@ namespace BasicsWinCtrl
         {
           // traps uninitialized image context object => newed bitmap info, pull size and resolution from bitmap
           if (ImageContext == null)
-            ImageContext = new ImageContext() { ImageInfo = new ImageInfo(From.Size, System.Drawing.Imaging.PixelFormat.Format48bppRgb) };
+            ImageContext = new ImageContext() { ImageInfo = new ImageInfo(From.Size, System.Drawing.Imaging.PixelFormat.Format48bppRgb) { Resolution = From.Resolution } };
 
           if (ImageContext.ImageInfo.Frame.Size.Area() == 0 && From.Size.Area() > 0)
             ImageContext.ImageInfo.Frame = From.Size.ToRectangle();
@@ -536,7 +536,7 @@ namespace BasicsWinCtrl
 
             Atalasoft.Imaging.AtalaImage AtalaImageNew = new Atalasoft.Imaging.AtalaImage(BitmapFileName);
             
-            ImageContext ImageContextNew = ImageContext;
+            ImageContext ImageContextNew = Suffix.ToLower() == ".dcm" ? ImageContext : null;
 
             switch (Suffix.ToLower())
             {
@@ -554,7 +554,7 @@ namespace BasicsWinCtrl
                               ImageContextNew = null; }
                             break;
 
-              case ".dcm":  var StreamDicom = File.Open(BitmapFileName, FileMode.Open);
+              case ".dcm":  var StreamDicom = File.Open(BitmapFileName, FileMode.Open, FileAccess.Read, FileShare.Read);
                             var DicomHeaderParser   = new Atalasoft.Imaging.Codec.Dicom.DicomHeaderParser(StreamDicom);
                             try
                             {
