@@ -640,11 +640,10 @@ namespace Basics {
                 int jj = c - 1;
                 while (true) {
                     int i = (ii + jj) / 2;
-                    // When the range has narrowed to adjacent indices, only the lower end is
-                    // tested for equality. Otherwise the insertion point before jj is returned,
-                    // negated.
+                    // When the range has narrowed to adjacent indices, both ends are tested for
+                    // equality. Otherwise the insertion point before jj is returned, negated.
                     if ((i == ii) || (i == jj)) {
-                        r_ii = (CompareObjType(Obj, lst_History[ii]) == 0) ? ii : -jj;
+                        r_ii = (CompareObjType(Obj, lst_History[ii]) == 0) ? ii : (CompareObjType(Obj, lst_History[jj]) == 0) ? jj : -jj;
                         break;
                     }
                     int cp;
@@ -657,7 +656,7 @@ namespace Basics {
                         if (ii + 1 < jj)
                             continue;
                         else {
-                            r_ii = -jj;
+                            r_ii = (CompareObjType(Obj, lst_History[ii]) == 0) ? ii : -jj;
                             break;
                         }
                     } else {
@@ -665,7 +664,7 @@ namespace Basics {
                         if (ii + 1 < jj)
                             continue;
                         else {
-                            r_ii = -jj;
+                            r_ii = (CompareObjType(Obj, lst_History[jj]) == 0) ? jj : -jj;
                             break;
                         }
                     }
@@ -685,6 +684,7 @@ namespace Basics {
         public void Add(ObjType Obj) {
             if (lst_History.Count == 0) {
                 lst_History.Add(Obj);
+                if (ObjectsChanged != null) ObjectsChanged(this, EventArgs.Empty);
                 return;
             }
             int iso = IndexOf(Obj);
@@ -719,9 +719,9 @@ namespace Basics {
         /// Scope: Instance.
         /// </remarks>
         public object Clone() {
-            // The clone keeps the comparer chosen by the parameterless constructor, not a comparer
-            // passed to this instance, and gets no event handlers or Tag.
+            // The clone keeps this instance's comparer, and gets no event handlers or Tag.
             BufferSorted<ObjType> bs = new BufferSorted<ObjType>();
+            bs.CompareObjType = CompareObjType;
             bs.lst_History.AddRange(this.lst_History);
             bs.LengthMax_ = LengthMax_;
             return bs;
