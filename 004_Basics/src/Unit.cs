@@ -696,7 +696,7 @@ namespace Basics
 			// reads as 10 P, which is 1000 cP.
 			u.Append(ScaleCast(u["P"] as IUnitLinearCast, "centi"));
 			u.Append(ScaleCast(u["P"] as IUnitLinearCast, "micro"));
-			u.Append("Pound per foot and second", "lb/(ft s)", 100.0 * (Mass["lb"] as IUnitLinearCast).Multiplier / (Length["ft"] as IUnitLinearCast).Multiplier);
+			u.Append("Pound per foot and second", "lb/(ft s)", 1000.0 * (Mass["lb"] as IUnitLinearCast).Multiplier / (Length["ft"] as IUnitLinearCast).Multiplier);
 
 			double m_in = (Length["in"] as IUnitLinearCast).Multiplier;
 			double m_ft = (Length["ft"] as IUnitLinearCast).Multiplier;
@@ -866,7 +866,7 @@ namespace Basics
 			u.Append("milli Sievert", "mSv", 1000.0);
 			u.Append("micro Sievert", "µSv", 1e6);
 			u.Append("nano Sievert", "nSv", 1e9);
-			u.Append("Rem", "rem", 0.01);
+			u.Append("Rem", "rem", 100.0);
 			u.Append("milli Rem", "mrem", 1000.0, "Rem");
 			u.Append("micro Rem", "µrem", 1e6, "Rem");
 			u.Append("kilo Rem", "krem", 0.001, "Rem");
@@ -1476,6 +1476,9 @@ namespace Basics
 			// redefines array unit
 			Casts_ = al_Unit.ToArray(typeof(IUnitCast)) as IUnitCast[];
 
+			if (idx_std >= 0 && idx <= idx_std)
+				idx_std++;
+
             if (UnitAdded_ != null)
                 UnitAdded_(this, uc, idx);
 			}
@@ -1522,6 +1525,16 @@ namespace Basics
 
 			// redefines array unit
 			Casts_ = al_Unit.ToArray(typeof(IUnitCast)) as IUnitCast[];
+
+			if (idx < idx_std)
+				idx_std--;
+			else if (idx == idx_std)
+				{
+				ucRem.FormatChange -= eh_Standard_FormatChange;
+				idx_std = -1;
+				if (Casts_.Length > 0)
+					Standard = Casts_[Math.Min(idx, Casts_.Length - 1)];
+				}
 
             if (UnitRemoved_ != null)
                 UnitRemoved_(this, ucRem, idx);
