@@ -51,7 +51,9 @@ namespace FilmQaWinCtrl
                 AutoRangeConsistency_ = info.GetBoolean(prefix + 18.ToString());
 
                 Film_.AssignFrom(info.GetValue(prefix + 19.ToString(), typeof(BitmapManaged)) as BitmapManaged); 
+                Dose_.ReadOnly = false;
                 Dose_.AssignFrom(info.GetValue(prefix + 20.ToString(), typeof(BitmapManaged)) as BitmapManaged);
+                Dose_.ReadOnly = true;
                 UpdateBitmapManagedArray();
 
                 ColorChannel_CalibrationReference_ = (ColorChannel)info.GetInt32(prefix + 21.ToString());                
@@ -63,7 +65,9 @@ namespace FilmQaWinCtrl
                 {
                     string BitmapColorMapType_RelativeThickness_FullName = info.GetString(prefix + 30.ToString());
                     BitmapColorMapType_RelativeThickness = BitmapColorMapTypes_RelativeThickness.First(tx => tx.FullName == BitmapColorMapType_RelativeThickness_FullName);
+                    RelThickness_.ReadOnly = false;
                     RelThickness_.AssignFrom(info.GetValue(prefix + 31.ToString(), typeof(BitmapManaged)) as BitmapManaged);
+                    RelThickness_.ReadOnly = true;
                 }
 
                 // Key 32 carries two layouts: newer streams write an int array whose first element
@@ -113,7 +117,9 @@ namespace FilmQaWinCtrl
                     Type BitmapColorMapType_Consistency = BitmapColorMapTypes_Consistency.First(tx => tx.FullName == BitmapColorMapType_Consistency_FullName);
                     if (BitmapColorMapType_Consistency is not null)
                         this.BitmapColorMapType_Consistency = BitmapColorMapType_Consistency;
+                    Consistency_.ReadOnly = false;
                     Consistency_.AssignFrom(info.GetValue(prefix + 41.ToString(), typeof(BitmapManaged)) as BitmapManaged);
+                    Consistency_.ReadOnly = true;
                 }
                 // These reads only consume values of versions that still stored the removed
                 // per-region color channel; the results are discarded, and the version bounds must
