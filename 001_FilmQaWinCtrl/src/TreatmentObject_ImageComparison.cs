@@ -93,8 +93,12 @@ namespace FilmQaWinCtrl
 
       Reference_.AssignFrom(info.GetValue(prefix + 10.ToString(), typeof(BitmapManaged)) as BitmapManaged);
       Client_.AssignFrom(info.GetValue(prefix + 11.ToString(), typeof(BitmapManaged)) as BitmapManaged);
+      ClientRegistered_.ReadOnly = false;
       ClientRegistered_.AssignFrom(info.GetValue(prefix + 12.ToString(), typeof(BitmapManaged)) as BitmapManaged);
+      ClientRegistered_.ReadOnly = true;
+      ComparisonMap_.ReadOnly = false;
       ComparisonMap_.AssignFrom(info.GetValue(prefix + 13.ToString(), typeof(BitmapManaged)) as BitmapManaged);
+      ComparisonMap_.ReadOnly = true;
       // Slot 14 is read only for class version 1 or later. Older data keeps whatever mapping the
       // object already has.
       if (clVer >= 1)
