@@ -516,6 +516,7 @@ namespace FilmQaWinCtrl
 			AssignConsistencyBitmap_  = From.AssignConsistencyBitmap_;
 
 			RangeDose_UserDef_                = From.RangeDose_UserDef_.CloneSmart();
+			RangeRelThickness_UserDef_        = From.RangeRelThickness_UserDef_.CloneSmart();
 
 			BitmapColorMapType_               = From.BitmapColorMapType_;
 			BitmapColorMapType_RelativeThickness_ = From.BitmapColorMapType_RelativeThickness_;
