@@ -279,8 +279,8 @@ namespace FilmQaWinCtrl
 			finally
 			{
 				// Clearing the worker id in finally marks the worker as finished on every path,
-				// including early returns and exceptions.
-				WorkerId = Guid.Empty;
+				// including early returns and exceptions, unless a newer worker has been queued since.
+				if (WorkerId == commandArgs.TaskGuid) WorkerId = Guid.Empty;
 			}
 		}
     }
