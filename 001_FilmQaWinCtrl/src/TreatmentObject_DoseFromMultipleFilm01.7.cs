@@ -441,8 +441,9 @@ namespace FilmQaWinCtrl
             }
             finally
             {
-                // Clears the worker id on every exit, including cancellation and errors.
-                this.WorkerId = Guid.Empty;
+                // Clears the worker id on every exit, including cancellation and errors, unless a
+                // newer worker has been queued since.
+                if (this.WorkerId == args.TaskGuid) this.WorkerId = Guid.Empty;
             }
         }
 
