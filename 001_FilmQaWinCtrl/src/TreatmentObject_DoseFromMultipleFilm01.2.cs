@@ -529,9 +529,9 @@ namespace FilmQaWinCtrl
         public bool EnforceSameDoseRangeRGB
         {
             get { return EnforceSameDoseRangeRGB_; }
-            // The dose range is recomputed only when it is automatic and the data is valid; a
-            // manual range is not affected by this flag.
-            set { if (EnforceSameDoseRangeRGB_ == value) return; EnforceSameDoseRangeRGB_ = value; EnforceSameDoseRangeRGB_Default = EnforceSameDoseRangeRGB_; if (IsValid && AutoRangeDose) UpdateData(); if (EnforceSameDoseRangeRGBChanged != null) EnforceSameDoseRangeRGBChanged(this, EventArgs.Empty); }
+            // The dose maps are rebuilt whenever the data is valid; the enclosure applies to
+            // automatic and manual ranges alike.
+            set { if (EnforceSameDoseRangeRGB_ == value) return; EnforceSameDoseRangeRGB_ = value; EnforceSameDoseRangeRGB_Default = EnforceSameDoseRangeRGB_; if (IsValid) UpdateData(); if (EnforceSameDoseRangeRGBChanged != null) EnforceSameDoseRangeRGBChanged(this, EventArgs.Empty); }
         }
         public event EventHandler EnforceSameDoseRangeRGBChanged;
 
