@@ -396,7 +396,7 @@ namespace FilmQaWinCtrl {
 								if (stretchImage.IsEmpty)
 										stretchImage = stretchOverlay.Divide(bpfr_Registrar.BitmapManagedRegistrationToCenterWinCtrl.ImageAreaWithAxisWinCtrl_Registrant.StretchFactorRatioImageVsImageOverlay);
 								if (!stretchOverlay.IsEmpty)
-										bpfr_Registrar.BitmapManagedRegistrationToCenterWinCtrl.ImageAreaWithAxisWinCtrl_Registrant.StretchFactorOverlay = stretchImage;
+										bpfr_Registrar.BitmapManagedRegistrationToCenterWinCtrl.ImageAreaWithAxisWinCtrl_Reference.StretchFactorOverlay = stretchOverlay;
 						} catch (Exception exc) {
 								ExceptionRequest ("BitmapPicketFenceRegistrationAndResultTabWinCtrl.this_StretchFactorChanged: Exception assigning image stretch factor.", exc);
 						} finally {
