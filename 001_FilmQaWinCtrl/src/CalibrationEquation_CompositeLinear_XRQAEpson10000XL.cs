@@ -76,7 +76,7 @@ namespace FilmQaWinCtrl
         /// </summary>
         public CalibrationEquation_CompositeLinear_XRQAEpson10000XL()
             :
-            base(CalibrationEquationInnerDefaultDefault.CalibrationFunction)
+            base(CalibrationEquationInnerDefault.CalibrationFunction)
         {
             CalibrationFunction Calfct = new CalibrationFunction();
 
