@@ -41,7 +41,7 @@ namespace FilmQaWinCtrl {
 
 		/// <summary>Constructor.</summary>
 		public CalibrationEquation_CompositePowerInner_XRRVEpson10000XL() : base(
-			CalibrationEquation_CompositePowerInner_XRRVEpson10000XL.CalibrationEquationInnerDefaultDefault.CalibrationFunction) {
+			CalibrationEquation_CompositePowerInner_XRRVEpson10000XL.CalibrationEquationInnerDefault.CalibrationFunction) {
 			CalibrationFunction CalibrationFunction = new CalibrationFunction();
 			// With A = 0, B = 1 and C = 1, A + B D^C equals D, so each channel starts out equal to
 			// the outer function.
