@@ -8,8 +8,8 @@ using Numerics;
 namespace FilmQaWinCtrl
 {
     /// <summary>
-    /// Preset for EBT3 film. Its inner calibration is the built-in reference rational-linear
-    /// calibration, and not CalibrationEquationInnerDefault.
+    /// Preset for EBT3 film. Its inner calibration is CalibrationEquationInnerDefault, the built-in
+    /// reference rational-linear calibration unless another one is set.
     /// </summary>
     [DisplayName( "Double factor universal calibration EBT3 @ Epson 10000XL - X( D ) = A + B x( C D )" )]
     public class CalibrationEquation_CompositeFactorInnerLinearOuter_EBT3Epson10000XL : CalibrationEquation_CompositeFactorInnerLinearOuter
@@ -47,7 +47,7 @@ namespace FilmQaWinCtrl
         /// The base constructor clones and unwraps the reference calibration before this body runs,
         /// so CalibrationFunction_Inner is already set here.
         /// </summary>
-        public CalibrationEquation_CompositeFactorInnerLinearOuter_EBT3Epson10000XL() : base( CalibrationEquationInnerDefaultDefault.CalibrationFunction )
+        public CalibrationEquation_CompositeFactorInnerLinearOuter_EBT3Epson10000XL() : base( CalibrationEquationInnerDefault.CalibrationFunction )
         {
             // Create the inner power functions and their inverses...
 
@@ -115,10 +115,10 @@ namespace FilmQaWinCtrl
         }
 
         /// <summary>
-        /// The constructor is built from the reference calibration and not from
-        /// CalibrationEquationInnerDefault.
+        /// The constructor is built from CalibrationEquationInnerDefault, the reference calibration
+        /// unless another one is set.
         /// </summary>
-        public CalibrationEquation_CompositeFactorInnerLinearOuter_XRQAEpson10000XL() : base( CalibrationEquationInnerDefaultDefault.CalibrationFunction )
+        public CalibrationEquation_CompositeFactorInnerLinearOuter_XRQAEpson10000XL() : base( CalibrationEquationInnerDefault.CalibrationFunction )
         {
             // Create the inner power functions and their inverses...
 
@@ -180,10 +180,10 @@ namespace FilmQaWinCtrl
         }
 
         /// <summary>
-        /// The constructor is built from the reference calibration and not from
-        /// CalibrationEquationInnerDefault.
+        /// The constructor is built from CalibrationEquationInnerDefault, the reference calibration
+        /// unless another one is set.
         /// </summary>
-        public CalibrationEquation_CompositeFactorInnerLinearOuter_XRRVEpson10000XL() : base( CalibrationEquationInnerDefaultDefault.CalibrationFunction )
+        public CalibrationEquation_CompositeFactorInnerLinearOuter_XRRVEpson10000XL() : base( CalibrationEquationInnerDefault.CalibrationFunction )
         {
             // Create the inner power functions and their inverses...
 
