@@ -66,7 +66,7 @@ namespace FilmQa.Tests
         }
 
         // The flatness/symmetry registration gives new frames its shape through FrameDefaultRequested
-        // (BitmapFlatnessSymmetryRegistrationWinCtrl.8.cs).
+        // (BitmapFlatnessSymmetryRegistrationWinCtrl.ChildControlEvents.cs).
         [Fact]
         public void RegistrationGivesAnImageWithoutFrameTheDefaultFrameItsOwnerShapes()
         {
