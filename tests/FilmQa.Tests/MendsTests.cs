@@ -7,7 +7,7 @@ using Xunit;
 namespace FilmQa.Tests
 {
     // Slips mended in the project's own files. The recalibration point set of the single scan
-    // dose map (TreatmentObject_DoseFromFilm02.7 UpdateData_Worker) is reachable only through an
+    // dose map (TreatmentObject_DoseFromFilm02.Worker UpdateData_Worker) is reachable only through an
     // instance of that object, whose constructor validates the licence, so it has no test here.
     public class MendsTests
     {
