@@ -62,7 +62,7 @@ namespace BasicsWinCtrl
       BitmapManaged M = new BitmapManaged(Name);
       M.Bitmap64 = B;
       M.ImageContext.ImageInfo.Name = new ArrayOfAnyType<ColorChannel, string>(RGB, Array.ConvertAll(RGB, c => NameColorChannel[c]));
-      M.ImageContext.ImageInfo.Range = new ArrayOfAnyType<ColorChannel, IRangeScalar>(RGB, Array.ConvertAll(RGB, c => Range[c] ?? (IRangeScalar)RangeScalar.Zero2One));
+      M.ImageContext.ImageInfo.Range = new ArrayOfAnyType<ColorChannel, IRangeScalar>(RGB, Array.ConvertAll(RGB, c => Range[c] ?? RangeScalar.Zero2One));
       M.ImageContext.ImageInfo.UnitId = new ArrayOfAnyType<ColorChannel, IUnitId>(RGB, Array.ConvertAll(RGB, c => UnitId[c]));
       return M;
     }

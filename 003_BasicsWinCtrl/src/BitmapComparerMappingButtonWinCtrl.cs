@@ -70,7 +70,7 @@ namespace BasicsWinCtrl
         foreach (TypeLoaderWinCtrl.NamedTypeWithObj t in ~BitmapComparerMapping_TypesKnown)
         {
           TypeLoaderWinCtrl.NamedTypeWithObj tt = t;
-          I.Add(ToolStripMenuItemNew(t.DisplayName, (EventHandler)((ss, ee) => BitmapComparerMapping = tt.New() as IBitmapComparerMapping),
+          I.Add(ToolStripMenuItemNew(t.DisplayName, (ss, ee) => BitmapComparerMapping = tt.New() as IBitmapComparerMapping,
             BitmapComparerMapping_ != null && BitmapComparerMapping_.GetType() == t.Type));
         }
       });

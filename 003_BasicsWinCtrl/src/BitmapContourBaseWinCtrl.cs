@@ -27,7 +27,7 @@ namespace BasicsWinCtrl
       {
         ToolStripItemCollection I = (s as ContextMenuStrip).Items;
         I.Clear();
-        I.Add(ToolStripMenuItemNew("Levels from the data", (EventHandler)((ss, ee) => ContourLevelPaletteMode = ContourLevelPaletteModes.Auto), ContourLevelPaletteMode_ == ContourLevelPaletteModes.Auto));
+        I.Add(ToolStripMenuItemNew("Levels from the data", (ss, ee) => ContourLevelPaletteMode = ContourLevelPaletteModes.Auto, ContourLevelPaletteMode_ == ContourLevelPaletteModes.Auto));
       });
       Button_ContourPalette.Click += (s, e) => Button_ContourPalette.ContextMenuStrip.Show(Button_ContourPalette, 0, Button_ContourPalette.Height);
       ContextMenuStrip = ContextMenuStripNew((s, e) =>
@@ -35,7 +35,7 @@ namespace BasicsWinCtrl
         ToolStripItemCollection I = (s as ContextMenuStrip).Items;
         I.Clear();
         I.Add(ToolStripMenuItemNew(ToolStripMenuItemText_Options_Icon.ToBitmap(ToolStripMenuItemIconSize), ToolStripMenuItemText_Options, new ToolStripItem[]
-        { ToolStripMenuItemNew("Flip vertically", (EventHandler)((ss, ee) => FlipVertically = !FlipVertically), FlipVertically) }));
+        { ToolStripMenuItemNew("Flip vertically", (ss, ee) => FlipVertically = !FlipVertically, FlipVertically) }));
       });
       BitmapManagedChanged += (s, e) => { if (!Pause) Invalidate(); };
     }

@@ -63,6 +63,6 @@ namespace BasicsWinCtrl
     { return BitmapExtensions.ToBitmap48RGB(this, Range); }
 
     public virtual object Clone()
-    { return new BitmapFloatARGB((IBitmapF)this); }
+    { return new BitmapFloatARGB(this); }
   }
 }

@@ -36,7 +36,7 @@ namespace BasicsWinCtrl
       {
         ToolStripItemCollection I = (s as ContextMenuStrip).Items;
         I.Clear();
-        I.Add(ToolStripMenuItemNew("Update registered image", (EventHandler)((ss, ee) => UpdateBitmapManagedRegistrantProjectedNow())));
+        I.Add(ToolStripMenuItemNew("Update registered image", (ss, ee) => UpdateBitmapManagedRegistrantProjectedNow()));
         ContextMenuStrip_Registrant_Opening?.Invoke(s, e);
       });
       ImageRegistrationWinCtrl.CoordinateSystemDataChanged += (s, e) => InvalidateBitmapManagedRegistrantProjected();

@@ -77,19 +77,19 @@ namespace BasicsWinCtrl
     /// <summary>Adds "Invert selection" (of R, G, B) to the menu; returns the number of items added.</summary>
     public int AddMenuItem_InvertSelectRGB(ToolStripItemCollection tsic, int pos)
     {
-      tsic.Insert(pos, ToolStripMenuItemNew("Invert selection", (EventHandler)((s, e) =>
-        ColorChannels = new ArrayReadOnlyScalar<ColorChannel>(Array.FindAll(Available, c => Array.IndexOf(Selected, c) < 0)))));
+      tsic.Insert(pos, ToolStripMenuItemNew("Invert selection", (s, e) =>
+        ColorChannels = new ArrayReadOnlyScalar<ColorChannel>(Array.FindAll(Available, c => Array.IndexOf(Selected, c) < 0))));
       return 1;
     }
 
     /// <summary>Adds "Single colour channel only" to the menu; returns the number of items added.</summary>
     public int AddMenuItem_SingleColorChannelOnly(ToolStripItemCollection tsic, int pos)
     {
-      tsic.Insert(pos, ToolStripMenuItemNew("Single color channel only", (EventHandler)((s, e) =>
+      tsic.Insert(pos, ToolStripMenuItemNew("Single color channel only", (s, e) =>
       {
         SingleOnly = !SingleOnly;
         if (SingleOnly && Selected.Length > 1) ColorChannels = new ArrayReadOnlyScalar<ColorChannel>(new[] { Selected[0] });
-      }), SingleOnly));
+      }, SingleOnly));
       return 1;
     }
   }

@@ -46,7 +46,7 @@ namespace BasicsWinCtrl
       foreach (int n in new[] { 16, 32, 64, 128, 256 })
       {
         int nn = n;
-        M.DropDownItems.Add(ToolStripMenuItemNew(n.ToString(), (EventHandler)((s, e) => { BinCount = nn; Invalidate(); }), BinCount == n));
+        M.DropDownItems.Add(ToolStripMenuItemNew(n.ToString(), (s, e) => { BinCount = nn; Invalidate(); }, BinCount == n));
       }
       tsic.Add(M);
       return 1;

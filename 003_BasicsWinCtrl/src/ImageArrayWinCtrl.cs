@@ -44,7 +44,7 @@ namespace BasicsWinCtrl
         foreach (BitmapManagedTool_AutoFitModes m in (BitmapManagedTool_AutoFitModes[])Enum.GetValues(typeof(BitmapManagedTool_AutoFitModes)))
         {
           BitmapManagedTool_AutoFitModes mm = m;
-          I.Add(ToolStripMenuItemNew(m.DisplayName(), (EventHandler)((ss, ee) => BitmapAutoFitMode = mm), BitmapAutoFitMode == m));
+          I.Add(ToolStripMenuItemNew(m.DisplayName(), (ss, ee) => BitmapAutoFitMode = mm, BitmapAutoFitMode == m));
         }
         ContextMenuStrip_Image_Opening?.Invoke(s, e);
       });

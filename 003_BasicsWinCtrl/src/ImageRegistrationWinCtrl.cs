@@ -31,11 +31,11 @@ namespace BasicsWinCtrl
         I.Clear();
         I.Add(ToolStripMenuItemNew("Tools shown", new ToolStripItem[]
         {
-          ToolStripMenuItemNew("Move buttons", (EventHandler)((ss, ee) => ToolShow(!ShowMove, ShowRotate, ShowStretch)), ShowMove),
-          ToolStripMenuItemNew("Rotate buttons", (EventHandler)((ss, ee) => ToolShow(ShowMove, !ShowRotate, ShowStretch)), ShowRotate),
-          ToolStripMenuItemNew("Display scale", (EventHandler)((ss, ee) => ToolShow(ShowMove, ShowRotate, !ShowStretch)), ShowStretch, ToolShowStretchFactorImageUserChangeable),
+          ToolStripMenuItemNew("Move buttons", (ss, ee) => ToolShow(!ShowMove, ShowRotate, ShowStretch), ShowMove),
+          ToolStripMenuItemNew("Rotate buttons", (ss, ee) => ToolShow(ShowMove, !ShowRotate, ShowStretch), ShowRotate),
+          ToolStripMenuItemNew("Display scale", (ss, ee) => ToolShow(ShowMove, ShowRotate, !ShowStretch), ShowStretch, ToolShowStretchFactorImageUserChangeable),
         }));
-        I.Add(ToolStripMenuItemNew("Reset registration", (EventHandler)((ss, ee) => CoordinateSystemRegistration = new CoordinateSystemF())));
+        I.Add(ToolStripMenuItemNew("Reset registration", (ss, ee) => CoordinateSystemRegistration = new CoordinateSystemF()));
         ContextMenuStrip_Tool_Opening?.Invoke(s, e);
       });
       ToolStripRegistrant.Items.Add(ToolButton);

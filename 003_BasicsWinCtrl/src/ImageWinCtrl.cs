@@ -38,7 +38,7 @@ namespace BasicsWinCtrl
         foreach (float f in StretchFactorPreDef)
         {
           float ff = f;
-          I.Add(ToolStripMenuItemNew(ImageToolBase.ToStringConverter_StretchFactor(f), (EventHandler)((ss, ee) => { AutoFitMode = BitmapManagedTool_AutoFitModes.None; StretchFactor = new PointF(ff, ff); }), StretchFactor.X == f));
+          I.Add(ToolStripMenuItemNew(ImageToolBase.ToStringConverter_StretchFactor(f), (ss, ee) => { AutoFitMode = BitmapManagedTool_AutoFitModes.None; StretchFactor = new PointF(ff, ff); }, StretchFactor.X == f));
         }
         ContextMenuStrip_Opening?.Invoke(s, e);
       });

@@ -83,9 +83,9 @@ namespace BasicsWinCtrl
     /// <summary>Adds the display options (coordinates, grey, inverted) to a menu; returns the number of items added.</summary>
     public int AddMenuItem_OptionsChart(ToolStripItemCollection Items)
     {
-      Items.Add(ToolStripMenuItemNew("Image coordinates", (EventHandler)((s, e) => UseImageCoordinates = !UseImageCoordinates), UseImageCoordinates));
-      Items.Add(ToolStripMenuItemNew("Gray", (EventHandler)((s, e) => Gray = !Gray), Gray));
-      Items.Add(ToolStripMenuItemNew("Inverted", (EventHandler)((s, e) => Invert = !Invert), Invert));
+      Items.Add(ToolStripMenuItemNew("Image coordinates", (s, e) => UseImageCoordinates = !UseImageCoordinates, UseImageCoordinates));
+      Items.Add(ToolStripMenuItemNew("Gray", (s, e) => Gray = !Gray, Gray));
+      Items.Add(ToolStripMenuItemNew("Inverted", (s, e) => Invert = !Invert, Invert));
       return 3;
     }
 

@@ -614,7 +614,7 @@ namespace Basics {
         /// </summary>
         public static void Sort(this double[] a, bool Descending) {
             if (a != null)
-                SortStable(a, a.Length, Descending ? (Comparison<double>)((x, y) => y.CompareTo(x)) : (x, y) => x.CompareTo(y));
+                SortStable(a, a.Length, Descending ? ((x, y) => y.CompareTo(x)) : (x, y) => x.CompareTo(y));
         }
 
         /// <summary>

@@ -210,7 +210,7 @@ namespace BasicsWinCtrl
                 // channel, which BitmapManagedAtala turns with the dose grid scaling into the
                 // channel range (16 bit words are decoded as they stand, 32 bit values by the first
                 // frame's maximum).
-                case "OW": return new DicomTagData(Element.Tag, Array<ushort>(v, 2), Key(Element.Tag.GroupId, Element.Tag.ElementId) == 0x7FE00010 ? (PixelMaximum(v, Elements) / (double)Color64.ColorChannelMax).ToString(CultureInfo.InvariantCulture) : string.Empty);
+                case "OW": return new DicomTagData(Element.Tag, Array<ushort>(v, 2), Key(Element.Tag.GroupId, Element.Tag.ElementId) == 0x7FE00010 ? (PixelMaximum(v, Elements) / Color64.ColorChannelMax).ToString(CultureInfo.InvariantCulture) : string.Empty);
                 case "OF": return new DicomTagData(Element.Tag, Array<float>(v, 4), string.Empty);
                 case "OD": return new DicomTagData(Element.Tag, Array<double>(v, 8), string.Empty);
                 default: return new DicomTagData(Element.Tag, v, string.Empty);
