@@ -16,8 +16,7 @@ namespace BasicsWinCtrl
         case BitmapTypes.ContentBitmap:          return "Content";
       }
       // split the camel case name into words: "CalculatedDose" => "Calculated dose"
-      string s = Regex.Replace(BitmapType.ToString(), "(?<=[a-z0-9])([A-Z])", m => " " + m.Value.ToLower());
-      return s;
+      return Regex.Replace(BitmapType.ToString(), "(?<=[a-z0-9])([A-Z])", m => " " + m.Value.ToLower());
     }
 
     public static Icon ToIcon(this BitmapTypes BitmapType)

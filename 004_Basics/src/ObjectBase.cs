@@ -38,8 +38,7 @@ namespace Basics {
         /// no date and time.
         /// </summary>
         public static string Origin_User(string Origin) {
-            DateTime dt;
-            int p = Origin_Split(Origin, out dt);
+            int p = Origin_Split(Origin, out _);
             return p < 0 ? (Origin ?? string.Empty) : Origin.Substring(0, p);
         }
 

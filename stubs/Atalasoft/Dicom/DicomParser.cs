@@ -42,11 +42,11 @@ namespace Atalasoft.Imaging.Codec.Dicom
     {
       Tag = (uint)BitConverter.ToUInt16(D, p) << 16 | BitConverter.ToUInt16(D, p + 2);
       Value = null;
-      uint len; string vr = null;
+      uint len;
       if (Implicit || (Tag >> 16) == 0xFFFE) { len = BitConverter.ToUInt32(D, p + 4); p += 8; }
       else
       {
-        vr = Encoding.ASCII.GetString(D, p + 4, 2);
+        string vr = Encoding.ASCII.GetString(D, p + 4, 2);
         if (LongVR.Contains(vr)) { len = BitConverter.ToUInt32(D, p + 8); p += 12; }
         else { len = BitConverter.ToUInt16(D, p + 6); p += 8; }
       }
@@ -74,8 +74,7 @@ namespace Atalasoft.Imaging.Codec.Dicom
           {
             uint t2 = (uint)BitConverter.ToUInt16(D, p) << 16 | BitConverter.ToUInt16(D, p + 2);
             if (t2 == 0xFFFEE00D) { p += 8; break; }        // item delimitation
-            uint dummy; byte[] v;
-            if (!Element(D, ref p, Implicit, out dummy, out v)) return;
+            if (!Element(D, ref p, Implicit, out _, out _)) return;
           }
         }
       }
