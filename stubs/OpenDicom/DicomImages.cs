@@ -39,7 +39,7 @@ namespace BasicsWinCtrl
                 throw new System.IO.InvalidDataException("DicomOpenDicom: Pixel data too short for " + Frames + " frame(s) of " + Width + " x " + Height + ".");
 
             // Pixel spacing is row spacing then column spacing, in mm.
-            PointF Resolution = new PointF(72, 72);
+            PointF Resolution = BitmapManaged.ResolutionDpiDefault;
             object[] Spacing = Tags.Find(0x0028, 0x0030)?.Data as object[];
             if (Spacing != null && Spacing.Length == 2)
                 Resolution = new PointF((float)(25.4 / Convert.ToDouble(Spacing[1], CultureInfo.InvariantCulture)), (float)(25.4 / Convert.ToDouble(Spacing[0], CultureInfo.InvariantCulture)));
