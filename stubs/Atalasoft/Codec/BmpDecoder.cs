@@ -7,9 +7,9 @@ namespace Atalasoft.Imaging.Codec
 {
   public class BmpDecoder : ImageDecoder
   {
-    public override bool IsValidFormat(byte[] D)
+    public override bool IsValidFormat(byte[] Data)
     {
-      return D.Length >= 4 && ((D[0] == 'B' && D[1] == 'M') || (D[0] == 0xFF && D[1] == 0xD8) || (D[0] == 'G' && D[1] == 'I' && D[2] == 'F'));
+      return Data.Length >= 4 && ((Data[0] == 'B' && Data[1] == 'M') || (Data[0] == 0xFF && Data[1] == 0xD8) || (Data[0] == 'G' && Data[1] == 'I' && Data[2] == 'F'));
     }
 
     public override AtalaImage Read(byte[] Data)

@@ -9,29 +9,29 @@ namespace Atalasoft.Imaging.Codec
 {
   public class PngDecoder : ImageDecoder
   {
-    public override bool IsValidFormat(byte[] D)
-    { return D.Length >= 8 && D[0] == 137 && D[1] == 80 && D[2] == 78 && D[3] == 71; }
+    public override bool IsValidFormat(byte[] Data)
+    { return Data.Length >= 8 && Data[0] == 137 && Data[1] == 80 && Data[2] == 78 && Data[3] == 71; }
 
-    private static uint BE(byte[] D, int o) { return (uint)(D[o] << 24 | D[o + 1] << 16 | D[o + 2] << 8 | D[o + 3]); }
+    private static uint BE(byte[] Data, int o) { return (uint)(Data[o] << 24 | Data[o + 1] << 16 | Data[o + 2] << 8 | Data[o + 3]); }
 
-    public override AtalaImage Read(byte[] D)
+    public override AtalaImage Read(byte[] Data)
     {
       int w = 0, h = 0, depth = 0, type = 0, interlace = 0;
       double dpiX = 0, dpiY = 0;
       MemoryStream Idat = new MemoryStream();
-      for (int p = 8; p + 8 <= D.Length;)
+      for (int p = 8; p + 8 <= Data.Length;)
       {
-        int len = (int)BE(D, p);
-        string t = System.Text.Encoding.ASCII.GetString(D, p + 4, 4);
+        int len = (int)BE(Data, p);
+        string t = System.Text.Encoding.ASCII.GetString(Data, p + 4, 4);
         int o = p + 8;
-        if (t == "IHDR") { w = (int)BE(D, o); h = (int)BE(D, o + 4); depth = D[o + 8]; type = D[o + 9]; interlace = D[o + 12]; }
-        else if (t == "pHYs" && D[o + 8] == 1) { dpiX = BE(D, o) * 0.0254; dpiY = BE(D, o + 4) * 0.0254; }
-        else if (t == "IDAT") Idat.Write(D, o, len);
+        if (t == "IHDR") { w = (int)BE(Data, o); h = (int)BE(Data, o + 4); depth = Data[o + 8]; type = Data[o + 9]; interlace = Data[o + 12]; }
+        else if (t == "pHYs" && Data[o + 8] == 1) { dpiX = BE(Data, o) * 0.0254; dpiY = BE(Data, o + 4) * 0.0254; }
+        else if (t == "IDAT") Idat.Write(Data, o, len);
         else if (t == "IEND") break;
         p = o + len + 4;
       }
       if ((depth != 8 && depth != 16) || type == 3 || interlace != 0)
-        using (MemoryStream M = new MemoryStream(D))
+        using (MemoryStream M = new MemoryStream(Data))
         using (Bitmap B = new Bitmap(M))
           return FromBitmap(B);
 

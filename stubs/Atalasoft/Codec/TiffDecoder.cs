@@ -6,8 +6,8 @@ namespace Atalasoft.Imaging.Codec
 {
   public class TiffDecoder : ImageDecoder
   {
-    public override bool IsValidFormat(byte[] D)
-    { return D.Length >= 4 && ((D[0] == 'I' && D[1] == 'I' && D[2] == 42 && D[3] == 0) || (D[0] == 'M' && D[1] == 'M' && D[2] == 0 && D[3] == 42)); }
+    public override bool IsValidFormat(byte[] Data)
+    { return Data.Length >= 4 && ((Data[0] == 'I' && Data[1] == 'I' && Data[2] == 42 && Data[3] == 0) || (Data[0] == 'M' && Data[1] == 'M' && Data[2] == 0 && Data[3] == 42)); }
 
     public override AtalaImage Read(byte[] Data)
     { return LibTiffCodec.Read(Data, null)[0].Image; }
