@@ -12,7 +12,7 @@ namespace Atalasoft.Imaging.Codec
     public override bool IsValidFormat(byte[] Data)
     { return Data.Length >= 8 && Data[0] == 137 && Data[1] == 80 && Data[2] == 78 && Data[3] == 71; }
 
-    private static uint BE(byte[] Data, int o) { return (uint)(Data[o] << 24 | Data[o + 1] << 16 | Data[o + 2] << 8 | Data[o + 3]); }
+    private static uint ReadUInt32BigEndian(byte[] Data, int o) { return (uint)(Data[o] << 24 | Data[o + 1] << 16 | Data[o + 2] << 8 | Data[o + 3]); }
 
     public override AtalaImage Read(byte[] Data)
     {
@@ -21,11 +21,11 @@ namespace Atalasoft.Imaging.Codec
       MemoryStream Idat = new MemoryStream();
       for (int p = 8; p + 8 <= Data.Length;)
       {
-        int len = (int)BE(Data, p);
+        int len = (int)ReadUInt32BigEndian(Data, p);
         string t = System.Text.Encoding.ASCII.GetString(Data, p + 4, 4);
         int o = p + 8;
-        if (t == "IHDR") { w = (int)BE(Data, o); h = (int)BE(Data, o + 4); depth = Data[o + 8]; type = Data[o + 9]; interlace = Data[o + 12]; }
-        else if (t == "pHYs" && Data[o + 8] == 1) { dpiX = BE(Data, o) * 0.0254; dpiY = BE(Data, o + 4) * 0.0254; }
+        if (t == "IHDR") { w = (int)ReadUInt32BigEndian(Data, o); h = (int)ReadUInt32BigEndian(Data, o + 4); depth = Data[o + 8]; type = Data[o + 9]; interlace = Data[o + 12]; }
+        else if (t == "pHYs" && Data[o + 8] == 1) { dpiX = ReadUInt32BigEndian(Data, o) * 0.0254; dpiY = ReadUInt32BigEndian(Data, o + 4) * 0.0254; }
         else if (t == "IDAT") Idat.Write(Data, o, len);
         else if (t == "IEND") break;
         p = o + len + 4;

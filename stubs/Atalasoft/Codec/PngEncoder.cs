@@ -27,18 +27,18 @@ namespace Atalasoft.Imaging.Codec
       return T;
     }
 
-    private static void BE(Stream S, uint v) { S.WriteByte((byte)(v >> 24)); S.WriteByte((byte)(v >> 16)); S.WriteByte((byte)(v >> 8)); S.WriteByte((byte)v); }
+    private static void WriteUInt32BigEndian(Stream S, uint v) { S.WriteByte((byte)(v >> 24)); S.WriteByte((byte)(v >> 16)); S.WriteByte((byte)(v >> 8)); S.WriteByte((byte)v); }
 
     private static void Chunk(Stream S, string Type, byte[] Data)
     {
-      BE(S, (uint)Data.Length);
+      WriteUInt32BigEndian(S, (uint)Data.Length);
       byte[] t = Encoding.ASCII.GetBytes(Type);
       S.Write(t, 0, 4);
       S.Write(Data, 0, Data.Length);
       uint c = 0xFFFFFFFFu;
       foreach (byte b in t) c = Crc[(c ^ b) & 0xff] ^ (c >> 8);
       foreach (byte b in Data) c = Crc[(c ^ b) & 0xff] ^ (c >> 8);
-      BE(S, c ^ 0xFFFFFFFFu);
+      WriteUInt32BigEndian(S, c ^ 0xFFFFFFFFu);
     }
 
     public override void Save(Stream Stream, AtalaImage Image)
@@ -48,14 +48,14 @@ namespace Atalasoft.Imaging.Codec
       int spp = n == 1 ? 1 : alpha ? 4 : 3, bpc = b16 ? 2 : 1;
       Stream.Write(new byte[] { 137, 80, 78, 71, 13, 10, 26, 10 }, 0, 8);
       MemoryStream H = new MemoryStream();
-      BE(H, (uint)Image.Width); BE(H, (uint)Image.Height);
+      WriteUInt32BigEndian(H, (uint)Image.Width); WriteUInt32BigEndian(H, (uint)Image.Height);
       H.WriteByte((byte)(b16 ? 16 : 8)); H.WriteByte((byte)(spp == 1 ? 0 : alpha ? 6 : 2)); H.WriteByte(0); H.WriteByte(0); H.WriteByte(0);
       Chunk(Stream, "IHDR", H.ToArray());
       Dpi d = Image.Resolution.ToDotsPerInch();
       if (d.X > 0 && d.Y > 0)
       {
         MemoryStream P = new MemoryStream();
-        BE(P, (uint)Math.Round(d.X / 0.0254)); BE(P, (uint)Math.Round(d.Y / 0.0254)); P.WriteByte(1);
+        WriteUInt32BigEndian(P, (uint)Math.Round(d.X / 0.0254)); WriteUInt32BigEndian(P, (uint)Math.Round(d.Y / 0.0254)); P.WriteByte(1);
         Chunk(Stream, "pHYs", P.ToArray());
       }
       if (ComText != null)
@@ -90,7 +90,7 @@ namespace Atalasoft.Imaging.Codec
       using (DeflateStream D = new DeflateStream(Z, CompressionLevel.Optimal, true)) D.Write(R, 0, R.Length);
       uint a = 1, b = 0;
       foreach (byte x in R) { a = (a + x) % 65521; b = (b + a) % 65521; }
-      BE(Z, (b << 16) | a);
+      WriteUInt32BigEndian(Z, (b << 16) | a);
       Chunk(Stream, "IDAT", Z.ToArray());
       Chunk(Stream, "IEND", new byte[0]);
     }
