@@ -20,39 +20,39 @@ namespace BasicsWinCtrl
   {
     public override void Write(Stream Stream)
     {
-      Bitmap[] P = ~Pages;
-      if (P.Length == 0) throw new InvalidOperationException("The document has no pages.");
+      Bitmap[] PageImages = ~Pages;
+      if (PageImages.Length == 0) throw new InvalidOperationException("The document has no pages.");
       MemoryStream M = new MemoryStream();
       List<long> Offsets = new List<long>();
-      Action<string> W = s => { byte[] b = Encoding.GetEncoding("ISO-8859-1").GetBytes(s); M.Write(b, 0, b.Length); };
-      Action<int> Obj = n => { while (Offsets.Count < n) Offsets.Add(0); Offsets[n - 1] = M.Position; W(n + " 0 obj\n"); };
-      Func<double, string> N = v => v.ToString("0.###", CultureInfo.InvariantCulture);
+      Action<string> WriteText = s => { byte[] b = Encoding.GetEncoding("ISO-8859-1").GetBytes(s); M.Write(b, 0, b.Length); };
+      Action<int> BeginObject = n => { while (Offsets.Count < n) Offsets.Add(0); Offsets[n - 1] = M.Position; WriteText(n + " 0 obj\n"); };
+      Func<double, string> Number = v => v.ToString("0.###", CultureInfo.InvariantCulture);
 
-      W("%PDF-1.4\n%\xE2\xE3\xCF\xD3\n");
-      int n = P.Length;
+      WriteText("%PDF-1.4\n%\xE2\xE3\xCF\xD3\n");
+      int n = PageImages.Length;
       // objects: 1 catalog, 2 pages, then per page i: page 3+3i, content 4+3i, image 5+3i
       StringBuilder Kids = new StringBuilder();
       for (int i = 0; i < n; i++) Kids.Append((3 + 3 * i) + " 0 R ");
-      Obj(1); W("<< /Type /Catalog /Pages 2 0 R >>\nendobj\n");
-      Obj(2); W("<< /Type /Pages /Kids [" + Kids + "] /Count " + n + " >>\nendobj\n");
+      BeginObject(1); WriteText("<< /Type /Catalog /Pages 2 0 R >>\nendobj\n");
+      BeginObject(2); WriteText("<< /Type /Pages /Kids [" + Kids + "] /Count " + n + " >>\nendobj\n");
       for (int i = 0; i < n; i++)
       {
-        Bitmap B = P[i];
+        Bitmap B = PageImages[i];
         double w = B.Width * 72.0 / (B.HorizontalResolution > 0 ? B.HorizontalResolution : 72), h = B.Height * 72.0 / (B.VerticalResolution > 0 ? B.VerticalResolution : 72);
-        Obj(3 + 3 * i);
-        W("<< /Type /Page /Parent 2 0 R /MediaBox [0 0 " + N(w) + " " + N(h) + "] /Resources << /XObject << /Im" + i + " " + (5 + 3 * i) + " 0 R >> >> /Contents " + (4 + 3 * i) + " 0 R >>\nendobj\n");
-        string C = "q " + N(w) + " 0 0 " + N(h) + " 0 0 cm /Im" + i + " Do Q\n";
-        Obj(4 + 3 * i); W("<< /Length " + C.Length + " >>\nstream\n" + C + "endstream\nendobj\n");
+        BeginObject(3 + 3 * i);
+        WriteText("<< /Type /Page /Parent 2 0 R /MediaBox [0 0 " + Number(w) + " " + Number(h) + "] /Resources << /XObject << /Im" + i + " " + (5 + 3 * i) + " 0 R >> >> /Contents " + (4 + 3 * i) + " 0 R >>\nendobj\n");
+        string C = "q " + Number(w) + " 0 0 " + Number(h) + " 0 0 cm /Im" + i + " Do Q\n";
+        BeginObject(4 + 3 * i); WriteText("<< /Length " + C.Length + " >>\nstream\n" + C + "endstream\nendobj\n");
         byte[] Z = Flate(Rgb(B));
-        Obj(5 + 3 * i);
-        W("<< /Type /XObject /Subtype /Image /Width " + B.Width + " /Height " + B.Height + " /ColorSpace /DeviceRGB /BitsPerComponent 8 /Filter /FlateDecode /Length " + Z.Length + " >>\nstream\n");
+        BeginObject(5 + 3 * i);
+        WriteText("<< /Type /XObject /Subtype /Image /Width " + B.Width + " /Height " + B.Height + " /ColorSpace /DeviceRGB /BitsPerComponent 8 /Filter /FlateDecode /Length " + Z.Length + " >>\nstream\n");
         M.Write(Z, 0, Z.Length);
-        W("\nendstream\nendobj\n");
+        WriteText("\nendstream\nendobj\n");
       }
       long xref = M.Position;
-      W("xref\n0 " + (Offsets.Count + 1) + "\n0000000000 65535 f \n");
-      foreach (long o in Offsets) W(o.ToString("D10") + " 00000 n \n");
-      W("trailer\n<< /Size " + (Offsets.Count + 1) + " /Root 1 0 R >>\nstartxref\n" + xref + "\n%%EOF\n");
+      WriteText("xref\n0 " + (Offsets.Count + 1) + "\n0000000000 65535 f \n");
+      foreach (long o in Offsets) WriteText(o.ToString("D10") + " 00000 n \n");
+      WriteText("trailer\n<< /Size " + (Offsets.Count + 1) + " /Root 1 0 R >>\nstartxref\n" + xref + "\n%%EOF\n");
       M.Position = 0;
       M.CopyTo(Stream);
     }
