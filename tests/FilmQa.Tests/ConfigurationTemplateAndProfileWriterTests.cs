@@ -13,7 +13,7 @@ namespace FilmQa.Tests
     /// The case container after the start, behind its licence check: the configuration its host
     /// form writes and reads, cases made from templates, the profile writers.
     /// </summary>
-    public class Issue13Tests
+    public class ConfigurationTemplateAndProfileWriterTests
     {
         static void ShowAndClose(Form Form)
         {
@@ -28,7 +28,7 @@ namespace FilmQa.Tests
         public void ConfigurationWrittenAtExitIsAppliedBeforeTheClientLoadsAtTheNextStart()
         {
             string configHomeBefore = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
-            string configHome = Path.Combine(Path.GetTempPath(), "i13-" + Guid.NewGuid().ToString("N"));
+            string configHome = Path.Combine(Path.GetTempPath(), "config-" + Guid.NewGuid().ToString("N"));
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", configHome);
             try
             {
@@ -66,7 +66,7 @@ namespace FilmQa.Tests
         public void ConfigurationIsNotAppliedAtTheNextStartWhenLoadAtStartIsUnticked()
         {
             string configHomeBefore = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
-            string configHome = Path.Combine(Path.GetTempPath(), "i22-" + Guid.NewGuid().ToString("N"));
+            string configHome = Path.Combine(Path.GetTempPath(), "config-" + Guid.NewGuid().ToString("N"));
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", configHome);
             try
             {
@@ -112,7 +112,7 @@ namespace FilmQa.Tests
         [Fact]
         public void DefaultProfileWriterWritesTheChartsSeries()
         {
-            string file = Path.Combine(Path.GetTempPath(), "i13-" + Guid.NewGuid().ToString("N") + ".csv");
+            string file = Path.Combine(Path.GetTempPath(), "profile-" + Guid.NewGuid().ToString("N") + ".csv");
             try
             {
                 using (var chart = new UnitNumberChartWinCtrl())
