@@ -11,14 +11,14 @@ namespace FilmQa.Tests
     /// Registered types are told apart by full name: Mono gives every class without [Guid] the
     /// same, empty Type.GUID.
     /// </summary>
-    public class Issue14Tests
+    public class RegisteredTypeLookupTests
     {
         // An RT dose file opened with the DICOM reader is read by that reader, not by the first
         // registered one (BrainLab, which refuses '.dcm').
         [Fact]
         public void DosePlanIsReadWithTheChosenReaderType()
         {
-            string FileName = Path.Combine(Path.GetTempPath(), "issue14-" + Guid.NewGuid().ToString("N") + ".dcm");
+            string FileName = Path.Combine(Path.GetTempPath(), "rtdose-" + Guid.NewGuid().ToString("N") + ".dcm");
             File.WriteAllBytes(FileName, ResourcesTests.RtDose(true, 16, false, 1));
             try
             {
