@@ -9,10 +9,10 @@ using Xunit;
 
 namespace FilmQa.Tests
 {
-    // Issue 15, items 1-6: dose maps (T2, T4), lateral correction (O5) and calibration files
-    // (T1, P2, O3). The workers, menus and panels around them validate their licence, so the tests
+    // Dose maps made with a calibration, the lateral correction and calibration files.
+    // The workers, menus and panels around them validate their licence, so the tests
     // run the maps, files and start mode they hand on.
-    public class Issue15aTests
+    public class DoseMapLateralCorrectionAndCalibrationFileTests
     {
         const double M = Color64.ColorChannelMax;
         static readonly double[] Doses = { 0.5, 1, 2, 4, 6 };
@@ -50,7 +50,7 @@ namespace FilmQa.Tests
                 return Map.ColorDblMap(ColorDbl.FromArgb(c.R / M, c.G / M, c.B / M)).R;
             }).ToArray();
 
-        // Item 1: the default dose map of T4 (and T2's with auto range) clips its scaled output to
+        // The default dose map of TreatmentObject_DoseFromFilm02 (and DoseFromFilm01's with auto range) clips its scaled output to
         // [0,1]; the map must still give every dose of its pixel function, above 1 Gy too.
         [Fact]
         public void DoseMapGivesTheDosesOfItsPixelFunction()
@@ -68,7 +68,7 @@ namespace FilmQa.Tests
             }
         }
 
-        // Item 2: T4's worker sets the range (here a user range of 0..10 Gy) and scales the
+        // DoseFromFilm02's worker sets the range (here a user range of 0..10 Gy) and scales the
         // out-of-region value on it; the mapping in the valid region keeps that range.
         [Fact]
         public void DoseMapInTheValidRegionKeepsTheCallersRange()
@@ -88,7 +88,7 @@ namespace FilmQa.Tests
             Assert.Equal(0, Dose(film, Doses.Length), 3);
         }
 
-        // Issue 22 item 2 (T8): with auto dose range the worker of DoseFromMultipleFilm01 sets the
+        // With auto dose range the worker of DoseFromMultipleFilm01 sets the
         // ranges to null (EnforceSameDoseRangeRGB's enclosure of them too); the map finds the range.
         [Fact]
         public void DoseMapWithoutRangeFindsTheDosesOfTheFilm()
@@ -105,7 +105,7 @@ namespace FilmQa.Tests
             for (int k = 0; k < Doses.Length; k++) Assert.Equal(expected[k], Dose(film, k), 3);
         }
 
-        // Items 3 and 4 (O5, T1, T4): the object menus list the files of the lateral correction
+        // The object menus list the files of the lateral correction
         // folder, which need not exist yet; a correction file holds the Resolution of the strips
         // as the case tree read it, and a film so labelled maps column by column onto the strips.
         [Fact]
@@ -116,7 +116,7 @@ namespace FilmQa.Tests
             // the listing of TreatmentObject_DoseFromFilm02.LateralCorrectionsAvailable
             Assert.Empty(new DirectoryInfo(LateralCorrectionToolForm.pathName).GetFiles("*.txt"));
 
-            string name = "issue15a-" + Guid.NewGuid().ToString("N");
+            string name = "lateral-correction-" + Guid.NewGuid().ToString("N");
             string file = Path.Combine(folder, name + ".txt");
             // strips of 100 dpi at columns 0 and 100; red: 1000 + 1·v on the left, 0 + 2·v on the right
             File.WriteAllText(file, "[Info]\t1\t101\t100\r\n"
@@ -138,7 +138,7 @@ namespace FilmQa.Tests
             finally { File.Delete(file); }
         }
 
-        // Item 5 (O5): the start argument LateralCorrectionAtLoad, which seeds the strips object,
+        // The start argument LateralCorrectionAtLoad, which seeds the strips object,
         // gives the mode under which the case tree adds and handles "Create Lateral Correction".
         [Fact]
         public void LateralCorrectionStartModeIsTheModeOfTheCaseTree()
@@ -146,14 +146,14 @@ namespace FilmQa.Tests
             Assert.Equal(StartupMode.LateralCorrection, (StartupMode)Enum.Parse(typeof(StartupMode), "LateralCorrectionAtLoad"));
         }
 
-        // Item 6 (T1, P2, O3): a calibration saved as the calibration panel saves it opens as the
+        // A calibration saved as the calibration panel saves it opens as the
         // quick scan opens it, valid and with its scanner.
         [Fact]
         public void CalibrationSavedByThePanelOpensInTheQuickScan()
         {
             CalibrationFunction cf = Calibration(out _);
             cf.ScannerHeader = new ScannerHeader { Manufacturer = "Epson", ProductName = "10000XL", FrameWidth = 0.3f, FrameHeight = 0.4f };
-            string file = Path.Combine(Path.GetTempPath(), "issue15a-" + Guid.NewGuid().ToString("N") + ".Calib");
+            string file = Path.Combine(Path.GetTempPath(), "calibration-" + Guid.NewGuid().ToString("N") + ".Calib");
             try
             {
                 cf.Serialize(file);
