@@ -10,17 +10,17 @@ using Xunit;
 
 namespace FilmQa.Tests
 {
-    // Issue 15, items 9 and 11: the hyper-scan calibration stored with a film calibration, and the
-    // scanner stand-in's source labels as the quick scan reads them. Items 7, 8 and 10 lie in panels
+    // The hyper-scan calibration stored with a film calibration, and the
+    // scanner stand-in's source labels as the quick scan reads them. The rest lies in panels
     // whose parts validate a licence in their constructors.
-    public class Issue15bTests
+    public class HyperScanCalibrationAndScannerSourceTests
     {
         static string TempFile(string ext)
         {
-            return Path.Combine(Path.GetTempPath(), "i15b-" + Guid.NewGuid().ToString("N") + ext);
+            return Path.Combine(Path.GetTempPath(), "film-calibration-" + Guid.NewGuid().ToString("N") + ext);
         }
 
-        // Item 9 (O2): the hyper-scan tool stores its result in a film calibration as a hyper-scan
+        // The hyper-scan tool stores its result in a film calibration as a hyper-scan
         // calibration, and the calibration comes back with the object from the case file.
         [Fact]
         public void FilmCalibrationKeepsItsHyperScanCalibrationInTheCaseFile()
@@ -41,7 +41,7 @@ namespace FilmQa.Tests
             finally { File.Delete(file); }
         }
 
-        // Item 11 (O3): each scan of the scanner stand-in names its source, so the scanner header the
+        // Each scan of the scanner stand-in names its source, so the scanner header the
         // quick scan takes from a scan matches that of a calibration made from an earlier scan (the
         // quick scan's own comparison), and the source's full frame is the scanned image.
         [Fact]
