@@ -9,7 +9,7 @@ using Xunit;
 
 namespace FilmQa.Tests
 {
-    public class Issue16aTests
+    public class RegistrationAndComparisonPanelTests
     {
         static readonly PointF Dpi72 = new PointF(72, 72), Dpi144 = new PointF(144, 144);
 
@@ -47,7 +47,7 @@ namespace FilmQa.Tests
             return new[] { n, pass };
         }
 
-        // T5 end to end, item 1: registered from fiducials, only film pixels inside the chosen frame are compared.
+        // End to end: registered from fiducials, only film pixels inside the chosen frame are compared.
         [Fact]
         public void ComparisonCountsFilmPixelsInsideTheFrameOnly()
         {
@@ -63,7 +63,7 @@ namespace FilmQa.Tests
             }
         }
 
-        // Item 2: a 5-px mark is found at its centre, and the registration follows.
+        // A 5-px mark is found at its centre, and the registration follows.
         [Fact]
         public void FiducialDetectionFindsTheMarkCentres()
         {
@@ -81,7 +81,7 @@ namespace FilmQa.Tests
             Assert.Equal(new float[] { 2, 0, 0, 2, 4, 3 }, BitmapManagedRegistrationWinCtrl.CoordinateSystemFromBitmap(plan, film).Matrix.Elements);
         }
 
-        // Item 3: a comparison without a mapping of its own is compared with the mapping the button shows.
+        // A comparison without a mapping of its own is compared with the mapping the button shows.
         [Fact]
         public void NewComparisonHasTheMappingTheButtonShows()
         {
@@ -99,7 +99,7 @@ namespace FilmQa.Tests
             }
         }
 
-        // Item 4: the mapping's parameter panel is shown with the button and its edits reach the results.
+        // The mapping's parameter panel is shown with the button and its edits reach the results.
         [Fact]
         public void MappingParameterPanelIsShownAndEditsTheMapping()
         {
@@ -121,7 +121,7 @@ namespace FilmQa.Tests
             }
         }
 
-        // Item 5: a manual or loaded registration stays until the images or fiducials change.
+        // A manual or loaded registration stays until the images or fiducials change.
         [Fact]
         public void RegistrationIsRecomputedOnlyForOtherImagesOrFiducials()
         {
@@ -147,7 +147,7 @@ namespace FilmQa.Tests
             }
         }
 
-        // Item 6: the line drawn on the reference of the registration view is the profile tab's path.
+        // The line drawn on the reference of the registration view is the profile tab's path.
         [Fact]
         public void ProfileLineIsDrawnOnTheRegistrationView()
         {
