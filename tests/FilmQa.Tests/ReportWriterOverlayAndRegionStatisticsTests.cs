@@ -11,9 +11,9 @@ using Xunit;
 
 namespace FilmQa.Tests
 {
-    // Issue 16, items 7-9: the report writers found by file extension, the report's overlay of the
+    // The report writers found by file extension, the report's overlay of the
     // unregistered film, the image editor's region statistics.
-    public class Issue16bTests
+    public class ReportWriterOverlayAndRegionStatisticsTests
     {
         [Fact]
         public void ReportsAreSavedAsPdfAndBmp()
@@ -25,7 +25,7 @@ namespace FilmQa.Tests
                 Assert.NotNull(T);
                 var Writer = (DocumentWriter)T.New();
                 new DoseToPlanComparisonDocumentor().Create(Writer, null);
-                string FileName = Path.Combine(Path.GetTempPath(), "Issue16b." + Ext);
+                string FileName = Path.Combine(Path.GetTempPath(), "report-" + Guid.NewGuid().ToString("N") + "." + Ext);
                 try
                 {
                     using (var S = new FileStream(FileName, FileMode.Create)) Writer.Write(S);
