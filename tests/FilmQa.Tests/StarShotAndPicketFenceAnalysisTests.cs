@@ -9,8 +9,8 @@ using Xunit;
 
 namespace FilmQa.Tests
 {
-    // Star shot (T6, P7) and picket fence (T7, T8, P8) analyses on films made in memory.
-    public class Issue17Tests
+    // Star shot and picket fence analyses on films made in memory.
+    public class StarShotAndPicketFenceAnalysisTests
     {
         [Fact]
         public void PicketFenceLeafAnalysisShowsTheOffsetOfAMovedLeafBand()
@@ -79,7 +79,7 @@ namespace FilmQa.Tests
         [Fact]
         public void MlcEditorClosesWithoutError()
         {
-            // O4: closing the MLC editor disposes its leaf grid; the rows it removes are no edit.
+            // Closing the MLC editor disposes its leaf grid; the rows it removes are no edit.
             using (var Form = new MlcDataDialog()) { }
         }
     }
