@@ -12,7 +12,7 @@ using Xunit;
 
 namespace FilmQa.Tests
 {
-    public class Issue18Tests
+    public class DosePlanAndImageFileReaderTests
     {
         // An RT dose file of 3 x 2 voxels per frame, 1 mm apart in all directions, dose grid
         // scaling 0.001 Gy; the frames lie at the grid frame offsets 0, 1, ... mm.
@@ -55,7 +55,7 @@ namespace FilmQa.Tests
         public void FitsFileKeepsTheResolution()
         {
             FileHandlerColl.AddToKnown(new BitmapManagedFileHandlerFits());
-            string FileName = Path.Combine(Path.GetTempPath(), "Issue18-" + Guid.NewGuid() + ".fit");
+            string FileName = Path.Combine(Path.GetTempPath(), "image-" + Guid.NewGuid() + ".fit");
             try
             {
                 new BitmapManaged(new Size(4, 3), new PointF(300, 150)).BitmapToFile(FileName);
@@ -124,7 +124,7 @@ namespace FilmQa.Tests
         [Fact]
         public void BrainLabReaderReadsAxialTable()
         {
-            string FileName = Path.Combine(Path.GetTempPath(), "Issue18-" + Guid.NewGuid() + ".dat");
+            string FileName = Path.Combine(Path.GetTempPath(), "brainlab-dose-" + Guid.NewGuid() + ".dat");
             File.WriteAllText(FileName, "BrainLAB Dose Export Version: 1.0\nPatient: Phantom\nBeam Profile: 6 MV\nGeometry: 2 - Axial Plane\n"
                 + "Number of Planes: 1\nNumber of Rows: 2\nNumber of Columns: 3\nTable Entries in Gy\nPlane 1\n"
                 + "-1\t1\t3\n-0.5\t1.1\t1.2\t1.3\n1.5\t2.1\t2.2\t2.3\n");
@@ -144,7 +144,7 @@ namespace FilmQa.Tests
         [Fact]
         public void PinnacleReaderReadsHeaderAndImage()
         {
-            string Root = Path.Combine(Path.GetTempPath(), "Issue18-" + Guid.NewGuid());
+            string Root = Path.Combine(Path.GetTempPath(), "pinnacle-dose-" + Guid.NewGuid());
             File.WriteAllText(Root + ".header", "byte_order = 0;\nbytes_pix = 4;\nx_dim = 3;\ny_dim = 2;\nx_pixdim = 0.2;\ny_pixdim = 0.25;\n"
                 + "x_start = -0.2;\ny_start = -0.25;\ndb_name = Phantom;\n");
             File.WriteAllBytes(Root + ".img", new float[] { 10, 20, 30, 40, 50, 60 }.SelectMany(BitConverter.GetBytes).ToArray());
@@ -171,7 +171,7 @@ namespace FilmQa.Tests
                     for (int x = 0; x < Columns; x++)
                         Pixels.Write(Bits == 32 ? BitConverter.GetBytes(Value(f, y, x)) : BitConverter.GetBytes((ushort)Value(f, y, x)), 0, Bits / 8);
 
-            string FileName = Path.Combine(Path.GetTempPath(), "Issue18-" + Guid.NewGuid() + ".dcm");
+            string FileName = Path.Combine(Path.GetTempPath(), "rtdose-" + Guid.NewGuid() + ".dcm");
             using (var w = new BinaryWriter(File.Create(FileName)))
             {
                 w.Write(new byte[128]);
