@@ -9,16 +9,15 @@ using Xunit;
 
 namespace FilmQa.Tests
 {
-    // Jobs that had no test yet: recent cases (C4), patient and case lists (C6, C7), saving images
-    // (C14), image fusion (P5) and MLC templates (O4).
-    public class Issue19Tests
+    // Recent cases, patient and case lists, saving images, image fusion and MLC templates.
+    public class CaseListsImageFilesFusionAndMlcTemplateTests
     {
         static string TempFile(string ext)
         {
-            return Path.Combine(Path.GetTempPath(), "issue19-" + Guid.NewGuid().ToString("N") + ext);
+            return Path.Combine(Path.GetTempPath(), "saved-" + Guid.NewGuid().ToString("N") + ext);
         }
 
-        // Recent cases (C4): the container's static save fills the case list, whose entries the
+        // Recent cases: the container's static save fills the case list, whose entries the
         // container's "Recent treatment cases" menu and getMostRecentlyUsedCases list newest first.
         // Both are static members: no container (whose construction validates) is built.
         [Fact]
@@ -50,7 +49,7 @@ namespace FilmQa.Tests
             }
         }
 
-        // Patient and case lists (C6, C7): saved and opened again, as the list editors do with a
+        // Patient and case lists: saved and opened again, as the list editors do with a
         // chosen file, they keep their headers.
         [Fact]
         public void PatientAndCaseListsKeepTheirHeaders()
@@ -89,7 +88,7 @@ namespace FilmQa.Tests
             }
         }
 
-        // Save images (C14): an image saved as FITS or BMP through the handlers the case tree
+        // Save images: an image saved as FITS or BMP through the handlers the case tree
         // registers opens again with the same pixels (BMP holds 8 bits: multiples of 257).
         [Fact]
         public void SavedImagesOpenWithTheSamePixels()
@@ -115,7 +114,7 @@ namespace FilmQa.Tests
             }
         }
 
-        // Image fusion (P5): the fusion control combines two images of the set pixel by pixel in
+        // Image fusion: the fusion control combines two images of the set pixel by pixel in
         // their quantities (A is read on 0..2, B on 0..1).
         [Fact]
         public void ImageFusionCombinesTheQuantitiesOfTwoImages()
@@ -148,7 +147,7 @@ namespace FilmQa.Tests
             }
         }
 
-        // MLC templates (O4): each known design, and the plain copy the MLC editor makes of it on
+        // MLC templates: each known design, and the plain copy the MLC editor makes of it on
         // an edit, saved as *.MLC and loaded again, as the editor's "Save" and "Load from file" do,
         // is the same design (a known type sets its widths itself, the copy's come from the file).
         [Fact]
