@@ -6,10 +6,10 @@ using Xunit;
 
 namespace FilmQa.Tests
 {
-    // Slips mended in the project's own files. The recalibration point set of the single scan
+    // The power-outer calibration equation's fit. The recalibration point set of the single scan
     // dose map (TreatmentObject_DoseFromFilm02.Worker UpdateData_Worker) is reachable only through an
     // instance of that object, whose constructor validates the licence, so it has no test here.
-    public class MendsTests
+    public class CalibrationEquationPowerOuterTests
     {
         static readonly double[] Doses = { 0, 0.5, 1, 2, 3, 4, 6, 8 };
 
