@@ -9,7 +9,7 @@ namespace FilmQa.Tests
     // The multiple-film dose map (TreatmentObject_DoseFromMultipleFilm01 UpdateData and its worker)
     // is reachable only through an instance of that object, whose constructor validates the
     // licence, so it has no test here.
-    public class Mends2Tests
+    public class PicketFenceProfileNormalizationTests
     {
         [Fact]
         public void PicketFenceProfileNormalizationModesSelectTheirProfileData()
