@@ -10,9 +10,9 @@ using Xunit;
 
 namespace FilmQa.Tests
 {
-    // Faults found after the parts were joined: the comparison mapping in saved data, and the
+    // The comparison mapping in saved data, and the
     // registration image views drawn off screen for the reports.
-    public class FixesTests
+    public class ReportTemplateAndStarShotReportImageTests
     {
         [Fact]
         public void ReportTemplateKeepsItsComparisonMappings()
