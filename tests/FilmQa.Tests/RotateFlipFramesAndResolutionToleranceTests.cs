@@ -6,7 +6,7 @@ using Xunit;
 
 namespace FilmQa.Tests
 {
-    public class WcSweepTests
+    public class RotateFlipFramesAndResolutionToleranceTests
     {
         // The dose map of a dose-to-plan comparison is turned by DoseMapRotate, then mirrored by
         // DoseMapFlip (TreatmentObject_DoseToPlanComparison.DoseMapRotateFlip).
