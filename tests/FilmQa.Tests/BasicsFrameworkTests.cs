@@ -6,7 +6,7 @@ using Xunit;
 
 namespace FilmQa.Tests
 {
-    // Basics framework rules the jobs rest on: files of nested objects, retired type names, ranges,
+    // Basics framework rules the program rests on: files of nested objects, retired type names, ranges,
     // indexed arrays, histories, unit casts and the event synchronizer.
     public class BasicsFrameworkTests
     {

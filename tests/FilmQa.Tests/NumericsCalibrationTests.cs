@@ -7,7 +7,7 @@ using Xunit;
 
 namespace FilmQa.Tests
 {
-    // Film calibration (job T1) runs through CalibrationEquation.Correlate, which fits the numerics
+    // Film calibration runs through CalibrationEquation.Correlate, which fits the numerics
     // functions to the calibration points. Exact points of a known curve must give that curve back,
     // and the colour-to-dose function must invert it.
     public class NumericsCalibrationTests

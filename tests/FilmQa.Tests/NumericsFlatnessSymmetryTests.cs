@@ -6,7 +6,7 @@ using Xunit;
 
 namespace FilmQa.Tests
 {
-    // Flatness and symmetry (jobs T9/T10, tool P6): FlatnessSymmetryProfile, a PointArrayDbl, runs
+    // Flatness and symmetry: FlatnessSymmetryProfile, a PointArrayDbl, runs
     // the flatness, symmetry and penumbra protocols on a profile. The made profile has known answers.
     public class NumericsFlatnessSymmetryTests
     {

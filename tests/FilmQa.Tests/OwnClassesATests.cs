@@ -26,7 +26,7 @@ namespace FilmQa.Tests
             return tobj;
         }
 
-        // Open/save case (C1, C2) and manage/link objects (C10, C11): objects added to a case are
+        // Open/save case and manage/link objects: objects added to a case are
         // linked to each other, and the links survive writing and reading the case file.
         [Fact]
         public void CaseSurvivesSaveAndLoadWithItsDependences()
@@ -66,7 +66,7 @@ namespace FilmQa.Tests
             finally { File.Delete(file); }
         }
 
-        // "Try to read partial treatment cases" (C1): a case whose second object cannot be read is
+        // "Try to read partial treatment cases": a case whose second object cannot be read is
         // refused, or, with the switch on, read up to that object.
         [Fact]
         public void DamagedObjectFailsTheCaseUnlessPartialReadingIsOn()
@@ -122,7 +122,7 @@ namespace FilmQa.Tests
         }
 
         // Saved data naming the retired DoseFromFilm or DoseFromFilm01 read back as DoseFromFilm02,
-        // here a case template (O1) saved by an older program.
+        // here a case template saved by an older program.
         [Fact]
         public void RetiredTreatmentObjectTypesAreReadAsDoseFromFilm02()
         {
@@ -149,7 +149,7 @@ namespace FilmQa.Tests
             return bm;
         }
 
-        // Lateral correction (T1/T4): a coefficient file as the case tree writes it maps every
+        // Lateral correction: a coefficient file as the case tree writes it maps every
         // column with the offset and slope interpolated between the strips.
         [Fact]
         public void LateralCorrectionFileIsAppliedAcrossTheColumns()
@@ -177,7 +177,7 @@ namespace FilmQa.Tests
             finally { File.Delete(file); }
         }
 
-        // Background compensation by scanner linearization (P3): a film the scanner reads darker
+        // Background compensation by scanner linearization: a film the scanner reads darker
         // towards the borders is calibrated against the middle of the scanner, and the calibration
         // then evens out a scan of the same scanner.
         [Fact]
@@ -204,7 +204,7 @@ namespace FilmQa.Tests
                 Assert.InRange(b[x, 50].R / (double)Color64.ColorChannelMax, 0.49, 0.51);
         }
 
-        // Hyper scan calibration (O2): patches of known dose on one film give the reciprocal linear
+        // Hyper scan calibration: patches of known dose on one film give the reciprocal linear
         // calibration; the film has the same thickness everywhere, so no pixel needs scaling.
         [Fact]
         public void HyperScanCalibrationFitsThePatchDoses()
@@ -242,7 +242,7 @@ namespace FilmQa.Tests
             Assert.All(cal.BitmapCalibration_Δd, bmx => Assert.InRange(bmx[3, 3], 0.99, 1.01));
         }
 
-        // Scanner data (C8): the scanner list keeps one entry per scanner, finds a scanner by the
+        // Scanner data: the scanner list keeps one entry per scanner, finds a scanner by the
         // size of a full scan and survives saving and loading.
         [Fact]
         public void ScannerListKeepsAndFindsScanners()
