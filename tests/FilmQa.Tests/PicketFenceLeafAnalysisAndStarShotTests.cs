@@ -9,9 +9,9 @@ using Xunit;
 
 namespace FilmQa.Tests
 {
-    // Picket fence leaf analysis and star shot analysis results of the reviewed mends, on data made
-    // in memory.
-    public class PicketFenceStarShotMendsTests
+    // Picket fence leaf analysis, star shot analysis results and the star shot report's parameter
+    // panel, on data made in memory.
+    public class PicketFenceLeafAnalysisAndStarShotTests
     {
         [Fact]
         public void PicketFenceLeafAnalysisKeepsTheLeftEdgeOfABeamBeyondTheProfileEnd()

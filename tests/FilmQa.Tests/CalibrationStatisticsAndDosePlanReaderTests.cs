@@ -11,7 +11,7 @@ using Xunit;
 
 namespace FilmQa.Tests
 {
-    public class CalibrationAndPlanReaderMendsTests
+    public class CalibrationStatisticsAndDosePlanReaderTests
     {
         const double M = Color64.ColorChannelMax;
 
@@ -46,7 +46,7 @@ namespace FilmQa.Tests
         [Fact]
         public void PinnacleHeaderWithBlankLineIsRead()
         {
-            string Root = Path.Combine(Path.GetTempPath(), "MendsG2-" + Guid.NewGuid());
+            string Root = Path.Combine(Path.GetTempPath(), "DosePlanReader-" + Guid.NewGuid());
             File.WriteAllText(Root + ".header", "byte_order = 0;\nbytes_pix = 4;\n\nx_dim = 2;\ny_dim = 1;\nx_pixdim = 0.2;\ny_pixdim = 0.2;\n"
                 + "x_start = -0.2;\ny_start = 0;\n");
             File.WriteAllBytes(Root + ".img", new float[] { 10, 20 }.SelectMany(BitConverter.GetBytes).ToArray());
@@ -63,7 +63,7 @@ namespace FilmQa.Tests
         [Fact]
         public void BrainLabFileEndingWithBlankLinesIsRead()
         {
-            string FileName = Path.Combine(Path.GetTempPath(), "MendsG2-" + Guid.NewGuid() + ".dat");
+            string FileName = Path.Combine(Path.GetTempPath(), "DosePlanReader-" + Guid.NewGuid() + ".dat");
             File.WriteAllText(FileName, "BrainLAB Dose Export Version: 1.0\nGeometry: 9 - Fluence Maps\n"
                 + "Number of Planes: 1\nNumber of Rows: 2\nNumber of Columns: 2\nTable Entries in Gy\nPlane 1\n"
                 + "-1\t1\n-1\t1.1\t1.2\n1\t2.1\t2.2\n\n\n\n");
@@ -80,7 +80,7 @@ namespace FilmQa.Tests
         [Fact]
         public void BrainLabFileIsReadUnderDecimalCommaCulture()
         {
-            string FileName = Path.Combine(Path.GetTempPath(), "MendsG2-" + Guid.NewGuid() + ".dat");
+            string FileName = Path.Combine(Path.GetTempPath(), "DosePlanReader-" + Guid.NewGuid() + ".dat");
             File.WriteAllText(FileName, "BrainLAB Dose Export Version: 1.0\nGeometry: 9 - Fluence Maps\n"
                 + "Number of Planes: 1\nNumber of Rows: 2\nNumber of Columns: 2\nTable Entries in Gy\nPlane 1\n"
                 + "-0.1\t0.1\n-0.1\t1.1\t1.2\n0.1\t2.1\t2.2\n");

@@ -9,9 +9,9 @@ using Xunit;
 
 namespace FilmQa.Tests
 {
-    // Reviewed mends of the flatness/symmetry protocols (job T9/T10, tool P6), of the colour maps
-    // of the dose-from-film objects and of the stored file dialog folders (configuration).
-    public class ProfileAndDocumentorMendsTests
+    // The flatness/symmetry protocols, copies of the colour maps of the dose-from-film objects,
+    // the report logos and the stored file dialog folders (configuration).
+    public class FlatnessSymmetryColourMapLogoAndDialogFolderTests
     {
         static FlatnessSymmetryProfile Profile(Func<double, double> Dose, int Step, Type Flatness, Type Symmetry)
         {

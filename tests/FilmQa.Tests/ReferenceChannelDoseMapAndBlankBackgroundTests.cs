@@ -8,12 +8,12 @@ using Xunit;
 
 namespace FilmQa.Tests
 {
-    // Issue 25, group 6: reviewed mends of the dose-from-film objects (T2-T4) and their film
+    // The dose maps with a reference channel of the dose-from-film objects and their blank film
     // backgrounds. The objects validate their licence, so the tests run the dose maps and the blank
     // background they hand the films to.
-    public class DoseFromFilmMendsTests
+    public class ReferenceChannelDoseMapAndBlankBackgroundTests
     {
-        // Colour of each channel at dose D (Gy), X(D) = (A + B D) / (D + C), as in Issue15aTests.
+        // Colour of each channel at dose D (Gy), X(D) = (A + B D) / (D + C), as in DoseMapLateralCorrectionAndCalibrationFileTests.
         static readonly Func<double, double>[] X = { d => (2.17 + 0.05 * d) / (d + 3.11), d => (2.6 + 0.08 * d) / (d + 3.6), d => (3.1 + 0.2 * d) / (d + 5.2) };
 
         static CalibrationFunction Calibration()
@@ -26,7 +26,7 @@ namespace FilmQa.Tests
             return eq.CalibrationFunction;
         }
 
-        // The dose maps with a reference channel (T2's map types) are made from the calibration by
+        // The dose maps with a reference channel are made from the calibration by
         // the dose object's worker and cloned with the object; both must map film colours.
         [Fact]
         public void ReferenceChannelDoseMapsMapFromTheirCalibrationAndAsClones()
@@ -55,7 +55,7 @@ namespace FilmQa.Tests
             Assert.Equal(2, maps[0].Range[ColorChannel.ColorChannel_R].ScaleFrom01(maps[0].ColorFMap(film).R), 2);
         }
 
-        // T2/T4 with the blank background: a cloned background equilibrates films like the
+        // The blank background: a cloned background equilibrates films like the
         // original, on the channel chosen there.
         [Fact]
         public void ClonedBlankBackgroundEquilibratesOnTheChosenChannel()

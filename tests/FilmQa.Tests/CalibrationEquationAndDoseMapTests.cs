@@ -8,10 +8,10 @@ using Xunit;
 
 namespace FilmQa.Tests
 {
-    // Reviewed mends of the film calibration (T1, P2) and of the dose maps made from it (T2, T4).
+    // The film calibration equations and the dose maps made from them.
     // The calibrator panels validate their licence, so the tests run the equations and maps they
     // hand the calibration points to.
-    public class CalibrationEquationMendsTests
+    public class CalibrationEquationAndDoseMapTests
     {
         const double M = Color64.ColorChannelMax;
         static readonly double[] Doses = { 0, 0.5, 1, 2, 3, 4, 6, 8 };

@@ -7,9 +7,9 @@ using Xunit;
 
 namespace FilmQa.Tests
 {
-    // Reviewed mends of the film background objects (issue 25, group 7). The background objects
+    // Background correction by the film background objects. The background objects
     // carry no licence check of their own, so they are used directly.
-    public class FilmBackgroundAndCalibrationMendsTests
+    public class FilmBackgroundCorrectionTests
     {
         // a 4 in x 4 in scanner frame at 25 dpi gives 100 x 100 pixels
         static readonly PointF Dpi = new PointF(25, 25);
@@ -39,7 +39,7 @@ namespace FilmQa.Tests
             return bm;
         }
 
-        // Copy of a lateral background (P3) that holds a scan: the copy calibrates the scanner
+        // Copy of a lateral background that holds a scan: the copy calibrates the scanner
         // from its own scan.
         [Fact]
         public void CopyOfLateralBackgroundCalibratesFromItsScan()

@@ -5,10 +5,10 @@ using Xunit;
 
 namespace FilmQa.Tests
 {
-    // Mends of the case tree and the retired dose-from-film objects. The tree control and the
+    // Cloning of the data table object of the case tree. The tree control and the retired
     // dose-from-film objects validate the licence in their constructors, so only the data table
     // object, which has no check of its own, is reached here.
-    public class CaseTreeAndDoseFromFilmMendsTests
+    public class DataTableObjectCloneTests
     {
         [Fact]
         public void CloneOfADataTableObjectKeepsItsTablesAndSelection()
