@@ -96,7 +96,7 @@ namespace FilmQaWinCtrl
 			{
 			// These fields are filled from the current calibration function now and again on
 			// every later change of it.
-			Action update = () =>
+			EventHandler CalibrationFunction_Changed = ( sender , args ) =>
 				{
 				CalibrationFunction cf = CalibrationFunction;
 				if ( cf != null )
@@ -126,8 +126,8 @@ namespace FilmQaWinCtrl
 
 				UpdateData ();
 				};
-			CalibrationFunctionChanged += ( sender , args ) => update ();
-			update ();
+			CalibrationFunctionChanged += CalibrationFunction_Changed;
+			CalibrationFunction_Changed ( this , EventArgs.Empty );
 			}
 
 		/// <summary>
