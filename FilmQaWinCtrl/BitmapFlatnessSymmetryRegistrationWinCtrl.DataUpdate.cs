@@ -328,7 +328,7 @@ namespace FilmQaWinCtrl
           // No-op: FlatnessSymmetryProfile normalizes the samples against the CAX value itself.
           double ValueCorrected(double Value, double CAX_Value, double X) => Value;
 
-          var RangeX_Pixel = PathPointsPixel.Convert((p, j) => NormSign(DirectionalDistance(p, cs.FromOrg(c_bmp64), pt_bmp64_NormalDir))).ToArray();
+          var RangeX_Pixel = PathPointsPixel.Convert((p, j) => NormSign(DirectionalDistance(cs.FromOrg(p), c_bmp64, pt_bmp64_NormalDir))).ToArray();
 
           var RangeX_SI = PathPointsPixel.Convert((p, j) => ValueCorrected(ReadBitmap64Value(p), CAX_Value_SI, RangeX_Pixel[j])).ToArray();
 
