@@ -43,7 +43,7 @@ namespace FilmQaWinCtrl
             // With fewer than two bitmaps ProfilePath stays null, and fsd.ProfilePath.Length in
             // the loop throws; the catch reports it.
             if (BitmapManagedFlatnessSymmetry.LengthSafe() 
-              == 2)
+              >= 2)
               {
               // ensure bmrc_Registrant is image 0
               // and bmrc_Registrant_90deg is image 1
