@@ -336,7 +336,7 @@ namespace FilmQaWinCtrl
           // first to the last path point, with its components made absolute, multiplied
           // component-wise by the x/y dpi.
           fsd.Profiles[i] = 
-            new FlatnessSymmetryProfile(RangeX_Pixel, RangeX_SI, CAX_Value_SI, AnalysisPathTypeArray[i], fsd)
+            new FlatnessSymmetryProfile(RangeX_Pixel, RangeX_SI, CAX_Value_SI, AnalysisPathTypeArrayEffective[i], fsd)
               {
               ResolutionDpi = PathPointsPixel[PathPointsPixel.Length-1].Subtract(PathPointsPixel[0]).Abs().NormSqrTo(1.0f).Multiply(fsd.ProfilePath[i].BitmapManagedResolutionDpi).NormSqr()
               };
