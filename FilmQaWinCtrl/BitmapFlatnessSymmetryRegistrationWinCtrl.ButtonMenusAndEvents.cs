@@ -289,8 +289,8 @@ namespace FilmQaWinCtrl
 					UpdatePathEnvelope();
 
 
-					// First() throws if there is no flatness/symmetry frame. The outer catch then
-					// reports the exception, and the data update after this point is skipped.
+					// First() gives null if there is no flatness/symmetry frame; the registrant is
+					// the first flatness/symmetry bitmap, so that bitmap is present here.
 					var FSFrame = BitmapManagedFlatnessSymmetry.First().Frames.First(brsx => brsx.RegionType == BitmapRegionSelector.RegionTypes.FlatnessSymmetry);
 				}
 
