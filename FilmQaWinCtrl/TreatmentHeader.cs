@@ -463,8 +463,8 @@ namespace FilmQaWinCtrl
     /// </remarks>
     private void UpdateChange()
     {
-      // Any edit resets Origin to the default, which replaces the stored originator and time
-      // stamp.
+      // An edit of a patient field resets Origin to the default, which replaces the stored
+      // originator and time stamp.
       Origin = Origin_Default;
 
       DataChanged = true;
@@ -630,7 +630,7 @@ namespace FilmQaWinCtrl
         // Origin is kept as user, date and time joined by spaces. Originator and Created read it
         // back, so the format must round-trip through Origin_User and Origin_DateTime.
         Origin = us + " " + value.ToShortDateString() + " " + value.ToLongTimeString();
-        UpdateChange();
+        DataChanged = true;
       }
     }
 
@@ -648,7 +648,7 @@ namespace FilmQaWinCtrl
       {
         DateTime dt = Origin_DateTime(Origin);
         Origin = value + " " + dt.ToShortDateString() + " " + dt.ToLongTimeString();
-        UpdateChange();
+        DataChanged = true;
       }
     }
     #endregion

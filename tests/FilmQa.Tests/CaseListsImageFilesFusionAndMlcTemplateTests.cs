@@ -88,6 +88,22 @@ namespace FilmQa.Tests
             }
         }
 
+        // Patient headers: the originator and creation time a header is given stay with it and
+        // with its copy through its clipboard data object.
+        [Fact]
+        public void PatientHeaderKeepsItsOriginatorAndCreationTime()
+        {
+            var created = new DateTime(2020, 1, 3, 14, 5, 9);
+            var th = new TreatmentHeader("Clinic", "Doe", "Jane", "P-1");
+            th.Originator = @"QA-PC\anna";
+            th.Created = created;
+            foreach (TreatmentHeader thx in new[] { th, TreatmentHeader.FromDataObject(th.ToDataObject()) })
+            {
+                Assert.Equal(@"QA-PC\anna", thx.Originator);
+                Assert.Equal(created, thx.Created);
+            }
+        }
+
         // Save images: an image saved as FITS or BMP through the handlers the case tree
         // registers opens again with the same pixels (BMP holds 8 bits: multiples of 257).
         [Fact]
