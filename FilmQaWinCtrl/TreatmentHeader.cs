@@ -202,7 +202,7 @@ namespace FilmQaWinCtrl
 
       string[] Lines = Csv.Split(new string[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries);
       string[][] Cells = Lines.Convert<string, string[]>(
-        sx => sx.Split(new string[] { Hyphen }, StringSplitOptions.RemoveEmptyEntries));
+        sx => sx.Split(new string[] { Hyphen }, StringSplitOptions.None));
 
       TreatmentHeader ret = new TreatmentHeader();
 

@@ -104,6 +104,17 @@ namespace FilmQa.Tests
             }
         }
 
+        // Patient headers as text: a header with an empty first name, written as the clipboard's
+        // text, reads back label by label.
+        [Fact]
+        public void PatientHeaderTextWithAnEmptyFieldReadsBack()
+        {
+            var th = new TreatmentHeader("Clinic", "Doe", "", "P-1") { DoB = new DateTime(1980, 1, 2) };
+            TreatmentHeader read = TreatmentHeader.FromCSV(th.ToCSV());
+            Assert.Equal(new[] { "", "Doe", "P-1", "Clinic" }, new[] { read.PatientFirstName, read.PatientLastName, read.Id, read.Location });
+            Assert.Equal(th.DoB, read.DoB);
+        }
+
         // Save images: an image saved as FITS or BMP through the handlers the case tree
         // registers opens again with the same pixels (BMP holds 8 bits: multiples of 257).
         [Fact]
