@@ -84,21 +84,20 @@ namespace FilmQaWinCtrl
       else
       {
         // Consecutive blanks are collapsed once per call, so a run of three or four spaces still
-        // leaves doubles, and the split with RemoveEmptyEntries is what drops the empty parts. A
-        // name made only of spaces gives no parts, and then Last throws.
+        // leaves doubles, which split into empty parts between words. The name is trimmed, so the
+        // last part is its last word, or empty for a name that is empty or made only of spaces.
         string Name = PatientName.Data.ToString().Trim().Replace("  ", " ");
-        string[] Names = Name.Split(new string[] { " " }, StringSplitOptions.RemoveEmptyEntries);
+        string[] Names = Name.Split(new string[] { " " }, StringSplitOptions.None);
         // The last word becomes the last name and everything before it the first name, so "John
-        // Paul Smith" gives first name "John Paul" and last name "Smith". Replace removes every
-        // occurrence of that word, so a first name containing the last word loses it as well.
+        // Paul Smith" gives first name "John Paul" and last name "Smith".
         TreatmentHeader ret = new TreatmentHeader()
         {
           PatientLastName = Names.Last(), // middle name is attached to last name
-          PatientFirstName = Name.Replace(Names.Last(), string.Empty).Trim(),
+          PatientFirstName = Name.Substring(0, Name.Length - Names.Last().Length).Trim(),
           Id = ReferencedSOPInstanceUID == null ? TreatmentHeader.NotAvaialable :
           ReferencedSOPInstanceUID.Data.ToString(),
           Location = (IssuerOfPatientID != null) ? IssuerOfPatientID.Data.ToString() : NotAvaialable,
-          DoB = (PatientBirthDate != null) ? DateTime.Parse(PatientBirthDate.Data.ToString()) : DateTime.MinValue
+          DoB = (PatientBirthDate != null && !PatientBirthDate.Data.ToString().IsNullOrTrimmedEmpty()) ? DateTime.Parse(PatientBirthDate.Data.ToString()) : DateTime.MinValue
         };
 
         return ret;

@@ -115,6 +115,26 @@ namespace FilmQa.Tests
             Assert.Equal(th.DoB, read.DoB);
         }
 
+        // Patient header from a DICOM file: the name's last word is the last name and the words
+        // before it the first name; an empty name or birth date is read as empty.
+        [Theory]
+        [InlineData("Paul^Paula", "", "Paula", "Paul")]
+        [InlineData("", "19800102", "", "")]
+        public void PatientHeaderFromDicomFile(string Name, string BirthDate, string First, string Last)
+        {
+            var dicom = new MemoryStream();
+            var w = new BinaryWriter(dicom);
+            // a bare data set in implicit VR: Patient's Name, Patient ID, Patient's Birth Date
+            foreach (var ex in new[] { Tuple.Create((ushort)0x10, Name), Tuple.Create((ushort)0x20, "P-1"), Tuple.Create((ushort)0x30, BirthDate) })
+            {
+                byte[] v = System.Text.Encoding.ASCII.GetBytes(ex.Item2.Length % 2 == 0 ? ex.Item2 : ex.Item2 + " ");
+                w.Write((ushort)0x0010); w.Write(ex.Item1); w.Write((uint)v.Length); w.Write(v);
+            }
+            TreatmentHeader th = TreatmentHeader.DicomRead(dicom, null);
+            Assert.Equal(new[] { First, Last, "P-1" }, new[] { th.PatientFirstName, th.PatientLastName, th.Id });
+            Assert.Equal(BirthDate == "" ? DateTime.MinValue : new DateTime(1980, 1, 2), th.DoB);
+        }
+
         // Save images: an image saved as FITS or BMP through the handlers the case tree
         // registers opens again with the same pixels (BMP holds 8 bits: multiples of 257).
         [Fact]
