@@ -84,21 +84,20 @@ namespace FilmQaWinCtrl
       else
       {
         // Consecutive blanks are collapsed once per call, so a run of three or four spaces still
-        // leaves doubles, and the split with RemoveEmptyEntries is what drops the empty parts. A
-        // name made only of spaces gives no parts, and then Last throws.
+        // leaves doubles, which split into empty parts between words. The name is trimmed, so the
+        // last part is its last word, or empty for a name that is empty or made only of spaces.
         string Name = PatientName.Data.ToString().Trim().Replace("  ", " ");
-        string[] Names = Name.Split(new string[] { " " }, StringSplitOptions.RemoveEmptyEntries);
+        string[] Names = Name.Split(new string[] { " " }, StringSplitOptions.None);
         // The last word becomes the last name and everything before it the first name, so "John
-        // Paul Smith" gives first name "John Paul" and last name "Smith". Replace removes every
-        // occurrence of that word, so a first name containing the last word loses it as well.
+        // Paul Smith" gives first name "John Paul" and last name "Smith".
         TreatmentHeader ret = new TreatmentHeader()
         {
           PatientLastName = Names.Last(), // middle name is attached to last name
-          PatientFirstName = Name.Replace(Names.Last(), string.Empty).Trim(),
+          PatientFirstName = Name.Substring(0, Name.Length - Names.Last().Length).Trim(),
           Id = ReferencedSOPInstanceUID == null ? TreatmentHeader.NotAvaialable :
           ReferencedSOPInstanceUID.Data.ToString(),
           Location = (IssuerOfPatientID != null) ? IssuerOfPatientID.Data.ToString() : NotAvaialable,
-          DoB = (PatientBirthDate != null) ? DateTime.Parse(PatientBirthDate.Data.ToString()) : DateTime.MinValue
+          DoB = (PatientBirthDate != null && !PatientBirthDate.Data.ToString().IsNullOrTrimmedEmpty()) ? DateTime.Parse(PatientBirthDate.Data.ToString()) : DateTime.MinValue
         };
 
         return ret;
@@ -202,7 +201,7 @@ namespace FilmQaWinCtrl
 
       string[] Lines = Csv.Split(new string[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries);
       string[][] Cells = Lines.Convert<string, string[]>(
-        sx => sx.Split(new string[] { Hyphen }, StringSplitOptions.RemoveEmptyEntries));
+        sx => sx.Split(new string[] { Hyphen }, StringSplitOptions.None));
 
       TreatmentHeader ret = new TreatmentHeader();
 
@@ -463,8 +462,8 @@ namespace FilmQaWinCtrl
     /// </remarks>
     private void UpdateChange()
     {
-      // Any edit resets Origin to the default, which replaces the stored originator and time
-      // stamp.
+      // An edit of a patient field resets Origin to the default, which replaces the stored
+      // originator and time stamp.
       Origin = Origin_Default;
 
       DataChanged = true;
@@ -630,7 +629,7 @@ namespace FilmQaWinCtrl
         // Origin is kept as user, date and time joined by spaces. Originator and Created read it
         // back, so the format must round-trip through Origin_User and Origin_DateTime.
         Origin = us + " " + value.ToShortDateString() + " " + value.ToLongTimeString();
-        UpdateChange();
+        DataChanged = true;
       }
     }
 
@@ -648,7 +647,7 @@ namespace FilmQaWinCtrl
       {
         DateTime dt = Origin_DateTime(Origin);
         Origin = value + " " + dt.ToShortDateString() + " " + dt.ToLongTimeString();
-        UpdateChange();
+        DataChanged = true;
       }
     }
     #endregion
