@@ -517,6 +517,10 @@ namespace FilmQaWinCtrl
             if (calibF.IsNotNullAndValid())
             {
               var BitmapColorMap_ToDose = new BitmapColorMapFromCalibrationFunction_TripleChannelDensity(calibF);
+              // With auto range off, each channel takes the user range stored under its unit name;
+              // a unit without a stored range keeps the calibration's dose range.
+              if (!AutoRangeDose)
+                ColorsRGB.All.ToColorChannels().Iterate(ccx => { if (RangeDose_UserDef[BitmapColorMap_ToDose.UnitId[ccx].Name] != null) BitmapColorMap_ToDose.Range[ccx] = RangeDose_UserDef[BitmapColorMap_ToDose.UnitId[ccx].Name]; });
               // These locals are declared here so the background delegate captures them.
               var BitmapColorMap_ToConsistency = default(BitmapColorMapFromDoseMapToConsistencyNorm);
               var BitmapColorMap_ToRelativeThickness = default(BitmapColorMapTripleFromDosePixelToRelThickness);
@@ -638,7 +642,7 @@ namespace FilmQaWinCtrl
                         return false;
                     };
                     //
-                    if (BitmapColorMap_ToDose.Map(Dose, true, CancelPending))
+                    if (BitmapColorMap_ToDose.Map(Dose, AutoRangeDose, CancelPending))
                       return;
                     //
                     #region Consistency map
