@@ -102,8 +102,8 @@ namespace FilmQaWinCtrl {
                     if (FilmScan_ != null) FilmScan_.BitmapChanged -= FilmScanToFilmCorr;
                     FilmScan_ = value[0];
                     FilmScan_.Name = txt_Film_Name;
-                    // A fresh empty corrected image is created on every scan assignment, because
-                    // FilmScanToFilmCorr only builds when FilmCorr_ is empty.
+                    // A fresh empty corrected image is created on every scan assignment, so the
+                    // old scan's correction is not shown while the new one is built.
                     FilmCorr_ = BitmapManaged.New();
                     FilmCorr_.Name = txt_FilmCorr_Name;
                     if (FilmScan_ != null) FilmScan_.BitmapChanged += FilmScanToFilmCorr;
@@ -142,8 +142,7 @@ namespace FilmQaWinCtrl {
             return new ToolStripItem[] {
                 BaseControl.ToolStripMenuItemNew(IconRebuilt.ToBitmap(BaseControl.ComboBoxItemIconSize), "Built '" + txt_FilmCorr_Name + "'",
                         (ss, ee) => {
-                            // Clearing is required, otherwise FilmScanToFilmCorr sees a non-empty
-                            // corrected image and does nothing.
+                            // The old corrected image is cleared before it is built again.
                             FilmCorr_.BitmapClear();
                             FilmScanToFilmCorr();
                         }, false, Dependence_AllValid && FilmScan_.IsNotNullOrEmpty())
@@ -167,9 +166,7 @@ namespace FilmQaWinCtrl {
             // overwrite it with a background-run result.
             if (SetObjectDataActive) return;
 
-            // Nothing is built when a corrected image already exists; the context menu clears
-            // FilmCorr_ first to force a rebuild.
-            if (FilmScan_.IsNotNullOrEmpty() && FilmCorr_.IsEmpty) {
+            if (FilmScan_.IsNotNullOrEmpty()) {
                 if (Dependence_AllValid) {
 
                     // there is only one dependency found from a dependence array, whose types are implemented ITreatmentObject_FilmBackground
