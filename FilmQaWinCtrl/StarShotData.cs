@@ -111,9 +111,9 @@ namespace FilmQaWinCtrl
                 var AngleRestrictedRadiusSum_l = 0d;
                 for (int ix = 0; ix < AngleRestrictedLineIntersections_pa.Length; ix++)
                 {
-                    // Min, max and average are taken over squared distances from the fitted
-                    // centre, and are stored as such. A crossing at (3,4) from a centre at (0,0)
-                    // adds 25, not 5.
+                    // Min, max and average are taken over the distances from the fitted centre
+                    // (NormSqr gives the Euclidean length): a crossing at (3,4) from a centre at
+                    // (0,0) adds 5.
                     var DistSqr_l = AngleRestrictedLineIntersections_pa[ix].Subtract(AngleRestrictedIsoCenter).NormSqr();
                     AngleRestrictedRadiusMin_l = Math.Min(AngleRestrictedRadiusMin_l, DistSqr_l);
                     AngleRestrictedRadiusMax_l = Math.Max(AngleRestrictedRadiusMax_l, DistSqr_l);
