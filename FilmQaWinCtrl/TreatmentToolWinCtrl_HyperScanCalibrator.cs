@@ -204,12 +204,13 @@ namespace FilmQaWinCtrl
         { 
           BitmapManagedCalibration = obj.BitmapManagedSelected();
           // A stored hyper-scan calibration is loaded into the calibrator only when it is valid.
-          // Otherwise the calibrator keeps whatever calibration it had. The image then correlates
-          // it, and that result is written back to the object.
+          // Otherwise the calibrator gets a new calibration of its current type, so that the
+          // previous object's calibration is neither correlated with this image nor stored with
+          // this object. The image then correlates it, and that result is written back to the object.
           if (obj is ITreatmentObject_FilmCalibrationHyperScan)
           {
             CalibrationFromHyperScanBase calibrationFromHyperScan = (obj as ITreatmentObject_FilmCalibrationHyperScan).CalibrationFromHyperScan;
-            if (calibrationFromHyperScan.IsNotNullAndValid()) chs_Calibrator.CalibrationFromHyperScan = calibrationFromHyperScan;
+            chs_Calibrator.CalibrationFromHyperScan = calibrationFromHyperScan.IsNotNullAndValid() ? calibrationFromHyperScan : chs_Calibrator.CalibrationFromHyperScan?.GetType().New() as CalibrationFromHyperScanBase;
           }
           ImageAssignActive = true;
           chs_Calibrator.BitmapManaged = BitmapManagedCalibration;
@@ -217,8 +218,13 @@ namespace FilmQaWinCtrl
         else
         { 
           BitmapManagedCalibration = null;
-          // The calibrator is cleared only when it still holds a bitmap.
-          if (!chs_Calibrator.BitmapManaged.IsNullOrEmpty()) chs_Calibrator.BitmapManaged = null;
+          // The calibrator is cleared only when it still holds a bitmap, and then on a new
+          // calibration of its current type, so that the previous object's calibration stays.
+          if (!chs_Calibrator.BitmapManaged.IsNullOrEmpty())
+          {
+            chs_Calibrator.CalibrationFromHyperScan = chs_Calibrator.CalibrationFromHyperScan?.GetType().New() as CalibrationFromHyperScanBase;
+            chs_Calibrator.BitmapManaged = null;
+          }
         }
       }
       catch (Exception ex)
