@@ -76,12 +76,12 @@ namespace Basics
             }
 
         /// <summary>
-        /// Every linear cast is formatted through FromSI_diff, which converts a difference and so
-        /// leaves out the offset. TryDifferential does not change this. Other casts use FromSI.
+        /// With TryDifferential, a linear cast is formatted through FromSI_diff, which converts a
+        /// difference and so leaves out the offset. Otherwise, and for other casts, FromSI is used.
         /// </summary>
         public static   string              UnitStringFromSI(double SI, IUnitCast uc, bool TryDifferential)
             {
-            if (uc is IUnitLinearCast)
+            if (TryDifferential && uc is IUnitLinearCast)
                 return (uc as IUnitLinearCast).FromSI_diff(SI).ToString(uc.Format) + " " + uc.ShortName;
 
             return uc.FromSI(SI).ToString(uc.Format) + " " + uc.ShortName;
