@@ -268,8 +268,7 @@ namespace FilmQaWinCtrl
 						sp = s.Trim().Split(CharTokenVal, StringSplitOptions.RemoveEmptyEntries).Convert(sx => sx.Trim());
 						if (sp.Length > 1)
 						{
-							// The first character after the ':' split is dropped before trimming.
-							Value = sp[1].Substring(1, sp[1].Length - 1).Trim();
+							Value = sp[1];
 
 							switch (sp[0])
 							{

@@ -161,6 +161,22 @@ namespace FilmQa.Tests
             finally { File.Delete(Root + ".header"); File.Delete(Root + ".img"); }
         }
 
+        // A table with its key block: the values after the ':' are read whole.
+        [Fact]
+        public void PinnacleReaderReadsTheKeysOfTheAsciiTable()
+        {
+            string FileName = Path.Combine(Path.GetTempPath(), "pinnacle-dose-" + Guid.NewGuid() + ".txt");
+            File.WriteAllText(FileName, "Patient: Phantom\nBeam: 6MV\n\n-1,0,1\n0,1,2,3\n1,4,5,6\n");
+            try
+            {
+                DosePlanFloat Plan = new DosePlanReaderPinnacle().Read(FileName).Single();
+                Assert.Equal("Phantom", Plan.TagPatient);
+                Assert.Equal("6MV", Plan.TagMachine);
+                Assert.Equal(new[] { new[] { 1f, 2f, 3f }, new[] { 4f, 5f, 6f } }, Plan.DosePlan);
+            }
+            finally { File.Delete(FileName); }
+        }
+
         #region DICOM writer
         /// <summary>Writes an RT dose file (explicit VR little endian) to a temporary file.</summary>
         private static string RtDose(int Bits, int Frames, Func<int, int, int, uint> Value)
