@@ -70,6 +70,7 @@ namespace FilmQaWinCtrl
 					catch (Exception ex)
 					{
 						ExceptionRequest(GetType().Name + ": Exception parsing file '" + ExtFileAscii + "'.", ex);
+						return null;
 					}
 
 					int ColVoxel = -1, RowVoxel = -1;
@@ -139,18 +140,18 @@ namespace FilmQaWinCtrl
 
 					DosePlanSingle.Name = "MSK TP " + Path.GetFileNameWithoutExtension(FileName);
 
-					string[] mki = LinesAscii.Last(sx => sx.StartsWith(Key_Patient)).IsNullOrTrimmedEmpty() ? new string[0] : LinesAscii.Last(sx => sx.StartsWith(Key_Patient)).Split(new string[] { ":", " " }, StringSplitOptions.None).Filter(sx => !sx.IsNullOrTrimmedEmpty());
+					string[] mki = LinesAscii.LastOrDefault(sx => sx.StartsWith(Key_Patient)).IsNullOrTrimmedEmpty() ? new string[0] : LinesAscii.Last(sx => sx.StartsWith(Key_Patient)).Split(new string[] { ":", " " }, StringSplitOptions.None).Filter(sx => !sx.IsNullOrTrimmedEmpty());
 					if (mki.Length >= 2)
 						DosePlanSingle.TagPatient = mki[1];
 
 					float StepCm = -1, ResolutionDpi = -1;
-					string[] Grid = LinesAscii.Last(sx => sx.StartsWith(Key_Grid)).IsNullOrTrimmedEmpty() ? new string[0] : LinesAscii.Last(sx => sx.StartsWith(Key_Grid)).Split(new string[] { ":", " " }, StringSplitOptions.None).Filter(sx => !sx.IsNullOrTrimmedEmpty());
+					string[] Grid = LinesAscii.LastOrDefault(sx => sx.StartsWith(Key_Grid)).IsNullOrTrimmedEmpty() ? new string[0] : LinesAscii.Last(sx => sx.StartsWith(Key_Grid)).Split(new string[] { ":", " " }, StringSplitOptions.None).Filter(sx => !sx.IsNullOrTrimmedEmpty());
 					if (Grid.Length >= 2)
 						float.TryParse(Grid[1], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out StepCm);
 
 					if (StepCm <= 0)
 					{
-						ExceptionRequest(GetType().DisplayName() + ": Unable to parsed grid step size from line '" + LinesAscii.Last(sx => sx.StartsWith(Key_Grid)) + "' in file '" + ExtFileAscii + "'.");
+						ExceptionRequest(GetType().DisplayName() + ": Unable to parsed grid step size from line '" + LinesAscii.LastOrDefault(sx => sx.StartsWith(Key_Grid)) + "' in file '" + ExtFileAscii + "'.");
 						return null;
 					}
 

@@ -177,6 +177,45 @@ namespace FilmQa.Tests
             finally { File.Delete(FileName); }
         }
 
+        // The MSK twin files: a text file of keys and a binary file of 2 columns of 3 rows, each
+        // column after an 8 byte header. Returns the plans read and the errors the reader reported.
+        private static DosePlanFloat[] ReadMsk(string Ascii, bool AsciiLocked, out string[] Errors)
+        {
+            string Root = Path.Combine(Path.GetTempPath(), "msk-dose-" + Guid.NewGuid());
+            File.WriteAllText(Root + ".dose_asciifile", Ascii);
+            File.WriteAllBytes(Root + ".dose_binfile", Enumerable.Range(0, 2).SelectMany(c => new byte[8].Concat(Enumerable.Range(0, 3).SelectMany(r => BitConverter.GetBytes((ushort)(10000 + r))))).ToArray());
+            var Reader = new DosePlanReaderMemorialSloanKettering();
+            var Reported = new System.Collections.Generic.List<string>();
+            Reader.ExceptionOccurred += (s, e) => Reported.Add(e.Message);
+            try
+            {
+                using (AsciiLocked ? new FileStream(Root + ".dose_asciifile", FileMode.Open, FileAccess.ReadWrite, FileShare.None) : null)
+                    return Reader.Read(Root + ".dose_binfile");
+            }
+            finally
+            {
+                Errors = Reported.ToArray();
+                File.Delete(Root + ".dose_asciifile"); File.Delete(Root + ".dose_binfile");
+            }
+        }
+
+        // A text file that another program holds open cannot be read: the reader reports that once
+        // and reads no plan.
+        [Fact]
+        public void MskReaderStopsAtAnAsciiFileItCannotRead()
+        {
+            Assert.Null(ReadMsk("N_HOR = 3 N_VER = 2\nGRID: 0.25\n", true, out string[] Errors));
+            Assert.Contains("Exception parsing file", Assert.Single(Errors));
+        }
+
+        // Without the patient and grid lines the reader reports the missing grid step.
+        [Fact]
+        public void MskReaderReportsAnAsciiFileWithoutGridStep()
+        {
+            Assert.Null(ReadMsk("N_HOR = 3 N_VER = 2\n", false, out string[] Errors));
+            Assert.Contains("grid step", Assert.Single(Errors));
+        }
+
         #region DICOM writer
         /// <summary>Writes an RT dose file (explicit VR little endian) to a temporary file.</summary>
         private static string RtDose(int Bits, int Frames, Func<int, int, int, uint> Value)
