@@ -48,10 +48,13 @@ namespace FilmQaWinCtrl
 		public override void GetObjectData(string prefix, Basics.ISerializationInfo info, Basics.IStreamingContext context)
 		{
 			prefix += "_";
-			// The base data is stored under "<prefix>_1" and the channel under "<prefix>_9".
-			// SetObjectData must read the same keys.
+			// The base data is stored under "<prefix>_1" and the channel under "<prefix>_9". The
+			// int[] marker under "<prefix>_10" holds the version; from version 1 on the factor
+			// follows under "<prefix>_11". SetObjectData must read the same keys.
 			base.GetObjectData(prefix + 1.ToString(), info, context);
 			info.AddValue(prefix + 9.ToString(), (int)EquilibrationChannel_);
+			info.AddValue(prefix + 10.ToString(), new int[] { 1 });
+			info.AddValue(prefix + 11.ToString(), EquilibrationFactor_);
 		}
 
 		public override void SetObjectData(string prefix, Basics.ISerializationInfo info, Basics.IStreamingContext context)
@@ -61,6 +64,11 @@ namespace FilmQaWinCtrl
 			// The channel is read back from its int form and set directly, so ContentChanged is
 			// not raised here.
 			EquilibrationChannel_ = (BasicsWinCtrl.ColorChannel)info.GetInt32(prefix + 9.ToString());
+			// Older data has no version marker and no factor, and keeps the factor the object
+			// has.
+			object Data = info.GetValue(prefix + 10.ToString(), typeof(object));
+			if (Data is int[] && (Data as int[])[0] >= 1)
+				EquilibrationFactor_ = info.GetSingle(prefix + 11.ToString());
 		}
 
 		// Parameters

@@ -84,5 +84,29 @@ namespace FilmQa.Tests
             Assert.True(film.Bitmap64[0, 0].B == filmClone.Bitmap64[0, 0].B, "the cloned background did not equilibrate the film");
             Assert.Equal(film.Bitmap64[0, 0].R, filmClone.Bitmap64[0, 0].R);
         }
+
+        // A blank background saved with the factor 0.25 is loaded with it and equilibrates with it.
+        [Fact]
+        public void BlankBackgroundKeepsItsEquilibrationFactorThroughSaveAndLoad()
+        {
+            var background = new TreatmentObject_FilmBackgroundBlank();
+            var info = new RecurSerializable_BinaryFormatter();
+            background.GetObjectData("b", info, info);
+            info.AddValue("b_9", (int)ColorChannel.blue);
+            info.AddValue("b_11", 0.25f);
+            background.SetObjectData("b", info, info);
+
+            var saved = new RecurSerializable_BinaryFormatter();
+            background.GetObjectData("b", saved, saved);
+            var loaded = new TreatmentObject_FilmBackgroundBlank();
+            loaded.SetObjectData("b", saved, saved);
+
+            var film = new BitmapManaged(new Size(1, 1), new PointF(72, 72));
+            IBitmap64 b = film.Bitmap64;
+            b[0, 0] = Color64.FromArgb(10000, 20000, 40000);
+            film.Bitmap64 = b;
+            loaded.CorrectBackground(film);
+            Assert.Equal(Color64.ColorChannelMax / 4.0, (double)film.Bitmap64[0, 0].B, 0);
+        }
     }
 }
