@@ -184,7 +184,7 @@ namespace FilmQaWinCtrl
 
 
                 // Newton starts at teta = 1, meaning the film thickness is taken as nominal.
-                teta = ns_Solver.solve(teta);
+                teta = Math.Max(teta_Min, Math.Min(teta_Max, ns_Solver.solve(teta)));
 
 
             }
@@ -274,7 +274,7 @@ namespace FilmQaWinCtrl
                  };
 
 
-                teta = ns_Solver.solve(teta);
+                teta = Math.Max(teta_Min, Math.Min(teta_Max, ns_Solver.solve(teta)));
 
 
             }

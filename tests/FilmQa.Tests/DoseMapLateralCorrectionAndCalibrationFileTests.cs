@@ -105,6 +105,23 @@ namespace FilmQa.Tests
             for (int k = 0; k < Doses.Length; k++) Assert.Equal(expected[k], Dose(film, k), 3);
         }
 
+        // A film pixel at 2 Gy, its red reading 10 % low and its blue one where the channel
+        // agreement has no curvature at nominal thickness: the first Newton step leaves the
+        // thickness band 0.2..5 far behind, and the dose is taken at the band's edge, the
+        // calibration's dose at five times the pixel's optical density.
+        [Fact]
+        public void TripleChannelDoseOfAPixelWhoseThicknessLeavesTheBandIsTakenAtTheBandEdge()
+        {
+            CalibrationFunction cf = Calibration(out _);
+            var map = new BitmapColorMapFromCalibrationFunction_TripleChannelDensity(cf);
+            double r = 0.39980430528375738, g = 0.49285714285714294, b = 0.52057625545115893;
+
+            ColorDbl dose = map.ColorDblMap(ColorDbl.FromArgb(r, g, b));
+
+            Assert.Equal(cf.FromRed.Fct(Math.Pow(r, 5)), dose.R, 6);
+            Assert.Equal(cf.FromBlue.Fct(Math.Pow(b, 5)), dose.B, 6);
+        }
+
         // The object menus list the files of the lateral correction
         // folder, which need not exist yet; a correction file holds the Resolution of the strips
         // as the case tree read it, and a film so labelled maps column by column onto the strips.
