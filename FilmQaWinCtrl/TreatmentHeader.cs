@@ -92,7 +92,7 @@ namespace FilmQaWinCtrl
         // Paul Smith" gives first name "John Paul" and last name "Smith".
         TreatmentHeader ret = new TreatmentHeader()
         {
-          PatientLastName = Names.Last(), // middle name is attached to last name
+          PatientLastName = Names.Last(), // middle name is attached to first name
           PatientFirstName = Name.Substring(0, Name.Length - Names.Last().Length).Trim(),
           Id = ReferencedSOPInstanceUID == null ? TreatmentHeader.NotAvaialable :
           ReferencedSOPInstanceUID.Data.ToString(),
