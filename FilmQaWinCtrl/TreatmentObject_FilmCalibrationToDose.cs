@@ -520,7 +520,7 @@ namespace FilmQaWinCtrl
               // With auto range off, each channel takes the user range stored under its unit name;
               // a unit without a stored range keeps the calibration's dose range.
               if (!AutoRangeDose)
-                ColorsRGB.All.ToColorChannels().Iterate(ccx => { if (RangeDose_UserDef[BitmapColorMap_ToDose.UnitId[ccx].Name] != null) BitmapColorMap_ToDose.Range[ccx] = RangeDose_UserDef[BitmapColorMap_ToDose.UnitId[ccx].Name]; });
+                ColorsRGB.All.ToColorChannels().Iterate(ccx => { IRangeScalar r = RangeDose_UserDef[BitmapColorMap_ToDose.UnitId[ccx].Name]; if (r != null) BitmapColorMap_ToDose.Range[ccx] = r; });
               // These locals are declared here so the background delegate captures them.
               var BitmapColorMap_ToConsistency = default(BitmapColorMapFromDoseMapToConsistencyNorm);
               var BitmapColorMap_ToRelativeThickness = default(BitmapColorMapTripleFromDosePixelToRelThickness);
